@@ -1,0 +1,14 @@
+using System.Security.Cryptography;
+using Application.Bank;
+
+namespace Allevik.Platform.Server;
+
+/// <summary>
+/// Undo defaults to false, so omitting it requests a match.
+/// </summary>
+internal sealed record BankLiveCashMatchCommand(
+    int Id,
+    int CashDocumentId,
+    string Scope,
+    string Version,
+    bool Undo = false);

@@ -1,0 +1,14 @@
+using System.Security.Cryptography;
+using Application.Bank;
+
+namespace Allevik.Platform.Server;
+
+/// <summary>
+/// ConfirmDifferentAmount stays false unless a caller passes it explicitly.
+/// </summary>
+internal sealed record BankLiveCounterCommand(
+    int Id,
+    int CounterId,
+    string Scope,
+    string Version,
+    bool ConfirmDifferentAmount = false);

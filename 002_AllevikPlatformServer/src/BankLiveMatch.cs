@@ -1,0 +1,13 @@
+using System.Security.Cryptography;
+using Application.Bank;
+
+namespace Allevik.Platform.Server;
+
+/// <summary>
+/// Balance and BankDate are nullable, so a match may lack live values.
+/// </summary>
+internal sealed record BankLiveMatch(
+    BankLiveBalanceRow Account,
+    decimal? Balance,
+    DateTime? BankDate,
+    string State);

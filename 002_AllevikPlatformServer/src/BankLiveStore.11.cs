@@ -1,0 +1,5 @@
+namespace Allevik.Platform.Server;
+
+internal sealed partial class BankLiveStore
+{
+}
