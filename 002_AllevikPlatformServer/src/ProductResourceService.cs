@@ -1,0 +1,11 @@
+namespace Allevik.Platform.Server;
+
+internal sealed class ProductResourceService;
+
+/// <summary>
+/// The "ProductResources" section.
+/// </summary>
+internal sealed class ProductResourceSettings
+{
+    internal const string SectionName = "ProductResources";
+}
