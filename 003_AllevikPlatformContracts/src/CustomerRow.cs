@@ -3,7 +3,7 @@ using System.Collections.Generic;
 namespace Allevik.Platform.Contracts;
 
 /// <summary>
-/// One customer card of the customer list. Extra carries the optional list columns by field name.
+/// One customer card of the list; Extra carries the extra grid columns by field name.
 /// </summary>
 public sealed record CustomerRow(string Code, string Name)
 {
@@ -25,5 +25,5 @@ public sealed record CustomerRow(string Code, string Name)
     public decimal CurrencyBalance { get; init; }
     public string CurrencyCode { get; init; } = "";
     public string Blocked { get; init; } = "";
-    public IReadOnlyDictionary<string, object?> Extra { get; init; } = new Dictionary<string, object?>();
+    public Dictionary<string, object?> Extra { get; init; } = new();
 }
