@@ -1,8 +1,4 @@
 using System.Globalization;
-using Contracts.Cards;
-using Contracts.Finance;
-using Contracts.System;
-using Allevik.Platform.Persistence;
 namespace Allevik.Platform.Application;
 
 public static class BankLiveDirectoryRules

@@ -1,5 +1,5 @@
 using System.Globalization;
-using Contracts.Cards; using Contracts.Finance; using Contracts.System;
+
 namespace Allevik.Platform.Application;
 
 public sealed record BankLiveTransferMovement(decimal? TutarEksiArti, decimal? Tutar, string ParaBirimi);

@@ -1,7 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Allevik.Platform.Application;
-using Allevik.Platform.Contract.Consignment;
 
 namespace Allevik.Platform.Application;
 

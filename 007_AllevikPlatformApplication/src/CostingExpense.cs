@@ -1,5 +1,4 @@
 using System;
-using Allevik.Platform.Core;
 
 #pragma warning disable IDE0130
 namespace Allevik.Platform.Application;

@@ -1,4 +1,3 @@
-using Allevik.Platform.Core;
 
 #pragma warning disable IDE0130
 namespace Allevik.Platform.Application;

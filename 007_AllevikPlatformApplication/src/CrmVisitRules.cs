@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Contracts.Application;
-using Allevik.Platform.Domain.Entities;
 using System.Text.Json.Serialization;
 
 namespace Allevik.Platform.Application

@@ -2,7 +2,6 @@ using System.Globalization;
 using System.Text;
 
 namespace Allevik.Platform.Application;
-using LedgerPeriod = Allevik.Platform.Contracts.LedgerPeriod;
 using LedgerLine = Allevik.Platform.Contracts.LedgerLine;
 using LedgerCsv = Allevik.Platform.Contracts.LedgerCsv;
 using TaxpayerLabelResult = Allevik.Platform.Contracts.TaxpayerLabelResult;

@@ -1,4 +1,3 @@
-using Allevik.Platform.Domain.Entities;
 
 namespace Allevik.Platform.Application;
 

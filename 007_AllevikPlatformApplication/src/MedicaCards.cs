@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Allevik.Platform.Application.Medica.TreatmentIntegrationModel;
+using static Allevik.Platform.Application.Medica.TreatmentIntegrationModel;
 
 namespace Allevik.Platform.Application
 {

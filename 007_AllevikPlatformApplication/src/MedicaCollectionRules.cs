@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using Allevik.Platform.Application.Medica.CollectionIntegrationModel;
+using static Allevik.Platform.Application.Medica.CollectionIntegrationModel;
 
 namespace Allevik.Platform.Application
 {

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Globalization;
 using Allevik.Platform.Application.Medica;
-using Allevik.Platform.Application.Medica.TreatmentIntegrationModel;
+using static Allevik.Platform.Application.Medica.TreatmentIntegrationModel;
 
 namespace Allevik.Platform.Application;
 

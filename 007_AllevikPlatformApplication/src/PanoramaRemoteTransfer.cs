@@ -1,9 +1,6 @@
 using System.Data;
 using System.Globalization;
 using System.Xml.XPath;
-using Allevik.Contracts.Exceptions;
-using Allevik.Contracts.ERP;
-using Allevik.Contracts.RestClients;
 
 
 namespace Allevik.Platform.Application;

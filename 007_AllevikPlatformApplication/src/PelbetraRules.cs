@@ -1,4 +1,3 @@
-using Allevik.Platform.DalberaPorts;
 
 namespace Allevik.Platform.Application;
 

@@ -1,6 +1,6 @@
 namespace Allevik.Platform.Application;
 
-public sealed record RequestConversionPrepare(string Scope, string Target, RequestSelection[] Rows,
+public sealed record RequestConversionPrepare(string Scope, string Target, RequestConversionRow[] Rows,
     int[]? OfferIds = null, bool SingleOffer = false);
 /// <summary>
 /// OfferId and OfferVersion default to 0 and empty when omitted.

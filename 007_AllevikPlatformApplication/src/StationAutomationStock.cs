@@ -1,4 +1,3 @@
-using Allevik.Contracts;
 
 namespace Allevik.Platform.Application;
 

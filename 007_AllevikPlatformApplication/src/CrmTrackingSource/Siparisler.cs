@@ -1,0 +1,5 @@
+namespace Allevik.Platform.Application.CrmTrackingSource;
+
+public sealed class Siparisler
+{
+}

@@ -1,0 +1,6 @@
+namespace Allevik.Platform.Application;
+
+/// <summary>
+/// The card columns a context command writes and the message that logs it.
+/// </summary>
+public sealed record CustomerContextChange(Dictionary<string, object?> Changes, string Message);

@@ -1,0 +1,32 @@
+using System.Globalization;
+
+namespace Allevik.Platform.Application;
+
+public static class PersonnelRules
+{
+    /// <summary>
+    /// Parses each sent value by its field's kind (invariant culture); blank text becomes null.
+    /// A key that is not one of the fields, a value that does not parse or a text outside the
+    /// field's options is rejected. Only the keys sent appear in the result.
+    /// </summary>
+    public static Dictionary<string, object?> Parse(IReadOnlyList<PersonnelField> fields, IReadOnlyDictionary<string, string?> input)
+    {
+        var result = new Dictionary<string, object?>();
+        foreach (var (key, raw) in input)
+        {
+            var field = fields.FirstOrDefault(f => f.Key == key) ?? throw new ArgumentException("Personel alanı geçersiz: " + key);
+            var text = raw?.Trim();
+            if (string.IsNullOrEmpty(text)) { result[key] = null; continue; }
+            var invalid = new ArgumentException(field.Label + " değeri geçersiz.");
+            result[key] = field.Kind switch
+            {
+                "integer" => int.TryParse(text, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out var number) ? number : throw invalid,
+                "decimal" => decimal.TryParse(text, NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out var amount) ? amount : throw invalid,
+                "date" => DateTime.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.None, out var date) ? date : throw invalid,
+                "boolean" => bool.TryParse(text, out var flag) ? flag : throw invalid,
+                _ => field.Options is null || field.Options.Contains(text) ? text : throw invalid
+            };
+        }
+        return result;
+    }
+}
