@@ -49,7 +49,7 @@ public static class DocumentMixedPackages{
 public static class DocumentReverseAmounts{
     // Works back from the gross total: VAT is split off first, then the general
     // discount and discounts 6..1 are grossed up in that order.
-    public static (decimal, decimal, decimal, decimal) FromTotal(decimal total,decimal quantity,decimal vat,decimal[] discounts,decimal generalDiscount=0){
+    public static (decimal Gross, decimal Net, decimal Tax, decimal Price) FromTotal(decimal total,decimal quantity,decimal vat,decimal[] discounts,decimal generalDiscount=0){
         // Rates below 100 keep every gross-up divisor nonzero.
         if(total<0||quantity<=0||vat<0||vat>100||discounts==null||discounts.Length!=6||discounts.Any(d=>d>=100)||generalDiscount<0||generalDiscount>=100)throw new CardRuleException("Genel tutardan hesaplama için pozitif miktar ve %100'den küçük iskontolar gerekir; tutar negatif olamaz.",400,null);
         try{

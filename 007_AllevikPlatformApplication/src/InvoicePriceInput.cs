@@ -26,9 +26,9 @@ public static class InvoicePriceInput
     /// </summary>
     public static InvoiceEditInput WithoutVat(InvoiceEditInput input)
     {
-        // Recalculation happens only when prices are VAT-included or some line has an explicit
-        // price. amounts.Lines is indexed in step with input.Lines.
-        if (input.VatIncluded || input.Lines.Any(l => l.Price is not null))
+        // Recalculation happens only when prices are VAT-included or some line has an entered
+        // total. amounts.Lines is indexed in step with input.Lines.
+        if (input.VatIncluded || input.Lines.Any(l => l.EnteredTotal is not null))
         {
             var amounts = InvoiceCalculations.Calculate(input);
             return input with { VatIncluded = false, Lines = [.. input.Lines.Select((line, index) => line with { Price = amounts.Lines[index].UnitPrice })] };

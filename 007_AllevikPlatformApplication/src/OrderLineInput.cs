@@ -1,0 +1,38 @@
+namespace Allevik.Platform.Application;
+
+/// <summary>
+/// An order or quote line as the editor sends it. PriceMode "currency" prices the line by
+/// ForeignPrice in the line's currency; an EnteredTotal drives a reverse calculation.
+/// </summary>
+public sealed record OrderLineInput
+{
+    public int Id { get; init; }
+    public int MaterialId { get; init; }
+    public string MaterialVersion { get; init; } = "";
+    public string Unit { get; init; } = "";
+    public int UnitSequence { get; init; } = 1;
+    public decimal UnitFactor { get; init; } = 1;
+    public decimal Quantity { get; init; }
+    public decimal Price { get; init; }
+    public decimal Vat { get; init; }
+    public decimal[] Discounts { get; init; } = new decimal[6];
+    public string Description { get; init; } = "";
+    public string DetailDescription { get; init; } = "";
+    public decimal WithholdingPay { get; init; }
+    public decimal WithholdingDenominator { get; init; }
+    public int ProjectId { get; init; }
+    public int PaymentId { get; init; }
+    public int CostCenterId { get; init; }
+    public InvoiceCurrency? Currency { get; init; }
+    public IReadOnlyDictionary<string, decimal?>? Measurements { get; init; }
+    public string PriceMode { get; init; } = "local";
+    public decimal? ForeignPrice { get; init; }
+    public decimal? EnteredTotal { get; init; }
+}
+/// <summary>
+/// One line's amounts: Tax is after Withholding; UnitPrice is local, the foreign figures are in
+/// the document currency.
+/// </summary>
+public sealed record OrderLineAmounts(decimal Gross, decimal Discount, decimal Net, decimal Tax, decimal Withholding, decimal Total, decimal UnitPrice,
+    decimal ForeignUnitPrice, decimal ForeignTotal);
+public sealed record OrderAmounts(OrderLineAmounts[] Lines, decimal Gross, decimal Discount, decimal Net, decimal Tax, decimal Withholding, decimal Total, decimal ForeignTotal);
