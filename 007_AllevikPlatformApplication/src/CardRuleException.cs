@@ -1,12 +1,13 @@
-namespace Allevik.Platform.Application;
+using System;
+using System.Collections.Generic;
 
+namespace Allevik.Platform.Application;
 /// <summary>
-/// A business rule refused the request. Status is the HTTP status the endpoints answer with;
-/// Warnings lists the warnings the user has still to confirm.
+/// A card or document rule the user broke; Status is the HTTP answer and Warnings the ones still to
+/// be confirmed.
 /// </summary>
-public sealed class CardRuleException(string message, int status = 400, IReadOnlyList<string>? warnings = null)
-  : Exception(message)
+public sealed class CardRuleException(string message, int status = 400, IReadOnlyList<string>? warnings = null) : Exception(message)
 {
-  public int Status { get; } = status;
-  public IReadOnlyList<string> Warnings { get; } = warnings ?? [];
+    public int Status { get; } = status;
+    public IReadOnlyList<string> Warnings { get; } = warnings ?? Array.Empty<string>();
 }
