@@ -20,11 +20,14 @@ namespace Allevik.ReportRuntime
     {
         public string Format;
         public byte[] Layout;
-        public Snapshot Snapshot;
-        public string LegacyExecutable;
+        [JsonProperty("data")] public Snapshot Snapshot;
+        [JsonProperty("legacy")] public string LegacyExecutable;
         public string ReportClass;
         public PivotChartInput Chart;
         public int Copies = 1;
+        // The server names the format "action" and the workbook "workbook" for its non-render requests.
+        public string Action { set { Format = value; } }
+        public byte[] Workbook { set { Layout = value; } }
     }
     public static class Program
     {
@@ -66,7 +69,7 @@ namespace Allevik.ReportRuntime
    }
   }
  }
- if(data.Length>60000000) throw new ArgumentException(); Console.Write(JsonConvert.SerializeObject(new {Success=true,Content=Convert.ToBase64String(data)})); return 0; } catch(Exception error) { var reported=error; while(reported.InnerException!=null) reported=reported.InnerException; Console.Write(JsonConvert.SerializeObject(new {Success=false,Error=error is ArgumentException?error.Message:"ERP rapor çıktısı oluşturulamadı.",Detail=reported.GetType().Name,Stage=stage})); return 1; }
+ if(data.Length>60000000) throw new ArgumentException(); Console.Write(JsonConvert.SerializeObject(new {ok=true,content=Convert.ToBase64String(data)})); return 0; } catch(Exception error) { var reported=error; while(reported.InnerException!=null) reported=reported.InnerException; Console.Write(JsonConvert.SerializeObject(new {ok=false,error=error is ArgumentException?error.Message:"ERP rapor çıktısı oluşturulamadı.",diagnostic=reported.GetType().Name,stage=stage})); return 1; }
         }
     }
 

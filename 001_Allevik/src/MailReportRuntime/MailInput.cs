@@ -1,4 +1,5 @@
 using Allevik.ReportRuntime;
+using Newtonsoft.Json;
 
 namespace Allevik.MailReportRuntime;
 
@@ -9,5 +10,5 @@ public sealed class MailInput
 {
     public string Format;
     public byte[] Layout;
-    public Snapshot Snapshot;
+    [JsonProperty("data")] public Snapshot Snapshot;
 }

@@ -117,7 +117,7 @@ public static class Program
             // Checked before Base64 encoding, which grows the size by a third: 60,000,000 bytes
             // become 80,000,000 characters.
             if (output.Length > 60000000) throw new ArgumentException("Snap çıktısı çok büyük.");
-            Console.Write(JsonConvert.SerializeObject(new { Ok = true, Output = Convert.ToBase64String(output) }));
+            Console.Write(JsonConvert.SerializeObject(new { ok = true, content = Convert.ToBase64String(output) }));
             // Exit code 0 marks success.
             return 0;
         }
@@ -127,9 +127,9 @@ public static class Program
             // message. Exit code is 1.
             Console.Write(JsonConvert.SerializeObject(new
             {
-                Ok = false,
-                Error = exception is ArgumentException ? exception.Message : "Snap raporu oluşturulamadı.",
-                ErrorType = exception.GetType().Name
+                ok = false,
+                error = exception is ArgumentException ? exception.Message : "Snap raporu oluşturulamadı.",
+                diagnostic = exception.GetType().Name
             }));
             return 1;
         }
