@@ -1,7 +1,6 @@
 using System.Data.Common;
 using Microsoft.Data.SqlClient;
 using Allevik.Platform.Application;
-using Allevik.Platform.Application.Ports;
 namespace Allevik.Platform.Server;
 /// <summary>Cari ödeme/tahsilat aksiyonu ve altında çok mesaj.</summary>
 sealed class CrmFinanceStore(SqlConnection connection,string company,

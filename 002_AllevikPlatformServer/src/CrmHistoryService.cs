@@ -1,7 +1,6 @@
 using System.Data.Common;
 using Microsoft.Data.SqlClient;
 using Allevik.Platform.Application;
-using Allevik.Platform.Application.Ports;
 using static Allevik.Platform.Application.CrmHistoryRules;
 namespace Allevik.Platform.Server;
 internal sealed record CrmHistoryQuery(DateTime From,DateTime To,string Mode="customer",
