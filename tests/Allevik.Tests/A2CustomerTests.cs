@@ -1,0 +1,36 @@
+using Allevik.Platform.Application;
+using Xunit;
+
+namespace Allevik.Tests;
+
+public class A2CustomerTests
+{
+    [Fact]
+    public void AgingFifoLeavesOnlyThePositiveBalanceOpenInTheNewestBands()
+    {
+        Assert.Equal(new[] { 200m, 100m, 0m }, CustomerAgingAnalysisRules.Close("due-days", 300, [200, 400, 500], true));
+        Assert.Equal(new[] { 0m, 0m }, CustomerAgingAnalysisRules.Close("due-days", -50, [200, 400], true));
+        Assert.Equal(new[] { 200m, 400m }, CustomerAgingAnalysisRules.Close("due-days", 300, [200, 400], false));
+    }
+
+    [Fact]
+    public void AgingBandsAndFilterFollowTheMode()
+    {
+        var today = new DateTime(2026, 12, 13);
+        var days = CustomerAgingAnalysisRules.Bands("transaction-days", today);
+        Assert.Equal((0, 30), (days[0].MinDays, days[0].MaxDays));
+        Assert.Equal("future", CustomerAgingAnalysisRules.Bands("due-days", today)[0].Field);
+        var months = CustomerAgingAnalysisRules.Bands("due-months", today);
+        Assert.Equal((new DateTime(2026, 12, 1), new DateTime(2026, 12, 14)), (months[1].From, months[1].Until));
+        Assert.Throws<ArgumentException>(() => CustomerAgingAnalysisRules.Validate(new("weekly")));
+        Assert.Throws<ArgumentException>(() => CustomerAgingAnalysisRules.Validate(new("due-days", Status: "passive")));
+    }
+
+    [Fact]
+    public void LifecycleAverageCountsOnlyRowsWithBothDates()
+    {
+        var march = new DateTime(2026, 3, 1);
+        Assert.Equal(19.5m, CustomerLifecycleRules.AverageDays([(march.AddDays(30), march), (march.AddDays(9), march), (null, march)]));
+        Assert.Equal(0m, CustomerLifecycleRules.AverageDays([]));
+    }
+}
