@@ -1,5 +1,4 @@
 using System.Security.Cryptography;
-using Application.Bank;
 
 namespace Allevik.Platform.Server;
 

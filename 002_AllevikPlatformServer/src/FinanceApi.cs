@@ -3,9 +3,6 @@ using System.Collections.Generic;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using Application.Finance;
-using Shared.Data.SQLite;
-using Shared.Json;
 
 namespace Allevik.Platform.Server
 {

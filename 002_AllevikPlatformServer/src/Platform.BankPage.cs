@@ -1,8 +1,3 @@
-using Allevik.Accounting;
-using Allevik.Banking;
-using Allevik.Computing;
-using Server.Logging;
-using Server.Printing;
 using Microsoft.Extensions.Caching.Memory;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
