@@ -1,4 +1,3 @@
-using Contracts.Financial;
 namespace Allevik.Platform.Application;
 /// <summary>
 /// Currency codes with no fixed number are looked up in this catalog.
