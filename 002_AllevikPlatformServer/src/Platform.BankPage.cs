@@ -6,10 +6,6 @@ using System.Security.Claims;
 using System.Threading.Channels;
 
 namespace Allevik.Platform.Server;
-internal sealed partial class BankVoucherStore
-{
-    private sealed record PosSettlement(IReadOnlyList<BankPosSelection> Items, decimal Net);
-}
 internal sealed record BankVoucherContext(BankContext Bank, bool Admin, bool ChangeApproved, bool CanHidden, bool HiddenDefault,
     bool TriState, bool ProjectRequired, bool SalespersonRequired, bool PurchaseSalespersonRequired, bool SpecialDate, bool AutomaticDescription, bool ClosingPrompt, bool AccountingPrompt, bool PosPermission = true, bool LimitNumber = false)
 {

@@ -1,0 +1,13 @@
+namespace Allevik.Platform.Server;
+
+/// <summary>
+/// What the user may do with bank service invoices: create, update, delete, whether purchases need
+/// a cost center, whether an invoice may be cancelled and whether posted (accounted) records may be
+/// changed.
+/// </summary>
+internal sealed record BankInvoicePolicy(bool Create, bool Update, bool Delete, bool CostCenterRequired, bool Cancel, bool ChangeAccounted);
+
+/// <summary>
+/// The bank voucher and the bank movement an invoice was posted with.
+/// </summary>
+internal sealed record BankInvoiceResult(int VoucherId, int MovementId);
