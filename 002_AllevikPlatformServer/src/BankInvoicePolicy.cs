@@ -8,6 +8,6 @@ namespace Allevik.Platform.Server;
 internal sealed record BankInvoicePolicy(bool Create, bool Update, bool Delete, bool CostCenterRequired, bool Cancel, bool ChangeAccounted);
 
 /// <summary>
-/// The bank voucher and the bank movement an invoice was posted with.
+/// The bank voucher, the invoice and the bank movement an invoice was posted with.
 /// </summary>
-internal sealed record BankInvoiceResult(int VoucherId, int MovementId);
+internal sealed record BankInvoiceResult(int VoucherId, int InvoiceId, int MovementId);

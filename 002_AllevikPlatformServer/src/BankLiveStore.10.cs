@@ -74,10 +74,10 @@ namespace Allevik.Platform.Server{sealed partial class BankLiveStore
             var wh=(await Rows(tx,"SELECT TOP(1) ID FROM dbo.MalzemeAmbarlari WHERE SirketKodu=@company ORDER BY CASE WHEN RehberSira=1 THEN 0 ELSE 1 END,ID",ct,("@company",amgd.Company))).SingleOrDefault()
                 ?? throw new Allevik.Platform.Application.CardRuleException("Hizmet faturası için ambar bulunamadı.",409);
             var invoice=new Allevik.Platform.Application.BankServiceInvoiceInput(
-                Id:0,VoucherType:54,Scope:voucherContext.Scope,Version:CashCardStore.Version(new Dictionary<string,object?>()),
+                Id:0,Type:54,Scope:voucherContext.Scope,Version:CashCardStore.Version(new Dictionary<string,object?>()),
                 BankId:account.Id,DepartmentCode:erp,WarehouseId:I(wh,"ID"),Date:date,Preview:nu.Preview,NumberMode:nu.Mode,
-                NumberId:nu.Id,CurrencyId:draft.CurrencyId,CurrencyRate:rate,HiddenDefault:voucherContext.HiddenDefault,
-                CurrentPrice:0,ProjectId:draft.ProjectId,CostCenterId:draft.CostCenterId,Description:desc,Reference:ref2,
+                NumberId:nu.Id,CurrencyId:draft.CurrencyId,CurrencyRate:rate,Hidden:voucherContext.HiddenDefault,
+                SalespersonId:0,ProjectId:draft.ProjectId,CostCenterId:draft.CostCenterId,Description:desc,Reference:ref2,
                 Lines:new[]{new Allevik.Platform.Application.BankServiceInvoiceLine(draft.ServiceId,local,0,desc)});
             var invoiceResult=await new BankInvoiceStore(amgc,voucherContext,policy,amge,()=>{}).CreateInTransaction(invoice,tx,ct);
             savedId=invoiceResult.VoucherId;movement=invoiceResult.MovementId;

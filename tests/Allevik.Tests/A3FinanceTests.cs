@@ -50,4 +50,14 @@ public class A3FinanceTests
         Assert.Throws<ArgumentException>(() => GridRecordQuery.Apply(rows, fields, "Tutar", false, null, null).ToList());
         static Dictionary<string, object> Row(int id, decimal debit, string text) => new() { ["ID"] = id, ["Borc"] = debit, ["Aciklama"] = text };
     }
+
+    [Fact]
+    public void BankServiceInvoiceRoundsVatPerLineAndKnowsOnlyItsTypes()
+    {
+        var amounts = BankServiceInvoiceRules.Calculate(54, [new(1, 100, 18, "a"), new(2, 33.33m, 10, "b"), new(3, 33.33m, 10, "c")]);
+        Assert.Equal((166.66m, 24.66m, 191.32m), amounts);
+        Assert.Equal(9, BankServiceInvoiceRules.DocumentType(59));
+        Assert.Throws<ArgumentException>(() => BankServiceInvoiceRules.DocumentType(11));
+        Assert.Equal((100m, 5m), BankServiceInvoiceRules.LoanExpense(500, 1000, 100, 5, 2));
+    }
 }
