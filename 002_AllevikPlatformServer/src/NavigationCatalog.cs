@@ -4,7 +4,7 @@ using System.Xml.Linq;
 namespace Allevik.Platform.Server;
 
 /// <summary>Modül/menü kataloğu; salt okunur, mutasyonsuz.</summary>
-internal sealed class NavigationCatalog
+internal sealed partial class NavigationCatalog
 {
     internal IReadOnlyList<NavigationModule> Modules { get; }
     internal int SourceNodeCount { get; }

@@ -67,7 +67,7 @@ internal class Program
         // Loaded once at startup. A non-null message from TamperedAssetMessage aborts startup with
         // a LicenseException before the app is built.
         NavigationCatalog navigation = NavigationCatalog.Load(Path.Combine(
-            builder.Environment.ContentRootPath, "Configuration", "navigation.json"));
+            builder.Environment.ContentRootPath, "Configuration", "navigation.xml"));
         string assetProtection = navigation.TamperedAssetMessage(builder.Environment.WebRootPath);
         if (assetProtection != null)
             throw new System.ComponentModel.LicenseException(typeof(Program), null, assetProtection);
