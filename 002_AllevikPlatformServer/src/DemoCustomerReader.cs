@@ -56,8 +56,8 @@ internal sealed class DemoCustomerReader : ICustomerReader {
         }
 
         // Tree sidebar groups from the filtered set.
-        var groups = list.GroupBy(r => (r.Usage, r.Sector)).Select(g => new CustomerTreeGroup("usage", g.Key.Usage, g.Key.Sector, g.Count()))
-            .Concat(list.GroupBy(r => (region: ExtraOf(r,"erpBolgeKodu"), sub: ExtraOf(r, "erpAltBolgeKodu"))).Select(g => new CustomerTreeGroup("region", g.Key.region, g.Key.sub, g.Count()))).ToArray();
+        var groups = list.GroupBy(r => (r.Usage, r.Sector)).Select(g => new CustomerTreeGroup("usage", g.Key.Usage, g.Key.Sector, g.Count(), g.Sum(r => r.Balance)))
+            .Concat(list.GroupBy(r => (region: ExtraOf(r,"erpBolgeKodu"), sub: ExtraOf(r, "erpAltBolgeKodu"))).Select(g => new CustomerTreeGroup("region", g.Key.region, g.Key.sub, g.Count(), g.Sum(r => r.Balance)))).ToArray();
 
         // Tree selection is applied after the groups are built, so sidebar counts ignore the
         // chosen node. Any TreeMode other than "usage" filters on the region extras.
@@ -72,7 +72,7 @@ internal sealed class DemoCustomerReader : ICustomerReader {
         // Page is 1-based: page 3 with size 20 skips 40 rows. Total counts all sorted rows before
         // paging.
         return Task.FromResult(new CustomerPage(sorted.Skip((request.Page - 1) * request.PageSize).Take(request.PageSize).ToArray(),
-            Page: request.Page, PageSize: request.PageSize, Total: sorted.Length, HasMore: true, TreeGroups: groups));
+            Page: request.Page, PageSize: request.PageSize, Total: sorted.Length, Demo: true, Tree: groups));
     }
 
     /// <summary>
