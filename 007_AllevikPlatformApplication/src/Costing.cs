@@ -41,13 +41,13 @@ public sealed record CostingMovement(
             Quantity: Quantity,
             Net: Net,
             WarehouseCost: WarehouseCost,
-            WarehousePrice: WarehousePrice,
-            ExpenseCost: ExpenseCost,
-            ExpensePrice: ExpensePrice,
+            WarehouseUnitCost: WarehousePrice,
+            Expense: ExpenseCost,
+            ExpenseUnit: ExpensePrice,
             ForeignCost: ForeignCost,
-            ForeignPrice: ForeignPrice,
-            DiscountCost: DiscountCost,
-            DiscountPrice: DiscountPrice,
+            ForeignUnit: ForeignPrice,
+            Income: DiscountCost,
+            IncomeUnit: DiscountPrice,
             Warehouse: Warehouse
         ));
 }

@@ -28,7 +28,7 @@ public static class MaterialMovementCalculations
               (r.IncomeUnit ?? (r.Income ?? 0m) / quantity)
             : 0m;
 
-    public static MaterialStockSummary Calculate(IEnumerable<MaterialCostMovement> source, System.DateTime now, string warehouse)
+    public static MaterialStockSummary Calculate(IEnumerable<MaterialCostMovement> source, System.DateTime now, string warehouse = "")
     {
         // Ties on date are broken by Id, so the FIFO walk and the last entry come out the same on
         // every run.

@@ -1,0 +1,17 @@
+namespace Allevik.Platform.Application;
+
+/// <summary>
+/// A stock movement as costing reads it (BelgeDetaylari): Direction is GirisCikisKodu (1 in,
+/// -1 out), Quantity the main-unit quantity. The reflected costs (warehouse, expense, foreign
+/// trade) and the price-difference income come as totals with an optional stored unit figure.
+/// </summary>
+public sealed record MaterialCostMovement(long Id, DateTime Date, int Direction, int Type, decimal? Quantity, decimal? Net,
+    decimal? WarehouseCost, decimal? WarehouseUnitCost, decimal? Expense, decimal? ExpenseUnit, decimal? ForeignCost, decimal? ForeignUnit,
+    decimal? Income, decimal? IncomeUnit, string Warehouse);
+/// <summary>
+/// A material's stock at a moment: quantities in and out and the balance, net values, stock days
+/// (Runs), the FIFO average cost, the last purchase cost and date, the reference cost (the higher
+/// of the two) and the stock value at it.
+/// </summary>
+public sealed record MaterialStockSummary(decimal Receipts, decimal Outgoing, decimal Balance, decimal ReceiptNet, decimal OutgoingNet, decimal Runs,
+    decimal Fifo, decimal LastPurchase, DateTime? LastPurchaseDate, decimal ReferenceCost, decimal Value);
