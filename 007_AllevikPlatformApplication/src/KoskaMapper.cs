@@ -98,9 +98,8 @@ public sealed class KoskaInvoice : Dictionary<string, object>
         var singleUnit = string.IsNullOrWhiteSpace(unitName) && Convert.ToInt32(row.GetValueOrDefault("BrmSira") ?? 0) is 0 or 1;
         InvoiceUnit unit = singleUnit
             ? InvoiceUnits.Resolve(row, new InvoiceLineInput(
-                OrderDetailID: 0, OrderHeaderID: 0, ProductID: "", UnitPrice: 0, Discount: 0,
-                Vat: 0, VatIncluded: [], Currency: "", UnitsetItemID: 1,
-                AddedQuantity: 1))
+                Id: 0, MaterialId: 0, Unit: "", Quantity: 1, Price: 0, Vat: 0, Discounts: new decimal[6],
+                UnitSequence: 1))
             : InvoiceUnits.Read(row).Single(u => u.Sequence == 1);
         // UnitPrice is BrmFiyati divided by this factor, e.g. 120 / 12 = 10.
         var factor = singleUnit ? unit.Factor : M(row, "BrmCarpani");

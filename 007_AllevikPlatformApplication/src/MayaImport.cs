@@ -229,7 +229,7 @@ namespace Allevik.Platform.Application
                 // Materialised once, because the lines are both summed and stored.
                 var lines = items.EnumerateArray().Select(Line).ToArray();
                 // The purchase and sales number fields are swapped between the first three
-                // numbers. rawSapTracked is true when the invoice or SAP number field is absent or
+                // numbers. SapWasNull is true when the invoice or SAP number field is absent or
                 // null.
                 output.Add(new MayaDocument(
                     $"{dayKey}:{index++}", mode,
@@ -242,7 +242,7 @@ namespace Allevik.Platform.Application
                     SE(purchase ? "DriverName" : "Description"),
                     lines.Sum(l => l.Total), Typed<short>(h, "InvoiceType"),
                     purchase ? "1" : SE("EInvoiceType"), Date(h, "CreatedTime"), "", "", "", "", "", lines,
-                    rawSapTracked: Child(h, purchase ? "InvoiceNo" : "SapInvoiceNo").ValueKind
+                    SapWasNull: Child(h, purchase ? "InvoiceNo" : "SapInvoiceNo").ValueKind
                         == JsonValueKind.Undefined || Child(h, purchase ? "InvoiceNo" : "SapInvoiceNo").ValueKind == JsonValueKind.Null));
             }
             return output;
