@@ -1,8 +1,11 @@
+using System;
+
 namespace Allevik.Platform.Application;
 
 /// <summary>
-/// A payment term (OdemeTipleri row) as edited: days or a fixed date, and the instalment plan
-/// (interval type 0–4, interval value, count). Version is the stored row's version for an edit.
+/// One payment term row of the customer payment-term list (dbo.OdemeTipleri), as the client sends
+/// it; Version is the row version read with the list (0 Id for a new row).
 /// </summary>
-public sealed record CustomerPaymentTerm(int Id, string Version, string Code, string Name, int? Days, DateTime? FixedDate, bool Installments,
-    byte IntervalType, int IntervalValue, int Count);
+public sealed record CustomerPaymentTerm(
+    int Id, string? Code, string? Name, int? Days, DateTime? FixedDate, bool Installments,
+    byte IntervalType, int IntervalValue, int Count, string? Version);

@@ -1,14 +1,18 @@
 namespace Allevik.Platform.Application;
 
 /// <summary>
-/// The dispatch (irsaliye) types: each is its invoice type plus 10, so 18 is the sales dispatch
-/// of sales invoice 8 and 11 the purchase dispatch of purchase invoice 1.
+/// Dispatch (irsaliye) document types (Belgeler.Turu 11–19) and the programs of the sales and
+/// purchase dispatch screens.
 /// </summary>
 public static class DispatchDocumentTypes
 {
-    /// <summary>
-    /// The print program of sales and purchase dispatches.
-    /// </summary>
+    static readonly Dictionary<int, string> Labels = new()
+    {
+        [11] = "Alım İrsaliyesi", [12] = "Alım İade İrsaliyesi", [13] = "Satış İade İrsaliyesi",
+        [15] = "Emanet Giriş İrsaliyesi", [16] = "Emanet Çıkış İrsaliyesi",
+        [17] = "Toptan Satış İrsaliyesi", [18] = "Perakende Satış İrsaliyesi", [19] = "Sevk İrsaliyesi"
+    };
+
     public static string Program(string kind) => kind switch
     {
         "sales" => "2-2-2",
@@ -16,17 +20,15 @@ public static class DispatchDocumentTypes
         _ => throw new ArgumentException("İrsaliye türü geçersiz.")
     };
 
+    public static string Label(int type) => Labels.TryGetValue(type, out var label) ? label : throw new ArgumentException("İrsaliye türü geçersiz.");
+
     /// <summary>
-    /// The display name; "" for a type without one.
+    /// Sales dispatches go out of stock (17, 18, 16, 19); returns are listed only when asked.
     /// </summary>
-    public static string Label(int type) => type switch
+    public static int[] Types(string kind, bool salesReturns, bool purchaseReturns) => kind switch
     {
-        11 => "Alım İrsaliyesi",
-        12 => "Müstahsil İrsaliyesi",
-        13 => "Toptan Satış İade İrsaliyesi",
-        16 => "Alım İade İrsaliyesi",
-        17 => "Perakende Satış İrsaliyesi",
-        18 => "Toptan Satış İrsaliyesi",
-        _ => ""
+        "sales" => salesReturns ? [17, 18, 16, 19, 13] : [17, 18, 16, 19],
+        "purchases" => purchaseReturns ? [11, 15, 12] : [11, 15],
+        _ => throw new ArgumentException("İrsaliye türü geçersiz.")
     };
 }
