@@ -213,8 +213,8 @@ namespace ObroTia.InvoiceWsEdm {
     [Serializable]
     [XmlType(Namespace = "http://tempuri.org/")]
     public partial class LoginRequest : REQUEST {
-        [XmlElement(Form = XmlSchemaForm.Unqualified)] public string USER_NAME { get; set; }
-        [XmlElement(Form = XmlSchemaForm.Unqualified)] public string PASSWORD { get; set; }
+        [XmlElement(Form = XmlSchemaForm.Unqualified, Order = 0)] public string USER_NAME { get; set; }
+        [XmlElement(Form = XmlSchemaForm.Unqualified, Order = 1)] public string PASSWORD { get; set; }
     }
 
     [GeneratedCode("System.Xml", "4.8.9032.0")]
@@ -228,7 +228,7 @@ namespace ObroTia.InvoiceWsEdm {
     [Serializable]
     [XmlType(Namespace = "http://tempuri.org/")]
     public partial class GetInvoiceStatusRequest : REQUEST {
-        [XmlElement(Form = XmlSchemaForm.Unqualified)] public INVOICE INVOICE { get; set; }
+        [XmlElement(Form = XmlSchemaForm.Unqualified, Order = 0)] public INVOICE INVOICE { get; set; }
     }
 
     [GeneratedCode("System.Xml", "4.8.9032.0")]
@@ -254,10 +254,10 @@ namespace ObroTia.InvoiceWsEdm {
     [Serializable]
     [XmlType(Namespace = "http://tempuri.org/")]
     public partial class SendInvoiceResponseWithServerSignRequest : REQUEST {
-        [XmlElement(Form = XmlSchemaForm.Unqualified)] public string STATUS { get; set; }
-        [XmlElement("INVOICE", Form = XmlSchemaForm.Unqualified)] public INVOICE[] INVOICE { get; set; }
-        [XmlElement("DESCRIPTION", Form = XmlSchemaForm.Unqualified)] public string[] DESCRIPTION { get; set; }
-        [XmlElement("CREATERETURNINVOICE", Form = XmlSchemaForm.Unqualified)] public bool[] CREATERETURNINVOICE { get; set; }
+        [XmlElement(Form = XmlSchemaForm.Unqualified, Order = 0)] public string STATUS { get; set; }
+        [XmlElement("INVOICE", Form = XmlSchemaForm.Unqualified, Order = 1)] public INVOICE[] INVOICE { get; set; }
+        [XmlElement("DESCRIPTION", Form = XmlSchemaForm.Unqualified, Order = 2)] public string[] DESCRIPTION { get; set; }
+        [XmlElement("CREATERETURNINVOICE", Form = XmlSchemaForm.Unqualified, Order = 3)] public bool[] CREATERETURNINVOICE { get; set; }
     }
 
     [GeneratedCode("System.Xml", "4.8.9032.0")]
@@ -279,9 +279,9 @@ namespace ObroTia.InvoiceWsEdm {
     [Serializable]
     [XmlType(Namespace = "http://tempuri.org/")]
     public partial class GetInvoiceRequest : REQUEST {
-        [XmlElement(Form = XmlSchemaForm.Unqualified)] public GetInvoiceRequestINVOICE_SEARCH_KEY INVOICE_SEARCH_KEY { get; set; }
-        [XmlElement(Form = XmlSchemaForm.Unqualified)] public string HEADER_ONLY { get; set; }
-        [XmlElement(Form = XmlSchemaForm.Unqualified)] public INVOICE_CONTENT_TYPE INVOICE_CONTENT_TYPE { get; set; }
+        [XmlElement(Form = XmlSchemaForm.Unqualified, Order = 0)] public GetInvoiceRequestINVOICE_SEARCH_KEY INVOICE_SEARCH_KEY { get; set; }
+        [XmlElement(Form = XmlSchemaForm.Unqualified, Order = 1)] public string HEADER_ONLY { get; set; }
+        [XmlElement(Form = XmlSchemaForm.Unqualified, Order = 2)] public INVOICE_CONTENT_TYPE INVOICE_CONTENT_TYPE { get; set; }
     }
 
     [GeneratedCode("System.Xml", "4.8.9032.0")]
@@ -310,7 +310,7 @@ namespace ObroTia.InvoiceWsEdm {
     [Serializable]
     [XmlType(Namespace = "http://tempuri.org/")]
     public partial class CheckUserRequest : REQUEST {
-        [XmlElement(Form = XmlSchemaForm.Unqualified)] public GIBUSER USER { get; set; }
+        [XmlElement(Form = XmlSchemaForm.Unqualified, Order = 0)] public GIBUSER USER { get; set; }
     }
 
     [GeneratedCode("System.Xml", "4.8.9032.0")]
@@ -324,9 +324,9 @@ namespace ObroTia.InvoiceWsEdm {
     [Serializable]
     [XmlType(Namespace = "http://tempuri.org/")]
     public partial class SendInvoiceRequest : REQUEST {
-        [XmlElement(Form = XmlSchemaForm.Unqualified)] public SendInvoiceRequestSENDER SENDER { get; set; }
-        [XmlElement(Form = XmlSchemaForm.Unqualified)] public SendInvoiceRequestRECEIVER RECEIVER { get; set; }
-        [XmlElement("INVOICE", Form = XmlSchemaForm.Unqualified)] public INVOICE[] INVOICE { get; set; }
+        [XmlElement(Form = XmlSchemaForm.Unqualified, Order = 0)] public SendInvoiceRequestSENDER SENDER { get; set; }
+        [XmlElement(Form = XmlSchemaForm.Unqualified, Order = 1)] public SendInvoiceRequestRECEIVER RECEIVER { get; set; }
+        [XmlElement("INVOICE", Form = XmlSchemaForm.Unqualified, Order = 2)] public INVOICE[] INVOICE { get; set; }
     }
 
     [GeneratedCode("System.Xml", "4.8.9032.0")]
