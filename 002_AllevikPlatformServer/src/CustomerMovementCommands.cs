@@ -2,7 +2,6 @@ namespace Allevik.Platform.Server;
 
 using System.Data; using System.Globalization; using System.Text.Json.Serialization;
 using Microsoft.Data.SqlClient;
-using Allevik.Contracts.Cards;
 using Allevik.Platform.Application;
 
 /// <summary>
