@@ -166,9 +166,9 @@ internal sealed class CustomerMovementCommandStore(SqlConnection connection, Cus
         _ => value
     };
 
-    private Task Log(int id, string message, string details, CancellationToken ct) => ErpBusinessLog.Write(connection, tx, timeout, context.Bank.Company, context.Bank.UserId, context.Bank.UserName, (int)LogLevel.Information, (int)MovementModule.CustomerMovement, id, message, false, details: details, cancellationToken: ct);
+    private Task Log(int id, string message, string details, CancellationToken ct) => ErpBusinessLog.Write(connection, tx, timeout, context.Bank.Company, context.Bank.UserId, context.Bank.UserName, (int)LogLevel.Information, (int)MovementModule.CustomerMovement, id, message, false, details: details, ct: ct);
 
-    public Task<object> Open(int id, CancellationToken ct) => Atomic(async () =>
+    public Task<object> Open(int id, CancellationToken ct) => Atomic<object>(async () =>
     {
         var g = await Graph(id, ct);
         var currencies = await Rows("SELECT DovizTuru id,Aciklama name,[MerkezBankasıKodu] code FROM dbo.Dovizturleri ORDER BY DovizTuru", ct);
@@ -281,7 +281,7 @@ internal sealed class CustomerMovementCommandStore(SqlConnection connection, Cus
         return await CustomerReceiptReader.Read(connection, tx, context.Bank.Company, id, timeout, ct);
     }, ct);
 
-    public Task<object> Calculate(CustomerMovementCommand input, CancellationToken ct) => Atomic(async () =>
+    public Task<object> Calculate(CustomerMovementCommand input, CancellationToken ct) => Atomic<object>(async () =>
     {
         var m = await Movement(input.Id, ct);
         // Derives the third value from the local amount. "report-from-rate" computes the amount,
@@ -295,7 +295,7 @@ internal sealed class CustomerMovementCommandStore(SqlConnection connection, Cus
         return new { rate = Number(rate), amount = Number(amount), local = Number(local), total = Number(rate * amount) };
     }, ct);
 
-    public Task<object> Related(int id, bool skipCardInvoiceAccounting, CancellationToken ct, bool salesReturnsInPurchases = false, bool purchaseReturnsInSales = false) => Atomic(async () =>
+    public Task<object> Related(int id, bool skipCardInvoiceAccounting, CancellationToken ct, bool salesReturnsInPurchases = false, bool purchaseReturnsInSales = false) => Atomic<object>(async () =>
     {
         var h = await Movement(id, ct);
         var module = I(h, "HareketModul"); var document = I(h, "HareketBelgeId");
@@ -394,7 +394,7 @@ internal sealed class CustomerMovementCommandStore(SqlConnection connection, Cus
     /// Applying reloads under lock and needs that same version. Otherwise the rows may have changed
     /// since the preview.
     /// </summary>
-    public Task<object> Maintenance(int customer, string scope, string version, bool apply, CancellationToken ct) => Atomic(async () =>
+    public Task<object> Maintenance(int customer, string scope, string version, bool apply, CancellationToken ct) => Atomic<object>(async () =>
     {
         if (!context.Admin) throw new ErpAccessDeniedException();
         var rows = await MissingReport(customer, ct);

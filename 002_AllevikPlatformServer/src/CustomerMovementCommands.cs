@@ -58,7 +58,7 @@ internal sealed class CustomerMovementCommandService
   await Access(ct);
   using var companyConnection=Menu.SistemBaglantisiOlustur();
   await companyConnection.OpenAsync(ct);
-  var companyRows=await SqlRowReader.Read(companyConnection,null,"SELECT KapalıFaturadaKrediKartıOtomatikMuhasebelesmesin flag,SatisIadeIslemleriAlimIcındeGorunsun salesReturn,AlimIadeIslemleriSatisIcındeGorunsun purchaseReturn FROM dbo.Sirketler WHERE ID=@id",Settings.CommandTimeoutSeconds,ct,new("@id",Menu.AktifSirket.Id));
+  var companyRows=await SqlRowReader.Read(companyConnection,null,"SELECT KapalıFaturadaKrediKartıOtomatikMuhasebelesmesin flag,SatisIadeIslemleriAlimIcındeGorunsun salesReturn,AlimIadeIslemleriSatisIcındeGorunsun purchaseReturn FROM dbo.Sirketler WHERE ID=@id",Settings.CommandTimeoutSeconds,ct,("@id",Menu.AktifSirket.Id));
   // A missing company row is treated as denied access rather than as default flags.
   var company=companyRows.SingleOrDefault()??throw new ErpAccessDeniedException();
   // "is true" makes null or DBNull columns count as false.

@@ -8,7 +8,7 @@ public sealed record CustomerMaturityResult(double Total, double? AverageDays, D
 
 public static class CustomerMaturityRules
 {
-    public static CustomerMaturityResult Calculate(CustomerMaturityRequest request, decimal? monthlyRate)
+    public static CustomerMaturityResult Calculate(CustomerMaturityRequest request, decimal? monthlyRate = null)
     {
         if (request.Lines is null || request.Lines.Length > 10_000) throw new CardRuleException("Vade listesi geçersiz.", 400);
         double total = 0, weighted = 0;
