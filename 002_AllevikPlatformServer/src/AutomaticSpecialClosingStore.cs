@@ -71,7 +71,7 @@ sealed class AutomaticSpecialClosingStore(Microsoft.Data.SqlClient.SqlConnection
     /// Decimals are fitted to each column's stored type before validation. id 0 validates as an
     /// insert.
     /// </summary>
-    async Task<int> Write(SqlTransaction t,string table,string key,int id,Dictionary<string,object?> values,CancellationToken ct){var schema=await SqlRecordSchema.Read(db,t,table,commandTimeout,ct);foreach(var f in values.Keys.ToArray())if(values[f] is decimal d)values[f]=SqlErpDecimalConversion.Column(schema,f,d);SqlRecordSchema.Validate(schema,values,id==0);return await SqlRecordWriter.Write(db,t,table,key,id,values,commandTimeout,ct);}
+    async Task<int> Write(SqlTransaction t,string table,string key,int id,Dictionary<string,object?> values,CancellationToken ct){var schema=await SqlRecordSchema.Read(db,t,table,commandTimeout,ct);foreach(var f in values.Keys.ToArray())if(values[f] is decimal d)values[f]=SqlRecordSchema.ComputedDecimal(schema,f,d);SqlRecordSchema.Validate(schema,values,id==0);return await SqlRecordWriter.Write(db,t,table,key,id,values,commandTimeout,ct);}
     internal async Task<object> Run(AutomaticSpecialClosingCommand input,bool execute,CancellationToken ct)
     {
         var f=input.Filter??throw new Allevik.Platform.Application.CardRuleException("Kapatma filtreleri eksik.");

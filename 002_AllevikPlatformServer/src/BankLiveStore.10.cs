@@ -3,7 +3,7 @@ using Allevik.Platform.Application;
 using System.Data;
 namespace Allevik.Platform.Server{sealed partial class BankLiveStore
 {
-    public async Task<BankLiveBulkResult> SaveRow(int accountId,BankLiveBulkDraft draft,VoucherContext voucherContext,VoucherPolicy policy,bool autoRate,bool preventDuplicates,bool counterDialog,CancellationToken ct)
+    public async Task<BankLiveBulkResult> BulkSaveRow(int accountId,BankLiveBulkRow draft,bool preventDuplicates,BankVoucherContext voucherContext,BankInvoicePolicy policy,bool autoRate,bool counterDialog,CancellationToken ct)
     {
         // Serializable keeps the unmatched check, duplicate check and lock-period check valid
         // until commit. Any throw or early return leaves without CommitAsync, so nothing written
@@ -27,7 +27,7 @@ namespace Allevik.Platform.Server{sealed partial class BankLiveStore
         var local=amount * rate;
         var bankId=account.Id;int foreign=0;int foreignCurrency=1;decimal outRate=1m;decimal outFx=0m;
         if(draft.Type==6){
-            var rows=await Accounts(tx,ct);var transfer=rows.SingleOrDefault(x=>x.Id==draft.BankId)??throw new ErpAccessDeniedException();
+            var rows=await Accounts(tx,ct);var transfer=rows.SingleOrDefault(x=>x.Id==draft.CounterBankId)??throw new ErpAccessDeniedException();
             // A counter row must mirror the live row: same amount to 4 decimals, date, time,
             // customer, description and document number, with the opposite sign. A live -100 needs
             // a counter TutarEksiArti of +100. IslemNo is compared only when the live row has that

@@ -33,9 +33,7 @@ internal sealed partial class BankLiveStore
     /// </summary>
     internal static Dictionary<string,object?>? UniqueSummary(IEnumerable<Dictionary<string,object?>> rows)=>rows.Take(2).ToArray() switch{[var row]=>row,_=>null};
 
-    private sealed record CounterGraph(Dictionary<string,object?> Original,Dictionary<string,object?> Header,List<Dictionary<string,object?>> Movements,BankLiveBalanceRow Account,BankLiveBalanceRow Counter,Dictionary<string,object?> Target,List<Dictionary<string,object?>> Candidates);
 
-    private sealed record SplitPlan(Dictionary<string,object?> Live,BankLiveBalanceRow Account,DateTime Date,List<Dictionary<string,object?>> References,List<Dictionary<string,object?>> Duplicates,List<string> Warnings,string Version);
 
     private sealed record PreparationCustomers(List<Dictionary<string,object?>> Rows,HashSet<string> OwnIbans);
 }
