@@ -66,7 +66,7 @@ sealed class AutomaticSpecialClosingStore(Microsoft.Data.SqlClient.SqlConnection
     /// Company, company id and user are part of the version, so a token never matches for another
     /// user or company.
     /// </summary>
-    string ParameterVersion(object rows)=>CompanyCreditCardStore.Version(new{session.Company,session.CompanyId,session.UserId,rows});
+    string ParameterVersion(object rows)=>CashCardStore.Version(new{session.Company,session.CompanyId,session.UserId,rows});
     /// <summary>
     /// Decimals are fitted to each column's stored type before validation. id 0 validates as an
     /// insert.
@@ -105,7 +105,7 @@ sealed class AutomaticSpecialClosingStore(Microsoft.Data.SqlClient.SqlConnection
         // The version hashes everything the plan depends on: user, access, the hidden flag,
         // filter, cards, movements, links, payment blocks and locks. Execute must send back the
         // exact token from its preview. Any change in between returns 409 and writes nothing.
-        var version=CompanyCreditCardStore.Version(new{session.Company,session.CompanyId,session.UserId,session.Access,hidden=showHidden,f,cards,rows,links,blocks,locks});
+        var version=CashCardStore.Version(new{session.Company,session.CompanyId,session.UserId,session.Access,hidden=showHidden,f,cards,rows,links,blocks,locks});
         if(execute&&(!input.Confirmed||input.Version!=version))throw new Allevik.Platform.Application.CardRuleException("Kapatma kapsamı, hareketler veya bağlantılar değişti. Önizlemeyi yenileyin.",409);
         Allevik.Platform.Application.AutomaticClosingMovement Movement(Dictionary<string,object> r){
             int id=I(r,"ID");decimal debit=N(r,"Borc"),credit=N(r,"Alacak"),amount=N(r,"Tutar");decimal? foreign=D(r,"DovizTutar");int? cur=r.GetValueOrDefault("DovizTuru") is null?null:I(r,"DovizTuru");decimal? rate=D(r,"DovizKuru");var date=r.GetValueOrDefault("Tarih") as DateTime?;
