@@ -1,4 +1,5 @@
 using System.Data;
+using IsolationLevel = System.Data.IsolationLevel;
 using System.Collections.Concurrent;
 using System.Net.Mail;
 using System.Security.Claims;

@@ -131,6 +131,7 @@ internal sealed class ReportRenderer(IConfiguration configuration) : IReportRend
     private async Task<byte[]> Execute(object input,CancellationToken ct, bool normalizing = false, string? executable = null)
     {
         // The executable is chosen from the explicit argument, then config, then the default file.
+        // Outside Windows the .NET Framework runtime is started through mono.
         var path=Path.GetFullPath(executable??configuration["Erp:ReportRuntimePath"]??Path.Combine(AppContext.BaseDirectory,"Configuration","ReportRuntime","AllevikReportRuntime.exe"));
         if(!File.Exists(path))
             throw new CardRuleException("Rapor çıktı bileşeni bulunamadı. Build-ReportRuntime.ps1 ile derleyin.",503);
@@ -138,7 +139,7 @@ internal sealed class ReportRenderer(IConfiguration configuration) : IReportRend
         // message.
         using var timeout=CancellationTokenSource.CreateLinkedTokenSource(ct);
         timeout.CancelAfter(TimeSpan.FromSeconds(120));
-        using var process=new Process{StartInfo=new(path){UseShellExecute=false,CreateNoWindow=true,RedirectStandardInput=true,RedirectStandardOutput=true,RedirectStandardError=true,StandardInputEncoding=new UTF8Encoding(false),StandardOutputEncoding=Encoding.UTF8,WorkingDirectory=Path.GetDirectoryName(path)!}};
+        using var process=new Process{StartInfo=new(OperatingSystem.IsWindows()?path:"mono",OperatingSystem.IsWindows()?"":$"\"{path}\""){UseShellExecute=false,CreateNoWindow=true,RedirectStandardInput=true,RedirectStandardOutput=true,RedirectStandardError=true,StandardInputEncoding=new UTF8Encoding(false),StandardOutputEncoding=Encoding.UTF8,WorkingDirectory=Path.GetDirectoryName(path)!}};
         try
         {
             process.Start();
