@@ -233,13 +233,13 @@ internal sealed class BudgetService
         // the user printed from stale data and gets 409.
         if (selection is not null && (selection.Scope != ctx.Scope || selection.Version != BudgetStore.Version(new
         {
-            budget = header,
-            documents = moves.Documents,
-            free = moves.Free
+            header,
+            documents = moves.documents,
+            advances = moves.advances
         })))
             throw new CardRuleException("Bütçe hareketleri değişti. Hareketleri yenileyip çıktıyı yeniden alın.", 409);
-        var docs = BudgetStatementRules.Select(moves.Documents, "ID", selection?.DocumentIds);
-        var free = BudgetStatementRules.Select(moves.Free, "Id", selection?.FreeIds);
+        var docs = BudgetStatementRules.Select(moves.documents, "ID", selection?.DocumentIds);
+        var free = BudgetStatementRules.Select(moves.advances, "Id", selection?.FreeIds);
         var items = BudgetStatementRules.Build(docs, free, from, to, vat);
         // Statement items are numbered 1..n after filtering, so ids are positions, not database
         // keys.
