@@ -35,9 +35,9 @@ internal sealed class ConsolidatedSalesStore(FormMenu menu, ErpDatabaseSettings 
        q.Parameters.AddWithValue("@identity",identity);q.Parameters.AddWithValue("@type",identity.Length == 11 ? "TckNo" : "VergiNo");q.Parameters.AddWithValue("@description",description);q.Parameters.AddWithValue("@user",_menu.AktifKullanici.Id);id=Convert.ToInt32(await q.ExecuteScalarAsync(ct));}
       // The log is written in the same transaction before commit, so a failed log write rolls back
       // the insert or delete as well.
-      await ErpBusinessLog.Write(c,tx,_settings.CommandTimeoutSeconds,_menu.SirketNo,_menu.AktifKullanici.Id,_menu.AktifKullanici.DisplayName,24,640,id,"Konsolide satış hariç cari",input.Id==0,ct,update:input.Id>0,
+      await ErpBusinessLog.Write(c,tx,_settings.CommandTimeoutSeconds,_menu.SirketNo,_menu.AktifKullanici.Id,_menu.AktifKullanici.DisplayName,24,640,id,"Konsolide satış hariç cari",input.Id==0,ct,delete:input.Id>0,
         oldValues:null,
-        newValues:ErpBusinessLog.Card(identity,"Hariç Cari",description),
+        details:ErpBusinessLog.Card(identity,"Hariç Cari",description),
         targetCompanyCode:null);
       await tx.CommitAsync(ct);return new{Id=id};
     }

@@ -15,6 +15,14 @@ internal static class SqlRowReader
         foreach (var (name, value) in args)
             if (value is SqlXmlList.Parameter xml) command.Parameters.Add(name, System.Data.SqlDbType.Xml).Value = xml.Xml;
             else command.Parameters.AddWithValue(name, value ?? DBNull.Value);
+        return await Read(command, ct);
+    }
+
+    /// <summary>
+    /// Runs a command the caller has prepared.
+    /// </summary>
+    internal static async Task<List<Dictionary<string, object?>>> Read(SqlCommand command, CancellationToken ct)
+    {
         using var reader = await command.ExecuteReaderAsync(ct);
         var rows = new List<Dictionary<string, object?>>();
         // DBNull values become null in each row.

@@ -1,4 +1,5 @@
 using Microsoft.Data.SqlClient;
+using Allevik.Platform.Application;
 
 namespace Allevik.Platform.Server;
 

@@ -41,4 +41,4 @@ public sealed record ImportedManualAmounts(decimal Net, decimal Tax, decimal Tot
 /// <summary>
 /// The carrier, driver and plate of a loading order, and the date it leaves.
 /// </summary>
-public sealed record InvoiceTransport(int CarrierId, int DriverId, string Plate, bool ForeignPlate, DateTime DispatchDate);
+public sealed record InvoiceTransport(int CarrierId, int DriverId, string Plate, bool ForeignPlate, DateTime DispatchDate = default);
