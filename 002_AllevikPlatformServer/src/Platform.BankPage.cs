@@ -1,8 +1,3 @@
-using Allevik.Accounting;
-using Allevik.Banking;
-using Allevik.Computing;
-using Server.Logging;
-using Server.Printing;
 using Microsoft.Extensions.Caching.Memory;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -11,10 +6,6 @@ using System.Security.Claims;
 using System.Threading.Channels;
 
 namespace Allevik.Platform.Server;
-internal sealed partial class BankVoucherStore
-{
-    private sealed record PosSettlement(IReadOnlyList<BankPosSelection> Items, decimal Net);
-}
 internal sealed record BankVoucherContext(BankContext Bank, bool Admin, bool ChangeApproved, bool CanHidden, bool HiddenDefault,
     bool TriState, bool ProjectRequired, bool SalespersonRequired, bool PurchaseSalespersonRequired, bool SpecialDate, bool AutomaticDescription, bool ClosingPrompt, bool AccountingPrompt, bool PosPermission = true, bool LimitNumber = false)
 {
