@@ -1,0 +1,81 @@
+using System.IO.Compression;
+using System.Text;
+using Allevik.Platform.Application;
+using Xunit;
+
+namespace Allevik.Tests;
+
+public class A4TradeTests
+{
+    static MaterialCostMovement Move(long id, int day, int direction, int type, decimal quantity, decimal net, string warehouse = "01") =>
+        new(id, new DateTime(2026, 1, day), direction, type, quantity, net, null, null, null, null, null, null, null, null, warehouse);
+
+    [Fact]
+    public void StockConsoleValuesStockByCostMethodWarehouseAndDate()
+    {
+        var card = new StockConsoleCard(7, "M1", "Vida", "K1", "Bağlantı", "Adet", null, 9, 4);
+        MaterialCostMovement[] moves = [Move(1, 1, 1, 1, 10, 20), Move(2, 2, 1, 1, 10, 30), Move(3, 3, -1, 8, 5, 0), Move(4, 3, 1, 1, 100, 100, "02"), Move(5, 20, 1, 1, 10, 60)];
+        var filter = new StockConsoleFilter(new DateOnly(2026, 1, 10), ["01"], CostMethod: 0);
+        var last = StockConsoleRules.CalculateItem(filter, card, moves);
+        // Warehouse 02 and the receipt after the filter date are left out: 15 on hand at the last purchase price 3.
+        Assert.Equal((15m, 3m, 45m), (last.Quantity, last.UnitCost, last.Net));
+        // FIFO values the 15 at the newest receipts: 10 × 3 + 5 × 2 = 40.
+        Assert.Equal(40m, StockConsoleRules.CalculateItem(filter with { CostMethod = 1 }, card, moves).Net);
+        Assert.Equal(4m, StockConsoleRules.CalculateItem(filter with { CostMethod = 3 }, card, moves).UnitCost);
+        var result = StockConsoleRules.Summarize(filter, [last, last with { Id = 8, Quantity = -1, Net = -3 }]);
+        Assert.Equal((2, 1, 42m), (result.Groups.Single().Products, result.Negative, result.Net));
+        Assert.Throws<ArgumentException>(() => StockConsoleRules.Validate(filter with { GroupBy = "color" }));
+        Assert.Throws<ArgumentException>(() => StockConsoleRules.Validate(filter with { CodeFrom = "B", CodeTo = "A" }));
+    }
+
+    [Fact]
+    public void AvailabilitySubtractsOpenSalesAndAddsOpenPurchases()
+    {
+        var stock = new StockConsoleItem(7, "M1", "Vida", "K1", "Bağlantı", "Adet", 10, 2, 20, 2, 3);
+        var result = StockAvailabilityRules.Calculate([stock], [new StockAvailabilityCard(7, "K1", "", "", "", "B", 0.5m)],
+            [new StockAvailabilityOrder(7, 2, 12, 0), new StockAvailabilityOrder(7, 1, 8, 3), new StockAvailabilityOrder(7, 2, 4, 9)]);
+        var item = result.Items.Single();
+        Assert.Equal((12m, 5m, -2m, 3m, "Tedarik bekliyor"), (item.Sales, item.Purchases, item.Available, item.Possible, item.State));
+        Assert.Equal("K1", item.CategoryName);
+    }
+
+    [Fact]
+    public void ImportCostsShareByWeightAndKeepTheRemainderOnTheHeaviestLine()
+    {
+        Assert.Equal(new[] { 25m, 50m, 25m }, ImportCostRules.Distribute(100, [1, 2, 1]));
+        Assert.Equal(new[] { 33.34m, 33.33m, 33.33m }, ImportCostRules.Distribute(100, [1, 1, 1]));
+        Assert.Throws<ArgumentException>(() => ImportCostRules.Distribute(100, [0, 0]));
+        Assert.Equal((new DateTime(2026, 12, 1), new DateTime(2026, 12, 14)), ImportCostRules.Range(null, null, new DateTime(2026, 12, 13)));
+        Assert.Throws<ArgumentException>(() => ImportCostRules.Range(new DateTime(2026, 2, 1), new DateTime(2026, 1, 1), DateTime.Today));
+    }
+
+    [Fact]
+    public void ImportedLineDiscountsCompoundAndRoundEachAmount()
+    {
+        var a = ErpImportedInvoiceRules.Amounts(3, 33.335m, 20, [10, 5, 0, 0, 0, 0]);
+        Assert.Equal((100.01m, 10m, 4.5m, 85.51m, 17.1m, 102.61m), (a.Gross, a.Discounts[0], a.Discounts[1], a.Net, a.Tax, a.Total));
+        Assert.Equal(1234.5m, OrderImportRules.Number(" 1234,5 "));
+        Assert.Throws<ArgumentException>(() => OrderImportRules.Number("12a"));
+    }
+
+    [Fact]
+    public void IncomingInvoiceUblIsReadFromZipAndRejectsDtds()
+    {
+        const string xml = """
+<Invoice xmlns="urn:oasis:names:specification:ubl:schema:xsd:Invoice-2" xmlns:cac="urn:oasis:names:specification:ubl:schema:xsd:CommonAggregateComponents-2" xmlns:cbc="urn:oasis:names:specification:ubl:schema:xsd:CommonBasicComponents-2">
+<cbc:ID>ABC2026000000001</cbc:ID><cbc:UUID>u-1</cbc:UUID><cbc:IssueDate>2026-03-04</cbc:IssueDate><cbc:DocumentCurrencyCode>TRY</cbc:DocumentCurrencyCode>
+<cac:AccountingSupplierParty><cac:Party><cac:PartyIdentification><cbc:ID schemeID="VKN">1234567890</cbc:ID></cac:PartyIdentification><cac:PartyName><cbc:Name>Satıcı</cbc:Name></cac:PartyName></cac:Party></cac:AccountingSupplierParty>
+<cac:LegalMonetaryTotal><cbc:PayableAmount>120</cbc:PayableAmount></cac:LegalMonetaryTotal>
+<cac:InvoiceLine><cbc:ID>1</cbc:ID><cbc:InvoicedQuantity unitCode="C62">2</cbc:InvoicedQuantity><cbc:LineExtensionAmount>100</cbc:LineExtensionAmount>
+<cac:TaxTotal><cbc:TaxAmount>20</cbc:TaxAmount><cac:TaxSubtotal><cac:TaxCategory><cbc:Percent>20</cbc:Percent></cac:TaxCategory></cac:TaxSubtotal></cac:TaxTotal>
+<cac:Item><cbc:Name>Kalem</cbc:Name></cac:Item><cac:Price><cbc:PriceAmount>50</cbc:PriceAmount></cac:Price></cac:InvoiceLine></Invoice>
+""";
+        using var zip = new MemoryStream();
+        using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, true))
+        using (var entry = archive.CreateEntry("fatura.xml").Open()) entry.Write(Encoding.UTF8.GetBytes(xml));
+        var invoice = IncomingInvoiceUbl.Parse(IncomingInvoiceUbl.Unpack(zip.ToArray()).Single());
+        Assert.Equal(("ABC2026000000001", "1234567890", 120m), (invoice.Number, invoice.SupplierTaxId, invoice.Total));
+        Assert.Equal((2m, "C62", 20m, 20m), (invoice.Lines[0].Quantity, invoice.Lines[0].Unit, invoice.Lines[0].Vat, invoice.Lines[0].Tax));
+        Assert.Throws<ArgumentException>(() => IncomingInvoiceUbl.Load(Encoding.UTF8.GetBytes("<!DOCTYPE x [<!ENTITY e \"e\">]><x>&e;</x>")));
+    }
+}
