@@ -1,13 +1,12 @@
 namespace Allevik.Platform.Server;
 
 /// <summary>
-/// The JSON request the e-invoice bridge (005, ElectronicBridge) reads from stdin: its BridgeInput.
-/// Which fields matter depends on Provider and Operation.
+/// The one JSON request the e-invoice bridge (005_ObroTia, BridgeInput) reads on stdin; the
+/// property names are the bridge's. Which fields matter depends on Provider and Operation.
 /// </summary>
-internal sealed record ElectronicBridgeInput
-{
-    public string Operation { get; init; } = "";
-    public string Provider { get; init; } = "";
+internal sealed class ElectronicBridgeInput {
+    public string? Operation { get; init; }
+    public string? Provider { get; init; }
     public bool Archive { get; init; }
     public string? Endpoint { get; init; }
     public string? InvoiceEndpoint { get; init; }
