@@ -15,7 +15,7 @@ namespace DevExpress.Spreadsheet
     public enum SpreadsheetVerticalAlignment { Bottom, Center, Top }
     public enum SpreadsheetHorizontalAlignment { General, Left, Center, Right }
 
-    public sealed class Workbook : IDisposable
+    public sealed partial class Workbook : IDisposable
     {
         public Workbook() { Worksheets = new WorksheetCollection(); }
         public WorksheetCollection Worksheets { get; private set; }

@@ -134,7 +134,7 @@ namespace Allevik.ReportDesigner {
             // Stores positions in the source table's row order. For example, if rows 0 and 5
             // match, this writes [0,5]. IndexOf scans the whole table for each matching row.
             int[] rows = view.Cast<DataRowView>().Select(r => data.Tables[0].Rows.IndexOf(r.Row)).ToArray();
-            File.WriteAllText(Path.Combine(directory, "free-filter-selection.json"), JsonConvert.SerializeObject(new { expression = filter.FilterExpression, rows = rows }));
+            File.WriteAllText(Path.Combine(directory, "free-filter-selection.json"), JsonConvert.SerializeObject(new { criteria = filter.FilterExpression, indices = rows }));
             filterReady = true;
         }
         private void CreateGrid(Control form) {

@@ -1,0 +1,1 @@
+<%@ Page Language="C#" ValidateRequest="false" Inherits="Allevik.ReportDesigner.FreeReportWorkspacePage" %>
