@@ -17,6 +17,8 @@ http {
   client_body_temp_path $run/body; fastcgi_temp_path $run/fastcgi; proxy_temp_path $run/proxy; uwsgi_temp_path $run/uwsgi; scgi_temp_path $run/scgi;
   server {
     listen 127.0.0.1:$port;
+    # The site's own script links go under the route the browser sees (X-Allevik-Designer-Base from the server's proxy).
+    sub_filter_once off; sub_filter '"/WebResource.axd' '"\${http_x_allevik_designer_base}WebResource.axd';
     location / { include /etc/nginx/fastcgi_params; fastcgi_param PATH_INFO ""; fastcgi_param SCRIPT_FILENAME $site\$fastcgi_script_name; fastcgi_pass unix:$run/fcgi.sock; }
   }
 }
