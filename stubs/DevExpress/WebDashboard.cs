@@ -68,7 +68,7 @@ namespace DevExpress.DashboardWeb
             if (xml != null) storage.SaveDashboard(InitialDashboardId, XDocument.Parse(xml));
         }
 
-        private object Load(string name)
+        private object DataFor(string name)
         {
             string key = null;
             if (DataSourceCacheEnabled)
@@ -93,7 +93,7 @@ namespace DevExpress.DashboardWeb
             writer.Write("</ul>");
             foreach (XElement source in dashboard.Root.Element("DataSources")?.Elements() ?? Enumerable.Empty<XElement>())
             {
-                DataView view = Load((string)source.Attribute("Name")) is DataTable table ? table.DefaultView : null;
+                DataView view = DataFor((string)source.Attribute("Name")) is DataTable table ? table.DefaultView : null;
                 if (view == null) continue;
                 writer.Write("<table class='dxdbData'><tr>" + string.Concat(view.Table.Columns.Cast<DataColumn>().Select(c => "<th>" + HttpUtility.HtmlEncode(c.ColumnName) + "</th>")) + "</tr>");
                 foreach (DataRowView row in view.Cast<DataRowView>().Take(100)) writer.Write("<tr>" + string.Concat(row.Row.ItemArray.Select(v => "<td>" + HttpUtility.HtmlEncode(Convert.ToString(v)) + "</td>")) + "</tr>");
