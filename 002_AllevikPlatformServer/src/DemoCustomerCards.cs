@@ -1,3 +1,4 @@
+using System.Globalization;
 using Allevik.Platform.Application;
 using Allevik.Platform.Contracts;
 
@@ -8,7 +9,7 @@ namespace Allevik.Platform.Server;
 /// </summary>
 internal static class DemoCustomerCards
 {
-    static readonly Dictionary<string, object?>[] Cards =
+    static readonly Dictionary<string, string>[] Cards =
     [
         Card(1, "120.001", "Anadolu Gıda Ltd. Şti.", 1, true, "Toptan", "Gıda", "İstanbul", "Kadıköy", "TR1", "TR10", 12500m),
         Card(2, "120.002", "Ege Tarım A.Ş.", 0, true, "Perakende", "Tarım", "İzmir", "Bornova", "TR3", "TR31", -3200m),
@@ -17,28 +18,29 @@ internal static class DemoCustomerCards
         Card(5, "120.004", "Çukurova Tekstil", 7, true, "Toptan", "Tekstil", "Adana", "Seyhan", "TR6", "TR62", 4100m)
     ];
 
-    static Dictionary<string, object?> Card(int id, string code, string name, short type, bool active, string usage, string sector,
+    // Values are text, as the card form carries them.
+    static Dictionary<string, string> Card(int id, string code, string name, short type, bool active, string usage, string sector,
         string city, string district, string region, string subRegion, decimal balance) => new()
     {
-        ["CariId"] = id, ["Kodu"] = code, ["Adi"] = name, ["Turu"] = type, ["Aktif"] = active, ["KullanimAdi"] = usage,
-        ["SektorAdi"] = sector, ["Il"] = city, ["Ilce"] = district, ["BolgeKodu"] = region, ["AltBolgeKodu"] = subRegion,
-        ["BolumKodu"] = "01", ["Bakiye"] = balance
+        ["CariId"] = id.ToString(CultureInfo.InvariantCulture), ["Kodu"] = code, ["Adi"] = name, ["Turu"] = type.ToString(CultureInfo.InvariantCulture),
+        ["Aktif"] = active ? "true" : "false", ["KullanimAdi"] = usage, ["SektorAdi"] = sector, ["Il"] = city, ["Ilce"] = district,
+        ["BolgeKodu"] = region, ["AltBolgeKodu"] = subRegion, ["BolumKodu"] = "01", ["Bakiye"] = balance.ToString(CultureInfo.InvariantCulture)
     };
 
     /// <summary>
     /// A copy of one card; an unknown id is refused as not found.
     /// </summary>
-    internal static Dictionary<string, object?> Read(int id) =>
-        Cards.FirstOrDefault(c => (int)c["CariId"]! == id) is { } card ? new(card) : throw new CardRuleException("Cari bulunamadı.", 404);
+    internal static Dictionary<string, string> Read(int id) =>
+        Cards.FirstOrDefault(c => c["CariId"] == id.ToString(CultureInfo.InvariantCulture)) is { } card ? new(card) : throw new CardRuleException("Cari bulunamadı.", 404);
 
     /// <summary>
     /// The cards as customer list rows.
     /// </summary>
-    internal static CustomerRow[] Rows() => Cards.Select(c => new CustomerRow((string)c["Kodu"]!, (string)c["Adi"]!)
+    internal static CustomerRow[] Rows() => Cards.Select(c => new CustomerRow(c["Kodu"], c["Adi"])
     {
-        Id = (int)c["CariId"]!, Type = (short)c["Turu"]!, Active = (bool?)c["Aktif"], Usage = (string)c["KullanimAdi"]!,
-        Sector = (string)c["SektorAdi"]!, City = (string)c["Il"]!, District = (string)c["Ilce"]!, Balance = (decimal)c["Bakiye"]!,
-        CurrencyBalance = (decimal)c["Bakiye"]!, CurrencyCode = "TRY",
-        Extra = new Dictionary<string, object?> { ["erpBolgeKodu"] = c["BolgeKodu"], ["erpAltBolgeKodu"] = c["AltBolgeKodu"] }
+        Id = int.Parse(c["CariId"], CultureInfo.InvariantCulture), Type = short.Parse(c["Turu"], CultureInfo.InvariantCulture),
+        Active = c["Aktif"] == "true", Usage = c["KullanimAdi"], Sector = c["SektorAdi"], City = c["Il"], District = c["Ilce"],
+        Balance = decimal.Parse(c["Bakiye"], CultureInfo.InvariantCulture), CurrencyBalance = decimal.Parse(c["Bakiye"], CultureInfo.InvariantCulture),
+        CurrencyCode = "TRY", Extra = new Dictionary<string, object?> { ["erpBolgeKodu"] = c["BolgeKodu"], ["erpAltBolgeKodu"] = c["AltBolgeKodu"] }
     }).ToArray();
 }
