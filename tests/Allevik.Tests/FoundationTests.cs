@@ -48,6 +48,9 @@ public class FoundationTests
         Assert.Contains("ISNULL(c.Turu,0) NOT IN(", restricted);
         Assert.Equal(3, command.Parameters.Count);
         Assert.Equal("<l><v>A&lt;B</v></l>", command.Parameters[0].Value);
+        using var movements = new SqlCommand();
+        Assert.Equal("", CustomerFinancialReader.DepartmentScope(movements, null));
+        Assert.Equal(" AND (ISNULL(h.BolumKodu,N'')=N'' OR h.BolumKodu IN(@dept0,@dept1))", CustomerFinancialReader.DepartmentScope(movements, ["01", "02"]));
     }
 
     [Fact]
