@@ -338,7 +338,7 @@ internal sealed class MembershipCompanySetup(
     }
 }
 
-internal sealed class MembershipConfiguration
+internal sealed partial class MembershipConfiguration
 {
     internal bool Active { get; }
     internal string AdminPasswordHash { get; }

@@ -20,8 +20,7 @@ internal class Program
         ErpDatabaseSettings databaseSettings = builder.Configuration
             .GetSection("Database").Get<ErpDatabaseSettings>() ?? new ErpDatabaseSettings();
         builder.Services.AddSingleton(databaseSettings);
-        MembershipConfiguration membershipConfiguration = builder.Configuration
-            .GetSection("Membership").Get<MembershipConfiguration>() ?? new MembershipConfiguration();
+        MembershipConfiguration membershipConfiguration = MembershipBootstrap.Configure(builder);
         builder.Services.AddSingleton(membershipConfiguration);
         bool directErpLogin = builder.Configuration.GetValue("Authentication:DirectErpLogin", false);
         // Read from the environment, not from configuration, and hashed once at startup. Unset or
@@ -205,6 +204,7 @@ internal class Program
         });
         // The session also allows 240 minutes, but as an idle limit, unlike the fixed lifetime of
         // the auth cookie.
+        builder.Services.AddDistributedMemoryCache();
         builder.Services.AddSession(options =>
         {
             options.Cookie.Name = "Allevik.Platform.Company";
@@ -239,6 +239,27 @@ internal class Program
         builder.Services.AddScoped<LocalAccessSecret>();
         builder.Services.AddScoped<ErpCredentialProtector>();
         builder.Services.AddScoped<ErpIdentityService>();
+        builder.Services.AddHttpContextAccessor();
+        builder.Services.AddSingleton<AutomaticUpdateMaintenance>();
+        builder.Services.AddSingleton<WebAppAudit>();
+        builder.Services.AddScoped<LegacyPasswordVerifier>();
+        builder.Services.AddScoped<SqlCompanyCatalog>();
+        builder.Services.AddScoped<WebLoginSecurity>();
+        builder.Services.AddScoped<WebLicenseSessions>();
+        builder.Services.AddScoped<WebServerLicenseStore>();
+        builder.Services.AddScoped<WebSoapLicenseStore>();
+        builder.Services.AddScoped<WebLicenseServerInfo>();
+        builder.Services.AddScoped<WebLicenseSoapClient>();
+        builder.Services.AddScoped<WebServerLicense>();
+        builder.Services.AddScoped<ErpWidgetLicense>();
+        builder.Services.AddScoped<SqlCustomerReader>();
+        builder.Services.AddScoped<ICustomerReader>(sp =>
+            demoMode ? new DemoCustomerReader() : sp.GetRequiredService<SqlCustomerReader>());
+        builder.Services.AddScoped<CustomerQuery>();
+        builder.Services.AddScoped<SqlCustomerMovementReader>();
+        builder.Services.AddScoped<ErpElectronicModuleLicense>();
+        builder.Services.AddScoped<CustomerCardService>();
+        builder.Services.AddScoped<CustomerDeleteRules>();
         builder.Services.AddHttpClient<ErpEmailSender>();
         builder.Services.AddScoped<BellAdminService>();
         builder.Services.AddScoped<BellNotificationStateService>();
@@ -364,7 +385,7 @@ internal class Program
         // returns or throws.
         app.Use(async (context, next) =>
         {
-            using IDisposable mailScope = app.Services.GetRequiredService<MailOutbox>().Enter();
+            using IDisposable mailScope = context.RequestServices.GetRequiredService<MailOutbox>().Enter();
             await next(context);
         });
         // Session must be registered here, ahead of the audit scope, the licence gate and the
@@ -741,9 +762,9 @@ internal class Program
         app.MapGet("/api/auth/me", async (SqlCompanyCatalog catalog, CancellationToken ct) =>
         {
             // connected is true only when the company catalog can be listed. SQL errors are
-            // swallowed and report false, and demo mode never tries.
+            // swallowed and report false; demo mode and a server without a database never try.
             bool connected = false;
-            if (!demoMode)
+            if (!demoMode && databaseSettings.Configured)
             {
                 try { await catalog.ListAsync(ct); connected = true; }
                 catch (SqlException) { }
@@ -1069,7 +1090,7 @@ internal class Program
             catch (SqlException) { return Results.Problem("Hesap toplamları okunamadı. Bağlantıyı kontrol edip yeniden deneyin.", statusCode: 503); }
         });
         app.MapGet("/api/screens/cards/cariler/electronic-taxpayer/query",
-            async (CustomerTaxpayerQuery input, CustomerCardService cards,
+            async ([AsParameters] CustomerTaxpayerQuery input, CustomerCardService cards,
                 System.Security.Claims.ClaimsPrincipal principal, CancellationToken ct,
                 WebSoapLicenseStore states) =>
             {
@@ -1080,7 +1101,7 @@ internal class Program
                 catch (SqlException) { return Results.Problem("Mükellef sorgu ayarları okunamadı.", statusCode: 503); }
             });
         app.MapGet("/api/screens/cards/cariler/electronic-labels/query",
-            async (CustomerElectronicLabelQuery input, CustomerCardService cards, CancellationToken ct) =>
+            async ([AsParameters] CustomerElectronicLabelQuery input, CustomerCardService cards, CancellationToken ct) =>
         {
             try { return Results.Ok(await cards.ElectronicLabels(input, ct)); }
             catch (CardRuleException exception) { return Results.Json(new { error = exception.Message }, statusCode: exception.Status); }
