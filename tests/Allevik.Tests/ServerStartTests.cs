@@ -1,0 +1,54 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Xunit;
+
+namespace Allevik.Tests;
+
+// Starts the real server (Main) on its test host, without a Database section, as the README's
+// start command does.
+public class ServerStartTests
+{
+    static HttpClient Start(bool demo, string? key)
+    {
+        Environment.SetEnvironmentVariable("ALLEVIK_PLATFORM_ACCESS_KEY", key);
+        var factory = new WebApplicationFactory<Program>().WithWebHostBuilder(b =>
+        {
+            b.UseEnvironment("Production");
+            b.UseSetting("DemoMode", demo ? "true" : "false");
+        });
+        var client = factory.CreateClient(new WebApplicationFactoryClientOptions { HandleCookies = true });
+        client.DefaultRequestHeaders.Add("X-Allevik-Client", "local-web");
+        return client;
+    }
+
+    [Fact]
+    public async Task StartsReadyAndSignsInWithTheAccessKeyOnly()
+    {
+        var client = Start(false, "test-key");
+        var status = await client.GetFromJsonAsync<JsonElement>("/api/auth/status");
+        Assert.Equal("ready", status.GetProperty("health").GetString());
+        Assert.Equal(HttpStatusCode.Unauthorized, (await client.GetAsync("/api/cariler")).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await client.PostAsJsonAsync("/api/auth/login", new { accessKey = "wrong" })).StatusCode);
+        Assert.Equal(HttpStatusCode.NoContent, (await client.PostAsJsonAsync("/api/auth/login", new { accessKey = "test-key" })).StatusCode);
+        var session = await client.GetFromJsonAsync<JsonElement>("/api/auth/session");
+        Assert.True(session.GetProperty("authenticated").GetBoolean());
+        // The ERP sign-in reaches the database layer, which has no connection here.
+        var erp = await client.PostAsJsonAsync("/api/auth/erp-login", new { userName = "admin", password = "x", companyId = 0, language = "tr" });
+        Assert.Equal(HttpStatusCode.ServiceUnavailable, erp.StatusCode);
+        Assert.Equal(HttpStatusCode.ServiceUnavailable, (await Start(false, null).PostAsJsonAsync("/api/auth/login", new { accessKey = "test-key" })).StatusCode);
+    }
+
+    [Fact]
+    public async Task DemoModeListsTheDemoCustomerCardsFiltered()
+    {
+        var client = Start(true, null);
+        var page = await client.GetFromJsonAsync<JsonElement>("/api/cariler?status=passive");
+        Assert.Equal(["120.003"], page.GetProperty("items").EnumerateArray().Select(i => i.GetProperty("code").GetString()));
+        page = await client.GetFromJsonAsync<JsonElement>("/api/cariler?search=ege");
+        Assert.Equal(1, page.GetProperty("total").GetInt32());
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.GetAsync("/api/cariler?status=bogus")).StatusCode);
+    }
+}
