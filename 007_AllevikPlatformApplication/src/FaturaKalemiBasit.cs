@@ -2,7 +2,8 @@ namespace Allevik.Platform.Application;
 
 /// <summary>
 /// A plain invoice line (Fatura kalemi) filled field by field: unit and its sequence and factor,
-/// quantity, price, VAT rate and exemption code, four discounts and the withholding code.
+/// quantity, price, VAT rate and exemption code, four discounts, the withholding code, the job
+/// and its line, and the payment code.
 /// </summary>
 public sealed class FaturaKalemiBasit
 {
@@ -21,4 +22,7 @@ public sealed class FaturaKalemiBasit
     public decimal Isk3 { get; set; }
     public decimal Isk4 { get; set; }
     public string? TevfikatKodu { get; set; }
+    public int IsTanimId { get; set; }
+    public int IsTanimKalemDetayId { get; set; }
+    public int OdemeId { get; set; }
 }

@@ -1,7 +1,6 @@
 namespace Allevik.Platform.Application;
 
 using System.Globalization;
-using Allevik.Platform.Contracts.Answers;
 
 /// <summary>
 /// Sipariş bazlı sevk/fatura bağlantı denetimi için saf iş kuralları.
