@@ -2,4 +2,12 @@ namespace Allevik.Platform.Application.CrmTrackingSource;
 
 public sealed class CariSube
 {
+    public int CariSubeId { get; set; }
+    public int? CariId { get; set; }
+    public string SirketKodu { get; set; }
+    public string Kodu { get; set; }
+    public decimal? KonumLatitude { get; set; }
+    public decimal? KonumLongitude { get; set; }
+    public string Latide { get; set; }
+    public string Longutude { get; set; }
 }
