@@ -59,7 +59,7 @@ namespace Allevik.Platform.Application
                     throw new CardRuleException("Her destek eki en fazla 8 MB olabilir.", 400);
                 // Only the file name is kept, with no directory part. A missing type falls back to
                 // octet-stream.
-                result.Add((Path.GetFileName(file.Name), string.IsNullOrWhiteSpace(file.Type) ? "application/octet-stream" : file.Type, content));
+                result.Add((Path.GetFileName(file.Name), string.IsNullOrWhiteSpace(file.ContentType) ? "application/octet-stream" : file.ContentType, content));
             }
             return result;
         }
