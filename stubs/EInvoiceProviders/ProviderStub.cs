@@ -1,9 +1,9 @@
 // Stand-in for the e-invoice providers' SOAP services the bridge (005_ObroTia) calls: Smart's
 // InvoiceWS, QueryDocumentWS, EArchiveInvoiceWS, DespatchWS, QueryDespatchWS, EReceiptWS and
-// EArchiveVoucherWS (SOAP 1.2, credentials in the Username/Password HTTP headers), GİB's
-// EFaturaPortType (SOAP 1.2), EDM's EFaturaEDMPort and Uyumsoft's Integration and DespatchIntegration (SOAP 1.1).
-// One endpoint on 127.0.0.1 takes every service; the body's first element names the operation,
-// and replies use that element's namespace.
+// EArchiveVoucherWS (credentials in the Username/Password HTTP headers), GİB's EFaturaPortType,
+// EDM's EFaturaEDMPort and Uyumsoft's Integration and DespatchIntegration. One endpoint on
+// 127.0.0.1 takes every service in SOAP 1.1 or 1.2; the body's first element names the operation,
+// and the reply uses that element's namespace, the request's SOAP version and its character set.
 using System.Text;
 using System.Xml.Linq;
 
@@ -48,7 +48,7 @@ public static class ProviderStub
                 }
                 // GİB identifies the caller by its client certificate, which this stand-in does not check.
                 else if (operation.Name.LocalName is "getAppRespRequest" or "documentRequest") reply = smart.Gib(operation);
-                else reply = ns == UyumsoftService.Ns && !operation.Name.LocalName.EndsWith("Request") ? uyumsoft.Handle(operation) : edm.Handle(operation);
+                else reply = operation.Name.LocalName.EndsWith("Request") ? edm.Handle(operation) : uyumsoft.Handle(operation);
             }
             catch (ProviderFault fault)
             {

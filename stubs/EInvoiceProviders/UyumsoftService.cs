@@ -8,8 +8,7 @@ namespace EInvoiceProviders;
 
 public sealed class UyumsoftService(DocumentStore store)
 {
-    public const string Ns = "http://tempuri.org/";
-    static readonly XNamespace T = Ns;
+    static readonly XNamespace T = "http://tempuri.org/";
 
     public XElement Handle(XElement operation)
     {

@@ -131,6 +131,21 @@ public sealed class ElectronicBridgeTests : IDisposable
     }
 
     [Fact]
+    public void GibEnvelopeSendNeedsTheEchoedHashAndReportsItsStatus()
+    {
+        var envelope = Guid.NewGuid().ToString();
+        using var zipped = new MemoryStream();
+        using (var zip = new System.IO.Compression.ZipArchive(zipped, System.IO.Compression.ZipArchiveMode.Create, true))
+        using (var entry = new StreamWriter(zip.CreateEntry(envelope + ".xml").Open()))
+            entry.Write($"<StandardBusinessDocument><StandardBusinessDocumentHeader><DocumentIdentification><InstanceIdentifier>{envelope}</InstanceIdentifier></DocumentIdentification></StandardBusinessDocumentHeader></StandardBusinessDocument>");
+        var data = zipped.ToArray();
+        var gib = new { Provider = "gib", Endpoint = Url("EFaturaPortType"), Number = envelope + ".zip", Content = Convert.ToBase64String(data), Hash = Convert.ToHexString(System.Security.Cryptography.MD5.HashData(data)), Uuid = envelope };
+        Value(Bridge(gib, "send"));
+        Assert.False((bool)Bridge(gib with { Hash = "0" }, "send")["success"]!);
+        Assert.Equal("1300", Text(Bridge(gib, "status"), "value.code"));
+    }
+
+    [Fact]
     public void IncomingInvoiceThroughUyumsoftIsListedDownloadedAndAnswered()
     {
         var uuid = Guid.NewGuid().ToString();
