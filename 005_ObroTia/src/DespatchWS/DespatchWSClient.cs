@@ -25,7 +25,6 @@ namespace ObroTia.DespatchWS {
     [XmlType(Namespace = "http://despatchservice.entegrator.com/")]
     public partial class EntResponse {
         [XmlElement(Form = XmlSchemaForm.Unqualified)] public string code { get; set; }
-        [XmlElement(Form = XmlSchemaForm.Unqualified)] public string explanation { get; set; }
     }
 
     [GeneratedCode("System.Xml", "4.8.4161.0")]

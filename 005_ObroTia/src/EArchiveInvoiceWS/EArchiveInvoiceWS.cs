@@ -100,7 +100,6 @@ namespace ObroTia.EArchiveInvoiceWS {
     [Serializable]
     [XmlType(Namespace = "http://earchiveinvoiceservice.entegrator.com/")]
     public partial class DocumentQueryResponse {
-        [XmlElement(Form = XmlSchemaForm.Unqualified)] public int documentsCount { get; set; }
         [XmlElement(Form = XmlSchemaForm.Unqualified)] public string stateExplanation { get; set; }
         [XmlElement("documents", Form = XmlSchemaForm.Unqualified)] public ResponseDocument[] documents { get; set; }
     }
@@ -109,9 +108,6 @@ namespace ObroTia.EArchiveInvoiceWS {
     [Serializable]
     [XmlType(Namespace = "http://earchiveinvoiceservice.entegrator.com/")]
     public partial class ResponseUser {
-        [XmlElement(Form = XmlSchemaForm.Unqualified)] public string etiket { get; set; }
-        [XmlElement(Form = XmlSchemaForm.Unqualified)] public string vkn_tckn { get; set; }
-        [XmlElement(Form = XmlSchemaForm.Unqualified)] public string tip { get; set; }
     }
 
     [GeneratedCode("System.Xml", "4.8.4161.0")]

@@ -41,7 +41,6 @@ namespace ObroTia.GibCanliEfaturaServisi {
     [Serializable]
     [XmlType(Namespace = "http://gib.gov.tr/vedop3/eFatura")]
     public partial class documentReturnType {
-        [XmlElement(Form = XmlSchemaForm.Unqualified)] public string msg { get; set; }
         [XmlElement(Form = XmlSchemaForm.Unqualified)] public string hash { get; set; }
     }
 
@@ -49,8 +48,6 @@ namespace ObroTia.GibCanliEfaturaServisi {
     [Serializable]
     [XmlType(Namespace = "http://gib.gov.tr/vedop3/eFatura")]
     public partial class EFaturaFaultType {
-        [XmlElement(Form = XmlSchemaForm.Unqualified)] public string code { get; set; }
-        [XmlElement(Form = XmlSchemaForm.Unqualified)] public string msg { get; set; }
     }
 
     [GeneratedCode("System.ServiceModel", "4.0.0.0")]

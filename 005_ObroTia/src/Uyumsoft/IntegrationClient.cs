@@ -13,7 +13,6 @@ namespace ObroTia.Uyumsoft {
     [XmlType(Namespace = "http://tempuri.org/")]
     public partial class Response {
         public bool IsSucceded { get; set; }
-        public string Message { get; set; }
     }
 
     [GeneratedCode("System.Xml", "4.8.4161.0")]
