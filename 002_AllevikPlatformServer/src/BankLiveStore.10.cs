@@ -3,7 +3,7 @@ using Allevik.Platform.Application;
 using System.Data;
 namespace Allevik.Platform.Server{sealed partial class BankLiveStore
 {
-    public async Task<BankLiveBulkResult> SaveRow(int accountId,BankLiveBulkDraft draft,VoucherContext voucherContext,VoucherPolicy policy,bool autoRate,bool preventDuplicates,bool counterDialog,CancellationToken ct)
+    public async Task<BankLiveBulkResult> BulkSaveRow(int accountId,BankLiveBulkRow draft,bool preventDuplicates,BankVoucherContext voucherContext,BankInvoicePolicy policy,bool autoRate,bool counterDialog,CancellationToken ct)
     {
         // Serializable keeps the unmatched check, duplicate check and lock-period check valid
         // until commit. Any throw or early return leaves without CommitAsync, so nothing written
@@ -27,7 +27,7 @@ namespace Allevik.Platform.Server{sealed partial class BankLiveStore
         var local=amount * rate;
         var bankId=account.Id;int foreign=0;int foreignCurrency=1;decimal outRate=1m;decimal outFx=0m;
         if(draft.Type==6){
-            var rows=await Accounts(tx,ct);var transfer=rows.SingleOrDefault(x=>x.Id==draft.BankId)??throw new ErpAccessDeniedException();
+            var rows=await Accounts(tx,ct);var transfer=rows.SingleOrDefault(x=>x.Id==draft.CounterBankId)??throw new ErpAccessDeniedException();
             // A counter row must mirror the live row: same amount to 4 decimals, date, time,
             // customer, description and document number, with the opposite sign. A live -100 needs
             // a counter TutarEksiArti of +100. IslemNo is compared only when the live row has that
@@ -74,10 +74,10 @@ namespace Allevik.Platform.Server{sealed partial class BankLiveStore
             var wh=(await Rows(tx,"SELECT TOP(1) ID FROM dbo.MalzemeAmbarlari WHERE SirketKodu=@company ORDER BY CASE WHEN RehberSira=1 THEN 0 ELSE 1 END,ID",ct,("@company",amgd.Company))).SingleOrDefault()
                 ?? throw new Allevik.Platform.Application.CardRuleException("Hizmet faturası için ambar bulunamadı.",409);
             var invoice=new Allevik.Platform.Application.BankServiceInvoiceInput(
-                Id:0,VoucherType:54,Scope:voucherContext.Scope,Version:CashCardStore.Version(new Dictionary<string,object?>()),
+                Id:0,Type:54,Scope:voucherContext.Scope,Version:CashCardStore.Version(new Dictionary<string,object?>()),
                 BankId:account.Id,DepartmentCode:erp,WarehouseId:I(wh,"ID"),Date:date,Preview:nu.Preview,NumberMode:nu.Mode,
-                NumberId:nu.Id,CurrencyId:draft.CurrencyId,CurrencyRate:rate,HiddenDefault:voucherContext.HiddenDefault,
-                CurrentPrice:0,ProjectId:draft.ProjectId,CostCenterId:draft.CostCenterId,Description:desc,Reference:ref2,
+                NumberId:nu.Id,CurrencyId:draft.CurrencyId,CurrencyRate:rate,Hidden:voucherContext.HiddenDefault,
+                SalespersonId:0,ProjectId:draft.ProjectId,CostCenterId:draft.CostCenterId,Description:desc,Reference:ref2,
                 Lines:new[]{new Allevik.Platform.Application.BankServiceInvoiceLine(draft.ServiceId,local,0,desc)});
             var invoiceResult=await new BankInvoiceStore(amgc,voucherContext,policy,amge,()=>{}).CreateInTransaction(invoice,tx,ct);
             savedId=invoiceResult.VoucherId;movement=invoiceResult.MovementId;
