@@ -33,4 +33,16 @@ public class A2CustomerTests
         Assert.Equal(19.5m, CustomerLifecycleRules.AverageDays([(march.AddDays(30), march), (march.AddDays(9), march), (null, march)]));
         Assert.Equal(0m, CustomerLifecycleRules.AverageDays([]));
     }
+
+    [Fact]
+    public void InspectionCreditsCloseTheEarliestDueDebitsFirst()
+    {
+        var today = new DateTime(2026, 12, 13);
+        var account = CustomerInspectionRules.Calculate([
+            new(1, today.AddDays(-40), "1", "", today.AddDays(10), 200, 0),
+            new(2, today.AddDays(-60), "2", "", today.AddDays(-30), 100, 0),
+            new(3, today.AddDays(-5), "3", "", today.AddDays(-5), 0, 150)], today);
+        Assert.Equal((300m, 150m, 150m, 0m, 150m), (account.Debit, account.Credit, account.Balance, account.Overdue, account.NotDue));
+        Assert.Equal(new[] { 200m, 300m, 150m }, account.Lines.Select(l => l.Balance));
+    }
 }
