@@ -312,6 +312,6 @@ sealed class CrmPaymentStore
         // Read after the write in the same transaction, so the log records the stored values.
         var row=(await Rows(tx,"SELECT Tutar,Aciklama,FirmaAdi,MerkezId,Yapildi,Basarili FROM dbo.CrmOdemeLinkleri WITH(HOLDLOCK) WHERE Id=@id",cancellationToken,("@id",id))).Single();
         await ErpBusinessLog.Write(data,tx,commandTimeoutSeconds,company,user,name,26,4,id,text,added,cancellationToken,deleted,
-            fields:ErpBusinessLog.Fields(("Firma",row["FirmaAdi"]),("Tutar (TL)",row["Tutar"]),("Açıklama",row["Aciklama"]),("Merkez ID",row["MerkezId"]),("Ödeme İşlendi",row["Yapildi"] is true?"Evet":"Hayır"),("Ödeme Başarılı",row["Basarili"] is true?"Evet":"Hayır")));
+            details:ErpBusinessLog.Fields(("Firma",row["FirmaAdi"]),("Tutar (TL)",row["Tutar"]),("Açıklama",row["Aciklama"]),("Merkez ID",row["MerkezId"]),("Ödeme İşlendi",row["Yapildi"] is true?"Evet":"Hayır"),("Ödeme Başarılı",row["Basarili"] is true?"Evet":"Hayır")));
     }
 }

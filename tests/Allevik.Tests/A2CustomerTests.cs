@@ -45,4 +45,12 @@ public class A2CustomerTests
         Assert.Equal((300m, 150m, 150m, 0m, 150m), (account.Debit, account.Credit, account.Balance, account.Overdue, account.NotDue));
         Assert.Equal(new[] { 200m, 300m, 150m }, account.Lines.Select(l => l.Balance));
     }
+
+    [Fact]
+    public void PaymentLinkAmountTakesInvariantTextWithTwoDecimals()
+    {
+        Assert.Equal(1250.5m, CrmPaymentRules.Amount(" 1250.50 "));
+        foreach (var bad in new[] { "0", "-5", "12.345", "abc", null })
+            Assert.Throws<CardRuleException>(() => CrmPaymentRules.Amount(bad));
+    }
 }
