@@ -1,0 +1,54 @@
+using System.IO.Compression;
+using System.Text;
+using Allevik.Platform.Server;
+using Xunit;
+
+namespace Allevik.Tests;
+
+public class A3ServerFinanceTests
+{
+    [Fact]
+    public void LedgerArchiveNamesFollowTheGibPattern()
+    {
+        var name = ELedgerArchiveDocument.ParseName("GIB-1234567890-202401-YB-000001.zip");
+        Assert.Equal(("1234567890", "202401", "YB", true, "berat.xslt"), (name.TaxNumber, name.Period, name.Kind, name.Approved, name.Template));
+        Assert.Equal("yevmiye.xslt", ELedgerArchiveDocument.ParseName("1234567890-202401-Y-000001.zip").Template);
+        Assert.Throws<ArgumentException>(() => ELedgerArchiveDocument.ParseName("GIB-1234567890-202401-Y-000001.zip"));
+        Assert.Throws<ArgumentException>(() => ELedgerArchiveDocument.ParseName("1234567890-202413-Y-000001.zip"));
+    }
+
+    [Fact]
+    public void LedgerArchiveIsReadOnlyForTheCompanyAndItsPeriod()
+    {
+        var zip = Zip("1234567890-202401-Y-000001.xml", Ledger("1234567890", "2024-01-01", "2024-01-31"));
+        var document = ELedgerArchiveDocument.Read("1234567890-202401-Y-000001.zip", zip, "1234567890");
+        Assert.Equal("1234567890-202401-Y-000001.xml", document.XmlName);
+        Assert.Contains("defter", Encoding.UTF8.GetString(document.Xml()));
+        Assert.Throws<ArgumentException>(() => ELedgerArchiveDocument.Read("1234567890-202401-Y-000001.zip", zip, "9999999999"));
+        var wrongPeriod = Zip("1234567890-202401-Y-000001.xml", Ledger("1234567890", "2024-02-01", "2024-02-29"));
+        Assert.Throws<ArgumentException>(() => ELedgerArchiveDocument.Read("1234567890-202401-Y-000001.zip", wrongPeriod, "1234567890"));
+    }
+
+    [Fact]
+    public void JournalNumberingRefusesBadRangesAndNumbersBeyondInt()
+    {
+        Assert.Throws<ArgumentException>(() => JournalNumberingStore.Validate(new(new DateTime(2024, 2, 1), new DateTime(2024, 1, 1), 0)));
+        Assert.Throws<ArgumentException>(() => JournalNumberingStore.Validate(new(new DateTime(2024, 1, 1), new DateTime(2024, 1, 31), int.MaxValue - 1), 2));
+        JournalNumberingStore.Validate(new(new DateTime(2024, 1, 1), new DateTime(2024, 1, 31), int.MaxValue - 2), 2);
+    }
+
+    static string Ledger(string tax, string start, string end) => $"""
+        <defter xmlns="http://www.edefter.gov.tr" xmlns:gl-cor="http://www.xbrl.org/int/gl/cor/2006-10-25" xmlns:xbrli="http://www.xbrl.org/2003/instance">
+          <xbrli:identifier>{tax}</xbrli:identifier>
+          <gl-cor:documentInfo><gl-cor:entriesType>journal</gl-cor:entriesType><gl-cor:periodCoveredStart>{start}</gl-cor:periodCoveredStart><gl-cor:periodCoveredEnd>{end}</gl-cor:periodCoveredEnd></gl-cor:documentInfo>
+        </defter>
+        """;
+
+    static byte[] Zip(string entry, string xml)
+    {
+        using var memory = new MemoryStream();
+        using (var zip = new ZipArchive(memory, ZipArchiveMode.Create, true))
+        using (var writer = new StreamWriter(zip.CreateEntry(entry).Open())) writer.Write(xml);
+        return memory.ToArray();
+    }
+}
