@@ -32,7 +32,7 @@ namespace Allevik.Platform.Server{sealed partial class BankLiveStore
             // customer, description and document number, with the opposite sign. A live -100 needs
             // a counter TutarEksiArti of +100. IslemNo is compared only when the live row has that
             // field.
-            var counters=await BulkCounterCandidates(live,transfer.Id,tx,ct,true);var counter=counters.FirstOrDefault(x=>Math.Round(DM(x,"Alacak"),4)==Math.Round(amount,4) && DV(x,"Tarih")==date && DV(x,"Saat")==DV(live,"Saat") && I(x,"CariId")==I(live,"CariId") && Text(x,"Aciklama")==desc && Text(x,"BelgeNo")==ref2 && Text(x,"IslemNo")==(ErpJsonRequestReader.OptionalField(live,"IslemNo").present?ref2:Text(x,"IslemNo")) && F(x,"TutarEksiArti")==(liveTotal<0?amount:-amount));
+            var counters=await BulkCounterCandidates(live,transfer.Id,tx,ct,true);var counter=counters.FirstOrDefault(x=>Math.Round(N(x,"Alacak"),4)==Math.Round(amount,4) && DV(x,"Tarih")==date && DV(x,"Saat")==DV(live,"Saat") && I(x,"CariId")==I(live,"CariId") && Text(x,"Aciklama")==desc && Text(x,"BelgeNo")==ref2 && Text(x,"IslemNo")==(ErpJsonRequestReader.OptionalField(live,"IslemNo").present?ref2:Text(x,"IslemNo")) && N(x,"TutarEksiArti")==(liveTotal<0?amount:-amount));
             if(preventDuplicates && counter!=null){
                 // A reused counter must belong to this account and must not already be linked to a
                 // live row.

@@ -1,7 +1,7 @@
 namespace Allevik.Platform.Server;
 internal sealed partial class BankLiveStore
 {
- public BankLiveStore(Microsoft.Data.SqlClient.SqlConnection connection,BankContext context,int timeout){amgc=connection;amgd=context;amge=timeout;}
+ public BankLiveStore(Microsoft.Data.SqlClient.SqlConnection connection,BankContext context,int timeout){amgc=connection;amgd=context;amge=timeout;this.connection=connection;this.context=context;probeSeconds=timeout;}
  internal async Task CashMatch(BankLiveCashMatchCommand input,CashWriteContext cashAccess,CancellationToken ct)
  {
   // The scope must equal the SessionToken format returned by CounterPreview. A user or company
@@ -20,7 +20,7 @@ internal sealed partial class BankLiveStore
   // The type is 71 for a positive TutarEksiArti and 70 otherwise, zero included. Undo clears the
   // flag, the voucher id and the type together.
   await SqlRecordWriter.Write(amgc,t,"BankaHareketCanliTempOb","Id",input.Id,new Dictionary<string,object?>{["Eslendi"]=!input.Undo,["EslenenBankaFisId"]=input.Undo?0:input.CashDocumentId,["EslemeTuru"]=input.Undo?0:N(live,"TutarEksiArti")>0?71:70,["EsleyenKullanici"]=amgd.UserName+" · Web App",["EslemeTarihi"]=DateTime.Now},amge,ct);
-  await ErpBusinessLog.Write(amgc,t,amge,amgd.Company,amgd.UserId,amgd.UserName,modul:7,belgeTuru:0,belgeId:input.Id,input.Undo?"Canlı banka mevcut kasa fişi eşleştirmesi kaldırıldı":"Canlı banka mevcut kasa fişi eşleştirildi",false,ct);
+  await ErpBusinessLog.Write(amgc,t,amge,amgd.Company,amgd.UserId,amgd.UserName,module:7,program:0,recordId:input.Id,input.Undo?"Canlı banka mevcut kasa fişi eşleştirmesi kaldırıldı":"Canlı banka mevcut kasa fişi eşleştirildi",false,ct);
   await t.CommitAsync(ct);
  }
 
@@ -101,7 +101,7 @@ internal sealed partial class BankLiveStore
    if((await Rows(t,$"SELECT TOP(1) KitlenenModul FROM dbo.ModulKitleme WITH(HOLDLOCK) WHERE SirketKodu=@company AND KitlenenModul IN(-1,7) AND Baslangic<=@date AND Bitis>=@date",ct,("@company",amgd.Company),("@date",date))).Count>0)
     throw new Allevik.Platform.Application.CardRuleException("Banka tarihi kilitli dönemdedir.",409);
   await WriteLink(t,candidate,graph.Target,false,ct);
-  await ErpBusinessLog.Write(amgc,t,amge,amgd.Company,amgd.UserId,amgd.UserName,modul:7,belgeTuru:6,belgeId:input.CounterId,CounterSame(graph,candidate)?"Hesaplar arası karşı canlı hareket eşleştirildi":"Hesaplar arası karşı canlı hareket tutar farkı kullanıcı onayıyla eşleştirildi",false,ct);
+  await ErpBusinessLog.Write(amgc,t,amge,amgd.Company,amgd.UserId,amgd.UserName,module:7,program:6,recordId:input.CounterId,CounterSame(graph,candidate)?"Hesaplar arası karşı canlı hareket eşleştirildi":"Hesaplar arası karşı canlı hareket tutar farkı kullanıcı onayıyla eşleştirildi",false,ct);
   await t.CommitAsync(ct);
  }
  static string CounterCurrency(Dictionary<string,object?> row)=>Allevik.Platform.Application.BankLiveMatchingRules.NormalizeCurrency(Convert.ToString(row.GetValueOrDefault("ParaBirimi")));

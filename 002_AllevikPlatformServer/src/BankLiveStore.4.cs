@@ -81,7 +81,7 @@ internal sealed partial class BankLiveStore
         // identical row from being inserted until commit.
         if (excelLiveRow) { if (live.GetValueOrDefault("IslemZamaniDT") is not DateTime date || (await Rows(t, "SELECT Id FROM dbo.BankaHareketCanliTempOb " + (t is null ? "" : "WITH(HOLDLOCK)") + " WHERE SirketKodu=@company AND BankaHesapErpId=@account AND ISNULL(IslemNo,'')=@number AND IslemZamaniDT=@date AND TutarEksiArti=@amount", ct, ("@company", amgd.Company), ("@account", account.Id), ("@number", Convert.ToString(live.GetValueOrDefault("IslemNo")) ?? ""), ("@date", date), ("@amount", N(live, "TutarEksiArti")))).Count != 1) throw new CardRuleException("Excel hareketi eksik veya mükerrer. Önce kayıtları inceleyin.", 409); }
         else if (I(live, "HareketId") <= 0 || (await Rows(t, "SELECT Id FROM dbo.BankaHareketCanliTempOb " + (t is null ? "" : "WITH(HOLDLOCK)") + " WHERE SirketKodu=@company AND BankaHesapErpId=@account AND HareketId=@external", ct, ("@company", amgd.Company), ("@account", account.Id), ("@external", I(live, "HareketId")))).Count != 1) throw new CardRuleException("Canlı hareketin servis kimliği eksik veya mükerrer. Önce kayıtları inceleyin.", 409);
-        if (LiveCurrency(Convert.ToString(live.GetValueOrDefault("ParaBirimi"))) != LiveCurrency(account.Currency)) throw new CardRuleException("Canlı hareketin dövizi banka hesabıyla uyuşmuyor.", 409);
+        if (Normalize(Convert.ToString(live.GetValueOrDefault("ParaBirimi"))) != Normalize(account.Currency)) throw new CardRuleException("Canlı hareketin dövizi banka hesabıyla uyuşmuyor.", 409);
         return (live, account);
     }
 

@@ -83,7 +83,7 @@ sealed partial class BankLiveStore
             if((!string.IsNullOrWhiteSpace(accountNo) && accountNo!=account.IntegrationId) ||
                 (!string.IsNullOrWhiteSpace(responseAccountNo) && responseAccountNo!=account.IntegrationId))
                 throw new CardRuleException("Servis yanıtındaki hesap, seçilen banka hesabıyla uyuşmuyor.",409);
-            if(Norm(Convert.ToString(movement.GetValueOrDefault("ParaBirimi")))!=Norm(account.Currency))throw new CardRuleException("Hareket döviz türü banka hesabıyla uyuşmuyor.",409);
+            if(Normalize(Convert.ToString(movement.GetValueOrDefault("ParaBirimi")))!=Normalize(account.Currency))throw new CardRuleException("Hareket döviz türü banka hesabıyla uyuşmuyor.",409);
             // UPDLOCK with HOLDLOCK keeps the key range locked until commit, so a concurrent
             // import of the same movement waits and then finds it instead of inserting it again.
             var found=await SqlRowReader.Read(amgc,t,"SELECT * FROM dbo.BankaHareketCanliTempOb WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND BankaHesapErpId=@account AND HareketId=@movement",amge,ct,
@@ -168,7 +168,7 @@ sealed partial class BankLiveStore
         var (live, account) = await LiveRow(posting.MovementId, t, ct);
         if (PostingVersion(live, account) != posting.Version)
             throw new CardRuleException("Canlı hareket veya banka hesabı değişti. Ekranı yenileyin.",409);
-        var rows = await Targets(live, t, ct, rejectTicketContextMismatch: false);
+        var rows = await Targets(live, t, ct);
         var target = rows.SingleOrDefault(r => I(r, "ID") == targetId)
             ?? throw new CardRuleException("Oluşturulan banka hareketi canlı kayıtla aynı hesap/tarihte değil.", 409);
         if (posSettlement)

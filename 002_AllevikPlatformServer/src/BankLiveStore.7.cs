@@ -31,7 +31,7 @@ internal sealed partial class BankLiveStore
    // changes the version.
    if(part.ProjectId>0){var p=await Rows(t,"SELECT * FROM dbo.ProjeKodlari WITH(HOLDLOCK) WHERE Id=@id AND SirketKodu=@company AND Durumu=0",ct,("@id",part.ProjectId),("@company",amgd.Company));references.Add(p.SingleOrDefault()??throw new ErpAccessDeniedException());}
    // Amounts are checked against column limits before anything is written.
-   SqlRecordSchema.Validate(partSchema,new(){["DovizTutar"]=part.Amount}); SqlRecordSchema.Validate(bankSchema,new(){["Tutar"]=part.Amount,["DovizTutar"]=part.Amount});
+   SqlRecordSchema.Validate(partSchema,new Dictionary<string,object?>{["DovizTutar"]=part.Amount}); SqlRecordSchema.Validate(bankSchema,new Dictionary<string,object?>{["Tutar"]=part.Amount,["DovizTutar"]=part.Amount});
    // Type is 4 for a negative live amount, otherwise 2. The date window is the whole calendar day
    // [date, date+1). Rows with no project also count as duplicates.
    var q=await Rows(t,"SELECT * FROM dbo.BankaHareketleri WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND BankaId=@account AND CariId=@customer AND Turu=@type AND Tarih>=@start AND Tarih<@end AND (ProjeId=@project OR ProjeId IS NULL) AND Tutar=@amount ORDER BY ID",ct,("@company",amgd.Company),("@account",account.Id),("@customer",part.CustomerId),("@type",N(live,"TutarEksiArti")<0?4:2),("@start",date.Date),("@end",date.Date.AddDays(1)),("@project",part.ProjectId),("@amount",part.Amount));

@@ -1,0 +1,11 @@
+namespace Allevik.Platform.Server;
+
+internal sealed partial class BankLiveStore
+{
+    /// <summary>
+    /// The company connection, the signed-in user's bank context and the command timeout in seconds.
+    /// </summary>
+    readonly Microsoft.Data.SqlClient.SqlConnection amgc;
+    readonly BankContext amgd;
+    readonly int amge;
+}
