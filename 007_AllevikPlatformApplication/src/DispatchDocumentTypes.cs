@@ -23,12 +23,14 @@ public static class DispatchDocumentTypes
     public static string Label(int type) => Labels.TryGetValue(type, out var label) ? label : throw new ArgumentException("İrsaliye türü geçersiz.");
 
     /// <summary>
-    /// Sales dispatches go out of stock (17, 18, 16, 19); returns are listed only when asked.
+    /// Sales dispatches (17, 18, 16, 19) and sales returns (13); purchase dispatches (11, 15) and
+    /// purchase returns (12). A company may show sales returns among purchases (salesReturns) and
+    /// purchase returns among sales (purchaseReturns); a moved return leaves its own list.
     /// </summary>
     public static int[] Types(string kind, bool salesReturns, bool purchaseReturns) => kind switch
     {
-        "sales" => salesReturns ? [17, 18, 16, 19, 13] : [17, 18, 16, 19],
-        "purchases" => purchaseReturns ? [11, 15, 12] : [11, 15],
+        "sales" => [17, 18, 16, 19, .. salesReturns ? Array.Empty<int>() : [13], .. purchaseReturns ? [12] : Array.Empty<int>()],
+        "purchases" => [11, 15, .. purchaseReturns ? Array.Empty<int>() : [12], .. salesReturns ? [13] : Array.Empty<int>()],
         _ => throw new ArgumentException("İrsaliye türü geçersiz.")
     };
 }
