@@ -41,16 +41,5 @@ internal static class MaterialService
         return departments.Length == 0 ? "1=0" : $"h.BolumKodu IN({departments})";
     }
 
-    internal static async Task<List<Dictionary<string, object?>>> Read(SqlCommand command, CancellationToken ct)
-    {
-        var rows = new List<Dictionary<string, object?>>();
-        using var reader = await command.ExecuteReaderAsync(ct);
-        while (await reader.ReadAsync(ct))
-        {
-            var row = new Dictionary<string, object?>();
-            for (var i = 0; i < reader.FieldCount; i++) row[reader.GetName(i)] = reader.IsDBNull(i) ? null : reader.GetValue(i);
-            rows.Add(row);
-        }
-        return rows;
-    }
+    internal static Task<List<Dictionary<string, object?>>> Read(SqlCommand command, CancellationToken ct) => SqlRowReader.Read(command, ct);
 }
