@@ -114,4 +114,18 @@ public static class DocumentLotRules
     {
         if (lot is not null && lot.LotId <= 0) throw new ArgumentException("Lot seçimi geçersiz.");
     }
+
+    /// <summary>
+    /// The lot movement direction (TUR) of a document type: purchase returns (2, 12) and sales
+    /// (6–9, 16–19) take stock out (-1); every other type brings it in (1).
+    /// </summary>
+    public static int Direction(int type) => type is 2 or 12 or >= 6 and <= 9 or >= 16 and <= 19 ? -1 : 1;
+
+    /// <summary>
+    /// A change may not take the lot balance below zero.
+    /// </summary>
+    public static void CheckBalance(decimal balance, decimal change)
+    {
+        if (balance + change < 0) throw new CardRuleException($"Lot bakiyesi yetersiz. Kalan: {balance:0.####}", 409);
+    }
 }
