@@ -36,7 +36,7 @@ internal sealed class WebReportDesignerHost(IConfiguration configuration, IWebHo
         if (filter is not null) await File.WriteAllTextAsync(Path.Combine(directory, "filter.json"), JsonSerializer.Serialize(filter), ct);
         if (pending is not null) await File.WriteAllTextAsync(Path.Combine(directory, "pending.json"), JsonSerializer.Serialize(pending), ct);
         if (snapshot is not null) await File.WriteAllTextAsync(Path.Combine(directory, "snapshot.json"), JsonSerializer.Serialize(snapshot), ct);
-        if (data is not null) await File.WriteAllTextAsync(Path.Combine(directory, "report-data.json"), JsonSerializer.Serialize(data), ct);
+        if (data is not null) await File.WriteAllTextAsync(Path.Combine(directory, "report-data.json"), JsonSerializer.Serialize(data, ErpDecimalJson.Report), ct);
         sessions[id] = session;
         return session;
     }
