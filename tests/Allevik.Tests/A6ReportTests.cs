@@ -1,4 +1,11 @@
+using System.Text;
 using Allevik.Platform.Application;
+using Allevik.Platform.Server;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.FileProviders;
 using Xunit;
 
 namespace Allevik.Tests;
@@ -36,5 +43,107 @@ public class A6ReportTests
         // A selection naming a movement of another budget, or one twice, is refused.
         Assert.Throws<ArgumentException>(() => BudgetStatementRules.Select(documents, "ID", [1, 9]));
         Assert.Throws<ArgumentException>(() => BudgetStatementRules.Select(documents, "ID", [1, 1]));
+    }
+
+    private static string Runtime(string project, string exe)
+    {
+        var directory = new DirectoryInfo(AppContext.BaseDirectory);
+        var configuration = directory.Parent!.Name;
+        while (!File.Exists(Path.Combine(directory.FullName, "Allevik.sln"))) directory = directory.Parent!;
+        return Path.Combine(directory.FullName, project, "bin", configuration, "net48", exe);
+    }
+
+    private static IConfiguration Settings(params (string Key, string Value)[] values) =>
+        new ConfigurationBuilder().AddInMemoryCollection(values.Select(v => KeyValuePair.Create(v.Key, (string?)v.Value))).Build();
+
+    [Fact]
+    public async Task ReportOutputComesBackFromTheReportRuntime()
+    {
+        var renderer = new ReportRenderer(Settings(("Erp:ReportRuntimePath", Runtime("006_AllevikReportRuntime", "AllevikReportRuntime.exe"))));
+        var layout = ReportLayoutService.ValidateLayout(await renderer.Template("XtraReportWorkOrderWeb", default));
+        var data = new ReportDataSnapshot("NewDataSet", "Table1", "XtraReportWorkOrderWeb", [new ReportDataTable("Table1",
+            [new("IsemriNo", "string"), new("MalzemeAdi", "string"), new("Miktar", "decimal")], [new() { ["IsemriNo"] = "IE-7", ["MalzemeAdi"] = "Vida", ["Miktar"] = 1234.5m }])]);
+        var pdf = Encoding.Latin1.GetString(await renderer.Render(layout, data, "pdf", 1, default));
+        Assert.StartsWith("%PDF", pdf);
+        Assert.Contains("IE-7", pdf);
+        // A layout the runtime cannot load answers with the runtime's stage, as a 409 with a support code.
+        var failure = await Assert.ThrowsAsync<CardRuleException>(() => renderer.Render("<x/>"u8.ToArray(), data, "pdf", 1, default));
+        Assert.Equal(409, failure.Status);
+        Assert.Equal("layout-load", ReportRuntimeFailure.From(failure)!.Stage);
+    }
+
+    [Fact]
+    public void LayoutsWithScriptsOrOtherRootsAreRefused()
+    {
+        Assert.Throws<ArgumentException>(() => ReportLayoutService.ValidateLayout(Encoding.UTF8.GetBytes("<XtraReportsLayoutSerializer ScriptsSource=\"x\" />")));
+        Assert.Throws<ArgumentException>(() => ReportLayoutService.ValidateLayout(Encoding.UTF8.GetBytes("<Dashboard />")));
+        Assert.Throws<ArgumentException>(() => ReportLayoutService.ValidateLayout(Encoding.UTF8.GetBytes("<!DOCTYPE x [<!ENTITY e SYSTEM \"file:///etc/passwd\">]><XtraReportsLayoutSerializer>&e;</XtraReportsLayoutSerializer>")));
+        Assert.NotEmpty(ReportLayoutService.ValidateLayout(CompanyCreditCardReportTemplate.Bytes()));
+    }
+
+    private sealed class Site(string root) : IWebHostEnvironment
+    {
+        public string WebRootPath { get; set; } = root;
+        public IFileProvider WebRootFileProvider { get; set; } = new NullFileProvider();
+        public string ApplicationName { get; set; } = "Allevik.Tests";
+        public IFileProvider ContentRootFileProvider { get; set; } = new NullFileProvider();
+        public string ContentRootPath { get; set; } = root;
+        public string EnvironmentName { get; set; } = "Development";
+    }
+
+    [Fact]
+    public async Task DesignerSessionWritesItsFilesProxiesWithTheGatewayAndCloses()
+    {
+        var root = Directory.CreateTempSubdirectory("a6-designer").FullName;
+        var services = new ServiceCollection().AddHttpClient().BuildServiceProvider();
+        var host = new WebReportDesignerHost(Settings(("Erp:ReportDesignerRoot", root)), new Site(root), services.GetRequiredService<IHttpClientFactory>());
+        var data = new ReportDataSnapshot("NewDataSet", "Table1", "X", [new ReportDataTable("Table1", [new("A", "decimal")], [new() { ["A"] = 1.10m }])]);
+        var session = await host.Create(7, 3, "001", "layout", "v1", "<XtraReportsLayoutSerializer />"u8.ToArray(), new() { ["access"] = "a" }, default, 12, data, null, "free-report:0");
+        Assert.Equal(["layout.repx", "report-data.json", "scope.json", "snapshot.json"], Directory.GetFiles(session.Directory).Select(Path.GetFileName).Order());
+        Assert.Contains("\"1.10\"", File.ReadAllText(Path.Combine(session.Directory, "report-data.json")));
+        host.UpdateVersion(session.Id, "v2");
+        Assert.Equal("v2", host.Session(session.Id).Version);
+        // Without a designer site configured the proxy answers 503; a path leaving the site is refused.
+        var context = new DefaultHttpContext();
+        Assert.Equal(503, (await Assert.ThrowsAsync<CardRuleException>(() => host.Proxy(session, "Default.aspx", context, default))).Status);
+        host.Close(session.Id);
+        Assert.False(Directory.Exists(session.Directory));
+        Assert.Equal(404, Assert.Throws<CardRuleException>(() => host.Session(session.Id)).Status);
+    }
+
+    [Fact]
+    public void FreeReportPackageRoundTripsAndQueriesRunOnlyOneSelect()
+    {
+        var entries = new[]
+        {
+            new FreeReportXmlEntry(true, new() { ["SorguAdi"] = "Satış", ["Sorgu"] = "SELECT 1", ["GuidName"] = "g-1" }, [new("Yil", "Yıl", "System.Int32", "INDX")], 5),
+            new FreeReportXmlEntry(false, new() { ["Adi"] = "Rapor", ["RaporTipi"] = 0, ["SorguId"] = 5, ["RaporDizayni"] = new byte[] { 1, 2, 3 }, ["SorguGuidName"] = "g-1" }, [], 9)
+        };
+        var read = FreeReportXml.Read(Encoding.UTF8.GetString(FreeReportXml.Write(entries, null)));
+        Assert.Equal([true, false], read.Select(e => e.Query));
+        Assert.Equal("INDX", read[0].Parameters.Single().Deger);
+        Assert.Equal(new byte[] { 1, 2, 3 }, read[1].Values["RaporDizayni"]);
+        Assert.Equal(5, read[1].Values["SorguId"]);
+        Assert.Single(FreeReportXml.Read(Encoding.UTF8.GetString(FreeReportXml.Write(entries, "queries"))));
+        // A package naming a column outside the report fields is refused.
+        Assert.Throws<ArgumentException>(() => FreeReportXml.Read("<SerbestRaporPaketi><Rapor Id=\"1\"><SirketKodu>X</SirketKodu></Rapor></SerbestRaporPaketi>"));
+        using var connection = new Microsoft.Data.SqlClient.SqlConnection();
+        var access = new CustomerAccess(true, [], [], []);
+        foreach (var sql in new[] { "DELETE dbo.Cariler", "SELECT 1; SELECT 2", "SELECT * INTO dbo.X FROM dbo.Cariler" })
+            Assert.ThrowsAsync<ArgumentException>(() => ExcelFunctionQuery.Run(connection, "001", access, 30, sql, [], true, false, default)).Wait();
+        Assert.Equal(new DateTime(2024, 3, 1), ExcelFunctionRules.Value("System.DateTime", "01.03.2024", DateTime.Today));
+        Assert.Equal(12.5m, ExcelFunctionRules.Value("System.Decimal", "12,5", DateTime.Today));
+    }
+
+    [Fact]
+    public void DashboardTreeHidesEmptyFoldersFromUsersButNotAdmins()
+    {
+        DashboardCatalogFolder[] folders = [new(1, null, "Satış", "a"), new(2, 1, "Bölge", "b"), new(3, null, "Boş", "c"), new(4, 99, "Kayıp", "d")];
+        DashboardCatalogItem[] items = [new(10, 2, "Ciro", "", null, true, "x"), new(11, null, "Genel", "", null, true, "y")];
+        string Keys(IReadOnlyList<DashboardCatalogNode> nodes) => string.Join(",", nodes.Select(n => n.Key + (n.Children.Count > 0 ? "(" + Keys(n.Children) + ")" : "")));
+        Assert.Equal("folder-1(folder-2(dashboard-10)),dashboard-11", Keys(DashboardCatalogRules.Tree(folders, items, false)));
+        Assert.Equal("folder-3,folder-1(folder-2(dashboard-10)),dashboard-11", Keys(DashboardCatalogRules.Tree(folders, items, true)));
+        Assert.Equal("Satis\\Ozet", DashboardCatalogEditing.RelativePath("/Satis/Ozet.xml"));
+        Assert.Throws<ArgumentException>(() => DashboardCatalogEditing.RelativePath("Satis/../Ozet.xml"));
     }
 }
