@@ -42,7 +42,7 @@ namespace DevExpress.XtraCharts
     public sealed class AxisLabel { public string TextPattern { get; set; } = "{V}"; }
     public sealed class Axis { public AxisLabel Label { get; } = new AxisLabel(); }
     public abstract class Diagram { }
-    public sealed class XYDiagram : Diagram { public Axis AxisX { get; } = new Axis(); public Axis AxisY { get; } = new Axis(); }
+    public sealed class XYDiagram : Diagram { public Axis AxisY { get; } = new Axis(); }
 
     public sealed class ChartControl : IDisposable
     {

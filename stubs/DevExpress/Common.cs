@@ -18,8 +18,6 @@ namespace DevExpress.Drawing
         internal readonly ImageFormat Format;
         private DXImageFormat(ImageFormat format) { Format = format; }
         public static readonly DXImageFormat Png = new DXImageFormat(ImageFormat.Png);
-        public static readonly DXImageFormat Jpeg = new DXImageFormat(ImageFormat.Jpeg);
-        public static readonly DXImageFormat Bmp = new DXImageFormat(ImageFormat.Bmp);
     }
 }
 

@@ -115,7 +115,7 @@ namespace DevExpress.XtraPrinting
                     for (int c = 0; c < fields.Count; c++)
                     {
                         object value = mode == TextExportMode.Value && fields[c].Value != null && !(fields[c].Value is DBNull) ? fields[c].Value : fields[c].Text;
-                        sheet.Cells[r, c].Value = value is byte[]? Convert.ToBase64String((byte[])value) : value;
+                        sheet.Cells[r, c].Value = value is byte[] bytes ? Convert.ToBase64String(bytes) : value;
                         if (Rows[r].Bold) sheet.Cells[r, c].Font.Bold = true;
                     }
                 }

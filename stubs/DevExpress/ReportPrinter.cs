@@ -22,7 +22,7 @@ namespace DevExpress.XtraReports.UI
         internal static PrintedDocument Print(XtraReport report)
         {
             var document = new PrintedDocument { Title = string.IsNullOrEmpty(report.Name) ? "Report" : report.Name };
-            PrintBands(report, report, document, report.DataSource, null);
+            PrintBands(report, report, document, report.DataSource);
             return document;
         }
 
@@ -44,21 +44,21 @@ namespace DevExpress.XtraReports.UI
             return rows;
         }
 
-        private static void PrintBands(XtraReport report, XtraReportBase owner, PrintedDocument document, object source, DataRow master)
+        private static void PrintBands(XtraReport report, XtraReportBase owner, PrintedDocument document, object source)
         {
             List<DataRow> rows = Rows(source, owner.DataMember);
             foreach (Band band in owner.Bands.OrderBy(Rank))
             {
                 if (band is DetailReportBand detail)
                 {
-                    if (detail.Visible) PrintBands(report, detail, document, detail.DataSource ?? source, null);
+                    if (detail.Visible) PrintBands(report, detail, document, detail.DataSource ?? source);
                 }
                 else if (band is DetailBand)
                 {
                     if (rows == null) PrintBand(report, band, document, source, null);
                     else foreach (DataRow row in rows) PrintBand(report, band, document, source, row);
                 }
-                else PrintBand(report, band, document, source, rows?.FirstOrDefault() ?? master);
+                else PrintBand(report, band, document, source, rows?.FirstOrDefault());
             }
         }
 

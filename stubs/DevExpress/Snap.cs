@@ -167,9 +167,8 @@ namespace DevExpress.Snap
 
         public void ExportDocument(Stream stream, DocumentFormat format)
         {
-            if (format == DocumentFormat.Html) Result().WriteHtml(stream, new HtmlExportOptions());
-            else if (format == DocumentFormat.PlainText) { byte[] text = new System.Text.UTF8Encoding(false).GetBytes(string.Join("\r\n", Result().Rows.Select(r => string.Concat(r.Cells.Select(c => c.Text))))); stream.Write(text, 0, text.Length); }
-            else throw new NotSupportedException("The stand-in exports Snap documents as pdf, html or text.");
+            if (format != DocumentFormat.Html) throw new NotSupportedException("The stand-in exports Snap documents as pdf or html.");
+            Result().WriteHtml(stream, new HtmlExportOptions());
         }
 
         PrintedDocument IPrintedSource.Print() => Result();

@@ -197,5 +197,7 @@ public class ReportRuntimeTests
         byte[] design = Content(Mail, new JsonObject { ["format"] = "template", ["data"] = Snapshot() });
         var reply = Failure(Mail, new JsonObject { ["format"] = "docx", ["layout"] = Convert.ToBase64String(design), ["data"] = Snapshot() }.ToJsonString());
         Assert.Equal("Snap çıktı türü geçersiz.", reply.GetProperty("error").GetString());
+        string embedded = Convert.ToBase64String(Encoding.UTF8.GetBytes("<SnapDocument><DataSource Kind=\"Sql\" Name=\"Erp\" /></SnapDocument>"));
+        Assert.StartsWith("Snap tasarımı gömülü veritabanı", Failure(Mail, new JsonObject { ["format"] = "pdf", ["layout"] = embedded, ["data"] = Snapshot() }.ToJsonString()).GetProperty("error").GetString());
     }
 }
