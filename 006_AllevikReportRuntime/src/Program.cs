@@ -20,12 +20,15 @@ namespace Allevik.ReportRuntime
     {
         public string Format;
         public byte[] Layout;
-        [JsonProperty("data")] public Snapshot Snapshot;
-        [JsonProperty("legacy")] public string LegacyExecutable;
+        public Snapshot Snapshot;
+        public string LegacyExecutable;
         public string ReportClass;
         public PivotChartInput Chart;
         public int Copies = 1;
-        // The server names the format "action" and the workbook "workbook" for its non-render requests.
+        // The server's names: "data" for the snapshot, "legacy" for the executable, and for its
+        // non-render requests "action" for the format and "workbook" for the layout.
+        public Snapshot Data { set { Snapshot = value; } }
+        public string Legacy { set { LegacyExecutable = value; } }
         public string Action { set { Format = value; } }
         public byte[] Workbook { set { Layout = value; } }
     }

@@ -1,5 +1,4 @@
 using Allevik.ReportRuntime;
-using Newtonsoft.Json;
 
 namespace Allevik.MailReportRuntime;
 
@@ -10,5 +9,7 @@ public sealed class MailInput
 {
     public string Format;
     public byte[] Layout;
-    [JsonProperty("data")] public Snapshot Snapshot;
+    public Snapshot Snapshot;
+    // The server sends the snapshot as "data".
+    public Snapshot Data { set { Snapshot = value; } }
 }
