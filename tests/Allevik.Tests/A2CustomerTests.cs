@@ -53,4 +53,14 @@ public class A2CustomerTests
         foreach (var bad in new[] { "0", "-5", "12.345", "abc", null })
             Assert.Throws<CardRuleException>(() => CrmPaymentRules.Amount(bad));
     }
+
+    [Fact]
+    public void MapTreeKeepsCardsWhoseCardOrBranchMatches()
+    {
+        CustomerMapPoint P(int customer, int branch, string name, string city) => new(customer, branch, "C" + customer, name, "", city, "", null, null, 0, true, "");
+        var rows = CustomerMapRules.Tree([P(1, 0, "Anka", "Ankara"), P(2, 0, "Boz", "Bursa"), P(2, 7, "Boz İzmir", "İZMİR"), P(1, 3, "Anka Şube", "Adana")], "izmir");
+        Assert.Equal(2, Assert.Single(rows).Card.CustomerId);
+        Assert.Equal(3, Assert.Single(CustomerMapRules.Tree([P(1, 0, "A", ""), P(1, 3, "B", ""), P(2, 0, "C", "")], "")[0].Branches).BranchId);
+        Assert.Throws<CardRuleException>(() => CustomerMapRules.Coordinates(41m, null));
+    }
 }
