@@ -1,17 +1,14 @@
 using System.Globalization;
-using System.Text.Json;
 
 namespace Allevik.Platform.Application;
 
 /// <summary>
 /// Applies a grid's search, column filters and sort to rows already in memory. Fields maps each
-/// allowed column to "number" or "text"; Filters is the grid's JSON list of
-/// {"field","operator","value"} items.
+/// allowed column to "number" or "text"; Filters is the grid's JSON filter list, read by
+/// GridFilters.Parse against those fields.
 /// </summary>
 public static class GridRecordQuery
 {
-    private sealed record Filter(string Field, string Operator, string Value);
-
     public static IEnumerable<Dictionary<string, object>> Apply(IEnumerable<Dictionary<string, object>> rows, IReadOnlyDictionary<string, string> fields,
         string? sort, bool descending, string? search, string? filters)
     {
@@ -21,9 +18,9 @@ public static class GridRecordQuery
         // The search matches any allowed column, case-insensitively.
         if (!string.IsNullOrWhiteSpace(search))
             list = list.Where(r => fields.Keys.Any(f => Text(r, f).Contains(search.Trim(), StringComparison.CurrentCultureIgnoreCase))).ToList();
-        foreach (var f in Parse(filters))
+        foreach (var f in GridFilters.Parse(filters, fields))
         {
-            if (!fields.TryGetValue(f.Field, out var kind)) throw new ArgumentException("Filtre alanı geçersiz.");
+            var kind = fields[f.Field];
             // Filters combine with AND. Number columns compare as decimals, text ones under Turkish rules.
             list = list.Where(r =>
             {
@@ -32,7 +29,7 @@ public static class GridRecordQuery
                 if (f.Operator == "notEmpty") return value.Length > 0;
                 if (kind == "number")
                 {
-                    if (!decimal.TryParse(f.Value, NumberStyles.Number, CultureInfo.InvariantCulture, out var wanted)) throw new ArgumentException("Sayısal filtre değeri geçersiz.");
+                    var wanted = decimal.Parse(f.Value, NumberStyles.Number, CultureInfo.InvariantCulture);
                     var n = r.GetValueOrDefault(f.Field) is { } o and not DBNull ? Convert.ToDecimal(o, CultureInfo.InvariantCulture) : 0;
                     return f.Operator switch { "eq" => n == wanted, "neq" => n != wanted, "gt" => n > wanted, "gte" => n >= wanted, "lt" => n < wanted, "lte" => n <= wanted, _ => throw new ArgumentException("Filtre işlemi geçersiz.") };
                 }
@@ -52,12 +49,5 @@ public static class GridRecordQuery
         return sortKind == "number"
             ? (descending ? list.OrderByDescending(r => Convert.ToDecimal(r.GetValueOrDefault(sort) is DBNull ? null : r.GetValueOrDefault(sort), CultureInfo.InvariantCulture)) : list.OrderBy(r => Convert.ToDecimal(r.GetValueOrDefault(sort) is DBNull ? null : r.GetValueOrDefault(sort), CultureInfo.InvariantCulture)))
             : (descending ? list.OrderByDescending(r => Text(r, sort), text) : list.OrderBy(r => Text(r, sort), text));
-    }
-
-    private static Filter[] Parse(string? filters)
-    {
-        if (string.IsNullOrWhiteSpace(filters)) return [];
-        try { return JsonSerializer.Deserialize<Filter[]>(filters, new JsonSerializerOptions(JsonSerializerDefaults.Web)) ?? []; }
-        catch (JsonException) { throw new ArgumentException("Filtre listesi geçersiz."); }
     }
 }
