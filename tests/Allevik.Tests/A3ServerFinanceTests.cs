@@ -37,6 +37,14 @@ public class A3ServerFinanceTests
         JournalNumberingStore.Validate(new(new DateTime(2024, 1, 1), new DateTime(2024, 1, 31), int.MaxValue - 2), 2);
     }
 
+    [Fact]
+    public void PosCurrencyDefaultsFillLocalCurrencyAndForeignAmount()
+    {
+        Assert.Equal(new CustomerVoucherLine(100, 1, 1, 100), PosCurrencyDefaults.Save(new CustomerVoucherLine(100, 0, 0, 0)));
+        Assert.Equal(40m, PosCurrencyDefaults.Save(new CustomerVoucherLine(1000, 2, 25, 0)).ForeignAmount);
+        Assert.Equal(7m, PosCurrencyDefaults.Save(new CustomerVoucherLine(1000, 2, 25, 7)).ForeignAmount);
+    }
+
     static string Ledger(string tax, string start, string end) => $"""
         <defter xmlns="http://www.edefter.gov.tr" xmlns:gl-cor="http://www.xbrl.org/int/gl/cor/2006-10-25" xmlns:xbrli="http://www.xbrl.org/2003/instance">
           <xbrli:identifier>{tax}</xbrli:identifier>
