@@ -79,3 +79,74 @@ public class A4TradeTests
         Assert.Throws<ArgumentException>(() => IncomingInvoiceUbl.Load(Encoding.UTF8.GetBytes("<!DOCTYPE x [<!ENTITY e \"e\">]><x>&e;</x>")));
     }
 }
+
+public class A4TradeServiceTests
+{
+    // Without a Database section every A4 service runs in sample (demo) mode.
+    static readonly Microsoft.Extensions.Configuration.IConfiguration Config = new Microsoft.Extensions.Configuration.ConfigurationBuilder().Build();
+    static readonly Allevik.Platform.Server.ErpDatabaseSettings Settings = new();
+    static readonly Allevik.Platform.Server.ErpIdentityService Identities = new(Settings, new(Config));
+    static Allevik.Platform.Server.FormMenu Menu() => new(new Microsoft.AspNetCore.Http.HttpContextAccessor(), Identities, new(Settings), Settings);
+    static System.Text.Json.JsonElement Json(object value) => System.Text.Json.JsonSerializer.SerializeToElement(value);
+
+    [Fact]
+    public async Task StockAvailabilityValidatesBeforeTheSampleModeRefusal()
+    {
+        var menu = Menu();
+        var service = new Allevik.Platform.Server.StockAvailabilityService(menu, Identities, Settings, Config, new(menu, Identities, Settings), new(menu, Settings));
+        Assert.True(Json(await service.Options(default)).GetProperty("Demo").GetBoolean());
+        var filter = new StockConsoleFilter(new DateOnly(2026, 1, 31), []);
+        await Assert.ThrowsAsync<ArgumentException>(() => service.Report(filter with { Status = "open" }, default));
+        Assert.Equal(409, (await Assert.ThrowsAsync<CardRuleException>(() => service.Report(filter, default))).Status);
+    }
+
+    [Fact]
+    public async Task ImportCostsListEmptyAndReadOnlyInSampleMode()
+    {
+        var menu = Menu();
+        var environment = Microsoft.AspNetCore.Builder.WebApplication.CreateBuilder().Environment;
+        var service = new Allevik.Platform.Server.ImportCostService(menu, new(menu, Identities, Settings, Config), Settings, environment);
+        var list = Json(await service.List(null, null, true, default));
+        Assert.Equal((0, "demo", false, "standard"), (list.GetProperty("records").GetArrayLength(), list.GetProperty("scope").GetString(), list.GetProperty("writable").GetBoolean(), list.GetProperty("mode").GetString()));
+        await Assert.ThrowsAsync<Allevik.Platform.Server.ErpAccessDeniedException>(() => service.Preview(1, default));
+        await Assert.ThrowsAsync<ArgumentException>(() => service.List(new DateTime(2026, 2, 1), new DateTime(2026, 1, 1), false, default));
+    }
+
+    [Fact]
+    public async Task TransportKindAndNameAreCheckedBeforeRightsOrDatabase()
+    {
+        var service = new Allevik.Platform.Server.TransportDirectoryService(Menu(), Identities, Settings);
+        await Assert.ThrowsAsync<ArgumentException>(() => service.List("trucks", default));
+        await Assert.ThrowsAsync<ArgumentException>(() => service.Save("carriers", new(0, " ", "", "", "", "34ABC1", false), default));
+    }
+
+    [Fact]
+    public async Task DocumentControlAndConsolidatedSalesAnswerSampleModeWithoutTheDatabase()
+    {
+        var menu = Menu();
+        Assert.False(Json(await new Allevik.Platform.Server.DocumentControlService(menu, Identities, Settings, Config).Read(default)).GetProperty("success").GetBoolean());
+        var sales = new Allevik.Platform.Server.ConsolidatedSalesService(menu, Identities, Settings, Config, new(menu, Settings, new(Settings)));
+        var filter = new ConsolidatedSalesFilter([1, 2], new DateOnly(2026, 1, 1), new DateOnly(2026, 1, 31));
+        await Assert.ThrowsAsync<ArgumentException>(() => sales.Report(filter with { Companies = [1, 1] }, default));
+        Assert.Equal(409, (await Assert.ThrowsAsync<CardRuleException>(() => sales.Report(filter, default))).Status);
+    }
+
+    [Fact]
+    public void ScopesAndTypeListsFollowAccessAndCompanyFlags()
+    {
+        var access = new Allevik.Platform.Server.CustomerAccess(false, ["A'1"], ["01"], [7]);
+        var scope = new Allevik.Platform.Server.OrderAnalysisStore(null!, "01", 30, access, 5, true, true).OrderScope();
+        Assert.Contains("b.BolumKodu IN(N'01')", scope);
+        Assert.Contains("N'A''1'", scope);
+        Assert.Contains("b.EkleyenKullaniciId=5", scope);
+        Assert.Equal("1=0", new Allevik.Platform.Server.OrderAnalysisStore(null!, "01", 30, access with { Departments = [] }, 0, false, false).ControlDepartments("d"));
+        Assert.Equal([17, 18, 16, 19, 12], DispatchDocumentTypes.Types("sales", true, true));
+        Assert.Equal([11, 15, 12], DispatchDocumentTypes.Types("purchases", false, false));
+        Assert.Equal([1, 5, 3], Allevik.Platform.Server.SqlInvoiceReader.Types("purchases", true, true));
+        Assert.Equal((-1, 1), (DocumentLotRules.Direction(18), DocumentLotRules.Direction(13)));
+        Assert.Throws<CardRuleException>(() => DocumentLotRules.CheckBalance(5, -6));
+        Assert.True(InvoiceSourceVisibility.FromOrder(false, true, true).Hidden);
+        Assert.Null(InvoiceSourceVisibility.FromOrder(null, true, false).Hidden);
+        Assert.False(InvoiceSourceVisibility.FromOrder(null, false, false).Hidden);
+    }
+}
