@@ -37,7 +37,7 @@ public static class ConsignmentDifferenceRules
         return rows;
     }
 
-    public static (decimal UnitPrice, decimal UnitDifference, decimal DifferenceBase, decimal Difference)
+    public static (decimal InvoicePrice, decimal UnitDifference, decimal LineDifference, decimal SettledDifference)
         Difference(decimal quantity, decimal lineTotal, decimal currentPrice, decimal closureRate)
     {
         var unitPrice = quantity != 0 ? lineTotal / quantity : 0;
