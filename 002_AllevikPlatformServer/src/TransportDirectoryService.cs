@@ -3,7 +3,7 @@ using Allevik.Platform.Application;
 
 namespace Allevik.Platform.Server;
 
-internal sealed record TransportSave(int Id, string Name, string Surname, string TaxNumber, string Phone, string Plate, bool ForeignPlate, bool Active = true);
+internal sealed record TransportSave(int Id, string Name, string Surname, string TaxNumber, string Phone, string Plate, bool ForeignPlate);
 
 internal sealed record TransportDelete(int Id);
 
@@ -54,7 +54,7 @@ internal sealed class TransportDirectoryService(FormMenu menu, ErpIdentityServic
         using var tx = (SqlTransaction)await c.BeginTransactionAsync(ct);
         if (input.Id != 0 && (await SqlRowReader.Read(c, tx, $"SELECT Id FROM dbo.{table} WITH(UPDLOCK,HOLDLOCK) WHERE Id=@id AND SirketKodu=@company", settings.CommandTimeoutSeconds, ct, ("@id", input.Id), ("@company", menu.SirketNo))).Count != 1)
             throw new CardRuleException("Taşıyıcı kaydı bulunamadı.", 404);
-        var values = new Dictionary<string, object?> { ["SirketKodu"] = menu.SirketNo, ["Adi"] = input.Name.Trim(), ["Plaka"] = input.Plate?.Trim() ?? "", ["YabanciPlaka"] = input.ForeignPlate, ["Aktif"] = input.Active };
+        var values = new Dictionary<string, object?> { ["SirketKodu"] = menu.SirketNo, ["Adi"] = input.Name.Trim(), ["Plaka"] = input.Plate?.Trim() ?? "", ["YabanciPlaka"] = input.ForeignPlate };
         if (table == "TasiyiciFirma") values["Vkno"] = input.TaxNumber?.Trim() ?? "";
         else { values["Soyadi"] = input.Surname?.Trim() ?? ""; values["Tel"] = input.Phone?.Trim() ?? ""; }
         var id = await SqlRecordWriter.Write(c, tx, table, "Id", input.Id, values, settings.CommandTimeoutSeconds, ct);
@@ -63,7 +63,7 @@ internal sealed class TransportDirectoryService(FormMenu menu, ErpIdentityServic
     }
 
     /// <summary>
-    /// Counts the dispatches, invoices and loading orders that name the record.
+    /// Counts the dispatches and loading orders that name the record.
     /// </summary>
     internal async Task<object> DeletePreview(string kind, int id, CancellationToken ct)
     {
@@ -90,7 +90,7 @@ internal sealed class TransportDirectoryService(FormMenu menu, ErpIdentityServic
         if ((await SqlRowReader.Read(c, tx, $"SELECT Id FROM dbo.{table} WHERE Id=@id AND SirketKodu=@company", settings.CommandTimeoutSeconds, ct, ("@id", id), ("@company", menu.SirketNo))).Count != 1)
             throw new CardRuleException("Taşıyıcı kaydı bulunamadı.", 404);
         var loading = reference == "TasiyiciFirmaId" ? "TasiyiciFirmaId" : "TasiyiciPersonelId";
-        var rows = await SqlRowReader.Read(c, tx, $"SELECT (SELECT COUNT(*) FROM dbo.Belgeler WHERE SirketKodu=@company AND {reference}=@id)+(SELECT COUNT(*) FROM dbo.YuklemeEmirleri WHERE SirketKodu=@company AND {loading}=@id) Total", settings.CommandTimeoutSeconds, ct, ("@id", id), ("@company", menu.SirketNo));
+        var rows = await SqlRowReader.Read(c, tx, $"SELECT (SELECT COUNT(*) FROM dbo.MalzemeFisleri WHERE SirketKodu=@company AND {reference}=@id)+(SELECT COUNT(*) FROM dbo.YuklemeEmirleri WHERE SirketKodu=@company AND {loading}=@id) Total", settings.CommandTimeoutSeconds, ct, ("@id", id), ("@company", menu.SirketNo));
         return Convert.ToInt32(rows[0]["Total"]);
     }
 }
