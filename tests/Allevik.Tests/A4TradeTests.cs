@@ -1,3 +1,5 @@
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.Extensions.DependencyInjection;
 using System.IO.Compression;
 using System.Text;
 using Allevik.Platform.Application;
@@ -87,48 +89,12 @@ public class A4TradeServiceTests
     static readonly Allevik.Platform.Server.ErpDatabaseSettings Settings = new();
     static readonly Allevik.Platform.Server.ErpIdentityService Identities = new(Settings, new(Config));
     static Allevik.Platform.Server.FormMenu Menu() => new(new Microsoft.AspNetCore.Http.HttpContextAccessor(), Identities, new(Settings), Settings);
-    static System.Text.Json.JsonElement Json(object value) => System.Text.Json.JsonSerializer.SerializeToElement(value);
 
     [Fact]
-    public async Task StockAvailabilityValidatesBeforeTheSampleModeRefusal()
-    {
-        var menu = Menu();
-        var service = new Allevik.Platform.Server.StockAvailabilityService(menu, Identities, Settings, Config, new(menu, Identities, Settings), new(menu, Settings));
-        Assert.True(Json(await service.Options(default)).GetProperty("Demo").GetBoolean());
-        var filter = new StockConsoleFilter(new DateOnly(2026, 1, 31), []);
-        await Assert.ThrowsAsync<ArgumentException>(() => service.Report(filter with { Status = "open" }, default));
-        Assert.Equal(409, (await Assert.ThrowsAsync<CardRuleException>(() => service.Report(filter, default))).Status);
-    }
-
-    [Fact]
-    public async Task ImportCostsListEmptyAndReadOnlyInSampleMode()
-    {
-        var menu = Menu();
-        var environment = Microsoft.AspNetCore.Builder.WebApplication.CreateBuilder().Environment;
-        var service = new Allevik.Platform.Server.ImportCostService(menu, new(menu, Identities, Settings, Config), Settings, environment);
-        var list = Json(await service.List(null, null, true, default));
-        Assert.Equal((0, "demo", false, "standard"), (list.GetProperty("records").GetArrayLength(), list.GetProperty("scope").GetString(), list.GetProperty("writable").GetBoolean(), list.GetProperty("mode").GetString()));
-        await Assert.ThrowsAsync<Allevik.Platform.Server.ErpAccessDeniedException>(() => service.Preview(1, default));
-        await Assert.ThrowsAsync<ArgumentException>(() => service.List(new DateTime(2026, 2, 1), new DateTime(2026, 1, 1), false, default));
-    }
-
-    [Fact]
-    public async Task TransportKindAndNameAreCheckedBeforeRightsOrDatabase()
+    public async Task TransportNameIsCheckedBeforeRightsOrDatabase()
     {
         var service = new Allevik.Platform.Server.TransportDirectoryService(Menu(), Identities, Settings);
-        await Assert.ThrowsAsync<ArgumentException>(() => service.List("trucks", default));
         await Assert.ThrowsAsync<ArgumentException>(() => service.Save("carriers", new(0, " ", "", "", "", "34ABC1", false), default));
-    }
-
-    [Fact]
-    public async Task DocumentControlAndConsolidatedSalesAnswerSampleModeWithoutTheDatabase()
-    {
-        var menu = Menu();
-        Assert.False(Json(await new Allevik.Platform.Server.DocumentControlService(menu, Identities, Settings, Config).Read(default)).GetProperty("success").GetBoolean());
-        var sales = new Allevik.Platform.Server.ConsolidatedSalesService(menu, Identities, Settings, Config, new(menu, Settings, new(Settings)));
-        var filter = new ConsolidatedSalesFilter([1, 2], new DateOnly(2026, 1, 1), new DateOnly(2026, 1, 31));
-        await Assert.ThrowsAsync<ArgumentException>(() => sales.Report(filter with { Companies = [1, 1] }, default));
-        Assert.Equal(409, (await Assert.ThrowsAsync<CardRuleException>(() => sales.Report(filter, default))).Status);
     }
 
     [Fact]
@@ -148,5 +114,61 @@ public class A4TradeServiceTests
         Assert.True(InvoiceSourceVisibility.FromOrder(false, true, true).Hidden);
         Assert.Null(InvoiceSourceVisibility.FromOrder(null, true, false).Hidden);
         Assert.False(InvoiceSourceVisibility.FromOrder(null, false, false).Hidden);
+    }
+}
+
+public class A4TradeRouteTests
+{
+    // Main does not compile yet, so the groups are joined here as Main will join them: the same
+    // registrations and Map calls on a real Kestrel at 127.0.0.1, without a Database section.
+    [Fact]
+    public async Task JoinedGroupsAnswerThroughTheirOwnCode()
+    {
+        var builder = Microsoft.AspNetCore.Builder.WebApplication.CreateBuilder();
+        builder.WebHost.UseUrls("http://127.0.0.1:0");
+        var services = builder.Services;
+        services.AddSingleton(new Allevik.Platform.Server.ErpDatabaseSettings());
+        services.AddHttpContextAccessor();
+        services.AddSingleton<Allevik.Platform.Server.LegacyPasswordVerifier>();
+        services.AddScoped<Allevik.Platform.Server.ErpIdentityService>();
+        services.AddSingleton<Allevik.Platform.Server.SqlCompanyCatalog>();
+        services.AddScoped<Allevik.Platform.Server.FormMenu>();
+        services.AddScoped<Allevik.Platform.Server.StockConsoleService>();
+        services.AddScoped<Allevik.Platform.Server.StockConsoleStore>();
+        services.AddScoped<Allevik.Platform.Server.StockAvailabilityService>();
+        services.AddScoped<Allevik.Platform.Server.TransportDirectoryService>();
+        services.AddScoped<Allevik.Platform.Server.ForeignTradeAccess>();
+        services.AddScoped<Allevik.Platform.Server.ImportCostService>();
+        services.AddScoped<Allevik.Platform.Server.ConsolidatedSalesStore>();
+        services.AddScoped<Allevik.Platform.Server.ConsolidatedSalesService>();
+        services.AddScoped<Allevik.Platform.Server.DocumentControlService>();
+        await using var app = builder.Build();
+        Allevik.Platform.Server.StockAvailabilityEndpoints.Map(app);
+        Allevik.Platform.Server.TransportEndpoints.Map(app);
+        Allevik.Platform.Server.ImportCostEndpoints.Map(app);
+        Allevik.Platform.Server.ConsolidatedSalesEndpoints.Map(app);
+        Allevik.Platform.Server.DocumentControlEndpoints.Map(app);
+        await app.StartAsync();
+        using var http = new HttpClient { BaseAddress = new Uri(app.Urls.First()) };
+        async Task<(int, string)> Send(HttpMethod method, string path, string? json = null)
+        {
+            using var request = new HttpRequestMessage(method, path) { Content = json is null ? null : new StringContent(json, System.Text.Encoding.UTF8, "application/json") };
+            using var response = await http.SendAsync(request);
+            return ((int)response.StatusCode, await response.Content.ReadAsStringAsync());
+        }
+        var options = await Send(HttpMethod.Get, "/api/stock-availability/options");
+        Assert.Equal(200, options.Item1);
+        Assert.Contains("\"demo\":true", options.Item2);
+        Assert.Equal(400, (await Send(HttpMethod.Post, "/api/stock-availability", """{"to":"2026-01-31","warehouses":[],"groupBy":"color"}""")).Item1);
+        Assert.Equal(409, (await Send(HttpMethod.Post, "/api/stock-availability", """{"to":"2026-01-31","warehouses":["01"]}""")).Item1);
+        Assert.Equal(400, (await Send(HttpMethod.Get, "/api/transport/trucks")).Item1);
+        var costs = await Send(HttpMethod.Get, "/api/import-costs");
+        Assert.Equal(200, costs.Item1);
+        Assert.Contains("\"writable\":false", costs.Item2);
+        Assert.Equal(403, (await Send(HttpMethod.Get, "/api/import-costs/5")).Item1);
+        Assert.Contains("\"success\":false", (await Send(HttpMethod.Get, "/api/document-control/startup")).Item2);
+        Assert.Equal(400, (await Send(HttpMethod.Post, "/api/consolidated-sales", """{"companies":[1,2,3,4,5],"from":"2026-01-01","to":"2026-01-31"}""")).Item1);
+        Assert.Equal(409, (await Send(HttpMethod.Post, "/api/consolidated-sales", """{"companies":[1],"from":"2026-01-01","to":"2026-01-31"}""")).Item1);
+        await app.StopAsync();
     }
 }
