@@ -49,15 +49,5 @@ internal static class SqlInvoiceReader
     /// <summary>
     /// The rows of the reader's current result set, DBNull as null.
     /// </summary>
-    internal static async Task<List<Dictionary<string, object?>>> Rows(SqlDataReader reader, CancellationToken ct)
-    {
-        var rows = new List<Dictionary<string, object?>>();
-        while (await reader.ReadAsync(ct))
-        {
-            var row = new Dictionary<string, object?>();
-            for (var i = 0; i < reader.FieldCount; i++) row[reader.GetName(i)] = reader.IsDBNull(i) ? null : reader.GetValue(i);
-            rows.Add(row);
-        }
-        return rows;
-    }
+    internal static Task<List<Dictionary<string, object?>>> Rows(SqlDataReader reader, CancellationToken ct) => SqlRowReader.Rows(reader, ct);
 }

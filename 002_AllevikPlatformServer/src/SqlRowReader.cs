@@ -24,6 +24,14 @@ internal static class SqlRowReader
     internal static async Task<List<Dictionary<string, object?>>> Read(SqlCommand command, CancellationToken ct)
     {
         using var reader = await command.ExecuteReaderAsync(ct);
+        return await Rows(reader, ct);
+    }
+
+    /// <summary>
+    /// The rows of a reader's current result set.
+    /// </summary>
+    internal static async Task<List<Dictionary<string, object?>>> Rows(SqlDataReader reader, CancellationToken ct)
+    {
         var rows = new List<Dictionary<string, object?>>();
         // DBNull values become null in each row.
         while (await reader.ReadAsync(ct))
