@@ -1,3 +1,5 @@
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.Extensions.DependencyInjection;
 using System.IO.Compression;
 using System.Text;
 using Allevik.Platform.Application;
@@ -77,5 +79,96 @@ public class A4TradeTests
         Assert.Equal(("ABC2026000000001", "1234567890", 120m), (invoice.Number, invoice.SupplierTaxId, invoice.Total));
         Assert.Equal((2m, "C62", 20m, 20m), (invoice.Lines[0].Quantity, invoice.Lines[0].Unit, invoice.Lines[0].Vat, invoice.Lines[0].Tax));
         Assert.Throws<ArgumentException>(() => IncomingInvoiceUbl.Load(Encoding.UTF8.GetBytes("<!DOCTYPE x [<!ENTITY e \"e\">]><x>&e;</x>")));
+    }
+}
+
+public class A4TradeServiceTests
+{
+    // Without a Database section every A4 service runs in sample (demo) mode.
+    static readonly Microsoft.Extensions.Configuration.IConfiguration Config = new Microsoft.Extensions.Configuration.ConfigurationBuilder().Build();
+    static readonly Allevik.Platform.Server.ErpDatabaseSettings Settings = new();
+    static readonly Allevik.Platform.Server.ErpIdentityService Identities = new(Settings, new(Config));
+    static Allevik.Platform.Server.FormMenu Menu() => new(new Microsoft.AspNetCore.Http.HttpContextAccessor(), Identities, new(Settings), Settings);
+
+    [Fact]
+    public async Task TransportNameIsCheckedBeforeRightsOrDatabase()
+    {
+        var service = new Allevik.Platform.Server.TransportDirectoryService(Menu(), Identities, Settings);
+        await Assert.ThrowsAsync<ArgumentException>(() => service.Save("carriers", new(0, " ", "", "", "", "34ABC1", false), default));
+    }
+
+    [Fact]
+    public void ScopesAndTypeListsFollowAccessAndCompanyFlags()
+    {
+        var access = new Allevik.Platform.Server.CustomerAccess(false, ["A'1"], ["01"], [7]);
+        var scope = new Allevik.Platform.Server.OrderAnalysisStore(null!, "01", 30, access, 5, true, true).OrderScope();
+        Assert.Contains("b.BolumKodu IN(N'01')", scope);
+        Assert.Contains("N'A''1'", scope);
+        Assert.Contains("b.EkleyenKullaniciId=5", scope);
+        Assert.Equal("1=0", new Allevik.Platform.Server.OrderAnalysisStore(null!, "01", 30, access with { Departments = [] }, 0, false, false).ControlDepartments("d"));
+        Assert.Equal([17, 18, 16, 19, 12], DispatchDocumentTypes.Types("sales", true, true));
+        Assert.Equal([11, 15, 12], DispatchDocumentTypes.Types("purchases", false, false));
+        Assert.Equal([1, 5, 3], Allevik.Platform.Server.SqlInvoiceReader.Types("purchases", true, true));
+        Assert.Equal((-1, 1), (DocumentLotRules.Direction(18), DocumentLotRules.Direction(13)));
+        Assert.Throws<CardRuleException>(() => DocumentLotRules.CheckBalance(5, -6));
+        Assert.True(InvoiceSourceVisibility.FromOrder(false, true, true).Hidden);
+        Assert.Null(InvoiceSourceVisibility.FromOrder(null, true, false).Hidden);
+        Assert.False(InvoiceSourceVisibility.FromOrder(null, false, false).Hidden);
+    }
+}
+
+public class A4TradeRouteTests
+{
+    // Main does not compile yet, so the groups are joined here as Main will join them: the same
+    // registrations and Map calls on a real Kestrel at 127.0.0.1, without a Database section.
+    [Fact]
+    public async Task JoinedGroupsAnswerThroughTheirOwnCode()
+    {
+        var builder = Microsoft.AspNetCore.Builder.WebApplication.CreateBuilder();
+        builder.WebHost.UseUrls("http://127.0.0.1:0");
+        var services = builder.Services;
+        services.AddSingleton(new Allevik.Platform.Server.ErpDatabaseSettings());
+        services.AddHttpContextAccessor();
+        services.AddSingleton<Allevik.Platform.Server.LegacyPasswordVerifier>();
+        services.AddScoped<Allevik.Platform.Server.ErpIdentityService>();
+        services.AddSingleton<Allevik.Platform.Server.SqlCompanyCatalog>();
+        services.AddScoped<Allevik.Platform.Server.FormMenu>();
+        services.AddScoped<Allevik.Platform.Server.StockConsoleService>();
+        services.AddScoped<Allevik.Platform.Server.StockConsoleStore>();
+        services.AddScoped<Allevik.Platform.Server.StockAvailabilityService>();
+        services.AddScoped<Allevik.Platform.Server.TransportDirectoryService>();
+        services.AddScoped<Allevik.Platform.Server.ForeignTradeAccess>();
+        services.AddScoped<Allevik.Platform.Server.ImportCostService>();
+        services.AddScoped<Allevik.Platform.Server.ConsolidatedSalesStore>();
+        services.AddScoped<Allevik.Platform.Server.ConsolidatedSalesService>();
+        services.AddScoped<Allevik.Platform.Server.DocumentControlService>();
+        await using var app = builder.Build();
+        Allevik.Platform.Server.StockAvailabilityEndpoints.Map(app);
+        Allevik.Platform.Server.TransportEndpoints.Map(app);
+        Allevik.Platform.Server.ImportCostEndpoints.Map(app);
+        Allevik.Platform.Server.ConsolidatedSalesEndpoints.Map(app);
+        Allevik.Platform.Server.DocumentControlEndpoints.Map(app);
+        await app.StartAsync();
+        using var http = new HttpClient { BaseAddress = new Uri(app.Urls.First()) };
+        async Task<(int, string)> Send(HttpMethod method, string path, string? json = null)
+        {
+            using var request = new HttpRequestMessage(method, path) { Content = json is null ? null : new StringContent(json, System.Text.Encoding.UTF8, "application/json") };
+            using var response = await http.SendAsync(request);
+            return ((int)response.StatusCode, await response.Content.ReadAsStringAsync());
+        }
+        var options = await Send(HttpMethod.Get, "/api/stock-availability/options");
+        Assert.Equal(200, options.Item1);
+        Assert.Contains("\"demo\":true", options.Item2);
+        Assert.Equal(400, (await Send(HttpMethod.Post, "/api/stock-availability", """{"to":"2026-01-31","warehouses":[],"groupBy":"color"}""")).Item1);
+        Assert.Equal(409, (await Send(HttpMethod.Post, "/api/stock-availability", """{"to":"2026-01-31","warehouses":["01"]}""")).Item1);
+        Assert.Equal(400, (await Send(HttpMethod.Get, "/api/transport/trucks")).Item1);
+        var costs = await Send(HttpMethod.Get, "/api/import-costs");
+        Assert.Equal(200, costs.Item1);
+        Assert.Contains("\"writable\":false", costs.Item2);
+        Assert.Equal(403, (await Send(HttpMethod.Get, "/api/import-costs/5")).Item1);
+        Assert.Contains("\"success\":false", (await Send(HttpMethod.Get, "/api/document-control/startup")).Item2);
+        Assert.Equal(400, (await Send(HttpMethod.Post, "/api/consolidated-sales", """{"companies":[1,2,3,4,5],"from":"2026-01-01","to":"2026-01-31"}""")).Item1);
+        Assert.Equal(409, (await Send(HttpMethod.Post, "/api/consolidated-sales", """{"companies":[1],"from":"2026-01-01","to":"2026-01-31"}""")).Item1);
+        await app.StopAsync();
     }
 }
