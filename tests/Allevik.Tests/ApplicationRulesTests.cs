@@ -131,4 +131,34 @@ public class ApplicationRulesTests
         Assert.Equal(2, PurchaseDisputeRules.Decide([line], 2, false, 10, 0, false).Status);
         Assert.Equal(3, PurchaseDisputeRules.Decide([], null, false, 0, 0, false).Status);
     }
+
+    [Fact]
+    public void OrderBottleneckGivesStockFirstToTheEarliestDelivery()
+    {
+        var data = new OrderBottleneckRules.Snapshot();
+        data.Basliklar.Add(new() { SiparisId = 1, No = "S1", Termin = new DateTime(2025, 1, 5) });
+        data.Basliklar.Add(new() { SiparisId = 2, No = "S2", Termin = new DateTime(2025, 1, 20) });
+        data.Kalemler.Add(new() { DetayId = 11, SiparisId = 1, MalzemeId = 7, Bekleyen = 6, Baglantilar = [] });
+        data.Kalemler.Add(new() { DetayId = 21, SiparisId = 2, MalzemeId = 7, Bekleyen = 6, Baglantilar = [] });
+        data.Malzemeler[7] = new() { MalzemeId = 7, Kodu = "M7" };
+        data.Stok[7] = 10;
+        var rows = OrderBottleneckRules.Calculate(data, new DateTime(2025, 1, 10));
+        // The earlier line takes 6 and waits only for shipment (5 days late); the later one is 2 short.
+        var first = rows.Single(r => r.SiparisDetayId == 11);
+        Assert.Equal((SiparisDarbogazEngel.BekleyenSevkiyat, 5, 6m), (first.EngelKodu, first.GecikmeGunu, first.AyrilanStok));
+        var second = rows.Single(r => r.SiparisDetayId == 21);
+        Assert.Equal((SiparisDarbogazEngel.StokEksikligi, 4m, 2m), (second.EngelKodu, second.AyrilanStok, second.EksikMiktar));
+    }
+
+    [Fact]
+    public void RelatedClosingPairsDebitsAndCreditsOldestFirst()
+    {
+        AutomaticClosingMovement Move(int id, decimal debit, decimal credit, int day, bool blocked = false) =>
+            new(id, debit, credit, debit + credit, null, 1, 1, new DateTime(2025, 1, day), null, null, null, false, blocked, true);
+        var filter = new AutomaticSpecialClosingFilter(1, null, new(Related: true));
+        var plan = AutomaticSpecialClosingRules.Build([Move(1, 100, 0, 1), Move(2, 50, 0, 2), Move(3, 0, 120, 3)], 1, filter);
+        Assert.Equal(new[] { (1, 3, 100m), (2, 3, 20m) }, plan.Links.Select(l => (l.DebitId, l.CreditId, l.Amount)));
+        Assert.Throws<ArgumentException>(() => AutomaticSpecialClosingRules.Build([Move(1, 100, 0, 1, true), Move(3, 0, 120, 3)], 1, filter));
+        Assert.Throws<ArgumentException>(() => AutomaticSpecialClosingRules.Build([Move(1, 100, 0, 1)], 1, filter with { Action = "open" }));
+    }
 }
