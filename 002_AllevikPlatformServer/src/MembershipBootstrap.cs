@@ -75,6 +75,8 @@ internal static class MembershipBootstrap
         builder.Services.AddSingleton<MembershipPackagePrograms>();
         builder.Services.AddScoped<IWebSessionPasswordVerifier, MembershipSessionPassword>();
         builder.Services.AddScoped<IMembershipPasswordChange, MembershipPasswordChange>();
+        builder.Services.AddSingleton<FirstInstallCatalog>();
+        builder.Services.AddSingleton<CompanyDefinitionCatalog>();
         builder.Services.AddScoped<CompanyDefaultsProvisioner>();
         builder.Services.AddScoped<MembershipCompanySetup>();
         builder.Services.AddScoped<IMembershipIdentityScope, MembershipIdentityScope>();

@@ -71,7 +71,7 @@ public class FoundationTests
     [Fact]
     public async Task NoSeatIsGivenWithoutAnAcceptedLicenceDecision()
     {
-        var sessions = new WebLicenseSessions(new ErpDatabaseSettings(), new WebLoginSecurity());
+        var sessions = new WebLicenseSessions(new ErpDatabaseSettings(), new WebLoginSecurity(new ErpDatabaseSettings(), null!, null!, null!));
         var context = new DefaultHttpContext();
         var seat = await sessions.SignIn(context, new ErpIdentity(1, "admin", "Admin", true, null), 1, default);
         Assert.False(seat.Allowed);
