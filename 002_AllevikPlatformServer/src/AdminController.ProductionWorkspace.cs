@@ -1,10 +1,4 @@
 using Microsoft.AspNetCore.Mvc;
-using Server.Services;
-using Allevik.Platform.Front.Application.Inventory;
-using Allevik.Platform.Front.Application.Production;
-using Allevik.Platform.Front.Application.Security;
-using Allevik.Platform.Front.Application.Sales;
-using Allevik.Platform.Front.Application.Masters;
 using System.Text.Json;
 
 namespace Allevik.Platform.Server;

@@ -1,6 +1,6 @@
 using System.IO.Compression;
 using System.Security.Cryptography;
-using Contracts;
+using Allevik.Platform.Contracts;
 using Microsoft.Data.SqlClient;
 
 namespace Allevik.Platform.Server;

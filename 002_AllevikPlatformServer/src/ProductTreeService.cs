@@ -10,7 +10,6 @@ using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Hosting;
 using Allevik.Platform.Application;
-using Allevik.Platform.Client;
 
 namespace Allevik.Platform.Server
 {

@@ -1,5 +1,5 @@
 using System.Data;
-using Contracts;
+using Allevik.Platform.Contracts;
 using Microsoft.Data.SqlClient;
 using Allevik.Platform.Application;
 using System;

@@ -124,20 +124,6 @@ internal sealed partial class ProductTreeStore(SqlConnection connection, Product
     private Task<List<Dictionary<string,object?>>> Rows(SqlTransaction? t,string sql,CancellationToken ct,params(string Name,object Value)[] args)=>SqlRowReader.Read(connection,t,sql,timeout,ct,args);
     private bool Allowed(IReadOnlyDictionary<string,object?> h)=>S(h,"SirketKodu")==context.Company&&(!context.OwnOnly||S(h,"Ekleyen")==context.Login||S(h,"Ekleyen")==context.Login+" · Web App")&&(context.Access.Unrestricted||S(h,"BolumKodu")==""||context.Access.Departments.Contains(S(h,"BolumKodu")));
     private async Task<Dictionary<string,object?>> Material(int id,SqlTransaction? t,CancellationToken ct){var rows=await Rows(t,"SELECT * FROM dbo.Malzemeler WITH(HOLDLOCK) WHERE MalzemeId=@id AND SirketKodu=@c",ct,("@id",id),("@c",context.Company));var row=rows.SingleOrDefault()??throw new ErpAccessDeniedException();if(!Allevik.Platform.Application.MaterialCardRules.InScope(context.Access.Unrestricted,context.Access.Codes,context.Access.Departments,S(row,"YetkiKodu"),S(row,"BolumKodu")))throw new ErpAccessDeniedException();return row;}
-    internal async Task<ProductTreeSnapshot> Raw(int id,SqlTransaction? t,CancellationToken ct)
-    {
-        var rows=await Rows(t,"SELECT * FROM dbo.UrunAgaclari WITH(HOLDLOCK) WHERE Id=@id AND SirketKodu=@c",ct,("@id",id),("@c",context.Company));var h=rows.SingleOrDefault()??throw new ErpAccessDeniedException();
-        if(!Allowed(h))throw new ErpAccessDeniedException();var lines=(await Rows(t,"SELECT * FROM dbo.UrunAgaciIsemirleri WITH(HOLDLOCK) WHERE UrunAgaciId=@id ORDER BY SiraNo,Id",ct,("@id",id))).Select(r=>{r["MKodu"]=Material(I(r,"MalzemeId"),t,ct).Result.GetValueOrDefault("Kodu");r["MAdi"]=Material(I(r,"MalzemeId"),t,ct).Result.GetValueOrDefault("Adi");return r;}).ToList();
-        var ops=await Rows(t,"SELECT * FROM dbo.UrunAgacOperasyonlari WITH(HOLDLOCK) WHERE [Agacıd]=@id ORDER BY Sirano",ct,("@id",id));var files=new Dictionary<int,IReadOnlyList<OperationDocumentFile>>();
-        foreach(var o in ops)
-        {
-            var line=OperationDocumentMetadata.Read(await Rows(t,"SELECT TOP(2000) * FROM dbo.UrunAgaciOperasyonResimleri WITH(HOLDLOCK) WHERE UrunAgacId=@id AND OperasyonId=@op ORDER BY Id",ct,("@id",id),("@op",I(o,"Id"))),I(o,"Id"),files);
-            var parent=await Rows(t,"SELECT TOP(2001) * FROM dbo.UrunAgaciOperasyonDokumanBelge WITH(HOLDLOCK) WHERE UrunAgacId=@id AND OperasyonId=@op ORDER BY Id",ct,("@id",id),("@op",I(o,"Id")));
-            o["dokumanlar"]=OperationDocumentMetadata.Read(parent,I(o,"Id"),_=>[],line.Resimler);
-        }
-        var costs=await Rows(t,"SELECT * FROM dbo.UrunAgaciMaliyetGecmisi WITH(HOLDLOCK) WHERE UrunAgaciId=@id ORDER BY Id DESC",ct,("@id",id));EmployeeWage latest=CostHistoryProjection.Latest(costs);
-        return new(){Id=I(h,"Id"),Header=h,Lines=lines,Operations=ops,BirimMaliyet=latest.Money,BirimMaliyetEur=latest.MoneyEur,GuncelBrmMaliyeti=latest.Money,GuncelBrmMaliyetiEur=latest.MoneyEur,GuncelBrmMaliyetiUsd=latest.MoneyUsd};
-    }
     internal async Task<object> List(CancellationToken ct)
     {
         var items=new List<Dictionary<string,object?>>();foreach(var h in(await Rows(null,"SELECT * FROM dbo.UrunAgaclari WHERE SirketKodu=@c ORDER BY Id",ct,("@c",context.Company))).Where(Allowed)){Dictionary<string,object?>? m=null;try{m=I(h,"AnaMalzemeId")>0?await Material(I(h,"AnaMalzemeId"),null,ct):null;}catch(ErpAccessDeniedException){continue;}h["MKodu"]=m?.GetValueOrDefault("Kodu");h["MAdi"]=m?.GetValueOrDefault("Adi");h["Kategori"]=m?.GetValueOrDefault("Kategorikodu")??"";h["AltKategori"]=m?.GetValueOrDefault("AltKategorikodu")??"";h["MalzemeSinifId"]=m?.GetValueOrDefault("MalzemeSinifId");if(!context.CanPrices)ProductionRecipeStore.HidePrices(h);items.Add(h);}return items;

@@ -1,5 +1,3 @@
-using Allevik.Core.Server;
-using Allevik.Core.Server.Contracts;
 using ExcelDataReader;
 using System;
 using System.Collections.Concurrent;
