@@ -542,11 +542,11 @@ internal sealed partial class ProductTreeStore
             throw new CardRuleException("Üretim fiyatı hareket sınırını aşıyor.", 409);
         var movements = rows.Select(r => new MaterialCostMovement(
             I(r, "ID"), Convert.ToDateTime(r["Tarih"]), I(r, "GirisCikisKodu"), I(r, "Turu"),
-            axcs(r, "AnaMiktari"), axcs(r, "Net"), axcs(r, "YansiyanAntrepoMasraflariNet"),
-            axcs(r, "YansiyanAntrepoMasraflariFiyat"), axcs(r, "YansiyanGiderlerNet"),
-            axcs(r, "YansiyanGiderlerNetFiyat"), axcs(r, "YansiyanDisTicaretMasraflari"),
-            axcs(r, "YansiyanDisTicaretMasraflariFiyat"), axcs(r, "YansiyanFiyatFarkiHizmetBedeliGelirleri"),
-            axcs(r, "YansiyanFiyatFarkiHizmetBedeliGelirleriFiyat"), S(r, "AmbarKodu"))).ToArray();
+            DecimalOrNull(r, "AnaMiktari"), DecimalOrNull(r, "Net"), DecimalOrNull(r, "YansiyanAntrepoMasraflariNet"),
+            DecimalOrNull(r, "YansiyanAntrepoMasraflariFiyat"), DecimalOrNull(r, "YansiyanGiderlerNet"),
+            DecimalOrNull(r, "YansiyanGiderlerNetFiyat"), DecimalOrNull(r, "YansiyanDisTicaretMasraflari"),
+            DecimalOrNull(r, "YansiyanDisTicaretMasraflariFiyat"), DecimalOrNull(r, "YansiyanFiyatFarkiHizmetBedeliGelirleri"),
+            DecimalOrNull(r, "YansiyanFiyatFarkiHizmetBedeliGelirleriFiyat"), S(r, "AmbarKodu"))).ToArray();
         // Stock and last purchase are taken over all fetched movements. FIFO uses only movements
         // of the given department, or all of them when department is "".
         var stock = MaterialMovementCalculations.Calculate(movements, DateTime.Now, warehouse);

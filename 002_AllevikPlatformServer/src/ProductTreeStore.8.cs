@@ -13,7 +13,7 @@ internal sealed partial class ProductTreeStore
             // this company throws access denied.
             if (op <= 0 || !opIds.Add(op)) return;
             var row = (await epwm.Rows(t, "SELECT * FROM dbo.UretimOperasyonlari WITH(HOLDLOCK) WHERE Id=@id AND (SirketKodu=@c OR SirketKodu IS NULL)", ct, ("@id", op), ("@c", epwm.axcn.Company))).SingleOrDefault() ?? throw new ErpAccessDeniedException();
-            graph.UretimOperasyonlari.Add(axcp<ProductTreeCostEngine.UretimOperasyonlari>(row));
+            graph.UretimOperasyonlari.Add(FromRow<ProductTreeCostEngine.UretimOperasyonlari>(row));
         }
 
         internal async Task LoadTree(ProductTreeSnapshot s, HashSet<int> path)
@@ -25,16 +25,16 @@ internal sealed partial class ProductTreeStore
             // Runs after the loop check, so a sub-tree reached through several parents is added to
             // the graph only once.
             if (!treeIds.Add(id)) return;
-            graph.UrunAgaclari.Add(axcp<ProductTreeCostEngine.UrunAgaclari>(s.Header));
+            graph.UrunAgaclari.Add(FromRow<ProductTreeCostEngine.UrunAgaclari>(s.Header));
             await epwn(I(s.Header, "AnaMalzemeId"));
             foreach (var o in s.Operations)
             {
-                graph.UrunAgacOperasyonlari.Add(axcp<ProductTreeCostEngine.UrunAgacOperasyonlari>(o));
+                graph.UrunAgacOperasyonlari.Add(FromRow<ProductTreeCostEngine.UrunAgacOperasyonlari>(o));
                 await LoadOperation(I(o, "OperasyonId"));
             }
             foreach (var l in s.Lines)
             {
-                graph.UrunAgaciDetaylari.Add(axcp<ProductTreeCostEngine.UrunAgaciDetaylari>(l));
+                graph.UrunAgaciDetaylari.Add(FromRow<ProductTreeCostEngine.UrunAgaciDetaylari>(l));
                 await epwn(I(l, "MalzemeId"));
                 // The material row must already be in materials, which the call above is expected
                 // to ensure.

@@ -54,20 +54,20 @@ internal sealed partial class ProductTreeStore {
                     // numbering has no gaps.
                     if (ProductTreeStore.I(row, "OperasyonId") <= 0)
                         continue;
-                    var operation = (await epxb.Rows(null, "SELECT No,Adi FROM dbo.UretimOperasyonlari WHERE Id=@id AND (SirketKodu=@c OR SirketKodu IS NULL)", ct, ("@id", ProductTreeStore.I(row, "OperasyonId")), ("@c", epxb.axcn.Company))).SingleOrDefault() ?? throw new ErpAccessDeniedException();
+                    var operation = (await store.Rows(null, "SELECT No,Adi FROM dbo.UretimOperasyonlari WHERE Id=@id AND (SirketKodu=@c OR SirketKodu IS NULL)", ct, ("@id", ProductTreeStore.I(row, "OperasyonId")), ("@c", store.axcn.Company))).SingleOrDefault() ?? throw new ErpAccessDeniedException();
                     item["Kodu"] = operation["No"];
                     item["Adi"] = operation["Adi"];
                 }
                 else
                 {
-                    var material = await epxb.Material(ProductTreeStore.I(row, "MalzemeId"), null, ct);
+                    var material = await store.Material(ProductTreeStore.I(row, "MalzemeId"), null, ct);
                     item["Kodu"] = material.GetValueOrDefault("Kodu");
                     item["Adi"] = material.GetValueOrDefault("Adi");
                     item["MalzemeTuru"] = material.GetValueOrDefault("Turu");
                     item["AltAgac"] = true;
                 }
 
-                if (!epxb.axcn.CanPrices)
+                if (!store.axcn.CanPrices)
                     ProductionRecipeStore.HidePrices(item);
                 item["id"] = result.Count + 1;
                 result.Add(item);
@@ -77,17 +77,17 @@ internal sealed partial class ProductTreeStore {
             {
                 // When several active trees exist for a material, the one with the lowest Id is
                 // used.
-                var subTree = (await epxb.Rows(null, "SELECT TOP(1) * FROM dbo.UrunAgaclari WHERE AnaMalzemeId=@m AND Aktif=1 AND SirketKodu=@c ORDER BY Id", ct, ("@m", ProductTreeStore.I(line, "MalzemeId")), ("@c", epxb.axcn.Company))).SingleOrDefault();
+                var subTree = (await store.Rows(null, "SELECT TOP(1) * FROM dbo.UrunAgaclari WHERE AnaMalzemeId=@m AND Aktif=1 AND SirketKodu=@c ORDER BY Id", ct, ("@m", ProductTreeStore.I(line, "MalzemeId")), ("@c", store.axcn.Company))).SingleOrDefault();
                 if (subTree == null)
                     continue;
-                if (!epxb.Allowed(subTree))
+                if (!store.Allowed(subTree))
                     throw new ErpAccessDeniedException();
 
                 var nodeKey = prefix + ProductTreeStore.I(line, "Id");
                 // In tree mode a line at depth 2 under level 0 puts its sub-tree at level 3. In
                 // operations mode sub-tree operations join the current parent.
                 var depth = kind == "tree" ? depths[ProductTreeStore.I(line, "Id")] : 0;
-                var snapshot = await epxb.Raw(ProductTreeStore.I(subTree, "Id"), null, ct);
+                var snapshot = await store.Raw(ProductTreeStore.I(subTree, "Id"), null, ct);
                 await AppendNode(snapshot, level + depth + 1, new HashSet<int>(path), nodeKey + "-", kind == "tree" ? nodeKey : parentNode);
             }
         }

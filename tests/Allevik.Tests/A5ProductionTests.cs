@@ -1,0 +1,82 @@
+using System.Text.Json;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.Extensions.DependencyInjection;
+using Allevik.Platform.Application;
+using Allevik.Platform.Server;
+using Xunit;
+
+namespace Allevik.Tests;
+
+public class A5ProductionTests
+{
+    [Fact]
+    public void SubcontractStatesFollowMovementsAndCommands()
+    {
+        Assert.Equal("Kısmi Geldi", SubcontractProductionRules.State(3));
+        Assert.Throws<ArgumentException>(() => SubcontractProductionRules.State(6));
+        Assert.Throws<CardRuleException>(() => SubcontractProductionRules.MovementAllowed(0));
+        Assert.Equal(40m, SubcontractProductionRules.DispatchRemaining(100, 60, 20));
+        Assert.Equal(0m, SubcontractProductionRules.DispatchRemaining(100, 120, 0));
+        Assert.Equal(25m, SubcontractProductionRules.ReturnRemaining(100, 70, 5));
+        Assert.Throws<ArgumentException>(() => SubcontractProductionRules.ValidateReturn(100, 70, 31));
+        // Deleting the last dispatch returns a planned record to planned; all back (waste counted) completes it.
+        Assert.Equal(1, SubcontractProductionRules.AfterDelete(9, 0, 0, 0));
+        Assert.Equal(4, SubcontractProductionRules.AfterDelete(9, 100, 95, 5));
+        Assert.Equal(3, SubcontractProductionRules.AfterDelete(9, 100, 40, 0));
+        Assert.Equal(5, SubcontractProductionRules.Command("cancel", 1, 0, 0));
+        Assert.Throws<CardRuleException>(() => SubcontractProductionRules.Command("cancel", 2, 1, 0));
+        Assert.Throws<ArgumentException>(() => SubcontractProductionRules.Command("reopen", 2, 1, 0));
+    }
+
+    [Fact]
+    public void ScreenValuesAreReadByTheirFieldTypes()
+    {
+        var values = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>("""{"No":"A-1","Tarih":"2026-03-04","MalzemeId":7,"KarOrani":"12.5","EkOran1":null}""")!;
+        var row = ProductionDefinitions.Parse(CostProductTrees.Header, values);
+        Assert.Equal(("A-1", new DateTime(2026, 3, 4), 7, 12.5m), (row["No"], row["Tarih"], row["MalzemeId"], row["KarOrani"]));
+        Assert.Null(row["EkOran1"]);
+        Assert.False(row.ContainsKey("Aciklama"));
+        Assert.Throws<ArgumentException>(() => ProductionDefinitions.Parse(CostProductTrees.Header, JsonSerializer.Deserialize<Dictionary<string, JsonElement>>("""{"KarOrani":"%12"}""")!));
+        Assert.Throws<ArgumentException>(() => ProductionDefinitions.Parse(CostProductTrees.Header, JsonSerializer.Deserialize<Dictionary<string, JsonElement>>("""{"Id":1}""")!));
+        Assert.Equal(SectoralDefinitionStore.Version(new { a = 1 }), SectoralDefinitionStore.Version(new { a = 1 }));
+        Assert.NotEqual(SectoralDefinitionStore.Version(new { a = 1 }), SectoralDefinitionStore.Version(new { a = 2 }));
+    }
+
+    // Main does not compile yet, so the groups are joined here as Main will join them: the same
+    // registrations and Map calls on a real Kestrel at 127.0.0.1, without a Database section.
+    [Fact]
+    public async Task CostTreeAndSubcontractGroupsAnswerThroughTheirOwnCode()
+    {
+        var builder = Microsoft.AspNetCore.Builder.WebApplication.CreateBuilder();
+        builder.WebHost.UseUrls("http://127.0.0.1:0");
+        var services = builder.Services;
+        services.AddSingleton(new ErpDatabaseSettings());
+        services.AddHttpContextAccessor();
+        services.AddSingleton<LegacyPasswordVerifier>();
+        services.AddScoped<ErpIdentityService>();
+        services.AddSingleton<SqlCompanyCatalog>();
+        services.AddScoped<FormMenu>();
+        services.AddScoped<ProductionDocumentService>();
+        services.AddScoped<CostProductTreeService>();
+        services.AddScoped<SubcontractProductionService>();
+        await using var app = builder.Build();
+        CostProductTreeService.Map(app);
+        SubcontractProductionService.Map(app);
+        await app.StartAsync();
+        using var http = new HttpClient { BaseAddress = new Uri(app.Urls.First()) };
+        async Task<(int, string)> Send(HttpMethod method, string path, string? json = null)
+        {
+            using var request = new HttpRequestMessage(method, path) { Content = json is null ? null : new StringContent(json, System.Text.Encoding.UTF8, "application/json") };
+            using var response = await http.SendAsync(request);
+            return ((int)response.StatusCode, await response.Content.ReadAsStringAsync());
+        }
+        var trees = await Send(HttpMethod.Get, "/api/production/cost-trees");
+        Assert.Equal(200, trees.Item1);
+        Assert.Contains("\"scope\":\"demo\"", trees.Item2);
+        Assert.Equal(409, (await Send(HttpMethod.Get, "/api/production/cost-trees/5")).Item1);
+        Assert.Equal(409, (await Send(HttpMethod.Post, "/api/production/cost-trees/save", """{"scope":"demo","id":0,"version":"","header":{},"lines":[]}""")).Item1);
+        Assert.Equal(409, (await Send(HttpMethod.Get, "/api/production/subcontracts")).Item1);
+        Assert.Equal(403, (await Send(HttpMethod.Post, "/api/production/subcontracts/save", """{"scope":"x","action":"new"}""")).Item1);
+        await app.StopAsync();
+    }
+}
