@@ -276,7 +276,7 @@ internal sealed class ProductionCostingStore(SqlConnection connection, Productio
                     result = Calculate(data, request.Filter, ct);
                 }
             await Persist(t, data, fifo, repriced, assign, request.Filter.LockVouchers, result.Prices.Keys.ToHashSet(), ct);
-            await ErpBusinessLog.Write(connection, t, timeout, context.Company, context.UserId, context.Name, ErpBusinessDomain.StockItem, ErpBusinessOperation.Card, 0, assign ? "Üretim Maliyetleri Ata" : "Üretim Maliyetlendirme Hazırla · Sarf FIFO", AffectedRows: false, ct, Description: $"{request.Filter.From:dd.MM.yyyy}–{request.Filter.To:dd.MM.yyyy} · {fifo.Length} FIFO çıkışı · {repriced.Count} maliyet satırı · Web App");
+            await ErpBusinessLog.Write(connection, t, timeout, context.Company, context.UserId, context.Name, ErpBusinessDomain.StockItem, ErpBusinessOperation.Card, 0, assign ? "Üretim Maliyetleri Ata" : "Üretim Maliyetlendirme Hazırla · Sarf FIFO", insert: false, ct, details: $"{request.Filter.From:dd.MM.yyyy}–{request.Filter.To:dd.MM.yyyy} · {fifo.Length} FIFO çıkışı · {repriced.Count} maliyet satırı · Web App");
             // Reloaded inside the same transaction, so the returned version describes what was
             // just written. The next assign compares against it.
             var saved = await Load(t, request.Filter, ct); var version = saved.Version; result = Calculate(saved, request.Filter, ct); await t.CommitAsync(ct);
