@@ -102,5 +102,5 @@ internal sealed partial class ProductTreeStore
         }
         await RemoveOperations(t,id,old.Where(o=>!ids.ContainsKey(I(o,"Id"))).Select(r=>I(r,"Id")).ToArray(),confirmLinkedDelete,ct);
     }
-    ErpCardAttachments OperationFiles(SqlTransaction t)=>new(axcm,t,axco,OperationFilesSchema);
+    ErpCardAttachments OperationFiles(SqlTransaction? t = null)=>new(axcm,t,axco,OperationFilesSchema);
 }

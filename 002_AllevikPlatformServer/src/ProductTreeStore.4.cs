@@ -559,7 +559,7 @@ internal sealed partial class ProductTreeStore
         // Priority order: FIFO when the method is not 1 and FIFO is positive, then the last
         // purchase price, then the unit cost of the latest movement with Direction 1, else 0.
         if (method != 1 && fifo > 0) return fifo;
-        if (stock.LastPurchase > 0) return stock.LastPurchase;
+        if (stock.LastEntryCost > 0) return stock.LastEntryCost;
         var last = movements.Where(r => r.Direction == 1).OrderByDescending(r => r.Date).ThenByDescending(r => r.Id)
             .FirstOrDefault();
         return last == null ? 0 : MaterialMovementCalculations.UnitCost(last);

@@ -45,7 +45,7 @@ public class A5ProductionTests
     // Main does not compile yet, so the groups are joined here as Main will join them: the same
     // registrations and Map calls on a real Kestrel at 127.0.0.1, without a Database section.
     [Fact]
-    public async Task CostTreeSubcontractAndCostingGroupsAnswerThroughTheirOwnCode()
+    public async Task ProductionGroupsAnswerThroughTheirOwnCode()
     {
         var builder = Microsoft.AspNetCore.Builder.WebApplication.CreateBuilder();
         builder.WebHost.UseUrls("http://127.0.0.1:0");
@@ -60,10 +60,12 @@ public class A5ProductionTests
         services.AddScoped<CostProductTreeService>();
         services.AddScoped<SubcontractProductionService>();
         services.AddScoped<ProductionCostingService>();
+        services.AddScoped<FreeProductionService>();
         await using var app = builder.Build();
         CostProductTreeService.Map(app);
         SubcontractProductionService.Map(app);
         ProductionCostingService.Map(app);
+        FreeProductionService.Map(app);
         await app.StartAsync();
         using var http = new HttpClient { BaseAddress = new Uri(app.Urls.First()) };
         async Task<(int, string)> Send(HttpMethod method, string path, string? json = null)
@@ -80,6 +82,8 @@ public class A5ProductionTests
         Assert.Equal(409, (await Send(HttpMethod.Get, "/api/production/subcontracts")).Item1);
         Assert.Equal(403, (await Send(HttpMethod.Post, "/api/production/subcontracts/save", """{"scope":"x","action":"new"}""")).Item1);
         Assert.Contains("\"demo\":true", (await Send(HttpMethod.Get, "/api/production/costing")).Item2);
+        Assert.Equal(409, (await Send(HttpMethod.Get, "/api/production/free")).Item1);
+        Assert.Equal(403, (await Send(HttpMethod.Post, "/api/production/free/delete", """{"scope":"x","id":1,"version":"v","confirmed":true}""")).Item1);
         Assert.Equal(409, (await Send(HttpMethod.Post, "/api/production/costing/prepare", """{"scope":"demo","filter":{"from":"2026-01-01","to":"2026-01-31"}}""")).Item1);
         await app.StopAsync();
     }
