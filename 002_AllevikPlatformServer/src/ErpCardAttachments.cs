@@ -1,3 +1,4 @@
+using Allevik.Platform.Application;
 using Microsoft.Data.SqlClient;
 
 namespace Allevik.Platform.Server;
@@ -91,12 +92,5 @@ internal sealed class ErpCardAttachments(SqlConnection connection, SqlTransactio
     /// <summary>
     /// The image type from the content's signature; anything else is plain bytes.
     /// </summary>
-    internal static string ImageMime(byte[] bytes) => bytes switch
-    {
-        [0x89, 0x50, 0x4E, 0x47, ..] => "image/png",
-        [0xFF, 0xD8, 0xFF, ..] => "image/jpeg",
-        [0x47, 0x49, 0x46, 0x38, ..] => "image/gif",
-        [0x42, 0x4D, ..] => "image/bmp",
-        _ => "application/octet-stream"
-    };
+    internal static string ImageMime(byte[] bytes) => MaterialFileRules.ImageMime(bytes) ?? "application/octet-stream";
 }

@@ -75,7 +75,7 @@ internal sealed partial class ProductTreeStore
             // deleted.
             var v=r;var operationRows=await Rows(t,"SELECT Id FROM dbo.UrunAgacOperasyonlari WITH(UPDLOCK,HOLDLOCK) WHERE [Agacıd]=@a AND AgacDetayId=@id",ct,("@a",id),("@id",I(v,"Id")));
             await RemoveOperations(t,id,operationRows.Select(r=>I(r,"Id")).ToArray(),confirmLinkedDelete,ct);
-            var m=await Material(I(v,"MalzemeId"),t,ct);await ErpBusinessLog.Write(axcm,t,axco,axcn.Company,axcn.UserId,axcn.Name,3,1,id,"Ürün Ağacı Kalemi Sil",false,ct,card:ErpBusinessLog.Card(m.GetValueOrDefault("Kodu"),m.GetValueOrDefault("Adi"),v.GetValueOrDefault("Aciklama")));
+            var m=await Material(I(v,"MalzemeId"),t,ct);await ErpBusinessLog.Write(axcm,t,axco,axcn.Company,axcn.UserId,axcn.Name,3,1,id,"Ürün Ağacı Kalemi Sil",false,ct,details:ErpBusinessLog.Card(m.GetValueOrDefault("Kodu"),m.GetValueOrDefault("Adi"),v.GetValueOrDefault("Aciklama")));
             await Execute(t,"DELETE dbo.UrunAgaciDetaylari WHERE Id=@id AND AgacId=@a",ct,("@id",I(v,"Id")),("@a",id));
         }
     }

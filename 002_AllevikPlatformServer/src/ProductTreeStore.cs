@@ -1,3 +1,4 @@
+using Allevik.Platform.Application;
 using Microsoft.Data.SqlClient;
 using System.Collections.Concurrent;
 

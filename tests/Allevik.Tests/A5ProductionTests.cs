@@ -42,6 +42,18 @@ public class A5ProductionTests
         Assert.NotEqual(SectoralDefinitionStore.Version(new { a = 1 }), SectoralDefinitionStore.Version(new { a = 2 }));
     }
 
+    [Fact]
+    public void CardFilesAreCheckedByContentAndName()
+    {
+        byte[] png = [0x89, 0x50, 0x4E, 0x47, 1, 2];
+        Assert.Equal(png, MaterialFileRules.Decode("gallery", Convert.ToBase64String(png), "a.png"));
+        Assert.Throws<ArgumentException>(() => MaterialFileRules.Decode("gallery", Convert.ToBase64String([1, 2, 3]), "a.png"));
+        Assert.Throws<ArgumentException>(() => MaterialFileRules.Decode("documents", "not base64", "a.pdf"));
+        Assert.Throws<ArgumentException>(() => MaterialFileRules.Decode("documents", Convert.ToBase64String([1]), " / "));
+        Assert.Equal("rapor.pdf", MaterialFileRules.FileName(@"C:\belgeler\rapor.pdf"));
+        Assert.Equal("application/pdf", PropertyTypeCards.DocumentMime("Rapor.PDF"));
+    }
+
     // Main does not compile yet, so the groups are joined here as Main will join them: the same
     // registrations and Map calls on a real Kestrel at 127.0.0.1, without a Database section.
     [Fact]
