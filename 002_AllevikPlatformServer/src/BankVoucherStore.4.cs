@@ -63,7 +63,7 @@ internal sealed partial class BankVoucherStore
             // and the enriched lines, so a renamed account also changes the version.
             var result = new
             {
-                id = copy ? 0 : id, type, header = Form(header), items = items.Select(Form).ToArray(),
+                id = copy ? 0 : id, type, header = Clone(header), items = items.Select(Clone).ToArray(),
                 version = copy ? Version(new { }) : Version(new { source, items }), scope = amnr.Scope,
                 editable = !copy, copy, sourceId = id, canHidden = amnr.CanHidden, hiddenDefault = amnr.HiddenDefault,
                 triState = amnr.TriState, specialDate = amnr.SpecialDate, projectRequired = amnr.ProjectRequired,
@@ -160,7 +160,7 @@ internal sealed partial class BankVoucherStore
     private object EditorResult(int id, int type, Dictionary<string, object> header, List<Dictionary<string, object>> items, string version) =>
         new
         {
-            id, type, header = header == null ? null : EditorForm(header), items = items.Select(EditorForm), version, scope = amnr.Scope,
+            id, type, header = header == null ? null : Snap(header), items = items.Select(Snap), version, scope = amnr.Scope,
             blankNumberAllowed = BankVoucherRules.BlankNumberAllowed(type), numberLength = amnr.LimitNumber ? 16 : (int?)null, canHidden = amnr.CanHidden,
             hiddenDefault = amnr.HiddenDefault, triState = amnr.TriState, specialDate = amnr.SpecialDate, projectRequired = amnr.ProjectRequired,
             accountingPrompt = amnr.AccountingPrompt, closingPrompt = amnr.ClosingPrompt
