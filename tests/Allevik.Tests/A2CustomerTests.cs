@@ -63,4 +63,13 @@ public class A2CustomerTests
         Assert.Equal(3, Assert.Single(CustomerMapRules.Tree([P(1, 0, "A", ""), P(1, 3, "B", ""), P(2, 0, "C", "")], "")[0].Branches).BranchId);
         Assert.Throws<CardRuleException>(() => CustomerMapRules.Coordinates(41m, null));
     }
+
+    [Fact]
+    public void PivotLayoutNamesOnlyTheScreensFieldsOncePerList()
+    {
+        var fields = new HashSet<string> { "Kodu", "Adi", "Satis" };
+        PivotLayoutRules.Validate(System.Text.Json.JsonDocument.Parse("""{"groups":["Kodu","Adi"],"values":["Satis"],"title":"x"}""").RootElement, fields);
+        foreach (var bad in new[] { """{"groups":["Tutar"]}""", """{"values":["Satis","Satis"]}""", """["Kodu"]""" })
+            Assert.Throws<ArgumentException>(() => PivotLayoutRules.Validate(System.Text.Json.JsonDocument.Parse(bad).RootElement, fields));
+    }
 }
