@@ -66,7 +66,7 @@ internal sealed class CustomerGuideReportService(FormMenu menu, ErpIdentityServi
     internal async Task<CustomerGuideReportResult> Read(CustomerGuideReportFilter f,CancellationToken ct)
     {
         CustomerGuideReportRules.Validate(f);
-        if(Demo){var c=DemoCustomerCards.Read(f.CustomerId);return new(new Dictionary<string,object?>{{"Kodu",c.GetValueOrDefault("Kodu")},{"Adi",c.GetValueOrDefault("Adi")}},new ReportDataSnapshot("CariRapor","Rapor","XtraReportBosSerbestRapor",[new ReportDataTable("Rapor",[],[])]),true);}
+        if(Demo){var d=DemoCustomerCards.Read(f.CustomerId);return new(new Dictionary<string,object?>{{"Kodu",d.GetValueOrDefault("Kodu")},{"Adi",d.GetValueOrDefault("Adi")}},new ReportDataSnapshot("CariRapor","Rapor","XtraReportBosSerbestRapor",[new ReportDataTable("Rapor",[],[])]),true);}
         var access=await Access(f.Mode,ct);using var sources=Sources();var actual=await menu.FiiliGercekBelgeYapisiAsync(ct);
         using var c=menu.SirketBaglantisiOlustur();await c.OpenAsync(ct);using var tx=c.BeginTransaction(IsolationLevel.Serializable);
         var result=await Read(c,tx,access,f,actual,sources.RootElement,ct);await tx.CommitAsync(ct);return result;

@@ -71,7 +71,7 @@ internal sealed class CustomerMenuReportService(FormMenu menu,ErpIdentityService
  if(Demo)return new{items=Array.Empty<object>()};
  var access=await Access(mode,ct);await using var c=menu.SirketBaglantisiOlustur();await c.OpenAsync(ct);
  return new{items=await CustomerLookupReader.Read(c,menu.SirketNo,access,search??"",settings.CommandTimeoutSeconds,ct,
-  filterByAgreement:false,grouped:false,matchCodeFirst:false)};
+  false,false,false)};
  }
  internal async Task<object> Read(CustomerMenuReportFilter f,CancellationToken ct){
 CustomerMenuReportRules.Validate(f);

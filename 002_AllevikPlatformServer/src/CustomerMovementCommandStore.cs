@@ -358,7 +358,7 @@ internal sealed class CustomerMovementCommandStore(SqlConnection connection, Cus
         return new { id, module, document, documentExists, number, documentNumber, primaryType = I(h, "Turu"), documentType, child, customer = I(h, "CariId"), accounting, bankVoucher, cash = cashId, write = context.Edit };
     }, ct);
 
-    public Task<object> Rate(int id, int currency, CancellationToken ct) => Atomic(async () =>
+    public Task<object> Rate(int id, int currency, CancellationToken ct) => Atomic<object>(async () =>
     {
         var m = await Movement(id, ct); if (m.GetValueOrDefault("Tarih") is not DateTime date) throw new ArgumentException("Hareketin tarihi bulunmuyor.");
         var rate = await ErpCurrencyRateReader.Read(connection, tx, context.Bank.Company, currency, date, false, 10, timeout, ct);
