@@ -19,10 +19,12 @@ internal sealed class CustomerGuideReportStore(SqlConnection connection, string 
     internal static Task<List<Dictionary<string, object?>>> Departments(SqlConnection system, int timeout, string company, CancellationToken ct) =>
         SqlRowReader.Read(system, null, "SELECT BolumKodu code,Adi name FROM dbo.Bolumler WHERE SirketKodu=@company ORDER BY BolumKodu", timeout, ct, ("@company", company));
     /// <summary>
-    /// The report column type of a CLR field type: int, decimal, dateTime, boolean, else string.
+    /// The report column type of a CLR field type, as the report runtimes read them; any other
+    /// type is read as a string.
     /// </summary>
-    internal static string SqlType(Type type) => type == typeof(int) || type == typeof(short) || type == typeof(byte) || type == typeof(long) ? "int"
-        : type == typeof(decimal) || type == typeof(double) || type == typeof(float) ? "decimal" : type == typeof(DateTime) ? "dateTime" : type == typeof(bool) ? "boolean" : "string";
+    internal static string SqlType(Type type) => type == typeof(int) || type == typeof(byte) ? "int" : type == typeof(short) ? "short" : type == typeof(long) ? "long"
+        : type == typeof(decimal) ? "decimal" : type == typeof(double) ? "double" : type == typeof(float) ? "float" : type == typeof(DateTime) ? "dateTime"
+        : type == typeof(bool) ? "boolean" : type == typeof(byte[]) ? "base64Binary" : "string";
     /// <summary>
     /// The customer card, locked until the transaction ends; a card outside the access reads as
     /// missing.
