@@ -49,7 +49,7 @@ internal sealed class FirstInstallCatalog
         row.EnumerateObject().ToDictionary(p => p.Name, p => p.Value.ValueKind switch
         {
             JsonValueKind.String => p.Value.GetString(),
-            JsonValueKind.Number => p.Value.TryGetInt32(out var i) ? i : p.Value.GetDecimal(),
+            JsonValueKind.Number => p.Value.TryGetInt32(out var i) ? (object)i : p.Value.GetDecimal(),
             JsonValueKind.True => true,
             JsonValueKind.False => false,
             _ => (object?)null

@@ -85,7 +85,7 @@ internal sealed partial class WebLoginSecurity(ErpDatabaseSettings settings, IWe
     static string Hash(string code) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(code)));
 
     /// <summary>
-    /// "ali.veli@firma.com" shows as "al*******@firma.com", a phone number keeps its last four
+    /// "ali.veli@firma.com" shows as "al******@firma.com", a phone number keeps its last four
     /// digits.
     /// </summary>
     internal static string Mask(string channel, string destination)
