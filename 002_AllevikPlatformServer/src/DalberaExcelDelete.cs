@@ -1,6 +1,4 @@
 using System.Text.Json;
-using Allevik.Application;
-using Allevik.Contracts.Platform;
 namespace Allevik.Platform.Server;
 /// <summary>
 /// Confirmed defaults to false, so a delete request stays unconfirmed unless the caller sets it.

@@ -1,7 +1,6 @@
 using System.Text.Json;
 using Microsoft.Data.SqlClient;
 using Allevik.Platform.Application;
-using Allevik.Platform.Server.BusinessData;
 
 namespace Allevik.Platform.Server;
 

@@ -1,6 +1,5 @@
 using System.Security.Cryptography;
 using System.Text.Json;
-using Contracts;
 using Allevik.Platform.Application;
 
 namespace Allevik.Platform.Server;

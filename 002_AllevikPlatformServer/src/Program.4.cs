@@ -15,7 +15,6 @@ using Microsoft.Extensions.Primitives;
 using Newtonsoft.Json;
 using Allevik.Platform.Application;
 using ExcelDataReader;
-using Allevik.Platform.Security;
 using Allevik.Platform.Server;
 
 namespace Allevik.Platform.Server;
