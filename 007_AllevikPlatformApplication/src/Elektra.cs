@@ -39,7 +39,7 @@ public static class ElektraImportRules {
   /// <summary>
   /// A negative net gives zero goods. Net 200 with VAT 10 gives tax 20 and total 220.
   /// </summary>
-  public static SimpleImportedLineAmounts OrderAmounts(ElektraRow row,decimal vat){var net=Number(row.NetText);var goods=Math.Max(0,net);var tax=goods/100*vat;return new(net,net,net-goods,goods,tax,goods+tax,new decimal[6],0);}
+  public static SimpleImportedLineAmounts OrderAmounts(ElektraRow row,decimal vat){var net=Number(row.NetText);var goods=Math.Max(0,net);var tax=goods/100*vat;return new(net,net,net-goods,goods,tax,goods+tax,new decimal[6],0,net);}
   /// <summary>
   /// With net 1000 and TaxText 300, the line tax is 300 - 20 = 280.
   /// </summary>
