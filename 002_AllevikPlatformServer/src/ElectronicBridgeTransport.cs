@@ -3,6 +3,7 @@ using System.IO;
 using System.Text;
 using System.Text.Json;
 using Microsoft.Extensions.Configuration;
+using Allevik.Platform.Application;
 
 namespace Allevik.Platform.Server;
 

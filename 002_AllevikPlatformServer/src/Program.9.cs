@@ -70,6 +70,7 @@ internal class Program
         string assetProtection = navigation.TamperedAssetMessage(builder.Environment.WebRootPath);
         if (assetProtection != null)
             throw new System.ComponentModel.LicenseException(typeof(Program), null, assetProtection);
+        builder.Services.AddSingleton(navigation);
         builder.Services.AddSingleton<WebMapFrameHost>();
         builder.Services.AddSingleton(
             new WebPublicIpProof(builder.Configuration["PublicIpService"]?.Trim().Trim('"')));
@@ -245,6 +246,19 @@ internal class Program
         builder.Services.AddScoped<LegacyPasswordVerifier>();
         builder.Services.AddScoped<SqlCompanyCatalog>();
         builder.Services.AddScoped<WebLoginSecurity>();
+        builder.Services.AddMemoryCache();
+        builder.Services.AddScoped<IWebLoginNetwork, WebLoginNetwork>();
+        builder.Services.AddScoped<IWebLoginCodeTransport, WebLoginCodeTransport>();
+        builder.Services.AddScoped<WebLoginSecurityStore>();
+        builder.Services.AddSingleton<WebLoginAttemptStore>();
+        builder.Services.AddScoped<WebLicenseSessionStore>();
+        builder.Services.AddScoped<WebPreferencesStore>();
+        builder.Services.AddScoped<ErpWorkingDate>();
+        builder.Services.AddSingleton<IErpElectronicTransport, ElectronicBridgeTransport>();
+        builder.Services.AddSingleton<IReportRenderer, ReportRenderer>();
+        builder.Services.AddSingleton<WebReportDesignerHost>();
+        builder.Services.AddScoped<DashboardUsageService>();
+        builder.Services.AddScoped<CompanyMailService>();
         builder.Services.AddScoped<WebLicenseSessions>();
         builder.Services.AddScoped<WebServerLicenseStore>();
         builder.Services.AddScoped<WebSoapLicenseStore>();
@@ -557,6 +571,8 @@ internal class Program
         });
         // Session lock enforcement is the last delegate before the endpoints.
         app.Use((context, next) => WebSessionLock.Enforce(context, next));
+        MembershipBootstrap.Pages(app, membershipConfiguration);
+        MembershipBootstrap.Use(app, membershipConfiguration);
 
         // Lives under /api/auth, so the authentication gate lets it through without sign-in. The
         // version falls back to "unknown" when the assembly has no informational version
@@ -1121,6 +1137,17 @@ internal class Program
             catch (SqlException exception) { return Results.Problem($"Cari kaydedilemedi (SQL {exception.Number}); verileri kontrol edin.", statusCode: 409); }
         });
 
+        MembershipBootstrap.Map(app, membershipConfiguration);
+        WebLoginEndpoints.Map(app);
+        WebSessionLock.Map(app);
+        WebActiveSessions.Map(app);
+        WebLicenseSummaryService.Map(app);
+        WebPreferencesStore.Map(app);
+        DatabaseBackupStatus.Map(app);
+        ErpWorkingDate.Map(app);
+        ApplicationBuildInfo.Map(app);
+        DashboardUsageService.Map(app);
+        CompanyMailService.Map(app);
         await app.RunAsync();
     }
 }
