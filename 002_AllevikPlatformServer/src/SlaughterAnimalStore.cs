@@ -94,7 +94,7 @@ internal sealed class SlaughterAnimalStore(SqlConnection connection, SlaughterAn
     if(row.GetValueOrDefault("KesimYapildi") is false){values["KesimYapildi"]=true;values["KesimYapanKullId"]=context.UserId;values["KesimZamani"]=now;values["KesimYapanKullaniciAdiSoyadi"]="Düzeltmeden Oto Kesim · "+context.UserName+" · Web App";}
     SqlRecordSchema.Validate(await SqlRecordSchema.Read(connection,tx,"MezbaaHayvanlar",timeout,ct),values,creating);var savedId=await SqlRecordWriter.Write(connection,tx,"MezbaaHayvanlar","Id",input.Id,values,timeout,ct);
     // The receipt and digest in the creation log are what Replay searches for.
-    var detail=ErpBusinessLog.Card(input.EarTag,Convert.ToString(species["Adi"]));if(creating)detail+=" · "+CreationReceipt(input)+" · "+CreationDigest(input);await ErpBusinessLog.Write(connection,tx,timeout,context.Company,context.UserId,context.UserName,17,2,savedId,"Hayvan Kaydı · "+(creating?"Ekle":"Düzenle"),creating,ct,detail:detail);
+    var detail=ErpBusinessLog.Card(input.EarTag,Convert.ToString(species["Adi"]));if(creating)detail+=" · "+CreationReceipt(input)+" · "+CreationDigest(input);await ErpBusinessLog.Write(connection,tx,timeout,context.Company,context.UserId,context.UserName,17,2,savedId,"Hayvan Kaydı · "+(creating?"Ekle":"Düzenle"),creating,ct,details:detail);
     await tx.CommitAsync(ct);return new{ok=true,id=savedId,replayed=false};
   }
 }
