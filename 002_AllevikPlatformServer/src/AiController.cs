@@ -160,7 +160,7 @@ internal static class AllevikAiTradeReport
     {
         var data = result["dataSet"];
         var query = result["query"];
-        var answer = $"{result["source"]}: {query["from"]} – {query["to"]}. Önceki tarih, arama ve seçim filtreleri korundu; yalnız kırılım {Groups[query["groupBy"].GetValue<string>()]} olarak değişti.\n\n";
+        var answer = $"{data["source"]}: {query["from"]} – {query["to"]}. Önceki tarih, arama ve seçim filtreleri korundu; yalnız kırılım {Groups[query["groupBy"].GetValue<string>()]} olarak değişti.\n\n";
         var rows = data["rows"].AsArray();
         if (rows.Count == 0) return answer + "Bu kapsamda satış/alım kaydı bulunamadı.";
         var index = 0;

@@ -249,7 +249,7 @@ internal sealed class AllevikAiService(FormMenu menu, AllevikAiCenterClient cent
             // A trade query is remembered only when a table came with it.
             if (conversation.LastPreparedData != null) conversation.LastTradeQuery = (data["query"] as JsonObject)?.DeepClone().AsObject();
             // The redisplay permission is 3-3-1 for purchases and 2-3-1 for every other mode.
-            conversation.LastDataPermissions = data["mode"]?.GetValue<string>() == "purchases" ? ["3-3-1"] : ["2-3-1"];
+            conversation.LastDataPermissions = data["query"]?["mode"]?.GetValue<string>() == "purchases" ? ["3-3-1"] : ["2-3-1"];
         }
         else
         {

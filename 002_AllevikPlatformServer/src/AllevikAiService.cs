@@ -18,16 +18,16 @@ internal sealed class AllevikAiConversation
     /// A count of one lets only one holder at a time into a conversation's state.
     /// </summary>
     internal readonly SemaphoreSlim Gate = new(1, 1);
-    internal readonly List<(string Role, string Text)> Messages = [];
+    internal readonly List<(string Role, string Content)> Messages = [];
     internal readonly Dictionary<string, string> ToolContext = new();
     internal string? LastCustomerCode;
     internal bool LastWasMovementReport;
     internal JsonObject? LastPreparedData;
     internal JsonObject? LastTradeQuery;
     internal string[] LastDataPermissions = [];
-    internal readonly List<(string Role, string Text)> DisplayMessages = [];
+    internal readonly List<(string Role, string Content)> DisplayMessages = [];
     /// <summary>
     /// Each archive keeps a title with its own array of messages, separate from the live lists.
     /// </summary>
-    internal readonly List<(string Title, (string Role, string Text)[] Messages)> Archives = [];
+    internal readonly List<(string Day, (string Role, string Content)[] Messages)> Archives = [];
 }

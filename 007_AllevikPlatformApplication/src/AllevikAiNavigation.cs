@@ -17,4 +17,26 @@ public static class AllevikAiNavigation
             value = value.Replace(from, to);
         return Regex.Replace(value, @"\s+", " ");
     }
+
+    /// <summary>
+    /// "Rapor olarak göster", "tablo olarak göster" and the like: show the previous result as a
+    /// table, not a new query.
+    /// </summary>
+    public static bool PreparedTableRequested(string? text) =>
+        Regex.IsMatch(Normalize(text), @"\b(rapor|tablo|grid|liste)\s*(olarak|halinde|seklinde)\s*(goster|ac|getir|ver)");
+
+    /// <summary>
+    /// A question for the customer with the highest debt ("en yüksek borç", "en çok borçlu").
+    /// </summary>
+    public static bool HighestDebtorRequested(string? text) =>
+        Regex.IsMatch(Normalize(text), @"\ben\s+(yuksek|fazla|cok|buyuk)\s+borc");
+
+    /// <summary>
+    /// A request to open the customer movements ("cari hareketleri aç/göster"), not a how-to question.
+    /// </summary>
+    public static bool MovementRequested(string? text)
+    {
+        var t = Normalize(text);
+        return t.Contains("hareket") && Regex.IsMatch(t, @"\b(ac|acar|goster|getir)") && !Regex.IsMatch(t, @"\b(nasil|nedir)\b");
+    }
 }

@@ -1,0 +1,65 @@
+using Microsoft.Data.SqlClient;
+using Allevik.Platform.Application;
+
+namespace Allevik.Platform.Server;
+
+/// <summary>
+/// The dynamic sales/purchase report's filter. From and To are whole days; Customers are customer
+/// codes, Categories material categories; empty lists mean all.
+/// </summary>
+internal sealed record DynamicSalesFilter(bool Lines, DateTime? From, DateTime? To, string? Search, string[]? Customers,
+    string[]? Categories, string[]? Materials, string[]? Salespeople, bool Hidden, string Currency, string Scope);
+
+/// <summary>Opens the dynamic report of sales or purchases for the signed-in user and company.</summary>
+internal sealed class DynamicSalesService(FormMenu menu, ErpIdentityService identities, ErpDatabaseSettings settings)
+{
+    internal DynamicSalesStore For(bool purchases) => new(menu, identities, settings, purchases);
+}
+
+/// <summary>
+/// Document lines of the company's sales (types 8, 3, 7, 9, 18, 13; outgoing lines count positive)
+/// or purchases (types 1 and 11), within the user's customer, material and department scope.
+/// </summary>
+internal sealed class DynamicSalesStore(FormMenu menu, ErpIdentityService identities, ErpDatabaseSettings settings, bool purchases)
+{
+    internal static void Validate(DynamicSalesFilter filter)
+    {
+        if (filter.From is not { } from || filter.To is not { } to || to < from || (to - from).TotalDays > 366)
+            throw new ArgumentException("Dinamik rapor tarih aralığı en fazla bir yıl olabilir.");
+        if (filter.Search?.Length > 100 || (filter.Customers?.Length ?? 0) > 100 || (filter.Categories?.Length ?? 0) > 100
+            || (filter.Materials?.Length ?? 0) > 100 || (filter.Salespeople?.Length ?? 0) > 100 || string.IsNullOrEmpty(filter.Scope))
+            throw new ArgumentException("Dinamik rapor seçimi geçersiz.");
+    }
+
+    /// <summary>Rows carry the report's groups (Kategori, CariAdi, MalzemeAdi, BelgePlasiyer, Ay, Tarih) and TRY measures.</summary>
+    internal async Task<object> Report(DynamicSalesFilter filter, CancellationToken ct, bool assistant = false)
+    {
+        Validate(filter);
+        await menu.YukleAsync(ct);
+        var user = menu.AktifKullanici!;
+        if (!await identities.CanUseCompanyAsync(user, menu.SirketNo, ct) || !await identities.CustomerPermission(user, "Oku", ct, purchases ? "3-3-1" : "2-3-1"))
+            throw new ErpAccessDeniedException();
+        var access = await menu.CariYetkileriniYukleAsync(ct);
+        await using var connection = menu.SirketBaglantisiOlustur();
+        await connection.OpenAsync(ct);
+        using var q = new SqlCommand("", connection) { CommandTimeout = settings.CommandTimeoutSeconds };
+        q.Parameters.AddWithValue("@company", menu.SirketNo);
+        q.Parameters.AddWithValue("@from", filter.From!.Value.Date);
+        q.Parameters.AddWithValue("@to", filter.To!.Value.Date.AddDays(1));
+        q.Parameters.AddWithValue("@search", filter.Search ?? "");
+        string List(string name, string[]? values, string column) => values is not { Length: > 0 } ? "" : " AND " + column + " IN(" + string.Join(",", values.Select((v, i) =>
+            { q.Parameters.AddWithValue(name + i, v); return name + i; })) + ")";
+        var sign = purchases ? "d.GirisCikisKodu" : "d.GirisCikisKodu*-1";
+        q.CommandText = "SELECT ISNULL(k.Adi,N'') Kategori,c.Adi CariAdi,m.Adi MalzemeAdi,ISNULL(p.Adi,N'') BelgePlasiyer,FORMAT(d.Tarih,'yyyy-MM') Ay,CAST(d.Tarih AS date) Tarih,"
+            + $"SUM(d.Net*{sign}) Net,SUM(d.Brut*{sign}) Brut,SUM((ISNULL(d.GenelTutar,0)-ISNULL(d.Net,0))*{sign}) KdvTutar,SUM(d.GenelTutar*{sign}) GenelTutar"
+            + " FROM dbo.BelgeDetaylari d JOIN dbo.Malzemeler m ON m.MalzemeId=d.MalzemeId JOIN dbo.Cariler c ON c.CariId=d.CariHesapId"
+            + " LEFT JOIN dbo.MalzemeKategorileri k ON k.SirketKodu=m.SirketKodu AND k.Kategorikodu=m.Kategorikodu LEFT JOIN dbo.Plasiyer p ON p.PlasiyerId=d.PlasiyerId AND p.SirketKodu=d.SirketKodu"
+            + " WHERE d.SirketKodu=@company AND d.Tarih>=@from AND d.Tarih<@to AND d.Turu IN(" + (purchases ? "1,11" : "8,3,7,9,18,13") + ") AND d.GirisCikisKodu<>0"
+            + " AND " + SqlAccessScope.Customer(q, access, "c") + " AND " + SqlAccessScope.Material(q, access, "m") + " AND " + SqlAccessScope.Department(q, access, "d")
+            + " AND (@search=N'' OR CHARINDEX(@search,m.Kodu)>0 OR CHARINDEX(@search,m.Adi)>0 OR CHARINDEX(@search,c.Adi)>0)"
+            + List("@customer", filter.Customers, "c.Kodu") + List("@category", filter.Categories, "k.Adi") + List("@material", filter.Materials, "m.Kodu") + List("@salesperson", filter.Salespeople, "p.Kodu")
+            + (filter.Hidden ? "" : " AND (d.GizliBelge=0 OR d.GizliBelge IS NULL)")
+            + " GROUP BY k.Adi,c.Adi,m.Adi,p.Adi,FORMAT(d.Tarih,'yyyy-MM'),CAST(d.Tarih AS date)";
+        return new { rows = await SqlRowReader.Read(q, ct), assistant, currency = "TRY" };
+    }
+}
