@@ -4,8 +4,9 @@ using Allevik.Platform.Application;
 namespace Allevik.Platform.Server;
 
 /// <summary>
-/// The shared AI data viewer's table: a title, columns, positional rows and summaries, checked and
-/// copied from a model so the viewer only shows what was prepared and runs no query.
+/// The shared AI data viewer's table: a title, columns, rows and summaries, checked and copied from
+/// a model so the viewer only shows what was prepared and runs no query. The model's rows are
+/// positional (one cell per column); the table's rows are keyed by the columns' fields.
 /// </summary>
 internal static class AllevikAiPreparedData
 {
@@ -30,7 +31,9 @@ internal static class AllevikAiPreparedData
         {
             // Cells are positional; a scalar only, one per column.
             if (row is not JsonArray cells || cells.Count != columns.Count || cells.Any(c => c is JsonObject or JsonArray)) throw new ArgumentException("AI tablo satırı kolonlarla uyuşmuyor.");
-            outRows.Add(cells.DeepClone());
+            var item = new JsonObject();
+            for (var i = 0; i < cells.Count; i++) item[outColumns[i]!["field"]!.GetValue<string>()] = cells[i]?.DeepClone();
+            outRows.Add(item);
         }
         var summaries = new JsonArray();
         foreach (var item in (model["summaries"] as JsonArray) ?? [])

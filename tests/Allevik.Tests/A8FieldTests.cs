@@ -1,0 +1,67 @@
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using Microsoft.Data.SqlClient;
+using Allevik.Platform.Application;
+using Allevik.Platform.Server;
+using Xunit;
+
+namespace Allevik.Tests;
+
+public class A8FieldTests
+{
+    [Fact]
+    public void AssistantTransportCallsResolveToTheirLogicalTools()
+    {
+        var (tool, args) = AllevikAiTools.ResolveCall("customer_balances", JsonNode.Parse("""{"operation":"material_stocks","stock":{"search":"Tamek"},"customer":null}""")!.AsObject());
+        Assert.Equal(("material_stocks", "Tamek"), (tool, args["search"]!.GetValue<string>()));
+        Assert.Equal("open_screen", AllevikAiTools.ResolveCall("open_screen", new JsonObject { ["code"] = "4-2-5" }).Item1);
+        Assert.Throws<ArgumentException>(() => AllevikAiTools.ResolveCall("customer_balances", new JsonObject { ["operation"] = "sql" }));
+        // The transport holds exactly the three core tools the legacy center accepts.
+        Assert.Equal(["find_screens", "customer_balances", "open_screen"], AllevikAiTools.TransportDefinitionsFor("stok", "Dinamik").Select(t => t!["name"]!.GetValue<string>()));
+    }
+
+    [Fact]
+    public void AssistantIntentsAreReadFromNormalizedText()
+    {
+        Assert.True(AllevikAiNavigation.PreparedTableRequested("Bunu RAPOR olarak göster"));
+        Assert.True(AllevikAiNavigation.HighestDebtorRequested("En yüksek borçlu cari kim?"));
+        Assert.True(AllevikAiNavigation.MovementRequested("Carinin hareketlerini aç"));
+        Assert.False(AllevikAiNavigation.MovementRequested("Cari hareketleri nasıl açılır?"));
+    }
+
+    [Fact]
+    public void PreviousBalancesBecomeAPositionalTableAndBadTablesAreRefused()
+    {
+        var data = JsonNode.Parse("""{"status":"ok","total":2,"rows":[{"code":"C1","name":"A","balanceValue":5.5,"currency":"TRY","extra":1}],"source":"Cariler"}""")!;
+        var table = AllevikAiResultTable.Prepare("customer_balances", data, "7:3")!;
+        Assert.Equal("""{"code":"C1","name":"A","balanceValue":5.5,"currency":"TRY","currencyBalanceValue":null,"currencyCode":null}""", table["rows"]![0]!.ToJsonString());
+        Assert.Equal(("7:3", "Cariler"), (table["scope"]!.GetValue<string>(), table["source"]!.GetValue<string>()));
+        Assert.Null(AllevikAiResultTable.Prepare("customer_balances", JsonNode.Parse("""{"status":"error","rows":[]}""")!, null));
+        Assert.Throws<ArgumentException>(() => AllevikAiPreparedData.FromModel(JsonNode.Parse("""{"id":"x","title":"T","columns":[{"field":"a","title":"A"}],"rows":[[1,2]]}""")!.AsObject(), null));
+    }
+
+    [Fact]
+    public void TradeReportFilterAndGroupingFollowTheDynamicReport()
+    {
+        var args = JsonNode.Parse("""{"mode":"sales","from":"2026-01-01","to":"2026-03-31","groupBy":"CariAdi"}""")!.AsObject();
+        var filter = AllevikAiTradeReport.Filter(args, "7:3");
+        Assert.Equal(new DateTime(2026, 3, 31), filter.To);
+        args["to"] = "2027-06-01";
+        Assert.Throws<ArgumentException>(() => AllevikAiTradeReport.Filter(args, "7:3"));
+        var rows = JsonNode.Parse("""{"rows":[{"CariAdi":"A","Net":10,"Brut":12,"KdvTutar":2,"GenelTutar":12},{"CariAdi":"A","Net":5,"Brut":6,"KdvTutar":1,"GenelTutar":6},{"CariAdi":"B","Net":30,"Brut":36,"KdvTutar":6,"GenelTutar":36}]}""")!;
+        var result = JsonSerializer.SerializeToNode(AllevikAiTradeReport.Prepare(rows, false, "CariAdi", filter, "7:3"))!;
+        var data = result["dataSet"]!;
+        Assert.Equal(("B", "A", "15"), (data["rows"]![0]!["group"]!.GetValue<string>(), data["rows"]![1]!["group"]!.GetValue<string>(), data["rows"]![1]!["Net"]!.GetValue<string>()));
+        Assert.StartsWith("Dinamik Satış Raporu: 2026-01-01", AllevikAiTradeReport.Answer(result));
+    }
+
+    [Fact]
+    public void SlaughterAnimalsOfOtherCustomersStayOutOfScope()
+    {
+        using var q = new SqlCommand();
+        Assert.Equal("1=1", SlaughterScope.CustomerPredicate(q, new CustomerAccess(true, [], [], [])));
+        var limited = SlaughterScope.CustomerPredicate(q, new CustomerAccess(false, ["A"], ["01"], []));
+        Assert.StartsWith("(ISNULL(h.CariId,0)=0 OR EXISTS(", limited);
+        Assert.Contains("c.YetkiKodu", limited);
+    }
+}
