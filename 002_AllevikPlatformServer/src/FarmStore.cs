@@ -340,7 +340,7 @@ internal sealed partial class FarmStore(SqlConnection connection, FarmContext co
     internal async Task<object> Price(int materialId, string kind, DateTime date, CancellationToken ct) {
         var material = await Ref("Malzemeler", "MalzemeId", materialId, null, ct);
         // Sales and purchase prices need the company policy and run without a transaction.
-        if (kind is "sales" or "purchases") { var price = await new ErpPricingService(connection, context.Company, timeout).UtilityPrice(material, policy ?? throw new CardRuleException("Şirket fiyat ayarları okunamadı."), kind, date, ct); return new { price, units = InvoiceUnits.Read(material) }; }
+        if (kind is "sales" or "purchases") { var listPrice = await new ErpPricingService(connection, context.Company, timeout).UtilityPrice(material, policy ?? throw new CardRuleException("Şirket fiyat ayarları okunamadı."), kind, date, ct); return new { price = listPrice, units = InvoiceUnits.Read(material) }; }
         await using var t = (SqlTransaction)await connection.BeginTransactionAsync(System.Data.IsolationLevel.RepeatableRead, ct);
         decimal price;
         // End of the given day: 10:30 on a date becomes 23:59:59 on that date.

@@ -5,7 +5,7 @@ namespace Allevik.Platform.Server;
 /// <summary>
 /// Lot cards (TBL_DEPO_LOTURUNYERI) and row readers of the lot screens.
 /// </summary>
-internal static class LotStore
+internal sealed partial class LotStore
 {
     internal static int I(Dictionary<string, object?> r, string k) => Convert.ToInt32(r.GetValueOrDefault(k) ?? 0);
     internal static decimal N(Dictionary<string, object?> r, string k) => Convert.ToDecimal(r.GetValueOrDefault(k) ?? 0m);

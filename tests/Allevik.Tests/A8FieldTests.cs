@@ -64,4 +64,12 @@ public class A8FieldTests
         Assert.StartsWith("(ISNULL(h.CariId,0)=0 OR EXISTS(", limited);
         Assert.Contains("c.YetkiKodu", limited);
     }
+
+    [Fact]
+    public void FarmFeedUnitChangeKeepsTheBasePriceAndTotalsRound()
+    {
+        Assert.Equal(24m, MaterialVoucherRules.UnitPriceAfterChange(12m, 6m, 12m));
+        Assert.Equal(5m, MaterialVoucherRules.UnitPriceAfterChange(5m, 0m, 3m));
+        Assert.Equal(10.13m, MaterialVoucherRules.HeaderTotal([10m, 0.125m], 2));
+    }
 }

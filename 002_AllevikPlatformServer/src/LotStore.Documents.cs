@@ -1,0 +1,36 @@
+using Microsoft.Data.SqlClient;
+
+namespace Allevik.Platform.Server;
+
+/// <summary>
+/// A lot reader bound to one connection, transaction, company and material scope.
+/// </summary>
+internal sealed partial class LotStore(SqlConnection connection, SqlTransaction? transaction, string company, int timeout, CustomerAccess access)
+{
+    internal Task<List<Dictionary<string, object?>>> Rows(string sql, CancellationToken ct, params (string Name, object? Value)[] args) =>
+        SqlRowReader.Read(connection, transaction, sql, timeout, ct, args);
+
+    internal Task<List<Dictionary<string, object?>>> Schema(string table, CancellationToken ct) =>
+        SqlRecordSchema.Read(connection, transaction, table, timeout, ct);
+
+    /// <summary>The lot card a document may use whose material is within the scope; none is access denied.</summary>
+    internal async Task<Dictionary<string, object?>> Card(int id, CancellationToken ct)
+    {
+        var lot = await DocumentCard(connection, transaction, id, company, timeout, ct) ?? throw new ErpAccessDeniedException();
+        using var q = new SqlCommand("", connection, transaction) { CommandTimeout = timeout };
+        q.Parameters.AddWithValue("@company", company); q.Parameters.AddWithValue("@id", I(lot, "MalzemeID"));
+        q.CommandText = "SELECT m.MalzemeId FROM dbo.Malzemeler m WHERE m.MalzemeId=@id AND m.SirketKodu=@company AND " + SqlAccessScope.Material(q, access, "m");
+        return (await SqlRowReader.Read(q, ct)).Count == 1 ? lot : throw new ErpAccessDeniedException();
+    }
+
+    /// <summary>
+    /// Lots of one material a document line may pick, with their balance (ANAMIKTAR*TUR). Empty
+    /// lots are listed only when includeEmpty is set. Up to 101 rows, so callers can tell there are
+    /// more.
+    /// </summary>
+    internal Task<List<Dictionary<string, object?>>> DocumentChoices(int material, bool includeEmpty, string search, CancellationToken ct) =>
+        Rows("SELECT TOP(101) l.ID id,l.LOTNO lotNo,l.TURU type,b.balance FROM dbo.TBL_DEPO_LOTURUNYERI l OUTER APPLY(SELECT ISNULL(SUM(h.ANAMIKTAR*h.TUR),0) balance FROM dbo.TBL_DEPO_LOTHAREKET h WHERE h.LOTURUNYERIID=l.ID)b"
+            + " WHERE l.MalzemeID=@material AND (l.FIRMA=@company OR ISNULL(l.FIRMA,'')='' AND EXISTS(SELECT 1 FROM dbo.Malzemeler m WHERE m.MalzemeId=l.MalzemeID AND m.SirketKodu=@company))"
+            + " AND (@empty=1 OR b.balance>0) AND (@search=N'' OR CHARINDEX(@search,l.LOTNO)>0) ORDER BY l.LOTNO,l.ID",
+            ct, ("@material", material), ("@company", company), ("@empty", includeEmpty), ("@search", search ?? ""));
+}
