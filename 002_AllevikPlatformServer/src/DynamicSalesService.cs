@@ -50,16 +50,16 @@ internal sealed class DynamicSalesStore(FormMenu menu, ErpIdentityService identi
         string List(string name, string[]? values, string column) => values is not { Length: > 0 } ? "" : " AND " + column + " IN(" + string.Join(",", values.Select((v, i) =>
             { q.Parameters.AddWithValue(name + i, v); return name + i; })) + ")";
         var sign = purchases ? "d.GirisCikisKodu" : "d.GirisCikisKodu*-1";
-        q.CommandText = "SELECT ISNULL(k.Adi,N'') Kategori,c.Adi CariAdi,m.Adi MalzemeAdi,ISNULL(p.Adi,N'') BelgePlasiyer,FORMAT(d.Tarih,'yyyy-MM') Ay,CAST(d.Tarih AS date) Tarih,"
-            + $"SUM(d.Net*{sign}) Net,SUM(d.Brut*{sign}) Brut,SUM((ISNULL(d.GenelTutar,0)-ISNULL(d.Net,0))*{sign}) KdvTutar,SUM(d.GenelTutar*{sign}) GenelTutar"
-            + " FROM dbo.BelgeDetaylari d JOIN dbo.Malzemeler m ON m.MalzemeId=d.MalzemeId JOIN dbo.Cariler c ON c.CariId=d.CariHesapId"
-            + " LEFT JOIN dbo.MalzemeKategorileri k ON k.SirketKodu=m.SirketKodu AND k.Kategorikodu=m.Kategorikodu LEFT JOIN dbo.Plasiyer p ON p.PlasiyerId=d.PlasiyerId AND p.SirketKodu=d.SirketKodu"
-            + " WHERE d.SirketKodu=@company AND d.Tarih>=@from AND d.Tarih<@to AND d.Turu IN(" + (purchases ? "1,11" : "8,3,7,9,18,13") + ") AND d.GirisCikisKodu<>0"
+        q.CommandText = "SELECT ISNULL(k.Adi,N'') Kategori,c.Adi CariAdi,m.Adi MalzemeAdi,ISNULL(p.Adi,N'') BelgePlasiyer,FORMAT(b.Tarih,'yyyy-MM') Ay,CAST(b.Tarih AS date) Tarih,"
+            + $"SUM(d.Net*{sign}) Net,SUM(d.Brut*{sign}) Brut,SUM(d.Kdv*{sign}) KdvTutar,SUM(d.GenelTutar*{sign}) GenelTutar"
+            + " FROM dbo.BelgeDetaylari d JOIN dbo.Belgeler b ON b.BelgeId=d.BelgeId AND b.SirketKodu=d.SirketKodu JOIN dbo.Malzemeler m ON m.MalzemeId=d.MalzemeId AND m.SirketKodu=d.SirketKodu JOIN dbo.Cariler c ON c.CariId=b.CariId AND c.SirketKodu=b.SirketKodu"
+            + " LEFT JOIN dbo.MalzemeKategorileri k ON k.SirketKodu=m.SirketKodu AND k.Kategorikodu=m.Kategorikodu LEFT JOIN dbo.Plasiyer p ON p.PlasiyerId=b.PlasiyerId AND p.SirketKodu=b.SirketKodu"
+            + " WHERE d.SirketKodu=@company AND b.Tarih>=@from AND b.Tarih<@to AND d.Turu IN(" + (purchases ? "1,11" : "8,3,7,9,18,13") + ") AND d.GirisCikisKodu<>0"
             + " AND " + SqlAccessScope.Customer(q, access, "c") + " AND " + SqlAccessScope.Material(q, access, "m") + " AND " + SqlAccessScope.Department(q, access, "d")
             + " AND (@search=N'' OR CHARINDEX(@search,m.Kodu)>0 OR CHARINDEX(@search,m.Adi)>0 OR CHARINDEX(@search,c.Adi)>0)"
             + List("@customer", filter.Customers, "c.Kodu") + List("@category", filter.Categories, "k.Adi") + List("@material", filter.Materials, "m.Kodu") + List("@salesperson", filter.Salespeople, "p.Kodu")
             + (filter.Hidden ? "" : " AND (d.GizliBelge=0 OR d.GizliBelge IS NULL)")
-            + " GROUP BY k.Adi,c.Adi,m.Adi,p.Adi,FORMAT(d.Tarih,'yyyy-MM'),CAST(d.Tarih AS date)";
+            + " GROUP BY k.Adi,c.Adi,m.Adi,p.Adi,FORMAT(b.Tarih,'yyyy-MM'),CAST(b.Tarih AS date)";
         return new { rows = await SqlRowReader.Read(q, ct), assistant, currency = "TRY" };
     }
 }
