@@ -95,9 +95,9 @@ internal sealed record DalberaExcelCard(string Table, string Key,
     /// Existing cards are keyed by Id; new cards hash Kodu, plus Adi only for Plasiyer, so two new
     /// cards with the same values share an identity.
     /// </summary>
-    internal string Identity => $"{Table}:{(Id > 0 ? Id.ToString() : "new:" + IntegrationRecordValues.Hash(
+    internal string Identity => $"{Table}:{(Id > 0 ? Id.ToString() : "new:" + IntegrationRecordValues.Hash(new[] {
         Convert.ToString(Values.GetValueOrDefault("Kodu")),
-        Table == "Plasiyer" ? Convert.ToString(Values.GetValueOrDefault("Adi")) : "")
+        Table == "Plasiyer" ? Convert.ToString(Values.GetValueOrDefault("Adi")) : "" })
 
     )}";
 }

@@ -84,6 +84,22 @@ namespace Allevik.Platform.Server; internal sealed class DalberaStore {
  /// version changes the stamp and invalidates listing tickets.
  /// </summary>
  string Stamp(DalberaState state,Dictionary<string,object?> parameters)=>Hash(new{state,parameters,access=bank.Access,authorityVersion});
+ /// <summary>
+ /// Matches one listed slip to the ERP cards and gives its row with a protected ticket for edit
+ /// and execute. The listing's connection definition must still be the stored one.
+ /// </summary>
+ internal async Task<object> Preview(DalberaDocument d,DalberaOptions o,CancellationToken ct,string listedParameters) {
+    DalberaRules.Validate(d);
+    if(o==null||(department!=null&&o.Department!=department)) throw new ErpAccessDeniedException();
+    using var tx=connection.BeginTransaction(IsolationLevel.Serializable);
+    var p=await Parameters(tx,ct);
+    if(p==null||Hash(p)!=listedParameters) throw new CardRuleException("Dalbera bağlantı tanımı değişti. Yeniden listeleyin.");
+    var state=await State(d,o,p,tx,ct);
+    await tx.CommitAsync(ct);
+    var snapshot=new DalberaSnapshot(d,o,Stamp(state,p),Scope,DateTimeOffset.UtcNow.AddHours(2).ToUnixTimeSeconds(),authorityVersion,Guid.NewGuid().ToString("N"));
+    var status=state.Existing!=null?"Kayıtlı":state.Customer==null&&(d.Mode!=2||DalberaRules.CreditAmount(d.Credit,d.First)>0)?"Cari bulunamadı":"Hazır";
+    return new{document=protector.Protect(JsonSerializer.Serialize(snapshot)),mode=d.Mode,number=d.Number,reference=d.Reference,date=d.Date,customer=d.Customer,customerName=d.CustomerName,description=d.Description,recordNumber=DalberaRules.RecordNumber(d),customerFound=state.Customer!=null,salesFound=state.Sales!=null,status};
+ }
  internal async Task<object> Edit(DalberaEdit input,Func<CancellationToken,Task> reauthorize,CancellationToken ct) {
     // An empty change set keeps the current manual number.
     if(input.Changes==null||input.Changes.Count>1||input.Changes.Any(change=>change.Key!="recordNumber"||change.Value.ValueKind!=JsonValueKind.String)) throw new ArgumentException("Yalnız kayıt numarası düzenlenebilir.");

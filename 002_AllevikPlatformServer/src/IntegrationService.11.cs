@@ -1,6 +1,7 @@
 namespace Allevik.Platform.Server;
 
 using System.Text.Json;
+using Microsoft.AspNetCore.DataProtection;
 
 internal sealed partial class IntegrationService
 {

@@ -341,7 +341,7 @@ internal sealed class NextrackStore(SqlConnection db, IntegrationImportContext c
             id=JsonSerializer.SerializeToElement(result).GetProperty("id").GetInt32();
         }
         // The marker in the log details is what makes a repeat of this ticket detectable.
-        await ErpBusinessLog.Write(db,tx,timeout,context.Company,context.UserId,context.LoginName,d.Collection?15:3,0,id,"Nextrack aktarımı",true,ct,marker:marker);
+        await ErpBusinessLog.Write(db,tx,timeout,context.Company,context.UserId,context.LoginName,d.Collection?15:3,0,id,"Nextrack aktarımı",true,ct,details:marker);
         // Authorization is re-checked just before commit, so losing access mid-run rolls
         // everything back.
         await authorize(ct);await tx.CommitAsync(ct);

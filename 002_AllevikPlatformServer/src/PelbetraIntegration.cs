@@ -59,7 +59,7 @@ internal sealed class PelbetraParameters(SqlConnection db,IntegrationExportConte
         else foreach(var row in rows){int current=Convert.ToInt32(row["Id"]);await SqlRecordWriter.Write(db,tx,"PelbetraParametre","Id",current,values,timeout,ct);
             if(id==0)id=current;}
         await ErpBusinessLog.Write(db,tx,timeout,authority.Company,authority.UserId,authority.Actor.LoginName,0,0,id,
-            "Pelbetra şirket parametreleri",count==0,ct,targetDatabase:businessDatabase,fields:ErpBusinessLog.Fields(("Tanım Sayısı",Math.Max(1,count))));
+            "Pelbetra şirket parametreleri",count==0,ct,targetDatabase:businessDatabase,details:ErpBusinessLog.Fields(("Tanım Sayısı",Math.Max(1,count))));
         // Reauthorization runs before commit. If it throws, the uncommitted transaction is rolled
         // back when disposed.
         await reauthorize(ct);

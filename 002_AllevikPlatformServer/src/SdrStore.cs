@@ -27,7 +27,7 @@ internal sealed partial class SdrStore(Microsoft.Data.SqlClient.SqlConnection db
         // This uses its own short transaction, so the audit row commits whatever happened to the
         // run it records.
         using var tx = db.BeginTransaction();
-        await ErpBusinessLog.Write(db, tx, timeout, Actor.Company, Actor.UserId, Actor.LoginName, 98, 14, 0, "Açılım SDR " + outcome, false, ct, false, text: "SDR:" + attempt);
+        await ErpBusinessLog.Write(db, tx, timeout, Actor.Company, Actor.UserId, Actor.LoginName, 98, 14, 0, "Açılım SDR " + outcome, false, ct, false, details: "SDR:" + attempt);
         await tx.CommitAsync(ct);
     }
 }

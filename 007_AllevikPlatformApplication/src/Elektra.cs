@@ -1,7 +1,7 @@
 using System.Globalization;
 namespace Allevik.Platform.Application;
 public sealed record ElektraRow(int Row,string DateText,string Branch,string Number,string Reservation,string Customer,string Address,string TaxOffice,string TaxNumber,string DeliveryStatus,string Currency,string NetText,string TaxText,string TotalText);
-public sealed record ElektraInvoiceDate(DateTime Value,bool SourceFallback);
+public sealed record ElektraInvoiceDate(DateTime Value,bool SourceFallback = false);
 public static class ElektraImportRules {
   static readonly CultureInfo Turkish = CultureInfo.GetCultureInfo("tr-TR");
   public static void ValidateRows(ElektraRow[] rows) {
