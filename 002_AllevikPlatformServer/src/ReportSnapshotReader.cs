@@ -6,14 +6,14 @@ using Microsoft.Extensions.Configuration;
 
 namespace Allevik.Platform.Server;
 internal sealed partial class ReportSnapshotReader:IReportSnapshotSource{
-FormMenu design;ErpIdentityService identity;ErpDatabaseSettings database;ReportDataCatalog catalog;
-InvoiceEditorService invoices;IConfiguration configuration;AccountingVoucherService accounting;
-InvoiceEditorService invoiceEditor;IConfiguration invoiceConfiguration;
-OrderEditorService orderEditor;CustomerStatementService customerStatement;CustomerGuideReportService customerGuide;ChequeReceiptService chequeReceipt;RiskAnalysisService riskAnalysis;
-ChequeWorkspaceService chequeWorkspace;BankService bankService;
-QuoteContractService quoteContract;PersonnelService personnel;FixedAssetService assets;CustomerMenuReportService customerMenu;
-FinanceFiveService finance5;RestaurantService restaurant;ServiceMaintenanceService service5;ProductionRecipeService field5;ProductionDocumentService fieldInvoice5;
-ProductionCostingService fieldMaterial5;DekontService cheque5;
+FormMenu design=menu;ErpIdentityService identity=identities;ErpDatabaseSettings database=settings;ReportDataCatalog catalog=catalog;
+InvoiceEditorService invoices=dispatches;IConfiguration configuration=configuration;AccountingVoucherService accounting=accounting;
+InvoiceEditorService invoiceEditor=invoicePrint;IConfiguration invoiceConfiguration=invoicePrintConfiguration;
+OrderEditorService orderEditor=orders;CustomerStatementService customerStatement=statements;CustomerGuideReportService customerGuide=guideReports;ChequeReceiptService chequeReceipt=cheques;RiskAnalysisService riskAnalysis=riskAnalysis;
+ChequeWorkspaceService chequeWorkspace=chequeWorkspace;BankService bankService=bankVouchers;
+QuoteContractService quoteContract=quotes;PersonnelService personnel=personnel;FixedAssetService assets=fixedAssets;CustomerMenuReportService customerMenu=customerMenuReports;
+FinanceFiveService finance5=financeFive;RestaurantService restaurant=restaurant;ServiceMaintenanceService service5=maintenance;ProductionRecipeService field5=production;ProductionDocumentService fieldInvoice5=productions;
+ProductionCostingService fieldMaterial5=costing;DekontService cheque5=dekont;
 Task<ReportDataSnapshot> FinancePrint(ReportPrintFilter input,CancellationToken ct)=>(finance5?? throw new InvalidOperationException("Finans rapor servisi bulunamadı.")).Print(input,ct);
 /// <summary>Faturadan muhasebe fişi baskısı; fiş yalnız seçili faturalara aitse basılır.</summary>
 Task<string?> InvoiceAccountingProgram(ReportPrintFilter input,CancellationToken ct)=>InvoiceAccountingProgram(input,(kind,ids,token)=>(invoiceEditor?? throw new InvalidOperationException("Fatura baskı servisi bulunamadı.")).AccountingPrintSelection(kind,ids,token),ct);
