@@ -330,7 +330,7 @@ internal sealed class FreeReportService(
             if (saved.Version != session.Version) throw new CardRuleException("Rapor başka bir işlemde değişti. Yeniden açın.", 409);
             await store.SaveRow(false, session.LayoutId, new() { ["FilterString"] = criteria }, tx, ct);
             await ErpBusinessLog.Write(c, tx, settings.CommandTimeoutSeconds, context.Company, context.UserId, context.UserName, 24, 401, session.LayoutId,
-                "Serbest rapor ara filtresi kaydedildi", ct: ct);
+                "Serbest rapor ara filtresi kaydedildi", false, ct: ct);
             var version = (await store.Read(false, session.LayoutId, tx, ct)).Version;
             await tx.CommitAsync(ct);
             host.UpdateVersion(id, version);
@@ -458,7 +458,7 @@ internal sealed class FreeReportService(
         // overwriting it.
         if (current.Version != session.Version) throw new CardRuleException("Rapor başka bir işlemde değişti. Yeniden açın.", 409);
         await store.SaveRow(false, session.LayoutId, new() { [DesignField(type)] = bytes }, tx, ct);
-        await ErpBusinessLog.Write(c, tx, settings.CommandTimeoutSeconds, context.Company, context.UserId, context.UserName, 24, 401, session.LayoutId, "Serbest rapor tasarımı kaydedildi", ct: ct);
+        await ErpBusinessLog.Write(c, tx, settings.CommandTimeoutSeconds, context.Company, context.UserId, context.UserName, 24, 401, session.LayoutId, "Serbest rapor tasarımı kaydedildi", false, ct: ct);
         var version = (await store.Read(false, session.LayoutId, tx, ct)).Version;
         await tx.CommitAsync(ct);
         // The session takes the committed version so that the next save from the same session is
