@@ -146,4 +146,14 @@ public class A6ReportTests
         Assert.Equal("Satis\\Ozet", DashboardCatalogEditing.RelativePath("/Satis/Ozet.xml"));
         Assert.Throws<ArgumentException>(() => DashboardCatalogEditing.RelativePath("Satis/../Ozet.xml"));
     }
+
+    [Fact]
+    public async Task FreeReportRoutesAnswerRuleErrorsWithTheirStatusAndSendDecimalsAsText()
+    {
+        static async Task<int?> Status(Exception e) => ((IStatusCodeHttpResult)await AccountingAuditService.Result<object>(() => throw e)).StatusCode;
+        Assert.Equal(400, await Status(new ArgumentException("x")));
+        Assert.Equal(409, await Status(new CardRuleException("x", 409)));
+        Assert.Equal(403, await Status(new ErpAccessDeniedException()));
+        Assert.Equal("1234.5", AccountingAuditService.Wire([new object?[] { 1234.5m }])[0][0]);
+    }
 }
