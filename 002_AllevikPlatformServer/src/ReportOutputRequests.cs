@@ -11,5 +11,3 @@ internal sealed record ReportLayoutFileRequest(ReportPrintFilter Filter, string?
 internal sealed record ReportLayoutAdvancedRequest(ReportPrintFilter Filter, string Action, int CompanyId = 0, bool Confirmed = false);
 /// The version the client last read, with the new name and copies of a layout.
 internal sealed record ReportLayoutChange(string Version, string Name, int Copies);
-/// The document a snapshot is read for.
-internal sealed record ReportSnapshotInput(int Module, int Type, int DocumentId);

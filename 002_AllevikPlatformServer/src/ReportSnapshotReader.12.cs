@@ -6,12 +6,12 @@ using System.Reflection;
 namespace Allevik.Platform.Server;
 sealed partial class ReportSnapshotReader : IReportSnapshotSource
 {
-  public async Task<ReportDataSnapshot> Read(ReportSnapshotInput input, CancellationToken ct)
+  private async Task<ReportDataSnapshot> InvoicePrint(ReportPrintFilter input, CancellationToken ct)
   {
     // The permission check runs here and again just before returning, so a snapshot is only handed
     // out if the check still passes after all reads.
     VerifyInvoicePrint();
-    ReportDataMode mode = ReportDataCatalog.Mode(input.Module, input.Type);
+    ReportRuntimeMode mode = ReportDataCatalog.Mode(input.Module, input.Type);
     using MsSqlConnection connection = sessions.SirketBaglantisiOlustur();
     await connection.OpenAsync(ct);
     // Under RepeatableRead, rows already read cannot be changed by others until this transaction

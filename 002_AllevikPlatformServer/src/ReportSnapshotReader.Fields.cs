@@ -7,12 +7,21 @@ namespace Allevik.Platform.Server;
 /// </summary>
 internal sealed partial class ReportSnapshotReader
 {
-    private readonly FormMenu argo = menu;
+    private readonly FormMenu argo = menu, sessions = menu;
     private readonly ErpIdentityService argp = identities;
-    private readonly ErpDatabaseSettings argq = settings;
+    private readonly ErpDatabaseSettings argq = settings, options = settings;
     private readonly ReportDataCatalog argr = catalog;
     private readonly InvoiceEditorService? argt = dispatches, argw = invoicePrint;
     private readonly IConfiguration? argu = configuration;
     private readonly OrderEditorService? argy = orders;
     private readonly CustomerStatementService? argz = statements;
+    private readonly CustomerGuideReportService? arha = guideReports;
+    private readonly ChequeReceiptService? arhb = cheques;
+    private readonly RiskAnalysisService? arhc = riskAnalysis;
+    private readonly CustomerMenuReportService? arhi = customerMenuReports;
+    private readonly RestaurantService? arhk = restaurant;
+    private readonly ServiceMaintenanceService? arhl = maintenance;
+    private readonly ProductionRecipeService? arhm = production;
+    private readonly ProductionDocumentService? arhn = productions;
+    private readonly ProductionCostingService? arho = costing;
 }
