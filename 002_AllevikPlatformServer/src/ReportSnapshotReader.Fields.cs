@@ -7,11 +7,11 @@ namespace Allevik.Platform.Server;
 /// </summary>
 internal sealed partial class ReportSnapshotReader
 {
-    private readonly FormMenu argo = menu, sessions = menu;
+    private readonly FormMenu argo = menu, sessions = menu, store = menu;
     private readonly ErpIdentityService argp = identities;
     private readonly ErpDatabaseSettings argq = settings, options = settings;
-    private readonly ReportDataCatalog argr = catalog;
-    private readonly InvoiceEditorService? argt = dispatches, argw = invoicePrint;
+    private readonly ReportDataCatalog argr = catalog, data = catalog;
+    private readonly InvoiceEditorService? argt = dispatches, argw = invoicePrint, runner = invoicePrint;
     private readonly IConfiguration? argu = configuration;
     private readonly OrderEditorService? argy = orders;
     private readonly CustomerStatementService? argz = statements;
