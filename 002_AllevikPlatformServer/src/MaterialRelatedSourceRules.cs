@@ -8,5 +8,5 @@ namespace Allevik.Platform.Server;
 internal sealed class MaterialRelatedSourceRules
 {
     public MaterialRelatedSourceRules(string directory) { }
-    internal void Verify(string file, int count, string message, bool optional) { }
+    internal void Verify(string file, int count, string message, bool optional = false) { }
 }

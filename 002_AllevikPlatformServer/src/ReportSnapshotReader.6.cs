@@ -51,7 +51,7 @@ internal sealed partial class ReportSnapshotReader : IReportSnapshotSource {
         foreach (var p in printed.Where(p=>p.Key is not ("Bakiye" or "TurAdi" or "BARKODBASIM"))) if (RecordAuditHtml.Value(rows.GetValueOrDefault(p.Key))!=RecordAuditHtml.Value(p.Value)) throw new CardRuleException("Lot etiketi hazırlanırken kart değişti. Yeniden önizleyin.",409);
         // The print flag and the business log share the transaction, so neither is kept without
         // the other.
-        await store.Write("TBL_DEPO_LOTURUNYERI",input.DocumentId,new(){["BARKODBASIM"]=1},ct); await ErpBusinessLog.Write(c,t,argq.CommandTimeoutSeconds,argo.SirketNo,argo.AktifKullanici.Id,argo.AktifKullanici.DisplayName,19,0,input.DocumentId,"Lot etiketi yazdırma için hazırlandı",ct:ct);
+        await store.Write("TBL_DEPO_LOTURUNYERI",input.DocumentId,new(){["BARKODBASIM"]=1},ct); await ErpBusinessLog.Write(c,t,argq.CommandTimeoutSeconds,argo.SirketNo,argo.AktifKullanici.Id,argo.AktifKullanici.DisplayName,19,0,input.DocumentId,"Lot etiketi yazdırma için hazırlandı",false,ct:ct);
         LotSourceRules.Verify(); await t.CommitAsync(ct);
     }
     private static int[] MaterialIds(ReportPrintFilter input) {
