@@ -26,7 +26,7 @@ internal sealed partial class ReportSnapshotReader(FormMenu menu, ErpIdentitySer
         var flags = await BooksBankFlags(ct);
         // Asking for hidden documents needs the user's hidden flag. Other visibility values pass
         // this check.
-        if (input.Visibility == "hidden" && !flags.Hidden)
+        if (input.Visibility == "hidden" && !flags.HiddenUsage)
             throw new ErpAccessDeniedException();
         return access;
     }
@@ -42,7 +42,7 @@ internal sealed partial class ReportSnapshotReader(FormMenu menu, ErpIdentitySer
             null, null, null, null, null, null, null, null, null, null, null, null,
             null, null, null, null, null, null, null, null, null, null, null, 0), ct);
         var flags = await BooksBankFlags(ct);
-        return new { canShowGizliBelge = flags.Hidden,
+        return new { canShowGizliBelge = flags.HiddenUsage,
             canShowDetayliBelge = flags.Detailed };
     }
     private async Task<ReportDataSnapshot> ChequeList(ReportPrintFilter input,
