@@ -78,7 +78,7 @@ internal sealed partial class IntegrationService
             var extension = System.IO.Path.GetExtension(file.Name).ToLowerInvariant();
             // Only .xls and .xlsx are accepted. The size check applies to the base64 text.
             if (extension is not (".xls" or ".xlsx") || file.Content is null || file.Content.Length > 25_165_824) throw new System.ArgumentException("En fazla 16 MB XLS/XLSX dosyası seçin.");
-            // The sheet is converted outside this process. Its rows come back as a string matrix.
+            // OrderImportBridge converts the sheet. Its rows come back as a string matrix.
             var result = await OrderImportBridge.Run(new { operation = "sheet-native", content = file.Content, extension }, ct);
             rows = Allevik.Platform.Application.ElektraImportRules.Rows(JsonSerializer.Deserialize<string[][]>(result.GetProperty("rows")), true);
         }

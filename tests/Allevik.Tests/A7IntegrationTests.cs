@@ -58,4 +58,12 @@ public class A7IntegrationTests
         Assert.True(OrderImportService.Allowed(new Dictionary<string, object?> { ["YetkiKodu"] = "Z" }, access with { Unrestricted = true }));
         Assert.Equal("f.SirketKodu=@c AND EXISTS(SELECT 1 FROM dbo.Cariler mc WHERE mc.SirketKodu=@c AND mc.Kodu=f.CARIKOD)", MobileCollectionCompany.Predicate("f", "@c", "dbo."));
     }
+
+    [Fact]
+    public async Task SheetBridgeRefusesUnknownWorkAndBrokenFiles()
+    {
+        await Assert.ThrowsAsync<ArgumentException>(() => OrderImportBridge.Run(new { operation = "other", content = "", extension = ".xlsx" }, default));
+        await Assert.ThrowsAsync<ArgumentException>(() => OrderImportBridge.Run(new { operation = "sheet-native", content = "%%", extension = ".xlsx" }, default));
+        await Assert.ThrowsAsync<ArgumentException>(() => OrderImportBridge.Run(new { operation = "sheet-native", content = Convert.ToBase64String([1, 2, 3]), extension = ".xls" }, default));
+    }
 }
