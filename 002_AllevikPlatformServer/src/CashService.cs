@@ -13,8 +13,8 @@ internal sealed class CashService(FormMenu menu, ErpIdentityService identities, 
     bool Demo => !settings.Configured || config.GetValue<bool>("Platform:ForceDemo");
 
     /// <summary>
-    /// The permission field is Ekle, Duzenle, Cikar or Oku. Limits is false where the caller
-    /// (bank-live postings) takes the amount from a bank movement, so cash limits are not checked.
+    /// The permission field is Ekle, Duzenle, Cikar or Oku. Bank-live postings pass limits false,
+    /// as their amount comes from a bank movement; it travels on the context as CheckLimits.
     /// </summary>
     internal async Task<CashWriteContext> WriteContext(string permission, CancellationToken ct, bool limits = true)
     {
