@@ -1,5 +1,5 @@
 using System.Data;
-using Contracts;
+using Allevik.Platform.Contracts;
 using Microsoft.Data.SqlClient;
 using Allevik.Platform.Application;
 using System;
@@ -542,11 +542,11 @@ internal sealed partial class ProductTreeStore
             throw new CardRuleException("Üretim fiyatı hareket sınırını aşıyor.", 409);
         var movements = rows.Select(r => new MaterialCostMovement(
             I(r, "ID"), Convert.ToDateTime(r["Tarih"]), I(r, "GirisCikisKodu"), I(r, "Turu"),
-            axcs(r, "AnaMiktari"), axcs(r, "Net"), axcs(r, "YansiyanAntrepoMasraflariNet"),
-            axcs(r, "YansiyanAntrepoMasraflariFiyat"), axcs(r, "YansiyanGiderlerNet"),
-            axcs(r, "YansiyanGiderlerNetFiyat"), axcs(r, "YansiyanDisTicaretMasraflari"),
-            axcs(r, "YansiyanDisTicaretMasraflariFiyat"), axcs(r, "YansiyanFiyatFarkiHizmetBedeliGelirleri"),
-            axcs(r, "YansiyanFiyatFarkiHizmetBedeliGelirleriFiyat"), S(r, "AmbarKodu"))).ToArray();
+            DecimalOrNull(r, "AnaMiktari"), DecimalOrNull(r, "Net"), DecimalOrNull(r, "YansiyanAntrepoMasraflariNet"),
+            DecimalOrNull(r, "YansiyanAntrepoMasraflariFiyat"), DecimalOrNull(r, "YansiyanGiderlerNet"),
+            DecimalOrNull(r, "YansiyanGiderlerNetFiyat"), DecimalOrNull(r, "YansiyanDisTicaretMasraflari"),
+            DecimalOrNull(r, "YansiyanDisTicaretMasraflariFiyat"), DecimalOrNull(r, "YansiyanFiyatFarkiHizmetBedeliGelirleri"),
+            DecimalOrNull(r, "YansiyanFiyatFarkiHizmetBedeliGelirleriFiyat"), S(r, "AmbarKodu"))).ToArray();
         // Stock and last purchase are taken over all fetched movements. FIFO uses only movements
         // of the given department, or all of them when department is "".
         var stock = MaterialMovementCalculations.Calculate(movements, DateTime.Now, warehouse);
@@ -559,7 +559,7 @@ internal sealed partial class ProductTreeStore
         // Priority order: FIFO when the method is not 1 and FIFO is positive, then the last
         // purchase price, then the unit cost of the latest movement with Direction 1, else 0.
         if (method != 1 && fifo > 0) return fifo;
-        if (stock.LastPurchase > 0) return stock.LastPurchase;
+        if (stock.LastEntryCost > 0) return stock.LastEntryCost;
         var last = movements.Where(r => r.Direction == 1).OrderByDescending(r => r.Date).ThenByDescending(r => r.Id)
             .FirstOrDefault();
         return last == null ? 0 : MaterialMovementCalculations.UnitCost(last);
