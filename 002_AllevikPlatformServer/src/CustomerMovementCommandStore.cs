@@ -180,7 +180,7 @@ internal sealed class CustomerMovementCommandStore(SqlConnection connection, Cus
     /// The request must be confirmed and carry the scope and version from Open. A stale screen gets
     /// 409 instead of overwriting newer data.
     /// </summary>
-    public Task<object> Apply(CustomerMovementCommand input, CancellationToken ct) => Atomic(async () =>
+    public Task<object> Apply(CustomerMovementCommand input, CancellationToken ct) => Atomic<object>(async () =>
     {
         verify();
         if (!input.Confirmed) throw new ArgumentException("İşlemi onaylayın.");
