@@ -4,21 +4,16 @@ using Allevik.Platform.Application;
 
 namespace Allevik.Platform.Server;
 
-internal sealed partial class ReportSnapshotReader(
-    ErpSqlFactory erp,
-    ReportDataCatalog catalog,
-    IReportSource source,
-    ErpReportQueryOptions options,
-    IConfiguration? configuration = null) : IReportSnapshotSource
+internal sealed partial class ReportSnapshotReader : IReportSnapshotSource
 {
     // Collect the bank account balances over a company connection, then read the
     // company and operator header over a separate system connection while the
     // company connection stays open.
-    public async Task<ReportDataSnapshot> Json(ReportPrintFilter input, CustomerAccess access, CancellationToken ct = default)
+    private async Task<ReportDataSnapshot> BankStatus(ReportPrintFilter input, CustomerAccess access, CancellationToken ct = default)
     {
         var flags = await BooksBankFlags(ct);
         // Hidden books are refused before any connection opens, unless the books flag allows them.
-        if (input.Visibility == "hidden" && !flags.Books) throw new ErpAccessDeniedException();
+        if (input.Visibility == "hidden" && !flags.HiddenUsage) throw new ErpAccessDeniedException();
 
         using var customer = erp.SirketBaglantisiOlustur();
         await customer.OpenAsync(ct);

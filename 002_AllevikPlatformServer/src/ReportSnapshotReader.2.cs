@@ -43,7 +43,7 @@ internal sealed partial class ReportSnapshotReader(FormMenu menu, ErpIdentitySer
             null, null, null, null, null, null, null, null, null, null, null, 0), ct);
         var flags = await BooksBankFlags(ct);
         return new { canShowGizliBelge = flags.HiddenUsage,
-            canShowDetayliBelge = flags.Detailed };
+            canShowDetayliBelge = flags.HiddenCompanies };
     }
     private async Task<ReportDataSnapshot> ChequeList(ReportPrintFilter input,
         CustomerAccess access, CancellationToken ct) => chequeWorkspace is null

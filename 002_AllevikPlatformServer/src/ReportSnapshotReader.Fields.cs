@@ -7,9 +7,10 @@ namespace Allevik.Platform.Server;
 /// </summary>
 internal sealed partial class ReportSnapshotReader
 {
-    private readonly FormMenu argo = menu, sessions = menu, store = menu;
+    private readonly FormMenu argo = menu, sessions = menu, store = menu, erp = menu;
     private readonly ErpIdentityService argp = identities;
     private readonly ErpDatabaseSettings argq = settings, options = settings;
+    private readonly IReportSource source = new ReportSystemSource(menu, settings);
     private readonly ReportDataCatalog argr = catalog, data = catalog;
     private readonly InvoiceEditorService? argt = dispatches, argw = invoicePrint, runner = invoicePrint;
     private readonly IConfiguration? argu = configuration;
