@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Contracts;
 
 namespace Allevik.Platform.Server
 {
@@ -9,5 +8,5 @@ namespace Allevik.Platform.Server
   /// </summary>
   internal sealed record UserGroupSave(string Scope, string Version, List<UserGroupRow> Rows);
   internal sealed record UserGroupDelete(string Scope, string Version, int Id);
-  internal sealed record UserGroupPermissions(string Scope, string Version, int Id, List<UserProgramPermission> Programs);
+  internal sealed record UserGroupPermissions(string Scope, string Version, int Id, List<MembershipProgramGrant> Programs);
 }
