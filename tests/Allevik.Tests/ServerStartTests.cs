@@ -11,7 +11,7 @@ namespace Allevik.Tests;
 // start command does.
 public class ServerStartTests
 {
-    static HttpClient Start(bool demo, string? key)
+    internal static HttpClient Start(bool demo, string? key)
     {
         Environment.SetEnvironmentVariable("ALLEVIK_PLATFORM_ACCESS_KEY", key);
         var factory = new WebApplicationFactory<Program>().WithWebHostBuilder(b =>
