@@ -35,4 +35,11 @@ public static class CustomerCardFields
     F("EIrsaliyePkEtiketi", "E-İrsaliye Posta Kutusu Etiketi", "E-Belge", "label"),
     S("EIrsaliyeSenaryo", "E-İrsaliye Gönderim Senaryo", "EirsaliyeSenaryo", "E-Belge")
   ];
+  /// <summary>
+  /// Company settings (dbo.Sirketler columns) that make a card field required, as setting → field.
+  /// </summary>
+  public static readonly KeyValuePair<string, string>[] MandatorySettings = [
+    new("CariVergiNoZorunlu", "VergiNo"), new("CariVergiDaireZorunlu", "VergiDaire"), new("CariEmailZorunlu", "Email"),
+    new("CariIlZorunlu", "Il"), new("CariIlceZorunlu", "Ilce"), new("CariAdresZorunlu", "Adres")
+  ];
 }

@@ -15,4 +15,15 @@ public static class CustomerLocationRules
         if (!decimal.TryParse(value, NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out var number) || Math.Abs(number) > limit)
             throw new CardRuleException((key == "KonumLatitude" ? "Enlem" : "Boylam") + " ±" + limit.ToString(CultureInfo.InvariantCulture) + " arasında sayı olmalı.", 400);
     }
+    /// <summary>
+    /// A copy of the values with the location fields trimmed, a decimal comma read as a point and a
+    /// blank location stored as 0.
+    /// </summary>
+    public static Dictionary<string, string> Normalize(IReadOnlyDictionary<string, string> values)
+    {
+        var result = values.ToDictionary(p => p.Key, p => p.Value);
+        foreach (var key in new[] { "KonumLatitude", "KonumLongitude" })
+            if (result.TryGetValue(key, out var value)) result[key] = string.IsNullOrWhiteSpace(value) ? "0" : value.Trim().Replace(',', '.');
+        return result;
+    }
 }
