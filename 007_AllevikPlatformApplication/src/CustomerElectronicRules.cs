@@ -29,11 +29,13 @@ public static class CustomerElectronicRules
             if (changes.ContainsKey(key)) changes[key + "Text"] = CustomerCardRules.OptionLabel(key, values.GetValueOrDefault(key));
     }
     /// <summary>
-    /// The label kind is invoice or despatch and the type PK (posta kutusu) or GB (gönderici birim).
+    /// The ERP table of registered e-document users holding the labels of a kind (invoice or
+    /// despatch); the type is PK (posta kutusu) or GB (gönderici birim).
     /// </summary>
-    public static void Table(string? kind, string? type)
+    public static string Table(string? kind, string? type)
     {
         if (kind is not ("invoice" or "despatch") || type is not ("PK" or "GB")) throw new CardRuleException("E-Belge etiket türü geçersiz.", 400);
+        return kind == "invoice" ? "EfaturaKullanicilari" : "EIrsaliyeKullanicilari";
     }
     /// <summary>
     /// The tax id to look labels up by: a 10-digit VergiNo, else an 11-digit TckNo.
