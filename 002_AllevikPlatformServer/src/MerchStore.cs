@@ -24,7 +24,7 @@ internal sealed class MerchStore
     /// order, but any change in a column value or value type changes it. An empty set also has a
     /// fixed version, and a client must send that value when creating a new record.
     /// </summary>
-    internal static string Version(IEnumerable<Dictionary<string, object?>> rows)
+    internal static string Version(params IEnumerable<Dictionary<string, object?>> rows)
         => Convert.ToHexString(SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(rows.OrderBy(r => JsonSerializer.Serialize(r)))));
     internal static string Text(IReadOnlyDictionary<string, object?> row, string field) => Convert.ToString(row.GetValueOrDefault(field)) ?? "";
     /// <summary>

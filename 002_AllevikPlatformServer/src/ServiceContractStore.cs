@@ -246,7 +246,7 @@ private Task<List<Dictionary<string, object?>>> Rows(SqlTransaction? tx, string 
         // SUM yields NULL when there are no lines, which is logged as 0.
         amount ??= Convert.ToDecimal((await Rows(tx, "SELECT SUM(Miktar*Fiyat) Tutar FROM dbo.HizmetSozlesmeMalzemeler WHERE SozlesmeId=@id AND SirketKodu=@company", ct, ("@id", id))).Single().GetValueOrDefault("Tutar") ?? 0m);
         await ErpBusinessLog.Write(_connection, tx, _timeout, _context.Company, _context.UserId, _context.UserName, 26, 2, id, title, added, ct, deleted,
-            null, ErpBusinessLog.Document(header.GetValueOrDefault("Tarih"), header.GetValueOrDefault("FisNo"), header.GetValueOrDefault("TurYazi"), amount, ErpBusinessLog.RecordName(customer.GetValueOrDefault("Kodu"), customer.GetValueOrDefault("Adi")), null, null, header.GetValueOrDefault("Aciklama"), "Kalem Toplamı (TL)"));
+            null, ErpBusinessLog.Document(header.GetValueOrDefault("Tarih"), header.GetValueOrDefault("FisNo"), header.GetValueOrDefault("TurYazi"), amount.Value, ErpBusinessLog.RecordName(customer.GetValueOrDefault("Kodu"), customer.GetValueOrDefault("Adi")), null, null, header.GetValueOrDefault("Aciklama"), "Kalem Toplamı (TL)"));
     }
 
     /// <summary>
