@@ -2,22 +2,13 @@ namespace Allevik.Platform.Server;
 
 internal sealed partial class OrderEditorService
 {
-    FormMenu apwd;
-    ErpIdentityService apwe;
-    ErpDatabaseSettings apwf;
-    Microsoft.Extensions.Configuration.IConfiguration apwg;
-    OrderSourceRules apwh;
-
     /// <summary>
-    /// The first part reads the same services as forms, identity, erpOptions, configuration and rules.
+    /// The constructor sets, and the other parts read, under these names the fields the first part
+    /// declares.
     /// </summary>
-    public OrderEditorService(FormMenu forms, ErpIdentityService identity, ErpDatabaseSettings erpOptions,
-        Microsoft.Extensions.Configuration.IConfiguration configuration, OrderSourceRules rules)
-    {
-        apwd = this.forms = forms;
-        apwe = this.identity = identity;
-        apwf = this.erpOptions = erpOptions;
-        apwg = this.configuration = configuration;
-        apwh = this.rules = rules;
-    }
+    FormMenu apwd { get => forms; set => forms = value; }
+    ErpIdentityService apwe { get => identity; set => identity = value; }
+    ErpDatabaseSettings apwf { get => erpOptions; set => erpOptions = value; }
+    Microsoft.Extensions.Configuration.IConfiguration apwg { get => configuration; set => configuration = value; }
+    OrderSourceRules? apwh { get => rules; set => rules = value!; }
 }
