@@ -1,3 +1,6 @@
+using System.Text.Json;
+using Allevik.Platform.Application;
+
 namespace Allevik.Platform.Server;
 
 internal sealed partial class OrderEditorService
@@ -11,4 +14,13 @@ internal sealed partial class OrderEditorService
     ErpDatabaseSettings apwf { get => erpOptions; set => erpOptions = value; }
     Microsoft.Extensions.Configuration.IConfiguration apwg { get => configuration; set => configuration = value; }
     OrderSourceRules? apwh { get => rules; set => rules = value!; }
+
+    /// <summary>
+    /// The batch conversion and import parts call the JSON readers and the context snapshot under
+    /// these short names.
+    /// </summary>
+    static decimal D(JsonElement row, string field) => JsonDecimal(row, field);
+    static string S(JsonElement row, string field) => JsonText(row, field);
+    static InvoiceCurrency Currency(JsonElement row) => JsonCurrency(row);
+    static string Snapshot(OrderWriteContext context) => SerializeWriteContext(context);
 }
