@@ -14,6 +14,8 @@ internal sealed partial class OrderEditorService
     ErpDatabaseSettings apwf { get => erpOptions; set => erpOptions = value; }
     Microsoft.Extensions.Configuration.IConfiguration apwg { get => configuration; set => configuration = value; }
     OrderSourceRules? apwh { get => rules; set => rules = value!; }
+    FormMenu application => forms;
+    ErpDatabaseSettings policy => erpOptions;
 
     /// <summary>
     /// The batch conversion and import parts call the JSON readers and the context snapshot under
@@ -23,4 +25,12 @@ internal sealed partial class OrderEditorService
     static string S(JsonElement row, string field) => JsonText(row, field);
     static InvoiceCurrency Currency(JsonElement row) => JsonCurrency(row);
     static string Snapshot(OrderWriteContext context) => SerializeWriteContext(context);
+
+    /// <summary>
+    /// The batch conversion calls ConvertAsync under this name and argument order.
+    /// </summary>
+    Task<object> ApplyConversion(string kind, OrderConversionInput request, InvoiceEditorService documents,
+        CancellationToken ct, bool batch, Func<Microsoft.Data.SqlClient.SqlConnection, Microsoft.Data.SqlClient.SqlTransaction,
+            CancellationToken, Task<string>>? numberOverride, bool batchHidden)
+        => ConvertAsync(kind, request, ct, batch, numberOverride, batchHidden, documents);
 }
