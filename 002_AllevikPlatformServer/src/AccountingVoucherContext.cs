@@ -8,6 +8,7 @@ internal sealed record AccountingVoucherContext(BankContext Bank, bool Admin, bo
     internal string Company => Bank.Company;
     internal int UserId => Bank.UserId;
     internal string UserName => Bank.UserName;
+    internal CustomerAccess Access => Bank.Access;
 
     /// <summary>
     /// Joins user, company and company id with colons, e.g. 7, A, 3 gives "7:A:3".

@@ -65,6 +65,13 @@ internal static class BalancePlanTemplate
 
 internal static class PreAccountingBalanceTemplate
 {
+    /// <summary>
+    /// A balance layout that binds no field (an empty or unbound design) prints nothing of the
+    /// balance, so the standard template takes its place; any other layout is used as it is.
+    /// </summary>
+    internal static byte[] Ensure(byte[] layout) =>
+        System.Text.Encoding.UTF8.GetString(layout).Contains("ExpressionBindings", StringComparison.Ordinal) || System.Text.Encoding.UTF8.GetString(layout).Contains("DataBindings", StringComparison.Ordinal) ? layout : Bytes();
+
     internal static byte[] Bytes() => ProductionRecipeListTemplate.Bytes("Ön Muhasebe Bilanço Raporu",
         [("Grup", "Grup", 160, false), ("Kalem", "Kalem", 360, false), ("Aktif", "Aktif", 150, true), ("Pasif", "Pasif", 150, true)]);
 }

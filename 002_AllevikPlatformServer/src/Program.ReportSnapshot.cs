@@ -2,7 +2,7 @@ using System.Data;
 using System.Security.Cryptography;
 using System.Text.Json;
 using Allevik.Platform.Application;
-using Allevik.Platform.Application.Operations;
+
 using Microsoft.Data.SqlClient;
 
 namespace Allevik.Platform.Server;

@@ -1,4 +1,4 @@
-using Contracts;
+using Allevik.Platform.Contracts;
 using Microsoft.Data.SqlClient;
 using Allevik.Platform.Application;
 using System.Data;

@@ -4,7 +4,7 @@ using System.Text.Json.Serialization;
 using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Configuration;
 using Allevik.Platform.Application;
-using Allevik.Platform.Application.Personnel;
+
 using Allevik.Platform.Application.PreAccounting;
 
 namespace Allevik.Platform.Server;

@@ -279,12 +279,12 @@ internal sealed partial class ReportSnapshotReader : IReportSnapshotSource
             // When InvoiceAccountingProgram yields null, this fixed value is passed as the culture
             // argument.
             string culture = await InvoiceAccountingProgram(input, ct) ?? "13-2-1";
-            var rows = await service.PrintRows(id, stop, culture);
+            var voucherRows = await service.PrintRows(id, stop, culture);
             return new ReportDataSnapshot(
                 "DataSetMuhasebe",
                 "MuhasebeFisi",
                 "XtraReportMuhasebeFisi",
-                [argr.Table("DataSetMuhasebe", "MuhasebeFisi", rows)]);
+                [argr.Table("DataSetMuhasebe", "MuhasebeFisi", voucherRows)]);
         }
 
         if (input.Module == 4 && input.Type is 3 or 4)

@@ -79,17 +79,11 @@ WHERE p.HareketModul=2 AND p.HareketBelgeId=@id AND p.SirketKodu=@company AND p.
         argr.VerifyCustomerVoucherSources();
         return new("CariHareketFisi", "CariHareketKalemleri", "XtraReportBosSerbestRapor", [company, details, actor, header]);
 
-        async Task<ReportDataTable> Read(string n, string q, params (string N, object? V)[] prms)
-        {
-            await using var c = new SqlCommand { Connection = raw, Transaction = tx, CommandTimeout = argq.CommandTimeoutSeconds, CommandText = q }; PlatformId.AddParams(c, prms);
-            return new(n, await SqlTypedReader.Read(c, ct));
-        }
+        Task<ReportDataTable> Read(string n, string q, params (string N, object? V)[] prms) =>
+            SqlReportTableReader.Read(raw, tx, n, q, argq.CommandTimeoutSeconds, ct, prms);
 
-        async Task<ReportDataTable> ReadSystem(string n, string q, params (string N, object? V)[] prms)
-        {
-            await using var c = new SqlCommand { Connection = system, CommandTimeout = argq.CommandTimeoutSeconds, CommandText = q }; PlatformId.AddParams(c, prms);
-            return new(n, await SqlTypedReader.Read(c, ct));
-        }
+        Task<ReportDataTable> ReadSystem(string n, string q, params (string N, object? V)[] prms) =>
+            SqlReportTableReader.Read(system, null, n, q, argq.CommandTimeoutSeconds, ct, prms);
     }
 
     private async Task<string> DispatchKind(ReportPrintFilter input, CancellationToken ct)

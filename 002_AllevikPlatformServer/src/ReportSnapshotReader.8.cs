@@ -270,6 +270,18 @@ internal sealed partial class ReportSnapshotReader : IReportSnapshotSource
                 argr.Table(mode.DataSet, "DataTableBirimToplamlari", [unitRow]),
                 argr.Table(mode.DataSet, "DataTableKdvMatrah", [matrix])
             ]);
+
+        Task<List<Dictionary<string, object?>>> Rows(SqlConnection c, SqlTransaction t, string sql, params (string, object?)[] args) =>
+            SqlRowReader.Read(c, t, sql, argq.CommandTimeoutSeconds, ct, args);
+        // A non-positive id means no linked record; zero or several matches stop the print with a 409.
+        async Task<Dictionary<string, object?>> One(string table, string key, int id, bool company)
+        {
+            if (id <= 0) return new(StringComparer.OrdinalIgnoreCase);
+            var r = await Rows(connection, transaction, $"SELECT * FROM dbo.[{table}] WHERE [{key}]=@id" + (company ? " AND SirketKodu=@company" : ""), ("@id", id), ("@company", argo.SirketNo));
+            if (r.Count != 1) throw new CardRuleException($"Sipariş baskısının bağlı kaydı bulunamadı veya belirsiz: {table}", 409, null);
+            return r[0];
+        }
+        string CurrencyCode(int id) => currencies.Where(r => Int(r, "DovizTuru") == id).Select(r => Text(r, "MerkezBankasıKodu")).SingleOrDefault() ?? "";
     }
 
     private PreAccountingBalanceService BalanceService() => new(argo, argp, argq,
