@@ -101,9 +101,9 @@ File.Delete(offline);
 }
 // The pool and health check run before the state is set to Recovered, so a failing check leaves
 // the run unrecovered.
-await host.Pool(true);await host.Health(id,version);
-host.Clear(id);await store.State(id,"Recovered","Yerel yönetici kurtarmayı doğruladı. Otomatik SQL geri yüklemesi yapılmadı.");
-await store.QueueCompleted();
+await host.Pool(true,CancellationToken.None);await host.Health(id,version,CancellationToken.None);
+host.Clear(id);await store.State(id,"Recovered","Yerel yönetici kurtarmayı doğruladı. Otomatik SQL geri yüklemesi yapılmadı.",CancellationToken.None);
+await store.QueueCompleted(CancellationToken.None);
 return 0;
 }
 throw new ArgumentException("Güncelleme komutu geçersiz.");
@@ -120,7 +120,7 @@ await File.AppendAllTextAsync(log,JsonSerializer.Serialize(new{time=DateTimeOffs
 }
 }catch{}
 try{var store=new AutomaticUpdateStore(settings);
-if(args.Contains("--automatic-update-tick"))await store.ControlFailure($"Güncelleme kontrolü tamamlanamadı. {FailureReason(error)}");
+if(args.Contains("--automatic-update-tick"))await store.ControlFailure($"Güncelleme kontrolü tamamlanamadı. {FailureReason(error)}",CancellationToken.None);
 await store.Execute("UPDATE dbo.WebUpdatePolicy SET LastAgentError=@error WHERE Id=1",default,("@error",$"Web App: Güncelleyici durdu. {FailureReason(error)}"));}catch{}
 Console.Error.WriteLine($"Web App: Otomatik güncelleme işlemi durdu. ErrorType={error.GetType().Name}{(error is SqlException sql?" SqlNumber="+sql.Number:"")}");return 2;}
 }

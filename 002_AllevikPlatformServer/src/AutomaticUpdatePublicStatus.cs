@@ -1,4 +1,4 @@
-using System.Text.Json;using Allevik.Platform.Server.Application.Common;
+using System.Text.Json;
 namespace Allevik.Platform.Server;
 static class AutomaticUpdatePublicStatus
 {internal static async Task<object> Read(AutomaticUpdateStore store,CancellationToken ct)

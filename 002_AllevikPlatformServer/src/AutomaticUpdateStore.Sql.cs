@@ -61,7 +61,7 @@ internal sealed class AutomaticUpdateStore
     /// Each call opens its own connection, so consecutive calls share no transaction.
     /// </summary>
     internal async Task Execute(string sql,CancellationToken ct,params (string,object)[] args)=>await Read(sql,ct,args);
-    internal async Task<(AutomaticUpdatePolicy,string,int)> Policy(CancellationToken ct)
+    internal async Task<(AutomaticUpdatePolicy Policy,string State,int User)> Policy(CancellationToken ct)
     {
         var r=await Read("SELECT * FROM dbo.WebUpdatePolicy WHERE Id=1",ct);
         var p=r.SingleOrDefault()??throw MissingPolicy();

@@ -20,7 +20,7 @@ internal static class DatabaseUpdateErrors
   ?"Veritabanı açılamadı (SQL 4060). Şirketin veritabanı adı, veritabanının bu SQL sunucusunda bulunması/çevrimiçi olması ve bağlantı kullanıcısının erişim yetkisi kontrol edilmelidir."
   :$"Veritabanı işlemi tamamlanamadı (SQL {number}). Bağlantı, şema ve SQL değiştirme izinlerini kontrol edin.")+" Bu veritabanının tamamlanmamış transaction'ı geri alınır. Önceki tamamlanmış veritabanları korunur. Eksik veya erişilemeyen şirket veritabanı otomatik oluşturulmaz.";
 }
-internal sealed class DatabaseUpdateStream(FirstInstallService service,SqlCompanyCatalog companies,ErpIdentity user):IResult
+internal sealed class DatabaseUpdateStream(FirstInstallStore service,SqlCompanyCatalog companies,ErpIdentity user):IResult
 {
  public async Task ExecuteAsync(HttpContext context)
  {

@@ -21,4 +21,54 @@ internal sealed class FirstInstallStore(ErpDatabaseSettings settings, FirstInsta
         Required = Convert.ToInt32(rows[0]["Required"]) == 1;
         if (Required) logger.LogInformation("Web App first install is still open.");
     }
+
+    /// <summary>
+    /// The database update: the scripts under Configuration/database-update/system run on the
+    /// system database, those under .../company on every company database, in name order, each
+    /// database in its own transaction. A company database that fails is rolled back and reported;
+    /// the ones done before it stay, and the result is partial. Only an admin may run it.
+    /// </summary>
+    internal async Task<object> Update(ErpIdentity user, SqlCompanyCatalog companies, CancellationToken ct = default, Func<DatabaseUpdateProgress, Task>? progress = null)
+    {
+        if (!user.Admin) throw new ErpAccessDeniedException();
+        var root = Path.Combine(AppContext.BaseDirectory, "Configuration", "database-update");
+        string[] Scripts(string scope) => Directory.Exists(Path.Combine(root, scope)) ? Directory.GetFiles(Path.Combine(root, scope), "*.sql").Order(StringComparer.Ordinal).ToArray() : [];
+        var list = await companies.ListAsync(ct);
+        int total = list.Count + 1, done = 0;
+        var failed = new List<string>();
+        async Task Run(string connection, string scope, string label)
+        {
+            if (progress != null) await progress(new DatabaseUpdateProgress(label + " güncelleniyor", done, total));
+            try
+            {
+                await using var c = new SqlConnection(connection);
+                await c.OpenAsync(ct);
+                await using var tx = (SqlTransaction)await c.BeginTransactionAsync(ct);
+                foreach (var file in Scripts(scope))
+                    foreach (var batch in System.Text.RegularExpressions.Regex.Split(await File.ReadAllTextAsync(file, ct), @"^\s*GO\s*$", System.Text.RegularExpressions.RegexOptions.Multiline | System.Text.RegularExpressions.RegexOptions.IgnoreCase).Where(b => !string.IsNullOrWhiteSpace(b)))
+                    {
+                        await using var command = new SqlCommand(batch, c, tx) { CommandTimeout = settings.CommandTimeoutSeconds };
+                        await command.ExecuteNonQueryAsync(ct);
+                    }
+                await tx.CommitAsync(ct);
+            }
+            catch (SqlException ex) when (scope == "company")
+            {
+                failed.Add(label);
+                if (progress != null) await progress(new DatabaseUpdateProgress(DatabaseUpdateErrors.Message(ex.Number, label), done, total, "error"));
+            }
+            catch (SqlException ex) { throw new DatabaseUpdateException(DatabaseUpdateErrors.Message(ex.Number, label), ex.Number); }
+            done++;
+        }
+        await Run(settings.SystemConnectionString!, "system", "SystemDb");
+        foreach (var company in list)
+        {
+            string connection;
+            try { connection = (await companies.ResolveAsync(company.Id, ct)).ConnectionString; }
+            catch (InvalidOperationException) { failed.Add(company.Code); done++; continue; }
+            await Run(connection, "company", company.Code);
+        }
+        if (progress != null) await progress(new DatabaseUpdateProgress("Veritabanı güncellemesi tamamlandı", done, total, failed.Count == 0 ? "success" : "warning"));
+        return new { partial = failed.Count > 0, updated = total - failed.Count, failed };
+    }
 }

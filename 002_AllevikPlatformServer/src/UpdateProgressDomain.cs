@@ -61,7 +61,7 @@ internal static class AutomaticUpdateSqlDiagnostics
             _ => "Sorgu çalıştırma",
         };
         // The note begins with its own separator so it can be appended to an existing message.
-        return $" · Kapsam: {(context.Scope == UpdateSqlScope.System ? "SistemDB" : "ŞirketDB")}" +
+        return $" · Kapsam: {(context.Scope == UpdateSqlScope.SystemDb ? "SistemDB" : "ŞirketDB")}" +
                (context.CompanyId is { } id ? $" · Şirket ID: {id}" : "") +
                $" · İşlem: {operation}";
     }
