@@ -242,6 +242,10 @@ internal class Program
         builder.Services.AddScoped<ErpIdentityService>();
         builder.Services.AddHttpContextAccessor();
         builder.Services.AddSingleton<AutomaticUpdateMaintenance>();
+        builder.Services.AddScoped<AutomaticUpdateStore>();
+        builder.Services.AddScoped<AutomaticUpdateService>();
+        builder.Services.AddScoped<UserAccountStore>();
+        builder.Services.AddScoped<UserAccountService>();
         builder.Services.AddSingleton<WebAppAudit>();
         builder.Services.AddScoped<LegacyPasswordVerifier>();
         builder.Services.AddScoped<SqlCompanyCatalog>();
@@ -1148,6 +1152,8 @@ internal class Program
         ApplicationBuildInfo.Map(app);
         DashboardUsageService.Map(app);
         CompanyMailService.Map(app);
+        AutomaticUpdateService.Map(app);
+        UserAccountEndpoints.Map(app);
         await app.RunAsync();
     }
 }

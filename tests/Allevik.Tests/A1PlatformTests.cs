@@ -46,4 +46,38 @@ public class A1PlatformTests
         Assert.Null(values["Not"]);
         Assert.Equal("[a]]b]", FirstInstallCatalog.Q("a]b"));
     }
+
+    [Fact]
+    public void AccountPhotosAreTypedOnlyByKnownSignatures()
+    {
+        Assert.Equal("image/png", UserAccountEndpoints.ImageType([137, 80, 78, 71, 13, 10, 26, 10, 0]));
+        Assert.Equal("image/webp", UserAccountEndpoints.ImageType("RIFF0000WEBP"u8.ToArray()));
+        Assert.Null(UserAccountEndpoints.ImageType("RIFF0000WEB"u8.ToArray()));
+        Assert.Null(UserAccountEndpoints.ImageType([1, 2, 3]));
+    }
+
+    [Fact]
+    public void UpdatesPublishedAfterTheLicenceUpdatePeriodAreDenied()
+    {
+        var now = new DateTimeOffset(2026, 6, 1, 12, 0, 0, TimeSpan.Zero);
+        // 22:30 UTC on 31 May is already 1 June in Istanbul.
+        Assert.False(AutomaticUpdateVersionRights.Evaluate(new DateOnly(2026, 5, 31), now, new DateTimeOffset(2026, 5, 31, 22, 30, 0, TimeSpan.Zero), TimeSpan.Zero).Allowed);
+        Assert.True(AutomaticUpdateVersionRights.Evaluate(new DateOnly(2026, 5, 31), now, new DateTimeOffset(2026, 5, 31, 20, 0, 0, TimeSpan.Zero), TimeSpan.Zero).Allowed);
+        Assert.False(AutomaticUpdateVersionRights.Evaluate(new DateOnly(2027, 1, 1), now, now.AddHours(1), TimeSpan.FromMinutes(5)).Allowed);
+    }
+
+    [Fact]
+    public void AnEnabledUpdatePolicyNeedsItsAddressKeyMailCompanyAndEveryActiveCalendar()
+    {
+        var off = new AutomaticUpdatePolicy(false, "", "", [new(1, 7)], null);
+        AutomaticUpdatePolicyRules.Validate(off, [1, 2]);
+        Assert.Throws<CardRuleException>(() => AutomaticUpdatePolicyRules.Validate(off with { Calendars = [new(3, 7)] }, [1, 2]));
+        Assert.Throws<CardRuleException>(() => AutomaticUpdatePolicyRules.Validate(off with { ManifestUrl = "http://updates.example/m.json" }, [1, 2]));
+        Assert.Throws<CardRuleException>(() => AutomaticUpdatePolicyRules.Validate(off with { Enabled = true }, [1, 2]));
+        using var key = System.Security.Cryptography.ECDsa.Create();
+        var on = new AutomaticUpdatePolicy(true, "https://updates.example/m.json", key.ExportSubjectPublicKeyInfoPem(), [new(1, 7)], 1);
+        AutomaticUpdatePolicyRules.Validate(on, [1, 2], [1]);
+        Assert.Throws<CardRuleException>(() => AutomaticUpdatePolicyRules.Validate(on, [1, 2], [1, 2]));
+    }
 }
+
