@@ -12,9 +12,3 @@ internal sealed record OrderConversionReference(int Id, string Version, string T
 /// An order converted into the drafted invoice or dispatch Document, dated DispatchDate.
 /// </summary>
 internal sealed record OrderConversionInput(InvoiceEditInput Document, OrderConversionReference Source, DateTime DispatchDate);
-
-/// <summary>
-/// Numbering of a batch conversion with "batch-prefix" documents: the prefix and the digits of the
-/// running number after it.
-/// </summary>
-internal sealed record OrderBatchNumberingOptions(string Prefix, int Digits);

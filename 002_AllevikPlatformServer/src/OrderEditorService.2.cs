@@ -283,8 +283,8 @@ internal sealed partial class OrderEditorService
         var document = new InvoiceEditInput("sales", 0, "", (int)D(header, "Turu"), S(header, "No"), date, (int)D(header, "CariId"),
             S(header, "BolumKodu"), (int)D(header, "AmbarId"), (int)D(header, "PlasiyerId"), header.GetProperty("Vade").GetDateTime(),
             S(header, "Aciklama"), S(header, "GizliAciklama"), S(header, "BelgeNo"), S(header, "Ozelkod"), S(header, "YetkiKodu"), D(header, "GenelIsk1"),
-            false, lines, draft.GetProperty("scope").GetString(), "manual", 0, false, false, false, null, false, null, false, false, null, null,
-            null, null, null, (int?)D(header, "CariSubeId"), Currency(header), null, true, null, null, null, null, null, null);
+            false, lines, draft.GetProperty("scope").GetString(), "manual", 0,
+            ShippingBranchId: (int?)D(header, "CariSubeId"), Currency: Currency(header));
         // An orderConversion value of JSON null is rejected here. Its target must equal the
         // requested one.
         var source = JsonSerializer.Deserialize<OrderConversionReference>(draft.GetProperty("orderConversion"), (JsonSerializerOptions?)ConversionInputJson) ?? throw new ArgumentException("Sipariş dönüşüm kaynağı eksik.");

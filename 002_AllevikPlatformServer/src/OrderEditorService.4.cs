@@ -137,13 +137,7 @@ internal sealed partial class OrderEditorService
         if (!Demo)
         {
             var context = await Authorize(input.Kind, ct, input.OrderId > 0 ? "Duzenle" : "Ekle");
-            if (input.Lines.Any(line => DocumentMeasurementFields.HasAny(
-                line.Nisbet,
-                line.Aplike,
-                line.Kalinlik,
-                line.Adet,
-                line.Toplam,
-                line.EkVergiler)))
+            if (input.Lines.Any(Measured))
             {
                 // The database is opened only when at least one line carries measurement values.
                 using var connection = apwd.SirketBaglantisiOlustur();
@@ -153,7 +147,7 @@ internal sealed partial class OrderEditorService
                     null,
                     apwd.SirketNo,
                     context.Access,
-                    input.Lines.Where(Measured).Select(row => row.MalzemeId),
+                    input.Lines.Where(Measured).Select(row => row.MaterialId),
                     apwf.CommandTimeoutSeconds,
                     ct);
                 // Only measured lines are replaced from the material cards. Other lines keep their
@@ -172,11 +166,10 @@ internal sealed partial class OrderEditorService
             Lines = result.Lines.Select((row, index) => index > 15000
                 ? row with
                 {
-                    Taban = 0,
-                    TabanKdv = 0,
-                    Toplam = 0,
-                    ToplamKdv = 0,
-                    LineTotal = 0
+                    Net = 0,
+                    Tax = 0,
+                    Total = 0,
+                    ForeignTotal = 0
                 }
                 : row).ToArray()
         };

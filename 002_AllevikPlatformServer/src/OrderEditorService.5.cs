@@ -19,7 +19,7 @@ internal sealed partial class OrderEditorService
         // A null result from the native calculator falls back to OrderImportRules. The line
         // currency falls back to the draft currency, then to (1, 1). Foreign values are local
         // values divided by that rate, e.g. price 100 at rate 2 gives 50.
-        var lines=draft.Lines.Select(l=>{var imported=native?ErpImportedInvoiceRules.Amounts(l.Quantity,l.Price,l.Vat,l.Discounts):null;var a=imported is null?OrderImportRules.Amounts(l.Quantity,l.Price,l.Vat,l.Discounts):new ImportAmounts(imported.Gross,imported.Discount,imported.Net,imported.Tax,imported.Total);var c=l.Currency??draft.Currency??new InvoiceCurrency(1,1m);InvoiceCurrencyRules.Validate(c);return new OrderLineAmounts(a.Gross,a.Discount,a.Net,a.Tax,0m,a.Total,l.Price,l.Price/c.Rate,a.Total/c.Rate,null);}).ToArray();
+        var lines=draft.Lines.Select(l=>{var imported=native?ErpImportedInvoiceRules.Amounts(l.Quantity,l.Price,l.Vat,l.Discounts):null;var a=imported is null?OrderImportRules.Amounts(l.Quantity,l.Price,l.Vat,l.Discounts):new ImportAmounts(imported.Gross,imported.Discount,imported.Net,imported.Tax,imported.Total);var c=l.Currency??draft.Currency??new InvoiceCurrency(1,1m);InvoiceCurrencyRules.Validate(c);return new OrderLineAmounts(a.Gross,a.Discount,a.Net,a.Tax,0m,a.Total,l.Price,l.Price/c.Rate,a.Total/c.Rate);}).ToArray();
         // The foreign grand total divides the summed local total by the draft rate, not by each
         // line's own rate. With no draft currency the divisor is 1.
         return new(lines,lines.Sum(l=>l.Gross),lines.Sum(l=>l.Discount),lines.Sum(l=>l.Net),lines.Sum(l=>l.Tax),0m,lines.Sum(l=>l.Total),lines.Sum(l=>l.Total)/(draft.Currency?.Rate??1m));

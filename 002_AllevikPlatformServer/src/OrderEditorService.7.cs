@@ -34,7 +34,7 @@ internal sealed partial class OrderEditorService
         if (material <= 0 || search?.Length > 100) throw new ArgumentException("Seri/varyant malzemesi veya arama geçersiz.");
         // An existing order needs edit rights. A new one (order 0 or less) needs add rights.
         var context = await Authorize(kind, ct, order > 0 ? "Duzenle" : "Ekle", false, null);
-        if (Demo) return new ce<object[]>([]);
+        if (Demo) return new Ok<object[]>([]);
         await using var c = apwd.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
         var cards = await SqlRowReader.Read(c, null, "SELECT * FROM dbo.Malzemeler WHERE MalzemeId=@id AND SirketKodu=@company", apwf.CommandTimeoutSeconds, ct, ("@id", material), ("@company", apwd.SirketNo));
@@ -52,10 +52,10 @@ internal sealed partial class OrderEditorService
         if (target is "serials" or "production-serials")
         {
             var rows = await OrderSerialReferences.Read(c, apwd.SirketNo, context.Access, target, material, search ?? "", order, context.Mode.Type, apwf.CommandTimeoutSeconds, ct);
-            return new ce<List<Dictionary<string, object>>>(rows);
+            return new Ok<List<Dictionary<string, object>>>(rows);
         }
         var references = await MaterialSpecialReferenceReader.Read(c, null, apwf.CommandTimeoutSeconds, apwd.SirketNo, target, material, search ?? "", ct);
-        return new ce<List<Dictionary<string, object>>>(references);
+        return new Ok<List<Dictionary<string, object>>>(references);
     }
 
     internal async Task<object> PlanningRejection(string kind, int id, OrderActionInput input, CancellationToken ct, string program = "15-2-3")

@@ -27,6 +27,11 @@ internal sealed partial class OrderEditorService
     static string Snapshot(OrderWriteContext context) => SerializeWriteContext(context);
 
     /// <summary>
+    /// A line whose measurements decide its quantity from the material card.
+    /// </summary>
+    static bool Measured(OrderLineInput line) => DocumentMeasurementFields.HasAny(line.Measurements);
+
+    /// <summary>
     /// The batch conversion calls ConvertAsync under this name and argument order.
     /// </summary>
     Task<object> ApplyConversion(string kind, OrderConversionInput request, InvoiceEditorService documents,

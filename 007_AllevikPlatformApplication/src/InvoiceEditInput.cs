@@ -2,13 +2,14 @@ namespace Allevik.Platform.Application;
 
 /// <summary>
 /// A standard invoice as the editor sends it. Kind is "sales" or "purchases"; Type is the ERP
-/// invoice type; NumberingMode is "manual", "standard" or "dynamic".
+/// invoice type; NumberingMode is "manual", "standard" or "dynamic". ShippingBranchId is the
+/// customer branch (CariSubeId) shipped to; DispatchBilling names the dispatches an invoice bills.
 /// </summary>
 public sealed record InvoiceEditInput(string Kind, int Id, string Version, int Type, string Number, DateTime Date, int CustomerId, string Department,
     int WarehouseId, int SalespersonId, DateTime DueDate, string Description, string PrivateDescription, string DocumentNumber, string SpecialCode,
     string AuthorizationCode, decimal GeneralDiscount, bool VatIncluded, InvoiceLineInput[] Lines, string Scope, string NumberingMode, int NumberTemplateId,
     bool Hidden = false, IncomingInvoiceReference? Incoming = null, InvoicePlannedPayment? PlannedPayment = null, InvoiceTransport? Transport = null,
-    int? BranchId = null, InvoiceCurrency? Currency = null);
+    int? BranchId = null, InvoiceCurrency? Currency = null, int? ShippingBranchId = null, int[]? DispatchBilling = null);
 /// <summary>
 /// Currency type 1 is the local currency, at rate 1.
 /// </summary>

@@ -28,4 +28,16 @@ public static class OrderImportRules
         var tax = net * vat / 100m;
         return new(gross, gross - net, net, tax, net + tax);
     }
+
+    static readonly string[] Imports = ["pano", "continuous", "xml3", "excel1", "excel2", "excel3", "excel4", "pool", "lantek", "rs", "rs5", "rsproduction"];
+
+    /// <summary>
+    /// The program (menu entry) of an order import, under the order import menu 2-2-7: "pano" is
+    /// 2-2-7-1, "continuous" 2-2-7-2 and so on.
+    /// </summary>
+    public static string Program(string import)
+    {
+        var index = Array.IndexOf(Imports, import);
+        return index >= 0 ? "2-2-7-" + (index + 1).ToString(CultureInfo.InvariantCulture) : throw new ArgumentException("Sipariş aktarım türü geçersiz.");
+    }
 }
