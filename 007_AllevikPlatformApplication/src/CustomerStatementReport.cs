@@ -1,7 +1,6 @@
 using Allevik.Platform.Contracts;
 namespace Allevik.Platform.Application;
 
-public sealed record CustomerStatementFilter(int CustomerId, DateOnly From, DateOnly To, string Visibility = "all", string[]? Departments = null);
 public static class CustomerStatementReportRules
 {
     public static CustomerStatementFilter Filter(ReportPrintFilter input)
@@ -37,4 +36,3 @@ public static class CustomerStatementReportRules
         return details;
     }
 }
-public sealed record CustomerStatementMovement(int Id, DateTime Date, string Number, string Type, string Description, decimal Debit, decimal Credit, string Currency, decimal CurrencyDebit, decimal CurrencyCredit, decimal ReportDebit, decimal ReportCredit);
