@@ -2,6 +2,7 @@ using System.Data;
 using Microsoft.Data.SqlClient;
 using Allevik.Platform.Application;
 using static Allevik.Platform.Server.CrmReportDataReader;
+using CrmTrackingSource = Allevik.Platform.Application.CrmTrackingSource;
 
 namespace Allevik.Platform.Server;
 /// <summary>
