@@ -126,7 +126,7 @@ internal sealed class AutomaticDocumentMailService(FormMenu menu, ErpDatabaseSet
                     var smtp = await ErpMailSettings.Read(menu, settings, ct);
                     var label = order ? "Sipariş" : "Fatura";
                     var subject = AutomaticDocumentMailRules.Subject(
-                        order, management, type, menu.AktifSirket?.Title ?? "",
+                        order, management, type, menu.AktifSirket?.Name ?? "",
                         Convert.ToString(doc["No"]) ?? "");
                     // Rejected before the Sending state, so such a document is journalled as
                     // Failed.

@@ -359,7 +359,7 @@ internal sealed class EmailEngineService(FormMenu menu, ErpIdentityService ident
 			var document = await dispatcher.Render(sql, store, parameters, queries, c, readOnly, "pdf", "0", ct);
 			return new { output = Convert.ToBase64String(document), format = "pdf" };
 		}
-		var prepared = await dispatcher.Prepare(sql, store, parameters, queries, c, readOnly, "0", ct, includeAmounts: true);
+		var prepared = await dispatcher.Prepare(sql, store, parameters, queries, c, readOnly, "0", ct, allowBlank: true);
 		// When Prepare's third item is 0 the renderer builds a snap template (snx). Otherwise a
 		// blank A4 layout is returned as repx.
 		var content = prepared.Item3 is 0
@@ -384,7 +384,7 @@ internal sealed class EmailEngineService(FormMenu menu, ErpIdentityService ident
 		{
 			throw new CardRuleException("Snap tasarımları özgün SNX dosyasıyla içeri/dışarı aktarılır; tarayıcıdaki Matbu düzenleyicisine dönüştürülmez.", 409);
 		}
-		var snapshot = await dispatcher.Prepare(sql, store, new Dictionary<string, object?> { ["EmailSorguId"] = input.Id }, query.Queries, c, readOnly, "0", ct, includeAmounts: true);
+		var snapshot = await dispatcher.Prepare(sql, store, new Dictionary<string, object?> { ["EmailSorguId"] = input.Id }, query.Queries, c, readOnly, "0", ct, allowBlank: true);
 		// DesignerScope later compares this access stamp with the "access" value in the session's
 		// snapshot.json.
 		var session = await host.Create(c.UserId, c.CompanyId, c.Company, "layout", query.Version, snapshot.Item1,
@@ -516,7 +516,7 @@ internal sealed class EmailEngineService(FormMenu menu, ErpIdentityService ident
 			await SqlRecordWriter.Write(sql, tx, "EmailEngineEventIndexTakip", "Id", rowId, values, settings.CommandTimeoutSeconds, ct);
 		}
 		// One log entry covers the whole action, with the number of indexes affected.
-		await ErpBusinessLog.Write(sql, tx, settings.CommandTimeoutSeconds, c.Company, c.UserId, c.UserName, 36, 2, input.TaskId, "Event mail rapor görevi indeks işlemi · " + input.Action, false, ct, fields: ErpBusinessLog.Fields(("Görev", task.Row["GorevAdi"]), ("İndeks Sayısı", rows.Count)));
+		await ErpBusinessLog.Write(sql, tx, settings.CommandTimeoutSeconds, c.Company, c.UserId, c.UserName, 36, 2, input.TaskId, "Event mail rapor görevi indeks işlemi · " + input.Action, false, ct, details: ErpBusinessLog.Fields(("Görev", task.Row["GorevAdi"]), ("İndeks Sayısı", rows.Count)));
 		await tx.CommitAsync(ct);
 		// The count includes deleted rows.
 		return new { ok = true, affected = rows.Count };
@@ -614,7 +614,7 @@ internal sealed class EmailEngineService(FormMenu menu, ErpIdentityService ident
 		await q.ExecuteNonQueryAsync(ct);
 		// Program number 2 is for events and 1 for tasks, the same mapping RecordInfo filters on.
 		await ErpBusinessLog.Write(sql, tx, settings.CommandTimeoutSeconds, c.Company, c.UserId, c.UserName, 36,
-			kind is "events" ? 2 : 1, input.Id, EmailEngineStore.Label(kind) + " kuyruktan çıkarıldı", false, ct, fields: ErpBusinessLog.Fields(("Görev", task.Row["GorevAdi"])));
+			kind is "events" ? 2 : 1, input.Id, EmailEngineStore.Label(kind) + " kuyruktan çıkarıldı", false, ct, details: ErpBusinessLog.Fields(("Görev", task.Row["GorevAdi"])));
 		await tx.CommitAsync(ct);
 		return new { ok = true };
 	}
