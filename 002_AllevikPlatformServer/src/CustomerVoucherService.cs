@@ -51,7 +51,7 @@ internal sealed class CustomerVoucherService(FormMenu menu, ErpIdentityService i
         var lines = await SqlRowReader.Read(c, t, "SELECT * FROM dbo.CariHareketleri WITH(UPDLOCK,HOLDLOCK) WHERE HareketModul=2 AND HareketBelgeId=@id AND SirketKodu=@company AND Turu=@type ORDER BY ID", settings.CommandTimeoutSeconds, ct,
             ("@id", voucherId), ("@company", context.Company), ("@type", type));
         var movement = lines.SingleOrDefault(l => I(l, "ID") == movementId) ?? throw new ErpAccessDeniedException();
-        var customers = await SqlRowReader.Read(c, t, "SELECT * FROM dbo.Cariler WITH(HOLDLOCK) WHERE SirketKodu=@company AND CariId IN(SELECT CONVERT(int,value) FROM " + SqlXmlList.Rows("@ids") + ")", settings.CommandTimeoutSeconds, ct,
+        var customers = await SqlRowReader.Read(c, t, SqlXmlList.Materialize("@ids") + "SELECT * FROM dbo.Cariler WITH(HOLDLOCK) WHERE SirketKodu=@company AND CariId IN(SELECT CONVERT(int,value) FROM " + SqlXmlList.Rows("@ids") + ")", settings.CommandTimeoutSeconds, ct,
             ("@company", context.Company), ("@ids", SqlXmlList.Serialize(lines.Select(l => I(l, "CariId")).Distinct())));
         if (customers.Count != lines.Select(l => I(l, "CariId")).Distinct().Count() || customers.Any(r => !CrmCustomerScope.Allows(r, context.Access))) throw new ErpAccessDeniedException();
         return new(header, lines, movement, AccountingVoucherStore.Version(new { header, lines }));
