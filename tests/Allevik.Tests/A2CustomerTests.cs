@@ -72,4 +72,56 @@ public class A2CustomerTests
         foreach (var bad in new[] { """{"groups":["Tutar"]}""", """{"values":["Satis","Satis"]}""", """["Kodu"]""" })
             Assert.Throws<ArgumentException>(() => PivotLayoutRules.Validate(System.Text.Json.JsonDocument.Parse(bad).RootElement, fields));
     }
+
+    [Fact]
+    public void StatementCarriesTheEarlierMovementsAsOpeningAndRunsTheBalance()
+    {
+        var f = new CustomerStatementFilter(5, new DateOnly(2026, 3, 1), new DateOnly(2026, 3, 31));
+        CustomerStatementMovement M(int id, int day, decimal debit, decimal credit) => new(id, new DateTime(2026, 2, 20).AddDays(day), "", "", "", debit, credit, "TRY", 0, 0, 0, 0);
+        var result = CustomerStatementRules.Calculate(f, [M(3, 20, 0, 30), M(1, 0, 100, 0), M(2, 20, 10, 0)]);
+        Assert.Equal((100m, 80m), (result.Opening, result.Closing));
+        Assert.Equal(new[] { 0, 2, 3 }, result.Items.Select(i => i.Id));
+        Assert.Equal(new[] { 100m, 110m, 80m }, result.Items.Select(i => i.Balance));
+        foreach (var bad in new[] { f with { CustomerId = 0 }, f with { From = new DateOnly(2026, 4, 1) }, f with { Visibility = "secret" } })
+            Assert.Throws<ArgumentException>(() => CustomerStatementRules.Validate(bad));
+    }
+
+    [Fact]
+    public void GuideReportsCheckTheirModeAndSumTheReconciliationAndBaBs()
+    {
+        var f = new CustomerGuideReportFilter("babs", 7, new DateOnly(2026, 1, 1), new DateOnly(2026, 1, 31), Year: 2026, Month: 1, Minimum: 5000m);
+        CustomerGuideReportRules.Validate(f);
+        foreach (var bad in new[] { f with { Mode = "aging" }, f with { Month = 13 }, f with { Minimum = -1 }, f with { To = new DateOnly(2025, 12, 1) } })
+            Assert.Throws<ArgumentException>(() => CustomerGuideReportRules.Validate(bad));
+        var card = new Dictionary<string, object?> { ["Kodu"] = "120.001", ["Adi"] = "Anka" };
+        Dictionary<string, object?> R(int type, decimal net, decimal debit = 0, decimal credit = 0) => new() { ["Turu"] = type, ["Net"] = net, ["Borc"] = debit, ["Alacak"] = credit };
+        var reconciliation = CustomerGuideReportRules.Reconciliation(card, [R(0, 0, 100), R(0, 0, 0, 130)], f.To, "u");
+        Assert.Equal((30m, "Alacak"), (reconciliation["Bakiye"], reconciliation["BakiyeTuru"]));
+        var babs = CustomerGuideReportRules.BaBs(card, [R(3, 4000), R(7, 2000), R(1, 4999)], f, "u")!;
+        Assert.Equal((0, 0m, 2, 6000m), (babs["BaAdet"], babs["BaTutar"], babs["BsAdet"], babs["BsTutar"]));
+        Assert.Null(CustomerGuideReportRules.BaBs(card, [R(3, 100)], f, "u"));
+    }
+
+    [Fact]
+    public void MovementListingStartsWithTheBalanceBroughtForward()
+    {
+        var f = new CustomerGuideReportFilter("movements", 7, new DateOnly(2026, 3, 1), new DateOnly(2026, 3, 31));
+        Dictionary<string, object?> M(int day, decimal debit, decimal credit) => new() { ["Tarih"] = new DateTime(2026, 3, 1).AddDays(day), ["Turu"] = 1, ["Borc"] = debit, ["Alacak"] = credit };
+        var table = CustomerGuideReportProjection.MovementListing(f, [M(-5, 50, 0), M(2, 0, 20), M(3, 5, 0)], true);
+        Assert.Equal(("Devir", 50m), (table.Rows[0]["Tur"], table.Rows[0]["Bakiye"]));
+        Assert.Equal(new object?[] { 50m, 30m, 35m }, table.Rows.Select(r => r["Bakiye"]));
+        Assert.Empty(CustomerGuideReportProjection.MovementListing(f, [M(-5, 50, 0)], true).Rows);
+        Assert.Single(CustomerGuideReportProjection.MovementListing(f with { IncludeUnmoved = true }, [M(-5, 50, 0)], true).Rows);
+    }
+
+    [Fact]
+    public void RiskRecalculationKeepsTheLinesIdNotesAndPrintState()
+    {
+        var now = new DateTime(2026, 12, 13);
+        var saved = new RiskAnalysisLine(9, 4, "C4", "Ada", 1, 1000, 500, 0, 0, 0, 500, 500, now.AddDays(-3), "s", "y", "k", true, now.AddDays(-2), "Ali");
+        var fresh = new RiskAnalysisLine(0, 4, "C4", "Ada", 1, 1000, 1200, 0, 0, 0, 1200, RiskAnalysisRules.Remaining(1000, 1200), now);
+        var merged = RiskAnalysisRules.Merge(saved, fresh);
+        Assert.Equal((9, "y", true, 1200m, -200m), (merged.Id, merged.YoneticiNotu, merged.RiskAnalizFormuYazildi, merged.ToplamRisk, merged.KalanLimit));
+        Assert.Same(fresh, RiskAnalysisRules.Merge(null, fresh));
+    }
 }
