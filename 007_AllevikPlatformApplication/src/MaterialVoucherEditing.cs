@@ -39,7 +39,6 @@ public static class MaterialVoucherEditing
     }
 }
 
-public sealed record MaterialVoucherMode(int Type, string Title, int Direction, bool Transfer = false);
 public sealed record MaterialVoucherLineAmount(decimal Quantity, decimal UnitFactor, decimal UnitPrice, decimal ExchangeRate, decimal CurrencyPrice = 0m, bool FromCurrency = false);
 public sealed record MaterialVoucherAmount(decimal BaseQuantity, decimal UnitPrice, decimal Gross, decimal CurrencyPrice, decimal CurrencyTotal, decimal ExchangeRate = 1m);
 public sealed record MaterialVoucherWeight(decimal Quantity, decimal UnitFactor, decimal GrossWeight, decimal NetWeight, decimal Volume);

@@ -16,4 +16,11 @@ public static class MaterialVoucherRules
     /// <summary>The lines' sum rounded half away from zero to the company's total decimals.</summary>
     public static decimal HeaderTotal(IEnumerable<decimal> amounts, int decimals) =>
         Math.Round(amounts.Sum(), Math.Clamp(decimals, 0, 28), MidpointRounding.AwayFromZero);
+
+    /// <summary>
+    /// The stock direction of a material voucher type as StockDisplayAfter counts it: types 1–5 and
+    /// 11–13 bring stock in (+1), every other type takes it out (-1). No file names the types'
+    /// titles or which are transfers, so Title stays empty and Transfer false.
+    /// </summary>
+    public static MaterialVoucherMode Mode(int type) => new(type, "", type is >= 1 and <= 5 or >= 11 and <= 13 ? 1 : -1);
 }
