@@ -124,4 +124,17 @@ public class A2CustomerTests
         Assert.Equal((9, "y", true, 1200m, -200m), (merged.Id, merged.YoneticiNotu, merged.RiskAnalizFormuYazildi, merged.ToplamRisk, merged.KalanLimit));
         Assert.Same(fresh, RiskAnalysisRules.Merge(null, fresh));
     }
+
+    [Fact]
+    public void BlacklistReasonsFollowTheStatusBeforeTheDueDate()
+    {
+        var today = new DateTime(2026, 3, 16); var p = new CustomerBlacklistPolicy(Cheques: true);
+        Assert.Equal("Çek: karşılığı yok", CustomerBlacklistRules.Reason(p, new(false, 4, today, 100, 0), today));
+        Assert.Null(CustomerBlacklistRules.Reason(p, new(false, 8, new DateTime(2026, 1, 1), 100, 0), today));
+        Assert.Null(CustomerBlacklistRules.Reason(p, new(false, 4, today, 100, 100), today));
+        Assert.Null(CustomerBlacklistRules.Reason(p, new(true, 4, today, 100, 0), today));
+        Assert.Equal("Çek: 15 gün sınırına ulaşan ödenmemiş vade", CustomerBlacklistRules.Reason(p, new(false, 1, new DateTime(2026, 3, 1), 100, 0), today));
+        Assert.False(CustomerBlacklistRules.Overdue(today, 0, today));
+        Assert.True(CustomerBlacklistRules.MaterialVoucherBlocked(6) && !CustomerBlacklistRules.MaterialVoucherBlocked(12));
+    }
 }
