@@ -14,6 +14,24 @@ internal sealed record DynamicSalesFilter(bool Lines, DateTime? From, DateTime? 
 internal sealed class DynamicSalesService(FormMenu menu, ErpIdentityService identities, ErpDatabaseSettings settings)
 {
     internal DynamicSalesStore For(bool purchases) => new(menu, identities, settings, purchases);
+
+    /// <summary>
+    /// Reads a Windows pivot grid layout (XtraSerializer "PivotGrid", as PivotXmlAdapter writes it)
+    /// into the web pivot's design: the visible fields of the row, column, data and filter areas in
+    /// area order, as groups, columns, values and filters. Fields the screen lacks are left out.
+    /// </summary>
+    internal static Dictionary<string, string[]> ParseXml(string? xml, IReadOnlySet<string> fields)
+    {
+        System.Xml.Linq.XElement root;
+        try { root = System.Xml.Linq.XElement.Parse(xml ?? ""); } catch (System.Xml.XmlException) { throw new ArgumentException("Pivot XML düzeni okunamadı."); }
+        if (root.Name != "XtraSerializer") throw new ArgumentException("Pivot XML düzeni okunamadı.");
+        string? P(System.Xml.Linq.XElement e, string name) => e.Elements("property").FirstOrDefault(p => (string?)p.Attribute("name") == name)?.Value;
+        var items = root.Elements("property").Where(p => (string?)p.Attribute("name") == "Fields").SelectMany(p => p.Elements("property"))
+            .Select(f => (Field: P(f, "FieldName") ?? "", Area: P(f, "Area") ?? "", Index: int.TryParse(P(f, "AreaIndex"), out var i) ? i : 0, Visible: P(f, "Visible") != "false"))
+            .Where(f => f.Visible && fields.Contains(f.Field)).ToList();
+        string[] Area(string area) => [.. items.Where(f => f.Area == area).OrderBy(f => f.Index).Select(f => f.Field).Distinct()];
+        return new() { ["groups"] = Area("RowArea"), ["columns"] = Area("ColumnArea"), ["values"] = Area("DataArea"), ["filters"] = Area("FilterArea") };
+    }
 }
 
 /// <summary>

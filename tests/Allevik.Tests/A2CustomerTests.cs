@@ -137,4 +137,15 @@ public class A2CustomerTests
         Assert.False(CustomerBlacklistRules.Overdue(today, 0, today));
         Assert.True(CustomerBlacklistRules.MaterialVoucherBlocked(6) && !CustomerBlacklistRules.MaterialVoucherBlocked(12));
     }
+
+    [Fact]
+    public void PivotXmlImportKeepsTheScreensVisibleFieldsInAreaOrder()
+    {
+        string F(string name, string area, int index, bool visible = true) => $"""<property name="Item"><property name="FieldName">{name}</property><property name="Area">{area}</property><property name="AreaIndex">{index}</property><property name="Visible">{(visible ? "true" : "false")}</property></property>""";
+        var xml = $"""<XtraSerializer version="1.0" application="PivotGrid"><property name="Fields">{F("Adi", "RowArea", 1)}{F("Kodu", "RowArea", 0)}{F("Satis", "DataArea", 0)}{F("Gizli", "RowArea", 2)}{F("Iade", "DataArea", 1, false)}</property></XtraSerializer>""";
+        var layout = Allevik.Platform.Server.DynamicSalesService.ParseXml(xml, new HashSet<string> { "Kodu", "Adi", "Satis", "Iade" });
+        Assert.Equal(new[] { "Kodu", "Adi" }, layout["groups"]);
+        Assert.Equal(new[] { "Satis" }, layout["values"]);
+        Assert.Throws<ArgumentException>(() => Allevik.Platform.Server.DynamicSalesService.ParseXml("<Layout/>", new HashSet<string>()));
+    }
 }
