@@ -36,20 +36,22 @@ internal sealed partial class AccountingVoucherService(FormMenu menu, ErpIdentit
     internal Task<AccountingVoucherContext> IncomeContext(string operation, CancellationToken ct) => Context("13-1-5", operation, ct);
 
     /// <summary>
-    /// The voucher with its lines and a version of both. forEdit adds the user's rights on the
-    /// voucher screen; needsAdmin lets only admins open it.
+    /// The voucher with its lines and a version of both. forEdit opens it to look at (inspect,
+    /// print) and needs only the read right; otherwise an existing voucher needs the edit right and
+    /// id 0 opens an empty new one. needsAdmin (a copy) is for admins and needs the add right; the
+    /// copy comes back as a new voucher.
     /// </summary>
     internal async Task<object> Open(int id, bool forEdit, bool needsAdmin, CancellationToken ct)
     {
-        if (id < 1) throw new ArgumentException("Muhasebe fişi seçin.");
-        var context = await Context(VoucherProgram, "Oku", ct);
+        if (id < 0 || id == 0 && (forEdit || needsAdmin) || forEdit && needsAdmin) throw new ArgumentException("Fiş açılış modu geçersiz.");
+        var context = await Context(VoucherProgram, forEdit ? "Oku" : needsAdmin || id == 0 ? "Ekle" : "Duzenle", ct);
         if (needsAdmin && !context.Admin) throw new ErpAccessDeniedException();
+        if (id == 0) return new { id, context.Scope, version = AccountingVoucherStore.Version(new { }), header = (object?)null, lines = Array.Empty<object>() };
         var (header, lines) = await Read(context, id, ct);
-        var version = AccountingVoucherStore.Version(new { context.Scope, header, lines });
-        if (!forEdit) return new { header = AccountingVoucherStore.Exact(header), lines = lines.Select(AccountingVoucherStore.Exact).ToList(), version };
-        var user = menu.AktifKullanici;
-        return new { context.Scope, header = AccountingVoucherStore.Exact(header), lines = lines.Select(AccountingVoucherStore.Exact).ToList(), version,
-            access = new { update = await identities.CustomerPermission(user, "Duzenle", ct, VoucherProgram), delete = await identities.CustomerPermission(user, "Cikar", ct, VoucherProgram) } };
+        // A copy saves as a new voucher, so it carries the new voucher's version.
+        var version = needsAdmin ? AccountingVoucherStore.Version(new { }) : AccountingVoucherStore.Version(new { context.Scope, header, lines });
+        return new { id = needsAdmin ? 0 : id, context.Scope, version, header = AccountingVoucherStore.Exact(header), lines = lines.Select(AccountingVoucherStore.Exact).ToList(),
+            editable = !forEdit && AccountingVoucherRules.Types.ContainsKey(Convert.ToInt32(header.GetValueOrDefault("Turu") ?? 0)) };
     }
 
     /// <summary>
