@@ -99,9 +99,9 @@ internal sealed partial class AccountingVoucherService
     /// <summary>
     /// Writes the header and replaces its lines in one serializable transaction: the version must
     /// match, the lines balance, each account is a leaf of this company, the date is not locked
-    /// and the type and number are free. Returns the voucher id.
+    /// and the type and number are free. Answers the voucher id.
     /// </summary>
-    internal async Task<int> Save(AccountingVoucherSave input, CancellationToken ct)
+    internal async Task<object> Save(AccountingVoucherSave input, CancellationToken ct)
     {
         var context = await Context(VoucherProgram, input.Id == 0 ? "Ekle" : "Duzenle", ct);
         if (input.Scope != context.Scope) throw new CardRuleException("Kullanıcı/şirket değişti; fişi yeniden açın.", 409);
@@ -151,7 +151,7 @@ internal sealed partial class AccountingVoucherService
         await ErpBusinessLog.Write(connection, tx, settings.CommandTimeoutSeconds, context.Company, context.UserId, context.UserName, Module, 1, id,
             "Muhasebe fişi " + (input.Id == 0 ? "eklendi" : "değiştirildi"), input.Id == 0, ct, details: ErpBusinessLog.Fields(("No", number), ("Tarih", input.Date), ("Tutar", totals.Debit)));
         await tx.CommitAsync(ct);
-        return id;
+        return new { id };
     }
 
     /// <summary>The version a delete or checked mark must send back.</summary>

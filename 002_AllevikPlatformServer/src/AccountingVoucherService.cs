@@ -7,7 +7,7 @@ namespace Allevik.Platform.Server;
 /// Accounting vouchers (muhasebe fişleri) of the signed-in company: the user's context under an
 /// accounting program, a voucher opened whole, and the rows of its print.
 /// </summary>
-internal sealed partial class AccountingVoucherService(FormMenu menu, ErpIdentityService identities, ErpDatabaseSettings settings)
+internal sealed partial class AccountingVoucherService(FormMenu menu, ErpIdentityService identities, ErpDatabaseSettings settings, SqlCompanyCatalog companies)
 {
     /// <summary>The accounting voucher screen's program.</summary>
     internal const string VoucherProgram = "13-2-1";
