@@ -119,7 +119,7 @@ internal sealed partial class BankLiveStore
  /// </summary>
  static string CounterText(Dictionary<string,object?> row,string first,string second)=>new[]{Convert.ToString(row.GetValueOrDefault(first)),Convert.ToString(row.GetValueOrDefault(second))}.FirstOrDefault(v=>!string.IsNullOrWhiteSpace(v))??"";
  private static string Text(Dictionary<string,object?> r,string key)=>Convert.ToString(r.GetValueOrDefault(key))??"";
- internal async Task<List<BankLiveBalanceRow>> Accounts(Microsoft.Data.SqlClient.SqlTransaction? transaction,CancellationToken ct)
+ internal async Task<List<BankLiveBalanceRow>> Accounts(Microsoft.Data.SqlClient.SqlTransaction? transaction=null,CancellationToken ct=default)
  {
   var store=new BankCardStore(amgc,amgd,amge);
   // Lock hints are added only inside a transaction, because they need one to hold.

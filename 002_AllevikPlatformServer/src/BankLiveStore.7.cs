@@ -77,7 +77,7 @@ internal sealed partial class BankLiveStore
    var save=new BankVoucherSave(0,type,CashCardStore.Version(new()),ctx.Scope,department,number.Preview,number.Mode,number.Id,plan.Date,0,ctx.HiddenDefault,0,Text(plan.Live,"Aciklama"),"",Text(plan.Live,"IslemNo"),new(){line});
    // The shared transaction makes every voucher, part row, movement stamp and the live-row update
    // commit or roll back together.
-   last=await new BankVoucherStore(amgc,IntegrationContext(ctx),amge,()=>{},null).Save(save,ct,externalTransaction:t,externalHeader:true);
+   last=await new BankVoucherStore(amgc,IntegrationContext(ctx),amge,()=>{},null).Save(save,ct,parent:t,liveIntegration:true);
    var rows=await Rows(t,"SELECT * FROM dbo.BankaHareketleri WHERE SirketKodu=@company AND BankaFisId=@voucher AND BankaId=@bank",ct,("@company",amgd.Company),("@voucher",last),("@bank",plan.Account.Id));
    // The read-back must find exactly one movement with the part's customer and amount and no
    // commission. CanliHareketId is then stamped so SplitDetails can find it by live id.
