@@ -77,7 +77,7 @@ internal sealed class BankCardStore(SqlConnection connection, BankContext bank, 
     /// Form text as the column's type: an empty text is NULL, numbers are read invariantly and
     /// booleans accept true/false or 1/0.
     /// </summary>
-    static object? Value(List<Dictionary<string, object?>> schema, string field, string? text)
+    internal static object? Value(List<Dictionary<string, object?>> schema, string field, string? text)
     {
         var type = Convert.ToString(schema.FirstOrDefault(c => string.Equals(Convert.ToString(c["name"]), field, StringComparison.OrdinalIgnoreCase))?["type"]);
         if (string.IsNullOrWhiteSpace(text)) return type is "nvarchar" or "varchar" or "nchar" or "char" ? text ?? "" : null;
