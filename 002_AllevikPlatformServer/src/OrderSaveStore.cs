@@ -169,7 +169,23 @@ internal sealed partial class OrderSaveStore(SqlConnection connection, OrderWrit
     {
         var orderId = (int)N(graph.Header, "SiparisId");
         var open = graph.Lines.ToDictionary(l => (int)N(l, "ID"));
-        var sourced = request.Document.Lines.Where(l => l.OrderSource is not null).ToArray();
+        var document = request.Document.Lines;
+        // A draft whose lines name no order line (a batch draft) takes the open lines in order:
+        // the n-th document line books against the n-th open order line of the same material.
+        if (document.All(l => l.OrderSource is null))
+        {
+            var candidates = graph.Lines.Where(l => N(l, "WebAvailableQuantity") > 0m).ToArray();
+            if (document.Length > candidates.Length || document.Where((l, i) => l.MaterialId != (int)N(candidates[i], "MalzemeId")).Any())
+                throw new ArgumentException("Dönüşüm kalemleri siparişin açık kalemleriyle eşleşmiyor.");
+            document = document.Select((l, i) => l with { OrderSource = new InvoiceOrderSource(orderId, (int)N(candidates[i], "ID")) }).ToArray();
+            var dispatch = OrderConversionRules.Dispatch(request.Source.Target);
+            var createdLines = await Rows(t, $"SELECT ID FROM dbo.BelgeDetaylari WHERE {(dispatch ? "IrsaliyeId" : "BelgeId")}=@id AND SirketKodu=@company ORDER BY ID", ct,
+                ("@id", created), ("@company", context.Company));
+            for (var i = 0; i < Math.Min(createdLines.Count, document.Length); i++)
+                await Rows(t, "UPDATE dbo.BelgeDetaylari SET SiparisId=@line WHERE ID=@id; SELECT @id Id", ct,
+                    ("@line", document[i].OrderSource!.OrderLineId), ("@id", createdLines[i]["ID"]));
+        }
+        var sourced = document.Where(l => l.OrderSource is not null).ToArray();
         if (created <= 0 || sourced.Length == 0 || sourced.Any(l => l.OrderSource!.OrderId != orderId || !open.ContainsKey(l.OrderSource.OrderLineId)))
             throw new ArgumentException("Dönüşüm kalemleri siparişin kalemlerine bağlı olmalıdır.");
         foreach (var group in sourced.GroupBy(l => l.OrderSource!.OrderLineId))

@@ -1,0 +1,193 @@
+using System.Data;
+using System.Globalization;
+using Microsoft.Data.SqlClient;
+using Allevik.Platform.Application;
+
+namespace Allevik.Platform.Server;
+
+/// <summary>
+/// The invoices (dbo.Belgeler, lines dbo.BelgeDetaylari) and dispatches (dbo.MalzemeFisleri, lines
+/// dbo.BelgeDetaylari by IrsaliyeId) of the current company, as the order conversion, the prints
+/// and the service contracts use them. Every document read checks the user's right on the
+/// document's program ("2-2-1"/"3-2-1" for invoices, "2-2-2"/"3-2-2" for dispatches), its kind and
+/// its department and authority code; anything else reads as access denied. A hidden document
+/// (GizliBelge) is read only by admins and users with GizliBelgeKullanimi.
+/// </summary>
+internal sealed partial class InvoiceEditorService(FormMenu menu, ErpIdentityService identities, ErpDatabaseSettings settings,
+    IConfiguration configuration)
+{
+    bool Demo => !settings.Configured || configuration.GetValue<bool>("Platform:ForceDemo");
+
+    void DemandLive()
+    {
+        if (Demo) throw new CardRuleException("Örnek ortamda fatura ve irsaliye verisi bulunmuyor.", 409);
+    }
+
+    static string InvoiceProgram(string kind) => kind switch
+    {
+        "sales" => "2-2-1",
+        "purchases" => "3-2-1",
+        _ => throw new ArgumentException("Fatura türü geçersiz.")
+    };
+
+    static bool InvoiceType(string kind, int type) => kind == "sales" ? InvoiceDocumentTypes.Sales(type) : InvoiceDocumentTypes.Purchases(type);
+
+    static bool DispatchType(string kind, int type) =>
+        DispatchDocumentTypes.Types(kind, false, false).Contains(type) || DispatchDocumentTypes.Types(kind, true, true).Contains(type);
+
+    static string S(Dictionary<string, object?> row, string key) => Convert.ToString(row.GetValueOrDefault(key), CultureInfo.InvariantCulture) ?? "";
+
+    static decimal N(Dictionary<string, object?> row, string key) =>
+        row.GetValueOrDefault(key) is { } value and not DBNull ? Convert.ToDecimal(value, CultureInfo.InvariantCulture) : 0m;
+
+    Task<List<Dictionary<string, object?>>> Rows(SqlConnection c, SqlTransaction? t, string sql, CancellationToken ct, params (string, object?)[] args) =>
+        SqlRowReader.Read(c, t, sql, settings.CommandTimeoutSeconds, ct, args);
+
+    /// <summary>The user's right on program, the records they may see there and their user options row.</summary>
+    async Task<InvoiceAccess> Authorize(string program, string permission, CancellationToken ct)
+    {
+        await menu.YukleAsync(ct);
+        var user = await identities.FindAsync(menu.AktifKullanici?.Id ?? 0, ct) ?? throw new ErpAccessDeniedException();
+        if (!await identities.CustomerPermission(user, permission, ct, program)) throw new ErpAccessDeniedException();
+        var access = await identities.CustomersAsync(user, menu.SirketNo, ct, program);
+        await using var system = menu.SistemBaglantisiOlustur();
+        await system.OpenAsync(ct);
+        var options = (await Rows(system, null, "SELECT * FROM dbo.Kullanicilar WHERE ID=@id", ct, ("@id", user.Id))).Single();
+        return new(user, access, options);
+    }
+
+    static void Scope(Dictionary<string, object?> header, InvoiceAccess access)
+    {
+        var rights = access.Access;
+        if (!rights.Unrestricted && ((S(header, "BolumKodu") != "" && !rights.Departments.Contains(S(header, "BolumKodu"))) ||
+            (S(header, "YetkiKodu") != "" && !rights.Codes.Contains(S(header, "YetkiKodu")))))
+            throw new ErpAccessDeniedException();
+        if (header.GetValueOrDefault("GizliBelge") is true && !access.User.Admin && access.Options.GetValueOrDefault("GizliBelgeKullanimi") is not true)
+            throw new ErpAccessDeniedException();
+    }
+
+    async Task<Dictionary<string, object?>> InvoiceHeader(SqlConnection c, SqlTransaction? t, string kind, int id, InvoiceAccess access, CancellationToken ct)
+    {
+        if (id <= 0) throw new ArgumentException("Fatura seçin.");
+        var header = (await Rows(c, t, "SELECT * FROM dbo.Belgeler WITH(HOLDLOCK) WHERE BelgeId=@id AND SirketKodu=@company", ct,
+            ("@id", id), ("@company", menu.SirketNo))).SingleOrDefault() ?? throw new ErpAccessDeniedException();
+        if (!InvoiceType(kind, (int)N(header, "Turu"))) throw new ErpAccessDeniedException();
+        Scope(header, access);
+        return header;
+    }
+
+    async Task<Dictionary<string, object?>> DispatchHeader(SqlConnection c, SqlTransaction? t, string kind, int id, InvoiceAccess access, CancellationToken ct)
+    {
+        if (id <= 0) throw new ArgumentException("İrsaliye seçin.");
+        var header = (await Rows(c, t, "SELECT * FROM dbo.MalzemeFisleri WITH(HOLDLOCK) WHERE Id=@id AND SirketKodu=@company", ct,
+            ("@id", id), ("@company", menu.SirketNo))).SingleOrDefault() ?? throw new ErpAccessDeniedException();
+        if (!DispatchType(kind, (int)N(header, "Turu"))) throw new ErpAccessDeniedException();
+        Scope(header, access);
+        return header;
+    }
+
+    /// <summary>The invoice's header and its lines with their material codes and names, as the invoice print reads them.</summary>
+    internal async Task<(Dictionary<string, object?> Header, List<Dictionary<string, object?>> Lines)> InvoicePrintRecord(SqlConnection c, SqlTransaction t,
+        string kind, int id, CancellationToken ct)
+    {
+        DemandLive();
+        var access = await Authorize(InvoiceProgram(kind), "Oku", ct);
+        var header = await InvoiceHeader(c, t, kind, id, access, ct);
+        var lines = await Rows(c, t, "SELECT d.*,m.Kodu MalzemeKodu,m.Adi MalzemeAdi FROM dbo.BelgeDetaylari d WITH(HOLDLOCK) " +
+            "LEFT JOIN dbo.Malzemeler m ON m.MalzemeId=d.MalzemeId AND m.SirketKodu=d.SirketKodu " +
+            "WHERE d.BelgeId=@id AND d.Turu=@type AND d.SirketKodu=@company ORDER BY d.ID", ct,
+            ("@id", id), ("@type", header["Turu"]), ("@company", menu.SirketNo));
+        return (header, lines);
+    }
+
+    internal async Task InvoicePrintAccess(string kind, int id, CancellationToken ct)
+    {
+        DemandLive();
+        var access = await Authorize(InvoiceProgram(kind), "Oku", ct);
+        await using var c = menu.SirketBaglantisiOlustur();
+        await c.OpenAsync(ct);
+        await InvoiceHeader(c, null, kind, id, access, ct);
+    }
+
+    /// <summary>The dispatch's header and its lines with their material codes and names, as the dispatch print reads them.</summary>
+    internal async Task<(Dictionary<string, object?> Header, List<Dictionary<string, object?>> Lines)> DispatchPrintRecord(SqlConnection c, SqlTransaction t,
+        string kind, int id, CancellationToken ct)
+    {
+        DemandLive();
+        var access = await Authorize(DispatchDocumentTypes.Program(kind), "Oku", ct);
+        var header = await DispatchHeader(c, t, kind, id, access, ct);
+        var lines = await Rows(c, t, "SELECT d.*,m.Kodu MalzemeKodu,m.Adi MalzemeAdi FROM dbo.BelgeDetaylari d WITH(HOLDLOCK) " +
+            "LEFT JOIN dbo.Malzemeler m ON m.MalzemeId=d.MalzemeId AND m.SirketKodu=d.SirketKodu " +
+            "WHERE d.IrsaliyeId=@id AND d.SirketKodu=@company ORDER BY d.ID", ct, ("@id", id), ("@company", menu.SirketNo));
+        return (header, lines);
+    }
+
+    internal async Task DispatchPrintAccess(string kind, int id, CancellationToken ct)
+    {
+        DemandLive();
+        var access = await Authorize(DispatchDocumentTypes.Program(kind), "Oku", ct);
+        await using var c = menu.SirketBaglantisiOlustur();
+        await c.OpenAsync(ct);
+        await DispatchHeader(c, null, kind, id, access, ct);
+    }
+
+    /// <summary>
+    /// The program an invoice print is checked under when the invoice's type has its own: a
+    /// purchase return (Turu 2) prints under "3-2-5". Null for every other type, which then prints
+    /// under the report's program. An invoice of another company reads as access denied.
+    /// </summary>
+    internal async Task<string?> ProfessionalPrintProgram(int id, CancellationToken ct)
+    {
+        DemandLive();
+        await using var c = menu.SirketBaglantisiOlustur();
+        await c.OpenAsync(ct);
+        var row = (await Rows(c, null, "SELECT Turu FROM dbo.Belgeler WHERE BelgeId=@id AND SirketKodu=@company", ct,
+            ("@id", id), ("@company", menu.SirketNo))).SingleOrDefault() ?? throw new ErpAccessDeniedException();
+        return (int)N(row, "Turu") == 2 ? "3-2-5" : null;
+    }
+
+    /// <summary>
+    /// The number templates an invoice of type for customer may take in department: e-invoice
+    /// templates (module 16, 1 e-fatura / 2 e-arşiv) for outgoing documents of an e-invoice or
+    /// e-archive customer, else the invoice templates of the type (module 3).
+    /// </summary>
+    internal async Task<object> NumberContext(string kind, int type, int customer, string department, CancellationToken ct)
+    {
+        if (!InvoiceType(kind, type) || customer < 0 || department is null || department.Length > 100)
+            throw new ArgumentException("Fatura numara bağlamı geçersiz.");
+        DemandLive();
+        var access = await Authorize(InvoiceProgram(kind), "Ekle", ct);
+        if (!access.Access.Unrestricted && !access.Access.Departments.Contains(department)) throw new ErpAccessDeniedException();
+        await using var c = menu.SirketBaglantisiOlustur();
+        await c.OpenAsync(ct);
+        var module = 3;
+        var operation = type;
+        if (customer > 0 && kind == "sales")
+        {
+            var card = (await Rows(c, null, "SELECT Efatura,VergiNo,TckNo FROM dbo.Cariler WHERE CariId=@id AND SirketKodu=@company", ct,
+                ("@id", customer), ("@company", menu.SirketNo))).SingleOrDefault() ?? throw new ErpAccessDeniedException();
+            var company = (await Rows(c, null, "SELECT EarsivKullanicisi FROM dbo.Sirketler WHERE ID=@id", ct, ("@id", menu.AktifSirket!.Id))).SingleOrDefault();
+            if (card.GetValueOrDefault("Efatura") is true) (module, operation) = (16, 1);
+            else if (company?.GetValueOrDefault("EarsivKullanicisi") is true && (S(card, "VergiNo") != "" || S(card, "TckNo") != "")) (module, operation) = (16, 2);
+        }
+        var options = await ErpNumbering.Read(c, null, new ErpNumberScope(menu.SirketNo!, access.User.Id, department, module, operation), ct);
+        return new { module, operation, options };
+    }
+
+    /// <summary>The number templates of a dispatch of type in department (module 4).</summary>
+    internal async Task<object> DispatchNumbering(string kind, int type, int customer, string department, CancellationToken ct)
+    {
+        if (!DispatchType(kind, type) || customer < 0 || department is null || department.Length > 100)
+            throw new ArgumentException("İrsaliye numara bağlamı geçersiz.");
+        DemandLive();
+        var access = await Authorize(DispatchDocumentTypes.Program(kind), "Ekle", ct);
+        if (!access.Access.Unrestricted && !access.Access.Departments.Contains(department)) throw new ErpAccessDeniedException();
+        await using var c = menu.SirketBaglantisiOlustur();
+        await c.OpenAsync(ct);
+        var options = await ErpNumbering.Read(c, null, new ErpNumberScope(menu.SirketNo!, access.User.Id, department, 4, type), ct);
+        return new { module = 4, operation = type, options };
+    }
+}
+
+/// <summary>The signed-in user, the records they may see under a program and their user options row.</summary>
+internal sealed record InvoiceAccess(ErpIdentity User, CustomerAccess Access, Dictionary<string, object?> Options);
