@@ -33,4 +33,10 @@ public static class DispatchDocumentTypes
         "purchases" => [11, 15, .. purchaseReturns ? Array.Empty<int>() : [12], .. salesReturns ? [13] : Array.Empty<int>()],
         _ => throw new ArgumentException("İrsaliye türü geçersiz.")
     };
+
+    /// <summary>
+    /// The invoice type a dispatch is billed with: a wholesale dispatch (17) by a wholesale sales
+    /// invoice (8), every other dispatch by the invoice ten below its own type (11 by 1, 13 by 3).
+    /// </summary>
+    public static int InvoiceType(int type) => type == 17 ? 8 : type - 10;
 }
