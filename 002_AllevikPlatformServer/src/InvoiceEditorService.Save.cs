@@ -182,7 +182,7 @@ internal sealed partial class InvoiceEditorService
         }
         await ErpBusinessLog.Write(c, t, timeout, menu.SirketNo!, access.User.Id, access.User.UserName, dispatch ? 4 : 3, 1, id,
             (dispatch ? DispatchDocumentTypes.Label(input.Type) : "Fatura") + " · " + input.Number, true, ct);
-        return new { id, number = input.Number, type = input.Type };
+        return new DocumentSaved(id, input.Number, input.Type);
     }
 
     /// <summary>
@@ -234,3 +234,6 @@ internal sealed partial class InvoiceEditorService
         };
     }
 }
+
+/// <summary>A saved invoice or dispatch: its key, number and type (serialized as "id", "number", "type").</summary>
+internal sealed record DocumentSaved(int Id, string Number, int Type);
