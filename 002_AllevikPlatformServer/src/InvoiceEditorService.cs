@@ -132,6 +132,26 @@ internal sealed partial class InvoiceEditorService(FormMenu menu, ErpIdentitySer
     }
 
     /// <summary>
+    /// The accounting vouchers (Belgeler.MuhasebeFisId) of up to 1,000 selected invoices of the
+    /// kind; every invoice must be one the user may read.
+    /// </summary>
+    internal async Task<InvoiceAccountingPrintSelection> AccountingPrintSelection(string kind, int[] ids, CancellationToken ct)
+    {
+        if (ids is null || ids.Length is 0 or > 1000 || ids.Any(id => id <= 0)) throw new ArgumentException("Fatura seçimi geçersiz.");
+        DemandLive();
+        var access = await Authorize(InvoiceProgram(kind), "Oku", ct);
+        await using var c = menu.SirketBaglantisiOlustur();
+        await c.OpenAsync(ct);
+        var vouchers = new List<int>();
+        foreach (var id in ids.Distinct())
+        {
+            var header = await InvoiceHeader(c, null, kind, id, access, ct);
+            if (N(header, "MuhasebeFisId") > 0) vouchers.Add((int)N(header, "MuhasebeFisId"));
+        }
+        return new(vouchers.Distinct().ToArray());
+    }
+
+    /// <summary>
     /// The program an invoice print is checked under when the invoice's type has its own: a
     /// purchase return (Turu 2) prints under "3-2-5". Null for every other type, which then prints
     /// under the report's program. An invoice of another company reads as access denied.
