@@ -10,6 +10,9 @@ internal class Program
 {
     private static async Task Main(string[] args)
     {
+        // The updater's commands (tick, migrate, recover) run without the web host.
+        if (args.Any(arg => arg.StartsWith("--automatic-update-", StringComparison.Ordinal)))
+        { var updateConfig = AutomaticUpdateConfiguration.Load(args); Environment.ExitCode = await AutomaticUpdateCommand.Run(args, updateConfig, updateConfig.GetSection("Database").Get<ErpDatabaseSettings>() ?? new ErpDatabaseSettings()); return; }
         WebApplicationBuilder builder = WebApplication.CreateBuilder(args);
         bool demoMode = builder.Configuration.GetValue("DemoMode", false);
         builder.Logging.AddJsonConsole(options => options.IncludeScopes = true);
@@ -590,6 +593,9 @@ internal class Program
                 .GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()
                 ?.InformationalVersion ?? "unknown"
         }));
+        // The updater's health check (AutomaticUpdateHost.Health) reads this; /health passes the
+        // maintenance gate.
+        app.MapGet("/health/ready", () => Results.Ok(new { status = "ready", release = app.Services.GetRequiredService<AutomaticUpdateMaintenance>().Release() }));
         // seat is null unless an earlier step in this request stored a LicenseSeat under
         // webLicenseSeat.
         app.MapGet("/api/auth/session", (HttpContext context) => new
@@ -912,7 +918,7 @@ internal class Program
             };
         });
 
-        app.MapPost("/api/update/drain", (HttpContext context, AutomaticUpdateMaintenance gate) =>
+        app.MapGet("/health/update-drain", (HttpContext context, AutomaticUpdateMaintenance gate) =>
             gate.Drain(context));
 
         app.MapGet("/api/cariler/options", async (FormMenu menu, CancellationToken ct) =>
