@@ -26,5 +26,8 @@ public class A1PlatformRouteTests
         Assert.Equal(HttpStatusCode.Unauthorized, (await client.GetAsync("/api/licensing/summary")).StatusCode);
         Assert.Equal(HttpStatusCode.Unauthorized, (await client.PostAsJsonAsync("/api/auth/verify-code", new { userName = "admin", code = "123456" })).StatusCode);
         Assert.Equal(HttpStatusCode.Unauthorized, (await client.PostAsync("/api/auth/lock", null)).StatusCode);
+        // Update management is for ERP admins only; the account photo needs an ERP user.
+        Assert.Equal(HttpStatusCode.Forbidden, (await client.GetAsync("/api/automatic-updates")).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await client.GetAsync("/api/account/photo")).StatusCode);
     }
 }
