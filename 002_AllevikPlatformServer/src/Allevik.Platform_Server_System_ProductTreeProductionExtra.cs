@@ -255,7 +255,7 @@ internal sealed partial class ProductTreeStore
             if (state == 2) await ProductionVouchers(sqlTx, production, h, warehouse, planned, input.OutputAtVoucherDate, ct);
             // Stamps the tree as changed by this user.
             await Write(sqlTx, "UrunAgaclari", id, new Dictionary<string, object?> { ["Degistiren"] = Context.Login, ["DegistirenAdiSoyadi"] = Context.Name + " · Web App", ["DegistirmeTarihi"] = now }, ct);
-            await ErpBusinessLog.Write(Connection, sqlTx, Paths, Context.Company, Context.UserId, Context.Name, 9, 3, production, "Ürün Ağacı Üretimi Ekle", true, ct, false, null,
+            await ErpBusinessLog.Write(Connection, sqlTx, axco, Context.Company, Context.UserId, Context.Name, 9, 3, production, "Ürün Ağacı Üretimi Ekle", true, ct, false, null,
                 ErpBusinessLog.Document(date, S(h, "No"), "Ürün Ağacı Üretimi", total, null, null, null, S(h, "Aciklama"), "Tutar TRY"));
             await transaction.CommitAsync(ct);
             return new { Id = production };

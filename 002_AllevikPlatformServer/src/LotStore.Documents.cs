@@ -13,6 +13,10 @@ internal sealed partial class LotStore(SqlConnection connection, SqlTransaction?
     internal Task<List<Dictionary<string, object?>>> Schema(string table, CancellationToken ct) =>
         SqlRecordSchema.Read(connection, transaction, table, timeout, ct);
 
+    /// <summary>Updates (id above 0) or inserts a row of a lot table keyed by ID.</summary>
+    internal Task<int> Write(string table, int id, Dictionary<string, object?> values, CancellationToken ct) =>
+        SqlRecordWriter.Write(connection, transaction, table, "ID", id, values, timeout, ct);
+
     /// <summary>The lot card a document may use whose material is within the scope; none is access denied.</summary>
     internal async Task<Dictionary<string, object?>> Card(int id, CancellationToken ct)
     {

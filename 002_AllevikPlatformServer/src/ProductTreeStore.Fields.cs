@@ -8,6 +8,15 @@ internal sealed partial class ProductTreeStore
     private readonly SqlConnection axcm = connection;
     private readonly ProductionRecipeContext axcn = context;
     private readonly int axco = timeout;
+    private ProductionRecipeContext Context => axcn;
+    private SqlConnection Connection => axcm;
+
+    /// <summary>
+    /// A tree line's quantity for a production of quantity × factor base units from a tree made
+    /// for treeQuantity: 2 per 10 gives 6 for 30. A tree with no base quantity can't be scaled.
+    /// </summary>
+    private static decimal Scale(decimal treeQuantity, decimal quantity, decimal factor, decimal line) =>
+        treeQuantity == 0 ? throw new CardRuleException("Ana miktarı sıfır olan ürün ağacından üretim yapılamaz.", 409) : line * quantity * factor / treeQuantity;
 
     /// <summary>
     /// A material graph load's operation step, run with that load's state.

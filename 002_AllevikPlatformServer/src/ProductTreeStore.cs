@@ -59,29 +59,8 @@ internal sealed partial class ProductTreeStore(SqlConnection connection, Product
         {
             var root = await Raw(id,t,ct);if(SectoralDefinitionStore.Version(root)!=input.Version)throw new CardRuleException("Ürün ağacı değişti. Yeniden açın.",409);if(N(root.Header,"Miktar")==0)throw new CardRuleException("Sıfır ana miktarın birim maliyeti hesaplanamaz.");
             var graph=new Allevik.Platform.Application.ProductTreeCostEngine.Erp_EntitiyEntities();var prices=new Allevik.Platform.Application.ProductTreeCostEngine.Prices();var materials=new Dictionary<int,Dictionary<string,object?>>();var treeIds=new HashSet<int>();var opIds=new HashSet<int>();
-            async Task Collect(ProductTreeSnapshot tree,HashSet<int> stack)
-            {ct.ThrowIfCancellationRequested();var row=tree.Header;if(stack.Contains(I(row,"Id")))throw new CardRuleException("Ürün ağaçlarında döngü veya aynı dalda tekrar bulundu.",409);var oldTree=treeIds.Add(I(row,"Id"));if(oldTree)graph.UrunAgaclari.Add(new(){Id=I(row,"Id"),AnaMalzemeId=I(row,"AnaMalzemeId"),Miktar=N(row,"Miktar"),AgacTanimi=S(row,"AgacTanimi"),DovizTuru=I(row,"DovizTuru"),OnayliPasif=ProductionRecipeStore.B(row,"OnayliPasif"),Taslak=ProductionRecipeStore.B(row,"Taslak")});if(!oldTree)return;
-            stack.Add(I(row,"Id"));
-            try
-            {
-            var lines=await Rows(t,"SELECT TOP(100001) * FROM dbo.UrunAgaciIsemirleri WITH(HOLDLOCK) WHERE UrunAgaciId=@id AND Miktar>0 ORDER BY SiraNo,Id",ct,("@id",I(row,"Id")));if(lines.Count>100000)throw new CardRuleException("Ürün ağacı satırı 100.000 sınırını aşıyor.");
-            foreach(var l in lines)
-            {
-                var mid=I(l,"MalzemeId");
-                if(mid < 1) throw new CardRuleException("Malzemesiz ürün ağacı satırı maliyetlendirilemez.");
-                graph.UrunAgacIsemirleri.Add(new(){Id=I(l,"Id"),UrunAgaciId=I(l,"UrunAgaciId"),MalzemeId=mid,SiraNo=I(l,"SiraNo"),Miktar=N(l,"Miktar"),Fire=N(l,"Fire"),AgacKok=ProductionRecipeStore.B(l,"AgacKok"),AltUrunAgaciId=Nullable(l,"AltUrunAgaciId"),BirimFiyati=Nullable(l,"BirimFiyati"),BirimFiyatiUsd=N(l,"BirimFiyatiUsd"),BirimFiyatiEur=N(l,"BirimFiyatiEur"),DovizTuruFiyat=I(l,"DovizTuruFiyat")});
-                if(!materials.ContainsKey(mid))materials[mid]=await Material(mid,t,ct);
-                for(var i=0;i<15;i++)prices.Materials[new(mid,i)]=N(materials[mid],"A"+i);
-                if(I(l,"AltUrunAgaciId")>0)await Collect(await Raw(I(l,"AltUrunAgaciId"),t,ct),stack);
-            }
-            var ops=await Rows(t,"SELECT TOP(100001) * FROM dbo.UrunAgacOperasyonlari WITH(HOLDLOCK) WHERE [Agacıd]=@id AND Sureler>0 ORDER BY Sirano",ct,("@id",I(row,"Id")));if(ops.Count>100000)throw new CardRuleException("Ürün ağacı operasyon sayısı 100.000 sınırını aşıyor.");
-            foreach(var o in ops){
-                var makine=Nullable(o,"MakineId");
-                if(makine is null)continue;
-                graph.UrunAgacOperasyonlari.Add(new(){Id=I(o,"Id"),UrunAgacId=I(o,"Agacıd"),SiraNo=I(o,"Sirano"),Dakika=N(o,"Sureler"),MakineId=makine,BirimMaliyet=Nullable(o,"BirimMaliyet")??0});
-            }}finally{stack.Remove(I(row,"Id"));}}
-            await Collect(root,new());
-            await Prices(prices.Now,2);await Prices(prices.Now,3);
+            await new qjc{epwm=this,opIds=opIds,treeIds=treeIds,materials=materials,graph=graph,prices=prices,t=t,ct=ct}.LoadTree(root,new());
+            await AddRate(prices.Now,2,prices,t,ct);await AddRate(prices.Now,3,prices,t,ct);
             foreach(var(mid,m)in materials)
             {
                 var tx=new SqlCommand("",connection,t);tx.CommandTimeout=timeout;
@@ -91,7 +70,7 @@ internal sealed partial class ProductTreeStore(SqlConnection connection, Product
                 var movements=rows.Select(r=>new Allevik.Platform.Application.MaterialCostMovement(I(r,"ID"),Convert.ToDateTime(r["Tarih"]),I(r,"GirisCikisKodu"),I(r,"Turu"),DecimalOrNull(r,"AnaMiktari"),DecimalOrNull(r,"Net"),DecimalOrNull(r,"YansiyanAntrepoMasraflariNet"),DecimalOrNull(r,"YansiyanAntrepoMasraflariFiyat"),DecimalOrNull(r,"YansiyanGiderlerNet"),DecimalOrNull(r,"YansiyanGiderlerNetFiyat"),DecimalOrNull(r,"YansiyanDisTicaretMasraflari"),DecimalOrNull(r,"YansiyanDisTicaretMasraflariFiyat"),DecimalOrNull(r,"YansiyanFiyatFarkiHizmetBedeliGelirleri"),DecimalOrNull(r,"YansiyanFiyatFarkiHizmetBedeliGelirleriFiyat"),S(r,"AmbarKodu"))).ToArray();
                 prices.Fifo[mid]=Allevik.Platform.Application.MaterialMovementCalculations.Calculate(movements,prices.Now).Fifo;
                 foreach(var(slot,types)in new[]{(1,new[]{1,11}),(26,new[]{26}),(21,new[]{21,20}),(25,new[]{90})})
-                {var latest=movements.Where(r=>types.Contains(r.Type)).OrderByDescending(r=>r.Date).ThenByDescending(r=>r.Id).FirstOrDefault();if(latest is not null){prices.Last[(mid,slot)]=new(Allevik.Platform.Application.MaterialMovementCalculations.UnitCost(latest),latest.Date);await Prices(latest.Date,2);}}
+                {var latest=movements.Where(r=>types.Contains(r.Type)).OrderByDescending(r=>r.Date).ThenByDescending(r=>r.Id).FirstOrDefault();if(latest is not null){prices.Last[(mid,slot)]=new(Allevik.Platform.Application.MaterialMovementCalculations.UnitCost(latest),latest.Date);await AddRate(latest.Date,2,prices,t,ct);}}
                 var current = await Rows(t,"SELECT TOP(1) Fiyat,DovizTuru FROM dbo.Fiyatlar WITH(HOLDLOCK) WHERE SirketKodu=@c AND MalzemeId=@m AND Turu=2 AND Aktif=1 AND BaslangicTarihi<=@now AND BitisTarihi>=@now AND ISNULL(VaryantTablosuId,0)=0 AND N'' LIKE REPLACE(CariKodu,'*','%') AND N'' LIKE REPLACE(CariGrupKodu,'*','%') AND N'' LIKE REPLACE(CariAltGrupKodu,'*','%') ORDER BY CariKodu DESC,CariAltGrupKodu DESC,CariGrupKodu DESC,ID DESC",ct,("@c",context.Company),("@m",mid),("@now",prices.Now));
                 if(current.SingleOrDefault() is {} p){var rateKind=I(p,"DovizTuru");prices.Defined[mid]=N(p,"Fiyat")*(rateKind==1?1:(await ErpCurrencyRateReader.Read(connection,t,context.Company,rateKind,prices.Now,false,3,timeout,ct)).Value);continue;}
                 var fallback=context.Policy?.GetValueOrDefault("SatisFiyatListesiTipi");var kind=fallback is null?1:Convert.ToInt32(fallback);
@@ -110,14 +89,6 @@ internal sealed partial class ProductTreeStore(SqlConnection connection, Product
                 await Audit(t,id,root.Header,"Güncel Maliyet",ct);
             }
             await t.CommitAsync(ct);return new {result,saved=input.Save};
-            async Task Prices(DateTime at,int variant)
-            {
-                var tx=new SqlCommand("",connection,t);tx.CommandTimeout=timeout;await using var cmd=tx;
-                cmd.CommandText="SELECT TOP(1) Fiyat,DovizTuru FROM dbo.Fiyatlar WITH(HOLDLOCK) WHERE SirketKodu=@c AND Turu=@slot AND VaryantTablosuId=@variant AND Aktif=1 AND BaslangicTarihi<=@now AND BitisTarihi>=@now ORDER BY CariKodu DESC,CariAltGrupKodu DESC,CariGrupKodu DESC,ID DESC";
-                cmd.Parameters.AddWithValue("@c",context.Company);cmd.Parameters.AddWithValue("@slot",variant);cmd.Parameters.AddWithValue("@variant",variant);cmd.Parameters.AddWithValue("@now",at);
-                using var reader=await cmd.ExecuteReaderAsync(ct);if(!await reader.ReadAsync(ct))return;var amount=reader.GetDecimal(0);var kind=reader.GetInt32(1);
-                prices.Standard[variant]=amount*(kind==1?1:(await ErpCurrencyRateReader.Read(connection,t,context.Company,kind,at,false,3,timeout,ct)).Value);
-            }
         }catch{await t.RollbackAsync(CancellationToken.None);throw;}
     }
 

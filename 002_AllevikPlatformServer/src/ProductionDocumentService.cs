@@ -44,4 +44,16 @@ internal sealed class ProductionDocumentService(FormMenu menu, ErpIdentityServic
         return await work(c, new ProductionDocumentContext(menu.SirketNo, 0, menu.AktifKullanici.Id, menu.AktifKullanici.UserName, menu.AktifKullanici.DisplayName, Scope, customers, admin,
             admin || user.GetValueOrDefault("DigerYetkiFiyatTutarsalAlanlarKapali") is not true, false, company), settings.CommandTimeoutSeconds);
     }
+
+    /// <summary>
+    /// The production document print (module 9, type 7): one positive document id with no other
+    /// filter and visibility "all"; anything else is refused before the database is opened.
+    /// </summary>
+    internal async Task<ReportDataSnapshot> Print(ReportPrintFilter input, CancellationToken ct)
+    {
+        if (input.Module != 9 || input.Type != 7 || input.DocumentId <= 0 || input.CustomerId != 0 || input.CashIds?.Length is > 0 || input.MaterialIds?.Length is > 0
+            || input.Departments?.Length is > 0 || input.ProjectIds?.Length is > 0 || input.Visibility != "all")
+            throw new ArgumentException("Üretim baskı filtreleri geçersiz.");
+        return await WithProgram("5-2-2", "Oku", (c, x, t) => new ProductionDocumentStore(c, x, t, false).Print(input.DocumentId, ct), ct);
+    }
 }

@@ -179,7 +179,7 @@ catch(ErpAccessDeniedException) when (input.Selected.Length>1){await t.RollbackA
     /// Values are checked against the table schema first, and an id of 0 is validated and written
     /// as an insert. The stored id is returned.
     /// </summary>
-    private async Task<int> Write(SqlTransaction t,string table,string key,int id,Dictionary<string,object?> values,CancellationToken ct){SqlRecordSchema.Validate(await SqlRecordSchema.Read(connection,t,table,timeout,ct,null),values,id==0);return await SqlRecordWriter.Write(connection,t,table,key,id,values,timeout,ct);}
+    private async Task<int> Write(SqlTransaction t,string table,string key,int id,Dictionary<string,object?> values,CancellationToken ct){SqlRecordSchema.Validate(await SqlRecordSchema.Read(connection,t,table,timeout,ct),values,id==0);return await SqlRecordWriter.Write(connection,t,table,key,id,values,timeout,ct);}
     /// <summary>
     /// A scope token from another user or company session is refused with 409, so a stale screen
     /// cannot write.
