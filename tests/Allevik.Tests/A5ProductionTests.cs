@@ -99,4 +99,42 @@ public class A5ProductionTests
         Assert.Equal(409, (await Send(HttpMethod.Post, "/api/production/costing/prepare", """{"scope":"demo","filter":{"from":"2026-01-01","to":"2026-01-31"}}""")).Item1);
         await app.StopAsync();
     }
+
+    [Fact]
+    public void TreeWorkOrderStatesGateCommandsAndTime()
+    {
+        TreeWorkOrderRules.DemandState(3, "start");
+        Assert.Throws<CardRuleException>(() => TreeWorkOrderRules.DemandState(1, "start"));
+        Assert.Throws<CardRuleException>(() => TreeWorkOrderRules.DemandState(0, "pause"));
+        Assert.Throws<CardRuleException>(() => TreeWorkOrderRules.DemandState(2, "operation-entry"));
+        Assert.Throws<ArgumentException>(() => TreeWorkOrderRules.DemandState(0, "reopen"));
+        Assert.True(TreeWorkOrderRules.Matches(3, 0));
+        Assert.False(TreeWorkOrderRules.Matches(4, 0));
+        Assert.Throws<ArgumentException>(() => TreeWorkOrderRules.Matches(0, 7));
+        var start = new DateTime(2026, 1, 1, 8, 0, 0);
+        Assert.Equal(100m, TreeWorkOrderRules.Elapsed(10, start, start.AddMinutes(90)));
+        Assert.Equal(10m, TreeWorkOrderRules.Elapsed(10, null, start));
+        Assert.Equal(33.33m, TreeWorkOrderRules.Completion(150, 50));
+        Assert.Equal(0m, TreeWorkOrderRules.Completion(0, 5));
+    }
+
+    [Fact]
+    public void StockLevelsStopOrWarnAndTreeLinesNestWithoutLoops()
+    {
+        var issues = InvoiceStockRules.Check(50, 45, 0, 2, 1, 10).ToArray();
+        Assert.Equal("safety", Assert.Single(issues).Kind);
+        Assert.False(issues[0].Blocking);
+        var blocking = Assert.Single(InvoiceStockRules.Check(40, 45, 0, 2, 0, 0));
+        Assert.True(blocking.Blocking);
+        Assert.Contains("Negatif Stok Seviye İşlem Durduruldu: M1", InvoiceStockRules.Describe(blocking, "M1", "Vida", 40, 45, 0, 0).Message);
+        Assert.Empty(InvoiceStockRules.Check(40, 45, 0, 0, 3, 0));
+        var depths = ProductTrees.HierarchyDepths([(1, 0), (2, 1), (3, 2)]);
+        Assert.Equal(2, depths[3]);
+        Assert.Throws<ArgumentException>(() => ProductTrees.HierarchyDepths([(1, 2), (2, 1)]));
+        Assert.Throws<ArgumentException>(() => ProductTrees.HierarchyDepths([(1, 9)]));
+        Assert.True(ProductTrees.AllowsMaterial("route-materials", 3));
+        Assert.False(ProductTrees.AllowsMaterial("products", 4));
+        var totals = ProductionRecipeMath.Calculate(false, 1, 1, [new(2, 1, 0, 0, 1.5m, 1.2m, 0.5m), new(4, 1, 0, 0, 1, 1, 0)], new(0, 0, 0, 0, 0, 0), 0, 0, 0, 1, 0, 0, 0);
+        Assert.Equal((7m, 6.4m, 1m), (totals.GrossWeight, totals.NetWeight, totals.Volume));
+    }
 }
