@@ -7,7 +7,7 @@ namespace Allevik.Platform.Server;
 /// <summary>
 /// Versions and exact wire values of accounting records read for an edit or a report.
 /// </summary>
-internal static class AccountingVoucherStore
+internal sealed class AccountingVoucherStore
 {
     /// <summary>
     /// SHA-256 hex of the value's JSON, so any changed field changes the version.

@@ -7,7 +7,8 @@ using Allevik.Platform.Application;
 namespace Allevik.Platform.Server;
 
 internal sealed partial class MobileFieldStore {
-    public MobileFieldStore(SqlConnection connection, string company, string department, int timeout, CustomerAccess access, Func<string, CancellationToken, Task<MobileReportDatabase>>? reportDatabase = null) {
+    public MobileFieldStore(SqlConnection connection, string company, string department, int timeout, CustomerAccess access, Func<string, CancellationToken, Task<MobileReportDatabase>>? reportDatabase = null)
+        : this(connection, company, department, timeout, access, company, reportDatabase) {
         auit = connection;
         auiu = company;
         auiv = department;

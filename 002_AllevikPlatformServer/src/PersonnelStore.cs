@@ -1,5 +1,6 @@
 using Microsoft.Data.SqlClient;
 using Allevik.Platform.Application;
+using PersonnelPayroll = Allevik.Platform.Application.PersonnelPayroll;
 using System.Data;
 using System.Globalization;
 using System.Text.Json;
