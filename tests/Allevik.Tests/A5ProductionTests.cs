@@ -73,11 +73,17 @@ public class A5ProductionTests
         services.AddScoped<SubcontractProductionService>();
         services.AddScoped<ProductionCostingService>();
         services.AddScoped<FreeProductionService>();
+        services.AddScoped<ProductTreeService>();
+        services.AddScoped<TreeWorkOrderService>();
+        services.AddScoped<ConstructionManufacturingService>();
         await using var app = builder.Build();
         CostProductTreeService.Map(app);
         SubcontractProductionService.Map(app);
         ProductionCostingService.Map(app);
         FreeProductionService.Map(app);
+        ProductTreeService.Map(app);
+        TreeWorkOrderService.Map(app);
+        ConstructionManufacturingService.Map(app);
         await app.StartAsync();
         using var http = new HttpClient { BaseAddress = new Uri(app.Urls.First()) };
         async Task<(int, string)> Send(HttpMethod method, string path, string? json = null)
@@ -96,7 +102,22 @@ public class A5ProductionTests
         Assert.Contains("\"demo\":true", (await Send(HttpMethod.Get, "/api/production/costing")).Item2);
         Assert.Equal(409, (await Send(HttpMethod.Get, "/api/production/free")).Item1);
         Assert.Equal(403, (await Send(HttpMethod.Post, "/api/production/free/delete", """{"scope":"x","id":1,"version":"v","confirmed":true}""")).Item1);
+        Assert.Contains("\"demo\":true", (await Send(HttpMethod.Get, "/api/production/trees")).Item2);
+        Assert.Equal(409, (await Send(HttpMethod.Get, "/api/production/tree-work-orders")).Item1);
+        Assert.Equal(403, (await Send(HttpMethod.Post, "/api/production/tree-work-orders/command", """{"scope":"x","action":"start","selected":[]}""")).Item1);
+        Assert.Contains("\"scope\":\"demo\"", (await Send(HttpMethod.Get, "/api/sectoral/construction/manufacturing")).Item2);
+        Assert.Equal(400, (await Send(HttpMethod.Post, "/api/sectoral/construction/manufacturing/reopen", """{"scope":"x","id":1,"version":"v"}""")).Item1);
+        Assert.Equal(403, (await Send(HttpMethod.Post, "/api/sectoral/construction/manufacturing/approve", """{"scope":"x","id":1,"version":"v"}""")).Item1);
         Assert.Equal(409, (await Send(HttpMethod.Post, "/api/production/costing/prepare", """{"scope":"demo","filter":{"from":"2026-01-01","to":"2026-01-31"}}""")).Item1);
+        // The production document and tree work order prints of the report chain: a bad filter is
+        // refused before anything opens, a good one reaches the demo guard.
+        using (var scope = app.Services.CreateScope())
+        {
+            var documents = scope.ServiceProvider.GetRequiredService<ProductionDocumentService>();
+            await Assert.ThrowsAsync<ArgumentException>(() => documents.Print(new ReportPrintFilter(9, 7, DocumentId: 5, CustomerId: 3), default));
+            Assert.Equal(409, (await Assert.ThrowsAsync<CardRuleException>(() => documents.Print(new ReportPrintFilter(9, 7, DocumentId: 5), default))).Status);
+            await Assert.ThrowsAsync<ArgumentException>(() => new TreeWorkOrderService(documents).Print(new ReportPrintFilter(9, 11), default));
+        }
         await app.StopAsync();
     }
 
