@@ -1,6 +1,8 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.Data.SqlClient;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.Extensions.DependencyInjection;
 using Allevik.Platform.Application;
 using Allevik.Platform.Server;
 using Xunit;
@@ -71,5 +73,44 @@ public class A8FieldTests
         Assert.Equal(24m, MaterialVoucherRules.UnitPriceAfterChange(12m, 6m, 12m));
         Assert.Equal(5m, MaterialVoucherRules.UnitPriceAfterChange(5m, 0m, 3m));
         Assert.Equal(10.13m, MaterialVoucherRules.HeaderTotal([10m, 0.125m], 2));
+    }
+
+    // Main does not compile yet, so the groups are joined here as Main will join them, on a real
+    // Kestrel at 127.0.0.1 without a Database section.
+    [Fact]
+    public async Task MerchAndSlaughterGroupsAnswerThroughTheirOwnCode()
+    {
+        var builder = Microsoft.AspNetCore.Builder.WebApplication.CreateBuilder();
+        builder.WebHost.UseUrls("http://127.0.0.1:0");
+        var services = builder.Services;
+        services.AddSingleton(new ErpDatabaseSettings());
+        services.AddHttpContextAccessor();
+        services.AddSingleton<LegacyPasswordVerifier>();
+        services.AddScoped<ErpIdentityService>();
+        services.AddSingleton<SqlCompanyCatalog>();
+        services.AddScoped<FormMenu>();
+        services.AddScoped<CrmAccess>();
+        services.AddScoped<MerchService>();
+        services.AddScoped<SlaughterAnimalService>();
+        services.AddScoped<SlaughterReportService>();
+        await using var app = builder.Build();
+        MerchService.Map(app);
+        SlaughterAnimalEndpoints.Map(app);
+        SlaughterReportService.Map(app);
+        await app.StartAsync();
+        using var http = new HttpClient { BaseAddress = new Uri(app.Urls.First()) };
+        async Task<(int, string)> Send(HttpMethod method, string path, string? json = null)
+        {
+            using var request = new HttpRequestMessage(method, path) { Content = json is null ? null : new StringContent(json, System.Text.Encoding.UTF8, "application/json") };
+            using var response = await http.SendAsync(request);
+            return ((int)response.StatusCode, await response.Content.ReadAsStringAsync());
+        }
+        Assert.Contains("\"scope\":\"demo\"", (await Send(HttpMethod.Get, "/api/merch/plans")).Item2);
+        Assert.Equal(400, (await Send(HttpMethod.Get, "/api/merch/bogus")).Item1);
+        Assert.Equal(403, (await Send(HttpMethod.Post, "/api/merch/plans", "{}")).Item1);
+        Assert.Equal(409, (await Send(HttpMethod.Get, "/api/sectoral/slaughter/animals")).Item1);
+        Assert.Contains("Besici Ve Kasap Raporu", (await Send(HttpMethod.Get, "/api/sectoral/slaughter/reports/1/options")).Item2);
+        Assert.Equal(400, (await Send(HttpMethod.Get, "/api/sectoral/slaughter/reports/99/options")).Item1);
+        await app.StopAsync();
     }
 }
