@@ -73,11 +73,17 @@ public class A5ProductionTests
         services.AddScoped<SubcontractProductionService>();
         services.AddScoped<ProductionCostingService>();
         services.AddScoped<FreeProductionService>();
+        services.AddScoped<ProductTreeService>();
+        services.AddScoped<TreeWorkOrderService>();
+        services.AddScoped<ConstructionManufacturingService>();
         await using var app = builder.Build();
         CostProductTreeService.Map(app);
         SubcontractProductionService.Map(app);
         ProductionCostingService.Map(app);
         FreeProductionService.Map(app);
+        ProductTreeService.Map(app);
+        TreeWorkOrderService.Map(app);
+        ConstructionManufacturingService.Map(app);
         await app.StartAsync();
         using var http = new HttpClient { BaseAddress = new Uri(app.Urls.First()) };
         async Task<(int, string)> Send(HttpMethod method, string path, string? json = null)
@@ -96,7 +102,60 @@ public class A5ProductionTests
         Assert.Contains("\"demo\":true", (await Send(HttpMethod.Get, "/api/production/costing")).Item2);
         Assert.Equal(409, (await Send(HttpMethod.Get, "/api/production/free")).Item1);
         Assert.Equal(403, (await Send(HttpMethod.Post, "/api/production/free/delete", """{"scope":"x","id":1,"version":"v","confirmed":true}""")).Item1);
+        Assert.Contains("\"demo\":true", (await Send(HttpMethod.Get, "/api/production/trees")).Item2);
+        Assert.Equal(409, (await Send(HttpMethod.Get, "/api/production/tree-work-orders")).Item1);
+        Assert.Equal(403, (await Send(HttpMethod.Post, "/api/production/tree-work-orders/command", """{"scope":"x","action":"start","selected":[]}""")).Item1);
+        Assert.Contains("\"scope\":\"demo\"", (await Send(HttpMethod.Get, "/api/sectoral/construction/manufacturing")).Item2);
+        Assert.Equal(400, (await Send(HttpMethod.Post, "/api/sectoral/construction/manufacturing/reopen", """{"scope":"x","id":1,"version":"v"}""")).Item1);
+        Assert.Equal(403, (await Send(HttpMethod.Post, "/api/sectoral/construction/manufacturing/approve", """{"scope":"x","id":1,"version":"v"}""")).Item1);
         Assert.Equal(409, (await Send(HttpMethod.Post, "/api/production/costing/prepare", """{"scope":"demo","filter":{"from":"2026-01-01","to":"2026-01-31"}}""")).Item1);
+        // The production document and tree work order prints of the report chain: a bad filter is
+        // refused before anything opens, a good one reaches the demo guard.
+        using (var scope = app.Services.CreateScope())
+        {
+            var documents = scope.ServiceProvider.GetRequiredService<ProductionDocumentService>();
+            await Assert.ThrowsAsync<ArgumentException>(() => documents.Print(new ReportPrintFilter(9, 7, DocumentId: 5, CustomerId: 3), default));
+            Assert.Equal(409, (await Assert.ThrowsAsync<CardRuleException>(() => documents.Print(new ReportPrintFilter(9, 7, DocumentId: 5), default))).Status);
+            await Assert.ThrowsAsync<ArgumentException>(() => new TreeWorkOrderService(documents).Print(new ReportPrintFilter(9, 11), default));
+        }
         await app.StopAsync();
+    }
+
+    [Fact]
+    public void TreeWorkOrderStatesGateCommandsAndTime()
+    {
+        TreeWorkOrderRules.DemandState(3, "start");
+        Assert.Throws<CardRuleException>(() => TreeWorkOrderRules.DemandState(1, "start"));
+        Assert.Throws<CardRuleException>(() => TreeWorkOrderRules.DemandState(0, "pause"));
+        Assert.Throws<CardRuleException>(() => TreeWorkOrderRules.DemandState(2, "operation-entry"));
+        Assert.Throws<ArgumentException>(() => TreeWorkOrderRules.DemandState(0, "reopen"));
+        Assert.True(TreeWorkOrderRules.Matches(3, 0));
+        Assert.False(TreeWorkOrderRules.Matches(4, 0));
+        Assert.Throws<ArgumentException>(() => TreeWorkOrderRules.Matches(0, 7));
+        var start = new DateTime(2026, 1, 1, 8, 0, 0);
+        Assert.Equal(100m, TreeWorkOrderRules.Elapsed(10, start, start.AddMinutes(90)));
+        Assert.Equal(10m, TreeWorkOrderRules.Elapsed(10, null, start));
+        Assert.Equal(33.33m, TreeWorkOrderRules.Completion(150, 50));
+        Assert.Equal(0m, TreeWorkOrderRules.Completion(0, 5));
+    }
+
+    [Fact]
+    public void StockLevelsStopOrWarnAndTreeLinesNestWithoutLoops()
+    {
+        var issues = InvoiceStockRules.Check(50, 45, 0, 2, 1, 10).ToArray();
+        Assert.Equal("safety", Assert.Single(issues).Kind);
+        Assert.False(issues[0].Blocking);
+        var blocking = Assert.Single(InvoiceStockRules.Check(40, 45, 0, 2, 0, 0));
+        Assert.True(blocking.Blocking);
+        Assert.Contains("Negatif Stok Seviye İşlem Durduruldu: M1", InvoiceStockRules.Describe(blocking, "M1", "Vida", 40, 45, 0, 0).Message);
+        Assert.Empty(InvoiceStockRules.Check(40, 45, 0, 0, 3, 0));
+        var depths = ProductTrees.HierarchyDepths([(1, 0), (2, 1), (3, 2)]);
+        Assert.Equal(2, depths[3]);
+        Assert.Throws<ArgumentException>(() => ProductTrees.HierarchyDepths([(1, 2), (2, 1)]));
+        Assert.Throws<ArgumentException>(() => ProductTrees.HierarchyDepths([(1, 9)]));
+        Assert.True(ProductTrees.AllowsMaterial("route-materials", 3));
+        Assert.False(ProductTrees.AllowsMaterial("products", 4));
+        var totals = ProductionRecipeMath.Calculate(false, 1, 1, [new(2, 1, 0, 0, 1.5m, 1.2m, 0.5m), new(4, 1, 0, 0, 1, 1, 0)], new(0, 0, 0, 0, 0, 0), 0, 0, 0, 1, 0, 0, 0);
+        Assert.Equal((7m, 6.4m, 1m), (totals.GrossWeight, totals.NetWeight, totals.Volume));
     }
 }
