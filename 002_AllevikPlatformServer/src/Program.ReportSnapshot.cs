@@ -58,7 +58,7 @@ internal sealed partial class ReportSnapshotReader:IReportSnapshotSource
   if(input.Module==24&&input.Type==7)return AccountingVoucherStore.Version(await FinancePrint(input,ct));
   if(WarehousePrintMode(input))return AccountingVoucherStore.Version(new{argo.SirketNo,UserId=argo.AktifKullanici.Id,Snapshot=await WarehousePrint(input,access,ct)});
   if(input.Module==10)return AccountingVoucherStore.Version(new{argo.SirketNo,CompanyId=argo.AktifSirket.Id,UserId=argo.AktifKullanici.Id,Snapshot=await FixedAssetPrint(input,ct)});
-  if(input.Module==39)return CooperativeStore.Version(new{argo.SirketNo,UserId=argo.AktifKullanici.Id,Snapshot=await CooperativePrint(input,ct)});
+  if(input.Module==39)return AccountingVoucherStore.Version(new{argo.SirketNo,UserId=argo.AktifKullanici.Id,Snapshot=await CooperativePrint(input,ct)});
   if(input.Module==38)return AccountingVoucherStore.Version(new{argo.SirketNo,UserId=argo.AktifKullanici.Id,Snapshot=await DekontPrintService().Print(input,ct)});
   if(input.Module==34)return BudgetDesignerScope(input,await BudgetPrint(input,ct));
   if(input.Module==18)return AccountingVoucherStore.Version(new{argo.SirketNo,CompanyId=argo.AktifSirket.Id,UserId=argo.AktifKullanici.Id,Snapshot=await PersonnelPrint(input,ct)});

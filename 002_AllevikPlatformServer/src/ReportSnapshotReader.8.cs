@@ -90,7 +90,7 @@ internal sealed partial class ReportSnapshotReader : IReportSnapshotSource
             : company.Single().GetValueOrDefault("EarsivKullanicisi") is true ? "E-ArşivFatura" : null;
         CopyMany(header, "OdemePlanlananTarih,Vade", 38, (index, value) => row[columns[index].Name] = value);
         CopyMany(customer, "MahalleAdi,Risklimit", 40, (index, value) => row[columns[index].Name] = value);
-        CopyMany(risk, "OpenAccount,Checks,Notes,Dispatches", 42, (index, value) => row[columns[index].Name] = value);
+        CopyMany(risk, "OpenAccount,Cheques,Notes,Dispatches", 42, (index, value) => row[columns[index].Name] = value);
         CopyMany(customer, "Not1,GrupKodu,AltGrupKodu,Ozelkod1,Ozelkod2,Ozelkod3,Ozelkod4,Ozelkod5,OzelAlanStr1,OzelAlanStr2,OzelAlanDecimal1,OzelAlanDecimal2,OzelAlanDate1", 46, (index, value) => row[columns[index].Name] = value);
         string cents = words(wordsType, "YaziyaCevirYeniVirguldenOnce", Money(header, "DovizGenelToplam"));
         string move = currency;

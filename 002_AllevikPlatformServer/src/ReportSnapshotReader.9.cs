@@ -33,7 +33,7 @@ internal sealed partial class ReportSnapshotReader : IReportSnapshotSource
         var access = await audit.Access(report.Code, ct, true);
         // The scope sent with the request must equal the scope derived from the access result. A
         // mismatch is denied rather than silently narrowed.
-        return report.Scope == InvoiceTaxReportService.Scope(access.Item1)
+        return report.Scope == AccountingAuditService.Scope(access.Item1)
             ? access
             : throw new ErpAccessDeniedException();
     }
