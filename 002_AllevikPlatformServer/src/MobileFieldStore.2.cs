@@ -15,6 +15,7 @@ internal sealed partial class MobileFieldStore {
         auiw = timeout;
         auix = access;
         auiy = reportDatabase;
+        this.connection = connection; this.company = company; branch = department; language = timeout; customerAccess = access;
         ApprovalType = 2;
     }
     internal async Task<ReportDataSnapshot> CollectionReport(int[] ids, bool average, CancellationToken ct) {

@@ -15,10 +15,6 @@ using System.Diagnostics.CodeAnalysis;
 using Allevik.Platform.Application;
 using Microsoft.AspNetCore.Http.HttpResults;
 using Microsoft.AspNetCore.RateLimiting;
-using static ApiApplication;
-using static MobileApiApplication;
-using static MobileApiInfrastructure;
-using static ManufacturingApiOrchestration;
 using static ModuleHelpers;
 
 internal sealed partial class MobileFieldStore

@@ -202,6 +202,8 @@ internal sealed partial class MobileFieldStore
         // All eligible branches of the company are loaded in one query and split per customer in
         // memory.
         var branches = await Rows($"SELECT s.CariId,s.CariSubeId,s.Kodu,s.Adi,s.Adres,s.Ilce,s.Il FROM dbo.CariSube s JOIN dbo.Cariler c ON c.CariId=s.CariId AND c.SirketKodu=s.SirketKodu WHERE s.SirketKodu=@company AND ISNULL(s.Aktif,1)=1 AND c.Aktif=1 AND c.Turu<>3 AND {CustomerScope("c")} ORDER BY s.Adi,s.CariSubeId", null, ct, ("@company", auiu));
+        // A row matches when the search text occurs in its fields joined with spaces, as in the SQL.
+        bool Matches(Dictionary<string,object?> r, params string[] fields) => string.IsNullOrEmpty(search) || string.Join(" ", fields.Select(f => Convert.ToString(r.GetValueOrDefault(f)))).Contains(search, StringComparison.CurrentCultureIgnoreCase);
         var expanded = new List<Dictionary<string,object?>>();
         foreach (var row in rows)
         {

@@ -214,7 +214,7 @@ internal sealed partial class MobileFieldStore
             await FinancialWrite(tx, "CekSenetHareketleri", "Id", 0, new Dictionary<string, object?>
             {
                 { "Aciklama", "Mobilden Giriş" }, { "CekSenetId", id }, { "SonrakiDurumu", 0 }, { "Banka", note ? "" : line.GetValueOrDefault("BANKA") }, { "BankaHesapNo", note ? "" : line.GetValueOrDefault("HESAPNO") }, { "BankaIBAN", note ? "" : line.GetValueOrDefault("HESAPNO") }, { "BankaId", 0 }, { "BorcluAdi", customer.GetValueOrDefault("Adi") },
-                { "BorcluVergiNoTckNo", customer.GetValueOrDefault("VergiNo") }, { "Tarih", date }, { "CariId", customer["CariId"] }, { "PlasiyerId", rep }, { "SirketKodu", company }, { "BolumKodu", department },
+                { "BorcluVergiNoTckNo", customer.GetValueOrDefault("VergiNo") }, { "Tarih", date }, { "CariId", customer["CariId"] }, { "PlasiyerId", rep }, { "SirketKodu", company }, { "BolumKodu", branch },
                 { "BordroId", receipt }, { "CekSenetTuru", 1 }, { "Senet", note }, { "Cek", !note }, { "ProjeId", project }
             }, ct);
             // The customer account gets one entry per paper at that paper's due date, unless the
@@ -222,13 +222,13 @@ internal sealed partial class MobileFieldStore
             // the loop.
             if (!grouped || user.Detailed)
                 await TransferCustomer(tx, header, receipt, 6, note ? 65 : 61, Integer(customer, "CariId"), amount, maturity, (note ? "Senet Giriş" : "Çek Giriş") + "  " + Text(header, "Aciklama"), ct);
-            await ErpBusinessLog.Write(connection, tx, apiPort, company, user.User, user.Name, 6, note ? 1 : 0, id, "Mobil " + (note ? "senet" : "çek") + " kaydı eklendi", true, ct);
+            await ErpBusinessLog.Write(connection, tx, language, company, user.User, user.Name, 6, note ? 1 : 0, id, "Mobil " + (note ? "senet" : "çek") + " kaydı eklendi", true, ct);
         }
         // This is the single combined entry for the batch total at the averaged due date. It is
         // the counterpart of the per-paper branch, so each amount is booked once.
         if (grouped && !user.Detailed)
             await TransferCustomer(tx, header, receipt, 6, note ? 65 : 61, Integer(customer, "CariId"), total, due, (note ? "Senet Giriş" : "Çek Giriş") + "  " + Text(header, "Aciklama"), ct);
-        await ErpBusinessLog.Write(connection, tx, apiPort, company, user.User, user.Name, 6, 2, receipt, "Mobil " + (note ? "senet" : "çek") + " bordrosu eklendi", true, ct);
+        await ErpBusinessLog.Write(connection, tx, language, company, user.User, user.Name, 6, 2, receipt, "Mobil " + (note ? "senet" : "çek") + " bordrosu eklendi", true, ct);
         return number;
     }
 }

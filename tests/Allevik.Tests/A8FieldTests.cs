@@ -113,4 +113,20 @@ public class A8FieldTests
         Assert.Equal(400, (await Send(HttpMethod.Get, "/api/sectoral/slaughter/reports/99/options")).Item1);
         await app.StopAsync();
     }
+
+    [Fact]
+    public void CollectionDueAveragesOpenDebtAndCashAmountsTurnToLira()
+    {
+        var today = new DateTime(2026, 1, 1);
+        CustomerFinancialMovement M(int id, int due, decimal debit, decimal credit) => new(id, today, today.AddDays(due), debit, credit);
+        // 100 due in 10 days is closed by the 100 credit; 100 at 20 and 300 at 40 stay open: 35 days.
+        Assert.Equal(today.AddDays(35), CustomerFinancialRules.AverageDue([M(1, 10, 100, 0), M(2, 20, 100, 0), M(3, 40, 300, 0), M(4, 0, 0, 100)], today));
+        Assert.Null(CustomerFinancialRules.AverageDue([M(1, 10, 100, 0), M(2, 0, 0, 150)], today));
+        Assert.Equal(150m, CashRules.TryAmount(0, 0, 50, 3, 2, 1, false));
+        Assert.Equal(50m, CashRules.TryAmount(0, 0, 50, 3, 2, 1, true));
+        Assert.Equal(50m, CashRules.TryAmount(0, 0, 50, 0, 2, 1, false));
+        var (volume, weight) = MobileFieldSales.Measure(new(10, "cm", 0, 10, 20, 30, 12, 0, 6));
+        Assert.Equal((60m, 5m), (volume, weight));
+        Assert.Throws<ArgumentException>(() => MobileFieldSales.ValidateRoute(new("s", "", "P1", 8, [true, false, false, false], [new("C1", "")], []), false));
+    }
 }
