@@ -5,6 +5,11 @@ namespace Allevik.Platform.Application;
 public static class PersonnelRules
 {
     /// <summary>
+    /// The personnel menu programs a personnel print may be checked against: the personnel card.
+    /// </summary>
+    public static readonly string[] Programs = ["7-1-1"];
+
+    /// <summary>
     /// Parses each sent value by its field's kind (invariant culture); blank text becomes null.
     /// A key that is not one of the fields, a value that does not parse or a text outside the
     /// field's options is rejected. Only the keys sent appear in the result.
