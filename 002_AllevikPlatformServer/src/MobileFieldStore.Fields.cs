@@ -1,3 +1,4 @@
+using Allevik.Platform.Application;
 using Microsoft.Data.SqlClient;
 
 namespace Allevik.Platform.Server;
@@ -23,4 +24,21 @@ internal sealed partial class MobileFieldStore
     /// </summary>
     private static decimal CollectionMain(IEnumerable<Dictionary<string, object?>> movements) =>
         movements.Sum(m => Convert.ToDecimal(m.GetValueOrDefault("Borc") ?? 0m) - Convert.ToDecimal(m.GetValueOrDefault("Alacak") ?? 0m));
+
+    /// <summary>
+    /// Receipt lines (BelgeDetaylari) and warehouse balances as the profitability rules read them;
+    /// a balance row carries no receipt cost.
+    /// </summary>
+    private static List<ProfitabilityRow> ProfitabilityRows(List<Dictionary<string, object?>> rows) => rows.Select(r =>
+    {
+        decimal? D(string k) => r.GetValueOrDefault(k) is { } v and not DBNull ? Convert.ToDecimal(v) : null;
+        string T(string k) => Convert.ToString(r.GetValueOrDefault(k)) ?? "";
+        var date = r.GetValueOrDefault("Tarih") as DateTime? ?? DateTime.MinValue;
+        long id = Convert.ToInt64(r.GetValueOrDefault("ID") ?? 0L);
+        var cost = r.ContainsKey("AnaMiktari") ? new MaterialCostMovement(id, date, 1, Convert.ToInt32(r.GetValueOrDefault("Turu") ?? 0), D("AnaMiktari"), D("Net"),
+            D("YansiyanAntrepoMasraflariNet"), D("YansiyanAntrepoMasraflariFiyat"), D("YansiyanGiderlerNet"), D("YansiyanGiderlerNetFiyat"), D("YansiyanDisTicaretMasraflari"),
+            D("YansiyanDisTicaretMasraflariFiyat"), D("YansiyanFiyatFarkiHizmetBedeliGelirleri"), D("YansiyanFiyatFarkiHizmetBedeliGelirleriFiyat"), T("AmbarKodu")) : null;
+        return new ProfitabilityRow(id, Convert.ToInt32(r.GetValueOrDefault("MalzemeId") ?? 0), T("StokKodu"), T("VaryantKodu"), T("AmbarKodu"), T("BolumKodu"), date,
+            D("AnaMiktari") ?? 0, D("Bakiye") ?? 0, cost);
+    }).ToList();
 }

@@ -129,4 +129,28 @@ public class A8FieldTests
         Assert.Equal((60m, 5m), (volume, weight));
         Assert.Throws<ArgumentException>(() => MobileFieldSales.ValidateRoute(new("s", "", "P1", 8, [true, false, false, false], [new("C1", "")], []), false));
     }
+
+    [Fact]
+    public async Task MobileReportsStayInScopeAndProfitabilityCostsTheStockOnHand()
+    {
+        var limited = new CustomerAccess(false, ["A"], ["D1"], [3]);
+        var sql = await new MobileReportQueryScope(null!, null!, "01", limited, 30, null).Rewrite("SELECT c.Kodu FROM dbo.Cariler c JOIN [dbo].[Malzemeler] m ON 1=1 WHERE c.Adi<>'Cariler2'", default);
+        Assert.Contains("FROM (SELECT * FROM dbo.Cariler WHERE SirketKodu=@__mobileCompany AND (ISNULL(YetkiKodu,N'')=N'' OR YetkiKodu IN(N'A'))", sql);
+        Assert.Contains("NOT IN(3)) c JOIN (SELECT * FROM dbo.Malzemeler", sql);
+        Assert.EndsWith("'Cariler2'", sql);
+        Assert.Equal("SELECT 1 FROM Cariler", await new MobileReportQueryScope(null!, null!, "01", new(true, [], [], []), 30, null).Rewrite("SELECT 1 FROM Cariler", default));
+        ProfitabilityRow Receipt(long id, int day, decimal quantity, decimal net) =>
+            new(id, 7, "M7", "", "A1", "", new DateTime(2026, 1, day), quantity, 0, new MaterialCostMovement(id, new DateTime(2026, 1, day), 1, 1, quantity, net, null, null, null, null, null, null, null, null, "A1"));
+        var rules = new ProfitabilityRules(0, true, false, "D1", null, 0, (_, _) => 0, true);
+        // Stock 15 valued at the latest receipts: 10 at 3 and 5 at 2 gives 40/15 per unit.
+        rules.Load([Receipt(1, 1, 10, 20), Receipt(2, 2, 10, 30)], [new(0, 0, "M7", "", "A1", "", default, 0, 15, null)]);
+        Assert.Equal(80m, Math.Round(rules.Calculate(7, "M7", "", new DateTime(2026, 1, 5), 30, 0).Cost, 6));
+        var empty = new ProfitabilityRules(0, true, false, "D1", null, 0, (_, _) => 0, true);
+        empty.Load([Receipt(1, 1, 10, 20)], []);
+        Assert.Equal(20m, empty.Calculate(7, "M7", "", new DateTime(2026, 1, 5), 10, 0).Cost);
+        Assert.Equal("Giriş hareketi bulunamadı.", empty.Calculate(8, "M8", "", new DateTime(2026, 1, 5), 1, 0).Message);
+        Assert.Equal(DBNull.Value, MobileReportRules.Value("System.Int32", "", DateTime.Today));
+        Assert.Equal(new DateTime(2026, 3, 4), MobileReportRules.Value("System.DateTime", "04.03.2026", DateTime.Today));
+        Assert.Throws<ArgumentException>(() => MobileReportRules.Value("System.Decimal", "1,5x", DateTime.Today));
+    }
 }
