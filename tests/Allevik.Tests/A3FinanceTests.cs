@@ -60,4 +60,63 @@ public class A3FinanceTests
         Assert.Throws<ArgumentException>(() => BankServiceInvoiceRules.DocumentType(11));
         Assert.Equal((100m, 5m), BankServiceInvoiceRules.LoanExpense(500, 1000, 100, 5, 2));
     }
+
+    [Fact]
+    public void BankVoucherLinesBookIncomingAsDebitAndTransactionsOnOneSide()
+    {
+        Assert.Equal((12.5m, 0m, 12.5m), BankVoucherRules.Amounts(2, 12.5m, 0, 0));
+        Assert.Equal((0m, 100m, 100m), BankVoucherRules.Amounts(4, 100m, 0, 0));
+        Assert.Throws<ArgumentException>(() => BankVoucherRules.Amounts(1, 0, 0, 0));
+        Assert.Equal((0m, 3250m, 3250m, 100m), BankVoucherRules.TransactionAmounts(0, 3250m, 32.5m));
+        Assert.Throws<ArgumentException>(() => BankVoucherRules.TransactionAmounts(10, 10, 1));
+        Assert.Equal((3250m, 92.86m, 32.5m), BankVoucherRules.ConvertAmounts(0, 100m, 32.5m, 35m, true));
+        // Only the transaction voucher may go without a number; card-view types are not written here.
+        Assert.Equal("", BankVoucherRules.Number(11, "  "));
+        Assert.Throws<ArgumentException>(() => BankVoucherRules.Number(2, ""));
+        Assert.Throws<ArgumentException>(() => BankVoucherRules.Demand(54));
+    }
+
+    [Fact]
+    public void BankVoucherPrintShowsTheCountItIsRecordedWithAndCopiesKeepSources()
+    {
+        var data = new ReportDataSnapshot("NewDataSet", "BankaFisi", "X", [
+            new ReportDataTable("Sirket", [], [new() { ["YazdirilmaSayisi"] = 7 }]),
+            new ReportDataTable("BankaFisi", [], [new() { ["YazdirilmaSayisi"] = null }, new() { ["YazdirilmaSayisi"] = 2 }])]);
+        var printed = BankVoucherDocumentRules.ForPrint(data);
+        Assert.Equal([1, 3], printed.Tables[1].Rows.Select(r => r["YazdirilmaSayisi"]));
+        Assert.Equal(7, printed.Tables[0].Rows[0]["YazdirilmaSayisi"]);
+        Assert.Null(data.Tables[1].Rows[0]["YazdirilmaSayisi"]);
+        Assert.Throws<CardRuleException>(() => BankVoucherDocumentRules.DemandCopy(2, true));
+        Assert.Throws<CardRuleException>(() => BankVoucherDocumentRules.DemandCopy(51, false));
+        BankVoucherDocumentRules.DemandCopy(2, false);
+    }
+
+    [Fact]
+    public void AccountingVoucherTotalsAndTheSelectedLineBalancesIt()
+    {
+        var lines = new List<AccountingVoucherAmount> { new(100, 0), new(50, 0), new(0, 120) };
+        Assert.Equal(new AccountingVoucherTotals(150, 120, 30, null), AccountingVoucherBalance.Calculate(lines, null));
+        var balanced = AccountingVoucherBalance.Calculate(lines, 2);
+        Assert.Equal((new AccountingVoucherAmount(0, 150), 150m, 150m, 0m), (balanced.Selected, balanced.Debit, balanced.Credit, balanced.Difference));
+        Assert.Equal(new AccountingVoucherAmount(30, 0), AccountingVoucherBalance.Calculate([new(0, 50), new(20, 0), new(0, 0)], 2).Selected);
+        Assert.Throws<ArgumentException>(() => AccountingVoucherBalance.Calculate(lines, 3));
+        Assert.Throws<ArgumentException>(() => AccountingVoucherBalance.Calculate([new(-1, 0)], null));
+    }
+
+    [Fact]
+    public void GridValuesReadTextAndNumbersAlike()
+    {
+        var change = System.Text.Json.JsonSerializer.Deserialize<CurrencyTypeChange>("""{"Kodu":"USD","Oran1":"1.234,5","Oran2":2.5,"Oran3":"","Sira":"3","AnaParaBirimi":true,"DocumentDate":"31.01.2026"}""")!;
+        Assert.Equal((1234.5m, 2.5m, (decimal?)null, 3, "true"), (change.Oran1!.Value.Value, change.Oran2!.Value.Value, change.Oran3!.Value.Value, change.Sira!.Value.Value, change.AnaParaBirimi!.Value.Value));
+        Assert.Equal(new DateTime(2026, 1, 31), change.DocumentDate!.Value.Value);
+        Assert.Null(change.Oran4);
+        Assert.Throws<System.Text.Json.JsonException>(() => System.Text.Json.JsonSerializer.Deserialize<CurrencyTypeChange>("""{"Oran1":"bir"}"""));
+    }
+
+    [Fact]
+    public void BankTrackingKnowsItsScreensOnly()
+    {
+        Assert.Equal(("KrediOdemePlani", "KrediId"), (BankTracking.Mode("loan-plans").Table, BankTracking.Mode("loan-plans").Parent));
+        Assert.Throws<ArgumentException>(() => BankTracking.Mode("LOANS"));
+    }
 }

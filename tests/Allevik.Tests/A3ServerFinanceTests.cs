@@ -59,4 +59,28 @@ public class A3ServerFinanceTests
         using (var writer = new StreamWriter(zip.CreateEntry(entry).Open())) writer.Write(xml);
         return memory.ToArray();
     }
+
+    [Fact]
+    public void LiveAccountsMatchOnlyOneCurrencyCompatibleAccount()
+    {
+        BankLiveBalanceRow Local(string integration = "A1", string currency = "TL", int copies = 1) => new(1, "102.01", "Banka", "v", integration, "B1", currency, 10m, new DateTime(2026, 1, 2), copies, copies);
+        var remote = new[] { new BankLiveAccount("A1", "B1", "1", "TRY", 250m, new DateTime(2026, 1, 3)) };
+        Assert.Equal(("Hazır", 250m), (BankLiveMatcher.Match(Local(), remote, "other").State, BankLiveMatcher.Match(Local(), remote, "other").Balance));
+        Assert.Equal(("Birden fazla hesap eşleşiyor", (decimal?)null), (BankLiveMatcher.Match(Local(copies: 2), remote, "other").State, BankLiveMatcher.Match(Local(copies: 2), remote, "other").Balance));
+        Assert.Equal("Döviz türü uyuşmuyor", BankLiveMatcher.Match(Local(currency: "USD"), remote, "other").State);
+        Assert.Equal("Hesap eşleştirilmemiş", BankLiveMatcher.Match(Local(integration: ""), remote, "vomsis").State);
+        Assert.Equal("Banka veri tarihi eski", BankLiveMatcher.Match(Local(), [remote[0] with { BankDate = new DateTime(2026, 1, 1) }], "other").State);
+    }
+
+    [Fact]
+    public async Task CurrencyTypeChangesAreRefusedBeforeAnyWrite()
+    {
+        var store = new CurrencyTypeStore(new Microsoft.Data.SqlClient.SqlConnection(), "01", 30, "1:3:01:currency-types");
+        Task Mutate(Allevik.Platform.Application.CurrencyTypeChange[]? rows, int? id, bool reset) => store.Mutate("v", rows, id, reset, 1, "u", (_, _) => Task.CompletedTask, CancellationToken.None);
+        // Exactly one of save, delete and defaults; codes filled and unique (case-insensitive).
+        await Assert.ThrowsAsync<ArgumentException>(() => Mutate(null, null, false));
+        await Assert.ThrowsAsync<ArgumentException>(() => Mutate([], 3, false));
+        await Assert.ThrowsAsync<ArgumentException>(() => Mutate([new() { Kodu = "usd" }, new() { Kodu = "USD " }], null, false));
+        await Assert.ThrowsAsync<ArgumentException>(() => Mutate([new() { Kodu = " " }], null, false));
+    }
 }
