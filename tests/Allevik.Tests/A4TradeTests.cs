@@ -80,6 +80,51 @@ public class A4TradeTests
         Assert.Equal((2m, "C62", 20m, 20m), (invoice.Lines[0].Quantity, invoice.Lines[0].Unit, invoice.Lines[0].Vat, invoice.Lines[0].Tax));
         Assert.Throws<ArgumentException>(() => IncomingInvoiceUbl.Load(Encoding.UTF8.GetBytes("<!DOCTYPE x [<!ENTITY e \"e\">]><x>&e;</x>")));
     }
+
+    [Fact]
+    public void BatchNumberingContinuesAfterTheNumbersUsedWithItsPrefix()
+    {
+        var options = new OrderBatchNumberingOptions("A", 4);
+        // Only prefix + exactly four digits count: A0041 is the last used, A41 and B0099 are not.
+        var numbering = new OrderBatchNumbering(options, ["A0041", "A41", "B0099", "A0040"]);
+        Assert.Equal(("A0042", 42L), (numbering.Next(), numbering.LastValue));
+        Assert.Equal("A0050", new OrderBatchNumbering(options, ["A0041"], 50).Next());
+        Assert.Throws<CardRuleException>(() => new OrderBatchNumbering(new("A", 1), ["A9"]).Next());
+        Assert.Throws<ArgumentException>(() => new OrderBatchNumbering(new("A B", 4), []));
+    }
+
+    [Fact]
+    public void OrderConversionsMakeTheKindsDocumentsAndDispatchesBillByTheirInvoiceType()
+    {
+        Assert.Equal((17, 8, 11, 1), (Allevik.Platform.Server.OrderConversionRules.Type("sales", "dispatch"), Allevik.Platform.Server.OrderConversionRules.Type("sales", "prepared-invoice"),
+            Allevik.Platform.Server.OrderConversionRules.Type("purchases", "dispatch"), Allevik.Platform.Server.OrderConversionRules.Type("purchases", "invoice")));
+        Assert.Throws<ArgumentException>(() => Allevik.Platform.Server.OrderConversionRules.Dispatch("quote"));
+        Assert.Equal((8, 1, 3), (DispatchDocumentTypes.InvoiceType(17), DispatchDocumentTypes.InvoiceType(11), DispatchDocumentTypes.InvoiceType(13)));
+        // A material voucher that takes stock out is blacklist-checked; one that brings it in is not.
+        Assert.Equal((false, true, true), (CustomerBlacklistRules.MaterialVoucherBlocked(12), CustomerBlacklistRules.MaterialVoucherBlocked(20),
+            CustomerBlacklistRules.MaterialVoucherBlocked(17)));
+    }
+
+    [Fact]
+    public void OrderDraftLinesTakeTheirOwnCurrencyAndSkippedLinesAreNamed()
+    {
+        var draft = new Allevik.Platform.Server.OrderDraft("sales", 0, [
+            new OrderLineInput { MaterialId = 1, Quantity = 2, Price = 50, Vat = 20 },
+            new OrderLineInput { MaterialId = 2, Quantity = 1, Price = 100, Vat = 10, Discounts = [10, 0, 0, 0, 0, 0] }], new InvoiceCurrency(2, 2m));
+        var amounts = Allevik.Platform.Server.OrderCalculations.Calculate(draft);
+        Assert.Equal((190m, 29m, 219m), (amounts.Net, amounts.Tax, amounts.Total));
+        Assert.Throws<ArgumentException>(() => Allevik.Platform.Server.OrderCommandRules.Apply(new("unknown", draft)));
+        var cleared = Allevik.Platform.Server.OrderCommandRules.Apply(new("clear-discounts", draft));
+        Assert.Equal(200m, Allevik.Platform.Server.OrderCalculations.Calculate(cleared).Net);
+        var graph = new Allevik.Platform.Server.OrderGraph([], [
+            new() { ["ID"] = 1, ["Kodu"] = "M1", ["WebAvailableQuantity"] = 2m, ["WebAvailableMain"] = 2m },
+            new() { ["ID"] = 2, ["Kodu"] = "M2", ["WebAvailableQuantity"] = 2m, ["WebAvailableMain"] = 2m, ["KalemSevkIptal"] = true },
+            new() { ["ID"] = 3, ["Kodu"] = "", ["WebAvailableQuantity"] = 0m, ["WebAvailableMain"] = 0m }], []);
+        Assert.Equal(["M2", "3"], Allevik.Platform.Server.OrderSaveStore.SkippedInactive(graph));
+        Assert.Equal("Kalan miktarları sevkten iptal et", OrderListCommandRules.Title("cancel-remaining"));
+        Assert.True(OrderListCommandRules.Admin("repair-realised"));
+        Assert.Throws<ArgumentException>(() => OrderListCommandRules.Title("drop"));
+    }
 }
 
 public class A4TradeServiceTests
