@@ -153,8 +153,8 @@ internal sealed partial class InvoiceEditorService(FormMenu menu, ErpIdentitySer
 
     /// <summary>
     /// The program an invoice print is checked under when the invoice's type has its own: a
-    /// purchase return (Turu 2) prints under "3-2-5". Null for every other type, which then prints
-    /// under the report's program. An invoice of another company reads as access denied.
+    /// purchase return (Turu 2) prints under "3-2-5", a receipt (Turu 5, 10) under its receipt
+    /// mode's program. Null for every other type, which then prints under the report's program. An invoice of another company reads as access denied.
     /// </summary>
     internal async Task<string?> ProfessionalPrintProgram(int id, CancellationToken ct)
     {
@@ -163,7 +163,8 @@ internal sealed partial class InvoiceEditorService(FormMenu menu, ErpIdentitySer
         await c.OpenAsync(ct);
         var row = (await Rows(c, null, "SELECT Turu FROM dbo.Belgeler WHERE BelgeId=@id AND SirketKodu=@company", ct,
             ("@id", id), ("@company", menu.SirketNo))).SingleOrDefault() ?? throw new ErpAccessDeniedException();
-        return (int)N(row, "Turu") == 2 ? "3-2-5" : null;
+        var type = (int)N(row, "Turu");
+        return type == 2 ? "3-2-5" : type is 5 or 10 ? ProfessionalReceiptMode.Get(type).Program : null;
     }
 
     /// <summary>
