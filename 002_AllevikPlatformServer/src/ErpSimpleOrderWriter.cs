@@ -18,7 +18,7 @@ internal sealed class ErpSimpleOrderWriter(
     {
         // Values are checked against the table schema, read inside the transaction, before the row
         // is written as new.
-        SqlRecordSchema.Validate(await SqlRecordSchema.Read(db, tx, table, timeout, ct, null), values, true);
+        SqlRecordSchema.Validate(await SqlRecordSchema.Read(db, tx, table, timeout, ct), values, true);
         return await SqlRecordWriter.Write(db, tx, table, key, 0, values, timeout, ct);
     }
 
