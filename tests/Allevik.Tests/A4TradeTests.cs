@@ -125,6 +125,23 @@ public class A4TradeTests
         Assert.True(OrderListCommandRules.Admin("repair-realised"));
         Assert.Throws<ArgumentException>(() => OrderListCommandRules.Title("drop"));
     }
+
+    [Fact]
+    public void ImportedOrderAmountsAndBatchDraftsReadTheEditorsShapes()
+    {
+        OrderLineInput line = new() { MaterialId = 1, Unit = "ADET", Quantity = 2, Price = 100, Vat = 20, Discounts = [10, 0, 0, 0, 0, 0], PriceMode = "currency" };
+        var amounts = Allevik.Platform.Server.OrderEditorService.ImportDecimalAmounts(new Allevik.Platform.Server.OrderDraft("sales", 0, [line]));
+        Assert.Equal((200m, 20m, 180m, 36m, 216m, 216m), (amounts.Gross, amounts.Discount, amounts.Net, amounts.Tax, amounts.Total, amounts.ForeignTotal));
+        Assert.Throws<ArgumentException>(() => Allevik.Platform.Server.OrderEditorService.ImportDecimalAmounts(new Allevik.Platform.Server.OrderDraft("sales", 0, [line], VatIncluded: true)));
+        using var json = System.Text.Json.JsonDocument.Parse("""
+{"header":{"Turu":8,"No":"F1","Tarih":"2026-03-01T00:00:00","Vade":"2026-03-31T00:00:00","CariId":5,"BolumKodu":"01","AmbarId":1,"CariSubeId":7,"DovizTuru":2,"DovizKuru":30.5},
+ "lines":[{"MalzemeId":9,"Brm":"ADET","Miktar":3,"BrmFiyati":10,"KdvOran":20,"Isk1":5,"BrmSira":1,"BrmCarpani":1}],
+ "scope":"1:01:1","orderConversion":{"id":4,"version":"v","target":"invoice"}}
+""");
+        var input = Allevik.Platform.Server.OrderEditorService.BatchConversionInput(json.RootElement, "invoice");
+        Assert.Equal((7, 2, 30.5m, 5m, 4), (input.Document.ShippingBranchId, input.Document.Currency!.Type, input.Document.Currency.Rate, input.Document.Lines[0].Discounts[0], input.Source.Id));
+        Assert.Throws<ArgumentException>(() => Allevik.Platform.Server.OrderEditorService.BatchConversionInput(json.RootElement, "dispatch"));
+    }
 }
 
 public class A4TradeServiceTests
