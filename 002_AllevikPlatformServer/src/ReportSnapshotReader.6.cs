@@ -146,7 +146,7 @@ internal sealed partial class ReportSnapshotReader : IReportSnapshotSource {
             throw new System.ArgumentException("Bordro için tahsilat seçin.");
         await using var c = argo.SirketBaglantisiOlustur(); await c.OpenAsync(ct);
         return await new MobileFieldStore(
-            c, argo.SirketNo, string.Empty, argq.CommandTimeoutSeconds, access)
+            c, argo.SirketNo, string.Empty, argq.CommandTimeoutSeconds, access, reportDatabase: null)
                 .CollectionReport(input.MobileCollectionIds, input.MobileAverageDue, ct);
     }
 
