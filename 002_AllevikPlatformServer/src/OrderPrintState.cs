@@ -4,4 +4,4 @@ namespace Allevik.Platform.Server;
 internal sealed record OrderPrintState(string Version, string No);
 
 /// <summary>Action is "printed" or "unprinted"; Version is the print version read before.</summary>
-internal sealed record OrderPrintStateInput(string Action, bool DocumentPrint, string Version);
+internal sealed record OrderPrintStateInput(string Action, string Version, bool DocumentPrint);
