@@ -125,7 +125,9 @@ internal sealed partial class InvoiceEditorService
         if ((await Rows(c, t, $"SELECT TOP(1) {key} FROM dbo.{table} WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND Turu=@type AND [No]=@number", ct,
             ("@company", menu.SirketNo), ("@type", input.Type), ("@number", input.Number))).Count > 0)
             throw new CardRuleException("Aynı numaralı belge zaten var.", 409);
-        var outgoing = input.Kind == "sales" ? input.Type is not (13) : input.Type is 12 or 2;
+        // Sales dispatches (but not the sales return 13) and the purchase return 12 take stock out;
+        // invoices as the imported invoice rules say (6–9 outgoing).
+        var outgoing = dispatch ? (input.Kind == "sales" ? input.Type is not 13 : input.Type is 12) : ErpSimpleInvoiceRules.Outgoing(input.Type);
         if (outgoing && !stockWarningsConfirmed)
         {
             var warnings = new List<string>();
@@ -180,9 +182,59 @@ internal sealed partial class InvoiceEditorService
             }
             await SqlRecordWriter.WriteSourceReceipt(c, t, "BelgeDetaylari", "ID", 0, row, timeout, ct);
         }
+        // An invoice debits (sales) or credits (purchases) its customer by its total (HareketModul 3,
+        // Turu = invoice type + 20); a dispatch moves stock only.
+        if (!dispatch && input.CustomerId > 0)
+            await SqlRecordWriter.Write(c, t, "CariHareketleri", "ID", 0, new()
+            {
+                ["SirketKodu"] = menu.SirketNo, ["CariId"] = input.CustomerId, ["HareketModul"] = 3, ["HareketBelgeId"] = id,
+                ["Turu"] = ErpSimpleInvoiceRules.MovementType(input.Type), ["Tarih"] = input.Date, ["Vade"] = input.DueDate, ["No"] = input.Number,
+                ["BelgeNo"] = input.DocumentNumber, ["Aciklama"] = input.Description, ["BolumKodu"] = input.Department, ["PlasiyerId"] = input.SalespersonId,
+                ["AmbarId"] = input.WarehouseId, ["Tutar"] = totals.Total, ["Borc"] = outgoing ? totals.Total : 0m, ["Alacak"] = outgoing ? 0m : totals.Total,
+                ["AcikTutar"] = totals.Total, ["DovizTuru"] = currency.Type, ["DovizKuru"] = currency.Rate, ["DovizTutar"] = totals.Total / currency.Rate,
+                ["GirisCikisKodu"] = outgoing ? -1 : 1, ["GizliBelge"] = hidden, ["KayitTarihi"] = now
+            }, timeout, ct);
         await ErpBusinessLog.Write(c, t, timeout, menu.SirketNo!, access.User.Id, access.User.UserName, dispatch ? 4 : 3, 1, id,
             (dispatch ? DispatchDocumentTypes.Label(input.Type) : "Fatura") + " · " + input.Number, true, ct);
         return new DocumentSaved(id, input.Number, input.Type);
+    }
+
+    /// <summary>
+    /// A sales invoice the program generates for customer (a service contract period, a
+    /// consignment difference) in the caller's transaction, under the caller's program: in the
+    /// customer's department and the company's first warehouse, numbered by the user's dynamic
+    /// template or else the standard one. A total that takes the customer past the card's risk
+    /// limit, or stock below zero, needs its confirmation.
+    /// </summary>
+    internal async Task<InvoiceSaveReceipt> GeneratedSales(SqlConnection c, SqlTransaction t, int customer, int type, DateTime date, DateTime due,
+        InvoiceLineInput[] lines, string description, string specialCode, bool hidden, GeneratedSalesConfirmations? confirmations, CancellationToken ct,
+        string program)
+    {
+        if (customer <= 0 || !InvoiceDocumentTypes.Sales(type)) throw new ArgumentException("Oluşturulacak satış faturasının carisi veya türü geçersiz.");
+        DemandLive();
+        confirmations ??= new();
+        var access = await Authorize(program, "Ekle", ct);
+        var card = (await Rows(c, t, "SELECT * FROM dbo.Cariler WITH(HOLDLOCK) WHERE CariId=@id AND SirketKodu=@company", ct,
+            ("@id", customer), ("@company", menu.SirketNo))).SingleOrDefault() ?? throw new ErpAccessDeniedException();
+        var warehouse = (await Rows(c, t, "SELECT TOP(1) ID FROM dbo.MalzemeAmbarlari WHERE SirketKodu=@company ORDER BY AmbarKodu", ct,
+            ("@company", menu.SirketNo))).SingleOrDefault() ?? throw new CardRuleException("Şirkette malzeme ambarı tanımlı değil.", 409);
+        var department = S(card, "BolumKodu") is { Length: > 0 } code ? code : menu.BolumNo ?? "";
+        var numbers = System.Text.Json.JsonSerializer.SerializeToElement(await NumberContext("sales", type, customer, department, ct))
+            .GetProperty("options").EnumerateArray().Select(o => o.Deserialize<ErpNumberOption>()!).ToArray();
+        var number = numbers.FirstOrDefault(n => n.Mode == "dynamic" && n.UserId == access.User.Id) ?? numbers.FirstOrDefault(n => n.Mode == "standard")
+            ?? throw new CardRuleException("Fatura numarası için ERP şablonu bulunamadı.", 409);
+        var input = new InvoiceEditInput("sales", 0, "", type, number.Preview, date.Date, customer, department, (int)N(warehouse, "ID"), (int)N(card, "PlasiyerId"),
+            due.Date, description, "", "", specialCode, "", 0m, false, lines, $"{access.User.Id}:{menu.SirketNo}:{menu.AktifSirket!.Id}", number.Mode, number.Id, hidden);
+        var amounts = InvoiceCalculations.Calculate(input);
+        var risk = await CustomerFinancialReader.CardRisk(c, menu.SirketNo, customer, null, settings.CommandTimeoutSeconds, ct);
+        if (!confirmations.RiskLimit && risk.Limit > 0m && risk.Balance + amounts.Total > risk.Limit)
+            throw new CardRuleException("Fatura carinin risk limitini aşıyor. Uyarıyı onaylayarak yeniden deneyin.", 409);
+        if (hidden && !access.User.Admin && access.Options.GetValueOrDefault("GizliBelgeKullanimi") is not true) throw new ErpAccessDeniedException();
+        var saved = (DocumentSaved)await Write(c, t, input, false, hidden, access, confirmations.StockWarning,
+            amounts.Lines.Select(l => (l.Gross, l.Discount + l.GeneralDiscount, l.Net, l.Tax, l.Total)).ToArray(),
+            (amounts.Gross, amounts.Discount + amounts.GeneralDiscount, amounts.Net, amounts.Tax, amounts.Total), ct);
+        var (header, rows, version) = await DeleteGraph(c, t, "sales", saved.Id, access, ct);
+        return new InvoiceSaveReceipt(saved.Id, S(header, "No"), version);
     }
 
     /// <summary>
