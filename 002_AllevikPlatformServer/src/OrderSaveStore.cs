@@ -252,9 +252,10 @@ internal sealed partial class OrderSaveStore(SqlConnection connection, OrderWrit
     {
         var mode = OrderDocumentTypes.Get(input.Kind);
         if (input.Id < 0 || input.Header is null || input.Lines is null || input.Lines.Length is 0 or > 15000 ||
-            input.Lines.Where(l => l.Id > 0).GroupBy(l => l.Id).Any(g => g.Count() > 1) || input.Header.Keys.Any(k => !HeaderColumns.Contains(k)))
+            input.Lines.Where(l => l.Id > 0).GroupBy(l => l.Id).Any(g => g.Count() > 1))
             throw new ArgumentException("Sipariş başlığı veya kalemleri geçersiz.");
-        var header = input.Header.ToDictionary(p => p.Key, p => Value(p.Value));
+        // Only the editable columns are taken; the rest of a header read with Existing is ignored.
+        var header = input.Header.Where(p => HeaderColumns.Contains(p.Key)).ToDictionary(p => p.Key, p => Value(p.Value));
         if (header.GetValueOrDefault("Tarih") is not DateTime date || date.Year is < 1900 or >= 9999 || Convert.ToInt32(header.GetValueOrDefault("CariId") ?? 0m) < 0)
             throw new ArgumentException("Sipariş tarihi veya carisi geçersiz.");
         var draft = new OrderDraft(input.Kind, input.Id, input.Lines, input.Currency, input.VatIncluded);
