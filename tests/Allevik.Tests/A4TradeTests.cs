@@ -204,12 +204,17 @@ public class A4TradeRouteTests
         services.AddScoped<Allevik.Platform.Server.ConsolidatedSalesStore>();
         services.AddScoped<Allevik.Platform.Server.ConsolidatedSalesService>();
         services.AddScoped<Allevik.Platform.Server.DocumentControlService>();
+        services.AddScoped<Allevik.Platform.Server.AccountingAuditService>();
+        services.AddScoped<Allevik.Platform.Server.CrmAccess>();
+        services.AddScoped<Allevik.Platform.Server.InvoiceEditorService>();
+        services.AddScoped<Allevik.Platform.Server.ConsignmentDifferenceService>();
         await using var app = builder.Build();
         Allevik.Platform.Server.StockAvailabilityEndpoints.Map(app);
         Allevik.Platform.Server.TransportEndpoints.Map(app);
         Allevik.Platform.Server.ImportCostEndpoints.Map(app);
         Allevik.Platform.Server.ConsolidatedSalesEndpoints.Map(app);
         Allevik.Platform.Server.DocumentControlEndpoints.Map(app);
+        Allevik.Platform.Server.ConsignmentDifferenceService.Map(app);
         await app.StartAsync();
         using var http = new HttpClient { BaseAddress = new Uri(app.Urls.First()) };
         async Task<(int, string)> Send(HttpMethod method, string path, string? json = null)
@@ -231,6 +236,12 @@ public class A4TradeRouteTests
         Assert.Contains("\"success\":false", (await Send(HttpMethod.Get, "/api/document-control/startup")).Item2);
         Assert.Equal(400, (await Send(HttpMethod.Post, "/api/consolidated-sales", """{"companies":[1,2,3,4,5],"from":"2026-01-01","to":"2026-01-31"}""")).Item1);
         Assert.Equal(409, (await Send(HttpMethod.Post, "/api/consolidated-sales", """{"companies":[1],"from":"2026-01-01","to":"2026-01-31"}""")).Item1);
+        var difference = await Send(HttpMethod.Get, "/api/consignment-difference/options");
+        var bill = await Send(HttpMethod.Post, "/api/consignment-difference/bill", """{"scope":"x","customerId":1,"projectId":0}""");
+        Assert.Equal(200, difference.Item1);
+        Assert.Contains("\"demo\":true", difference.Item2);
+        // Billing needs a signed-in user with write rights on 2-2-16, so it is refused before any invoice is generated.
+        Assert.Equal(403, bill.Item1);
         await app.StopAsync();
     }
 }
