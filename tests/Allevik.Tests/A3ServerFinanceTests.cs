@@ -83,4 +83,23 @@ public class A3ServerFinanceTests
         await Assert.ThrowsAsync<ArgumentException>(() => Mutate([new() { Kodu = "usd" }, new() { Kodu = "USD " }], null, false));
         await Assert.ThrowsAsync<ArgumentException>(() => Mutate([new() { Kodu = " " }], null, false));
     }
+
+    [Fact]
+    public async Task BankStoresRefuseBadInputBeforeTheDatabase()
+    {
+        using var connection = new Microsoft.Data.SqlClient.SqlConnection();
+        var bank = new BankContext("01", 3, 1, "u", new CustomerAccess(true, [], [], []));
+        var closing = new SpecialAccountClosingStore(connection, bank, false, 30, () => throw new InvalidOperationException("verify"), null);
+        await Assert.ThrowsAsync<ArgumentException>(() => closing.Execute(new(5, 7, 7, null, "v"), CancellationToken.None));
+        await Assert.ThrowsAsync<ArgumentException>(() => closing.Execute(new(5, 7, 8, 0m, "v"), CancellationToken.None));
+        var mapping = new BankMappingStore(connection, bank, 30);
+        await Assert.ThrowsAsync<ArgumentException>(() => mapping.Save(new(0, "1:01:3", "v", 1, 2, ["EFT", "eft"]), CancellationToken.None));
+        await Assert.ThrowsAsync<ArgumentException>(() => mapping.Save(new(0, "1:01:3", "v", 1, 54, ["EFT"]), CancellationToken.None));
+        await Assert.ThrowsAsync<ArgumentException>(() => new BankTrackingStore(connection, bank, 30, false, false, false).List("dbs-records", 0, CancellationToken.None));
+        // A cheque collection through the bank (type 3, operation 4) must name the operation it is.
+        var cheques = new ChequeReceiptStore(connection, new ChequeReceiptContext(bank, false, false), 30, () => { });
+        var input = new Allevik.Platform.Application.ChequeReceiptInput(0, 3, 4, "B1", "manual", "01", 0, 2, new DateTime(2026, 1, 5), 0, null, [new(9, 1)]);
+        await Assert.ThrowsAsync<ArgumentException>(() => cheques.SaveOperation(input with { Operation = 9 }, CancellationToken.None));
+        await Assert.ThrowsAsync<ArgumentException>(() => cheques.SaveOperation(input with { Lines = [new(9, 1), new(9, 1)] }, CancellationToken.None));
+    }
 }
