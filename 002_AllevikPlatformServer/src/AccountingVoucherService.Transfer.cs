@@ -94,7 +94,7 @@ internal sealed partial class AccountingVoucherService
             foreach (var id in input.Ids.Order()) graphs.Add(await Graph(source, read, context, id, ct));
             await read.CommitAsync(ct);
         }
-        var (connectionString, code) = await companies.ResolveAsync(target.Id, ct);
+        var (connectionString, code) = await new SqlCompanyCatalog(settings).ResolveAsync(target.Id, ct);
         await using var connection = new SqlConnection(connectionString);
         await connection.OpenAsync(ct);
         await using var tx = (SqlTransaction)await connection.BeginTransactionAsync(System.Data.IsolationLevel.Serializable, ct);

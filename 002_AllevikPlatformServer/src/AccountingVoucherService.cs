@@ -7,7 +7,7 @@ namespace Allevik.Platform.Server;
 /// Accounting vouchers (muhasebe fişleri) of the signed-in company: the user's context under an
 /// accounting program, a voucher opened whole, and the rows of its print.
 /// </summary>
-internal sealed partial class AccountingVoucherService(FormMenu menu, ErpIdentityService identities, ErpDatabaseSettings settings, SqlCompanyCatalog companies)
+internal sealed partial class AccountingVoucherService(FormMenu menu, ErpIdentityService identities, ErpDatabaseSettings settings, IConfiguration configuration)
 {
     /// <summary>The accounting voucher screen's program.</summary>
     internal const string VoucherProgram = "13-2-1";
@@ -15,9 +15,11 @@ internal sealed partial class AccountingVoucherService(FormMenu menu, ErpIdentit
     /// <summary>
     /// The user must use the company and hold the permission (Oku, Ekle, Duzenle, Cikar) on the
     /// program. Hidden documents are open to admins and to users with the hidden-document right.
+    /// Demo mode (no database, or Platform:ForceDemo) has no accounting records.
     /// </summary>
     internal async Task<AccountingVoucherContext> Context(string program, string permission, CancellationToken ct)
     {
+        if (!settings.Configured || configuration.GetValue<bool>("Platform:ForceDemo")) throw new CardRuleException("Örnek ortamda muhasebe kayıtları kapalıdır.", 409);
         await menu.YukleAsync(ct);
         var user = menu.AktifKullanici ?? throw new ErpAccessDeniedException();
         if (!await identities.CanUseCompanyAsync(user, menu.SirketNo, ct) || !await identities.CustomerPermission(user, permission, ct, program)) throw new ErpAccessDeniedException();

@@ -102,4 +102,14 @@ public class A3ServerFinanceTests
         await Assert.ThrowsAsync<ArgumentException>(() => cheques.SaveOperation(input with { Operation = 9 }, CancellationToken.None));
         await Assert.ThrowsAsync<ArgumentException>(() => cheques.SaveOperation(input with { Lines = [new(9, 1), new(9, 1)] }, CancellationToken.None));
     }
+
+    [Fact]
+    public async Task AccountingAnswersConflictWithoutADatabase()
+    {
+        var config = new Microsoft.Extensions.Configuration.ConfigurationBuilder().Build();
+        var accounting = new AccountingVoucherService(null!, null!, new ErpDatabaseSettings(), config);
+        var error = await Assert.ThrowsAsync<Allevik.Platform.Application.CardRuleException>(() => accounting.List(CancellationToken.None, null, null));
+        Assert.Equal(409, error.Status);
+        await Assert.ThrowsAsync<Allevik.Platform.Application.CardRuleException>(() => new AccountingIncomeService(null!, null!, new ErpDatabaseSettings(), accounting).Open(CancellationToken.None));
+    }
 }
