@@ -148,4 +148,17 @@ public class A2CustomerTests
         Assert.Equal(new[] { "Satis" }, layout["values"]);
         Assert.Throws<ArgumentException>(() => Allevik.Platform.Server.DynamicSalesService.ParseXml("<Layout/>", new HashSet<string>()));
     }
+
+    [Fact]
+    public void PrintFiltersMapOnlyTheirOwnReportsModes()
+    {
+        var f = new ReportPrintFilter(2, 1, From: new DateOnly(2026, 1, 1), To: new DateOnly(2026, 1, 31), CustomerId: 4);
+        Assert.Equal(4, CustomerStatementReportRules.Filter(f).CustomerId);
+        Assert.Throws<ArgumentException>(() => CustomerStatementReportRules.Filter(f with { DocumentId = 3 }));
+        Assert.Equal(("Bloke", "Serbest", "Kontrol Edilmedi", ""), (CustomerStatementReportRules.Blocked(true, 3, 21, 2, true), CustomerStatementReportRules.Blocked(true, 3, 22, 2, false),
+            CustomerStatementReportRules.Blocked(true, 3, 24, null, false), CustomerStatementReportRules.Blocked(true, 3, 25, 1, true)));
+        Assert.Equal("reconciliation", Allevik.Platform.Server.CustomerGuideReportService.Filter(f with { Type = 3 }).Mode);
+        Assert.Throws<ArgumentException>(() => Allevik.Platform.Server.CustomerGuideReportService.Filter(f with { Type = 9 }));
+        Assert.Throws<ArgumentException>(() => Allevik.Platform.Server.CustomerGuideReportService.Filter(f with { Type = 3, PendingOnly = true }));
+    }
 }
