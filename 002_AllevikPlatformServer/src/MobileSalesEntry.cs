@@ -293,7 +293,7 @@ namespace Allevik.Platform.Server
     /// Harici Maya servisine erişen HTTP istemcisi. HttpClient örneği
     /// dışarıdan verilir.
     /// </summary>
-    internal sealed class MayaClient
+    internal sealed partial class MayaClient
     {
         private System.Net.Http.HttpClient http;
         public MayaClient(System.Net.Http.HttpClient http)

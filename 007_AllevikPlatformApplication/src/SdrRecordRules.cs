@@ -51,4 +51,28 @@ public static class SdrRecordRules
         ["BAKIYE"] = quantity ?? 0m, ["BIRIM"] = Unit(material, "Brm1"), ["DEPO_KODU"] = O(depot, "AmbarKodu"),
         ["STOK_ISIM"] = O(material, "Adi"), ["STOK_KODU"] = O(material, "Kodu")
     };
+    /// <summary>
+    /// One invoice detail with its header, material, customer and salesperson. A missing customer or
+    /// material, or an empty required amount, gives no row and the reason instead; a missing
+    /// salesperson leaves its code empty.
+    /// </summary>
+    public static (Dictionary<string, object?>? Row, string Error) Invoice(IReadOnlyDictionary<string, object?> detail, IReadOnlyDictionary<string, object?> header,
+        IReadOnlyDictionary<string, object?>? material, IReadOnlyDictionary<string, object?>? customer, IReadOnlyDictionary<string, object?>? sales)
+    {
+        if (material is null) return (null, "malzeme kartı bulunamadı");
+        if (customer is null) return (null, "cari kartı bulunamadı");
+        try
+        {
+            var row = new Dictionary<string, object?>
+            {
+                ["FATURA_NO"] = O(header, "No"), ["FATURA_TARIHI"] = O(header, "Tarih"), ["CARI_KODU"] = O(customer, "Kodu"),
+                ["PLASIYER_KODU"] = sales is null ? "" : O(sales, "Kodu"), ["STOK_KODU"] = O(material, "Kodu"), ["DEPO_KODU"] = O(detail, "AmbarKodu"),
+                ["BIRIM"] = Unit(detail, "Brm"), ["MIKTAR"] = Value(detail, "Miktar"), ["BIRIM_FIYAT"] = Value(detail, "BrmFiyati"),
+                ["KDV_ORAN"] = Value(detail, "KdvOran"), ["NET_TUTAR"] = Value(detail, "Net")
+            };
+            for (var i = 1; i <= 6; i++) row["ISKONTO_" + i] = O(detail, "Isk" + i) is null or DBNull ? 0m : Value(detail, "Isk" + i);
+            return (row, "");
+        }
+        catch (InvalidOperationException ex) { return (null, ex.Message); }
+    }
 }

@@ -17,7 +17,7 @@ public static class VisionPlusFinancialRules
     /// A missing key or a null value reads as 0. A value that cannot be converted throws.
     /// </summary>
     private static int I(IReadOnlyDictionary<string, object?> row,string key)=>Convert.ToInt32(row.GetValueOrDefault(key)??0,CultureInfo.InvariantCulture);
-    public static (int,int) Series(int mode,IReadOnlyDictionary<string,object?> customer,IReadOnlyDictionary<string,object?> company)
+    public static (int SeriesNumber,int SeriesCounter) Series(int mode,IReadOnlyDictionary<string,object?> customer,IReadOnlyDictionary<string,object?> company)
     {
         // Any mode other than 0 is a dispatch. It takes (16,10) only when both the company and the
         // customer use electronic dispatch. Otherwise mode 1 gives (3,18) and every other mode
