@@ -66,4 +66,40 @@ public class A7IntegrationTests
         await Assert.ThrowsAsync<ArgumentException>(() => OrderImportBridge.Run(new { operation = "sheet-native", content = "%%", extension = ".xlsx" }, default));
         await Assert.ThrowsAsync<ArgumentException>(() => OrderImportBridge.Run(new { operation = "sheet-native", content = Convert.ToBase64String([1, 2, 3]), extension = ".xls" }, default));
     }
+    sealed class MayaService(string reply) : HttpMessageHandler
+    {
+        internal HttpRequestMessage? Request;
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            Request = request;
+            return Task.FromResult(new HttpResponseMessage(System.Net.HttpStatusCode.OK) { Content = new StringContent(reply) });
+        }
+    }
+
+    [Fact]
+    public async Task MayaListsOneDaysCollectionsAndRefusesAFailedReply()
+    {
+        var service = new MayaService("""{"status":200,"data":{"data":{"EtReceivables":{"item":[{"DocumentNo":"D1","ReceiptNo":"R1","InvoiceDate":"2026-03-02T00:00:00","CustomerNo":"C1","Amount":50,"PaymentMethod":1}]}}}}""");
+        var documents = await new MayaClient(new HttpClient(service)).ListDay("http://127.0.0.1:5199/maya", "k1", "u", "p", 2, new DateTime(2026, 3, 2), true, CancellationToken.None);
+        var document = Assert.Single(documents);
+        Assert.Equal(("2026-03-02:2:0", "D1", "C1", 50m), (document.Id, document.Number, document.Customer, document.Total));
+        Assert.Equal("/maya/receivables", service.Request!.RequestUri!.AbsolutePath);
+        Assert.Equal("k1", service.Request.Headers.GetValues("X-Api-Key").Single());
+        await Assert.ThrowsAsync<CardRuleException>(() => new MayaClient(new HttpClient(new MayaService("""{"status":500}"""))).ListDay("http://127.0.0.1:5199", "k1", "", "", 0, DateTime.Today, false, CancellationToken.None));
+        Assert.Throws<ArgumentException>(() => MayaClient.Address("ftp://127.0.0.1"));
+    }
+
+    [Fact]
+    public void SdrInvoiceDetailsNeedTheirCardsAndVisionPlusPicksTheElectronicSeries()
+    {
+        Dictionary<string, object?> detail = new() { ["Brm"] = "adet", ["Miktar"] = 2m, ["BrmFiyati"] = 5m, ["KdvOran"] = 20m, ["Net"] = 10m, ["AmbarKodu"] = "A" }, header = new() { ["No"] = "F1" }, card = new() { ["Kodu"] = "K" };
+        var invoice = SdrRecordRules.Invoice(detail, header, card, card, null);
+        Assert.Equal(("F1", 2m, "", 0m), (invoice.Row!["FATURA_NO"], invoice.Row["MIKTAR"], invoice.Row["PLASIYER_KODU"], invoice.Row["ISKONTO_1"]));
+        Assert.Null(SdrRecordRules.Invoice(detail, header, null, card, null).Row);
+        Assert.Contains("KdvOran", SdrRecordRules.Invoice(new Dictionary<string, object?>(detail) { ["KdvOran"] = null }, header, card, card, null).Error);
+        Dictionary<string, object?> company = new() { ["EfaturaKullanicisi"] = true };
+        Assert.Equal((16, 1), VisionPlusFinancialRules.Series(0, new Dictionary<string, object?> { ["Efatura"] = true }, company));
+        var dispatch = VisionPlusFinancialRules.Series(1, new Dictionary<string, object?>(), company);
+        Assert.Equal((3, 18), (dispatch.SeriesNumber, dispatch.SeriesCounter));
+    }
 }
