@@ -80,6 +80,68 @@ public class A4TradeTests
         Assert.Equal((2m, "C62", 20m, 20m), (invoice.Lines[0].Quantity, invoice.Lines[0].Unit, invoice.Lines[0].Vat, invoice.Lines[0].Tax));
         Assert.Throws<ArgumentException>(() => IncomingInvoiceUbl.Load(Encoding.UTF8.GetBytes("<!DOCTYPE x [<!ENTITY e \"e\">]><x>&e;</x>")));
     }
+
+    [Fact]
+    public void BatchNumberingContinuesAfterTheNumbersUsedWithItsPrefix()
+    {
+        var options = new OrderBatchNumberingOptions("A", 4);
+        // Only prefix + exactly four digits count: A0041 is the last used, A41 and B0099 are not.
+        var numbering = new OrderBatchNumbering(options, ["A0041", "A41", "B0099", "A0040"]);
+        Assert.Equal(("A0042", 42L), (numbering.Next(), numbering.LastValue));
+        Assert.Equal("A0050", new OrderBatchNumbering(options, ["A0041"], 50).Next());
+        Assert.Throws<CardRuleException>(() => new OrderBatchNumbering(new("A", 1), ["A9"]).Next());
+        Assert.Throws<ArgumentException>(() => new OrderBatchNumbering(new("A B", 4), []));
+    }
+
+    [Fact]
+    public void OrderConversionsMakeTheKindsDocumentsAndDispatchesBillByTheirInvoiceType()
+    {
+        Assert.Equal((17, 8, 11, 1), (Allevik.Platform.Server.OrderConversionRules.Type("sales", "dispatch"), Allevik.Platform.Server.OrderConversionRules.Type("sales", "prepared-invoice"),
+            Allevik.Platform.Server.OrderConversionRules.Type("purchases", "dispatch"), Allevik.Platform.Server.OrderConversionRules.Type("purchases", "invoice")));
+        Assert.Throws<ArgumentException>(() => Allevik.Platform.Server.OrderConversionRules.Dispatch("quote"));
+        Assert.Equal((8, 1, 3), (DispatchDocumentTypes.InvoiceType(17), DispatchDocumentTypes.InvoiceType(11), DispatchDocumentTypes.InvoiceType(13)));
+        // A material voucher that takes stock out is blacklist-checked; one that brings it in is not.
+        Assert.Equal((false, true, true), (CustomerBlacklistRules.MaterialVoucherBlocked(12), CustomerBlacklistRules.MaterialVoucherBlocked(20),
+            CustomerBlacklistRules.MaterialVoucherBlocked(17)));
+    }
+
+    [Fact]
+    public void OrderDraftLinesTakeTheirOwnCurrencyAndSkippedLinesAreNamed()
+    {
+        var draft = new Allevik.Platform.Server.OrderDraft("sales", 0, [
+            new OrderLineInput { MaterialId = 1, Quantity = 2, Price = 50, Vat = 20 },
+            new OrderLineInput { MaterialId = 2, Quantity = 1, Price = 100, Vat = 10, Discounts = [10, 0, 0, 0, 0, 0] }], new InvoiceCurrency(2, 2m));
+        var amounts = Allevik.Platform.Server.OrderCalculations.Calculate(draft);
+        Assert.Equal((190m, 29m, 219m), (amounts.Net, amounts.Tax, amounts.Total));
+        Assert.Throws<ArgumentException>(() => Allevik.Platform.Server.OrderCommandRules.Apply(new("unknown", draft)));
+        var cleared = Allevik.Platform.Server.OrderCommandRules.Apply(new("clear-discounts", draft));
+        Assert.Equal(200m, Allevik.Platform.Server.OrderCalculations.Calculate(cleared).Net);
+        var graph = new Allevik.Platform.Server.OrderGraph([], [
+            new() { ["ID"] = 1, ["Kodu"] = "M1", ["WebAvailableQuantity"] = 2m, ["WebAvailableMain"] = 2m },
+            new() { ["ID"] = 2, ["Kodu"] = "M2", ["WebAvailableQuantity"] = 2m, ["WebAvailableMain"] = 2m, ["KalemSevkIptal"] = true },
+            new() { ["ID"] = 3, ["Kodu"] = "", ["WebAvailableQuantity"] = 0m, ["WebAvailableMain"] = 0m }], []);
+        Assert.Equal(["M2", "3"], Allevik.Platform.Server.OrderSaveStore.SkippedInactive(graph));
+        Assert.Equal("Kalan miktarları sevkten iptal et", OrderListCommandRules.Title("cancel-remaining"));
+        Assert.True(OrderListCommandRules.Admin("repair-realised"));
+        Assert.Throws<ArgumentException>(() => OrderListCommandRules.Title("drop"));
+    }
+
+    [Fact]
+    public void ImportedOrderAmountsAndBatchDraftsReadTheEditorsShapes()
+    {
+        OrderLineInput line = new() { MaterialId = 1, Unit = "ADET", Quantity = 2, Price = 100, Vat = 20, Discounts = [10, 0, 0, 0, 0, 0], PriceMode = "currency" };
+        var amounts = Allevik.Platform.Server.OrderEditorService.ImportDecimalAmounts(new Allevik.Platform.Server.OrderDraft("sales", 0, [line]));
+        Assert.Equal((200m, 20m, 180m, 36m, 216m, 216m), (amounts.Gross, amounts.Discount, amounts.Net, amounts.Tax, amounts.Total, amounts.ForeignTotal));
+        Assert.Throws<ArgumentException>(() => Allevik.Platform.Server.OrderEditorService.ImportDecimalAmounts(new Allevik.Platform.Server.OrderDraft("sales", 0, [line], VatIncluded: true)));
+        using var json = System.Text.Json.JsonDocument.Parse("""
+{"header":{"Turu":8,"No":"F1","Tarih":"2026-03-01T00:00:00","Vade":"2026-03-31T00:00:00","CariId":5,"BolumKodu":"01","AmbarId":1,"CariSubeId":7,"DovizTuru":2,"DovizKuru":30.5},
+ "lines":[{"MalzemeId":9,"Brm":"ADET","Miktar":3,"BrmFiyati":10,"KdvOran":20,"Isk1":5,"BrmSira":1,"BrmCarpani":1}],
+ "scope":"1:01:1","orderConversion":{"id":4,"version":"v","target":"invoice"}}
+""");
+        var input = Allevik.Platform.Server.OrderEditorService.BatchConversionInput(json.RootElement, "invoice");
+        Assert.Equal((7, 2, 30.5m, 5m, 4), (input.Document.ShippingBranchId, input.Document.Currency!.Type, input.Document.Currency.Rate, input.Document.Lines[0].Discounts[0], input.Source.Id));
+        Assert.Throws<ArgumentException>(() => Allevik.Platform.Server.OrderEditorService.BatchConversionInput(json.RootElement, "dispatch"));
+    }
 }
 
 public class A4TradeServiceTests
@@ -142,12 +204,17 @@ public class A4TradeRouteTests
         services.AddScoped<Allevik.Platform.Server.ConsolidatedSalesStore>();
         services.AddScoped<Allevik.Platform.Server.ConsolidatedSalesService>();
         services.AddScoped<Allevik.Platform.Server.DocumentControlService>();
+        services.AddScoped<Allevik.Platform.Server.AccountingAuditService>();
+        services.AddScoped<Allevik.Platform.Server.CrmAccess>();
+        services.AddScoped<Allevik.Platform.Server.InvoiceEditorService>();
+        services.AddScoped<Allevik.Platform.Server.ConsignmentDifferenceService>();
         await using var app = builder.Build();
         Allevik.Platform.Server.StockAvailabilityEndpoints.Map(app);
         Allevik.Platform.Server.TransportEndpoints.Map(app);
         Allevik.Platform.Server.ImportCostEndpoints.Map(app);
         Allevik.Platform.Server.ConsolidatedSalesEndpoints.Map(app);
         Allevik.Platform.Server.DocumentControlEndpoints.Map(app);
+        Allevik.Platform.Server.ConsignmentDifferenceService.Map(app);
         await app.StartAsync();
         using var http = new HttpClient { BaseAddress = new Uri(app.Urls.First()) };
         async Task<(int, string)> Send(HttpMethod method, string path, string? json = null)
@@ -169,6 +236,12 @@ public class A4TradeRouteTests
         Assert.Contains("\"success\":false", (await Send(HttpMethod.Get, "/api/document-control/startup")).Item2);
         Assert.Equal(400, (await Send(HttpMethod.Post, "/api/consolidated-sales", """{"companies":[1,2,3,4,5],"from":"2026-01-01","to":"2026-01-31"}""")).Item1);
         Assert.Equal(409, (await Send(HttpMethod.Post, "/api/consolidated-sales", """{"companies":[1],"from":"2026-01-01","to":"2026-01-31"}""")).Item1);
+        var difference = await Send(HttpMethod.Get, "/api/consignment-difference/options");
+        var bill = await Send(HttpMethod.Post, "/api/consignment-difference/bill", """{"scope":"x","customerId":1,"projectId":0}""");
+        Assert.Equal(200, difference.Item1);
+        Assert.Contains("\"demo\":true", difference.Item2);
+        // Billing needs a signed-in user with write rights on 2-2-16, so it is refused before any invoice is generated.
+        Assert.Equal(403, bill.Item1);
         await app.StopAsync();
     }
 }
