@@ -208,6 +208,12 @@ public class A4TradeRouteTests
         services.AddScoped<Allevik.Platform.Server.CrmAccess>();
         services.AddScoped<Allevik.Platform.Server.InvoiceEditorService>();
         services.AddScoped<Allevik.Platform.Server.ConsignmentDifferenceService>();
+        services.AddScoped<Allevik.Platform.Server.ErpElectronicModuleLicense>();
+        services.AddSingleton<Allevik.Platform.Server.IErpElectronicTransport, Allevik.Platform.Server.ElectronicBridgeTransport>();
+        services.AddScoped<Allevik.Platform.Server.ElectronicDispatchService>();
+        services.AddScoped<Allevik.Platform.Server.OutgoingDispatchService>();
+        services.AddHttpClient();
+        services.AddSingleton<Allevik.Platform.Server.WebReportDesignerHost>();
         await using var app = builder.Build();
         Allevik.Platform.Server.StockAvailabilityEndpoints.Map(app);
         Allevik.Platform.Server.TransportEndpoints.Map(app);
@@ -215,6 +221,7 @@ public class A4TradeRouteTests
         Allevik.Platform.Server.ConsolidatedSalesEndpoints.Map(app);
         Allevik.Platform.Server.DocumentControlEndpoints.Map(app);
         Allevik.Platform.Server.ConsignmentDifferenceService.Map(app);
+        Allevik.Platform.Server.ElectronicDispatchEndpoints.Map(app);
         await app.StartAsync();
         using var http = new HttpClient { BaseAddress = new Uri(app.Urls.First()) };
         async Task<(int, string)> Send(HttpMethod method, string path, string? json = null)
@@ -242,6 +249,12 @@ public class A4TradeRouteTests
         Assert.Contains("\"demo\":true", difference.Item2);
         // Billing needs a signed-in user with write rights on 2-2-16, so it is refused before any invoice is generated.
         Assert.Equal(403, bill.Item1);
+        // e-Dispatch: an unknown draft format is refused before the service runs; the archive list
+        // and an incoming import answer that sample data has no e-dispatches.
+        Assert.Equal(400, (await Send(HttpMethod.Post, "/api/electronic-dispatches/send/draft/docx", """{"id":1}""")).Item1);
+        Assert.Equal(409, (await Send(HttpMethod.Get, "/api/electronic-dispatches/outgoing")).Item1);
+        Assert.Equal(409, (await Send(HttpMethod.Get, "/api/electronic-dispatches/incoming/3/import")).Item1);
+        Assert.Equal(400, (await Send(HttpMethod.Get, "/api/electronic-dispatches/incoming/3/import?type=12")).Item1);
         await app.StopAsync();
     }
 }
