@@ -1,8 +1,6 @@
 using System.Security.Cryptography;
 using Microsoft.Data.SqlClient;
 using Microsoft.Net.Http.Headers;
-using Allevik.Cards;
-using Allevik.Forms;
 using Allevik.Platform.Application;
 
 namespace Allevik.Platform.Server;

@@ -30,6 +30,41 @@ public static class MobileFieldSales
     public static readonly string[] Days = ["Pazartesi", "Salı", "Çarşamba", "Perşembe", "Cuma", "Cumartesi", "Pazar"];
 
     /// <summary>
+    /// The program whose rights guard each mobile list. Planning (15-2-3) is the one code the
+    /// files name; the others follow it in the same 15 menu and are guesses. An unknown kind is
+    /// refused.
+    /// </summary>
+    public static string Program(string kind) => kind switch
+    {
+        "routes" => "15-1-1",
+        "bans" => "15-1-2",
+        "approvals" => "15-2-1",
+        "collections" => "15-2-2",
+        "reports" => "15-3-1",
+        "queries" => "15-3-2",
+        _ => throw new ArgumentException("Liste türü geçersiz.")
+    };
+
+    /// <summary>The ban targets on the stock side, as the ban lookup reads them (types 0-6).</summary>
+    public static readonly object[] StockTypes =
+    [
+        new { id = 0, name = "Malzeme" }, new { id = 1, name = "Malzeme Grubu" }, new { id = 2, name = "Malzeme Kategorisi" },
+        new { id = 3, name = "Malzeme Alt Kategorisi" }, new { id = 4, name = "Özel Kod 1" }, new { id = 5, name = "Özel Kod 2" },
+        new { id = 6, name = "Özel Kod 3" }
+    ];
+
+    /// <summary>
+    /// The ban targets on the customer side with a lookup (types 0-6 and 13); the free-text types
+    /// 7-12 are named nowhere and are not offered.
+    /// </summary>
+    public static readonly object[] CustomerTypes =
+    [
+        new { id = 0, name = "Cari" }, new { id = 1, name = "Özel Kod 1" }, new { id = 2, name = "Özel Kod 2" },
+        new { id = 3, name = "Özel Kod 3" }, new { id = 4, name = "Özel Kod 4" }, new { id = 5, name = "Özel Kod 5" },
+        new { id = 6, name = "Cari Grubu" }, new { id = 13, name = "Cari Alt Grubu" }
+    ];
+
+    /// <summary>
     /// A branch code as routes store it: trimmed, empty for none.
     /// </summary>
     public static string Branch(string? code) => (code ?? "").Trim();
