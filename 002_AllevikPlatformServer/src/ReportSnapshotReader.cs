@@ -33,7 +33,7 @@ internal static async Task<string?> InvoiceAccountingProgram(ReportPrintFilter i
  return input.InvoiceKind=="sales"?"2-2-1":"3-2-1";
 }
 AccountingVoucherService Accounting()=>accounting??throw new InvalidOperationException("Muhasebe rapor servisi bulunamadı.");
-AccountingStatementService Statements()=>new(design,database,Accounting());
+AccountingStatementService Statements()=>new(design,database,new(design,identity,database,configuration??throw new InvalidOperationException("Rapor yapılandırması bulunamadı.")));
 /// <summary>Aktarım çıktısını okur; seçili satırlar verilirse sürüm denetlenir ve yalnız o satırlar basılır.</summary>
 async Task<(AccountingVoucherContext Context,ReportDataSnapshot Snapshot)> TransferPrint(ReportPrintFilter input,CancellationToken ct){
 AccountingTransferPrint.Validate(input);var filter=input.AccountingTransfer!;
