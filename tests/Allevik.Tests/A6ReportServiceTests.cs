@@ -64,4 +64,18 @@ public class A6ReportServiceTests
         Assert.Equal(pdf, ElectronicToolsService.ReceiptContent(zipped.ToArray(), "pdf"));
         Assert.Equal(409, Assert.Throws<CardRuleException>(() => ElectronicToolsService.ReceiptContent(pdf, "xml")).Status);
     }
+
+    [Fact]
+    public void OpenAccountsSettleTheOldestItemsFirst()
+    {
+        var today = new DateTime(2026, 2, 10);
+        List<Dictionary<string, object?>> movements = [
+            new() { ["Borc"] = 100m, ["Alacak"] = 0m, ["Vade"] = new DateTime(2026, 1, 1) },
+            new() { ["Borc"] = 0m, ["Alacak"] = 130m, ["Tarih"] = new DateTime(2026, 1, 5) },
+            new() { ["Borc"] = 50m, ["Alacak"] = 0m, ["Tarih"] = new DateTime(2026, 2, 1) }];
+        var open = Assert.Single(CustomerOpenAccountsService.OpenItems(movements, true, today));
+        Assert.Equal((50m, 20m, 9), (open["Tutar"], open["AcikTutar"], open["GecenGun"]));
+        // Seen from the payables side, the debits settle the whole credit.
+        Assert.Equal(0m, CustomerOpenAccountsService.OpenItems(movements, false, today).Sum(r => (decimal)r["AcikTutar"]!));
+    }
 }
