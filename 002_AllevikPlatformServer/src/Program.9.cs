@@ -193,6 +193,7 @@ internal class Program
         // The auth cookie expires 240 minutes after sign-in regardless of activity, because
         // sliding expiration is off. A challenge answers 401 instead of redirecting to a login
         // page.
+        builder.Services.AddAuthorization();
         builder.Services.AddAuthentication("Cookies").AddCookie(options =>
         {
             options.Cookie.Name = "Allevik.Platform.Auth";
