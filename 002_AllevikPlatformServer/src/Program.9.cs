@@ -438,6 +438,7 @@ internal class Program
         builder.Services.AddScoped<CurrencyTypeService>();
         builder.Services.AddScoped<ElectronicDispatchService>();
         builder.Services.AddScoped<ConsignmentDifferenceService>();
+        builder.Services.AddScoped<ConsignmentService>();
         builder.Services.AddScoped<MaterialOptionSetService>();
         builder.Services.AddScoped<SqlDispatchReader>();
         builder.Services.AddScoped<StockConsoleService>();
@@ -1302,6 +1303,7 @@ internal class Program
         BudgetService.Map(app);
         ReportOutputEndpoints.Map(app);
         ReportLayoutEndpoints.Map(app);
+        ConsignmentEndpoints.Map(app);
         await app.RunAsync();
     }
 }

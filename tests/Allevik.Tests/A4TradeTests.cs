@@ -258,3 +258,19 @@ public class A4TradeRouteTests
         await app.StopAsync();
     }
 }
+
+public class A4ConsignmentTests
+{
+    [Fact]
+    public async Task ConsignmentRoutesAnswerThroughTheirServiceWithoutADatabase()
+    {
+        var client = ServerStartTests.Start(false, "test-key");
+        await System.Net.Http.Json.HttpClientJsonExtensions.PostAsJsonAsync(client, "/api/auth/login", new { accessKey = "test-key" });
+        // Without a database the money list reads nothing; a bad kind or command is refused as 400, a demo write as 403.
+        Assert.Equal("{\"scope\":\"demo\",\"rows\":[]}", await client.GetStringAsync("/api/consignment/money"));
+        Assert.Equal(400, (int)(await client.GetAsync("/api/consignment/materials/bogus")).StatusCode);
+        var command = (string name) => client.PostAsync("/api/consignment/money/command", new StringContent("{\"scope\":\"demo\",\"command\":\"" + name + "\",\"ids\":[1]}", Encoding.UTF8, "application/json"));
+        Assert.Equal(400, (int)(await command("zap")).StatusCode);
+        Assert.Equal(403, (int)(await command("approve")).StatusCode);
+    }
+}
