@@ -102,4 +102,18 @@ public class A7IntegrationTests
         var dispatch = VisionPlusFinancialRules.Series(1, new Dictionary<string, object?>(), company);
         Assert.Equal((3, 18), (dispatch.SeriesNumber, dispatch.SeriesCounter));
     }
+    [Fact]
+    public void PanoramaSmartConnectAsksForOrdersWithTheSourcesLoginAndRefusesAFailedReply()
+    {
+        var source = new PanoramaRow { ["ScAktif"] = true, ["DistKodu"] = "12", ["KullaniciAdi"] = "u", ["Sifre"] = "s", ["FirmaKodu"] = 3, ["Yil"] = 2026 };
+        var orders = new PanoramaQuery(7, new DateTime(2026, 3, 1), new DateTime(2026, 3, 2));
+        Assert.True(PanoramaSmartConnect.Enabled(source, orders));
+        Assert.False(PanoramaSmartConnect.Enabled(source, orders with { Mode = 0 }));
+        var body = PanoramaSmartConnect.Request(source, orders).Descendants().ToDictionary(e => e.Name.LocalName, e => e.Value);
+        Assert.Equal(("VIEWSIPARISGENERIC", "u", "12"), (body["Tabloadi"], body["strUserName"], body["lngDistributorKod"]));
+        Assert.Contains("BYTDURUM = 0", body["Kriter"]);
+        Assert.Equal("https://panorama.example", PanoramaSmartConnect.AddressText(" panorama.example "));
+        var failed = System.Xml.Linq.XDocument.Parse("<r><GetBytesEntitySetWithPacketLoginResult><IsSuccess>false</IsSuccess><ResultString>kapalı</ResultString></GetBytesEntitySetWithPacketLoginResult></r>");
+        Assert.Equal("kapalı", Assert.Throws<CardRuleException>(() => PanoramaSmartConnect.Parse(failed, query: orders)).Message);
+    }
 }
