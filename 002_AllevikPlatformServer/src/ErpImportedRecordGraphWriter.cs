@@ -51,11 +51,7 @@ internal static class ErpImportedRecordGraphWriter
             // References only point backward, so ids[r.Record] already holds the key of the
             // inserted target.
             foreach (var r in record.References) values[r.Field] = ids[r.Record];
-            // With ncrSource, the writer gets 8 for CariHareketleri, 5 for other tables, and 28.
-            // Without it, both are null.
-            ids[i] = await SqlRecordWriter.Write(db, tx, record.Table, record.Key, 0, values, timeout, ct,
-                ncrSource ? (byte)(record.Table == "CariHareketleri" ? 8 : 5) : null,
-                ncrSource ? (byte)28 : null);
+            ids[i] = await SqlRecordWriter.Write(db, tx, record.Table, record.Key, 0, values, timeout, ct);
         }
         // ids[i] is the key of Records[i], in the same order as the graph.
         return ids;
