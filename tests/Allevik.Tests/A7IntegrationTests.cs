@@ -7,6 +7,15 @@ namespace Allevik.Tests;
 public class A7IntegrationTests
 {
     [Fact]
+    public async Task ImportedGraphForAnotherCompanyIsRefusedBeforeAnythingIsWritten()
+    {
+        // A row stamped with another company fails the first pass, so no connection is touched.
+        var graph = new ImportedRecordGraph([new ImportedGraphRecord("CariHareketleri", "ID", new() { ["SirketKodu"] = "02" })]);
+        await Assert.ThrowsAsync<ErpAccessDeniedException>(() =>
+            ErpImportedRecordGraphWriter.Write(new Microsoft.Data.SqlClient.SqlConnection(), null!, "01", graph, 30, default));
+    }
+
+    [Fact]
     public void DalberaSlipsParseIntoDocumentsThatCarryTheirSlip()
     {
         var order = DalberaImport.Parse("""[{"Oid":"o-1","SlipNo":"S1","ActualDate":"2026-03-02T00:00:00","CurrentAccountCode":"C9","CurrentAccountCustomCode4":" C4 ","CurrentAccountName":"Kara","StaffERPCode":"P1","Description":"not","Items":[{"ProductCode":"M1","Quantity":2,"BaseQuantity":24,"UnitPrice":118,"VATInc":true,"VAT":18,"ProductUnitName":"koli","Dis1":10,"Dis6":10,"Dis7":10}]}]""", 1).Single();
