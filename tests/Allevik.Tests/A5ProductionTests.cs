@@ -54,8 +54,8 @@ public class A5ProductionTests
         Assert.Equal("application/pdf", PropertyTypeCards.DocumentMime("Rapor.PDF"));
     }
 
-    // Main does not compile yet, so the groups are joined here as Main will join them: the same
-    // registrations and Map calls on a real Kestrel at 127.0.0.1, without a Database section.
+    // The groups joined on a host of their own with the registrations and Map calls Main makes,
+    // on a real Kestrel at 127.0.0.1 without a Database section.
     [Fact]
     public async Task ProductionGroupsAnswerThroughTheirOwnCode()
     {

@@ -75,8 +75,8 @@ public class A8FieldTests
         Assert.Equal(10.13m, MaterialVoucherRules.HeaderTotal([10m, 0.125m], 2));
     }
 
-    // Main does not compile yet, so the groups are joined here as Main will join them, on a real
-    // Kestrel at 127.0.0.1 without a Database section.
+    // The groups joined on a host of their own with the registrations and Map calls Main makes,
+    // on a real Kestrel at 127.0.0.1 without a Database section.
     [Fact]
     public async Task MerchAndSlaughterGroupsAnswerThroughTheirOwnCode()
     {
