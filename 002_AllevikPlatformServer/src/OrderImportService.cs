@@ -4,7 +4,7 @@ namespace Allevik.Platform.Server;
 /// The order and document import service. These helpers are shared by the partner stores: the
 /// working clock, row values read as text or numbers, and the customer access rule.
 /// </summary>
-internal sealed partial class OrderImportService
+internal sealed partial class OrderImportService(FormMenu menu, ErpIdentityService identities, ErpDatabaseSettings settings, IConfiguration configuration, Microsoft.AspNetCore.DataProtection.IDataProtectionProvider protection)
 {
     internal static DateTime Now => ErpWorkingDate.Now;
 
