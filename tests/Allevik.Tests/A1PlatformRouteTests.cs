@@ -10,8 +10,7 @@ public class A1PlatformRouteTests
     [Fact]
     public async Task PlatformRoutesAnswerFromTheirOwnCode()
     {
-        var client = ServerStartTests.Start(false, "test-key");
-        Assert.Equal(HttpStatusCode.NoContent, (await client.PostAsJsonAsync("/api/auth/login", new { accessKey = "test-key" })).StatusCode);
+        var client = await ServerStartTests.SignedIn();
         var build = await client.GetFromJsonAsync<JsonElement>("/health/application-build");
         Assert.False(string.IsNullOrEmpty(build.GetProperty("version").GetString()));
         // No database: preferences are read as unavailable and a bad save is refused by its rules.

@@ -181,49 +181,12 @@ public class A4TradeServiceTests
 
 public class A4TradeRouteTests
 {
-    // The groups joined on a host of their own with the registrations and Map calls Main makes,
-    // on a real Kestrel at 127.0.0.1 without a Database section.
+    // The groups as Main joins them, through the running server signed in with the access key,
+    // without a Database section.
     [Fact]
     public async Task JoinedGroupsAnswerThroughTheirOwnCode()
     {
-        var builder = Microsoft.AspNetCore.Builder.WebApplication.CreateBuilder();
-        builder.WebHost.UseUrls("http://127.0.0.1:0");
-        var services = builder.Services;
-        services.AddSingleton(new Allevik.Platform.Server.ErpDatabaseSettings());
-        services.AddHttpContextAccessor();
-        services.AddSingleton<Allevik.Platform.Server.LegacyPasswordVerifier>();
-        services.AddScoped<Allevik.Platform.Server.ErpIdentityService>();
-        services.AddSingleton<Allevik.Platform.Server.SqlCompanyCatalog>();
-        services.AddScoped<Allevik.Platform.Server.FormMenu>();
-        services.AddScoped<Allevik.Platform.Server.StockConsoleService>();
-        services.AddScoped<Allevik.Platform.Server.StockConsoleStore>();
-        services.AddScoped<Allevik.Platform.Server.StockAvailabilityService>();
-        services.AddScoped<Allevik.Platform.Server.TransportDirectoryService>();
-        services.AddScoped<Allevik.Platform.Server.ForeignTradeAccess>();
-        services.AddScoped<Allevik.Platform.Server.ImportCostService>();
-        services.AddScoped<Allevik.Platform.Server.ConsolidatedSalesStore>();
-        services.AddScoped<Allevik.Platform.Server.ConsolidatedSalesService>();
-        services.AddScoped<Allevik.Platform.Server.DocumentControlService>();
-        services.AddScoped<Allevik.Platform.Server.AccountingAuditService>();
-        services.AddScoped<Allevik.Platform.Server.CrmAccess>();
-        services.AddScoped<Allevik.Platform.Server.InvoiceEditorService>();
-        services.AddScoped<Allevik.Platform.Server.ConsignmentDifferenceService>();
-        services.AddScoped<Allevik.Platform.Server.ErpElectronicModuleLicense>();
-        services.AddSingleton<Allevik.Platform.Server.IErpElectronicTransport, Allevik.Platform.Server.ElectronicBridgeTransport>();
-        services.AddScoped<Allevik.Platform.Server.ElectronicDispatchService>();
-        services.AddScoped<Allevik.Platform.Server.OutgoingDispatchService>();
-        services.AddHttpClient();
-        services.AddSingleton<Allevik.Platform.Server.WebReportDesignerHost>();
-        await using var app = builder.Build();
-        Allevik.Platform.Server.StockAvailabilityEndpoints.Map(app);
-        Allevik.Platform.Server.TransportEndpoints.Map(app);
-        Allevik.Platform.Server.ImportCostEndpoints.Map(app);
-        Allevik.Platform.Server.ConsolidatedSalesEndpoints.Map(app);
-        Allevik.Platform.Server.DocumentControlEndpoints.Map(app);
-        Allevik.Platform.Server.ConsignmentDifferenceService.Map(app);
-        Allevik.Platform.Server.ElectronicDispatchEndpoints.Map(app);
-        await app.StartAsync();
-        using var http = new HttpClient { BaseAddress = new Uri(app.Urls.First()) };
+        var http = await ServerStartTests.SignedIn();
         async Task<(int, string)> Send(HttpMethod method, string path, string? json = null)
         {
             using var request = new HttpRequestMessage(method, path) { Content = json is null ? null : new StringContent(json, System.Text.Encoding.UTF8, "application/json") };
@@ -255,7 +218,6 @@ public class A4TradeRouteTests
         Assert.Equal(409, (await Send(HttpMethod.Get, "/api/electronic-dispatches/outgoing")).Item1);
         Assert.Equal(409, (await Send(HttpMethod.Get, "/api/electronic-dispatches/incoming/3/import")).Item1);
         Assert.Equal(400, (await Send(HttpMethod.Get, "/api/electronic-dispatches/incoming/3/import?type=12")).Item1);
-        await app.StopAsync();
     }
 }
 
@@ -264,8 +226,7 @@ public class A4ConsignmentTests
     [Fact]
     public async Task ConsignmentRoutesAnswerThroughTheirServiceWithoutADatabase()
     {
-        var client = ServerStartTests.Start(false, "test-key");
-        await System.Net.Http.Json.HttpClientJsonExtensions.PostAsJsonAsync(client, "/api/auth/login", new { accessKey = "test-key" });
+        var client = await ServerStartTests.SignedIn();
         // Without a database the money list reads nothing; a bad kind or command is refused as 400, a demo write as 403.
         Assert.Equal("{\"scope\":\"demo\",\"rows\":[]}", await client.GetStringAsync("/api/consignment/money"));
         Assert.Equal(400, (int)(await client.GetAsync("/api/consignment/materials/bogus")).StatusCode);

@@ -54,38 +54,12 @@ public class A5ProductionTests
         Assert.Equal("application/pdf", PropertyTypeCards.DocumentMime("Rapor.PDF"));
     }
 
-    // The groups joined on a host of their own with the registrations and Map calls Main makes,
-    // on a real Kestrel at 127.0.0.1 without a Database section.
+    // The groups as Main joins them, through the running server signed in with the access key,
+    // without a Database section.
     [Fact]
     public async Task ProductionGroupsAnswerThroughTheirOwnCode()
     {
-        var builder = Microsoft.AspNetCore.Builder.WebApplication.CreateBuilder();
-        builder.WebHost.UseUrls("http://127.0.0.1:0");
-        var services = builder.Services;
-        services.AddSingleton(new ErpDatabaseSettings());
-        services.AddHttpContextAccessor();
-        services.AddSingleton<LegacyPasswordVerifier>();
-        services.AddScoped<ErpIdentityService>();
-        services.AddSingleton<SqlCompanyCatalog>();
-        services.AddScoped<FormMenu>();
-        services.AddScoped<ProductionDocumentService>();
-        services.AddScoped<CostProductTreeService>();
-        services.AddScoped<SubcontractProductionService>();
-        services.AddScoped<ProductionCostingService>();
-        services.AddScoped<FreeProductionService>();
-        services.AddScoped<ProductTreeService>();
-        services.AddScoped<TreeWorkOrderService>();
-        services.AddScoped<ConstructionManufacturingService>();
-        await using var app = builder.Build();
-        CostProductTreeService.Map(app);
-        SubcontractProductionService.Map(app);
-        ProductionCostingService.Map(app);
-        FreeProductionService.Map(app);
-        ProductTreeService.Map(app);
-        TreeWorkOrderService.Map(app);
-        ConstructionManufacturingService.Map(app);
-        await app.StartAsync();
-        using var http = new HttpClient { BaseAddress = new Uri(app.Urls.First()) };
+        var http = await ServerStartTests.SignedIn();
         async Task<(int, string)> Send(HttpMethod method, string path, string? json = null)
         {
             using var request = new HttpRequestMessage(method, path) { Content = json is null ? null : new StringContent(json, System.Text.Encoding.UTF8, "application/json") };
@@ -111,14 +85,14 @@ public class A5ProductionTests
         Assert.Equal(409, (await Send(HttpMethod.Post, "/api/production/costing/prepare", """{"scope":"demo","filter":{"from":"2026-01-01","to":"2026-01-31"}}""")).Item1);
         // The production document and tree work order prints of the report chain: a bad filter is
         // refused before anything opens, a good one reaches the demo guard.
-        using (var scope = app.Services.CreateScope())
+        ServerStartTests.Start(false, null, out var services);
+        using (var scope = services.CreateScope())
         {
             var documents = scope.ServiceProvider.GetRequiredService<ProductionDocumentService>();
             await Assert.ThrowsAsync<ArgumentException>(() => documents.Print(new ReportPrintFilter(9, 7, DocumentId: 5, CustomerId: 3), default));
             Assert.Equal(409, (await Assert.ThrowsAsync<CardRuleException>(() => documents.Print(new ReportPrintFilter(9, 7, DocumentId: 5), default))).Status);
             await Assert.ThrowsAsync<ArgumentException>(() => new TreeWorkOrderService(documents).Print(new ReportPrintFilter(9, 11), default));
         }
-        await app.StopAsync();
     }
 
     [Fact]

@@ -12,8 +12,7 @@ public class A6ReportRouteTests
     [Fact]
     public async Task ReportOutputAndLayoutRoutesAnswerThroughTheirOwnCode()
     {
-        var client = ServerStartTests.Start(false, "test-key");
-        Assert.Equal(HttpStatusCode.NoContent, (await client.PostAsJsonAsync("/api/auth/login", new { accessKey = "test-key" })).StatusCode);
+        var client = await ServerStartTests.SignedIn();
         var bad = await client.PostAsJsonAsync("/api/report-output/options", new { module = 0, type = 1, from = "2024-01-01", to = "2024-01-31" });
         Assert.Equal(HttpStatusCode.BadRequest, bad.StatusCode);
         Assert.Equal("Rapor, belge, tasarım veya kopya sayısı geçersiz.", (await bad.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("title").GetString());

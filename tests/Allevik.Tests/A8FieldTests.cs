@@ -75,30 +75,12 @@ public class A8FieldTests
         Assert.Equal(10.13m, MaterialVoucherRules.HeaderTotal([10m, 0.125m], 2));
     }
 
-    // The groups joined on a host of their own with the registrations and Map calls Main makes,
-    // on a real Kestrel at 127.0.0.1 without a Database section.
+    // The groups as Main joins them, through the running server signed in with the access key,
+    // without a Database section.
     [Fact]
     public async Task MerchAndSlaughterGroupsAnswerThroughTheirOwnCode()
     {
-        var builder = Microsoft.AspNetCore.Builder.WebApplication.CreateBuilder();
-        builder.WebHost.UseUrls("http://127.0.0.1:0");
-        var services = builder.Services;
-        services.AddSingleton(new ErpDatabaseSettings());
-        services.AddHttpContextAccessor();
-        services.AddSingleton<LegacyPasswordVerifier>();
-        services.AddScoped<ErpIdentityService>();
-        services.AddSingleton<SqlCompanyCatalog>();
-        services.AddScoped<FormMenu>();
-        services.AddScoped<CrmAccess>();
-        services.AddScoped<MerchService>();
-        services.AddScoped<SlaughterAnimalService>();
-        services.AddScoped<SlaughterReportService>();
-        await using var app = builder.Build();
-        MerchService.Map(app);
-        SlaughterAnimalEndpoints.Map(app);
-        SlaughterReportService.Map(app);
-        await app.StartAsync();
-        using var http = new HttpClient { BaseAddress = new Uri(app.Urls.First()) };
+        var http = await ServerStartTests.SignedIn();
         async Task<(int, string)> Send(HttpMethod method, string path, string? json = null)
         {
             using var request = new HttpRequestMessage(method, path) { Content = json is null ? null : new StringContent(json, System.Text.Encoding.UTF8, "application/json") };
@@ -111,7 +93,6 @@ public class A8FieldTests
         Assert.Equal(409, (await Send(HttpMethod.Get, "/api/sectoral/slaughter/animals")).Item1);
         Assert.Contains("Besici Ve Kasap Raporu", (await Send(HttpMethod.Get, "/api/sectoral/slaughter/reports/1/options")).Item2);
         Assert.Equal(400, (await Send(HttpMethod.Get, "/api/sectoral/slaughter/reports/99/options")).Item1);
-        await app.StopAsync();
     }
 
     [Fact]

@@ -11,16 +11,32 @@ namespace Allevik.Tests;
 // start command does.
 public class ServerStartTests
 {
-    internal static HttpClient Start(bool demo, string? key)
+    internal static HttpClient Start(bool demo, string? key) => Start(demo, key, out _);
+
+    internal static HttpClient Start(bool demo, string? key, out IServiceProvider services)
     {
-        Environment.SetEnvironmentVariable("ALLEVIK_PLATFORM_ACCESS_KEY", key);
-        var factory = new WebApplicationFactory<Program>().WithWebHostBuilder(b =>
+        WebApplicationFactory<Program> factory;
+        // Main reads the access key once at start; the tests start their hosts one at a time.
+        lock (typeof(ServerStartTests))
         {
-            b.UseEnvironment("Production");
-            b.UseSetting("DemoMode", demo ? "true" : "false");
-        });
+            Environment.SetEnvironmentVariable("ALLEVIK_PLATFORM_ACCESS_KEY", key);
+            factory = new WebApplicationFactory<Program>().WithWebHostBuilder(b =>
+            {
+                b.UseEnvironment("Production");
+                b.UseSetting("DemoMode", demo ? "true" : "false");
+            });
+            services = factory.Services;
+        }
         var client = factory.CreateClient(new WebApplicationFactoryClientOptions { HandleCookies = true });
         client.DefaultRequestHeaders.Add("X-Allevik-Client", "local-web");
+        return client;
+    }
+
+    // The real server signed in with the access key, without an ERP user or a database.
+    internal static async Task<HttpClient> SignedIn()
+    {
+        var client = Start(false, "test-key");
+        Assert.Equal(HttpStatusCode.NoContent, (await client.PostAsJsonAsync("/api/auth/login", new { accessKey = "test-key" })).StatusCode);
         return client;
     }
 
