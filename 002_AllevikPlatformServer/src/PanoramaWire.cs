@@ -1,4 +1,5 @@
 using System.Xml.Linq;
+using Allevik.Platform.Application;
 
 namespace Allevik.Platform.Server;
 
@@ -21,4 +22,21 @@ internal static class PanoramaWire
             throw new ArgumentException("Panorama servis adresi geçersiz.");
         return uri;
     }
+
+    /// <summary>
+    /// The save call: the entity class and its records with the source's login. The operation and
+    /// wrapper names are a guess, after the listing call's ("...EntitySetWithPacketLogin").
+    /// </summary>
+    internal static XDocument Request(PanoramaRow p, string entity, IEnumerable<XElement> records) =>
+        PanoramaSoapSession.Envelope("SaveEntitySetWithLogin", [new XElement(Ns + "strEntityName", entity), new XElement(Ns + "objEntitySet", records), .. PanoramaSoapSession.Credentials(p)]);
+
+    /// <summary>
+    /// One record; empty values are left out. Version 0 services read each value by its xsi:type
+    /// (SOAP encoded), later ones take plain elements (a guess: the checkout names versions 0–2 only).
+    /// </summary>
+    internal static XElement Entity(string entity, int version, IEnumerable<(PanoramaRemoteField Field, object? Value)> fields) =>
+        new(Ns + entity, version == 0 ? new XAttribute(XNamespace.Xmlns + "xsd", "http://www.w3.org/2001/XMLSchema") : null,
+            fields.Where(f => f.Value is not null).Select(f => new XElement(Ns + f.Field.Name, version == 0 ? new XAttribute(Xsi + "type", "xsd:" + f.Field.Type) : null, f.Value)));
+
+    private static readonly XNamespace Xsi = "http://www.w3.org/2001/XMLSchema-instance";
 }

@@ -125,4 +125,22 @@ public class A7IntegrationTests
         var failed = System.Xml.Linq.XDocument.Parse("<r><GetBytesEntitySetWithPacketLoginResult><IsSuccess>false</IsSuccess><ResultString>kapalı</ResultString></GetBytesEntitySetWithPacketLoginResult></r>");
         Assert.Equal("kapalı", Assert.Throws<CardRuleException>(() => PanoramaSmartConnect.Parse(failed, query: orders)).Message);
     }
+    [Fact]
+    public void PanoramaStoreBuildsOneInvoiceRecordPerLineAndRefusesUnmappedCodes()
+    {
+        var store = new PanoramaStore(new Microsoft.Data.SqlClient.SqlConnection(), null!, 30);
+        var source = new PanoramaRow { ["ServisVersiyonu"] = 1, ["DistKodu"] = "12", ["KullaniciAdi"] = "u", ["DepoKodu"] = "D1" };
+        var line = new PanoramaRow { ["PanoramaReturnProductCode"] = "P9", ["MalzemeBirim"] = "adet", ["Miktar"] = 2m, ["Isk1"] = 10m };
+        var invoice = new PanoramaRow { ["No"] = "F1", ["Turu"] = 9, ["PanoramaReturnCustomerCode"] = "C7", ["PanoramaDepotIntegrationCode"] = "E1", ["Lines"] = new List<PanoramaRow> { line, line } };
+        var sales = new PanoramaQuery(12, new DateTime(2026, 3, 1), new DateTime(2026, 3, 2));
+        var records = store.Build(sales, source, invoice).Descendants(PanoramaWire.Ns + "clsFaturaGeneric").ToList();
+        Assert.Equal(2, records.Count);
+        Assert.Equal(("5", "adet", "P9", "C7", "10"), ((string)records[0].Element(PanoramaWire.Ns + "Tur")!, (string)records[0].Element(PanoramaWire.Ns + "Urunbirim")!,
+            (string)records[0].Element(PanoramaWire.Ns + "Urunkod")!, (string)records[0].Element(PanoramaWire.Ns + "MusteriKod")!, (string)records[0].Element(PanoramaWire.Ns + "Iskyuzde1")!));
+        Assert.Equal("2", (string)store.Build(sales with { Mode = 13 }, source, new PanoramaRow(invoice) { ["Turu"] = 3 }).Descendants(PanoramaWire.Ns + "Tur").First());
+        Assert.Contains("M1", Assert.Throws<CardRuleException>(() => store.Build(sales, source, new PanoramaRow(invoice) { ["Lines"] = new List<PanoramaRow> { line, new() { ["MalzemeKodu"] = "M1" } } })).Message);
+        Assert.Throws<CardRuleException>(() => store.Build(sales, source, new PanoramaRow(invoice) { ["PanoramaDepotIntegrationCode"] = null }));
+        Assert.Throws<CardRuleException>(() => store.Build(sales with { Mode = 11 }, source, new PanoramaRow { ["CariKodu"] = "K1" }));
+        Assert.Throws<ArgumentException>(() => store.Build(sales with { Mode = 7 }, source, invoice));
+    }
 }
