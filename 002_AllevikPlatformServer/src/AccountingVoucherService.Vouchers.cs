@@ -101,7 +101,7 @@ internal sealed partial class AccountingVoucherService
     /// match, the lines balance, each account is a leaf of this company, the date is not locked
     /// and the type and number are free. Answers the voucher id.
     /// </summary>
-    internal async Task<object> Save(AccountingVoucherSave input, CancellationToken ct)
+    internal async Task<object> Save(AccountingVoucherSave input, CancellationToken ct, Func<SqlTransaction, int, CancellationToken, Task>? beforeCommit = null)
     {
         var context = await Context(VoucherProgram, input.Id == 0 ? "Ekle" : "Duzenle", ct);
         if (input.Scope != context.Scope) throw new CardRuleException("Kullanıcı/şirket değişti; fişi yeniden açın.", 409);
@@ -150,6 +150,7 @@ internal sealed partial class AccountingVoucherService
                 ["GizliBelge"] = input.Hidden == true, ["ProjeKoduId"] = l.ProjectId, ["DovizTuru"] = l.CurrencyId, ["DovizKuru"] = l.Rate, ["DovizTutar"] = l.CurrencyId <= 1 ? l.Debit + l.Credit : l.ForeignAmount }, ct);
         await ErpBusinessLog.Write(connection, tx, settings.CommandTimeoutSeconds, context.Company, context.UserId, context.UserName, Module, 1, id,
             "Muhasebe fişi " + (input.Id == 0 ? "eklendi" : "değiştirildi"), input.Id == 0, ct, details: ErpBusinessLog.Fields(("No", number), ("Tarih", input.Date), ("Tutar", totals.Debit)));
+        if (beforeCommit != null) await beforeCommit(tx, id, ct);
         await tx.CommitAsync(ct);
         return new { id };
     }
@@ -171,7 +172,7 @@ internal sealed partial class AccountingVoucherService
     /// delete removes a manual voucher with its lines (Cikar); otherwise the voucher is marked
     /// checked (Duzenle). Both need the version DeletePreview returned.
     /// </summary>
-    internal async Task<object> Command(AccountingVoucherCommand input, bool delete, CancellationToken ct)
+    internal async Task<object> Command(AccountingVoucherCommand input, bool delete, CancellationToken ct, Func<SqlTransaction, int, CancellationToken, Task>? beforeCommit = null)
     {
         if (input.Id < 1) throw new ArgumentException("Muhasebe fişi seçin.");
         var context = await Context(VoucherProgram, delete ? "Cikar" : "Duzenle", ct);
@@ -190,6 +191,7 @@ internal sealed partial class AccountingVoucherService
         else await SqlRowReader.Read(connection, tx, "UPDATE dbo.MuhasebeFisleri SET KontrolEdildi=1 WHERE Id=@id AND SirketKodu=@company", settings.CommandTimeoutSeconds, ct, ("@id", input.Id), ("@company", context.Company));
         await ErpBusinessLog.Write(connection, tx, settings.CommandTimeoutSeconds, context.Company, context.UserId, context.UserName, Module, 1, input.Id, delete ? "Muhasebe fişi silindi" : "Muhasebe fişi kontrol edildi", false, ct, delete,
             details: ErpBusinessLog.Fields(("No", header.GetValueOrDefault("No")), ("Tarih", header.GetValueOrDefault("Tarih"))));
+        if (beforeCommit != null) await beforeCommit(tx, input.Id, ct);
         await tx.CommitAsync(ct);
         return new { ok = true };
     }

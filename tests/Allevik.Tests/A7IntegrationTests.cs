@@ -125,4 +125,25 @@ public class A7IntegrationTests
         var failed = System.Xml.Linq.XDocument.Parse("<r><GetBytesEntitySetWithPacketLoginResult><IsSuccess>false</IsSuccess><ResultString>kapalı</ResultString></GetBytesEntitySetWithPacketLoginResult></r>");
         Assert.Equal("kapalı", Assert.Throws<CardRuleException>(() => PanoramaSmartConnect.Parse(failed, query: orders)).Message);
     }
+    [Fact]
+    public async Task EvrimPostingRefusesABadModeAnUnconfirmedRunAndTheDemo()
+    {
+        var accounting = new AccountingVoucherService(null!, null!, new ErpDatabaseSettings(), new Microsoft.Extensions.Configuration.ConfigurationBuilder().Build());
+        var post = new EvrimPostingCommand(5, "s", "v", true, false, "F1", "manual");
+        await Assert.ThrowsAsync<ArgumentException>(() => accounting.EvrimPost(post with { NumberMode = "standard" }, CancellationToken.None));
+        // An unconfirmed post or delete is refused before anything is read.
+        Assert.Contains("onay", (await Assert.ThrowsAsync<CardRuleException>(() => accounting.EvrimPost(post with { Confirmed = false }, CancellationToken.None))).Message);
+        Assert.Contains("onay", (await Assert.ThrowsAsync<CardRuleException>(() => accounting.EvrimUnpost(post with { Confirmed = false }, true, CancellationToken.None))).Message);
+        // The delete preview sends no confirmation; without a database it meets the demo refusal.
+        foreach (var call in new Func<Task<object>>[] { () => accounting.EvrimUnpost(post with { Confirmed = false }, false, CancellationToken.None), () => accounting.EvrimPreview(5, CancellationToken.None), () => accounting.EvrimPost(post, CancellationToken.None) })
+            Assert.Contains("Örnek ortam", (await Assert.ThrowsAsync<CardRuleException>(call)).Message);
+    }
+
+    [Fact]
+    public void EvrimPoolLinesReadTurkishAmountsAndKeepTheirPastedRow()
+    {
+        var line = Assert.Single(EvrimImportRules.Parse("\nFT\tD1\t02.03.2026\t120.01\tA1\tF9\tNavlun\tB\t1.234,56\tx\tT1\t123"));
+        Assert.Equal((2, new DateTime(2026, 3, 2), "120.01", 1234.56m, 0m), (line.Row, line.Date, line.Account, line.Debit, line.Credit));
+        Assert.Throws<ArgumentException>(() => EvrimImportRules.Parse("FT\tD1"));
+    }
 }
