@@ -1,4 +1,5 @@
 using Allevik.Platform.Application;
+using Microsoft.AspNetCore.DataProtection;
 using Allevik.Platform.Server;
 using Xunit;
 
@@ -124,5 +125,50 @@ public class A7IntegrationTests
         Assert.Equal("https://panorama.example", PanoramaSmartConnect.AddressText(" panorama.example "));
         var failed = System.Xml.Linq.XDocument.Parse("<r><GetBytesEntitySetWithPacketLoginResult><IsSuccess>false</IsSuccess><ResultString>kapalı</ResultString></GetBytesEntitySetWithPacketLoginResult></r>");
         Assert.Equal("kapalı", Assert.Throws<CardRuleException>(() => PanoramaSmartConnect.Parse(failed, query: orders)).Message);
+    }
+    static readonly IntegrationImportContext LantekActor = new("01", 1, 5, "u", "U", "D1", new CustomerAccess(true, [], [], []), "98-014-03");
+
+    [Fact]
+    public async Task LantekNewImportRefusesAnotherScopeABadSelectionAndAForgedTicketBeforeTheDatabase()
+    {
+        var store = new LantekNewImportStore(new Microsoft.Data.SqlClient.SqlConnection(), LantekActor, 30, new EphemeralDataProtectionProvider().CreateProtector("t"));
+        var source = new LantekNewSourceData("J1", [], [], [], "v", "s", "");
+        var input = new LantekNewImportCommand(LantekActor.Scope, "J1", "v", 7, [0]);
+        Task Fail(int _) => throw new InvalidOperationException("no revalidation before the database");
+        Assert.Equal(409, (await Assert.ThrowsAsync<CardRuleException>(() => store.Run(input with { Scope = "6:1:01:98-014-03" }, source, false, default, _ => Fail(0)))).Status);
+        await Assert.ThrowsAsync<ArgumentException>(() => store.Run(input with { Selected = [] }, source, false, default, _ => Fail(0)));
+        var forged = await Assert.ThrowsAsync<CardRuleException>(() => store.Run(input with { Version = "x", Confirmed = true }, source, true, default, _ => Fail(0)));
+        Assert.Contains("geçersiz", forged.Message);
+    }
+
+    [Fact]
+    public async Task LantekSourceImageOpensOnlyUnderItsScopeAndSettings()
+    {
+        var protector = new EphemeralDataProtectionProvider().CreateProtector("images");
+        var path = Path.Combine(Path.GetTempPath(), "lantek-" + Guid.NewGuid().ToString("N") + ".png");
+        await File.WriteAllBytesAsync(path, [0x89, 0x50, 0x4E, 0x47, 1, 2]);
+        try
+        {
+            var ticket = LantekNewSourceImage.Ticket(Path.GetFileName(path), Path.GetTempPath(), "s1", "v1", protector);
+            var (bytes, type) = await LantekNewSourceImage.Read(ticket, "s1", "v1", protector, default);
+            Assert.Equal((6, "image/png"), (bytes.Length, type));
+            // Settings saved anew or another session invalidate the ticket.
+            await Assert.ThrowsAsync<CardRuleException>(() => LantekNewSourceImage.Read(ticket, "s1", "v2", protector, default));
+            await Assert.ThrowsAsync<CardRuleException>(() => LantekNewSourceImage.Read(ticket, "s2", "v1", protector, default));
+        }
+        finally { File.Delete(path); }
+    }
+
+    [Fact]
+    public void LantekSettingsKeepClearOrProtectThePasswordAndNeedServerAndDatabase()
+    {
+        var protector = new EphemeralDataProtectionProvider().CreateProtector("lantek");
+        Dictionary<string, object?> stored = new() { ["Sifre"] = "old" };
+        var command = new LantekSettingsCommand("v", " srv ", "LANTEK", "sa");
+        var kept = OrderImportService.LantekSettingsValues(command, stored, protector);
+        Assert.Equal(("srv", "old"), (kept["Sunucu"], kept["Sifre"]));
+        Assert.Equal("", OrderImportService.LantekSettingsValues(command with { Password = "new", ClearPassword = true }, stored, protector)["Sifre"]);
+        Assert.Equal("new", protector.Unprotect((string)OrderImportService.LantekSettingsValues(command with { Password = "new" }, stored, protector)["Sifre"]!));
+        Assert.Throws<ArgumentException>(() => OrderImportService.LantekSettingsValues(command with { Database = " " }, stored, protector));
     }
 }
