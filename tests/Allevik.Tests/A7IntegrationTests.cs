@@ -125,4 +125,38 @@ public class A7IntegrationTests
         var failed = System.Xml.Linq.XDocument.Parse("<r><GetBytesEntitySetWithPacketLoginResult><IsSuccess>false</IsSuccess><ResultString>kapalı</ResultString></GetBytesEntitySetWithPacketLoginResult></r>");
         Assert.Equal("kapalı", Assert.Throws<CardRuleException>(() => PanoramaSmartConnect.Parse(failed, query: orders)).Message);
     }
+
+    [Fact]
+    public void MedicaCollectionsBecomeBankOrCashVouchersThatCreditOrDebitTheCustomer()
+    {
+        var actor = new ImportedRecordActor("01", "B1", 7, "Ada", new DateTime(2026, 3, 2));
+        Dictionary<string, object?> customer = new() { ["Adi"] = "Kara" };
+        Allevik.Platform.Application.Medica.CollectionIntegrationModel.Root Paid(string type, string? back = null) => new()
+        {
+            Id = 345, PaidAmount = 100, ExchangedAmount = 3250, Currency = new() { IsoCode = "USD" },
+            PaymentType = new() { Name = type }, ReturnPaymentType = back is null ? null : new() { Name = back }
+        };
+        // A transfer is an incoming EFT (2): bank voucher, its movement, and the customer credited
+        // with the TL amount (entry 72, pointing at the movement); the paid 100 is the foreign amount.
+        var bank = MedicaCollectionRules.Build(new MedicaDocument(1, 0, null, Paid("Havale")), "B-1", 9, 4, customer, new Dictionary<string, object?> { ["ID"] = 5 }, actor, false);
+        Assert.Equal(["BankaFisleri", "BankaHareketleri", "CariHareketleri"], bank.Records.Select(r => r.Table));
+        Assert.Equal(((short)2, 3250m, 5, "MDS-000000000345"), ((short)bank.Records[0].Values["Turu"]!, (decimal)bank.Records[0].Values["Tutar"]!, (int)bank.Records[0].Values["BankaId"]!, bank.Records[0].Values["Ozelkod"]));
+        var entry = bank.Records[2];
+        Assert.Equal((72, 3250m, 0m, 100m, 1), ((int)entry.Values["Turu"]!, (decimal)entry.Values["Alacak"]!, (decimal)entry.Values["Borc"]!, (decimal)entry.Values["DovizTutar"]!, entry.References.Single().Record));
+        // A cash refund is a cash payment (2) out of the box that debits the customer.
+        var refund = MedicaCollectionRules.Build(new MedicaDocument(1, 0, null, Paid("İade", "Nakit")), "K-1", 9, 4, customer, new Dictionary<string, object?> { ["ID"] = 6 }, actor, true);
+        Assert.Equal(["KasaFisleri", "CariHareketleri"], refund.Records.Select(r => r.Table));
+        Assert.Equal(((short)2, 3250m, 3250m), ((short)refund.Records[0].Values["Turu"]!, (decimal)refund.Records[0].Values["Alacak"]!, (decimal)refund.Records[1].Values["Borc"]!));
+    }
+
+    [Fact]
+    public void LiperLinesNeedACodeAPastDayAndOneLinePerPersonAndDay()
+    {
+        var today = new DateTime(2026, 3, 2);
+        var lines = LiperImportStore.Parse("P1;01.03.2026;08:00;17:30\r\n\nP2\t02.03.2026\t09:15", today);
+        Assert.Equal([(1, "P1", "17:30"), (3, "P2", "")], lines.Select(l => (l.Row, l.Code, l.Out)));
+        Assert.Throws<ArgumentException>(() => LiperImportStore.Parse("P1;03.03.2026;08:00", today));
+        Assert.Throws<ArgumentException>(() => LiperImportStore.Parse("P1;01.03.2026;8 am", today));
+        Assert.Throws<ArgumentException>(() => LiperImportStore.Parse("P1;01.03.2026;08:00\nP1;01.03.2026;09:00", today));
+    }
 }
