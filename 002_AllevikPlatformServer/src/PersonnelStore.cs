@@ -1,6 +1,7 @@
 using Microsoft.Data.SqlClient;
 using Allevik.Platform.Application;
 using PersonnelPayroll = Allevik.Platform.Application.PersonnelPayroll;
+using PersonnelPayrollModel = Allevik.Platform.Application.PersonnelPayrollModel;
 using System.Data;
 using System.Globalization;
 using System.Text.Json;

@@ -34,4 +34,22 @@ public static class PersonnelRules
         }
         return result;
     }
+
+    /// <summary>
+    /// The card must carry a name. The code may be empty; the save then takes it from the number
+    /// template.
+    /// </summary>
+    public static void Required(IReadOnlyDictionary<string, object?> card)
+    {
+        if (string.IsNullOrWhiteSpace(Convert.ToString(card.GetValueOrDefault("Adi"), CultureInfo.InvariantCulture))) throw new ArgumentException("Personel adı girin.");
+    }
+
+    /// <summary>
+    /// A card with movements stays; an approved one stays until its approval is cleared.
+    /// </summary>
+    public static void CanDelete(IReadOnlyDictionary<string, object?> card, bool movements)
+    {
+        if (movements) throw new CardRuleException("Hareketi olan personel silinemez.", 409);
+        if (card.GetValueOrDefault("Onay") is true) throw new CardRuleException("Onaylı personel silinemez. Önce onayı kaldırın.", 409);
+    }
 }

@@ -79,5 +79,13 @@ public class A1PlatformTests
         AutomaticUpdatePolicyRules.Validate(on, [1, 2], [1]);
         Assert.Throws<CardRuleException>(() => AutomaticUpdatePolicyRules.Validate(on, [1, 2], [1, 2]));
     }
-}
 
+    [Fact]
+    public void TravelAllowanceAboveTheDailyLimitIsTaxableOnlyWhenTheLimitApplies()
+    {
+        var rows = new[] { new Dictionary<string, object?> { ["Tutar"] = 1000m, ["GunSayisi"] = 3 }, new Dictionary<string, object?> { ["Tutar"] = 200m, ["GunSayisi"] = null } };
+        var columns = new HashSet<string> { "Tutar", "GunSayisi" };
+        Assert.Equal((900m, 300m, 1200m), PersonnelAllowanceRules.Totals(rows, 300, true, columns));
+        Assert.Equal((1200m, 0m, 1200m), PersonnelAllowanceRules.Totals(rows, 300, false, columns));
+    }
+}
