@@ -272,6 +272,8 @@ internal class Program
         builder.Services.AddScoped<ReportLayoutService>();
         builder.Services.AddScoped<ReportOutputService>();
         builder.Services.AddScoped<AccountingVoucherService>();
+        builder.Services.AddScoped<IntegrationService>();
+        builder.Services.AddScoped<OrderImportService>();
         builder.Services.AddScoped<InvoiceEditorService>();
         builder.Services.AddScoped<OrderEditorService>();
         builder.Services.AddScoped<CustomerStatementService>();
@@ -1304,6 +1306,7 @@ internal class Program
         ReportOutputEndpoints.Map(app);
         ReportLayoutEndpoints.Map(app);
         ConsignmentEndpoints.Map(app);
+        IntegrationEndpoints.Map(app);
         await app.RunAsync();
     }
 }

@@ -247,3 +247,25 @@ public class A7IntegrationTests
         Assert.Throws<ArgumentException>(() => LiperImportStore.Parse("P1;01.03.2026;08:00\nP1;01.03.2026;09:00", today));
     }
 }
+
+// The integration group as Main joins it, through the running server signed in with the access key,
+// without a Database section.
+public class A7IntegrationRouteTests
+{
+    [Fact]
+    public async Task EachPartnerAnswersThroughItsOwnCodeAndNeedsTheErpConnection()
+    {
+        var client = await ServerStartTests.SignedIn();
+        foreach (var partner in new[] { "liper", "dalbera", "dalbera-excel", "elektra", "eti-esgo", "evrim", "kolaybi", "koska", "maya", "medica", "nextrack", "pdm", "pelbetra", "sdr", "visionplus", "lantek-new" })
+        {
+            var response = await client.GetAsync($"/api/integrations/{partner}/context");
+            Assert.Equal((partner, System.Net.HttpStatusCode.BadRequest), (partner, response.StatusCode));
+            Assert.Contains("ERP bağlantısı", await response.Content.ReadAsStringAsync());
+        }
+        // Evrim's accounting routes go through the voucher service, which refuses the sample data.
+        Assert.Equal(409, (int)(await client.GetAsync("/api/integrations/evrim/accounting/5/preview")).StatusCode);
+        Assert.Equal(404, (int)(await client.GetAsync("/api/integrations/evrim/accounting/x/preview")).StatusCode);
+        Assert.Equal(400, (int)(await client.GetAsync("/api/integrations/lantek-new/job")).StatusCode);
+        Assert.Contains("B2b rehberi bulunamadı", await (await client.GetAsync("/api/integrations/b2b/bogus")).Content.ReadAsStringAsync());
+    }
+}
