@@ -6,7 +6,8 @@ namespace Allevik.Platform.Server;
 /// <summary>
 /// Sends a list of values to SQL Server as one xml parameter, so a list never becomes SQL text.
 /// Materialize(name) declares and fills the table variable {name}_allevikRows from the parameter;
-/// Rows(name) names that table, aliased xmlValues, with the one column value.
+/// Rows(name) reads the parameter itself, aliased xmlValues, with the one column value, so it serves
+/// with or without Materialize.
 /// </summary>
 internal static class SqlXmlList
 {
@@ -23,5 +24,5 @@ internal static class SqlXmlList
         $"DECLARE {name}_allevikRows TABLE(value nvarchar(4000) NOT NULL);" +
         $"INSERT {name}_allevikRows(value) SELECT x.v.value('.','nvarchar(4000)') FROM {name}.nodes('/l/v') x(v);\n";
 
-    internal static string Rows(string name) => $"{name}_allevikRows xmlValues";
+    internal static string Rows(string name) => $"(SELECT x.v.value('.','nvarchar(4000)') value FROM {name}.nodes('/l/v') x(v)) xmlValues";
 }
