@@ -58,7 +58,7 @@ internal sealed class WebLoginAttemptStore(IWebHostEnvironment environment)
     {
         var line = JsonSerializer.Serialize(new
         {
-            timestamp = DateTimeOffset.UtcNow, userName, outcome, path = context.Request.Path.Value,
+            timestamp = DateTimeOffset.UtcNow, userName, userId = context.User.FindFirst("erpUserId")?.Value, outcome, path = context.Request.Path.Value,
             clientIp = context.Connection.RemoteIpAddress?.ToString(), company = context.Session.IsAvailable ? context.Session.GetString("CompanyId") : null,
             failures = state.Failures, lockedUntil = state.Until
         });
@@ -66,6 +66,34 @@ internal sealed class WebLoginAttemptStore(IWebHostEnvironment environment)
         await FileGate.WaitAsync();
         try { await File.AppendAllTextAsync(Path.Combine(Folder, $"login-{DateTime.UtcNow:yyyyMMdd}.log"), line + Environment.NewLine); }
         finally { FileGate.Release(); }
+    }
+
+    /// <summary>
+    /// The audit entries from one Turkey time to another (to exclusive), of the given company or
+    /// of none (before sign-in), of one verified user id when userId is above 0.
+    /// </summary>
+    internal async Task<List<Dictionary<string, object?>>> Logs(DateTime from, DateTime to, int userId, string company, CancellationToken ct)
+    {
+        var zone = TimeZoneInfo.FindSystemTimeZoneById("Turkey Standard Time");
+        var rows = new List<Dictionary<string, object?>>();
+        // The files are named by UTC day, so the day on either side of the range is read too.
+        for (var day = from.Date.AddDays(-1); day <= to.Date.AddDays(1); day = day.AddDays(1))
+        {
+            var file = Path.Combine(Folder, $"login-{day:yyyyMMdd}.log");
+            if (!File.Exists(file)) continue;
+            foreach (var line in await File.ReadAllLinesAsync(file, ct))
+            {
+                using var entry = JsonDocument.Parse(line);
+                var e = entry.RootElement;
+                string? Text(string name) => e.TryGetProperty(name, out var v) && v.ValueKind != JsonValueKind.Null ? v.ToString() : null;
+                var time = TimeZoneInfo.ConvertTime(e.GetProperty("timestamp").GetDateTimeOffset(), zone).DateTime;
+                var entryCompany = Text("company");
+                if (time < from || time >= to || (entryCompany is not null && entryCompany != company) || (userId > 0 && Text("userId") != userId.ToString(System.Globalization.CultureInfo.InvariantCulture))) continue;
+                rows.Add(new() { ["Tarih"] = time, ["KullaniciId"] = Text("userId"), ["KullaniciAdi"] = Text("userName"), ["Sonuc"] = Text("outcome"), ["Yol"] = Text("path"),
+                    ["IstemciIp"] = Text("clientIp"), ["SirketId"] = entryCompany, ["HataliDeneme"] = Text("failures"), ["KilitBitis"] = Text("lockedUntil") });
+            }
+        }
+        return rows.OrderByDescending(r => (DateTime)r["Tarih"]!).ToList();
     }
 
     sealed class Lease(SemaphoreSlim gate) : IAsyncDisposable

@@ -79,5 +79,15 @@ public class A1PlatformTests
         AutomaticUpdatePolicyRules.Validate(on, [1, 2], [1]);
         Assert.Throws<CardRuleException>(() => AutomaticUpdatePolicyRules.Validate(on, [1, 2], [1, 2]));
     }
+
+    [Fact]
+    public void LogPeriodsRunForwardOverAMonthAtMostAndUnknownModesAreRefused()
+    {
+        Assert.Equal((new DateTime(2026, 1, 1), new DateTime(2026, 1, 31)), LogWorkspaceRules.Period("passages", new DateTime(2026, 1, 1, 10, 30, 0), new DateTime(2026, 1, 31, 8, 0, 0)));
+        Assert.Throws<ArgumentException>(() => LogWorkspaceRules.Period("passages", new DateTime(2026, 1, 1), new DateTime(2026, 2, 1)));
+        Assert.Equal(new DateTime(2026, 2, 1, 8, 0, 0), LogWorkspaceRules.Period("users", new DateTime(2026, 1, 1), new DateTime(2026, 2, 1, 8, 0, 0)).To);
+        Assert.Throws<ArgumentException>(() => LogWorkspaceRules.Period("users", new DateTime(2026, 1, 2), new DateTime(2026, 1, 1)));
+        Assert.Throws<ArgumentException>(() => LogWorkspaceRules.Period("webapp", new DateTime(2026, 1, 1), new DateTime(2026, 1, 1)));
+    }
 }
 
