@@ -89,5 +89,15 @@ public class A1PlatformTests
         Assert.Throws<ArgumentException>(() => LogWorkspaceRules.Period("users", new DateTime(2026, 1, 2), new DateTime(2026, 1, 1)));
         Assert.Throws<ArgumentException>(() => LogWorkspaceRules.Period("webapp", new DateTime(2026, 1, 1), new DateTime(2026, 1, 1)));
     }
-}
 
+    [Fact]
+    public void UserCardNeedsAPasswordWhenNewOrRenamedAndValuesFitTheirColumns()
+    {
+        Assert.Throws<CardRuleException>(() => UserManagementRules.Password(0, "ali", null, null));
+        Assert.Throws<CardRuleException>(() => UserManagementRules.Password(5, "veli", "ali", ""));
+        UserManagementRules.Password(5, "ali", "ali", null);
+        Assert.Equal(7, UserManagementRules.Value("number", JsonDocument.Parse("7").RootElement, "Grup", -1));
+        Assert.Throws<CardRuleException>(() => UserManagementRules.Value("text", JsonDocument.Parse("\"abcdef\"").RootElement, "Tel", 5));
+        Assert.Throws<CardRuleException>(() => UserManagementRules.Value("boolean", JsonDocument.Parse("\"true\"").RootElement, "Admin", -1));
+    }
+}
