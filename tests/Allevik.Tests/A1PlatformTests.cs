@@ -81,6 +81,15 @@ public class A1PlatformTests
     }
 
     [Fact]
+    public void TravelAllowanceAboveTheDailyLimitIsTaxableOnlyWhenTheLimitApplies()
+    {
+        var rows = new[] { new Dictionary<string, object?> { ["Tutar"] = 1000m, ["GunSayisi"] = 3 }, new Dictionary<string, object?> { ["Tutar"] = 200m, ["GunSayisi"] = null } };
+        var columns = new HashSet<string> { "Tutar", "GunSayisi" };
+        Assert.Equal((900m, 300m, 1200m), PersonnelAllowanceRules.Totals(rows, 300, true, columns));
+        Assert.Equal((1200m, 0m, 1200m), PersonnelAllowanceRules.Totals(rows, 300, false, columns));
+    }
+
+    [Fact]
     public void LogPeriodsRunForwardOverAMonthAtMostAndUnknownModesAreRefused()
     {
         Assert.Equal((new DateTime(2026, 1, 1), new DateTime(2026, 1, 31)), LogWorkspaceRules.Period("passages", new DateTime(2026, 1, 1, 10, 30, 0), new DateTime(2026, 1, 31, 8, 0, 0)));

@@ -1,4 +1,5 @@
 using Allevik.Platform.Application;
+using Microsoft.AspNetCore.DataProtection;
 using Allevik.Platform.Server;
 using Xunit;
 
@@ -124,5 +125,125 @@ public class A7IntegrationTests
         Assert.Equal("https://panorama.example", PanoramaSmartConnect.AddressText(" panorama.example "));
         var failed = System.Xml.Linq.XDocument.Parse("<r><GetBytesEntitySetWithPacketLoginResult><IsSuccess>false</IsSuccess><ResultString>kapalı</ResultString></GetBytesEntitySetWithPacketLoginResult></r>");
         Assert.Equal("kapalı", Assert.Throws<CardRuleException>(() => PanoramaSmartConnect.Parse(failed, query: orders)).Message);
+    }
+    [Fact]
+    public void PanoramaStoreBuildsOneInvoiceRecordPerLineAndRefusesUnmappedCodes()
+    {
+        var store = new PanoramaStore(new Microsoft.Data.SqlClient.SqlConnection(), null!, 30);
+        var source = new PanoramaRow { ["ServisVersiyonu"] = 1, ["DistKodu"] = "12", ["KullaniciAdi"] = "u", ["DepoKodu"] = "D1" };
+        var line = new PanoramaRow { ["PanoramaReturnProductCode"] = "P9", ["MalzemeBirim"] = "adet", ["Miktar"] = 2m, ["Isk1"] = 10m };
+        var invoice = new PanoramaRow { ["No"] = "F1", ["Turu"] = 9, ["PanoramaReturnCustomerCode"] = "C7", ["PanoramaDepotIntegrationCode"] = "E1", ["Lines"] = new List<PanoramaRow> { line, line } };
+        var sales = new PanoramaQuery(12, new DateTime(2026, 3, 1), new DateTime(2026, 3, 2));
+        var records = store.Build(sales, source, invoice).Descendants(PanoramaWire.Ns + "clsFaturaGeneric").ToList();
+        Assert.Equal(2, records.Count);
+        Assert.Equal(("5", "adet", "P9", "C7", "10"), ((string)records[0].Element(PanoramaWire.Ns + "Tur")!, (string)records[0].Element(PanoramaWire.Ns + "Urunbirim")!,
+            (string)records[0].Element(PanoramaWire.Ns + "Urunkod")!, (string)records[0].Element(PanoramaWire.Ns + "MusteriKod")!, (string)records[0].Element(PanoramaWire.Ns + "Iskyuzde1")!));
+        Assert.Equal("2", (string)store.Build(sales with { Mode = 13 }, source, new PanoramaRow(invoice) { ["Turu"] = 3 }).Descendants(PanoramaWire.Ns + "Tur").First());
+        Assert.Contains("M1", Assert.Throws<CardRuleException>(() => store.Build(sales, source, new PanoramaRow(invoice) { ["Lines"] = new List<PanoramaRow> { line, new() { ["MalzemeKodu"] = "M1" } } })).Message);
+        Assert.Throws<CardRuleException>(() => store.Build(sales, source, new PanoramaRow(invoice) { ["PanoramaDepotIntegrationCode"] = null }));
+        Assert.Throws<CardRuleException>(() => store.Build(sales with { Mode = 11 }, source, new PanoramaRow { ["CariKodu"] = "K1" }));
+        Assert.Throws<ArgumentException>(() => store.Build(sales with { Mode = 7 }, source, invoice));
+    }
+
+    [Fact]
+    public async Task EvrimPostingRefusesABadModeAnUnconfirmedRunAndTheDemo()
+    {
+        var accounting = new AccountingVoucherService(null!, null!, new ErpDatabaseSettings(), new Microsoft.Extensions.Configuration.ConfigurationBuilder().Build());
+        var post = new EvrimPostingCommand(5, "s", "v", true, false, "F1", "manual");
+        await Assert.ThrowsAsync<ArgumentException>(() => accounting.EvrimPost(post with { NumberMode = "standard" }, CancellationToken.None));
+        // An unconfirmed post or delete is refused before anything is read.
+        Assert.Contains("onay", (await Assert.ThrowsAsync<CardRuleException>(() => accounting.EvrimPost(post with { Confirmed = false }, CancellationToken.None))).Message);
+        Assert.Contains("onay", (await Assert.ThrowsAsync<CardRuleException>(() => accounting.EvrimUnpost(post with { Confirmed = false }, true, CancellationToken.None))).Message);
+        // The delete preview sends no confirmation; without a database it meets the demo refusal.
+        foreach (var call in new Func<Task<object>>[] { () => accounting.EvrimUnpost(post with { Confirmed = false }, false, CancellationToken.None), () => accounting.EvrimPreview(5, CancellationToken.None), () => accounting.EvrimPost(post, CancellationToken.None) })
+            Assert.Contains("Örnek ortam", (await Assert.ThrowsAsync<CardRuleException>(call)).Message);
+    }
+
+    [Fact]
+    public void EvrimPoolLinesReadTurkishAmountsAndKeepTheirPastedRow()
+    {
+        var line = Assert.Single(EvrimImportRules.Parse("\nFT\tD1\t02.03.2026\t120.01\tA1\tF9\tNavlun\tB\t1.234,56\tx\tT1\t123"));
+        Assert.Equal((2, new DateTime(2026, 3, 2), "120.01", 1234.56m, 0m), (line.Row, line.Date, line.Account, line.Debit, line.Credit));
+        Assert.Throws<ArgumentException>(() => EvrimImportRules.Parse("FT\tD1"));
+    }
+
+    static readonly IntegrationImportContext LantekActor = new("01", 1, 5, "u", "U", "D1", new CustomerAccess(true, [], [], []), "98-014-03");
+
+    [Fact]
+    public async Task LantekNewImportRefusesAnotherScopeABadSelectionAndAForgedTicketBeforeTheDatabase()
+    {
+        var store = new LantekNewImportStore(new Microsoft.Data.SqlClient.SqlConnection(), LantekActor, 30, new EphemeralDataProtectionProvider().CreateProtector("t"));
+        var source = new LantekNewSourceData("J1", [], [], [], "v", "s", "");
+        var input = new LantekNewImportCommand(LantekActor.Scope, "J1", "v", 7, [0]);
+        Task Fail(int _) => throw new InvalidOperationException("no revalidation before the database");
+        Assert.Equal(409, (await Assert.ThrowsAsync<CardRuleException>(() => store.Run(input with { Scope = "6:1:01:98-014-03" }, source, false, default, _ => Fail(0)))).Status);
+        await Assert.ThrowsAsync<ArgumentException>(() => store.Run(input with { Selected = [] }, source, false, default, _ => Fail(0)));
+        var forged = await Assert.ThrowsAsync<CardRuleException>(() => store.Run(input with { Version = "x", Confirmed = true }, source, true, default, _ => Fail(0)));
+        Assert.Contains("geçersiz", forged.Message);
+    }
+
+    [Fact]
+    public async Task LantekSourceImageOpensOnlyUnderItsScopeAndSettings()
+    {
+        var protector = new EphemeralDataProtectionProvider().CreateProtector("images");
+        var path = Path.Combine(Path.GetTempPath(), "lantek-" + Guid.NewGuid().ToString("N") + ".png");
+        await File.WriteAllBytesAsync(path, [0x89, 0x50, 0x4E, 0x47, 1, 2]);
+        try
+        {
+            var ticket = LantekNewSourceImage.Ticket(Path.GetFileName(path), Path.GetTempPath(), "s1", "v1", protector);
+            var (bytes, type) = await LantekNewSourceImage.Read(ticket, "s1", "v1", protector, default);
+            Assert.Equal((6, "image/png"), (bytes.Length, type));
+            // Settings saved anew or another session invalidate the ticket.
+            await Assert.ThrowsAsync<CardRuleException>(() => LantekNewSourceImage.Read(ticket, "s1", "v2", protector, default));
+            await Assert.ThrowsAsync<CardRuleException>(() => LantekNewSourceImage.Read(ticket, "s2", "v1", protector, default));
+        }
+        finally { File.Delete(path); }
+    }
+
+    [Fact]
+    public void LantekSettingsKeepClearOrProtectThePasswordAndNeedServerAndDatabase()
+    {
+        var protector = new EphemeralDataProtectionProvider().CreateProtector("lantek");
+        Dictionary<string, object?> stored = new() { ["Sifre"] = "old" };
+        var command = new LantekSettingsCommand("v", " srv ", "LANTEK", "sa");
+        var kept = OrderImportService.LantekSettingsValues(command, stored, protector);
+        Assert.Equal(("srv", "old"), (kept["Sunucu"], kept["Sifre"]));
+        Assert.Equal("", OrderImportService.LantekSettingsValues(command with { Password = "new", ClearPassword = true }, stored, protector)["Sifre"]);
+        Assert.Equal("new", protector.Unprotect((string)OrderImportService.LantekSettingsValues(command with { Password = "new" }, stored, protector)["Sifre"]!));
+        Assert.Throws<ArgumentException>(() => OrderImportService.LantekSettingsValues(command with { Database = " " }, stored, protector));
+    }
+
+    [Fact]
+    public void MedicaCollectionsBecomeBankOrCashVouchersThatCreditOrDebitTheCustomer()
+    {
+        var actor = new ImportedRecordActor("01", "B1", 7, "Ada", new DateTime(2026, 3, 2));
+        Dictionary<string, object?> customer = new() { ["Adi"] = "Kara" };
+        Allevik.Platform.Application.Medica.CollectionIntegrationModel.Root Paid(string type, string? back = null) => new()
+        {
+            Id = 345, PaidAmount = 100, ExchangedAmount = 3250, Currency = new() { IsoCode = "USD" },
+            PaymentType = new() { Name = type }, ReturnPaymentType = back is null ? null : new() { Name = back }
+        };
+        // A transfer is an incoming EFT (2): bank voucher, its movement, and the customer credited
+        // with the TL amount (entry 72, pointing at the movement); the paid 100 is the foreign amount.
+        var bank = MedicaCollectionRules.Build(new MedicaDocument(1, 0, null, Paid("Havale")), "B-1", 9, 4, customer, new Dictionary<string, object?> { ["ID"] = 5 }, actor, false);
+        Assert.Equal(["BankaFisleri", "BankaHareketleri", "CariHareketleri"], bank.Records.Select(r => r.Table));
+        Assert.Equal(((short)2, 3250m, 5, "MDS-000000000345"), ((short)bank.Records[0].Values["Turu"]!, (decimal)bank.Records[0].Values["Tutar"]!, (int)bank.Records[0].Values["BankaId"]!, bank.Records[0].Values["Ozelkod"]));
+        var entry = bank.Records[2];
+        Assert.Equal((72, 3250m, 0m, 100m, 1), ((int)entry.Values["Turu"]!, (decimal)entry.Values["Alacak"]!, (decimal)entry.Values["Borc"]!, (decimal)entry.Values["DovizTutar"]!, entry.References.Single().Record));
+        // A cash refund is a cash payment (2) out of the box that debits the customer.
+        var refund = MedicaCollectionRules.Build(new MedicaDocument(1, 0, null, Paid("İade", "Nakit")), "K-1", 9, 4, customer, new Dictionary<string, object?> { ["ID"] = 6 }, actor, true);
+        Assert.Equal(["KasaFisleri", "CariHareketleri"], refund.Records.Select(r => r.Table));
+        Assert.Equal(((short)2, 3250m, 3250m), ((short)refund.Records[0].Values["Turu"]!, (decimal)refund.Records[0].Values["Alacak"]!, (decimal)refund.Records[1].Values["Borc"]!));
+    }
+
+    [Fact]
+    public void LiperLinesNeedACodeAPastDayAndOneLinePerPersonAndDay()
+    {
+        var today = new DateTime(2026, 3, 2);
+        var lines = LiperImportStore.Parse("P1;01.03.2026;08:00;17:30\r\n\nP2\t02.03.2026\t09:15", today);
+        Assert.Equal([(1, "P1", "17:30"), (3, "P2", "")], lines.Select(l => (l.Row, l.Code, l.Out)));
+        Assert.Throws<ArgumentException>(() => LiperImportStore.Parse("P1;03.03.2026;08:00", today));
+        Assert.Throws<ArgumentException>(() => LiperImportStore.Parse("P1;01.03.2026;8 am", today));
+        Assert.Throws<ArgumentException>(() => LiperImportStore.Parse("P1;01.03.2026;08:00\nP1;01.03.2026;09:00", today));
     }
 }
