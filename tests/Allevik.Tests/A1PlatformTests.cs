@@ -88,4 +88,25 @@ public class A1PlatformTests
         Assert.Equal((900m, 300m, 1200m), PersonnelAllowanceRules.Totals(rows, 300, true, columns));
         Assert.Equal((1200m, 0m, 1200m), PersonnelAllowanceRules.Totals(rows, 300, false, columns));
     }
+
+    [Fact]
+    public void LogPeriodsRunForwardOverAMonthAtMostAndUnknownModesAreRefused()
+    {
+        Assert.Equal((new DateTime(2026, 1, 1), new DateTime(2026, 1, 31)), LogWorkspaceRules.Period("passages", new DateTime(2026, 1, 1, 10, 30, 0), new DateTime(2026, 1, 31, 8, 0, 0)));
+        Assert.Throws<ArgumentException>(() => LogWorkspaceRules.Period("passages", new DateTime(2026, 1, 1), new DateTime(2026, 2, 1)));
+        Assert.Equal(new DateTime(2026, 2, 1, 8, 0, 0), LogWorkspaceRules.Period("users", new DateTime(2026, 1, 1), new DateTime(2026, 2, 1, 8, 0, 0)).To);
+        Assert.Throws<ArgumentException>(() => LogWorkspaceRules.Period("users", new DateTime(2026, 1, 2), new DateTime(2026, 1, 1)));
+        Assert.Throws<ArgumentException>(() => LogWorkspaceRules.Period("webapp", new DateTime(2026, 1, 1), new DateTime(2026, 1, 1)));
+    }
+
+    [Fact]
+    public void UserCardNeedsAPasswordWhenNewOrRenamedAndValuesFitTheirColumns()
+    {
+        Assert.Throws<CardRuleException>(() => UserManagementRules.Password(0, "ali", null, null));
+        Assert.Throws<CardRuleException>(() => UserManagementRules.Password(5, "veli", "ali", ""));
+        UserManagementRules.Password(5, "ali", "ali", null);
+        Assert.Equal(7, UserManagementRules.Value("number", JsonDocument.Parse("7").RootElement, "Grup", -1));
+        Assert.Throws<CardRuleException>(() => UserManagementRules.Value("text", JsonDocument.Parse("\"abcdef\"").RootElement, "Tel", 5));
+        Assert.Throws<CardRuleException>(() => UserManagementRules.Value("boolean", JsonDocument.Parse("\"true\"").RootElement, "Admin", -1));
+    }
 }
