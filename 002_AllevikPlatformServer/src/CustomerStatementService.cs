@@ -17,11 +17,7 @@ internal sealed class CustomerStatementService(FormMenu menu, ErpIdentityService
     internal async Task<(CustomerAccess Access, CustomerStatementFilter Filter, Dictionary<string, object?> Card)> DemandReport(ReportPrintFilter input, CancellationToken ct)
     {
         var filter = CustomerStatementReportRules.Filter(input);
-        await menu.YukleAsync(ct);
-        var user = menu.AktifKullanici ?? throw new ErpAccessDeniedException();
-        if (!await identities.CanUseCompanyAsync(user, menu.SirketNo, ct) || !await identities.CustomerPermission(user, "Oku", ct, Program))
-            throw new ErpAccessDeniedException();
-        var access = await identities.CustomersAsync(user, menu.SirketNo, ct, Program);
+        var (user, access) = await identities.ReadAccessAsync(menu, Program, ct);
         if (!access.Unrestricted && filter.Departments?.Any(d => !access.Departments.Contains(d)) == true) throw new ErpAccessDeniedException();
         await using (var system = menu.SistemBaglantisiOlustur())
         {

@@ -21,11 +21,7 @@ internal sealed class DekontService(FormMenu menu, ErpIdentityService identities
 
     private async Task<DekontContext> Context(CancellationToken ct)
     {
-        await menu.YukleAsync(ct);
-        var user = menu.AktifKullanici ?? throw new ErpAccessDeniedException();
-        if (!await identities.CanUseCompanyAsync(user, menu.SirketNo, ct) || !await identities.CustomerPermission(user, "Oku", ct, Program))
-            throw new ErpAccessDeniedException();
-        var access = await identities.CustomersAsync(user, menu.SirketNo, ct, Program);
+        var (user, access) = await identities.ReadAccessAsync(menu, Program, ct);
         await using var system = menu.SistemBaglantisiOlustur();
         await system.OpenAsync(ct);
         var flags = (await SqlRowReader.Read(system, null, "SELECT GizliBelgeKullanimi FROM dbo.Kullanicilar WHERE ID=@id", settings.CommandTimeoutSeconds, ct, ("@id", user.Id))).SingleOrDefault()

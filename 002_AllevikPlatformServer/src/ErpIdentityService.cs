@@ -88,6 +88,18 @@ internal sealed class ErpIdentityService(ErpDatabaseSettings settings, LegacyPas
         return access;
     }
 
+    /// <summary>
+    /// The session's user, who must use the session's company and read the program, with the
+    /// customer scope it has there.
+    /// </summary>
+    internal async Task<(ErpIdentity User, CustomerAccess Access)> ReadAccessAsync(FormMenu menu, string program, CancellationToken ct)
+    {
+        await menu.YukleAsync(ct);
+        var user = menu.AktifKullanici ?? throw new ErpAccessDeniedException();
+        if (!await CanUseCompanyAsync(user, menu.SirketNo, ct)) throw new ErpAccessDeniedException();
+        return (user, await CustomersAsync(user, menu.SirketNo, ct, program));
+    }
+
     internal Task<bool> CanReadCustomerMovementsAsync(ErpIdentity user, CancellationToken ct) =>
         CustomerPermission(user, "Oku", ct, CustomerMovementProgram);
 

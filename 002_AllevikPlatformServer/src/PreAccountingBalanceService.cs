@@ -16,11 +16,7 @@ internal sealed class PreAccountingBalanceService(FormMenu menu, ErpIdentityServ
     internal async Task<(CustomerAccess Access, bool Hidden)> Access(CancellationToken ct, string program)
     {
         if (!settings.Configured || config.GetValue<bool>("Platform:ForceDemo")) throw new ErpAccessDeniedException();
-        await menu.YukleAsync(ct);
-        var user = menu.AktifKullanici ?? throw new ErpAccessDeniedException();
-        if (!await identities.CanUseCompanyAsync(user, menu.SirketNo, ct) || !await identities.CustomerPermission(user, "Oku", ct, program))
-            throw new ErpAccessDeniedException();
-        var access = await identities.CustomersAsync(user, menu.SirketNo, ct, program);
+        var (user, access) = await identities.ReadAccessAsync(menu, program, ct);
         await using var system = menu.SistemBaglantisiOlustur();
         await system.OpenAsync(ct);
         var flags = (await SqlRowReader.Read(system, null, "SELECT GizliBelgeKullanimi FROM dbo.Kullanicilar WHERE ID=@id", settings.CommandTimeoutSeconds, ct, ("@id", user.Id))).Single();

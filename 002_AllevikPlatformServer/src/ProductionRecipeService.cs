@@ -36,11 +36,7 @@ internal sealed class ProductionRecipeService(FormMenu menu, ErpIdentityService 
         Validate(input);
         var program = Program(PrintKind(input));
         var mode = ReportDataCatalog.Mode(9, input.Type);
-        await menu.YukleAsync(ct);
-        var user = menu.AktifKullanici ?? throw new ErpAccessDeniedException();
-        if (!await identities.CanUseCompanyAsync(user, menu.SirketNo, ct) || !await identities.CustomerPermission(user, "Oku", ct, program))
-            throw new ErpAccessDeniedException();
-        var access = await identities.CustomersAsync(user, menu.SirketNo, ct, program);
+        var (user, access) = await identities.ReadAccessAsync(menu, program, ct);
         Dictionary<string, object?> userRow, policy;
         await using (var system = menu.SistemBaglantisiOlustur())
         {

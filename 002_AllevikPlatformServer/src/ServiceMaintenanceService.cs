@@ -29,11 +29,7 @@ internal sealed class ServiceMaintenanceService(FormMenu menu, ErpIdentityServic
     {
         Validate(input);
         var program = Program(input.Type);
-        await menu.YukleAsync(ct);
-        var user = menu.AktifKullanici ?? throw new ErpAccessDeniedException();
-        if (!await identities.CanUseCompanyAsync(user, menu.SirketNo, ct) || !await identities.CustomerPermission(user, "Oku", ct, program))
-            throw new ErpAccessDeniedException();
-        var access = await identities.CustomersAsync(user, menu.SirketNo, ct, program);
+        var (_, access) = await identities.ReadAccessAsync(menu, program, ct);
         await using var c = menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
         var where = await new SqlFinancialReportScope(c, null, access, settings.CommandTimeoutSeconds, SqlXmlList.Rows).Where("ServisFormlari", "f", ct);

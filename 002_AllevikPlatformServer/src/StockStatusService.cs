@@ -14,11 +14,7 @@ internal sealed class StockStatusService(FormMenu menu, ErpIdentityService ident
     internal async Task<(CustomerAccess Access, bool HidePrices, bool Hidden, bool Actual)> Access(CancellationToken ct, string program)
     {
         if (Demo) throw new ErpAccessDeniedException();
-        await menu.YukleAsync(ct);
-        var user = menu.AktifKullanici ?? throw new ErpAccessDeniedException();
-        if (!await identities.CanUseCompanyAsync(user, menu.SirketNo, ct) || !await identities.CustomerPermission(user, "Oku", ct, program))
-            throw new ErpAccessDeniedException();
-        var access = await identities.CustomersAsync(user, menu.SirketNo, ct, program);
+        var (user, access) = await identities.ReadAccessAsync(menu, program, ct);
         var (pricesClosed, hiddenUsage) = await store.UserFlags(ct);
         return (access, !user.Admin && pricesClosed, user.Admin || hiddenUsage, await menu.FiiliGercekBelgeYapisiAsync(ct));
     }

@@ -27,11 +27,7 @@ internal sealed class WeighbridgeService(FormMenu menu, ErpIdentityService ident
         var columns = Columns(mode);
         if (id <= 0) throw new ArgumentException("Kantar fişi baskısında tek fiş seçin; ek filtre kullanılamaz.");
         if (!settings.Configured || config.GetValue<bool>("Platform:ForceDemo")) throw new ErpAccessDeniedException();
-        await menu.YukleAsync(ct);
-        var user = menu.AktifKullanici ?? throw new ErpAccessDeniedException();
-        if (!await identities.CanUseCompanyAsync(user, menu.SirketNo, ct) || !await identities.CustomerPermission(user, "Oku", ct, Program))
-            throw new ErpAccessDeniedException();
-        var access = await identities.CustomersAsync(user, menu.SirketNo, ct, Program);
+        var (_, access) = await identities.ReadAccessAsync(menu, Program, ct);
         await using var c = menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
         var where = await new SqlFinancialReportScope(c, null, access, settings.CommandTimeoutSeconds, SqlXmlList.Rows).Where("KantarFisleri", "k", ct);

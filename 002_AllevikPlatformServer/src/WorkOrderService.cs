@@ -36,11 +36,7 @@ internal sealed class WorkOrderService(FormMenu menu, ErpIdentityService identit
     {
         Validate(input);
         if (!settings.Configured || config.GetValue<bool>("Platform:ForceDemo")) throw new ErpAccessDeniedException();
-        await menu.YukleAsync(ct);
-        var user = menu.AktifKullanici ?? throw new ErpAccessDeniedException();
-        if (!await identities.CanUseCompanyAsync(user, menu.SirketNo, ct) || !await identities.CustomerPermission(user, "Oku", ct, Program))
-            throw new ErpAccessDeniedException();
-        var access = await identities.CustomersAsync(user, menu.SirketNo, ct, Program);
+        var (_, access) = await identities.ReadAccessAsync(menu, Program, ct);
         await using var c = menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
         var where = await new SqlFinancialReportScope(c, null, access, settings.CommandTimeoutSeconds, SqlXmlList.Rows).Where("UretimIsEmirleri", "w", ct, false);
