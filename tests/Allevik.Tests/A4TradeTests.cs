@@ -187,12 +187,7 @@ public class A4TradeRouteTests
     public async Task JoinedGroupsAnswerThroughTheirOwnCode()
     {
         var http = await ServerStartTests.SignedIn();
-        async Task<(int, string)> Send(HttpMethod method, string path, string? json = null)
-        {
-            using var request = new HttpRequestMessage(method, path) { Content = json is null ? null : new StringContent(json, System.Text.Encoding.UTF8, "application/json") };
-            using var response = await http.SendAsync(request);
-            return ((int)response.StatusCode, await response.Content.ReadAsStringAsync());
-        }
+        Task<(int, string)> Send(HttpMethod method, string path, string? json = null) => ServerStartTests.Send(http, method, path, json);
         var options = await Send(HttpMethod.Get, "/api/stock-availability/options");
         Assert.Equal(200, options.Item1);
         Assert.Contains("\"demo\":true", options.Item2);

@@ -60,12 +60,7 @@ public class A5ProductionTests
     public async Task ProductionGroupsAnswerThroughTheirOwnCode()
     {
         var http = await ServerStartTests.SignedIn();
-        async Task<(int, string)> Send(HttpMethod method, string path, string? json = null)
-        {
-            using var request = new HttpRequestMessage(method, path) { Content = json is null ? null : new StringContent(json, System.Text.Encoding.UTF8, "application/json") };
-            using var response = await http.SendAsync(request);
-            return ((int)response.StatusCode, await response.Content.ReadAsStringAsync());
-        }
+        Task<(int, string)> Send(HttpMethod method, string path, string? json = null) => ServerStartTests.Send(http, method, path, json);
         var trees = await Send(HttpMethod.Get, "/api/production/cost-trees");
         Assert.Equal(200, trees.Item1);
         Assert.Contains("\"scope\":\"demo\"", trees.Item2);

@@ -81,12 +81,7 @@ public class A8FieldTests
     public async Task MerchAndSlaughterGroupsAnswerThroughTheirOwnCode()
     {
         var http = await ServerStartTests.SignedIn();
-        async Task<(int, string)> Send(HttpMethod method, string path, string? json = null)
-        {
-            using var request = new HttpRequestMessage(method, path) { Content = json is null ? null : new StringContent(json, System.Text.Encoding.UTF8, "application/json") };
-            using var response = await http.SendAsync(request);
-            return ((int)response.StatusCode, await response.Content.ReadAsStringAsync());
-        }
+        Task<(int, string)> Send(HttpMethod method, string path, string? json = null) => ServerStartTests.Send(http, method, path, json);
         Assert.Contains("\"scope\":\"demo\"", (await Send(HttpMethod.Get, "/api/merch/plans")).Item2);
         Assert.Equal(400, (await Send(HttpMethod.Get, "/api/merch/bogus")).Item1);
         Assert.Equal(403, (await Send(HttpMethod.Post, "/api/merch/plans", "{}")).Item1);

@@ -40,6 +40,14 @@ public class ServerStartTests
         return client;
     }
 
+    // One request; the status code and the body.
+    internal static async Task<(int, string)> Send(HttpClient http, HttpMethod method, string path, string? json = null)
+    {
+        using var request = new HttpRequestMessage(method, path) { Content = json is null ? null : new StringContent(json, System.Text.Encoding.UTF8, "application/json") };
+        using var response = await http.SendAsync(request);
+        return ((int)response.StatusCode, await response.Content.ReadAsStringAsync());
+    }
+
     [Fact]
     public async Task StartsReadyAndSignsInWithTheAccessKeyOnly()
     {
