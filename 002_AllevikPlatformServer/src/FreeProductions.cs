@@ -48,13 +48,5 @@ internal static class FreeProductions
 /// </summary>
 internal static class ProductionDocuments
 {
-    internal static string Status(int state) => state switch
-    {
-        0 => "Bekliyor",
-        1 => "Üretimde",
-        2 => "Tamamlandı",
-        3 => "Durduruldu",
-        4 => "İptal",
-        _ => ""
-    };
+    internal static string Status(int state) => Allevik.Platform.Application.TreeWorkOrderRules.Status(state);
 }
