@@ -27,7 +27,9 @@ namespace Allevik.ReportRuntime
             if (!start.Success) throw new ArgumentException("Eski rapor dizaynında InitializeComponent bulunamadı.");
             var report = new XtraReport { Name = Regex.Match(code, @"class\s+(\w+)").Groups[1].Value };
             var objects = new Dictionary<string, object> { { "this", report } };
-            foreach (string statement in Statements(code, start.Index + start.Length)) Run(statement.Trim(), objects);
+            // The designer heads each control's statements with "// name" comment lines.
+            string body = Regex.Replace(code.Substring(start.Index + start.Length), @"^[ \t]*//.*$", "", RegexOptions.Multiline);
+            foreach (string statement in Statements(body, 0)) Run(statement.Trim(), objects);
             using (var output = new MemoryStream()) { report.SaveLayoutToXml(output); return output.ToArray(); }
         }
 
@@ -60,7 +62,8 @@ namespace Allevik.ReportRuntime
             string path = assign.Groups[1].Value.Substring(1);
             int dot = path.LastIndexOf('.');
             object owner = dot < 0 ? objects["this"] : Path(objects, "this." + path.Substring(0, dot), out _);
-            PropertyInfo property = owner?.GetType().GetProperty(path.Substring(dot + 1));
+            string name = path.Substring(dot + 1);
+            PropertyInfo property = owner?.GetType().GetProperty(name == "LocationFloat" ? "LocationF" : name);
             // A field of the class holds a created object; properties the stand-in does not model
             // (fonts, borders, margins ...) are skipped.
             if (dot < 0 && (property == null || assign.Groups[2].Value.TrimStart().StartsWith("new ", StringComparison.Ordinal))) { objects[path] = Value(assign.Groups[2].Value, objects, null); if (objects[path] is XRControl control) control.Name = path; return; }
@@ -114,7 +117,7 @@ namespace Allevik.ReportRuntime
                 object[] arguments = Split(create.Groups[2].Value).Select(a => Value(a, objects, null)).ToArray();
                 string name = create.Groups[1].Value.Substring(create.Groups[1].Value.LastIndexOf('.') + 1);
                 if (name == "SizeF") return new SizeF(Convert.ToSingle(arguments[0]), Convert.ToSingle(arguments[1]));
-                if (name == "PointF") return new PointF(Convert.ToSingle(arguments[0]), Convert.ToSingle(arguments[1]));
+                if (name == "PointF" || name == "PointFloat") return new PointF(Convert.ToSingle(arguments[0]), Convert.ToSingle(arguments[1]));
                 Type created = typeof(XtraReport).Assembly.GetTypes().FirstOrDefault(t => t.IsPublic && t.Name == name && t.Namespace.StartsWith("DevExpress.XtraReports", StringComparison.Ordinal));
                 if (created == null) return null;
                 ConstructorInfo constructor = created.GetConstructors().FirstOrDefault(c => c.GetParameters().Length == arguments.Length);

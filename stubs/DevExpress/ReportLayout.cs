@@ -41,6 +41,7 @@ namespace DevExpress.XtraReports.UI
             if (size != null) control.SizeF = new SizeF(size[0], size[1]);
             if (control is Band band && element.Attribute("HeightF") != null) band.HeightF = float.Parse((string)element.Attribute("HeightF"), CultureInfo.InvariantCulture);
             if (control is XRLabel label) label.TextFormatString = (string)element.Attribute("TextFormatString");
+            if (control is XRTableCell cell && element.Attribute("Weight") != null) cell.Weight = double.Parse((string)element.Attribute("Weight"), CultureInfo.InvariantCulture);
             if (control is XtraReportBase report)
             {
                 report.DataMember = (string)element.Attribute("DataMember") ?? "";
@@ -99,12 +100,13 @@ namespace DevExpress.XtraReports.UI
             if (control.SizeF != SizeF.Empty) Set("SizeF", Pair(control.SizeF.Width, control.SizeF.Height));
             if (control is Band band && band.HeightF != 0) Set("HeightF", band.HeightF.ToString(CultureInfo.InvariantCulture));
             if (control is XRLabel label) Set("TextFormatString", label.TextFormatString);
+            if (control is XRTableCell cell) Set("Weight", cell.Weight.ToString(CultureInfo.InvariantCulture));
             if (control is XtraReportBase report && !string.IsNullOrEmpty(report.DataMember)) Set("DataMember", report.DataMember);
             // Attributes the stand-in does not model are carried over as loaded.
             if (control.Source != null)
                 foreach (XAttribute attribute in control.Source.Attributes().Where(a => element.Attribute(a.Name) == null && !IsModelled(a.Name.LocalName))) element.SetAttributeValue(attribute.Name, attribute.Value);
             if (control is XtraReportBase withBands && withBands.Bands.Count > 0) element.Add(new XElement("Bands", withBands.Bands.Select((b, i) => Write(b, "Item" + (i + 1)))));
-            if (control.Controls.Count > 0) element.Add(new XElement("Controls", control.Controls.Select((c, i) => Write(c, "Item" + (i + 1)))));
+            if (control.Controls.Count > 0) element.Add(new XElement(control is XRTable ? "Rows" : control is XRTableRow ? "Cells" : "Controls", control.Controls.Select((c, i) => Write(c, "Item" + (i + 1)))));
             if (control.ExpressionBindings.Count > 0)
                 element.Add(new XElement("ExpressionBindings", control.ExpressionBindings.Select((b, i) => new XElement("Item" + (i + 1),
                     new XAttribute("EventName", b.EventName ?? "BeforePrint"), new XAttribute("PropertyName", b.PropertyName ?? ""), new XAttribute("Expression", b.Expression ?? "")))));

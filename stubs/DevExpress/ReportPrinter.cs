@@ -1,7 +1,8 @@
 // Stand-in for DevExpress.XtraReports' document creation (DevExpress is not served by any
 // registry): prints a report's bands from its data source into rows of text cells — report and
 // page headers once, the detail band once per row of the data member (detail report bands per row
-// of theirs), footers once — evaluating Text and Visible expression bindings, data bindings and
+// of theirs, under each master row their relation matches), table cells side by side by weight,
+// footers once — evaluating Text and Visible expression bindings, data bindings and
 // format strings in the current culture.
 using System;
 using System.Collections.Generic;
@@ -22,7 +23,7 @@ namespace DevExpress.XtraReports.UI
         internal static PrintedDocument Print(XtraReport report)
         {
             var document = new PrintedDocument { Title = string.IsNullOrEmpty(report.Name) ? "Report" : report.Name };
-            PrintBands(report, report, document, report.DataSource);
+            PrintBands(report, report, document, report.DataSource, Rows(report.DataSource, report.DataMember));
             return document;
         }
 
@@ -44,19 +45,30 @@ namespace DevExpress.XtraReports.UI
             return rows;
         }
 
-        private static void PrintBands(XtraReport report, XtraReportBase owner, PrintedDocument document, object source)
+        private static void PrintBands(XtraReport report, XtraReportBase owner, PrintedDocument document, object source, List<DataRow> rows)
         {
-            List<DataRow> rows = Rows(source, owner.DataMember);
+            // A detail report band whose member is "<owner's member>.Relation" prints under each row
+            // of the owner's detail band, with that row's child rows; any other prints once.
+            string Relation(DetailReportBand detail)
+            {
+                string relation = owner.DataMember != "" && detail.DataMember.StartsWith(owner.DataMember + ".", StringComparison.Ordinal) ? detail.DataMember.Substring(owner.DataMember.Length + 1) : "";
+                return rows != null && owner.Bands.OfType<DetailBand>().Any() && Set(detail.DataSource ?? source)?.Relations.Contains(relation) == true ? relation : null;
+            }
+            var related = owner.Bands.OfType<DetailReportBand>().Where(d => d.Visible && Relation(d) != null).ToList();
             foreach (Band band in owner.Bands.OrderBy(Rank))
             {
                 if (band is DetailReportBand detail)
                 {
-                    if (detail.Visible) PrintBands(report, detail, document, detail.DataSource ?? source);
+                    if (detail.Visible && !related.Contains(detail)) PrintBands(report, detail, document, detail.DataSource ?? source, Rows(detail.DataSource ?? source, detail.DataMember));
                 }
                 else if (band is DetailBand)
                 {
                     if (rows == null) PrintBand(report, band, document, source, null);
-                    else foreach (DataRow row in rows) PrintBand(report, band, document, source, row);
+                    else foreach (DataRow row in rows)
+                    {
+                        PrintBand(report, band, document, source, row);
+                        foreach (DetailReportBand child in related) PrintBands(report, child, document, child.DataSource ?? source, row.GetChildRows(Relation(child)).ToList());
+                    }
                 }
                 else PrintBand(report, band, document, source, rows?.FirstOrDefault());
             }
@@ -76,7 +88,7 @@ namespace DevExpress.XtraReports.UI
             foreach (XRControl child in control.Controls)
             {
                 if (!Visible(child, field)) continue;
-                float x = left + child.LocationF.X;
+                float x = left + (child is XRTableCell cell && control is XRTableRow row ? Offset(row, cell) : child.LocationF.X);
                 if (child.Controls.Count > 0) { Leaves(child, x, printed, field); continue; }
                 if (child is XRChart || child is XRPivotGrid) continue;
                 object value = Value(child, field, out string format);
@@ -85,6 +97,13 @@ namespace DevExpress.XtraReports.UI
                     : string.IsNullOrEmpty(format) ? Convert.ToString(value, CultureInfo.CurrentCulture) : string.Format(CultureInfo.CurrentCulture, format.Contains("{") ? format : "{0:" + format + "}", value);
                 printed.Cells.Add(new PrintedCell { Text = text, Value = value ?? text, X = x });
             }
+        }
+
+        private static float Offset(XRTableRow row, XRTableCell cell)
+        {
+            var cells = row.Cells.OfType<XRTableCell>().ToList();
+            double total = cells.Sum(c => c.Weight);
+            return total <= 0 ? 0 : (float)((row.Parent?.SizeF.Width ?? 0) * cells.TakeWhile(c => c != cell).Sum(c => c.Weight) / total);
         }
 
         private static object Value(XRControl control, Func<string, object> field, out string format)
@@ -113,6 +132,9 @@ namespace DevExpress.XtraReports.UI
             if (row != null)
             {
                 string column = name.StartsWith(row.Table.TableName + ".", StringComparison.Ordinal) ? name.Substring(row.Table.TableName.Length + 1) : name;
+                // A detail row reads "Master.Relation.Column" as its own column.
+                int cut = column.LastIndexOf('.');
+                if (cut > 0 && row.Table.ParentRelations.Contains(column.Substring(0, cut).Split('.').Last())) column = column.Substring(cut + 1);
                 if (row.Table.Columns.Contains(column)) return Clean(row[column]);
             }
             CalculatedField calculated = report.CalculatedFields.FirstOrDefault(f => f.Name == name || (f.DataMember + "." + f.Name) == name);

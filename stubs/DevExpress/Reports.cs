@@ -1,4 +1,4 @@
-// Stand-in for DevExpress.XtraReports (XtraReport, bands, labels, bindings, calculated fields,
+// Stand-in for DevExpress.XtraReports (XtraReport, bands, labels, tables, bindings, calculated fields,
 // parameters, report charts and pivot grids; DevExpress is not served by any registry): the report
 // model that Allevik's runtimes bind and export; ReportLayout reads and writes its XML layout and
 // ReportPrinter prints it from the bound data.
@@ -71,7 +71,10 @@ namespace DevExpress.XtraReports.UI
         public XRSummary Summary { get; } = new XRSummary();
     }
 
-    public class XRTableCell : XRLabel { }
+    // A table's rows and a row's cells are its Controls; the cells share the table's width by Weight.
+    public class XRTable : XRControl { public XRControlCollection Rows => Controls; }
+    public class XRTableRow : XRControl { public XRControlCollection Cells => Controls; }
+    public class XRTableCell : XRLabel { public double Weight { get; set; } = 1; }
 
     public abstract class Band : XRControl { public float HeightF { get; set; } }
     public class TopMarginBand : Band { }

@@ -183,7 +183,7 @@ namespace DevExpress.Snap
             var document = new PrintedDocument { Title = "Snap" };
             DataTable Table(string name) => DataSources.Sources.TryGetValue(name ?? "", out object source) || DataSources.Sources.TryGetValue("", out source)
                 ? source as DataTable ?? (source as DataSet)?.Tables.Cast<DataTable>().FirstOrDefault() : null;
-            PrintedRow line = null;
+            PrintedRow line = null; var listed = new HashSet<PrintedRow>();
             void Piece(PrintedCell cell) { if (line == null) { line = new PrintedRow(); document.Rows.Add(line); } line.Cells.Add(cell); }
             void Text(string text)
             {
@@ -208,10 +208,13 @@ namespace DevExpress.Snap
                         foreach (SnapItem part in list.List.RowTemplate.Items)
                             if (part is SnapTextItem separator) Piece(new PrintedCell { Text = separator.Text, Value = separator.Text, Field = false });
                             else if (part is SnapFieldItem cell) Piece(Field(cell.Field, row));
+                        if (line != null) listed.Add(line);
                         line = null;
                     }
                 }
             }
+            // A paragraph that mixes text and fields is one text in every format; list rows keep a column per field.
+            foreach (PrintedRow row in document.Rows.Where(r => !listed.Contains(r) && r.Cells.Any(c => !c.Field))) row.Cells.ForEach(c => c.Field = false);
             return document;
         }
 

@@ -53,10 +53,11 @@ namespace DevExpress.Spreadsheet
     internal sealed class CellStyle
     {
         public bool Bold, Italic, Wrap, TopBorder;
+        public int NumberFormat;
         public string FontName; public float FontSize; public Color FontColor = Color.Empty, Fill = Color.Empty, TopBorderColor = Color.Empty;
         public SpreadsheetVerticalAlignment Vertical; public SpreadsheetHorizontalAlignment Horizontal;
         public CellStyle Copy() => (CellStyle)MemberwiseClone();
-        public string Key => string.Join("|", Bold, Italic, Wrap, TopBorder, FontName, FontSize, FontColor.ToArgb(), Fill.ToArgb(), TopBorderColor.ToArgb(), Vertical, Horizontal);
+        public string Key => string.Join("|", Bold, Italic, Wrap, TopBorder, NumberFormat, FontName, FontSize, FontColor.ToArgb(), Fill.ToArgb(), TopBorderColor.ToArgb(), Vertical, Horizontal);
     }
 
     internal sealed class CellData { public object Value; public CellStyle Style = new CellStyle(); }

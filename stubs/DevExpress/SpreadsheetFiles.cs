@@ -32,13 +32,22 @@ namespace DevExpress.Spreadsheet
             return (int.Parse(reference.Substring(i), CultureInfo.InvariantCulture) - 1, column - 1);
         }
 
+        // Built-in number formats: 14 short date, 22 date and time; 14 to 17 and 22 read back as dates.
+        private static int DateFormat(object value) => value is DateTime date ? (date.TimeOfDay == TimeSpan.Zero ? 14 : 22) : 0;
+        private static object Dated(object value, int format) => value is double number && (format >= 14 && format <= 17 || format == 22) ? DateTime.FromOADate(number) : value;
+
         private static bool IsNumber(object value) => value is decimal || value is double || value is float || value is int || value is long || value is short || value is byte;
 
         internal static void WriteXlsx(Workbook workbook, Stream stream)
         {
             var styles = new List<CellStyle> { new CellStyle() };
             var index = new Dictionary<string, int> { { styles[0].Key, 0 } };
-            int Style(CellStyle style) { if (!index.TryGetValue(style.Key, out int i)) { index[style.Key] = i = styles.Count; styles.Add(style); } return i; }
+            int Style(CellStyle style, object value)
+            {
+                if (DateFormat(value) != 0) { style = style.Copy(); style.NumberFormat = DateFormat(value); }
+                if (!index.TryGetValue(style.Key, out int i)) { index[style.Key] = i = styles.Count; styles.Add(style); }
+                return i;
+            }
             using (var zip = new ZipArchive(stream, ZipArchiveMode.Create, true))
             {
                 void Put(string name, XElement root)
@@ -53,7 +62,7 @@ namespace DevExpress.Spreadsheet
                     Worksheet sheet = sheets[s];
                     var rows = sheet.Data.Keys.Select(k => k.Row).Concat(sheet.Heights.Keys).Distinct().OrderBy(r => r).Select(r => new XElement(Main + "row", new XAttribute("r", r + 1),
                         sheet.Heights.TryGetValue(r, out float height) ? new object[] { new XAttribute("ht", height.ToString(CultureInfo.InvariantCulture)), new XAttribute("customHeight", 1) } : null,
-                        sheet.Data.Where(d => d.Key.Row == r).OrderBy(d => d.Key.Column).Select(d => Cell(Reference(r, d.Key.Column), d.Value.Value, Style(d.Value.Style)))));
+                        sheet.Data.Where(d => d.Key.Row == r).OrderBy(d => d.Key.Column).Select(d => Cell(Reference(r, d.Key.Column), d.Value.Value, Style(d.Value.Style, d.Value.Value)))));
                     Put("xl/worksheets/sheet" + (s + 1) + ".xml", new XElement(Main + "worksheet", new XElement(Main + "sheetData", rows),
                         sheet.Merges.Count == 0 ? null : new XElement(Main + "mergeCells", new XAttribute("count", sheet.Merges.Count),
                             sheet.Merges.Select(m => new XElement(Main + "mergeCell", new XAttribute("ref", Reference(m.Top, m.Left) + ":" + Reference(m.Bottom, m.Right)))))));
@@ -108,8 +117,8 @@ namespace DevExpress.Spreadsheet
                     new XElement(Main + "fill", new XElement(Main + "patternFill", new XAttribute("patternType", "gray125"))), styles.Select(Fill)),
                 new XElement(Main + "borders", new XAttribute("count", styles.Count), styles.Select(Border)),
                 new XElement(Main + "cellStyleXfs", new XAttribute("count", 1), new XElement(Main + "xf", new XAttribute("numFmtId", 0), new XAttribute("fontId", 0), new XAttribute("fillId", 0), new XAttribute("borderId", 0))),
-                new XElement(Main + "cellXfs", new XAttribute("count", styles.Count), styles.Select((s, i) => new XElement(Main + "xf", new XAttribute("numFmtId", 0), new XAttribute("fontId", i),
-                    new XAttribute("fillId", i + 2), new XAttribute("borderId", i), new XAttribute("xfId", 0), new XAttribute("applyFont", 1), new XAttribute("applyFill", 1), new XAttribute("applyBorder", 1), new XAttribute("applyAlignment", 1),
+                new XElement(Main + "cellXfs", new XAttribute("count", styles.Count), styles.Select((s, i) => new XElement(Main + "xf", new XAttribute("numFmtId", s.NumberFormat), new XAttribute("fontId", i),
+                    new XAttribute("fillId", i + 2), new XAttribute("borderId", i), new XAttribute("xfId", 0), new XAttribute("applyNumberFormat", 1), new XAttribute("applyFont", 1), new XAttribute("applyFill", 1), new XAttribute("applyBorder", 1), new XAttribute("applyAlignment", 1),
                     new XElement(Main + "alignment", new XAttribute("horizontal", s.Horizontal.ToString().ToLowerInvariant()), new XAttribute("vertical", s.Vertical.ToString().ToLowerInvariant()), new XAttribute("wrapText", s.Wrap ? 1 : 0))))),
                 new XElement(Main + "cellStyles", new XAttribute("count", 1), new XElement(Main + "cellStyle", new XAttribute("name", "Normal"), new XAttribute("xfId", 0), new XAttribute("builtinId", 0))));
         }
@@ -121,6 +130,7 @@ namespace DevExpress.Spreadsheet
                 XDocument Load(string name) { ZipArchiveEntry entry = zip.GetEntry(name); if (entry == null) return null; using (Stream s = entry.Open()) return XDocument.Load(s); }
                 XDocument book = Load("xl/workbook.xml") ?? throw new ArgumentException("The workbook part is missing.");
                 var targets = Load("xl/_rels/workbook.xml.rels")?.Root.Elements(Pkg + "Relationship").ToDictionary(r => (string)r.Attribute("Id"), r => (string)r.Attribute("Target")) ?? new Dictionary<string, string>();
+                var formats = Load("xl/styles.xml")?.Root.Element(Main + "cellXfs")?.Elements(Main + "xf").Select(x => (int?)x.Attribute("numFmtId") ?? 0).ToList() ?? new List<int>();
                 var shared = Load("xl/sharedStrings.xml")?.Root.Elements(Main + "si").Select(si => string.Concat(si.Descendants(Main + "t").Select(t => t.Value))).ToList() ?? new List<string>();
                 foreach (XElement item in book.Root.Descendants(Main + "sheet"))
                 {
@@ -137,7 +147,7 @@ namespace DevExpress.Spreadsheet
                         string type = (string)c.Attribute("t"), v = (string)c.Element(Main + "v");
                         object value = type == "inlineStr" ? string.Concat(c.Descendants(Main + "t").Select(x => x.Value))
                             : v == null ? null : type == "s" ? shared[int.Parse(v, CultureInfo.InvariantCulture)] : type == "b" ? (object)(v == "1")
-                            : type == "str" || type == "e" ? v : double.Parse(v, CultureInfo.InvariantCulture);
+                            : type == "str" || type == "e" ? v : Dated(double.Parse(v, CultureInfo.InvariantCulture), formats.ElementAtOrDefault((int?)c.Attribute("s") ?? 0));
                         if (value != null) sheet.At(at.Row, at.Column).Value = value;
                     }
                     foreach (XElement merge in part.Root.Descendants(Main + "mergeCell"))
@@ -152,7 +162,7 @@ namespace DevExpress.Spreadsheet
 
         // BIFF8 records written: BOF, CODEPAGE, WINDOW1, FONT, XF, STYLE, BOUNDSHEET and EOF in the
         // globals; BOF, DIMENSIONS, ROW heights, NUMBER/LABEL/BOOLERR cells, WINDOW2, MERGEDCELLS
-        // and EOF per sheet. Cell styles are not kept in xls.
+        // and EOF per sheet. Cell styles are not kept in xls, but dates take a date format.
         internal static void WriteXls(Workbook workbook, Stream stream)
         {
             var sheets = workbook.Worksheets.ToList();
@@ -163,6 +173,8 @@ namespace DevExpress.Spreadsheet
             for (int i = 0; i < 5; i++) Record(globals, 0x0031, U16(200), U16(0), U16(0x7FFF), U16(400), U16(0), new byte[] { 0, 0, 0, 0 }, XlString("Arial", false));
             for (int i = 0; i < 16; i++) Record(globals, 0x00E0, U16(0), U16(0), U16(0xFFF5), U16(0x0020), U16(0xF400), new byte[8], U16(0x20C0));
             Record(globals, 0x00E0, U16(0), U16(0), U16(0x0001), U16(0x0020), U16(0), new byte[8], U16(0x20C0));
+            // Cell formats 17 and 18: the date formats 14 and 22 (fAtrNum set).
+            foreach (ushort format in new ushort[] { 14, 22 }) Record(globals, 0x00E0, U16(0), U16(format), U16(0x0001), U16(0x0020), U16(0x0400), new byte[8], U16(0x20C0));
             Record(globals, 0x0293, U16(0x8000), new byte[] { 0x00, 0xFF });
             var names = sheets.Select(s => XlString(s.Name.Length > 31 ? s.Name.Substring(0, 31) : s.Name, false)).ToList();
             long sheetStart = globals.Length + names.Sum(n => 4 + 6 + n.Length) + 4;
@@ -186,8 +198,8 @@ namespace DevExpress.Spreadsheet
             foreach (var key in keys.OrderBy(k => k.Row).ThenBy(k => k.Column))
             {
                 object value = sheet.Data[key].Value;
+                byte[] at = Concat(U16((ushort)key.Row), U16((ushort)key.Column), U16((ushort)(DateFormat(value) == 0 ? 16 : DateFormat(value) == 14 ? 17 : 18)));
                 if (value is DateTime date) value = date.ToOADate();
-                byte[] at = Concat(U16((ushort)key.Row), U16((ushort)key.Column), U16(16));
                 if (value is bool flag) Record(output, 0x0205, at, new byte[] { (byte)(flag ? 1 : 0), 0 });
                 else if (IsNumber(value)) Record(output, 0x0203, at, BitConverter.GetBytes(Convert.ToDouble(value, CultureInfo.InvariantCulture)));
                 else { string text = Convert.ToString(value, CultureInfo.CurrentCulture); Record(output, 0x0204, at, XlString(text.Length > 255 ? text.Substring(0, 255) : text, true)); }
@@ -287,22 +299,24 @@ namespace DevExpress.Spreadsheet
                 }
             }
             if (book == null) throw new ArgumentException("The xls file has no workbook stream.");
-            var strings = new List<string>();
+            var strings = new List<string>(); var formats = new List<int>();
             Worksheet sheet = null; var sheets = new List<(long Offset, string Name)>();
             for (int at = 0; at + 4 <= book.Length;)
             {
                 int type = BitConverter.ToUInt16(book, at), length = BitConverter.ToUInt16(book, at + 2), body = at + 4;
                 if (type == 0x0809 && sheets.Any(s => s.Offset == at)) sheet = workbook.Worksheets.Add(sheets.First(s => s.Offset == at).Name);
                 else if (type == 0x0085) { int n = book[body + 6]; sheets.Add((BitConverter.ToUInt32(book, body), XlText(book, body + 7, n, out _))); }
+                else if (type == 0x00E0) formats.Add(BitConverter.ToUInt16(book, body + 2));
                 else if (type == 0x00FC) { int count = BitConverter.ToInt32(book, body + 4), p = body + 8; for (int i = 0; i < count && p < body + length; i++) { strings.Add(XlText(book, p + 2, BitConverter.ToUInt16(book, p), out int used)); p += 2 + used; } }
                 else if (sheet != null)
                 {
                     int row = length >= 4 ? BitConverter.ToUInt16(book, body) : 0, column = length >= 4 ? BitConverter.ToUInt16(book, body + 2) : 0;
-                    if (type == 0x0203) sheet.At(row, column).Value = BitConverter.ToDouble(book, body + 6);
+                    int Format(int offset) => formats.ElementAtOrDefault(BitConverter.ToUInt16(book, offset));
+                    if (type == 0x0203) sheet.At(row, column).Value = Dated(BitConverter.ToDouble(book, body + 6), Format(body + 4));
                     else if (type == 0x0204) sheet.At(row, column).Value = XlText(book, body + 8, BitConverter.ToUInt16(book, body + 6), out _);
                     else if (type == 0x00FD) sheet.At(row, column).Value = strings[BitConverter.ToInt32(book, body + 6)];
-                    else if (type == 0x027E) sheet.At(row, column).Value = Rk(BitConverter.ToUInt32(book, body + 6));
-                    else if (type == 0x00BD) for (int i = 0; i < (length - 6) / 6; i++) sheet.At(row, column + i).Value = Rk(BitConverter.ToUInt32(book, body + 6 + 6 * i));
+                    else if (type == 0x027E) sheet.At(row, column).Value = Dated(Rk(BitConverter.ToUInt32(book, body + 6)), Format(body + 4));
+                    else if (type == 0x00BD) for (int i = 0; i < (length - 6) / 6; i++) sheet.At(row, column + i).Value = Dated(Rk(BitConverter.ToUInt32(book, body + 6 + 6 * i)), Format(body + 4 + 6 * i));
                     else if (type == 0x0205 && book[body + 7] == 0) sheet.At(row, column).Value = book[body + 6] != 0;
                     else if (type == 0x0208 && (BitConverter.ToUInt32(book, body + 12) & 0x40) != 0) sheet.Heights[row] = (BitConverter.ToUInt16(book, body + 6) & 0x7FFF) / 20f;
                     else if (type == 0x00E5) for (int i = 0, p = body + 2; i < BitConverter.ToUInt16(book, body); i++, p += 8)
