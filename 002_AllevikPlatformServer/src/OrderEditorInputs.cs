@@ -6,12 +6,13 @@ namespace Allevik.Platform.Server;
 /// <summary>
 /// An order as the editor sends it for saving: Id 0 for a new order, Version the one read with
 /// Existing; Header holds the Siparisler columns the form edits. A copy names its source in
-/// CopyFromId/CopyVersion, a quote conversion its quote in QuoteConversion.
+/// CopyFromId/CopyVersion, a quote conversion its quote in QuoteConversion. Attachments lists the
+/// order's files as kept (Id), changed (Description) or added (Data); null leaves them as they are.
 /// </summary>
 internal sealed record OrderSaveInput(string Kind, int Id, string Version, Dictionary<string, JsonElement> Header,
     OrderLineInput[] Lines, InvoiceCurrency? Currency = null, bool VatIncluded = false, bool MobileApproval = false,
     string NumberingMode = "manual", int NumberTemplateId = 0, int CopyFromId = 0, string CopyVersion = "",
-    QuoteOrderReference? QuoteConversion = null);
+    QuoteOrderReference? QuoteConversion = null, DocumentAttachmentInput[]? Attachments = null);
 
 /// <summary>The saved order: its id, number and the version it now has.</summary>
 internal sealed record OrderSaveReceipt(int Id, string Number, string Version);

@@ -264,10 +264,12 @@ internal sealed partial class OrderSaveStore(SqlConnection connection, OrderWrit
         try
         {
             Dictionary<int, Dictionary<string, object?>> old = new();
+            List<Dictionary<string, object?>> documents = [];
             if (input.Id > 0)
             {
                 var graph = await Current(t, input.Kind, input.Id, input.Version, ct);
                 old = graph.Lines.ToDictionary(l => (int)N(l, "ID"));
+                documents = graph.Documents;
                 if (input.Lines.Any(l => l.Id > 0 && !old.ContainsKey(l.Id))) throw new ErpAccessDeniedException();
                 foreach (var line in input.Lines.Where(l => l.Id > 0 && Realised(old[l.Id])))
                     if (line.MaterialId != (int)N(old[line.Id], "MalzemeId") || line.Quantity < N(old[line.Id], "GerceklesenMiktar"))
@@ -339,6 +341,7 @@ internal sealed partial class OrderSaveStore(SqlConnection connection, OrderWrit
             if (input.QuoteConversion is { } quote)
                 await Rows(t, "UPDATE dbo.Teklifler SET SiparisId=@id WHERE TeklifId=@quote AND SirketKodu=@company; SELECT @id Id", ct,
                     ("@id", id), ("@quote", quote.QuoteId), ("@company", context.Company));
+            await DocumentAttachmentStore.Save(connection, t, timeout, "SiparisDokuman", id, context.UserId, context.Scope, input.Attachments, documents, ct);
             if (input.Id > 0) await Realisation(t, id, ct);
             await ErpBusinessLog.Write(connection, t, timeout, context.Company!, context.UserId, context.UserName, 3, 2, id,
                 mode.Kind == "sales" ? "Alınan Sipariş" : "Verilen Sipariş", input.Id == 0, ct);

@@ -1307,6 +1307,7 @@ internal class Program
         ReportLayoutEndpoints.Map(app);
         ConsignmentEndpoints.Map(app);
         IntegrationEndpoints.Map(app);
+        OrdersEndpoints.Map(app);
         await app.RunAsync();
     }
 }
