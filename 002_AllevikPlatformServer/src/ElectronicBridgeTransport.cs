@@ -14,6 +14,15 @@ namespace Allevik.Platform.Server;
 /// </summary>
 internal sealed class ElectronicBridgeTransport(IConfiguration configuration) : IErpElectronicTransport
 {
+    /// <summary>
+    /// The bridge's provider name for the company's integrator (Sirketler.EntegratorTuru). The
+    /// numbering is a guess: no first-commit file names the values; new companies get 0.
+    /// </summary>
+    internal static string Provider(IReadOnlyDictionary<string, object?> company) => Convert.ToInt32(company.GetValueOrDefault("EntegratorTuru") ?? 0) switch
+    {
+        0 => "smart", 1 => "uyumsoft", 2 => "edm", 3 => "gib", _ => throw new CardRuleException("Şirketin e-dönüşüm entegratörü tanımsız.", 409)
+    };
+
     public async Task<JsonElement> Execute(ElectronicBridgeInput input, CancellationToken ct)
     {
         var path=Path.GetFullPath(configuration["Erp:ElectronicBridgePath"]??Path.Combine(AppContext.BaseDirectory,"Configuration","ElectronicBridge","ObroTia.exe"));

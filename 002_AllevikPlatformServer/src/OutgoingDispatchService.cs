@@ -2,6 +2,8 @@ using System.Data;
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.Json;
+using System.Xml;
 using System.Xml.Linq;
 using Microsoft.Data.SqlClient;
 using Allevik.Platform.Application;
@@ -37,7 +39,7 @@ internal sealed class OutgoingDispatchService(FormMenu menu, ErpIdentityService 
     static readonly XNamespace Cac = IncomingInvoiceUbl.Cac;
     static readonly XNamespace Cbc = IncomingInvoiceUbl.Cbc;
 
-    sealed record Snapshot(Dictionary<string, object?> Header, List<Dictionary<string, object?>> Lines, Dictionary<string, object?> Customer,
+    internal sealed record Snapshot(Dictionary<string, object?> Header, List<Dictionary<string, object?>> Lines, Dictionary<string, object?> Customer,
         Dictionary<string, object?> Company, string Version);
 
     static string S(Dictionary<string, object?> row, string key) => Convert.ToString(row.GetValueOrDefault(key), CultureInfo.InvariantCulture) ?? "";
@@ -71,17 +73,17 @@ internal sealed class OutgoingDispatchService(FormMenu menu, ErpIdentityService 
         new XElement(Cac + "PartyName", new XElement(Cbc + "Name", title))));
 
     /// <summary>The UBL-TR DespatchAdvice (TEMELIRSALIYE, SEVK) of the dispatch, one DespatchLine per line.</summary>
-    static byte[] Build(Snapshot snapshot)
+    internal static byte[] Build(Snapshot snapshot)
     {
         var date = snapshot.Header.GetValueOrDefault("Tarih") as DateTime? ?? throw new CardRuleException("İrsaliye tarihi yok.", 409);
         var customerTax = S(snapshot.Customer, "VergiNo") is { Length: > 0 } tax ? tax : S(snapshot.Customer, "TckNo");
-        if (S(snapshot.Company, "VergiNo").Length == 0 || customerTax.Length == 0) throw new CardRuleException("Şirketin veya carinin vergi/TC kimlik numarası yok.", 409);
+        if (S(snapshot.Company, "VNo").Length == 0 || customerTax.Length == 0) throw new CardRuleException("Şirketin veya carinin vergi/TC kimlik numarası yok.", 409);
         var document = new XElement(Ubl + "DespatchAdvice", new XAttribute(XNamespace.Xmlns + "cac", Cac), new XAttribute(XNamespace.Xmlns + "cbc", Cbc),
             new XElement(Cbc + "UBLVersionID", "2.1"), new XElement(Cbc + "CustomizationID", "TR1.2.1"), new XElement(Cbc + "ProfileID", "TEMELIRSALIYE"),
             new XElement(Cbc + "ID", S(snapshot.Header, "No")), new XElement(Cbc + "CopyIndicator", "false"), new XElement(Cbc + "UUID", Uuid(snapshot)),
             new XElement(Cbc + "IssueDate", date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)), new XElement(Cbc + "IssueTime", date.ToString("HH:mm:ss", CultureInfo.InvariantCulture)),
             new XElement(Cbc + "DespatchAdviceTypeCode", "SEVK"), new XElement(Cbc + "LineCountNumeric", snapshot.Lines.Count),
-            Party("DespatchSupplierParty", S(snapshot.Company, "VergiNo"), S(snapshot.Company, "Unvan") is { Length: > 0 } title ? title : S(snapshot.Company, "Adi")),
+            Party("DespatchSupplierParty", S(snapshot.Company, "VNo"), S(snapshot.Company, "TicariUnvani") is { Length: > 0 } title ? title : S(snapshot.Company, "Adi")),
             Party("DeliveryCustomerParty", customerTax, S(snapshot.Customer, "Adi")),
             new XElement(Cac + "Shipment", new XElement(Cbc + "ID", "1"), new XElement(Cac + "Delivery", new XElement(Cac + "Despatch",
                 new XElement(Cbc + "ActualDespatchDate", date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture))))),
@@ -91,7 +93,9 @@ internal sealed class OutgoingDispatchService(FormMenu menu, ErpIdentityService 
                 new XElement(Cac + "Item", new XElement(Cbc + "Name", S(line, "MalzemeAdi")),
                     new XElement(Cac + "SellersItemIdentification", new XElement(Cbc + "ID", S(line, "MalzemeKodu")))))));
         using var stream = new MemoryStream();
-        new XDocument(new XDeclaration("1.0", "UTF-8", null), document).Save(stream);
+        // Without a byte-order mark: the provider reads the text as it comes and refuses a leading BOM.
+        using (var writer = XmlWriter.Create(stream, new XmlWriterSettings { Encoding = new UTF8Encoding(false) }))
+            new XDocument(new XDeclaration("1.0", "UTF-8", null), document).Save(writer);
         return stream.ToArray();
     }
 
@@ -128,13 +132,7 @@ internal sealed class OutgoingDispatchService(FormMenu menu, ErpIdentityService 
             throw new CardRuleException("Bu irsaliye numarası e-irsaliye olarak gönderilmiş.", 409);
         var xml = Build(snapshot);
         var uuid = Uuid(snapshot);
-        var answer = await transport.Execute(new ElectronicBridgeInput
-        {
-            Operation = "SendDespatch", Provider = S(snapshot.Company, "EfaturaEntegrator"), Endpoint = S(snapshot.Company, "EirsaliyeServisAdresi"),
-            Username = S(snapshot.Company, "EfaturaKullaniciAdi"), Password = S(snapshot.Company, "EfaturaSifre"), Uuid = uuid, Number = number,
-            Content = Convert.ToBase64String(xml), SenderTaxId = S(snapshot.Company, "VergiNo"),
-            ReceiverTaxId = S(snapshot.Customer, "VergiNo") is { Length: > 0 } tax ? tax : S(snapshot.Customer, "TckNo")
-        }, ct);
+        var answer = await Deliver(snapshot, xml, ct);
         await SqlRecordWriter.Write(c, t, "EIrsaliyeler", "Id", 0, new()
         {
             ["SirketKodu"] = menu.SirketNo, ["IrsaliyeNo"] = number, ["UUID"] = uuid, ["Tarih"] = snapshot.Header.GetValueOrDefault("Tarih"),
@@ -142,6 +140,27 @@ internal sealed class OutgoingDispatchService(FormMenu menu, ErpIdentityService 
         }, settings.CommandTimeoutSeconds, ct);
         return new { id = input.Id, number, uuid, answer };
     }, ct);
+
+    /// <summary>
+    /// Sends the DespatchAdvice xml through the bridge's sendDispatch. A refused send ends here with
+    /// the bridge's own text, before anything is archived.
+    /// </summary>
+    internal async Task<JsonElement> Deliver(Snapshot snapshot, byte[] xml, CancellationToken ct)
+    {
+        var address = S(snapshot.Company, "EirsaliyePortalAdresi").Trim();
+        address = ElectronicServiceAddresses.ForContract(address.Length > 0 ? address : ElectronicServiceAddresses.DefaultDispatch, ElectronicServiceAddresses.DefaultDispatch);
+        var answer = await transport.Execute(new ElectronicBridgeInput
+        {
+            Operation = "sendDispatch", Provider = ElectronicBridgeTransport.Provider(snapshot.Company), Endpoint = address, InvoiceEndpoint = address,
+            Username = S(snapshot.Company, "EntegratorKullaniciAdi"), Password = S(snapshot.Company, "EntegratorSifre"), Uuid = Uuid(snapshot), Number = S(snapshot.Header, "No"),
+            Date = (snapshot.Header.GetValueOrDefault("Tarih") as DateTime?)?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), Content = Convert.ToBase64String(xml),
+            // Guess: no first-commit file names the company's e-dispatch sender label; the customers' column name is used.
+            Sender = S(snapshot.Company, "EIrsaliyeGbEtiketi"), Receiver = S(snapshot.Customer, "EIrsaliyePkEtiketi"), SenderTaxId = S(snapshot.Company, "VNo"),
+            ReceiverTaxId = S(snapshot.Customer, "VergiNo") is { Length: > 0 } tax ? tax : S(snapshot.Customer, "TckNo")
+        }, ct);
+        if (answer.TryGetProperty("success", out var success) && success.ValueKind == JsonValueKind.True) return answer;
+        throw new CardRuleException(answer.TryGetProperty("error", out var error) ? error.GetString() ?? "" : "E-irsaliye gönderilemedi.", 502);
+    }
 
     /// <summary>Marks the archived e-dispatch of the dispatch as sent or not; a dispatch without an archive row is refused.</summary>
     internal Task<object> SetStatus(DispatchStatusInput input, CancellationToken ct) => With<object>(input.Id, input.Version, async (c, t, snapshot) =>
