@@ -14,3 +14,12 @@ internal sealed record ErpLogin(string? UserName, string? Password, int CompanyI
 /// POST /api/auth/company.
 /// </summary>
 internal sealed record CompanySelection(int CompanyId);
+
+/// <summary>
+/// POST /api/installation/update and /complete: an ERP admin's name and password; complete also
+/// names the first company.
+/// </summary>
+internal sealed record FirstInstallInput(string? UserName, string? Password, FirstCompanyDefinition? Company = null)
+{
+    public override string ToString() => "Web App first install request (credentials hidden)";
+}

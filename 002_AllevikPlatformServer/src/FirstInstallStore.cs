@@ -1,5 +1,6 @@
 using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Logging;
+using Allevik.Platform.Application;
 
 namespace Allevik.Platform.Server;
 
@@ -20,6 +21,27 @@ internal sealed class FirstInstallStore(ErpDatabaseSettings settings, FirstInsta
         var rows = await SqlRowReader.Read(c, null, "SELECT CASE WHEN OBJECT_ID(N'dbo.Sirketler') IS NULL OR NOT EXISTS(SELECT 1 FROM dbo.Sirketler) THEN 1 ELSE 0 END Required", settings.CommandTimeoutSeconds, ct);
         Required = Convert.ToInt32(rows[0]["Required"]) == 1;
         if (Required) logger.LogInformation("Web App first install is still open.");
+    }
+
+    /// <summary>
+    /// The first company with its defaults (StartupBootstrapper), made by an admin while the system
+    /// database has none yet; after that the first install is closed (409).
+    /// </summary>
+    internal async Task<CompanyDefaultsResult> Complete(ErpIdentity user, FirstCompanyDefinition company, CompanyDefaultsProvisioner defaults,
+        CompanyDefinitionCatalog fields, CancellationToken ct)
+    {
+        if (!user.Admin) throw new ErpAccessDeniedException();
+        await using var c = new SqlConnection(settings.SystemConnectionString);
+        await c.OpenAsync(ct);
+        await using var tx = (SqlTransaction)await c.BeginTransactionAsync(System.Data.IsolationLevel.Serializable, ct);
+        await FirstInstallCatalog.Lock(c, tx, 35, ct);
+        var rows = await SqlRowReader.Read(c, tx, "SELECT COUNT(*) n FROM dbo.Sirketler WITH(UPDLOCK,HOLDLOCK)", settings.CommandTimeoutSeconds, ct);
+        if (Convert.ToInt32(rows[0]["n"]) > 0)
+            throw new CardRuleException("İlk kurulum tamamlanmış; şirket zaten tanımlı.", 409);
+        var result = await defaults.Create(c, tx, company, user, fields, ct);
+        await tx.CommitAsync(ct);
+        Required = false;
+        return result;
     }
 
     /// <summary>

@@ -1,6 +1,7 @@
 using System.Reflection;
 using ExcelDataReader;
 using Microsoft.AspNetCore.Authentication;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Data.SqlClient;
 using Allevik.Platform.Application;
 using Allevik.Platform.Contracts;
@@ -314,6 +315,11 @@ internal class Program
         builder.Services.AddScoped<WebLicenseServerInfo>();
         builder.Services.AddScoped<WebLicenseSoapClient>();
         builder.Services.AddScoped<WebServerLicense>();
+        builder.Services.AddScoped<FirstInstallStore>();
+        // Membership registers these too when it is active.
+        builder.Services.TryAddSingleton<FirstInstallCatalog>();
+        builder.Services.TryAddSingleton<CompanyDefinitionCatalog>();
+        builder.Services.TryAddScoped<CompanyDefaultsProvisioner>();
         builder.Services.AddScoped<ErpWidgetLicense>();
         builder.Services.AddScoped<SqlCustomerReader>();
         builder.Services.AddScoped<ICustomerReader>(sp =>
@@ -741,7 +747,7 @@ internal class Program
             }, "Cookies");
             await context.SignInAsync("Cookies", new System.Security.Claims.ClaimsPrincipal(identity));
             return Results.NoContent();
-        });
+        }).AddEndpointFilter<WebLoginAttemptFilter>();
 
         app.MapPost("/api/auth/erp-login", async (
             ErpLogin input,
@@ -859,7 +865,7 @@ internal class Program
             {
                 return Results.Problem("ERP parola doğrulama bileşeni veya şirket bağlantısı kullanılamıyor.", statusCode: 503);
             }
-        });
+        }).AddEndpointFilter<WebLoginAttemptFilter>();
 
 
         app.MapPost("/api/auth/logout", async (HttpContext context,
@@ -1307,6 +1313,9 @@ internal class Program
         ReportLayoutEndpoints.Map(app);
         ConsignmentEndpoints.Map(app);
         IntegrationEndpoints.Map(app);
+        WebLicenseActivation.Map(app);
+        FirstInstallRoutes.Map(app);
+        WebPublicIpProof.Map(app);
         await app.RunAsync();
     }
 }

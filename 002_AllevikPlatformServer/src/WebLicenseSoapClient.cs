@@ -65,6 +65,13 @@ internal sealed class WebLicenseSoapClient(IConfiguration configuration, IHttpCl
             r["ekModuller"]?.AsArray().Select(m => (string)m!).ToArray() ?? [], (int?)r["mobilKullaniciSayisi"]);
     }
 
+    /// <summary>
+    /// Signs in to the licence centre with a centre account; the answer's ok says whether it was
+    /// accepted, message why not.
+    /// </summary>
+    internal Task<JsonObject> CenterLogin(string userName, string password, CancellationToken ct) =>
+        Call("CenterLogin", new { userName, password }, ct);
+
     internal async Task<LicenseInformation> Information(string licenseId, CancellationToken ct, bool version)
     {
         var r = await Call("LicenseInformation", new { licenseId, version }, ct);

@@ -15,8 +15,8 @@ internal sealed class WebLoginAttemptStore(IWebHostEnvironment environment)
     internal sealed record State(int Failures, int Lockouts, DateTimeOffset? Until);
 
     const int Allowed = 5;
-    static readonly ConcurrentDictionary<string, State> States = new();
-    static readonly ConcurrentDictionary<string, SemaphoreSlim> Gates = new();
+    readonly ConcurrentDictionary<string, State> States = new();
+    readonly ConcurrentDictionary<string, SemaphoreSlim> Gates = new();
     static readonly SemaphoreSlim FileGate = new(1, 1);
 
     /// <summary>
