@@ -50,8 +50,8 @@ namespace Allevik.ReportDesigner {
             buttons.Add(b);
             b.Click += delegate {
                 try { run(); }
-                catch (Exception ex) {
-                    // The user sees only a fixed message. Details go to the error record.
+                catch (Exception ex) when (!(ex is System.Threading.ThreadAbortException)) {
+                    // The user sees only a fixed message. The abort of Send's Response.End passes. Details go to the error record.
                     GatewayModule.RecordError(ex); status.Text = HttpUtility.HtmlEncode("İşlem tamamlanamadı. Tasarım, filtre ve veri alanlarını kontrol edin.");
                 }
             };
