@@ -150,7 +150,7 @@ internal sealed partial class AccountingVoucherService
         var session = await ReportWorkspaceScope(input.Session, host, ct);
         var m = ReportMode(session.ReportScope);
         var context = await Context(m.Program, input.Id == 0 ? "Ekle" : "Duzenle", ct);
-        var bytes = await File.ReadAllBytesAsync(Path.Combine(session.Directory, "layout.repx"), ct);
+        var bytes = await ReportSessionLayout(session, ct);
         return await host.WithLayoutSaveLock(session.Id, async () =>
         {
             using var system = menu.SistemBaglantisiOlustur();
@@ -223,19 +223,37 @@ internal sealed partial class AccountingVoucherService
             layout = row["Report"] as byte[] ?? [];
             if (!string.Equals(Convert.ToHexString(SHA256.HashData(layout)), input.Version, StringComparison.OrdinalIgnoreCase)) throw new CardRuleException("Dizayn değişti. Listeyi yenileyin.", 409);
         }
-        var rows = await ReportRows(context, input.Filter!, ct);
-        var columns = rows.FirstOrDefault()?.Keys.Select(k => new ReportDataColumn(k, rows.Select(r => r[k]).FirstOrDefault(v => v is not null) is decimal ? "decimal" : "string")).ToArray() ?? [];
-        var data = new ReportDataSnapshot("NewDataSet", "Table1", "XtraReportBosSerbestRapor", [new ReportDataTable("Table1", columns, rows)]);
-        var session = await host.Create(context.UserId, context.Bank.CompanyId, context.Company, "accounting", Convert.ToHexString(SHA256.HashData(layout)), layout, null, ct, input.LayoutId, data, input.Filter, input.Filter!.Mode, erp: true);
-        return new { id = session.Id, url = "/api/accounting/reports/runtime/" + session.Id + "/", version = session.Version };
+        return await ReportSession(host, context, input, layout, await ReportRows(context, input.Filter!, ct), ct);
     }
 
-    /// <summary>The session must be an accounting designer of this user and company, and the user must still read its mode.</summary>
+    /// <summary>
+    /// The session opens in the designer site's Default.aspx as a "layout" session over the rows as
+    /// its report data (report-data.json); an empty design starts from a blank A4 layout.
+    /// </summary>
+    internal static async Task<object> ReportSession(WebReportDesignerHost host, AccountingVoucherContext context, AccountingWorkspaceOpen input, byte[] layout, List<Dictionary<string, object?>> rows, CancellationToken ct)
+    {
+        var columns = rows.FirstOrDefault()?.Keys.Select(k => new ReportDataColumn(k, rows.Select(r => r[k]).FirstOrDefault(v => v is not null) is decimal ? "decimal" : "string")).ToArray() ?? [];
+        var data = new ReportDataSnapshot("NewDataSet", "Table1", "XtraReportBosSerbestRapor", [new ReportDataTable("Table1", columns, rows)]);
+        var session = await host.Create(context.UserId, context.Bank.CompanyId, context.Company, "layout", Convert.ToHexString(SHA256.HashData(layout)), layout.Length == 0 ? BlankLayout : layout, null, ct, input.LayoutId, data, input.Filter, input.Filter!.Mode, erp: true);
+        return new { id = session.Id, url = "/api/accounting/reports/runtime/" + session.Id + "/Default.aspx", version = session.Version };
+    }
+
+    static readonly byte[] BlankLayout = System.Text.Encoding.UTF8.GetBytes("<XtraReportsLayoutSerializer SerializerVersion=\"24.1.6.0\" Ref=\"1\" ControlType=\"DevExpress.XtraReports.UI.XtraReport, DevExpress.XtraReports.v24.1\" Name=\"WebReport\" DisplayName=\"Yeni Tasarım\" Dpi=\"100\" PageWidth=\"827\" PageHeight=\"1169\" PaperKind=\"A4\" Version=\"24.1\">\r\n  <Bands><Item1 Ref=\"2\" ControlType=\"DevExpress.XtraReports.UI.TopMarginBand, DevExpress.XtraReports.v24.1\" Name=\"TopMargin\" HeightF=\"50\"/><Item2 Ref=\"3\" ControlType=\"DevExpress.XtraReports.UI.DetailBand, DevExpress.XtraReports.v24.1\" Name=\"Detail\" HeightF=\"100\"/><Item3 Ref=\"4\" ControlType=\"DevExpress.XtraReports.UI.BottomMarginBand, DevExpress.XtraReports.v24.1\" Name=\"BottomMargin\" HeightF=\"50\"/></Bands>\r\n</XtraReportsLayoutSerializer>");
+
+    /// <summary>The session's draft (draft.repx, which the designer site saves), else the layout it opened with.</summary>
+    internal static async Task<byte[]> ReportSessionLayout(WebReportDesignSession session, CancellationToken ct)
+    {
+        var path = Path.Combine(session.Directory, "draft.repx");
+        return ReportLayoutService.ValidateLayout(await File.ReadAllBytesAsync(File.Exists(path) ? path : Path.Combine(session.Directory, "layout.repx"), ct));
+    }
+
+    /// <summary>The session must be an accounting designer (a layout session scoped to a report mode) of this user and company, and the user must still read its mode.</summary>
     internal async Task<WebReportDesignSession> ReportWorkspaceScope(Guid id, WebReportDesignerHost host, CancellationToken ct)
     {
         var session = host.Session(id);
+        if (session.Kind != "layout" || !ReportModes.ContainsKey(session.ReportScope ?? "")) throw new ErpAccessDeniedException();
         var context = await Context(ReportMode(session.ReportScope).Program, "Oku", ct);
-        if (session.Kind != "accounting" || session.UserId != context.UserId || session.CompanyId != context.Bank.CompanyId || session.Company != context.Company) throw new ErpAccessDeniedException();
+        if (session.UserId != context.UserId || session.CompanyId != context.Bank.CompanyId || session.Company != context.Company) throw new ErpAccessDeniedException();
         return session;
     }
 }
