@@ -1,7 +1,8 @@
 // Stand-in for DevExpress.XtraReports.Web (the web report designer, its report storage extension,
 // exception handlers and the document viewer's logger and authorization services; DevExpress is not
-// served by any registry). The designer shows the stored layout XML in an editor and saves it back
-// through the registered storage; the viewer's services are only the overridable members.
+// served by any registry). The designer shows the stored layout XML in an editor, saves it back
+// through the registered storage and previews it as its printed HTML through the viewer's registered
+// services.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -21,10 +22,11 @@ namespace DevExpress.XtraReports.Web
 {
     public class CachedReportSourceWeb { }
 
-    /// <summary>Opens one storage URL; a postback of the editor's XML is saved through the storage.</summary>
+    /// <summary>Opens one storage URL; a postback of the editor's XML is saved through the storage, or
+    /// previewed.</summary>
     public class ASPxReportDesigner : WebControl
     {
-        private string url, message;
+        private string url, message, preview;
         public ASPxReportDesigner() : base(HtmlTextWriterTag.Div) { }
         public string ClientInstanceName { get; set; }
         public void OpenReport(string reportUrl) { url = reportUrl; }
@@ -34,6 +36,7 @@ namespace DevExpress.XtraReports.Web
             base.OnLoad(e);
             string layout = Page.IsPostBack ? Page.Request.Form[UniqueID + "$layout"] : null;
             if (layout == null) return;
+            if (Page.Request.Form[UniqueID + "$preview"] != null) { Preview(layout); return; }
             try
             {
                 var storage = Extensions.ReportStorageWebExtension.Registered;
@@ -53,13 +56,47 @@ namespace DevExpress.XtraReports.Web
             }
         }
 
+        /// <summary>The document viewer's part: the edited layout is opened and built as the viewer does,
+        /// asking the registered authorization and operation logger (which may bind the report's data),
+        /// and shown as its printed HTML; a failure goes through the registered exception handler.</summary>
+        private void Preview(string layout)
+        {
+            var authorization = WebDocumentViewer.DefaultWebDocumentViewerContainer.Resolve<WebDocumentViewer.IWebDocumentViewerAuthorizationService>();
+            var logger = WebDocumentViewer.DefaultWebDocumentViewerContainer.Resolve<WebDocumentViewer.WebDocumentViewerOperationLogger>() ?? new WebDocumentViewer.WebDocumentViewerOperationLogger();
+            try
+            {
+                string documentId = Guid.NewGuid().ToString("N");
+                if (authorization != null && !(authorization.CanCreateReport() && authorization.CanCreateDocument())) throw new UnauthorizedAccessException();
+                using (var report = new XtraReport())
+                using (var stream = new MemoryStream(Encoding.UTF8.GetBytes(layout)))
+                using (var html = new MemoryStream())
+                {
+                    report.LoadLayoutFromXml(stream, true);
+                    logger.ReportOpening(url, documentId, report);
+                    var properties = new WebDocumentViewer.ReportBuildProperties();
+                    Action built = logger.BuildStarting(url, report, properties);
+                    logger.BuildStarted(url, documentId, properties);
+                    report.ExportToHtml(html);
+                    built?.Invoke();
+                    if (authorization != null && !authorization.CanReadDocument(documentId)) throw new UnauthorizedAccessException();
+                    preview = Encoding.UTF8.GetString(html.ToArray());
+                }
+            }
+            catch (Exception ex)
+            {
+                Page.Response.StatusCode = ex is UnauthorizedAccessException ? 403 : 500;
+                message = (WebDocumentViewer.DefaultWebDocumentViewerContainer.Resolve<WebDocumentViewer.WebDocumentViewerExceptionHandler>() ?? new WebDocumentViewer.WebDocumentViewerExceptionHandler()).GetExceptionMessage(ex);
+            }
+        }
+
         protected override void RenderContents(HtmlTextWriter writer)
         {
             string xml;
             using (var reader = new StreamReader(new MemoryStream(Extensions.ReportStorageWebExtension.Registered.GetData(url)), Encoding.UTF8)) xml = reader.ReadToEnd();
             if (message != null) writer.Write("<p role='status'>" + HttpUtility.HtmlEncode(message) + "</p>");
             writer.Write("<textarea name='" + UniqueID + "$layout' rows='30' style='width:100%'>" + HttpUtility.HtmlEncode(xml) + "</textarea>");
-            writer.Write("<input type='submit' name='" + UniqueID + "$save' value='Save'>");
+            writer.Write("<input type='submit' name='" + UniqueID + "$save' value='Save'> <input type='submit' name='" + UniqueID + "$preview' value='Preview'>");
+            if (preview != null) writer.Write("<iframe title='Preview' style='width:100%;height:480px' srcdoc=\"" + HttpUtility.HtmlAttributeEncode(preview) + "\"></iframe>");
         }
     }
 }
@@ -128,6 +165,14 @@ namespace DevExpress.XtraReports.Web.WebDocumentViewer
     }
 
     public interface IExportingAuthorizationService { bool CanReadExportedDocument(string id); }
+
+    /// <summary>The document viewer's service registrations; an unregistered service keeps the default behaviour.</summary>
+    public static class DefaultWebDocumentViewerContainer
+    {
+        private static readonly Dictionary<Type, Type> services = new Dictionary<Type, Type>();
+        public static void Register<TService, TImplementation>() where TImplementation : TService, new() { lock (services) services[typeof(TService)] = typeof(TImplementation); }
+        internal static T Resolve<T>() where T : class { lock (services) return services.TryGetValue(typeof(T), out Type type) ? (T)Activator.CreateInstance(type) : null; }
+    }
 
     public class WebDocumentViewerOperationLogger
     {
