@@ -500,6 +500,8 @@ internal class Program
         });
         app.Use((context, next) => WebPublicIpProof.Preserve(context, next));
         app.Use((context, next) => app.Services.GetRequiredService<AutomaticUpdateMaintenance>().Invoke(context, next));
+        // The web app's own files (wwwroot beside the server), such as the scripts the designer site's pages link.
+        app.UseStaticFiles();
         // The outbox scope spans the rest of the pipeline and is disposed when the response path
         // returns or throws.
         app.Use(async (context, next) =>
