@@ -82,11 +82,11 @@ internal sealed class DemoCustomerReader : ICustomerReader {
         string.IsNullOrWhiteSpace(term) || CultureInfo.GetCultureInfo("tr-TR").CompareInfo.IndexOf(value, term.Trim(), CompareOptions.IgnoreCase) >= 0;
 
     /// <summary>
-    /// Field must be non-empty. Its first letter is uppercased to find the property, and an unknown
-    /// name yields null.
+    /// Field must be non-empty. Its first letter is uppercased to find the property; any other name
+    /// is read from the extra columns, and an unknown one yields null.
     /// </summary>
     internal static object? ValueOf(CustomerRow row, string field) =>
-        typeof(CustomerRow).GetProperty(char.ToUpperInvariant(field[0]) + field[1..])?.GetValue(row);
+        typeof(CustomerRow).GetProperty(char.ToUpperInvariant(field[0]) + field[1..]) is { } property ? property.GetValue(row) : row.Extra.GetValueOrDefault(field);
 
     /// <summary>
     /// A missing key yields "", so such rows group under an empty region.

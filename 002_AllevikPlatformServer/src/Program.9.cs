@@ -425,6 +425,7 @@ internal class Program
         builder.Services.AddScoped<CrmTrackingService>();
         builder.Services.AddScoped<CrmVisitService>();
         builder.Services.AddScoped<CustomerAgingAnalysisService>();
+        builder.Services.AddScoped<CustomerAgingAnalysisStore>();
         builder.Services.AddScoped<CustomerBlacklistService>();
         builder.Services.AddScoped<CustomerLifecycleService>();
         builder.Services.AddScoped<CustomerMaturityService>();

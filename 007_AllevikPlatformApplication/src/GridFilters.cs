@@ -1,15 +1,16 @@
 using System.Globalization;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace Allevik.Platform.Application;
 
 /// <summary>
 /// One grid column filter: field, operator and the value typed.
 /// </summary>
-public sealed record GridFilter(string Field, string Operator, string Value);
+public sealed record GridFilter([property: JsonPropertyName("field")] string Field, [property: JsonPropertyName("operator")] string Operator, [property: JsonPropertyName("value")] string Value);
 
 /// <summary>
-/// The grid filters a list sends as JSON ([{"field":"code","op":"contains","value":"A"}]), checked
+/// The grid filters a list sends as JSON ([{"field":"code","operator":"contains","value":"A"}]), checked
 /// against the fields the list allows and their kind (text or number).
 /// </summary>
 public static class GridFilters
@@ -18,7 +19,7 @@ public static class GridFilters
   static readonly string[] NumberOperators = ["eq", "neq", "gt", "gte", "lt", "lte", "empty", "notEmpty"];
 
   /// <summary>
-  /// The customer list's fields.
+  /// The customer list's fields, with its extra columns (CustomerExtraColumns).
   /// </summary>
   public static readonly IReadOnlyDictionary<string, string> Fields = new Dictionary<string, string>
   {
@@ -26,7 +27,8 @@ public static class GridFilters
     ["usage"] = "text", ["sector"] = "text", ["city"] = "text", ["district"] = "text", ["alias"] = "text", ["taxId"] = "text",
     ["taxNumber"] = "text", ["taxOffice"] = "text", ["phone"] = "text", ["email"] = "text", ["address"] = "text",
     ["balance"] = "number", ["debit"] = "number", ["credit"] = "number", ["currencyBalance"] = "number", ["currencyCode"] = "text",
-    ["blocked"] = "text"
+    ["blocked"] = "text", ["erpBolgeKodu"] = "text", ["erpAltBolgeKodu"] = "text", ["balanceUsd"] = "number", ["balanceEur"] = "number",
+    ["balanceGbp"] = "number", ["balanceLocal"] = "number", ["balanceHidden"] = "number", ["balanceNormal"] = "number"
   };
 
   /// <summary>
@@ -42,7 +44,7 @@ public static class GridFilters
     {
       using var document = JsonDocument.Parse(filters);
       parsed = document.RootElement.EnumerateArray().Select(e => new GridFilter(
-        e.GetProperty("field").GetString() ?? "", e.GetProperty("op").GetString() ?? "",
+        e.GetProperty("field").GetString() ?? "", e.GetProperty("operator").GetString() ?? "",
         e.TryGetProperty("value", out var value) && value.ValueKind != JsonValueKind.Null ? value.ToString() : "")).ToArray();
     }
     catch (Exception exception) when (exception is JsonException or InvalidOperationException or KeyNotFoundException)

@@ -45,7 +45,7 @@ public class A3FinanceTests
     {
         var rows = new[] { Row(1, 50, "Ankara"), Row(2, 150, "İzmir"), Row(3, 120, "istanbul") };
         var fields = new Dictionary<string, string> { ["ID"] = "number", ["Borc"] = "number", ["Aciklama"] = "text" };
-        var result = GridRecordQuery.Apply(rows, fields, "Borc", true, null, """[{"field":"Borc","op":"gt","value":"100"}]""");
+        var result = GridRecordQuery.Apply(rows, fields, "Borc", true, null, """[{"field":"Borc","operator":"gt","value":"100"}]""");
         Assert.Equal([2, 3], result.Select(r => (int)r["ID"]));
         Assert.Throws<ArgumentException>(() => GridRecordQuery.Apply(rows, fields, "Tutar", false, null, null).ToList());
         static Dictionary<string, object> Row(int id, decimal debit, string text) => new() { ["ID"] = id, ["Borc"] = debit, ["Aciklama"] = text };

@@ -21,21 +21,21 @@ public class FoundationTests
         Assert.DoesNotContain((await DemoCustomers.ExecuteAsync(new CustomerListRequest(Type: "standard"), default)).Items, r => r.Type == 7);
         var page = await DemoCustomers.ExecuteAsync(new CustomerListRequest(PageSize: 2, Page: 2, Sort: "name", Descending: true), default);
         Assert.Equal(["Ege Tarım A.Ş.", "Çukurova Tekstil"], page.Items.Select(r => r.Name));
-        var debtors = await DemoCustomers.ExecuteAsync(new CustomerListRequest(Filters: """[{"field":"balance","op":"gt","value":"0"}]"""), default);
+        var debtors = await DemoCustomers.ExecuteAsync(new CustomerListRequest(Filters: """[{"field":"balance","operator":"gt","value":"0"}]"""), default);
         Assert.Equal(["120.001", "120.004"], debtors.Items.Select(r => r.Code));
         await Assert.ThrowsAsync<ArgumentException>(() => DemoCustomers.ExecuteAsync(new CustomerListRequest(Status: "open"), default));
-        await Assert.ThrowsAsync<ArgumentException>(() => DemoCustomers.ExecuteAsync(new CustomerListRequest(Filters: """[{"field":"Kodu","op":"eq","value":"x"}]"""), default));
+        await Assert.ThrowsAsync<ArgumentException>(() => DemoCustomers.ExecuteAsync(new CustomerListRequest(Filters: """[{"field":"Kodu","operator":"eq","value":"x"}]"""), default));
     }
 
     [Fact]
     public void GridFiltersBecomeParameterizedSql()
     {
         using var command = new SqlCommand();
-        var sql = GridSqlFilters.Build("""[{"field":"code","op":"contains","value":"x']--"},{"field":"balance","op":"gte","value":"10.5"},{"field":"city","op":"empty"}]""", command, null);
+        var sql = GridSqlFilters.Build("""[{"field":"code","operator":"contains","value":"x']--"},{"field":"balance","operator":"gte","value":"10.5"},{"field":"city","operator":"empty"}]""", command, null);
         Assert.Equal("1=1 AND CHARINDEX(@gridFilter0,[code])>0 AND [balance]>=@gridFilter1 AND ([city] IS NULL OR [city]=N'')", sql);
         Assert.Equal("x']--", command.Parameters["@gridFilter0"].Value);
         Assert.Equal(10.5m, command.Parameters["@gridFilter1"].Value);
-        Assert.Throws<ArgumentException>(() => GridSqlFilters.Build("""[{"field":"balance","op":"contains","value":"1"}]""", command, null));
+        Assert.Throws<ArgumentException>(() => GridSqlFilters.Build("""[{"field":"balance","operator":"contains","value":"1"}]""", command, null));
     }
 
     [Fact]
