@@ -154,19 +154,14 @@ internal sealed class AllevikAiTools(FormMenu menu, ErpIdentityService identitie
         q.CommandText = "SELECT TOP(@take) m.MalzemeId id,m.Kodu code,m.Adi name,m.Brm1 unit,ISNULL(s.stock,0) stock,COUNT(*) OVER() total FROM dbo.Malzemeler m OUTER APPLY(SELECT SUM(d.AnaMiktari*d.GirisCikisKodu) stock FROM dbo.BelgeDetaylari d WHERE d.SirketKodu=@company AND d.MalzemeId=m.MalzemeId)s"
             + " WHERE m.SirketKodu=@company AND " + MaterialService.Scope(q, access, "m") + " AND (@search=N'' OR CHARINDEX(@search,m.Kodu)>0 OR CHARINDEX(@search,m.Adi)>0) ORDER BY " + order;
         var rows = await SqlRowReader.Read(q, ct);
+        // The last purchase, else the last production entry, else the opening entry, with its date.
+        var costs = priceAccess == "allowed" ? await SqlMaterialAiCostReader.Read(c, menu.SirketNo!, rows.Select(r => Convert.ToInt32(r["id"])).ToArray(), settings.CommandTimeoutSeconds, ct) : null;
         var items = new List<Dictionary<string, object?>>();
         foreach (var r in rows)
         {
             var row = new Dictionary<string, object?> { ["code"] = r["code"], ["name"] = r["name"], ["unit"] = r["unit"], ["stock"] = Convert.ToDecimal(r["stock"]) };
-            if (priceAccess == "allowed")
-            {
-                // The newest purchase line first, else the newest incoming line of any kind.
-                var id = Convert.ToInt32(r["id"]);
-                var unitCost = await ErpStockCost.Last(c, null!, menu.SirketNo!, id, true, null, settings.CommandTimeoutSeconds, ct);
-                var source = "Son alış";
-                if (unitCost == 0) { unitCost = await ErpStockCost.Last(c, null!, menu.SirketNo!, id, false, null, settings.CommandTimeoutSeconds, ct); source = unitCost == 0 ? "" : "Son giriş"; }
-                row["unitCost"] = unitCost; row["costSource"] = source; row["stockValue"] = unitCost * (decimal)row["stock"]!;
-            }
+            if (costs?.GetValueOrDefault(Convert.ToInt32(r["id"])) is { } found)
+            { row["unitCost"] = found.Value; row["costSource"] = found.Source; row["costDate"] = found.Date; row["stockValue"] = found.Value * (decimal)row["stock"]!; }
             items.Add(row);
         }
         var total = rows.Count == 0 ? 0 : Convert.ToInt32(rows[0]["total"]);

@@ -9,7 +9,7 @@ internal static class MaterialLookupPresentation
     /// Main unit, category, sub-category and brand under the names the grids filter and sort by.
     /// </summary>
     internal static string Classification(string alias) =>
-        $"{alias}.Brm1 Brm,{alias}.Kategorikodu Kategori,{alias}.AltKategorikodu AltKategori,{alias}.Marka";
+        $"{alias}.Brm1 unit,{alias}.Kategorikodu category,{alias}.AltKategorikodu subcategory,{alias}.Marka brand";
 
     /// <summary>
     /// The classification plus the unit columns InvoiceUnits.Read builds a unit list from.

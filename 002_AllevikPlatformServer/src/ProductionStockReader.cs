@@ -27,17 +27,12 @@ internal sealed class ProductionStockReader(SqlConnection connection, string com
         q.Parameters.AddWithValue("@end", date.Date.AddDays(1).AddSeconds(-1));
         var rows = await MaterialService.Read(q, ct);
         if (rows.Count > 250000) throw new CardRuleException("Üretim fiyatı hareket sınırını aşıyor.", 409);
-        MaterialCostMovement Movement(Dictionary<string, object?> r) => new(ProductionRecipeStore.I(r, "ID"), Convert.ToDateTime(r["Tarih"]), ProductionRecipeStore.I(r, "GirisCikisKodu"), ProductionRecipeStore.I(r, "Turu"),
-            D(r, "AnaMiktari"), D(r, "Net"), D(r, "YansiyanAntrepoMasraflariNet"), D(r, "YansiyanAntrepoMasraflariFiyat"), D(r, "YansiyanGiderlerNet"), D(r, "YansiyanGiderlerNetFiyat"),
-            D(r, "YansiyanDisTicaretMasraflari"), D(r, "YansiyanDisTicaretMasraflariFiyat"), D(r, "YansiyanFiyatFarkiHizmetBedeliGelirleri"), D(r, "YansiyanFiyatFarkiHizmetBedeliGelirleriFiyat"), ProductionRecipeStore.S(r, "AmbarKodu"));
-        var movements = rows.Select(Movement).ToArray();
+        var movements = rows.Select(SqlMaterialStockReader.Cost).ToArray();
         var stock = MaterialMovementCalculations.Calculate(movements, date, warehouse);
-        var fifo = MaterialMovementCalculations.Calculate(rows.Where(r => department == "" || ProductionRecipeStore.S(r, "BolumKodu") == department).Select(Movement), date, warehouse).Fifo;
+        var fifo = MaterialMovementCalculations.Calculate(rows.Where(r => department == "" || ProductionRecipeStore.S(r, "BolumKodu") == department).Select(SqlMaterialStockReader.Cost), date, warehouse).Fifo;
         if (method != 1 && (fifo > 0 || fifoOnly)) return fifo;
         if (stock.LastEntryCost > 0) return stock.LastEntryCost;
         var last = movements.Where(r => r.Direction == 1).OrderByDescending(r => r.Date).ThenByDescending(r => r.Id).FirstOrDefault();
         return last == null ? 0 : MaterialMovementCalculations.UnitCost(last);
     }
-
-    private static decimal? D(Dictionary<string, object?> r, string key) => r.GetValueOrDefault(key) is { } value and not DBNull ? Convert.ToDecimal(value) : null;
 }

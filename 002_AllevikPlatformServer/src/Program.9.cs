@@ -443,6 +443,7 @@ internal class Program
         builder.Services.AddScoped<ConsignmentDifferenceService>();
         builder.Services.AddScoped<ConsignmentService>();
         builder.Services.AddScoped<MaterialOptionSetService>();
+        builder.Services.AddScoped<MaterialWarehouseVariantService>();
         builder.Services.AddScoped<SqlDispatchReader>();
         builder.Services.AddScoped<StockConsoleService>();
         builder.Services.AddScoped<StockConsoleStore>();
@@ -1308,6 +1309,8 @@ internal class Program
         ReportLayoutEndpoints.Map(app);
         ConsignmentEndpoints.Map(app);
         IntegrationEndpoints.Map(app);
+        MaterialOptionSetEndpoints.Map(app);
+        MaterialWarehouseVariantService.Map(app);
         await app.RunAsync();
     }
 }

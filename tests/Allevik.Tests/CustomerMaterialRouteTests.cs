@@ -1,6 +1,7 @@
 using System.Reflection;
 using System.Text.Json;
 using Allevik.Platform.Application;
+using Allevik.Platform.Server;
 using Microsoft.AspNetCore.Routing;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
@@ -47,5 +48,32 @@ public class CustomerMaterialRouteTests
         Assert.Equal(["320.001"], await Codes("filters=" + Uri.EscapeDataString("""[{"field":"id","operator":"eq","value":"3"}]""")));
         Assert.Equal(["320.001"], await Codes("filters=" + Uri.EscapeDataString(JsonSerializer.Serialize(new[] { new GridFilter("id", "eq", "3") }))));
         Assert.Equal(["120.003", "120.004", "320.001", "120.002", "120.001"], await Codes("sort=erpBolgeKodu&descending=true"));
+    }
+
+    // Without a database: option sets answer their demo list and refuse a change; the card's warehouse parameters and
+    // variants refuse a user without ERP rights, and bad paging or a short variant combination before that.
+    [Fact]
+    public async Task MaterialOptionSetsWarehouseParametersAndVariantsAnswerFromTheirOwnCode()
+    {
+        var http = await ServerStartTests.SignedIn();
+        Task<(int, string)> Send(HttpMethod method, string path, string? json = null) => ServerStartTests.Send(http, method, path, json);
+        var (status, body) = await Send(HttpMethod.Get, "/api/material-option-sets");
+        Assert.True(status == 200 && body.Contains("\"demo\":true"), body);
+        (status, body) = await Send(HttpMethod.Post, "/api/material-option-sets/3/copy", """{"version":"v","scope":"s"}""");
+        Assert.True(status == 400 && body.Contains("Örnek ortamda"), body);
+        Assert.Equal(403, (await Send(HttpMethod.Get, "/api/materials/5/warehouse-parameters")).Item1);
+        Assert.Equal(403, (await Send(HttpMethod.Post, "/api/materials/5/variants/7/delete")).Item1);
+        Assert.Equal(400, (await Send(HttpMethod.Get, "/api/materials/warehouse-parameters?page=0")).Item1);
+        Assert.Equal(400, (await Send(HttpMethod.Post, "/api/materials/5/variants", """{"combination":[1,2,3]}""")).Item1);
+    }
+
+    // The free-production material lookup selects m.* with the classification and sorts and filters its grid keys by
+    // these names; the budget and rapid-entry pickers read the same ones.
+    [Fact]
+    public void MaterialLookupNamesTheColumnsItsCallersRead()
+    {
+        var aliases = MaterialLookupPresentation.Classification("m").Split(',').Select(c => c.Split(' ')[^1]).ToArray();
+        Assert.Equal(["unit", "category", "subcategory", "brand"], aliases);
+        Assert.All(new[] { "Kategori", "AltKategori", "Marka" }, key => Assert.Contains(FreeProductionStore.Field(key), aliases));
     }
 }
