@@ -431,6 +431,7 @@ internal class Program
         builder.Services.AddScoped<CrmTrackingService>();
         builder.Services.AddScoped<CrmVisitService>();
         builder.Services.AddScoped<CustomerAgingAnalysisService>();
+        builder.Services.AddScoped<CustomerAgingAnalysisStore>();
         builder.Services.AddScoped<CustomerBlacklistService>();
         builder.Services.AddScoped<CustomerLifecycleService>();
         builder.Services.AddScoped<CustomerMaturityService>();
@@ -448,6 +449,7 @@ internal class Program
         builder.Services.AddScoped<ConsignmentDifferenceService>();
         builder.Services.AddScoped<ConsignmentService>();
         builder.Services.AddScoped<MaterialOptionSetService>();
+        builder.Services.AddScoped<MaterialWarehouseVariantService>();
         builder.Services.AddScoped<SqlDispatchReader>();
         builder.Services.AddScoped<StockConsoleService>();
         builder.Services.AddScoped<StockConsoleStore>();
@@ -1319,6 +1321,8 @@ internal class Program
         WebLicenseActivation.Map(app);
         FirstInstallRoutes.Map(app);
         WebPublicIpProof.Map(app);
+        MaterialOptionSetEndpoints.Map(app);
+        MaterialWarehouseVariantService.Map(app);
         await app.RunAsync();
     }
 }
