@@ -33,14 +33,14 @@ public class OrderRouteTests
     {
         using var q = new SqlCommand();
         OrderListStore.Configure(q, OrderDocumentTypes.Get("purchases"), new(Page: 3, PageSize: 20, Sort: "CariAdi", Descending: true,
-            Search: " ab ", Filters: """[{"field":"GenelToplam","op":"gt","value":"100"}]""", Source: "import", PendingConversion: true), "b.BolumKodu IN(N'01')", "01");
+            Search: " ab ", Filters: """[{"field":"GenelToplam","operator":"gt","value":"100"}]""", Source: "import", PendingConversion: true), "b.BolumKodu IN(N'01')", "01");
         Assert.Equal<(object, object, object, object)>((1, 40, 20, "ab"), (q.Parameters["@type"].Value, q.Parameters["@offset"].Value, q.Parameters["@size"].Value, q.Parameters["@search"].Value));
         foreach (var part in new[] { "b.BolumKodu IN(N'01')", "b.Aktarim=1", "ISNULL(b.Birlestirilmis,0)=0", "b.Durumu=0 AND ISNULL(b.GerceklesmeDurumu,0) IN(0,2)",
             "[GenelToplam]>@gridFilter", "ORDER BY [CariAdi] DESC,SiparisId DESC" })
             Assert.Contains(part, q.CommandText);
         Assert.DoesNotContain("IhracatId", q.CommandText);
         foreach (var bad in new OrderRequest[] { new(PageSize: 101), new(Sort: "Tarih;--"), new(Source: "web"),
-            new(From: new(2026, 2, 1), To: new(2026, 1, 1)), new(Filters: """[{"field":"GizliBelge","op":"eq","value":"1"}]""") })
+            new(From: new(2026, 2, 1), To: new(2026, 1, 1)), new(Filters: """[{"field":"GizliBelge","operator":"eq","value":"1"}]""") })
             Assert.Throws<ArgumentException>(() => OrderListStore.Validate(bad));
     }
 
