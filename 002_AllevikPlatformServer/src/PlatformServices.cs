@@ -5,7 +5,6 @@ internal sealed class AllevikPlatformUpdateService;
 internal sealed class LocalAccessSecret;
 internal sealed class ErpCredentialProtector;
 internal sealed class CompanyAuthorizationService;
-internal sealed class CompanySettingsService;
 internal sealed class ContractBackupService;
 internal sealed class CariCustomerOptions;
 internal sealed class CariCustomerTransactions;

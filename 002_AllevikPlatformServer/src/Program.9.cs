@@ -337,6 +337,13 @@ internal class Program
         builder.Services.AddScoped<MailOutbox>();
         builder.Services.AddScoped<OutgoingMail>();
         builder.Services.AddScoped<CompanySettingsService>();
+        builder.Services.AddScoped<CompanyDefinitionStore>();
+        // Membership registers the company card's catalogue only when it is active.
+        if (!membershipConfiguration.Active) builder.Services.AddSingleton<CompanyDefinitionCatalog>();
+        builder.Services.AddScoped<UserManagementService>();
+        builder.Services.AddScoped<UserManagementStore>();
+        builder.Services.AddSingleton<UserFieldCatalog>();
+        builder.Services.AddScoped<LogWorkspaceService>();
         builder.Services.AddScoped<CampaignService>();
         builder.Services.AddScoped<TelsarenRewardService>();
         builder.Services.AddScoped<BirthdayCampaignApi>();
@@ -1307,6 +1314,9 @@ internal class Program
         ReportLayoutEndpoints.Map(app);
         ConsignmentEndpoints.Map(app);
         IntegrationEndpoints.Map(app);
+        UserManagementEndpoints.Map(app);
+        LogWorkspaceEndpoints.Map(app);
+        CompanySettingsService.Map(app);
         await app.RunAsync();
     }
 }
