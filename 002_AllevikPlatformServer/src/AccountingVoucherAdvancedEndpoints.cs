@@ -47,6 +47,8 @@ internal static class AccountingVoucherAdvancedEndpoints
         app.MapGet("/api/accounting/vouchers/targets", (AccountingVoucherService s, CancellationToken ct) => Result(() => s.Targets(ct)));
         app.MapPost("/api/accounting/vouchers/transfer-preview", (AccountingVoucherTransfer input, AccountingVoucherService s, CancellationToken ct) => Result(() => s.Transfer(input, false, ct)));
         app.MapPost("/api/accounting/vouchers/transfer", (AccountingVoucherTransfer input, AccountingVoucherService s, CancellationToken ct) => Result(() => s.Transfer(input, true, ct)));
+        app.MapPost("/api/accounting/journal-numbering/preview", (JournalNumberingRequest input, AccountingVoucherService s, CancellationToken ct) => Result(() => s.JournalPreview(input, ct)));
+        app.MapPost("/api/accounting/journal-numbering", (JournalNumberingSave input, AccountingVoucherService s, CancellationToken ct) => Result(() => s.JournalSave(input, ct)));
     }
     /// <summary>
     /// ArgumentException becomes 400 with its message. CardRuleException keeps its own status.

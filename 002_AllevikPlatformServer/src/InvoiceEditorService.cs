@@ -192,7 +192,7 @@ internal sealed partial class InvoiceEditorService(FormMenu menu, ErpIdentitySer
             else if (company?.GetValueOrDefault("EarsivKullanicisi") is true && (S(card, "VergiNo") != "" || S(card, "TckNo") != "")) (module, operation) = (16, 2);
         }
         var options = await ErpNumbering.Read(c, null, new ErpNumberScope(menu.SirketNo!, access.User.Id, department, module, operation), ct);
-        return new { module, operation, options };
+        return new { module, operation, options, suggestions = module == 16 ? await Suggestions(c, options, false, access.User.Id, ct) : [] };
     }
 
     /// <summary>The number templates of a dispatch of type in department (module 4).</summary>
@@ -206,7 +206,47 @@ internal sealed partial class InvoiceEditorService(FormMenu menu, ErpIdentitySer
         await using var c = menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
         var options = await ErpNumbering.Read(c, null, new ErpNumberScope(menu.SirketNo!, access.User.Id, department, 4, type), ct);
-        return new { module = 4, operation = type, options };
+        // A sales dispatch to an e-dispatch customer is an e-dispatch.
+        var electronic = customer > 0 && kind == "sales" && (await Rows(c, null, "SELECT EIrsaliye FROM dbo.Cariler WHERE CariId=@id AND SirketKodu=@company", ct,
+            ("@id", customer), ("@company", menu.SirketNo))).SingleOrDefault()?.GetValueOrDefault("EIrsaliye") is true;
+        return new { module = 4, operation = type, options, suggestions = electronic ? await Suggestions(c, options, true, access.User.Id, ct) : [] };
+    }
+
+    /// <summary>
+    /// The number after the last e-document of the option's series: the template's prefix and the
+    /// stored counter plus one, at the stored number's length (ErpNumberPattern). Null when the
+    /// series has no e-document or its last number is not the prefix followed by digits.
+    /// </summary>
+    internal static string? NextElectronicNumber(ErpNumberOption option, InvoiceSeriesLast? last)
+    {
+        if (last is null || option.Prefix == "" || !last.Number.StartsWith(option.Prefix, StringComparison.Ordinal)
+            || !int.TryParse(last.Number.AsSpan(option.Prefix.Length), NumberStyles.None, CultureInfo.InvariantCulture, out var counter)) return null;
+        try { return ErpNumberPattern.Next(option.Prefix, counter, last.Number.Length); } catch (ArgumentException) { return null; }
+    }
+
+    /// <summary>
+    /// For each template, the next e-document number of its 3-character series as the stored
+    /// e-invoices/e-archives (or e-dispatches) give it; where the template's number differs, the
+    /// request's audit line records the warning.
+    /// </summary>
+    async Task<object[]> Suggestions(SqlConnection c, ErpNumberOption[] options, bool dispatch, int user, CancellationToken ct)
+    {
+        var result = new List<object>();
+        foreach (var option in options.Where(o => o.Preview.Length >= 3))
+        {
+            var last = dispatch
+                ? await InvoiceNumberSuggestionStore.ReadDispatch(c, menu.SirketNo!, option.Preview[..3], settings.CommandTimeoutSeconds, ct)
+                : await InvoiceNumberSuggestionStore.Read(c, menu.SirketNo!, option.Preview[..3], settings.CommandTimeoutSeconds, ct);
+            if (NextElectronicNumber(option, last) is not { } next) continue;
+            if (next != option.Preview)
+            {
+                var message = $"{option.Name} şablonu {option.Preview} veriyor; seride son e-belge {last!.Number}, sıradaki {next}.";
+                if (dispatch) WebAppAudit.RecordDispatchNumberWarning(menu.SirketNo!, user, last.Id, next, message);
+                else WebAppAudit.RecordDocumentWarning("E-Fatura numarası", message);
+            }
+            result.Add(new { template = option.Id, option.Mode, number = next, last = last!.Number, matches = next == option.Preview });
+        }
+        return result.ToArray();
     }
 }
 

@@ -1,11 +1,12 @@
 namespace Allevik.Platform.Server;
 
 /// <summary>
-/// A personnel card save. Version is the card and family token (PersonnelStore.Version); Family
-/// holds the family rows as sent, an ID naming a stored row; Documents are added only with a new
-/// card. NumberMode and NumberTemplateId name the number template a typed code was taken from.
+/// A personnel card save. Version is the card and family token (PersonnelStore.Version); Values are
+/// the card's fields (PersonnelRules.CardFields) as text; Family holds the family rows as sent, an ID
+/// naming a stored row; Documents are added only with a new card. NumberMode and NumberTemplateId
+/// name the number template a typed code was taken from.
 /// </summary>
-internal sealed record PersonnelSave(int Id, string Version, string Scope, Dictionary<string, string>[] Family,
+internal sealed record PersonnelSave(int Id, string Version, string Scope, Dictionary<string, string?> Values, Dictionary<string, string>[] Family,
     PersonnelDocumentFile[]? Documents = null, string? NumberMode = null, int NumberTemplateId = 0);
 
 /// <summary>

@@ -344,6 +344,7 @@ internal class Program
         builder.Services.AddScoped<UserManagementStore>();
         builder.Services.AddSingleton<UserFieldCatalog>();
         builder.Services.AddScoped<LogWorkspaceService>();
+        builder.Services.AddScoped<FarmService>();
         builder.Services.AddScoped<CampaignService>();
         builder.Services.AddScoped<TelsarenRewardService>();
         builder.Services.AddScoped<BirthdayCampaignApi>();
@@ -1317,6 +1318,8 @@ internal class Program
         UserManagementEndpoints.Map(app);
         LogWorkspaceEndpoints.Map(app);
         CompanySettingsService.Map(app);
+        FarmEndpoints.Map(app);
+        PersonnelService.Map(app);
         await app.RunAsync();
     }
 }

@@ -10,6 +10,21 @@ public static class PersonnelRules
     public static readonly string[] Programs = ["7-1-1"];
 
     /// <summary>
+    /// The personnel card's fields (dbo.Personel columns) as the card store and the payroll read
+    /// and write them. UcretNevi and NetBrut keep the option's index, as the wage contract writes
+    /// their labels (0 Aylık, 1 Günlük, 2 Saatlik; 0 Net, 1 Brüt).
+    /// </summary>
+    public static readonly PersonnelField[] CardFields = [
+        new("Kodu", "Kodu", "Genel"), new("Adi", "Adı", "Genel"), new("Soyad", "Soyadı", "Genel"), new("TckNo", "TC Kimlik No", "Genel"),
+        new("Aktif", "Aktif", "Genel", "boolean"), new("IstenAyrildi", "İşten Ayrıldı", "Genel", "boolean"), new("DepartmanKodu", "Bölüm", "Genel"),
+        new("GorevKodu", "Görevi", "Genel"), new("CepTelNo", "Cep Tel", "Genel"), new("Adres", "Adres", "Genel"),
+        new("IseGirisTarihi", "İşe Giriş Tarihi", "Genel", "date"), new("IstenCikisTarihi", "İşten Çıkış Tarihi", "Genel", "date"),
+        new("IsyeriId", "İşyeri", "Genel", "integer"), new("VardiyaId", "Vardiya", "Genel", "integer"),
+        new("Maasi", "Maaşı", "Ücret", "decimal"), new("UcretNevi", "Ücret Nevi", "Ücret", "integer", ["Aylık", "Günlük", "Saatlik"]),
+        new("NetBrut", "Net/Brüt", "Ücret", "integer", ["Net", "Brüt"]), new("AsgariUcret", "Asgari Ücret", "Ücret", "boolean"),
+        new("KanunId", "Kanun", "Ücret", "integer"), new("SigortaKoduId", "Sigorta Kodu", "Ücret", "integer")];
+
+    /// <summary>
     /// Parses each sent value by its field's kind (invariant culture); blank text becomes null.
     /// A key that is not one of the fields, a value that does not parse or a text outside the
     /// field's options is rejected. Only the keys sent appear in the result.
