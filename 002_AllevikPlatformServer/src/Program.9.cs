@@ -343,6 +343,14 @@ internal class Program
         builder.Services.AddScoped<MailOutbox>();
         builder.Services.AddScoped<OutgoingMail>();
         builder.Services.AddScoped<CompanySettingsService>();
+        builder.Services.AddScoped<CompanyDefinitionStore>();
+        // Membership registers the company card's catalogue only when it is active.
+        if (!membershipConfiguration.Active) builder.Services.AddSingleton<CompanyDefinitionCatalog>();
+        builder.Services.AddScoped<UserManagementService>();
+        builder.Services.AddScoped<UserManagementStore>();
+        builder.Services.AddSingleton<UserFieldCatalog>();
+        builder.Services.AddScoped<LogWorkspaceService>();
+        builder.Services.AddScoped<FarmService>();
         builder.Services.AddScoped<CampaignService>();
         builder.Services.AddScoped<TelsarenRewardService>();
         builder.Services.AddScoped<BirthdayCampaignApi>();
@@ -1323,6 +1331,11 @@ internal class Program
         WebPublicIpProof.Map(app);
         MaterialOptionSetEndpoints.Map(app);
         MaterialWarehouseVariantService.Map(app);
+        UserManagementEndpoints.Map(app);
+        LogWorkspaceEndpoints.Map(app);
+        CompanySettingsService.Map(app);
+        FarmEndpoints.Map(app);
+        PersonnelService.Map(app);
         await app.RunAsync();
     }
 }
