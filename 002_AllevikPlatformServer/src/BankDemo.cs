@@ -39,7 +39,7 @@ internal static class BankDemo
         {
             decimal balance = 0;
             foreach (var v in Samples) foreach (var l in v.Lines.Where(l => l.Account == account.Id))
-                    rows.Add(new { BankaFisId = v.Id, FisNo = v.No, BankaId = account.Id, HesapAdi = account.Name, Tarih = v.Date, Turu = v.Type, Aciklama = v.Description, Borc = Amount(l.Debit), Alacak = Amount(l.Credit), YuruyenBakiye = Amount(balance += l.Debit - l.Credit) });
+                    rows.Add(new { BankaFisId = v.Id, FisNo = v.No, BankaId = account.Id, HesapAdi = account.Name, Tarih = v.Date, Turu = v.Type, Aciklama = v.Description, Borc = Amount(l.Debit), Alacak = Amount(l.Credit), Bakiye = Amount(balance += l.Debit - l.Credit) });
         }
         return new { locked = true, demo = true, rows, accountId, openable = Array.Empty<int>(), access = new { update = false } };
     }

@@ -43,8 +43,10 @@ internal sealed class BankReadStore(SqlConnection connection, BankContext bank, 
     }
 
     /// <summary>
-    /// Movements of one account (0: every account the user reaches), oldest first with a running
-    /// balance per account, at most 50,000. hideCancelled leaves cancelled movements out.
+    /// Movements of one account (0: every account the user reaches), oldest first, each account's
+    /// through BankMovementRules.Populate (net of commission, foreign amounts, type and module
+    /// labels, running Bakiye/DovizliBakiye), at most 50,000. hideCancelled leaves cancelled
+    /// movements out.
     /// </summary>
     internal async Task<List<Dictionary<string, object?>>> Movements(int accountId, bool hideCancelled, CancellationToken ct)
     {
@@ -53,19 +55,14 @@ internal sealed class BankReadStore(SqlConnection connection, BankContext bank, 
         if (accountId > 0 && accounts.Count != 1) throw new ErpAccessDeniedException();
         var rows = await Rows("SELECT TOP(50001) h.*,f.No FisNo,f.Turu FisTuru FROM dbo.BankaHareketleri h LEFT JOIN dbo.BankaFisleri f ON f.ID=h.BankaFisId AND f.SirketKodu=h.SirketKodu WHERE h.SirketKodu=@company AND (@id=0 OR h.BankaId=@id) ORDER BY h.BankaId,h.Tarih,h.ID", ct, ("@id", accountId));
         if (rows.Count > 50000) throw new CardRuleException("50.000'den fazla banka hareketi var; hesap seçin.", 409);
-        var result = new List<Dictionary<string, object?>>();
-        foreach (var account in rows.Where(r => accounts.ContainsKey(Convert.ToInt32(r["BankaId"] ?? 0)) && Department(r.GetValueOrDefault("BolumKodu"))).GroupBy(r => r["BankaId"]))
-        {
-            decimal balance = 0;
-            foreach (var r in account)
-            {
-                if (hideCancelled && (r.GetValueOrDefault("Iptal") is true || r.GetValueOrDefault("IptalEdildi") is true)) continue;
-                balance += Convert.ToDecimal(r.GetValueOrDefault("Borc") ?? 0m) - Convert.ToDecimal(r.GetValueOrDefault("Alacak") ?? 0m);
-                result.Add(AccountingVoucherStore.Exact(new(r) { ["HesapAdi"] = accounts[Convert.ToInt32(r["BankaId"])]["HesapAdi"], ["YuruyenBakiye"] = balance }));
-            }
-        }
-        return result;
+        return Balances(rows.Where(r => accounts.ContainsKey(Convert.ToInt32(r["BankaId"] ?? 0)) && Department(r.GetValueOrDefault("BolumKodu"))
+            && !(hideCancelled && (r.GetValueOrDefault("Iptal") is true || r.GetValueOrDefault("IptalEdildi") is true)))
+            .Select(r => new Dictionary<string, object?>(r) { ["HesapAdi"] = accounts[Convert.ToInt32(r["BankaId"])]["HesapAdi"] }));
     }
+
+    /// <summary>Each account's movements (one account's rows at a time) through BankMovementRules.Populate.</summary>
+    internal static List<Dictionary<string, object?>> Balances(IEnumerable<Dictionary<string, object?>> rows)
+        => rows.GroupBy(r => r["BankaId"]).SelectMany(account => { var list = account.ToList(); BankMovementRules.Populate(list, true); return list; }).Select(AccountingVoucherStore.Exact).ToList();
 
     /// <summary>One voucher with its movements; a movement out of the user's departments denies the whole voucher.</summary>
     internal async Task<object> Voucher(int id, CancellationToken ct)

@@ -10,9 +10,9 @@ internal static class BusinessAuditText
 
     internal static string RecordName(object? code, object? name) => ErpBusinessLog.RecordName(code, name);
 
-    /// <summary>The Ekleme/Silme/Degistirme flags of a Log row as one word; a row with none is a view.</summary>
+    /// <summary>The Ekleme/Silme/Degistirme flags of a Log row as one word (UserTrackingRules.LogAction).</summary>
     internal static string Operation(bool added, bool removed, bool changed) =>
-        added ? "Ekleme" : removed ? "Silme" : changed ? "Değiştirme" : "Görüntüleme";
+        Allevik.Platform.Application.UserTrackingRules.LogAction(added, changed, removed);
 
     internal static string MovementAction(string action) => action switch
     {

@@ -4,9 +4,10 @@ using Allevik.Platform.Application;
 namespace Allevik.Platform.Server;
 
 /// <summary>
-/// The company, access and rights a cheque/note receipt (bordro) operation runs under.
+/// The company, access and rights a cheque/note receipt (bordro) operation runs under; Detailed is
+/// the company's CekVeSenetlerCariHareketlereDetayliAktarilsin (a customer posting per card).
 /// </summary>
-internal sealed record ChequeReceiptContext(BankContext Bank, bool Admin, bool CanHidden)
+internal sealed record ChequeReceiptContext(BankContext Bank, bool Admin, bool CanHidden, bool Detailed = false)
 {
     internal bool Visible(IReadOnlyDictionary<string, object?> row) => (CanHidden || row.GetValueOrDefault("GizliBelge") is not true)
         && (Bank.Access.Unrestricted || Bank.Access.Departments.Contains(Convert.ToString(row.GetValueOrDefault("BolumKodu"))!));
@@ -36,6 +37,8 @@ internal sealed partial class ChequeReceiptService(FormMenu menu, ErpIdentitySer
         using var system = menu.SistemBaglantisiOlustur();
         await system.OpenAsync(ct);
         var row = (await SqlRowReader.Read(system, null, "SELECT GizliBelgeKullanimi FROM dbo.Kullanicilar WHERE ID=@id", settings.CommandTimeoutSeconds, ct, ("@id", user.Id))).SingleOrDefault() ?? throw new ErpAccessDeniedException();
-        return new(new BankContext(menu.SirketNo, menu.AktifSirket.Id, user.Id, user.DisplayName, access), user.Admin, user.Admin || row["GizliBelgeKullanimi"] is true);
+        var company = (await SqlRowReader.Read(system, null, "SELECT CekVeSenetlerCariHareketlereDetayliAktarilsin FROM dbo.Sirketler WHERE ID=@id", settings.CommandTimeoutSeconds, ct, ("@id", menu.AktifSirket.Id))).SingleOrDefault();
+        return new(new BankContext(menu.SirketNo, menu.AktifSirket.Id, user.Id, user.DisplayName, access), user.Admin, user.Admin || row["GizliBelgeKullanimi"] is true,
+            company?.GetValueOrDefault("CekVeSenetlerCariHareketlereDetayliAktarilsin") is true);
     }
 }

@@ -84,15 +84,27 @@ internal sealed class ChequeReceiptStore(SqlConnection connection, ChequeReceipt
         }
         if (mode.CustomerPostingEnabled && input.CustomerId > 0)
         {
-            var (customerType, debit, _) = mode.CustomerPosting(false);
-            await Write(tx, "CariHareketleri", "ID", new() { ["SirketKodu"] = context.Bank.Company, ["BolumKodu"] = input.Department, ["CariId"] = input.CustomerId, ["Tarih"] = input.Date, ["Vade"] = input.Date, ["Turu"] = customerType,
-                ["HareketModul"] = 6, ["HareketBelgeId"] = id, ["Borc"] = debit ? total : 0m, ["Alacak"] = debit ? 0m : total, ["Tutar"] = total, ["GizliBelge"] = input.Hidden == true, ["Aciklama"] = description }, ct);
+            var (customerType, debit, _) = mode.CustomerPosting(context.Detailed);
+            var codes = (await Rows(tx, "SELECT DovizTuru,[MerkezBankasıKodu] Code FROM dbo.Dovizturleri", ct)).GroupBy(r => Convert.ToInt32(r["DovizTuru"])).ToDictionary(g => g.Key, g => Convert.ToString(g.First()["Code"]) ?? "");
+            foreach (var p in CustomerPostings(input, cards, context.Detailed, codes))
+                await Write(tx, "CariHareketleri", "ID", new() { ["SirketKodu"] = context.Bank.Company, ["BolumKodu"] = input.Department, ["CariId"] = input.CustomerId, ["Tarih"] = input.Date, ["Vade"] = p.DueDate ?? input.Date, ["Turu"] = customerType,
+                    ["HareketModul"] = 6, ["HareketBelgeId"] = id, ["Borc"] = debit ? p.Amount : 0m, ["Alacak"] = debit ? 0m : p.Amount, ["Tutar"] = p.Amount, ["DovizTuru"] = p.CurrencyId, ["DovizKuru"] = p.Rate,
+                    ["DovizTutar"] = p.ForeignAmount, ["ProjeId"] = p.ProjectId ?? 0, ["GizliBelge"] = input.Hidden == true, ["Aciklama"] = description }, ct);
         }
         if (afterWrite is not null) await afterWrite(tx, id, ct);
         await ErpBusinessLog.Write(connection, tx, timeout, context.Bank.Company, context.Bank.UserId, context.Bank.UserName, 6, input.Type, id, "Çek/senet işlem bordrosu eklendi", true, ct, details: ErpBusinessLog.Fields(("No", number), ("Tutar", total)));
         await tx.CommitAsync(ct);
         return new { id, number };
     }
+
+    /// <summary>
+    /// The customer side of a receipt through QuickNoteReturnRules.Postings: each card (in the
+    /// receipt's line order) at its currency, amount, foreign amount, the line's rate, project and due date.
+    /// </summary>
+    internal static QuickNoteReturnPosting[] CustomerPostings(ChequeReceiptInput input, IReadOnlyList<Dictionary<string, object?>> cards, bool detailed, IReadOnlyDictionary<int, string> codes)
+        => QuickNoteReturnRules.Postings(input.Date, [.. cards.Select((c, i) => new QuickNoteReturnLine(Convert.ToInt32(c.GetValueOrDefault("DovizTuru") ?? 1), Convert.ToDecimal(c.GetValueOrDefault("Tutar") ?? 0m),
+            Convert.ToDecimal(c.GetValueOrDefault("DovizTutari") ?? 0m), input.Lines[i].Rate, c.GetValueOrDefault("ProjeId") is { } project ? Convert.ToInt32(project) : null, c.GetValueOrDefault("Vade") as DateTime?))],
+            detailed, codes, new Dictionary<int, decimal>());
 
     async Task<int> Write(SqlTransaction tx, string table, string key, Dictionary<string, object?> values, CancellationToken ct)
     {

@@ -23,6 +23,7 @@ internal sealed partial class InvoiceEditorService
         DemandLive();
         var access = await Authorize(InvoiceProgram(input.Kind), "Ekle", ct);
         var amounts = InvoiceCalculations.Calculate(input);
+        input = Stored(input);
         return await InTransaction(connection, transaction, ct, async (c, t) =>
         {
             var company = (await Rows(c, t, "SELECT * FROM dbo.Sirketler WHERE ID=@id", ct, ("@id", menu.AktifSirket!.Id))).SingleOrDefault() ?? [];
@@ -69,6 +70,31 @@ internal sealed partial class InvoiceEditorService
                 amounts.Lines.Select(l => (l.Gross, l.Discount, l.Net, l.Tax, l.Total)).ToArray(),
                 (amounts.Gross, amounts.Discount, amounts.Net, amounts.Tax, amounts.Total), ct);
         });
+    }
+
+    /// <summary>
+    /// An invoice's lines as they are stored: mixed packages checked (DocumentMixedPackages.Groups)
+    /// and VAT-included prices turned into net unit prices (InvoicePriceInput.WithoutVat).
+    /// </summary>
+    internal static InvoiceEditInput Stored(InvoiceEditInput input)
+    {
+        DocumentMixedPackages.Groups([.. input.Lines.Select(l => new MixedPackageRow(l.Id, l.MaterialId, l.Quantity, l.UnitSequence, l.Price, l.MixedPackage, l.Discounts))]);
+        return InvoicePriceInput.WithoutVat(input);
+    }
+
+    /// <summary>
+    /// The invoice's due date and customer postings: without payment codes on its lines, the total at
+    /// DueDate; else one posting per code (InvoicePaymentPlanning.Split, rounded, the last taking
+    /// the rest of the total) and their weighted average due date (InvoicePaymentPlanning.Average).
+    /// </summary>
+    internal static (DateTime Due, InvoicePaymentPlanEntry[] Postings) Payments(InvoiceEditInput input, decimal[] lineTotals, decimal total, IReadOnlyDictionary<int, InvoicePaymentTerm> terms)
+    {
+        var plan = input.Lines.Select((l, i) => new InvoicePaymentPlanLine(l.PaymentId ?? 0, lineTotals[i])).ToArray();
+        if (plan.All(p => p.PaymentId == 0)) return (input.DueDate, [new(0, input.DueDate, total, total)]);
+        if (plan.Any(p => p.PaymentId != 0 && !terms.ContainsKey(p.PaymentId))) throw new ArgumentException("Kalemin ödeme kodu bulunamadı.");
+        var postings = InvoicePaymentPlanning.Split(input.Date, plan, terms).Select(e => e with { Total = decimal.Round(e.Total, 2, MidpointRounding.AwayFromZero) }).ToArray();
+        postings[^1] = postings[^1] with { Total = total - postings[..^1].Sum(e => e.Total) };
+        return (InvoicePaymentPlanning.Average(input.Date, plan, terms), postings);
     }
 
     async Task<object> InTransaction(SqlConnection? connection, SqlTransaction? transaction, CancellationToken ct,
@@ -142,9 +168,12 @@ internal sealed partial class InvoiceEditorService
         }
         var currency = input.Currency ?? new InvoiceCurrency(1, 1m);
         var now = DateTime.Now;
+        var terms = dispatch ? [] : (await Rows(c, t, "SELECT ID,Gun,SabitGun FROM dbo.OdemeTipleri WITH(HOLDLOCK) WHERE SirketKodu=@company", ct, ("@company", menu.SirketNo)))
+            .ToDictionary(r => (int)N(r, "ID"), r => new InvoicePaymentTerm((int)N(r, "ID"), r.GetValueOrDefault("Gun") is null ? null : (int)N(r, "Gun"), r.GetValueOrDefault("SabitGun") as DateTime?));
+        var (due, postings) = dispatch ? (input.DueDate, []) : Payments(input, [.. lines.Select(l => l.Total)], totals.Total, terms);
         var header = new Dictionary<string, object?>
         {
-            ["SirketKodu"] = menu.SirketNo, ["Turu"] = input.Type, ["No"] = input.Number, ["Tarih"] = input.Date, ["Vade"] = input.DueDate,
+            ["SirketKodu"] = menu.SirketNo, ["Turu"] = input.Type, ["No"] = input.Number, ["Tarih"] = input.Date, ["Vade"] = due,
             ["CariId"] = input.CustomerId, ["CariSubeId"] = input.ShippingBranchId ?? 0, ["BolumKodu"] = input.Department, ["AmbarId"] = input.WarehouseId,
             ["PlasiyerId"] = input.SalespersonId, ["Aciklama"] = input.Description, ["GizliAciklama"] = input.PrivateDescription,
             ["BelgeNo"] = input.DocumentNumber, ["Ozelkod"] = input.SpecialCode, ["YetkiKodu"] = input.AuthorizationCode, ["GizliBelge"] = hidden,
@@ -182,18 +211,19 @@ internal sealed partial class InvoiceEditorService
             }
             await SqlRecordWriter.WriteSourceReceipt(c, t, "BelgeDetaylari", "ID", 0, row, timeout, ct);
         }
-        // An invoice debits (sales) or credits (purchases) its customer by its total (HareketModul 3,
-        // Turu = invoice type + 20); a dispatch moves stock only.
-        if (!dispatch && input.CustomerId > 0)
-            await SqlRecordWriter.Write(c, t, "CariHareketleri", "ID", 0, new()
-            {
-                ["SirketKodu"] = menu.SirketNo, ["CariId"] = input.CustomerId, ["HareketModul"] = 3, ["HareketBelgeId"] = id,
-                ["Turu"] = ErpSimpleInvoiceRules.MovementType(input.Type), ["Tarih"] = input.Date, ["Vade"] = input.DueDate, ["No"] = input.Number,
-                ["BelgeNo"] = input.DocumentNumber, ["Aciklama"] = input.Description, ["BolumKodu"] = input.Department, ["PlasiyerId"] = input.SalespersonId,
-                ["AmbarId"] = input.WarehouseId, ["Tutar"] = totals.Total, ["Borc"] = outgoing ? totals.Total : 0m, ["Alacak"] = outgoing ? 0m : totals.Total,
-                ["AcikTutar"] = totals.Total, ["DovizTuru"] = currency.Type, ["DovizKuru"] = currency.Rate, ["DovizTutar"] = totals.Total / currency.Rate,
-                ["GirisCikisKodu"] = outgoing ? -1 : 1, ["GizliBelge"] = hidden, ["KayitTarihi"] = now
-            }, timeout, ct);
+        // An invoice debits (sales) or credits (purchases) its customer by its total, per payment code
+        // (HareketModul 3, Turu = invoice type + 20); a dispatch moves stock only.
+        if (input.CustomerId > 0)
+            foreach (var posting in postings)
+                await SqlRecordWriter.Write(c, t, "CariHareketleri", "ID", 0, new()
+                {
+                    ["SirketKodu"] = menu.SirketNo, ["CariId"] = input.CustomerId, ["HareketModul"] = 3, ["HareketBelgeId"] = id,
+                    ["Turu"] = ErpSimpleInvoiceRules.MovementType(input.Type), ["Tarih"] = input.Date, ["Vade"] = posting.Due, ["No"] = input.Number,
+                    ["BelgeNo"] = input.DocumentNumber, ["Aciklama"] = input.Description, ["BolumKodu"] = input.Department, ["PlasiyerId"] = input.SalespersonId,
+                    ["AmbarId"] = input.WarehouseId, ["Tutar"] = posting.Total, ["Borc"] = outgoing ? posting.Total : 0m, ["Alacak"] = outgoing ? 0m : posting.Total,
+                    ["AcikTutar"] = posting.Total, ["DovizTuru"] = currency.Type, ["DovizKuru"] = currency.Rate, ["DovizTutar"] = posting.Total / currency.Rate,
+                    ["GirisCikisKodu"] = outgoing ? -1 : 1, ["GizliBelge"] = hidden, ["KayitTarihi"] = now
+                }, timeout, ct);
         await ErpBusinessLog.Write(c, t, timeout, menu.SirketNo!, access.User.Id, access.User.UserName, dispatch ? 4 : 3, 1, id,
             (dispatch ? DispatchDocumentTypes.Label(input.Type) : "Fatura") + " · " + input.Number, true, ct);
         return new DocumentSaved(id, input.Number, input.Type);

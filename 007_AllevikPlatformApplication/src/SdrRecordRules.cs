@@ -56,11 +56,11 @@ public static class SdrRecordRules
     /// material, or an empty required amount, gives no row and the reason instead; a missing
     /// salesperson leaves its code empty.
     /// </summary>
-    public static (Dictionary<string, object?>? Row, string Error) Invoice(IReadOnlyDictionary<string, object?> detail, IReadOnlyDictionary<string, object?> header,
+    public static SdrLineMapping Invoice(IReadOnlyDictionary<string, object?> detail, IReadOnlyDictionary<string, object?> header,
         IReadOnlyDictionary<string, object?>? material, IReadOnlyDictionary<string, object?>? customer, IReadOnlyDictionary<string, object?>? sales)
     {
-        if (material is null) return (null, "malzeme kartı bulunamadı");
-        if (customer is null) return (null, "cari kartı bulunamadı");
+        if (material is null) return new(null!, "malzeme kartı bulunamadı");
+        if (customer is null) return new(null!, "cari kartı bulunamadı");
         try
         {
             var row = new Dictionary<string, object?>
@@ -71,8 +71,8 @@ public static class SdrRecordRules
                 ["KDV_ORAN"] = Value(detail, "KdvOran"), ["NET_TUTAR"] = Value(detail, "Net")
             };
             for (var i = 1; i <= 6; i++) row["ISKONTO_" + i] = O(detail, "Isk" + i) is null or DBNull ? 0m : Value(detail, "Isk" + i);
-            return (row, "");
+            return new(row, null);
         }
-        catch (InvalidOperationException ex) { return (null, ex.Message); }
+        catch (InvalidOperationException ex) { return new(null!, ex.Message); }
     }
 }
