@@ -228,12 +228,14 @@ internal sealed partial class AccountingVoucherService
 
     /// <summary>
     /// The session opens in the designer site's Default.aspx as a "layout" session over the rows as
-    /// its report data (report-data.json); an empty design starts from a blank A4 layout.
+    /// its report data (report-data.json, named as the mode's print names its data); an empty design
+    /// starts from a blank A4 layout.
     /// </summary>
     internal static async Task<object> ReportSession(WebReportDesignerHost host, AccountingVoucherContext context, AccountingWorkspaceOpen input, byte[] layout, List<Dictionary<string, object?>> rows, CancellationToken ct)
     {
         var columns = rows.FirstOrDefault()?.Keys.Select(k => new ReportDataColumn(k, rows.Select(r => r[k]).FirstOrDefault(v => v is not null) is decimal ? "decimal" : "string")).ToArray() ?? [];
-        var data = new ReportDataSnapshot("NewDataSet", "Table1", "XtraReportBosSerbestRapor", [new ReportDataTable("Table1", columns, rows)]);
+        var mode = ReportMode(input.Filter!.Mode); var print = ReportDataCatalog.Mode(mode.Module, mode.Type);
+        var data = new ReportDataSnapshot(print.DataSet, print.Member, print.ReportClass, [new ReportDataTable(print.Member, columns, rows)]);
         var session = await host.Create(context.UserId, context.Bank.CompanyId, context.Company, "layout", Convert.ToHexString(SHA256.HashData(layout)), layout.Length == 0 ? BlankLayout : layout, null, ct, input.LayoutId, data, input.Filter, input.Filter!.Mode, erp: true);
         return new { id = session.Id, url = "/api/accounting/reports/runtime/" + session.Id + "/Default.aspx", version = session.Version };
     }

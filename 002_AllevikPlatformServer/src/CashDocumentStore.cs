@@ -78,7 +78,7 @@ internal sealed class CashDocumentStore(SqlConnection connection, CashWriteConte
     internal async Task<ReportDataTable> ReceiptData(int cashId, int documentId, int type, CancellationToken ct)
     {
         var rows = await SqlRowReader.Read(connection, null,
-            "SELECT h.ID,h.Tarih,h.No,h.BelgeNo,h.Aciklama,h.Tutar,h.DovizTutar,h.DovizTuru,f.Turu FisTuru,k.KasaKodu,k.Adi KasaAdi,k.YetkiKodu KasaYetkiKodu,c.Kodu CariKodu,c.Adi CariAdi,c.YetkiKodu,c.BolumKodu,@type Tur " +
+            "SELECT h.ID,h.Tarih,h.No,h.BelgeNo,h.Aciklama,h.Tutar,h.DovizTutar,h.DovizTuru,f.Turu FisTuru,k.KasaKodu,k.Adi KasaAdi,k.YetkiKodu KasaYetkiKodu,c.Kodu CariKodu,c.Adi CariAdi,c.YetkiKodu,c.BolumKodu,@type Tur,CAST(N'' AS nvarchar(400)) TutarYazi " +
             "FROM dbo.CariHareketleri h JOIN dbo.KasaFisleri f ON f.ID=h.HareketBelgeId AND f.SirketKodu=h.SirketKodu JOIN dbo.KasaKartlari k ON k.ID=f.KasaId AND k.SirketKodu=f.SirketKodu " +
             "JOIN dbo.Cariler c ON c.CariId=h.CariId AND c.SirketKodu=h.SirketKodu WHERE h.ID=@id AND h.HareketModul=4 AND f.KasaId=@cash AND h.SirketKodu=@company",
             timeout, ct, ("@id", documentId), ("@cash", cashId), ("@company", context.Company), ("@type", type));

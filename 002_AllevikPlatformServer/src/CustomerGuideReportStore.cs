@@ -45,7 +45,7 @@ internal sealed class CustomerGuideReportStore(SqlConnection connection, string 
     internal Task<ReportDataTable> Label(Dictionary<string, object?> card, CancellationToken ct)
     {
         string[] fields = ["Kodu", "Adi", "Adres", "MahalleAdi", "Ilce", "Il", "Tel", "VergiDaire", "VergiNo"];
-        return Task.FromResult(new ReportDataTable("CariEtiket", fields.Select(k => new ReportDataColumn(k, "string")).ToArray(),
+        return Task.FromResult(new ReportDataTable("CariKartEtiket", fields.Select(k => new ReportDataColumn(k, "string")).ToArray(),
             [fields.ToDictionary(k => k, k => (object?)CustomerGuideReportRules.Text(card, k))]));
     }
     /// <summary>

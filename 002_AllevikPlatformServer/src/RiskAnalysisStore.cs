@@ -152,8 +152,8 @@ internal sealed class RiskAnalysisStore(SqlConnection connection, SqlTransaction
             + " ORDER BY Tarih,No";
         var documents = await SqlRowReader.Read(q, ct);
         ReportDataColumn[] columns = [new("Kaynak", "string"), new("Tarih", "dateTime"), new("No", "string"), new("Turu", "int"), new("Tutar", "decimal")];
-        return new("RiskOnayFormu", "RiskOnay", "XtraReportRiskOnayFormu", [new("RiskOnay", heading.Select(p => new ReportDataColumn(p.Key, CustomerGuideReportStore.SqlType(p.Value?.GetType() ?? typeof(string)))).ToArray(), [heading]),
-            new("Belgeler", columns, documents)]);
+        return new("RiskOnayFormu", "TabloKapanmayanlar", "XtraReportRiskOnayFormu", [new("RiskOnay", heading.Select(p => new ReportDataColumn(p.Key, CustomerGuideReportStore.SqlType(p.Value?.GetType() ?? typeof(string)))).ToArray(), [heading]),
+            new("TabloKapanmayanlar", columns, documents)]);
     }
 
     /// <summary>

@@ -67,7 +67,7 @@ public static class CustomerGuideReportProjection
                 rows.Add(row);
             }
         }
-        return new("CariHesapExtresiBelgeDetayli", [new("CariKodu", "string"), new("CariAdi", "string"), .. MovementColumns, new("MalzemeKodu", "string"), new("MalzemeAdi", "string"),
+        return new("CariDetayliExtre", [new("CariKodu", "string"), new("CariAdi", "string"), .. MovementColumns, new("MalzemeKodu", "string"), new("MalzemeAdi", "string"),
             new("Miktar", "decimal"), new("Birim", "string"), new("BirimFiyat", "decimal"), new("Tutar", "decimal")], rows);
     }
 
