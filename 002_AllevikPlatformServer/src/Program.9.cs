@@ -441,6 +441,7 @@ internal class Program
         builder.Services.AddScoped<CustomerCurrencyTotalsService>();
         builder.Services.AddScoped<CustomerCurrencyTotalsStore>();
         builder.Services.AddScoped<CustomerMovementCommandService>();
+        builder.Services.AddScoped<CustomerMapService>();
         builder.Services.AddScoped<CashSourceRules>();
         builder.Services.AddScoped<CashService>();
         builder.Services.AddScoped<AccountingIncomeService>();
@@ -1323,6 +1324,7 @@ internal class Program
         WebPublicIpProof.Map(app);
         MaterialOptionSetEndpoints.Map(app);
         MaterialWarehouseVariantService.Map(app);
+        CustomerMapService.Map(app);
         await app.RunAsync();
     }
 }
