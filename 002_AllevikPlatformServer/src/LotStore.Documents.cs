@@ -28,6 +28,21 @@ internal sealed partial class LotStore(SqlConnection connection, SqlTransaction?
     }
 
     /// <summary>
+    /// The lot cards of one type (1 products, 2 raw) the company may use whose material is within the
+    /// scope, with their balance; up to 101 rows, so callers can tell there are more.
+    /// </summary>
+    internal async Task<List<Dictionary<string, object?>>> List(int type, string search, CancellationToken ct)
+    {
+        using var q = new SqlCommand("", connection, transaction) { CommandTimeout = timeout };
+        q.Parameters.AddWithValue("@company", company); q.Parameters.AddWithValue("@type", type); q.Parameters.AddWithValue("@search", search);
+        q.CommandText = "SELECT TOP(101) l.ID id,l.LOTNO lotNo,l.MalzemeID materialId,m.Kodu materialCode,m.Adi materialName,b.balance FROM dbo.TBL_DEPO_LOTURUNYERI l"
+            + " JOIN dbo.Malzemeler m ON m.MalzemeId=l.MalzemeID AND m.SirketKodu=@company OUTER APPLY(SELECT ISNULL(SUM(h.ANAMIKTAR*h.TUR),0) balance FROM dbo.TBL_DEPO_LOTHAREKET h WHERE h.LOTURUNYERIID=l.ID)b"
+            + " WHERE l.TURU=@type AND (l.FIRMA=@company OR ISNULL(l.FIRMA,'')='') AND " + SqlAccessScope.Material(q, access, "m")
+            + " AND (@search=N'' OR CHARINDEX(@search,l.LOTNO)>0) ORDER BY l.LOTNO,l.ID";
+        return await SqlRowReader.Read(q, ct);
+    }
+
+    /// <summary>
     /// Lots of one material a document line may pick, with their balance (ANAMIKTAR*TUR). Empty
     /// lots are listed only when includeEmpty is set. Up to 101 rows, so callers can tell there are
     /// more.

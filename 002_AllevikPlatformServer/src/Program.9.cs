@@ -451,6 +451,7 @@ internal class Program
         builder.Services.AddScoped<ConsignmentService>();
         builder.Services.AddScoped<MaterialOptionSetService>();
         builder.Services.AddScoped<MaterialWarehouseVariantService>();
+        builder.Services.AddScoped<LotCardService>();
         builder.Services.AddScoped<SqlDispatchReader>();
         builder.Services.AddScoped<StockConsoleService>();
         builder.Services.AddScoped<StockConsoleStore>();
@@ -1325,6 +1326,7 @@ internal class Program
         MaterialOptionSetEndpoints.Map(app);
         MaterialWarehouseVariantService.Map(app);
         CustomerMapService.Map(app);
+        LotCardService.Map(app);
         await app.RunAsync();
     }
 }

@@ -1,3 +1,5 @@
+using System.Text.Json;
+using Allevik.Platform.Application;
 using Xunit;
 
 namespace Allevik.Tests;
@@ -16,5 +18,36 @@ public class UnreachedJoinRouteTests
             var (status, body) = await ServerStartTests.Send(http, method, path, json);
             Assert.True(status == 403 && body.Contains("Professional"), path + " " + body);
         }
+    }
+
+    // A kind the lot guide has no type for and a field outside the card are refused before access; valid calls reach the
+    // access check, which refuses a user without ERP rights.
+    [Fact]
+    public async Task LotCardsAndMovementsAnswerFromTheirOwnService()
+    {
+        var http = await ServerStartTests.SignedIn();
+        Task<(int, string)> Send(HttpMethod method, string path, string? json = null) => ServerStartTests.Send(http, method, path, json);
+        var (status, body) = await Send(HttpMethod.Get, "/api/lots/movements");
+        Assert.True(status == 400 && body.Contains("Lot rehber türü geçersiz"), body);
+        Assert.Equal(400, (await Send(HttpMethod.Get, "/api/lots/pallets/5")).Item1);
+        (status, body) = await Send(HttpMethod.Post, "/api/lots/products/save", """{"id":0,"values":{"LOTNO":"L1","TURU":1,"Renk":"x"}}""");
+        Assert.True(status == 400 && body.Contains("tanınmayan alan"), body);
+        Assert.Equal(403, (await Send(HttpMethod.Get, "/api/lots/raw?search=L")).Item1);
+        Assert.Equal(403, (await Send(HttpMethod.Post, "/api/lots/raw/save", """{"id":0,"values":{"LOTNO":"L1","TURU":2,"Agirlik":"2.5"}}""")).Item1);
+        Assert.Equal(403, (await Send(HttpMethod.Post, "/api/lots/movements", """{"lotId":5,"date":"2025-01-02","incoming":10,"outgoing":4}""")).Item1);
+    }
+
+    // The card's typed fields, its lot number and type, and the net movement with its direction.
+    [Fact]
+    public void LotCardRulesNormalizeTheCardAndNetTheMovement()
+    {
+        Dictionary<string, JsonElement> Card(string json) => JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(json)!;
+        var values = LotCardRules.Normalize(Card("""{"LOTNO":"L1","TURU":2,"Agirlik":"2.5","ACIKLAMA":null,"SKTDATE":"2025-03-04T10:00:00"}"""));
+        Assert.Equal((2.5m, "", new DateTime(2025, 3, 4)), ((decimal)values["Agirlik"]!, values["ACIKLAMA"], (DateTime)values["SKTDATE"]!));
+        Assert.Throws<ArgumentException>(() => LotCardRules.Normalize(Card("""{"LOTNO":" ","TURU":1}""")));
+        Assert.Throws<ArgumentException>(() => LotCardRules.Normalize(Card("""{"LOTNO":"L1"}""")));
+        Assert.Throws<ArgumentException>(() => LotCardRules.Normalize(Card("""{"LOTNO":"L1","TURU":1,"BELGETARIHI":"1700-01-01"}""")));
+        Assert.Equal((6m, 1), LotCardRules.Movement(10m, 4m));
+        Assert.Equal((4m, -1), LotCardRules.Movement(0m, 4m));
     }
 }
