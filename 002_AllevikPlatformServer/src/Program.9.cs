@@ -468,6 +468,7 @@ internal class Program
         builder.Services.AddScoped<ProductTreeService>();
         builder.Services.AddScoped<TreeWorkOrderService>();
         builder.Services.AddScoped<ConstructionManufacturingService>();
+        builder.Services.AddScoped<SectoralDefinitionService>();
         builder.Services.AddScoped<AllevikAiCenterClient>();
         builder.Services.AddScoped<DynamicSalesService>();
         builder.Services.AddScoped<AllevikAiTools>();
@@ -1327,6 +1328,7 @@ internal class Program
         MaterialWarehouseVariantService.Map(app);
         CustomerMapService.Map(app);
         LotCardService.Map(app);
+        SectoralDefinitionService.Map(app);
         await app.RunAsync();
     }
 }

@@ -50,4 +50,32 @@ public class UnreachedJoinRouteTests
         Assert.Equal((6m, 1), LotCardRules.Movement(10m, 4m));
         Assert.Equal((4m, -1), LotCardRules.Movement(0m, 4m));
     }
+
+    // An unknown definition kind, a value of the wrong type and a read-only field are refused before access; without a
+    // database the screens refuse as their neighbours do.
+    [Fact]
+    public async Task SectoralDefinitionsAnswerFromTheirOwnService()
+    {
+        var http = await ServerStartTests.SignedIn();
+        Task<(int, string)> Send(HttpMethod method, string path, string? json = null) => ServerStartTests.Send(http, method, path, json);
+        Assert.Equal(400, (await Send(HttpMethod.Get, "/api/sectoral/definitions/farm-breeds")).Item1);
+        var (status, body) = await Send(HttpMethod.Post, "/api/sectoral/definitions/slaughter-species/save", """{"id":0,"values":{"code":"K","Kucukbas":"yes"}}""");
+        Assert.True(status == 400 && body.Contains("Küçükbaş değerini kontrol edin"), body);
+        (status, body) = await Send(HttpMethod.Post, "/api/sectoral/definitions/slaughter-species/save", """{"id":3,"version":"v","values":{"OnTanimliKantarId":2}}""");
+        Assert.True(status == 400 && body.Contains("OnTanimliKantarId"), body);
+        Assert.Equal(403, (await Send(HttpMethod.Get, "/api/sectoral/definitions/dental-treatments")).Item1);
+        Assert.Equal(403, (await Send(HttpMethod.Post, "/api/sectoral/definitions/construction-types/save", """{"id":0,"values":{"code":"B","name":"Beton","Birim":"m3"}}""")).Item1);
+    }
+
+    // The fields become their table's columns: name is Name for dental treatments and Adi elsewhere; absent fields stay out.
+    [Fact]
+    public void SectoralDefinitionFieldsBecomeTheirTablesColumns()
+    {
+        Dictionary<string, JsonElement> Values(string json) => JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(json)!;
+        var dental = SectoralDefinitions.Parse(SectoralDefinitions.Mode("dental-treatments"), Values("""{"name":"Dolgu","Fiyat":"1.5e2"}"""));
+        Assert.Equal(new Dictionary<string, object?> { ["Name"] = "Dolgu", ["Fiyat"] = 150m }, dental);
+        var types = SectoralDefinitions.Parse(SectoralDefinitions.Mode("construction-types"), Values("""{"code":"B","name":null}"""));
+        Assert.Equal(new Dictionary<string, object?> { ["Kodu"] = "B", ["Adi"] = "" }, types);
+        Assert.Throws<ArgumentException>(() => SectoralDefinitions.Parse(SectoralDefinitions.Mode("dental-treatments"), Values("""{"Fiyat":"1,5"}""")));
+    }
 }
