@@ -442,6 +442,8 @@ internal class Program
         builder.Services.AddScoped<CustomerCurrencyTotalsStore>();
         builder.Services.AddScoped<CustomerMovementCommandService>();
         builder.Services.AddScoped<CustomerMapService>();
+        builder.Services.AddScoped<CustomerChildAccess>();
+        builder.Services.AddScoped<CustomerChildService>();
         builder.Services.AddScoped<CashSourceRules>();
         builder.Services.AddScoped<CashService>();
         builder.Services.AddScoped<AccountingIncomeService>();
@@ -1329,6 +1331,7 @@ internal class Program
         CustomerMapService.Map(app);
         LotCardService.Map(app);
         SectoralDefinitionService.Map(app);
+        CustomerChildService.Map(app);
         await app.RunAsync();
     }
 }

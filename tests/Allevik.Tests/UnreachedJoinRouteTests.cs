@@ -78,4 +78,32 @@ public class UnreachedJoinRouteTests
         Assert.Equal(new Dictionary<string, object?> { ["Kodu"] = "B", ["Adi"] = "" }, types);
         Assert.Throws<ArgumentException>(() => SectoralDefinitions.Parse(SectoralDefinitions.Mode("dental-treatments"), Values("""{"Fiyat":"1,5"}""")));
     }
+
+    // The tabs' field rules refuse before the card's access; the access refuses an unsaved card and, without a database,
+    // answers the demo's refusal for a demo card.
+    [Fact]
+    public async Task CustomerBranchAndBankTabsAnswerFromTheirOwnService()
+    {
+        var http = await ServerStartTests.SignedIn();
+        Task<(int, string)> Send(HttpMethod method, string path, string? json = null) => ServerStartTests.Send(http, method, path, json);
+        var (status, body) = await Send(HttpMethod.Post, "/api/customer-cards/branches/save", """{"customerId":1,"id":0,"changes":{"CariSubeId":"4"}}""");
+        Assert.True(status == 400 && body.Contains("korumalı şube alanı"), body);
+        (status, body) = await Send(HttpMethod.Post, "/api/customer-cards/bank-accounts/save", """{"customerId":1,"id":0,"changes":{"SwiftCode":"X"}}""");
+        Assert.True(status == 400 && body.Contains("Korumalı"), body);
+        Assert.Equal(409, (await Send(HttpMethod.Get, "/api/customer-cards/branches/0")).Item1);
+        (status, body) = await Send(HttpMethod.Get, "/api/customer-cards/bank-accounts/1");
+        Assert.True(status == 409 && body.Contains("Örnek ortamda cari şube"), body);
+        Assert.Equal(409, (await Send(HttpMethod.Post, "/api/customer-cards/branches/save", """{"customerId":1,"id":0,"changes":{"Kodu":"S1","EfaturaSenaryo":"1"}}""")).Item1);
+    }
+
+    // Branch values are typed as the card stores them; a scenario outside the list, a negative bank and a blank IBAN are refused.
+    [Fact]
+    public void CustomerBranchAndBankRulesCheckAndTypeTheirFields()
+    {
+        Assert.Equal(new Dictionary<string, object?> { ["KonumLatitude"] = 0m, ["EfaturaSenaryo"] = 1, ["Adi"] = "Merkez" },
+            CustomerBranchRules.WriteValues(new Dictionary<string, string> { ["KonumLatitude"] = " ", ["EfaturaSenaryo"] = "1", ["Adi"] = "Merkez" }));
+        Assert.Throws<CardRuleException>(() => CustomerBranchRules.ValidateChanges(new Dictionary<string, string> { ["EIrsaliyeSenaryo"] = "1" }));
+        Assert.Throws<CardRuleException>(() => CustomerBankRules.Validate(new Dictionary<string, string> { ["BankaId"] = "-2" }));
+        Assert.Throws<CardRuleException>(() => CustomerBankRules.Required(new Dictionary<string, object?> { ["BankaIban"] = " " }));
+    }
 }
