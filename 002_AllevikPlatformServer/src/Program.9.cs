@@ -449,6 +449,9 @@ internal class Program
         builder.Services.AddScoped<CustomerCurrencyTotalsService>();
         builder.Services.AddScoped<CustomerCurrencyTotalsStore>();
         builder.Services.AddScoped<CustomerMovementCommandService>();
+        builder.Services.AddScoped<CustomerMapService>();
+        builder.Services.AddScoped<CustomerChildAccess>();
+        builder.Services.AddScoped<CustomerChildService>();
         builder.Services.AddScoped<CashSourceRules>();
         builder.Services.AddScoped<CashService>();
         builder.Services.AddScoped<AccountingIncomeService>();
@@ -458,6 +461,7 @@ internal class Program
         builder.Services.AddScoped<ConsignmentService>();
         builder.Services.AddScoped<MaterialOptionSetService>();
         builder.Services.AddScoped<MaterialWarehouseVariantService>();
+        builder.Services.AddScoped<LotCardService>();
         builder.Services.AddScoped<SqlDispatchReader>();
         builder.Services.AddScoped<StockConsoleService>();
         builder.Services.AddScoped<StockConsoleStore>();
@@ -474,6 +478,7 @@ internal class Program
         builder.Services.AddScoped<ProductTreeService>();
         builder.Services.AddScoped<TreeWorkOrderService>();
         builder.Services.AddScoped<ConstructionManufacturingService>();
+        builder.Services.AddScoped<SectoralDefinitionService>();
         builder.Services.AddScoped<AllevikAiCenterClient>();
         builder.Services.AddScoped<DynamicSalesService>();
         builder.Services.AddScoped<AllevikAiTools>();
@@ -1336,6 +1341,10 @@ internal class Program
         CompanySettingsService.Map(app);
         FarmEndpoints.Map(app);
         PersonnelService.Map(app);
+        CustomerMapService.Map(app);
+        LotCardService.Map(app);
+        SectoralDefinitionService.Map(app);
+        CustomerChildService.Map(app);
         await app.RunAsync();
     }
 }
