@@ -14,9 +14,12 @@ internal sealed class ErpGibUserClient : IDisposable
     private const string Endpoint = "https://portal.edocument-provider.example/edonusum/api/document/getGibUser";
     private const string CredentialsError = "Mükellef servisi kullanıcı adı veya parolayı kabul etmedi. Şirket tanımındaki mükellef kontrol kullanıcı adı/parolasını kontrol edin; bu alanlar boşsa entegratör hesabı kullanılır.";
     private readonly HttpClient http;
+    private readonly string endpoint;
 
-    internal ErpGibUserClient(IReadOnlyDictionary<string, object?> company, HttpMessageHandler? handler = null)
+    /// <summary>The setting Erp:GibUserEndpoint, when given, replaces the provider's address.</summary>
+    internal ErpGibUserClient(IReadOnlyDictionary<string, object?> company, HttpMessageHandler? handler = null, string? endpoint = null)
     {
+        this.endpoint = string.IsNullOrWhiteSpace(endpoint) ? Endpoint : endpoint;
         // Blank or whitespace-only preferred fields fall back to the integrator account fields.
         static string Text(string preferred, string fallback, IReadOnlyDictionary<string, object?> c)
         {
@@ -43,7 +46,7 @@ internal sealed class ErpGibUserClient : IDisposable
     internal async Task<GibResponse> Query(string tax, string document, string alias, CancellationToken ct)
     {
         using var response = await http.GetAsync(
-            $"{Endpoint}?aliasType={Uri.EscapeDataString(alias)}&documentType={Uri.EscapeDataString(document)}&identifier={Uri.EscapeDataString(tax.Trim())}", ct);
+            $"{endpoint}?aliasType={Uri.EscapeDataString(alias)}&documentType={Uri.EscapeDataString(document)}&identifier={Uri.EscapeDataString(tax.Trim())}", ct);
         // 401 and 403 are checked before the general status test so they get the credentials
         // message.
         if (response.StatusCode is System.Net.HttpStatusCode.Unauthorized or System.Net.HttpStatusCode.Forbidden)

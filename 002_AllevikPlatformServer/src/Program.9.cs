@@ -452,6 +452,7 @@ internal class Program
         builder.Services.AddScoped<CustomerMapService>();
         builder.Services.AddScoped<CustomerChildAccess>();
         builder.Services.AddScoped<CustomerChildService>();
+        builder.Services.AddScoped<TaxpayerLabelService>();
         builder.Services.AddScoped<CashSourceRules>();
         builder.Services.AddScoped<CashService>();
         builder.Services.AddScoped<AccountingIncomeService>();
@@ -1345,6 +1346,7 @@ internal class Program
         LotCardService.Map(app);
         SectoralDefinitionService.Map(app);
         CustomerChildService.Map(app);
+        TaxpayerLabelService.Map(app);
         await app.RunAsync();
     }
 }

@@ -85,7 +85,7 @@ internal async Task<PreferencesSnapshot> SaveReportFilter(string key, JsonElemen
 // Only listed key prefixes up to 100 characters are allowed, with an object value of at most 50000
 // characters of raw JSON.
 if (key.Length > 100 || !(key.StartsWith("nostalgic-report:", StringComparison.Ordinal) ||
-key == "incoming-invoices:period" || key == "purchase-console:warehouses" || key.StartsWith("order-batch:", StringComparison.Ordinal)) ||
+key == "incoming-invoices:period" || key == "purchase-console:warehouses" || key.StartsWith("order-batch:", StringComparison.Ordinal) || key.StartsWith("grid-layout:", StringComparison.Ordinal)) ||
 values.ValueKind != JsonValueKind.Object || values.GetRawText().Length > 50000)
 throw new ArgumentException("Rapor filtre hafızası geçersiz.");
 for (int attempt = 0; ; attempt++)
@@ -308,6 +308,17 @@ await Result(async () =>
 if (string.IsNullOrWhiteSpace(input.Scope) || input.Year is < 0 or > 9998 || input.Month is < 0 or > 12)
 throw new ArgumentException("Dönem tercihi geçersiz.");
 return await store.SaveReportFilter("incoming-invoices:period", JsonSerializer.SerializeToElement(new { input.Year, input.Month }), ct, input.Scope);
+}));
+app.MapPost("/api/preferences/grid-layout", async (GridLayoutSave input, WebPreferencesStore store, CancellationToken ct) =>
+await Result(async () =>
+{
+if (string.IsNullOrWhiteSpace(input.Form) || string.IsNullOrWhiteSpace(input.Grid) || input.Layout is null)
+throw new ArgumentException("Tablo düzeni geçersiz.");
+// With the user's SaveGridLayout preference off, the layouts stay as they are.
+var current = await store.Read(ct);
+if (!current.Values.SaveGridLayout) return current;
+// Read back with the preferences (GET /api/preferences), under reportFilterMemory.
+return await store.SaveReportFilter($"grid-layout:{input.Form}:{input.Grid}", JsonSerializer.SerializeToElement(input.Layout, Json), ct, input.Scope);
 }));
 app.MapPost("/api/preferences/accounting-code-order", async (AccountingCodeOrderPreference input, WebPreferencesStore store, CancellationToken ct) => await Result(() => store.SaveAccountingCodeOrder(input, ct)));
 app.MapPost("/api/preferences/accounting-voucher-type", async (AccountingVoucherTypePreference input, WebPreferencesStore store, CancellationToken ct) => await Result(() => store.SaveAccountingVoucherType(input, ct)));

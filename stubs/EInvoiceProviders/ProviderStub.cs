@@ -4,6 +4,8 @@
 // EDM's EFaturaEDMPort and Uyumsoft's Integration and DespatchIntegration. One endpoint on
 // 127.0.0.1 takes every service in SOAP 1.1 or 1.2; the body's first element names the operation,
 // and the reply uses that element's namespace, the request's SOAP version and its character set.
+// Also the provider's REST GİB user list (GET /edonusum/api/document/getGibUser), from the taxpayers
+// registered by the documents sent: receivers' aliases as PK, senders' as GB.
 using System.Text;
 using System.Xml.Linq;
 
@@ -27,6 +29,10 @@ public static class ProviderStub
         var smart = new SmartServices(store);
         var edm = new EdmService(store);
         var uyumsoft = new UyumsoftService(store);
+        app.MapGet("/edonusum/api/document/getGibUser", (HttpContext http, string aliasType, string documentType, string identifier) =>
+            string.IsNullOrEmpty(http.Request.Headers["username"]) || string.IsNullOrEmpty(http.Request.Headers["password"]) ? Results.Unauthorized()
+            : Results.Json(new { isOk = true, gibUserList = store.Taxpayers(identifier, (documentType == "DespatchAdvice" ? "despatch" : "invoice") + (aliasType == "GB" ? "-sender" : ""))
+                .Select(t => new { identifier = t.TaxId, alias = t.Alias, title = t.Title, type = aliasType, aliasCreationTime = t.Created.ToString("s") }) }));
         app.MapPost("/{**path}", async (HttpContext http) =>
         {
             XDocument request;
