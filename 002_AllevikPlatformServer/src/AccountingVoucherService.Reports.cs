@@ -35,13 +35,16 @@ internal sealed partial class AccountingVoucherService
         if (input.Level is < 0 or > 10) throw new ArgumentException("Hesap seviyesi geçersiz.");
         var context = await Context("13-3-3", "Oku", ct);
         var lines = await ReportLines(context, input.From, input.To, null, null, input.Hidden, ct);
-        var rows = lines.GroupBy(l => Level(Convert.ToString(l["HesapKodu"]) ?? "", input.Level)).OrderBy(g => g.Key, StringComparer.Ordinal).Select(g =>
+        return new { rows = TrialRows(lines, input.Level).Select(AccountingVoucherStore.Exact).ToList(), input.From, input.To, input.Level };
+    }
+
+    /// <summary>The trial balance rows of the lines, for the screen and the trial-balance prints (11/2, 11/8).</summary>
+    internal static List<Dictionary<string, object?>> TrialRows(List<Dictionary<string, object?>> lines, int level)
+        => lines.GroupBy(l => Level(Convert.ToString(l["HesapKodu"]) ?? "", level)).OrderBy(g => g.Key, StringComparer.Ordinal).Select(g =>
         {
             decimal debit = g.Sum(l => Convert.ToDecimal(l["Borc"] ?? 0m)), credit = g.Sum(l => Convert.ToDecimal(l["Alacak"] ?? 0m));
-            return AccountingVoucherStore.Exact(new() { ["HesapKodu"] = g.Key, ["HesapAdi"] = input.Level == 0 ? g.First()["HesapAdi"] : null, ["Borc"] = debit, ["Alacak"] = credit, ["Bakiye"] = debit - credit });
+            return new Dictionary<string, object?> { ["HesapKodu"] = g.Key, ["HesapAdi"] = level == 0 ? g.First()["HesapAdi"] : null, ["Borc"] = debit, ["Alacak"] = credit, ["Bakiye"] = debit - credit };
         }).ToList();
-        return new { rows, input.From, input.To, input.Level };
-    }
 
     static string Level(string code, int level) => level == 0 ? code : string.Join('.', code.Split('.').Take(level));
 
@@ -79,7 +82,7 @@ internal sealed partial class AccountingVoucherService
     /// The lines of the range with their voucher and account, at most 200,000. A line or voucher of
     /// a department the user can't see is refused rather than left out, so no total is partial.
     /// </summary>
-    async Task<List<Dictionary<string, object?>>> ReportLines(AccountingVoucherContext context, DateTime from, DateTime to, string? accountFrom, string? accountTo, bool hidden, CancellationToken ct)
+    internal async Task<List<Dictionary<string, object?>>> ReportLines(AccountingVoucherContext context, DateTime from, DateTime to, string? accountFrom, string? accountTo, bool hidden, CancellationToken ct)
     {
         if (from.Year < 1753 || to < from || to.Year > 9998 || accountFrom?.Length > 100 || accountTo?.Length > 100) throw new ArgumentException("Rapor aralığı geçersiz.");
         if (hidden && !context.CanHidden) throw new ErpAccessDeniedException();

@@ -63,6 +63,7 @@ internal sealed partial class ReportSnapshotReader:IReportSnapshotSource
   if(input.Module==34)return BudgetDesignerScope(input,await BudgetPrint(input,ct));
   if(input.Module==18)return AccountingVoucherStore.Version(new{argo.SirketNo,CompanyId=argo.AktifSirket.Id,UserId=argo.AktifKullanici.Id,Snapshot=await PersonnelPrint(input,ct)});
   if(input.Module==99&&input.Type==102)return AccountingVoucherStore.Version(await IncomeService().Print(input,ct));
+  if(TrialMode(input.Module,input.Type))return AccountingVoucherStore.Version(new{argo.SirketNo,UserId=argo.AktifKullanici.Id,Snapshot=(await TrialPrint(input,ct)).Snapshot});
   if(input.Module==11&&input.Type==7)return AccountingVoucherStore.Version(new{argo.SirketNo,CompanyId=argo.AktifSirket.Id,UserId=argo.AktifKullanici.Id,Snapshot=await Statements().Read(input,ct)});
   if(input.Module==11&&input.Type==10)return AccountingVoucherStore.Version(new{argo.SirketNo,CompanyId=argo.AktifSirket.Id,UserId=argo.AktifKullanici.Id,Snapshot=await BalancePlanReport(input,ct)});
   if(input.Module==11&&input.Type==12)return AccountingVoucherStore.Version(new{argo.SirketNo,UserId=argo.AktifKullanici.Id,Snapshot=await BalanceService().Print(BalancePrintInput(input),ct)});

@@ -122,6 +122,9 @@ internal sealed partial class ReportSnapshotReader(FormMenu menu, ErpIdentitySer
 		ReportPrintRules.Validate(input);
 		if (input.Module == 38)
 			return await DekontPrintService().PrintAccess(input, ct);
+		// The trial-balance prints' access is AccountingVoucherService.Context's, which loads the menu itself.
+		if (TrialMode(input.Module, input.Type))
+			return (await TrialPrint(input, ct)).Context.Access;
 		var mode = ReportDataCatalog.Mode(input.Module, input.Type);
 		await menu.YukleAsync(ct);
 		// Module 19 type 7 must be handled here. Every other module 19 type goes on to the common
@@ -196,8 +199,8 @@ internal sealed partial class ReportSnapshotReader(FormMenu menu, ErpIdentitySer
 			return await identities.CustomersAsync(menu.AktifKullanici, menu.SirketNo,
 				ct, "13-1-5");
 		}
-		// Module 11 types 7, 10 and 12 return early, so the single-voucher rule below applies only
-		// to the remaining module 11 types.
+		// Module 11 types 2, 8 (above), 7, 10 and 12 return early, so the single-voucher rule below
+		// applies only to the remaining module 11 types.
 		if (input.Module == 11 && input.Type == 7)
 			return await Statements().Demand(input, ct);
 		if (input.Module == 11 && input.Type == 10)

@@ -147,6 +147,11 @@ internal sealed partial class ReportSnapshotReader : IReportSnapshotSource
             return await IncomeService().Print(input, ct);
         }
 
+        if (TrialMode(input.Module, input.Type))
+        {
+            return (await TrialPrint(input, ct)).Snapshot;
+        }
+
         if (input.Module == 11 && input.Type == 7)
         {
             return await Statements().Read(input, ct);

@@ -59,6 +59,16 @@ table=copy;
 }
 await tx.CommitAsync(ct);return(context,AccountingTransferPrint.Create(table,filter.Mode));
 }
+/// <summary>Tarih aralıklı mizan baskıları (11/2, 11/8): mizan ekranının satırları, modun programıyla.</summary>
+internal static bool TrialMode(int module,int type)=>module==11&&type is 2 or 8;
+async Task<(AccountingVoucherContext Context,ReportDataSnapshot Snapshot)> TrialPrint(ReportPrintFilter input,CancellationToken ct){
+// Every account of the range is totalled, so no body filter applies; the trial balance has no hidden-only view.
+if(input.DocumentId!=0||input.CustomerId!=0||(input.CashIds is{Length:>0})||(input.MaterialIds is{Length:>0})||(input.ProjectIds is{Length:>0})||input.Departments is{Length:>0}||input.Visibility=="hidden")throw new ArgumentException("Mizan için tarih aralığı ve belge görünümü (tümü veya normal) seçin.");
+var mode=ReportDataCatalog.Mode(input.Module,input.Type);var context=await Accounting().Context(mode.Program,"Oku",ct);
+// "all" counts hidden lines where the user holds the hidden-document right, "normal" leaves them out.
+var lines=await Accounting().ReportLines(context,input.From!.Value.ToDateTime(TimeOnly.MinValue),input.To!.Value.ToDateTime(TimeOnly.MinValue),null,null,input.Visibility=="all"&&context.CanHidden,ct);
+return(context,new(mode.DataSet,mode.Member,mode.ReportClass,[catalog.Table(mode.DataSet,mode.Member,AccountingVoucherService.TrialRows(lines,0))]));
+}
 Task<ReportDataSnapshot> IReportSnapshotSource.Read(ReportPrintFilter input,CancellationToken ct)=>Read(input,ct);
 BalancePlanService BalancePlanService()=>new(design,identity,database,configuration??throw new InvalidOperationException("Bilanço yapılandırması bulunamadı."),new(database));
 async Task<ReportDataSnapshot> BalancePlanReport(ReportPrintFilter f,CancellationToken ct){
