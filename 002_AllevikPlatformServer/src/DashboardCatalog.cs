@@ -21,7 +21,7 @@ internal sealed record DashboardCatalogTv(int UserId, string Name, bool Default 
 internal sealed record DashboardCatalogChange(string Action, string Revision, int Id = 0, bool Folder = false, string Version = "", string? Name = null, int? FolderId = null,
     string? Xml = null, DashboardCatalogFile[]? Files = null, DashboardCatalogShortcut? Shortcut = null, DashboardCatalogTv? Tv = null)
 {
-    internal DashboardCatalogFile[] Files { get; init; } = Files ?? [];
+    public DashboardCatalogFile[] Files { get; init; } = Files ?? [];
 }
 
 internal static class DashboardCatalogRules

@@ -1,12 +1,60 @@
 using System.Globalization;
+using Allevik.Platform.Application;
+using Microsoft.Data.SqlClient;
 
 namespace Allevik.Platform.Server;
 
+/// <summary>A dashboard design to save: Id 0 adds one under FolderId; an existing one gives back the version it was read with.</summary>
+internal sealed record DashboardLayoutSave(int Id, int? FolderId, string? Name, string? Version, string? Xml);
+
 /// <summary>
-/// The dashboard catalog's runtime sessions (kind "dashboard-{id}").
+/// The dashboard catalog (tree, links, home widget, commands, design saves) and its runtime
+/// sessions (kind "dashboard-{id}"). Each call checks the active user and company as RuntimeScope
+/// does and runs the store on the system connection, where RuntimeScope reads it; the store keeps
+/// its own transaction for changes.
 /// </summary>
-internal sealed class DashboardCatalogService(FormMenu menu, ErpIdentityService identities, ErpDatabaseSettings settings)
+internal sealed class DashboardCatalogService(FormMenu menu, ErpIdentityService identities, ErpDatabaseSettings settings, IConfiguration configuration)
 {
+    internal static void Map(WebApplication app)
+    {
+        app.MapGet("/api/dashboards", (DashboardCatalogService s, CancellationToken ct) => Result(() => s.Use((store, scope) => store.List(scope, ct), ct)));
+        app.MapGet("/api/dashboards/{id:int}", (int id, DashboardCatalogService s, CancellationToken ct) => Result(() => s.Use((store, scope) => store.Detail(id, scope, ct), ct)));
+        app.MapGet("/api/dashboards/options", (DashboardCatalogService s, CancellationToken ct) => Result(() => s.Use((store, _) => store.Options(ct), ct)));
+        app.MapGet("/api/dashboards/links", (bool? tv, DashboardCatalogService s, CancellationToken ct) => Result(() => s.Use((store, _) => store.Links(tv ?? false, ct), ct)));
+        app.MapGet("/api/dashboards/widget", (DashboardCatalogService s, CancellationToken ct) => Result(() => s.Use((store, _) => store.Widget(ct), ct)));
+        app.MapGet("/api/dashboards/widget/revision", (DashboardCatalogService s, CancellationToken ct) => Result(() => s.Use(async (store, _) => (object)new { revision = await store.WidgetRevision(ct) }, ct)));
+        app.MapPost("/api/dashboards/change", (DashboardCatalogChange input, DashboardCatalogService s, CancellationToken ct) => Result(() => s.Use((store, _) => store.Change(input, ct), ct)));
+        app.MapPost("/api/dashboards/layout", (DashboardLayoutSave input, DashboardCatalogService s, CancellationToken ct) => Result(() =>
+        {
+            var xml = DashboardCatalogEditing.Xml(input.Xml);
+            return s.Use((store, _) => store.SaveLayout(input.Id, input.FolderId, input.Name ?? "", input.Version ?? "", xml, ct), ct);
+        }));
+    }
+
+    bool Demo => !settings.Configured || configuration.GetValue<bool>("Platform:ForceDemo");
+
+    /// <summary>The scope is the session's "userId:companyId", as the dashboard usage records it.</summary>
+    async Task<object> Use(Func<DashboardCatalogStore, string, Task<object>> action, CancellationToken ct)
+    {
+        if (Demo) throw new ErpAccessDeniedException();
+        await menu.YukleAsync(ct);
+        var user = menu.AktifKullanici ?? throw new ErpAccessDeniedException();
+        if (!await identities.CanUseCompanyAsync(user, menu.SirketNo, ct)) throw new ErpAccessDeniedException();
+        await using var c = menu.SistemBaglantisiOlustur();
+        await c.OpenAsync(ct);
+        return await action(new DashboardCatalogStore(c, user, settings.CommandTimeoutSeconds), $"{user.Id}:{menu.AktifSirket.Id}");
+    }
+
+    static async Task<IResult> Result(Func<Task<object>> action)
+    {
+        try { return Results.Json(await action(), ErpDecimalJson.Api); }
+        catch (CardRuleException ex) { return Results.Problem(title: ex.Message, statusCode: ex.Status); }
+        catch (ArgumentException ex) { return Results.Problem(title: ex.Message, statusCode: 400); }
+        catch (ErpAccessDeniedException) { return Results.Problem(title: "Dashboard veya seçili işlem için yetkiniz bulunmuyor.", statusCode: 403); }
+        catch (CompanySelectionRequiredException) { return Results.Problem(title: "Önce şirket seçin.", statusCode: 409); }
+        catch (SqlException ex) { return Results.Problem(title: $"Dashboard işlemi tamamlanamadı (SQL {ex.Number}). İşlem geri alındı; kataloğu yenileyin.", statusCode: ex.Number is 1205 or 1222 ? 409 : 503); }
+    }
+
     /// <summary>
     /// The session is served only to the user and company that opened it, and only while the
     /// dashboard it shows is still live and visible to that user.

@@ -1345,6 +1345,7 @@ internal class Program
         LotCardService.Map(app);
         SectoralDefinitionService.Map(app);
         CustomerChildService.Map(app);
+        DashboardCatalogService.Map(app);
         await app.RunAsync();
     }
 }
