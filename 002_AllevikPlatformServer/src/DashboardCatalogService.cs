@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Text.Json;
 using Allevik.Platform.Application;
 using Microsoft.Data.SqlClient;
 
@@ -29,6 +30,26 @@ internal sealed class DashboardCatalogService(FormMenu menu, ErpIdentityService 
             var xml = DashboardCatalogEditing.Xml(input.Xml);
             return s.Use((store, _) => store.SaveLayout(input.Id, input.FolderId, input.Name ?? "", input.Version ?? "", xml, ct), ct);
         }));
+        app.MapPost("/api/dashboards/{id:int}/open", (int id, DashboardCatalogService s, WebReportDesignerHost host, CancellationToken ct) =>
+            Result(() => s.Open(id, host, ct)));
+    }
+
+    /// <summary>
+    /// Opens a dashboard the user may see, read-only, in the designer site's Dashboard.aspx as a
+    /// "dashboard-{id}" session: its design as layout.repx and its name in dashboard-scope.json.
+    /// The site's dashboard-connection.bin (the company connection string, DPAPI-protected with the
+    /// session id) is not written: off Windows the server cannot protect it with DPAPI (ProtectedData).
+    /// </summary>
+    internal Task<object> Open(int id, WebReportDesignerHost host, CancellationToken ct) =>
+        Use(async (store, _) => await Session(host, menu.AktifKullanici!.Id, menu.AktifSirket!.Id, menu.SirketNo!, id, await store.Record(id, false, ct), ct), ct);
+
+    /// <summary>The session over a dashboard row (Adi, version, Report) read for the user.</summary>
+    internal static async Task<object> Session(WebReportDesignerHost host, int userId, int companyId, string company, int id, Dictionary<string, object?> row, CancellationToken ct)
+    {
+        var xml = row["Report"] as byte[] is { Length: > 0 } bytes ? bytes : throw new CardRuleException("Dashboard içeriği bulunamadı.");
+        var session = await host.Create(userId, companyId, company, "dashboard-" + id, Convert.ToString(row["version"])!, xml, null, ct, id);
+        await File.WriteAllTextAsync(Path.Combine(session.Directory, "dashboard-scope.json"), JsonSerializer.Serialize(new { name = row["Adi"], editable = false }), ct);
+        return new { sessionId = session.Id, url = $"/api/report-designer/{session.Id}/Dashboard.aspx", expiresAt = session.ExpiresAt };
     }
 
     bool Demo => !settings.Configured || configuration.GetValue<bool>("Platform:ForceDemo");

@@ -1,7 +1,8 @@
 // Stand-in for DevExpress.DashboardWeb (the web dashboard control and its storage interface;
 // DevExpress is not served by any registry): loads the dashboard XML from its storage, shows its
 // items and the rows each data source loads, and in designer mode edits the XML and saves it back
-// through the storage (the client's saveDashboard extension posts the editor).
+// through the storage (the client's saveDashboard extension posts the editor). It runs no SQL: a
+// data source's rows come only from DataLoading, so the connection provider is taken and never asked.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -11,6 +12,7 @@ using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 using System.Xml.Linq;
+using DevExpress.DataAccess.Web;
 
 namespace DevExpress.DashboardWeb
 {
@@ -60,6 +62,7 @@ namespace DevExpress.DashboardWeb
         public event EventHandler<DataLoadingWebEventArgs> DataLoading;
         public event EventHandler<DataSourceCacheKeyCreatedEventArgs> DataSourceCacheKeyCreated;
         public void SetDashboardStorage(IDashboardStorage dashboardStorage) { storage = dashboardStorage; }
+        public void SetConnectionStringsProvider(IDataSourceWizardConnectionStringsProvider provider) { }
 
         protected override void OnLoad(EventArgs e)
         {
