@@ -1347,6 +1347,7 @@ internal class Program
         SectoralDefinitionService.Map(app);
         CustomerChildService.Map(app);
         TaxpayerLabelService.Map(app);
+        DashboardCatalogService.Map(app);
         await app.RunAsync();
     }
 }
