@@ -5,7 +5,7 @@
 </script>
 <!DOCTYPE html>
 <html>
-<head runat="server"><meta charset="utf-8" /><title>Rapor Tasarımı</title></head>
+<head runat="server"><meta charset="utf-8" /><title>Rapor Tasarımı</title><script src="/allevik-form-actions.js"></script></head>
 <body>
     <form id="form" runat="server">
         <dx:ASPxReportDesigner ID="Designer" runat="server" ClientInstanceName="ReportDesigner" />

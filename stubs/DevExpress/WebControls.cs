@@ -1,7 +1,9 @@
 // Stand-in for DevExpress.Web's grid view, grid exporter, filter control and callback control
 // (DevExpress is not served by any registry): server-rendered HTML of the bound rows, exports through
 // the printing stand-in, filter criteria kept as text and turned into DataView row filters, and
-// callbacks through ASP.NET's own client callbacks.
+// callbacks through ASP.NET's own client callbacks. Client instances and events are written inline, as the real
+// controls write them; the server's CSP (script-src 'self') runs none of them on a proxied page, where the
+// page's buttons go through the server's shipped scripts (wwwroot/free-report-runtime.js).
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -246,7 +248,7 @@ namespace DevExpress.Web
 
         protected override void RenderContents(HtmlTextWriter writer)
         {
-            writer.Write("<input type='text' style='width:100%' name='" + UniqueID + "' id='" + ClientID + "_text' value='" + HttpUtility.HtmlAttributeEncode(FilterExpression) + "' list='" + ClientID + "_fields'>");
+            writer.Write("<input type='text' size='80' name='" + UniqueID + "' id='" + ClientID + "_text' value='" + HttpUtility.HtmlAttributeEncode(FilterExpression) + "' list='" + ClientID + "_fields'>");
             writer.Write("<datalist id='" + ClientID + "_fields'>" + string.Concat(Columns.Select(c => "<option value='[" + HttpUtility.HtmlAttributeEncode(c.PropertyName) + "]'>" + HttpUtility.HtmlEncode(c.DisplayName) + "</option>")) + "</datalist>");
             Criteria.Script(writer, ClientInstanceName, "Clear:function(){document.getElementById('" + ClientID + "_text').value='';}");
         }

@@ -100,7 +100,7 @@ namespace DevExpress.DashboardWeb
                 writer.Write("</table>");
             }
             if (WorkingMode == WorkingMode.Designer)
-                writer.Write("<textarea name='" + UniqueID + "$xml' rows='20' style='width:100%'>" + HttpUtility.HtmlEncode(dashboard.ToString()) + "</textarea>");
+                writer.Write("<textarea name='" + UniqueID + "$xml' rows='20' cols='120'>" + HttpUtility.HtmlEncode(dashboard.ToString()) + "</textarea>");
             if (!string.IsNullOrEmpty(ClientInstanceName))
                 writer.Write("<script>window." + ClientInstanceName + "={GetDashboardControl:function(){return {findExtension:function(){return {saveDashboard:function(){var f=document.forms[0];return fetch(f.action,{method:'POST',body:new FormData(f),credentials:'same-origin'}).then(function(r){if(!r.ok)throw new Error(r.status);});}};}};}};</script>");
         }

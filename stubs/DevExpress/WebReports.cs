@@ -94,9 +94,9 @@ namespace DevExpress.XtraReports.Web
             string xml;
             using (var reader = new StreamReader(new MemoryStream(Extensions.ReportStorageWebExtension.Registered.GetData(url)), Encoding.UTF8)) xml = reader.ReadToEnd();
             if (message != null) writer.Write("<p role='status'>" + HttpUtility.HtmlEncode(message) + "</p>");
-            writer.Write("<textarea name='" + UniqueID + "$layout' rows='30' style='width:100%'>" + HttpUtility.HtmlEncode(xml) + "</textarea>");
+            writer.Write("<textarea name='" + UniqueID + "$layout' rows='30' cols='120'>" + HttpUtility.HtmlEncode(xml) + "</textarea>");
             writer.Write("<input type='submit' name='" + UniqueID + "$save' value='Save'> <input type='submit' name='" + UniqueID + "$preview' value='Preview'>");
-            if (preview != null) writer.Write("<iframe title='Preview' style='width:100%;height:480px' srcdoc=\"" + HttpUtility.HtmlAttributeEncode(preview) + "\"></iframe>");
+            if (preview != null) writer.Write("<iframe title='Preview' width='100%' height='480' srcdoc=\"" + HttpUtility.HtmlAttributeEncode(preview) + "\"></iframe>");
         }
     }
 }
