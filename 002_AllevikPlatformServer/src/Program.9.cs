@@ -463,6 +463,7 @@ internal class Program
         builder.Services.AddScoped<MaterialOptionSetService>();
         builder.Services.AddScoped<MaterialWarehouseVariantService>();
         builder.Services.AddScoped<LotCardService>();
+        builder.Services.AddScoped<MaterialMovementService>();
         builder.Services.AddScoped<SqlDispatchReader>();
         builder.Services.AddScoped<StockConsoleService>();
         builder.Services.AddScoped<StockConsoleStore>();
@@ -1348,6 +1349,7 @@ internal class Program
         CustomerChildService.Map(app);
         TaxpayerLabelService.Map(app);
         DashboardCatalogService.Map(app);
+        MaterialMovementService.Map(app);
         await app.RunAsync();
     }
 }
