@@ -15,15 +15,27 @@ internal sealed partial class OrderEditorService
         var mode = OrderDocumentTypes.Get(kind);
         OrderListStore.Validate(request);
         if (Demo) return new { items = Array.Empty<object>(), total = 0, demo = true };
-        var context = await Authorize(kind, ct, "Oku");
+        var (_, scope) = await ReadScope(kind, ct);
         await using var connection = apwd.SirketBaglantisiOlustur();
         await connection.OpenAsync(ct);
-        var scope = new OrderAnalysisStore(connection, apwd.SirketNo, apwf.CommandTimeoutSeconds, context.Access, apwd.AktifKullanici.Id,
+        return await new OrderListStore(connection, apwd.SirketNo, apwf.CommandTimeoutSeconds).Read(mode, request, scope, ct);
+    }
+
+    /// <summary>
+    /// The kind's read right and the list's order scope over "b". restrictedRead lets in users
+    /// whose amounts are hidden, as the link audit does; the pending-order console
+    /// (ShipmentPlanningService) reads sales orders so.
+    /// </summary>
+    internal async Task<(OrderEditorContext Context, string Scope)> ReadScope(string kind, CancellationToken ct, bool restrictedRead = false)
+    {
+        var context = await Authorize(kind, ct, "Oku", restrictedRead);
+        // OrderScope only writes SQL text, so the store needs no connection.
+        var scope = new OrderAnalysisStore(null!, apwd.SirketNo, apwf.CommandTimeoutSeconds, context.Access, apwd.AktifKullanici.Id,
             context.Company.GetValueOrDefault("SiparisHerKullaniciKendiKaydiniGorsun") is true,
             context.Company.GetValueOrDefault("MobilBekleyenSiparislerOnaylamadanGorunmesin") is true).OrderScope();
         if (context.User.GetValueOrDefault("AdminYetki") is not true && context.User.GetValueOrDefault("GizliBelgeKullanimi") is not true)
             scope += " AND ISNULL(b.GizliBelge,0)=0";
-        return await new OrderListStore(connection, apwd.SirketNo, apwf.CommandTimeoutSeconds).Read(mode, request, scope, ct);
+        return (context, scope);
     }
 
     /// <summary>

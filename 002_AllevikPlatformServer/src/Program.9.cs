@@ -1348,6 +1348,7 @@ internal class Program
         CustomerChildService.Map(app);
         TaxpayerLabelService.Map(app);
         DashboardCatalogService.Map(app);
+        ShipmentPlanningService.Map(app);
         await app.RunAsync();
     }
 }

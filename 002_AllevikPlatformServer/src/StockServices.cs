@@ -7,7 +7,6 @@ internal sealed class ProductFileApi;
 internal sealed class PriceChangeApi;
 internal sealed class UnitOfMeasureService;
 internal sealed class InventoryBalanceService;
-internal sealed class ShipmentPlanningService;
 internal sealed class OrderSourceService;
 internal sealed class PosSalePosting;
 internal sealed class WarehouseCollectionBulkPostingApi;
