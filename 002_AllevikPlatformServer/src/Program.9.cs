@@ -1350,6 +1350,7 @@ internal class Program
         TaxpayerLabelService.Map(app);
         DashboardCatalogService.Map(app);
         MaterialMovementService.Map(app);
+        ShipmentPlanningService.Map(app);
         await app.RunAsync();
     }
 }
