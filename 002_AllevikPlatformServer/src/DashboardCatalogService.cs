@@ -8,6 +8,9 @@ namespace Allevik.Platform.Server;
 /// <summary>A dashboard design to save: Id 0 adds one under FolderId; an existing one gives back the version it was read with.</summary>
 internal sealed record DashboardLayoutSave(int Id, int? FolderId, string? Name, string? Version, string? Xml);
 
+/// <summary>A design session's draft to save over its dashboard, read with the given version.</summary>
+internal sealed record DashboardSessionSave(Guid SessionId, string? Version);
+
 /// <summary>
 /// The dashboard catalog (tree, links, home widget, commands, design saves) and its runtime
 /// sessions (kind "dashboard-{id}"). Each call checks the active user and company as RuntimeScope
@@ -30,26 +33,49 @@ internal sealed class DashboardCatalogService(FormMenu menu, ErpIdentityService 
             var xml = DashboardCatalogEditing.Xml(input.Xml);
             return s.Use((store, _) => store.SaveLayout(input.Id, input.FolderId, input.Name ?? "", input.Version ?? "", xml, ct), ct);
         }));
-        app.MapPost("/api/dashboards/{id:int}/open", (int id, DashboardCatalogService s, WebReportDesignerHost host, CancellationToken ct) =>
-            Result(() => s.Open(id, host, ct)));
+        app.MapPost("/api/dashboards/{id:int}/open", (int id, bool? design, DashboardCatalogService s, WebReportDesignerHost host, CancellationToken ct) =>
+            Result(() => s.Open(id, design ?? false, host, ct)));
+        app.MapPost("/api/dashboards/{id:int}/save", (int id, DashboardSessionSave input, DashboardCatalogService s, WebReportDesignerHost host, CancellationToken ct) =>
+            Result(() => s.Save(id, input, host, ct)));
     }
 
     /// <summary>
-    /// Opens a dashboard the user may see, read-only, in the designer site's Dashboard.aspx as a
-    /// "dashboard-{id}" session: its design as layout.repx and its name in dashboard-scope.json.
+    /// Opens a dashboard the user may see in the designer site's Dashboard.aspx as a "dashboard-{id}"
+    /// session: its design as layout.repx and its name in dashboard-scope.json. It is read-only
+    /// unless opened for design, which the store allows on every dashboard it lets the user see.
     /// The site's dashboard-connection.bin (the company connection string, DPAPI-protected with the
     /// session id) is not written: off Windows the server cannot protect it with DPAPI (ProtectedData).
     /// </summary>
-    internal Task<object> Open(int id, WebReportDesignerHost host, CancellationToken ct) =>
-        Use(async (store, _) => await Session(host, menu.AktifKullanici!.Id, menu.AktifSirket!.Id, menu.SirketNo!, id, await store.Record(id, false, ct), ct), ct);
+    internal Task<object> Open(int id, bool design, WebReportDesignerHost host, CancellationToken ct) =>
+        Use(async (store, _) => await Session(host, menu.AktifKullanici!.Id, menu.AktifSirket!.Id, menu.SirketNo!, id, await store.Record(id, false, ct), ct, design), ct);
 
     /// <summary>The session over a dashboard row (Adi, version, Report) read for the user.</summary>
-    internal static async Task<object> Session(WebReportDesignerHost host, int userId, int companyId, string company, int id, Dictionary<string, object?> row, CancellationToken ct)
+    internal static async Task<object> Session(WebReportDesignerHost host, int userId, int companyId, string company, int id, Dictionary<string, object?> row, CancellationToken ct, bool editable = false)
     {
         var xml = row["Report"] as byte[] is { Length: > 0 } bytes ? bytes : throw new CardRuleException("Dashboard içeriği bulunamadı.");
         var session = await host.Create(userId, companyId, company, "dashboard-" + id, Convert.ToString(row["version"])!, xml, null, ct, id);
-        await File.WriteAllTextAsync(Path.Combine(session.Directory, "dashboard-scope.json"), JsonSerializer.Serialize(new { name = row["Adi"], editable = false }), ct);
+        await File.WriteAllTextAsync(Path.Combine(session.Directory, "dashboard-scope.json"), JsonSerializer.Serialize(new { name = row["Adi"], editable }), ct);
         return new { sessionId = session.Id, url = $"/api/report-designer/{session.Id}/Dashboard.aspx", expiresAt = session.ExpiresAt };
+    }
+
+    /// <summary>
+    /// Saves a design session's draft over its dashboard through the store's SaveLayout (which reads
+    /// the row for change with the user's grant and the version given).
+    /// </summary>
+    internal Task<object> Save(int id, DashboardSessionSave input, WebReportDesignerHost host, CancellationToken ct) => host.WithLayoutSaveLock(input.SessionId, async () =>
+    {
+        var session = await RuntimeScope(input.SessionId, host, ct);
+        if (session.Kind != "dashboard-" + id) throw new ErpAccessDeniedException();
+        var xml = await Draft(session, ct);
+        return await Use((store, _) => store.SaveLayout(id, null, "", input.Version ?? "", xml, ct), ct);
+    }, ct);
+
+    /// <summary>The draft the site's ScopedDashboardStorage saved (dashboard-draft.xml), as a dashboard definition.</summary>
+    internal static async Task<byte[]> Draft(WebReportDesignSession session, CancellationToken ct)
+    {
+        var path = Path.Combine(session.Directory, "dashboard-draft.xml");
+        if (!File.Exists(path)) throw new CardRuleException("Tasarımı önce dashboard ekranında kaydedin.", 409);
+        return DashboardCatalogEditing.Xml(await File.ReadAllTextAsync(path, ct));
     }
 
     bool Demo => !settings.Configured || configuration.GetValue<bool>("Platform:ForceDemo");
