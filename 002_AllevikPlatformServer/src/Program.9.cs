@@ -481,6 +481,7 @@ internal class Program
         builder.Services.AddScoped<TreeWorkOrderService>();
         builder.Services.AddScoped<ConstructionManufacturingService>();
         builder.Services.AddScoped<SectoralDefinitionService>();
+        builder.Services.AddScoped<ConstructionQuickCardService>();
         builder.Services.AddScoped<AllevikAiCenterClient>();
         builder.Services.AddScoped<DynamicSalesService>();
         builder.Services.AddScoped<AllevikAiTools>();
@@ -1351,6 +1352,7 @@ internal class Program
         DashboardCatalogService.Map(app);
         MaterialMovementService.Map(app);
         ShipmentPlanningService.Map(app);
+        ConstructionQuickCardService.Map(app);
         await app.RunAsync();
     }
 }
