@@ -344,8 +344,6 @@ internal class Program
         builder.Services.AddScoped<OutgoingMail>();
         builder.Services.AddScoped<CompanySettingsService>();
         builder.Services.AddScoped<CompanyDefinitionStore>();
-        // Membership registers the company card's catalogue only when it is active.
-        if (!membershipConfiguration.Active) builder.Services.AddSingleton<CompanyDefinitionCatalog>();
         builder.Services.AddScoped<UserManagementService>();
         builder.Services.AddScoped<UserManagementStore>();
         builder.Services.AddSingleton<UserFieldCatalog>();
