@@ -54,12 +54,12 @@ namespace DevExpress.XtraReports.UI
                 string relation = owner.DataMember != "" && detail.DataMember.StartsWith(owner.DataMember + ".", StringComparison.Ordinal) ? detail.DataMember.Substring(owner.DataMember.Length + 1) : "";
                 return rows != null && owner.Bands.OfType<DetailBand>().Any() && Set(detail.DataSource ?? source)?.Relations.Contains(relation) == true ? relation : null;
             }
-            var related = owner.Bands.OfType<DetailReportBand>().Where(d => d.Visible && Relation(d) != null).ToList();
+            var related = owner.Bands.OfType<DetailReportBand>().Where(d => d.Visible).Select(d => (Band: d, Relation: Relation(d))).Where(d => d.Relation != null).ToList();
             foreach (Band band in owner.Bands.OrderBy(Rank))
             {
                 if (band is DetailReportBand detail)
                 {
-                    if (detail.Visible && !related.Contains(detail)) PrintBands(report, detail, document, detail.DataSource ?? source, Rows(detail.DataSource ?? source, detail.DataMember));
+                    if (detail.Visible && !related.Any(r => r.Band == detail)) PrintBands(report, detail, document, detail.DataSource ?? source, Rows(detail.DataSource ?? source, detail.DataMember));
                 }
                 else if (band is DetailBand)
                 {
@@ -67,7 +67,7 @@ namespace DevExpress.XtraReports.UI
                     else foreach (DataRow row in rows)
                     {
                         PrintBand(report, band, document, source, row);
-                        foreach (DetailReportBand child in related) PrintBands(report, child, document, child.DataSource ?? source, row.GetChildRows(Relation(child)).ToList());
+                        foreach (var (child, relation) in related) PrintBands(report, child, document, child.DataSource ?? source, row.GetChildRows(relation).ToList());
                     }
                 }
                 else PrintBand(report, band, document, source, rows?.FirstOrDefault());
