@@ -17,10 +17,13 @@ internal sealed class CustomerChildService(CustomerChildAccess access, FormMenu 
 {
     internal static void Map(WebApplication app)
     {
-        app.MapGet("/api/customer-cards/branches/{customer:int}", (int customer, CustomerChildService s, CancellationToken ct) => Run(() => s.List(true, customer, ct)));
-        app.MapPost("/api/customer-cards/branches/save", (CustomerChildSave input, CustomerChildService s, CancellationToken ct) => Run(() => s.Save(true, input, ct)));
-        app.MapGet("/api/customer-cards/bank-accounts/{customer:int}", (int customer, CustomerChildService s, CancellationToken ct) => Run(() => s.List(false, customer, ct)));
-        app.MapPost("/api/customer-cards/bank-accounts/save", (CustomerChildSave input, CustomerChildService s, CancellationToken ct) => Run(() => s.Save(false, input, ct)));
+        foreach (var (name, branches) in new[] { ("branches", true), ("bank-accounts", false) })
+        {
+            app.MapGet($"/api/customer-cards/{name}/{{customer:int}}", (int customer, CustomerChildService s, CancellationToken ct) => Run(() => s.List(branches, customer, 0, ct)));
+            app.MapGet($"/api/customer-cards/{name}/{{customer:int}}/{{id:int}}", (int customer, int id, CustomerChildService s, CancellationToken ct) => Run(() => s.List(branches, customer, id, ct)));
+            app.MapPost($"/api/customer-cards/{name}/save", (CustomerChildSave input, CustomerChildService s, CancellationToken ct) => Run(() => s.Save(branches, input, ct)));
+            app.MapPost($"/api/customer-cards/{name}/delete", (CustomerChildSave input, CustomerChildService s, CancellationToken ct) => Run(() => s.Delete(branches, input, ct)));
+        }
     }
 
     async Task<object> Use(int customer, string operation, Func<SqlConnection, SqlTransaction, Task<object>> action, CancellationToken ct)
@@ -49,10 +52,12 @@ internal sealed class CustomerChildService(CustomerChildAccess access, FormMenu 
         SqlRowReader.Read(c, t, $"SELECT * FROM dbo.{Table(branches)}{(id == 0 ? "" : " WITH(UPDLOCK,HOLDLOCK)")} WHERE CariId=@customer AND (@id=0 OR [{key}]=@id)"
             + (branches ? " AND SirketKodu=@company" : "") + $" ORDER BY [{key}]", settings.CommandTimeoutSeconds, ct, ("@customer", customer), ("@id", id), ("@company", menu.SirketNo));
 
-    internal Task<object> List(bool branches, int customer, CancellationToken ct) => Use(customer, "Oku", async (c, t) =>
+    /// <summary>The card's rows, or with an id the one row to open.</summary>
+    internal Task<object> List(bool branches, int customer, int id, CancellationToken ct) => Use(customer, "Oku", async (c, t) =>
     {
         var (_, key) = await Schema(c, t, branches, ct);
-        var rows = await Rows(c, t, branches, key, customer, 0, ct);
+        var rows = await Rows(c, t, branches, key, customer, id, ct);
+        if (id != 0 && rows.Count != 1) throw new ErpAccessDeniedException();
         return new
         {
             fields = branches ? CustomerBranchRules.Fields : CustomerBankRules.Fields, columns = branches ? CustomerBranchRules.ListFields : CustomerBankRules.Fields, key,
@@ -85,6 +90,18 @@ internal sealed class CustomerChildService(CustomerChildAccess access, FormMenu 
             return new { id = await SqlRecordWriter.Write(c, t, Table(branches), key, input.Id, values, settings.CommandTimeoutSeconds, ct) };
         }, ct);
     }
+
+    /// <summary>Deletes a row of the card read at the version it was opened with; Changes are not used.</summary>
+    internal Task<object> Delete(bool branches, CustomerChildSave input, CancellationToken ct) => Use(input.CustomerId, "Cikar", async (c, t) =>
+    {
+        var (_, key) = await Schema(c, t, branches, ct);
+        var row = (input.Id == 0 ? null : (await Rows(c, t, branches, key, input.CustomerId, input.Id, ct)).SingleOrDefault()) ?? throw new ErpAccessDeniedException();
+        if (CardRecordValues.Version(row) != input.Version) throw new CardRuleException("Kayıt başka bir işlemde değişti. Yeniden açın.", 409);
+        await using var command = new SqlCommand($"DELETE FROM dbo.{Table(branches)} WHERE [{key}]=@id AND CariId=@customer", c, t) { CommandTimeout = settings.CommandTimeoutSeconds };
+        command.Parameters.AddWithValue("@id", input.Id); command.Parameters.AddWithValue("@customer", input.CustomerId);
+        await command.ExecuteNonQueryAsync(ct);
+        return new { deleted = input.Id };
+    }, ct);
 
     static async Task<IResult> Run(Func<Task<object>> action)
     {

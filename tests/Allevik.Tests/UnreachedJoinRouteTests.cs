@@ -35,6 +35,9 @@ public class UnreachedJoinRouteTests
         Assert.Equal(403, (await Send(HttpMethod.Get, "/api/lots/raw?search=L")).Item1);
         Assert.Equal(403, (await Send(HttpMethod.Post, "/api/lots/raw/save", """{"id":0,"values":{"LOTNO":"L1","TURU":2,"Agirlik":"2.5"}}""")).Item1);
         Assert.Equal(403, (await Send(HttpMethod.Post, "/api/lots/movements", """{"lotId":5,"date":"2025-01-02","incoming":10,"outgoing":4}""")).Item1);
+        (status, body) = await Send(HttpMethod.Post, "/api/lots/movements", """{"lotId":5,"incoming":79228162514264337593543950335,"outgoing":-1}""");
+        Assert.True(status == 400 && body.Contains("decimal sınırını"), body);
+        Assert.Equal(403, (await Send(HttpMethod.Get, "/api/lots/movements/5")).Item1);
     }
 
     // The card's typed fields, its lot number and type, and the net movement with its direction.
@@ -94,6 +97,8 @@ public class UnreachedJoinRouteTests
         (status, body) = await Send(HttpMethod.Get, "/api/customer-cards/bank-accounts/1");
         Assert.True(status == 409 && body.Contains("Örnek ortamda cari şube"), body);
         Assert.Equal(409, (await Send(HttpMethod.Post, "/api/customer-cards/branches/save", """{"customerId":1,"id":0,"changes":{"Kodu":"S1","EfaturaSenaryo":"1"}}""")).Item1);
+        Assert.Equal(409, (await Send(HttpMethod.Get, "/api/customer-cards/branches/1/3")).Item1);
+        Assert.Equal(409, (await Send(HttpMethod.Post, "/api/customer-cards/bank-accounts/delete", """{"customerId":1,"id":3,"version":"v"}""")).Item1);
     }
 
     // Branch values are typed as the card stores them; a scenario outside the list, a negative bank and a blank IBAN are refused.
