@@ -27,6 +27,7 @@ internal static class IntegrationEndpoints
         MapSdr(app);
         MapVisionPlus(app);
         MapLantekNew(app);
+        MapPanorama(app);
         // The Liper, e-commerce and B2B routes ask for exactDecimals: false explicitly. Their
         // results use the default serializer.
         app.MapGet("/api/integrations/liper/context", ([FromServices] IntegrationService service, CancellationToken ct) => Result(() => service.LiperContext(ct), exactDecimals: false));
@@ -365,6 +366,33 @@ internal static class IntegrationEndpoints
         catch (TaskCanceledException)
         {
             return Results.Problem(statusCode: StatusCodes.Status504GatewayTimeout, detail: "Nextrack işlemi zaman aşımına uğradı. Listeyi yenileyip kontrol edin.");
+        }
+    }
+
+    private static void MapPanorama(WebApplication app)
+    {
+        app.MapGet("/api/integrations/panorama/parameters", (IntegrationService s, CancellationToken c) => PanoramaResult(() => s.PanoramaParameters(c)));
+        // The list and the transfer read the mode, start and end from the query string.
+        app.MapGet("/api/integrations/panorama/list", (int source, [AsParameters] PanoramaQuery q, IntegrationService s, CancellationToken c) => PanoramaResult(() => s.PanoramaList(source, q, c)));
+        app.MapPost("/api/integrations/panorama/transfer", (int source, int id, [AsParameters] PanoramaQuery q, IntegrationService s, CancellationToken c) => PanoramaResult(() => s.PanoramaTransfer(source, id, q, c)));
+    }
+
+    /// <summary>
+    /// Same shape as MayaResult, with Panorama wording.
+    /// </summary>
+    private static async Task<IResult> PanoramaResult(Func<Task<object>> action)
+    {
+        try
+        {
+            return await Result(action, exactDecimals: true);
+        }
+        catch (HttpRequestException)
+        {
+            return Results.Problem(statusCode: StatusCodes.Status502BadGateway, detail: "Panorama servisine erişilemedi.");
+        }
+        catch (TaskCanceledException)
+        {
+            return Results.Problem(statusCode: StatusCodes.Status504GatewayTimeout, detail: "Panorama işlemi zaman aşımına uğradı. Listeyi yenileyip kontrol edin.");
         }
     }
 
