@@ -31,16 +31,11 @@ internal static class BankDemo
         rows = Samples.Select(v => new { ID = v.Id, No = v.No, Tarih = v.Date, Turu = v.Type, TuruSozel = BankVoucherRules.Modes.First(m => m.Type == v.Type).Name, Aciklama = v.Description, Tutar = Amount(v.Lines.Sum(l => l.Debit + l.Credit)) })
     };
 
-    /// <summary>An account's sample movements with their running balance; account 0 gives every account's.</summary>
+    /// <summary>An account's sample movements through BankReadStore.Balances; account 0 gives every account's.</summary>
     internal static object Movements(int accountId)
     {
-        var rows = new List<object>();
-        foreach (var account in Accounts.Where(a => accountId == 0 || a.Id == accountId))
-        {
-            decimal balance = 0;
-            foreach (var v in Samples) foreach (var l in v.Lines.Where(l => l.Account == account.Id))
-                    rows.Add(new { BankaFisId = v.Id, FisNo = v.No, BankaId = account.Id, HesapAdi = account.Name, Tarih = v.Date, Turu = v.Type, Aciklama = v.Description, Borc = Amount(l.Debit), Alacak = Amount(l.Credit), Bakiye = Amount(balance += l.Debit - l.Credit) });
-        }
+        var rows = BankReadStore.Balances(Accounts.Where(a => accountId == 0 || a.Id == accountId).SelectMany(account => Samples.SelectMany(v => v.Lines.Where(l => l.Account == account.Id).Select(l => new Dictionary<string, object?>
+            { ["BankaFisId"] = v.Id, ["FisNo"] = v.No, ["BankaId"] = account.Id, ["HesapAdi"] = account.Name, ["Tarih"] = v.Date, ["Turu"] = v.Type, ["Aciklama"] = v.Description, ["Borc"] = l.Debit, ["Alacak"] = l.Credit }))));
         return new { locked = true, demo = true, rows, accountId, openable = Array.Empty<int>(), access = new { update = false } };
     }
 

@@ -7,9 +7,9 @@ namespace Allevik.Platform.Application;
 public static class MaterialFileRules
 {
     /// <summary>
-    /// Gallery images up to 8 MB, documents up to 20 MB.
+    /// Gallery images up to 8 MB; documents up to DocumentManagementRules.MaxFileBytes (20 MB).
     /// </summary>
-    public const int ImageLimit = 8 * 1024 * 1024, DocumentLimit = 20 * 1024 * 1024;
+    public const int ImageLimit = 8 * 1024 * 1024;
 
     /// <summary>
     /// PNG, JPEG, GIF or BMP by signature; null for any other content.
@@ -24,24 +24,9 @@ public static class MaterialFileRules
     };
 
     /// <summary>
-    /// The content type a document is stored with, from its extension; unknown ones are plain bytes.
+    /// The content type a document is stored with, from its extension (DocumentManagementRules.Mime).
     /// </summary>
-    public static string StoredMime(string? name) => Path.GetExtension(name ?? "").ToLowerInvariant() switch
-    {
-        ".pdf" => "application/pdf",
-        ".png" => "image/png",
-        ".jpg" or ".jpeg" => "image/jpeg",
-        ".gif" => "image/gif",
-        ".txt" => "text/plain",
-        ".csv" => "text/csv",
-        ".xml" => "application/xml",
-        ".doc" => "application/msword",
-        ".docx" => "application/vnd.openxmlformats-officedocument.wordprocessingml.document",
-        ".xls" => "application/vnd.ms-excel",
-        ".xlsx" => "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet",
-        ".zip" => "application/zip",
-        _ => "application/octet-stream"
-    };
+    public static string StoredMime(string? name) => DocumentManagementRules.Mime(name ?? "");
 
     /// <summary>
     /// The bare file name (no folders), without characters a file name cannot hold, at most 200
@@ -65,7 +50,7 @@ public static class MaterialFileRules
         byte[] bytes;
         try { bytes = Convert.FromBase64String(content ?? ""); }
         catch (FormatException) { throw new ArgumentException("Dosya içeriği okunamadı."); }
-        if (bytes.Length == 0 || bytes.Length > (kind == "gallery" ? ImageLimit : DocumentLimit)) throw new ArgumentException("Dosya boş veya boyut sınırını aşıyor.");
+        if (bytes.Length == 0 || bytes.Length > (kind == "gallery" ? ImageLimit : DocumentManagementRules.MaxFileBytes)) throw new ArgumentException("Dosya boş veya boyut sınırını aşıyor.");
         if (kind == "gallery" && ImageMime(bytes) is null) throw new ArgumentException("Resim PNG, JPEG, GIF veya BMP olmalıdır.");
         return bytes;
     }

@@ -19,24 +19,19 @@ public static class StockConsoleRules
             throw new ArgumentException("Başlangıç kodu bitiş kodundan büyük olamaz.");
     }
 
+    /// <summary>
+    /// The stock at the filter date, valued by MaterialFixedCostRules: the console's methods 0-3 are
+    /// its methods 0, 2, 1 and 4; no warehouse chosen means every warehouse of the movements.
+    /// </summary>
     public static StockConsoleItem CalculateItem(StockConsoleFilter filter, StockConsoleCard card, IEnumerable<MaterialCostMovement> movements)
     {
         var until = filter.To.ToDateTime(new TimeOnly(23, 59, 59));
-        // No selected warehouses means all warehouses.
-        var rows = movements.Where(r => r.Date <= until && (filter.Warehouses.Length == 0 || filter.Warehouses.Contains(r.Warehouse)))
-            .OrderBy(r => r.Date).ThenBy(r => r.Id).ToArray();
-        var quantity = rows.Sum(r => (r.Quantity ?? 0) * r.Direction);
-        var lastPurchase = rows.LastOrDefault(r => r.Direction == 1 && r.Type == 1) is { } purchase
-            ? MaterialMovementCalculations.UnitCost(purchase) : card.Purchase;
-        var receipts = rows.Where(r => r.Direction == 1).ToArray();
-        decimal unit = filter.CostMethod switch
-        {
-            0 => lastPurchase,
-            1 => MaterialMovementCalculations.Calculate(rows, until, filter.Warehouses.Length == 1 ? filter.Warehouses[0] : null).Fifo,
-            2 => receipts.Sum(r => r.Quantity ?? 0) is var received and not 0 ? receipts.Sum(MaterialMovementCalculations.Cost) / received : lastPurchase,
-            _ => card.Purchase
-        };
-        return new(card.Id, card.Code, card.Name, card.GroupCode, card.GroupName, card.Unit, quantity, unit, quantity * unit, lastPurchase, card.Sale);
+        var all = movements.ToArray();
+        var warehouses = filter.Warehouses.Length == 0 ? all.Select(r => r.Warehouse).Distinct().ToArray() : filter.Warehouses;
+        var quantity = all.Where(r => r.Date <= until && warehouses.Contains(r.Warehouse)).Sum(r => (r.Quantity ?? 0) * r.Direction);
+        decimal Cost(int method) => MaterialFixedCostRules.Calculate(new(filter.To, warehouses, [], method), all, card.Sale, card.Purchase);
+        var unit = Cost(new[] { 0, 2, 1, 4 }[filter.CostMethod]);
+        return new(card.Id, card.Code, card.Name, card.GroupCode, card.GroupName, card.Unit, quantity, unit, quantity * unit, Cost(0), card.Sale);
     }
 
     public static StockConsoleResult Summarize(StockConsoleFilter filter, IEnumerable<StockConsoleItem> source)

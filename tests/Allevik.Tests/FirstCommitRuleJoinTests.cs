@@ -22,12 +22,13 @@ public class FirstCommitRuleJoinTests
     }
 
     [Fact]
-    public void SdrInvoiceAndAuditOperationUseTheFirstCommitShapes()
-    {
-        Assert.IsType<SdrLineMapping>(SdrRecordRules.Invoice(new Dictionary<string, object?>(), new Dictionary<string, object?>(), null, null, null));
-        // UserTrackingRules.LogAction: delete before add, "Görünüm" when no flag is set.
-        Assert.Equal(("Silme", "Görünüm"), (BusinessAuditText.Operation(true, true, false), BusinessAuditText.Operation(false, false, false)));
-    }
+    public void SdrInvoiceGivesTheFirstCommitsLineMapping()
+        => Assert.Equal(new SdrLineMapping(null!, "cari kartı bulunamadı"), SdrRecordRules.Invoice(new Dictionary<string, object?>(), new Dictionary<string, object?>(), new Dictionary<string, object?>(), null, null));
+
+    [Fact]
+    public void AuditOperationIsUserTrackingLogAction()
+        // Delete before add, "Görünüm" when no flag is set.
+        => Assert.Equal(("Silme", "Görünüm"), (BusinessAuditText.Operation(true, true, false), BusinessAuditText.Operation(false, false, false)));
 
     [Fact]
     public void ChequeReceiptCustomerSideFollowsQuickNoteReturnPostings()
@@ -59,4 +60,21 @@ public class FirstCommitRuleJoinTests
         Assert.Equal(Day.AddDays(20), due);
         Assert.Equal([(Day.AddDays(30), 120m), (Day, 60m)], postings.Select(p => (p.Due, p.Total)));
     }
+
+    [Fact]
+    public void StockConsoleValuesThroughMaterialFixedCostRules()
+    {
+        static MaterialCostMovement Move(int day, int direction, int type, decimal quantity, decimal net, string warehouse)
+            => new(day, Day.AddDays(day), direction, type, quantity, net, null, null, null, null, null, null, null, null, warehouse);
+        var card = new StockConsoleCard(1, "M", "M", "", "", "", null, 9, 7);
+        MaterialCostMovement[] moves = [Move(1, 1, 26, 10, 50, "01"), Move(2, 1, 90, 10, 30, "02"), Move(3, -1, 8, 10, 0, "01")];
+        // No warehouse is every warehouse; console 0-3 = last purchase else production entry (5), FIFO (3), average of receipts (4), card purchase price (7).
+        var items = Enumerable.Range(0, 4).Select(m => StockConsoleRules.CalculateItem(new(DateOnly.FromDateTime(Day.AddDays(5)), [], CostMethod: m), card, moves)).ToArray();
+        Assert.Equal([5m, 3m, 4m, 7m], items.Select(i => i.UnitCost));
+        Assert.Equal((10m, 5m), (items[0].Quantity, items[0].LastPurchasePrice));
+    }
+
+    [Fact]
+    public void MaterialFilesTakeDocumentManagementMime()
+        => Assert.Equal(("application/vnd.rar", "application/octet-stream"), (MaterialFileRules.StoredMime("a.RAR"), MaterialFileRules.StoredMime("a.csv")));
 }
