@@ -1,4 +1,6 @@
 using System.Globalization;
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
 using Allevik.Platform.Application;
 using Microsoft.Data.SqlClient;
@@ -41,20 +43,25 @@ internal sealed class DashboardCatalogService(FormMenu menu, ErpIdentityService 
 
     /// <summary>
     /// Opens a dashboard the user may see in the designer site's Dashboard.aspx as a "dashboard-{id}"
-    /// session: its design as layout.repx and its name in dashboard-scope.json. It is read-only
-    /// unless opened for design, which the store allows on every dashboard it lets the user see.
-    /// The site's dashboard-connection.bin (the company connection string, DPAPI-protected with the
-    /// session id) is not written: off Windows the server cannot protect it with DPAPI (ProtectedData).
+    /// session: its design as layout.repx, its name in dashboard-scope.json and the company
+    /// connection for its data sources. It is read-only unless opened for design, which the store
+    /// allows on every dashboard it lets the user see.
     /// </summary>
     internal Task<object> Open(int id, bool design, WebReportDesignerHost host, CancellationToken ct) =>
-        Use(async (store, _) => await Session(host, menu.AktifKullanici!.Id, menu.AktifSirket!.Id, menu.SirketNo!, id, await store.Record(id, false, ct), ct, design), ct);
+        Use(async (store, _) => { await using var company = menu.SirketBaglantisiOlustur(); return await Session(host, menu.AktifKullanici!.Id, menu.AktifSirket!.Id, menu.SirketNo!, id, await store.Record(id, false, ct), ct, design, company.ConnectionString); }, ct);
 
-    /// <summary>The session over a dashboard row (Adi, version, Report) read for the user.</summary>
-    internal static async Task<object> Session(WebReportDesignerHost host, int userId, int companyId, string company, int id, Dictionary<string, object?> row, CancellationToken ct, bool editable = false)
+    /// <summary>
+    /// The session over a dashboard row (Adi, version, Report) read for the user. The connection
+    /// string goes to dashboard-connection.bin DPAPI-protected with the session id, in the machine
+    /// scope the site reads beside the IIS gateway.bin; off Windows there is no DPAPI and no file.
+    /// </summary>
+    internal static async Task<object> Session(WebReportDesignerHost host, int userId, int companyId, string company, int id, Dictionary<string, object?> row, CancellationToken ct, bool editable = false, string? connection = null)
     {
         var xml = row["Report"] as byte[] is { Length: > 0 } bytes ? bytes : throw new CardRuleException("Dashboard içeriği bulunamadı.");
         var session = await host.Create(userId, companyId, company, "dashboard-" + id, Convert.ToString(row["version"])!, xml, null, ct, id);
         await File.WriteAllTextAsync(Path.Combine(session.Directory, "dashboard-scope.json"), JsonSerializer.Serialize(new { name = row["Adi"], editable }), ct);
+        if (connection is not null && OperatingSystem.IsWindows())
+            await File.WriteAllBytesAsync(Path.Combine(session.Directory, "dashboard-connection.bin"), ProtectedData.Protect(Encoding.UTF8.GetBytes(connection), Encoding.UTF8.GetBytes(session.Id.ToString("N")), DataProtectionScope.LocalMachine), ct);
         return new { sessionId = session.Id, url = $"/api/report-designer/{session.Id}/Dashboard.aspx", expiresAt = session.ExpiresAt };
     }
 

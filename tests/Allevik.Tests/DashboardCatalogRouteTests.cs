@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
 using Allevik.Platform.Server;
@@ -14,11 +15,13 @@ namespace Allevik.Tests;
 public class DashboardCatalogRouteTests(DesignerSite site) : IClassFixture<DesignerSite>
 {
     // A design that is no dashboard is refused before access; every route, a catalogue command among them, then
-    // meets the group's own refusal: without the database there is no ERP user.
+    // meets the group's own refusal: without the database there is no ERP user. A dashboard session of user 7 in
+    // company 001 is not this caller's scope: the designer route's RuntimeScope refuses it before the site.
     [Fact]
     public async Task CatalogueRoutesAnswerFromTheirOwnService()
     {
-        var http = await ServerStartTests.SignedIn();
+        var http = ServerStartTests.Start(false, "test-key", out var services);
+        Assert.Equal(HttpStatusCode.NoContent, (await http.PostAsJsonAsync("/api/auth/login", new { accessKey = "test-key" })).StatusCode);
         var (status, body) = await ServerStartTests.Send(http, HttpMethod.Post, "/api/dashboards/layout", """{"id":0,"name":"Ciro","xml":"<XtraReport/>"}""");
         Assert.True(status == 400 && body.Contains("dashboard tasarımı değil"), body);
         foreach (var (method, path, json) in new[] { (HttpMethod.Get, "/api/dashboards", null), (HttpMethod.Get, "/api/dashboards/5", null),
@@ -29,10 +32,16 @@ public class DashboardCatalogRouteTests(DesignerSite site) : IClassFixture<Desig
             (status, body) = await ServerStartTests.Send(http, method, path, json);
             Assert.True(status == 403 && body.Contains("Dashboard veya seçili işlem"), path + " " + body);
         }
+        var host = services.GetRequiredService<WebReportDesignerHost>();
+        var open = JsonSerializer.SerializeToElement(await DashboardCatalogService.Session(host, 7, 1, "001", 5, new() { ["Adi"] = "Ciro", ["version"] = "v1", ["Report"] = "<Dashboard />"u8.ToArray() }, default));
+        (status, body) = await ServerStartTests.Send(http, HttpMethod.Get, open.GetProperty("url").GetString()!);
+        host.Close(open.GetProperty("sessionId").GetGuid());
+        Assert.True(status == 403 && body.Contains("Dizayn Yönetimi işlem yetkiniz"), body);
     }
 
     // An opened dashboard's session is one RuntimeScope serves ("dashboard-{id}") and the site shows its design through
-    // ScopedDashboardStorage, read-only (no editor), with its data cache scoped to the session.
+    // ScopedDashboardStorage, read-only (no editor), with its data cache scoped to the session; it opens without the
+    // dashboard-connection.bin the opener writes only on Windows.
     [Fact]
     public async Task OpenedDashboardShowsInTheSitePage()
     {
