@@ -30,8 +30,9 @@ public static class StockConsoleRules
         var warehouses = filter.Warehouses.Length == 0 ? all.Select(r => r.Warehouse).Distinct().ToArray() : filter.Warehouses;
         var quantity = all.Where(r => r.Date <= until && warehouses.Contains(r.Warehouse)).Sum(r => (r.Quantity ?? 0) * r.Direction);
         decimal Cost(int method) => MaterialFixedCostRules.Calculate(new(filter.To, warehouses, [], method), all, card.Sale, card.Purchase);
-        var unit = Cost(new[] { 0, 2, 1, 4 }[filter.CostMethod]);
-        return new(card.Id, card.Code, card.Name, card.GroupCode, card.GroupName, card.Unit, quantity, unit, quantity * unit, Cost(0), card.Sale);
+        var lastPurchase = Cost(0);
+        var unit = filter.CostMethod == 0 ? lastPurchase : Cost(new[] { 0, 2, 1, 4 }[filter.CostMethod]);
+        return new(card.Id, card.Code, card.Name, card.GroupCode, card.GroupName, card.Unit, quantity, unit, quantity * unit, lastPurchase, card.Sale);
     }
 
     public static StockConsoleResult Summarize(StockConsoleFilter filter, IEnumerable<StockConsoleItem> source)
