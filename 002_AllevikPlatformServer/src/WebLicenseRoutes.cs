@@ -131,6 +131,7 @@ internal static class WebLicenseActivation
         id = id?.Trim() ?? "";
         if (WebServerLicense.ConfigurationProblem(configuration, id) is { } problem) return Answer(new(false, 400, problem));
         if (!settings.Configured) return Answer(new(false, 503, "Lisans etkinleştirmesi için SistemDB bağlantısı gerekir."));
+        await store.EnsureSchema(ct);
         var validation = await license.ValidateDetailed(ct, id, erpUser);
         if (validation.Decision is null)
             return Answer(new(false, validation.UnavailableMessage is null ? 403 : 503,
