@@ -10,15 +10,17 @@
         Dashboard.SetConnectionStringsProvider(new Allevik.ReportDesigner.ScopedDashboardConnections());
         Allevik.ReportDesigner.DashboardRuntimeCache.Configure(Dashboard);
         Dashboard.InitialDashboardId = Allevik.ReportDesigner.ScopedDashboardStorage.Id;
+        Save.Visible = Dashboard.WorkingMode == DevExpress.DashboardWeb.WorkingMode.Designer;
     }
 </script>
 <!DOCTYPE html>
 <html>
-<head runat="server"><meta charset="utf-8" /><title>Dashboard</title></head>
+<head runat="server"><meta charset="utf-8" /><title>Dashboard</title><script src="/allevik-form-actions.js"></script></head>
 <body>
     <form id="form" runat="server">
         <dx:ASPxDashboard ID="Dashboard" runat="server" ClientInstanceName="Dashboard" Width="100%" Height="700px"
             UseDashboardConfigurator="false" AllowCreateNewDashboard="false" AllowOpenDashboard="false" />
+        <asp:Button ID="Save" runat="server" Text="Kaydet" />
     </form>
 </body>
 </html>

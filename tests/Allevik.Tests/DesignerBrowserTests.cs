@@ -20,7 +20,7 @@ namespace Allevik.Tests;
 /// <summary>
 /// The designer site's pages in Debian's headless Chromium through the real server's proxy route, under its CSP
 /// (script-src 'self') and its guard on POSTs under /api (X-Allevik-Client): the page's commands, exports and the
-/// designer's save go through the shipped scripts.
+/// designer's and the dashboard designer's saves go through the shipped scripts.
 /// </summary>
 public class DesignerBrowserTests(DesignerSite site) : IClassFixture<DesignerSite>
 {
@@ -61,6 +61,13 @@ public class DesignerBrowserTests(DesignerSite site) : IClassFixture<DesignerSit
         browser.Eval("document.querySelector('textarea').value=document.querySelector('textarea').value.replace('Satış','Taslak');document.querySelector('input[value=Save]').click()");
         Assert.Equal("Saved.", browser.Until("document.querySelector('[role=status]')?.textContent"));
         Assert.Contains("DisplayName=\"Taslak\"", File.ReadAllText(Path.Combine(layout.Directory, "draft.repx")));
+
+        // A dashboard opened for design (as /api/dashboards/{id}/open?design=true): its save writes the draft the save route reads.
+        var dashboard = host.Session(JsonSerializer.SerializeToElement(await DashboardCatalogService.Session(host, 7, 1, "001", 5, new() { ["Adi"] = "Ciro", ["version"] = "v1", ["Report"] = "<Dashboard><Title Text=\"Ciro\" /></Dashboard>"u8.ToArray() }, default, true)).GetProperty("sessionId").GetGuid());
+        browser.Open($"{server}/api/report-designer/{dashboard.Id}/Dashboard.aspx");
+        browser.Eval("document.querySelector('textarea').value=document.querySelector('textarea').value.replace('Ciro','Taslak');document.getElementById('Save').click()");
+        Assert.True(SpinWait.SpinUntil(() => File.Exists(Path.Combine(dashboard.Directory, "dashboard-draft.xml")), 20000));
+        Assert.Equal("<Dashboard><Title Text=\"Taslak\" /></Dashboard>", System.Text.Encoding.UTF8.GetString(await DashboardCatalogService.Draft(dashboard, default)));
     }
 
     /// <summary>The route's owner check asks the ERP database, which can't be had here: this endpoint hands the session
