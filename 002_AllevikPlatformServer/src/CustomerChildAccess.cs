@@ -21,6 +21,7 @@ internal sealed class CustomerChildAccess
     /// </summary>
     internal string Scope(string feature) => Demo ? $"demo:{feature}" : $"{menu.AktifKullanici.Id}:{menu.AktifSirket.Id}:{feature}";
     internal async Task<bool> Permission(string operation, CancellationToken ct) => Demo || await identities.CustomerPermission(menu.AktifKullanici, operation, ct, "4-1-1");
+    internal static string IdFilter(int customer) => JsonSerializer.Serialize(new[] { new { field = "id", @operator = "eq", value = customer.ToString() } });
     internal async Task Demand(int customer, string operation, CancellationToken ct)
     {
         if (customer <= 0) throw new CardRuleException("Bu işlem için önce cari hesabı kaydedin.", 409, null);
@@ -28,7 +29,7 @@ internal sealed class CustomerChildAccess
         await menu.CariYetkileriniYukleAsync(ct);
         // The requested operation is only allowed together with read permission.
         if (!await Permission("Oku", ct) || !await Permission(operation, ct)) throw new ErpAccessDeniedException();
-        var filters = JsonSerializer.Serialize(new[] { new { field = "id", op = "eq", value = customer.ToString() } });
+        var filters = IdFilter(customer);
         // Visibility is checked by reading the customer through the list query filtered by id.
         // Anything other than exactly one row is treated as denied.
         var page = await customers.ReadAsync(new CustomerListRequest(null, 1, 1, "all", "all", null, null, "code", false, null, null, null, filters, null, null, "usage", null, null), ct);

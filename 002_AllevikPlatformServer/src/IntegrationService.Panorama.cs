@@ -55,7 +55,7 @@ internal sealed partial class IntegrationService
                 var row = (await store.Read(query, p, null, ct, id)).SingleOrDefault() ?? throw new CardRuleException("Aktarılacak kayıt bulunamadı.", 404);
                 await store.GuardDate(System.Convert.ToDateTime(row["Tarih"]), query.Mode, null, ct);
                 using PanoramaSoapSession session = new();
-                await session.Post(p, "SaveEntitySetWithLogin", store.Build(query, p, row), ct);
+                PanoramaSmartConnect.Parse(await session.Post(p, "SaveEntitySetWithLogin", store.Build(query, p, row), ct), reply: "SaveEntitySetWithLoginResult");
             },
             () => store.Mark(query.Mode, id, null, ct), () => store.Unlock(query.Mode, id, System.Threading.CancellationToken.None));
         return new { id, message = "Panorama aktarımı tamamlandı." };

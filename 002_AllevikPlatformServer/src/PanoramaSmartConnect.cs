@@ -44,9 +44,10 @@ internal static class PanoramaSmartConnect
     internal static List<PanoramaRow> Parse(
         XDocument xml,
         bool customers = false,
-        PanoramaQuery? query = null)
+        PanoramaQuery? query = null,
+        string reply = "GetBytesEntitySetWithPacketLoginResult")
     {
-        XElement result = xml.Descendants().SingleOrDefault(e => e.Name.LocalName == "GetBytesEntitySetWithPacketLoginResult")
+        XElement result = xml.Descendants().SingleOrDefault(e => e.Name.LocalName == reply)
             ?? throw new CardRuleException("Panorama SC listeleme yanıtı okunamadı.", 502);
         string? success = result.Elements().FirstOrDefault(e => e.Name.LocalName == "IsSuccess")?.Value;
         // A missing or empty IsSuccess counts as success; only another value except "true" or "1"

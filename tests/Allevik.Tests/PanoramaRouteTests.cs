@@ -45,4 +45,30 @@ public class PanoramaRouteTests
         Assert.Equal(["lock", "START", "REJECTED", "unlock"], await Run(false, () => throw new CardRuleException("reddedildi", 502)));
         Assert.Equal(["lock", "unlock"], await Run(true, () => Task.CompletedTask));
     }
+
+    // A 200 reply whose save result is not a success (a local listener answers it) ends the send with the
+    // reply's text: REJECTED, no mark, the lock released.
+    [Fact]
+    public async Task RefusedSaveReplyIsLoggedRejectedAndLeftUnmarked()
+    {
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0); probe.Start();
+        var port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
+        using var listener = new System.Net.HttpListener(); listener.Prefixes.Add($"http://127.0.0.1:{port}/"); listener.Start();
+        var answer = Task.Run(async () =>
+        {
+            var context = await listener.GetContextAsync();
+            var reply = System.Text.Encoding.UTF8.GetBytes("""<soap:Envelope xmlns:soap="http://schemas.xmlsoap.org/soap/envelope/"><soap:Body><SaveEntitySetWithLoginResponse xmlns="http://tempuri.org/"><SaveEntitySetWithLoginResult><IsSuccess>false</IsSuccess><ResultString>Müşteri kodu bulunamadı.</ResultString></SaveEntitySetWithLoginResult></SaveEntitySetWithLoginResponse></soap:Body></soap:Envelope>""");
+            context.Response.ContentType = "text/xml"; await context.Response.OutputStream.WriteAsync(reply); context.Response.Close();
+        });
+        var source = new PanoramaRow { ["ServisAdresi"] = $"http://127.0.0.1:{port}/" };
+        var steps = new List<string>();
+        var refused = await Assert.ThrowsAsync<CardRuleException>(() => IntegrationService.PanoramaSteps(async () => steps.Add("lock"), async () => false, async s => steps.Add(s), async () =>
+        {
+            using PanoramaSoapSession session = new();
+            PanoramaSmartConnect.Parse(await session.Post(source, "SaveEntitySetWithLogin", new XDocument(new XElement("x")), default), reply: "SaveEntitySetWithLoginResult");
+        }, async () => steps.Add("mark"), async () => steps.Add("unlock")));
+        await answer;
+        Assert.Equal("Müşteri kodu bulunamadı.", refused.Message);
+        Assert.Equal(["lock", "START", "REJECTED", "unlock"], steps);
+    }
 }
