@@ -1351,6 +1351,7 @@ internal class Program
         MaterialMovementService.Map(app);
         ShipmentPlanningService.Map(app);
         ConstructionQuickCardService.Map(app);
+        DispatchEndpoints.Map(app);
         await app.RunAsync();
     }
 }
