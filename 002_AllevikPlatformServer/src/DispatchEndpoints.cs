@@ -22,6 +22,13 @@ internal static class DispatchEndpoints
         }));
         d.MapGet("/{kind}/{id:int}/record-info", (string kind, int id, int? page, string? search, SqlDispatchReader r, CancellationToken ct) => Result(() => r.RecordInfo(kind, id, page ?? 1, search, ct)));
         d.MapGet("/{kind}/{id:int}/record-info/{logId:int}", (string kind, int id, int logId, SqlDispatchReader r, CancellationToken ct) => Result(() => r.RecordDetail(kind, id, logId, ct)));
+        d.MapGet("/{kind}/{id:int}/record-info/{logId:int}/html", (string kind, int id, int logId, HttpResponse response, SqlDispatchReader r, CancellationToken ct) => Result(async () =>
+        {
+            var detail = await r.RecordDetail(kind, id, logId, ct);
+            response.Headers.CacheControl = "no-store";
+            response.Headers.ContentSecurityPolicy = "default-src 'none'; style-src 'unsafe-inline'; img-src data:; frame-ancestors 'self'; sandbox";
+            return Results.Content(detail.Html ?? "Önceki kayıt HTML arşivi bulunmuyor.", "text/html; charset=utf-8");
+        }));
     }
 
     /// <summary>

@@ -18,5 +18,6 @@ public class DispatchRouteTests
         Assert.Equal((400, """{"error":"İrsaliye seçin."}"""), await Send("/api/dispatches/sales/0/details"));
         // The demo page holds no dispatch, so a real id is refused as not the caller's.
         Assert.Equal(403, (await Send("/api/dispatches/sales/5/electronic-view")).Item1);
+        Assert.Equal(403, (await Send("/api/dispatches/sales/5/record-info/7/html")).Item1);
     }
 }
