@@ -8,7 +8,8 @@ namespace Allevik.Platform.Server;
 /// and visibility through CustomerChildAccess, the e-document module licence, then the customer's
 /// labels as the provider's GİB user list gives them now (ErpGibUserClient.Labels, with the
 /// company's taxpayer-check or integrator account): e-invoice PK and GB, and e-dispatch PK and GB
-/// when Dispatch is set. TaxpayerCheck's other fields (Smart, OnlyMatched, ShowErrors) are not used here.
+/// when Dispatch is set, each judged by ETransformationRules.Labels against the card's stored labels.
+/// TaxpayerCheck's other fields (Smart, OnlyMatched, ShowErrors) are not used here.
 /// </summary>
 internal sealed class TaxpayerLabelService(CustomerChildAccess access, FormMenu menu, ErpDatabaseSettings settings, ErpElectronicModuleLicense electronic, IConfiguration configuration)
 {
@@ -24,19 +25,22 @@ internal sealed class TaxpayerLabelService(CustomerChildAccess access, FormMenu 
         CustomerElectronicRules.Demand(input.Dispatch ? ["Efatura", "EIrsaliye"] : ["Efatura"], module.Invoice, module.DespatchAdvice);
         await using var c = menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
-        var card = (await SqlRowReader.Read(c, null, "SELECT VergiNo,TckNo FROM dbo.Cariler WHERE CariId=@id AND SirketKodu=@company", settings.CommandTimeoutSeconds, ct,
+        var card = (await SqlRowReader.Read(c, null, "SELECT VergiNo,TckNo,SirketTuru,Efatura,EfaturaPkEtiketi,EfaturaGbEtiketi,EIrsaliye,EIrsaliyePkEtiketi,EIrsaliyeGbEtiketi FROM dbo.Cariler WHERE CariId=@id AND SirketKodu=@company", settings.CommandTimeoutSeconds, ct,
             ("@id", customer), ("@company", menu.SirketNo))).SingleOrDefault() ?? throw new ErpAccessDeniedException();
-        var tax = CustomerElectronicRules.Tax(Convert.ToString(card["VergiNo"]), Convert.ToString(card["TckNo"]));
+        var tax = CustomerElectronicRules.Tax(ETransformationRules.TaxpayerTax(card["SirketTuru"] is { } type ? Convert.ToInt32(type) : null, Convert.ToString(card["VergiNo"]), Convert.ToString(card["TckNo"])), null);
         await using var system = menu.SistemBaglantisiOlustur();
         await system.OpenAsync(ct);
         var company = (await SqlRowReader.Read(system, null, "SELECT * FROM dbo.Sirketler WHERE ID=@id", settings.CommandTimeoutSeconds, ct, ("@id", menu.AktifSirket.Id))).Single();
         using var gib = new ErpGibUserClient(company, null, configuration["Erp:GibUserEndpoint"]);
-        return new
-        {
-            customerId = customer, tax, pk = await gib.Labels(tax, "Invoice", "PK", ct), gb = await gib.Labels(tax, "Invoice", "GB", ct),
-            dpk = input.Dispatch ? await gib.Labels(tax, "DespatchAdvice", "PK", ct) : null, dgb = input.Dispatch ? await gib.Labels(tax, "DespatchAdvice", "GB", ct) : null
-        };
+        return new { customerId = customer, tax, invoice = await Verdict(gib, tax, card, "Efatura", "Invoice", "E-Fatura", ct), dispatch = input.Dispatch ? await Verdict(gib, tax, card, "EIrsaliye", "DespatchAdvice", "E-İrsaliye", ct) : null };
     }
+
+    /// <summary>
+    /// The provider's PK and GB lists of one document type judged against the card's flag (Efatura,
+    /// EIrsaliye) and its stored labels (flag + PkEtiketi, GbEtiketi).
+    /// </summary>
+    internal static async Task<Allevik.Platform.Contracts.TaxpayerLabelResult> Verdict(ErpGibUserClient gib, string tax, IReadOnlyDictionary<string, object?> card, string flag, string document, string name, CancellationToken ct) =>
+        ETransformationRules.Labels(card[flag] is true, Convert.ToString(card[flag + "PkEtiketi"]), Convert.ToString(card[flag + "GbEtiketi"]), await gib.Labels(tax, document, "PK", ct), await gib.Labels(tax, document, "GB", ct), name);
 
     static async Task<IResult> Run(Func<Task<object>> action)
     {

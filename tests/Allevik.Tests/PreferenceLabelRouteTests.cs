@@ -54,6 +54,9 @@ public class PreferenceLabelRouteTests
             Assert.Equal(["urn:mail:pk@deniz"], await gib.Labels("2222222222 ", "Invoice", "PK", default));
             Assert.Equal(["urn:mail:gb@allevik"], await gib.Labels("1111111111", "Invoice", "GB", default));
             Assert.Empty(await gib.Labels("2222222222", "Invoice", "GB", default));
+            // The check's verdict: a registered card whose stored PK label is no longer listed has its label changed.
+            Assert.Equal(new Allevik.Platform.Contracts.TaxpayerLabelResult(true, "urn:mail:pk@deniz", "", "E-Fatura Kullanıcısı Etiket Değişmiş!"), await TaxpayerLabelService.Verdict(gib, "2222222222",
+                new Dictionary<string, object?> { ["Efatura"] = true, ["EfaturaPkEtiketi"] = "urn:mail:eski@deniz", ["EfaturaGbEtiketi"] = "urn:mail:gb@deniz" }, "Efatura", "Invoice", "E-Fatura", default));
         }
         finally { await providers.StopAsync(); }
     }
