@@ -108,15 +108,15 @@ if(headers.Any(r=>!context.Visible(r)||!context.Department(r["HeaderDepartment"]
 async Task<AccountingIncomeMovement[]> Movements(SqlTransaction tx,DateOnly from,DateOnly to,CancellationToken ct)
 {
 // A year before 1753 is rejected. DateOnly.MaxValue is also refused because adding one day to it
-// would overflow. The upper bound is To plus one day minus 1 ms, so the whole To day counts.
+// would overflow. The upper bound is the exclusive midnight after To, so the whole To day counts.
 if(from.Year<1753||from>to||to==DateOnly.MaxValue)throw new ArgumentException("Tarih aralığı geçersiz.");
 // Posted transaction detail is unavoidable for Gelir Tablosu. Keep it single-connection and parameterized; do not reconstruct SQL from field names.
 var rows=await SqlRowReader.Read(connection,tx,
 "SELECT p.Kod,d.Tarih,d.Turu,d.Borc,d.Alacak,d.BolumKodu,d.GizliBelge,f.BolumKodu HeaderDepartment,f.GizliBelge HeaderHidden\n"+
 "FROM dbo.MuhasebeFisDetaylari d JOIN dbo.MuhasebeHesapPlani p ON p.Id=d.HesapId AND p.SirketKodu=d.SirketKodu\n"+
 "LEFT JOIN dbo.MuhasebeFisleri f ON f.Id=d.FisId AND f.SirketKodu=d.SirketKodu\n"+
-"WHERE d.SirketKodu=@company AND d.Tarih>=@from AND d.Tarih<=@end AND d.Turu<90",
-timeout,ct,("@company",context.Company),("@from",from.ToDateTime(TimeOnly.MinValue)),("@end",to.ToDateTime(TimeOnly.MinValue).AddDays(1).AddMilliseconds(-1)));
+"WHERE d.SirketKodu=@company AND d.Tarih>=@from AND d.Tarih<@end AND d.Turu<90",
+timeout,ct,("@company",context.Company),("@from",from.ToDateTime(TimeOnly.MinValue)),("@end",to.ToDateTime(TimeOnly.MinValue).AddDays(1)));
 // Vouchers with inaccessible line or header sections must not contribute totals.
 if(rows.Any(r=>!context.Visible(r)||!context.Department(r["HeaderDepartment"])||(!context.CanHidden&&r["HeaderHidden"] is bool and true)))throw new ErpAccessDeniedException();
 return rows.Select(r=>new AccountingIncomeMovement(Convert.ToString(r["Kod"])!,(DateTime)r["Tarih"]!,r["Turu"]==null?null:Convert.ToInt32(r["Turu"]),r["Borc"] as decimal?,r["Alacak"] as decimal?)).ToArray();

@@ -53,12 +53,12 @@ internal sealed class CooperativeService(FormMenu menu, ErpIdentityService ident
         await using var c = menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
         (string, object?)[] args = [("@company", menu.SirketNo), ("@id", input.DocumentId), ("@groups", SqlXmlList.Serialize(input.SicilGroups ?? [])), ("@all", input.SicilGroups is null),
-            ("@from", input.From!.Value.ToDateTime(TimeOnly.MinValue)), ("@until", input.To!.Value.ToDateTime(TimeOnly.MaxValue))];
-        const string Totals = "OUTER APPLY(SELECT SUM(ISNULL(h.Borc,0)) Borc,SUM(ISNULL(h.Alacak,0)) Alacak FROM dbo.SicilKartHareketleri h WHERE h.SicilId=s.Id AND h.Tarih<=@until{0}) t";
+            ("@from", input.From!.Value.ToDateTime(TimeOnly.MinValue)), ("@until", input.To!.Value.AddDays(1).ToDateTime(TimeOnly.MinValue))];
+        const string Totals = "OUTER APPLY(SELECT SUM(ISNULL(h.Borc,0)) Borc,SUM(ISNULL(h.Alacak,0)) Alacak FROM dbo.SicilKartHareketleri h WHERE h.SicilId=s.Id AND h.Tarih<@until{0}) t";
         var groups = $"(@all=1 OR s.Grup IN(SELECT value FROM {SqlXmlList.Rows("@groups")}))";
         var sql = input.Type switch
         {
-            1 => "SELECT h.Tarih,h.BelgeNo,h.Aciklama,ISNULL(h.Borc,0) Borc,ISNULL(h.Alacak,0) Alacak FROM dbo.SicilKartHareketleri h JOIN dbo.SicilKartlari s ON s.Id=h.SicilId WHERE s.Id=@id AND s.SirketKodu=@company AND h.Tarih>=@from AND h.Tarih<=@until ORDER BY h.Tarih,h.Id",
+            1 => "SELECT h.Tarih,h.BelgeNo,h.Aciklama,ISNULL(h.Borc,0) Borc,ISNULL(h.Alacak,0) Alacak FROM dbo.SicilKartHareketleri h JOIN dbo.SicilKartlari s ON s.Id=h.SicilId WHERE s.Id=@id AND s.SirketKodu=@company AND h.Tarih>=@from AND h.Tarih<@until ORDER BY h.Tarih,h.Id",
             2 => $"SELECT s.SicilNo,s.AdiSoyadi,s.Grup,s.Telefon,ISNULL(t.Borc,0)-ISNULL(t.Alacak,0) Bakiye FROM dbo.SicilKartlari s {string.Format(Totals, "")} WHERE s.SirketKodu=@company AND {groups} ORDER BY s.SicilNo",
             3 => $"SELECT s.SicilNo,s.AdiSoyadi,ISNULL(t.Borc,0) Borc,ISNULL(t.Alacak,0) Alacak,ISNULL(t.Borc,0)-ISNULL(t.Alacak,0) Bakiye FROM dbo.SicilKartlari s {string.Format(Totals, " AND h.Tarih>=@from")} WHERE s.SirketKodu=@company AND {groups} ORDER BY s.SicilNo",
             4 => "SELECT h.Tarih,h.BelgeNo MakbuzNo,s.SicilNo,s.AdiSoyadi,h.Aciklama,ISNULL(h.Alacak,0) Tutar FROM dbo.SicilKartHareketleri h JOIN dbo.SicilKartlari s ON s.Id=h.SicilId WHERE h.Id=@id AND s.SirketKodu=@company",

@@ -26,14 +26,14 @@ internal sealed class FinanceFiveService(FormMenu menu, ErpIdentityService ident
         await using var c = menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
         var where = await new SqlFinancialReportScope(c, null, access, settings.CommandTimeoutSeconds, SqlXmlList.Rows).Where("Cariler", "c", ct);
-        // The upper bound is the last moment of the To day.
+        // The upper bound is the exclusive midnight after To, so the whole To day counts.
         (string, object?)[] args = [("@company", menu.SirketNo), ("@codes", SqlXmlList.Serialize(access.Codes)), ("@departments", SqlXmlList.Serialize(access.Departments)),
-            ("@types", SqlXmlList.Serialize(access.HiddenTypes)), ("@from", input.From!.Value.ToDateTime(TimeOnly.MinValue)), ("@until", input.To!.Value.ToDateTime(TimeOnly.MaxValue)), ("@customer", input.CustomerId)];
+            ("@types", SqlXmlList.Serialize(access.HiddenTypes)), ("@from", input.From!.Value.ToDateTime(TimeOnly.MinValue)), ("@until", input.To!.Value.AddDays(1).ToDateTime(TimeOnly.MinValue)), ("@customer", input.CustomerId)];
         var rows = await SqlRowReader.Read(c, null,
             SqlXmlList.Materialize("@codes") + SqlXmlList.Materialize("@departments") + SqlXmlList.Materialize("@types") + $"""
 SELECT ISNULL(c.GrupKodu,N'') Grup,c.Kodu,c.Adi,SUM(ISNULL(h.Borc,0)) Borc,SUM(ISNULL(h.Alacak,0)) Alacak,SUM(ISNULL(h.Borc,0)-ISNULL(h.Alacak,0)) Bakiye
 FROM dbo.Cariler c JOIN dbo.CariHareketleri h ON h.CariId=c.CariId AND h.SirketKodu=c.SirketKodu
-WHERE {where} AND h.Tarih>=@from AND h.Tarih<=@until AND (@customer=0 OR c.CariId=@customer)
+WHERE {where} AND h.Tarih>=@from AND h.Tarih<@until AND (@customer=0 OR c.CariId=@customer)
 GROUP BY c.GrupKodu,c.Kodu,c.Adi ORDER BY Grup,c.Kodu
 """, settings.CommandTimeoutSeconds, ct, args);
         return new("FinansDurum", "Baslik", "XtraReportFinansDurumWeb", [new ReportDataTable("Baslik", Columns, rows)]);

@@ -42,11 +42,11 @@ internal sealed class PreAccountingBalanceService(FormMenu menu, ErpIdentityServ
         var scope = new SqlFinancialReportScope(c, null, access, settings.CommandTimeoutSeconds, SqlXmlList.Rows);
         string customers = await scope.Where("Cariler", "c", ct), cheques = await scope.Where("Cekler", "k", ct), notes = await scope.Where("Senetler", "k", ct);
         var lists = SqlXmlList.Materialize("@codes") + SqlXmlList.Materialize("@departments") + SqlXmlList.Materialize("@types");
-        (string, object?)[] args = [("@company", menu.SirketNo), ("@until", request.Date.ToDateTime(TimeOnly.MaxValue)), ("@hidden", request.Hidden == 2),
+        (string, object?)[] args = [("@company", menu.SirketNo), ("@until", request.Date.AddDays(1).ToDateTime(TimeOnly.MinValue)), ("@hidden", request.Hidden == 2),
             ("@codes", SqlXmlList.Serialize(access.Codes)), ("@departments", SqlXmlList.Serialize(access.Departments)), ("@types", SqlXmlList.Serialize(access.HiddenTypes))];
         var balances = await SqlRowReader.Read(c, null, lists + $"""
 SELECT SUM(ISNULL(h.Borc,0)-ISNULL(h.Alacak,0)) Bakiye FROM dbo.Cariler c JOIN dbo.CariHareketleri h ON h.CariId=c.CariId AND h.SirketKodu=c.SirketKodu
-WHERE {customers} AND h.Tarih<=@until GROUP BY c.CariId
+WHERE {customers} AND h.Tarih<@until GROUP BY c.CariId
 """, settings.CommandTimeoutSeconds, ct, args);
         var (receivable, payable) = Split(balances.Select(b => Convert.ToDecimal(b["Bakiye"] ?? 0m)));
         // Card type 1 is the customers' (portfolio, pledged or at the bank for collection), type 2
