@@ -95,7 +95,7 @@ internal static class AllevikAiTradeReport
         var group = args["groupBy"]?.GetValue<string>() ?? "";
         // The key lookup is case-sensitive, so "kategori" is rejected.
         if (!Groups.ContainsKey(group)) throw new ArgumentException("Bu dinamik rapor kırılımı henüz AI'de desteklenmiyor.");
-        var filter = new DynamicSalesFilter(true, Date("from"), Date("to"), args["search"]?.GetValue<string>(), Values("customers"), Values("categories"), null, null, false, "USD", scope);
+        var filter = new DynamicSalesFilter(true, Date("from"), Date("to"), args["search"]?.GetValue<string>(), Values("customers"), Values("categories"), null, null, false, "TRY", scope);
         DynamicSalesStore.Validate(filter);
         return filter;
     }
