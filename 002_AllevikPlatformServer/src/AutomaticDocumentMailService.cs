@@ -82,7 +82,7 @@ internal sealed class AutomaticDocumentMailService(FormMenu menu, ErpDatabaseSet
                     var filter = new ReportPrintFilter(module, snapshotType, 0, false, null, 1, null, null, null, id);
                     var data = await snapshots.Read(filter, ct);
                     var to = management
-                        ? Convert.ToString(parameters.GetValueOrDefault("FaturalarGonderilecekMail")) ?? ""
+                        ? Convert.ToString(parameters.GetValueOrDefault(order ? "SiparislerGonderilecekMail" : "FaturalarGonderilecekMail")) ?? ""
                         : "";
                     if (!management)
                     {
