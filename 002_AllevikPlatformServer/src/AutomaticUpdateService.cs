@@ -164,7 +164,7 @@ internal sealed class AutomaticUpdateService(FormMenu menu, ErpDatabaseSettings 
         MapManual(app);
         app.MapGet("/api/automatic-updates/login-notice", async (AutomaticUpdateService s, CancellationToken ct) => await Result(() => s.LoginNotice(ct)));
         app.MapPost("/api/automatic-updates/acknowledge-notice", async (AutomaticUpdateRetry input, AutomaticUpdateService s, CancellationToken ct) => await Result(() => s.AcknowledgeNotice(input, ct)));
-        app.MapGet("/api/automatic-updates/history", async (string from, string to, string status, AutomaticUpdateService s, CancellationToken ct) => await Result(() => s.History(from, to, status, ct)));
+        app.MapGet("/api/automatic-updates/history", async (string from, string to, string? status, AutomaticUpdateService s, CancellationToken ct) => await Result(() => s.History(from, to, status ?? "", ct)));
         app.MapGet("/api/automatic-updates/runs/{id:guid}", async (Guid id, AutomaticUpdateService s, CancellationToken ct) => await Result(() => s.Detail(id, ct)));
         app.MapGet("/api/automatic-updates", async (AutomaticUpdateService s, CancellationToken ct) => await Result(() => s.Open(ct)));
         app.MapPost("/api/automatic-updates/save", async (AutomaticUpdatePolicySave input, AutomaticUpdateService s, CancellationToken ct) => await Result(() => s.Save(input, ct)));

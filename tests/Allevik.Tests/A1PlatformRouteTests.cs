@@ -27,6 +27,8 @@ public class A1PlatformRouteTests
         Assert.Equal(HttpStatusCode.Unauthorized, (await client.PostAsync("/api/auth/lock", null)).StatusCode);
         // Update management is for ERP admins only; the account photo needs an ERP user.
         Assert.Equal(HttpStatusCode.Forbidden, (await client.GetAsync("/api/automatic-updates")).StatusCode);
+        // The history status is optional: without it the request reaches the admin check instead of failing binding.
+        Assert.Equal(HttpStatusCode.Forbidden, (await client.GetAsync("/api/automatic-updates/history?from=2026-01-01&to=2026-01-31")).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await client.GetAsync("/api/account/photo")).StatusCode);
     }
 }
