@@ -97,15 +97,16 @@ AND (@search=N'' OR CHARINDEX(@search,h.No)>0 OR CHARINDEX(@search,h.Aciklama)>0
 	{if(!amnr.PosPermission)throw new ErpAccessDeniedException();if(S(row,"SirketKodu")!=Bank.Company||!amnr.Department(row.GetValueOrDefault("BolumKodu")))throw new ErpAccessDeniedException();_=await Account(I(row,"BankaId"),false,ct);await GuardDate(Convert.ToDateTime(row["Tarih"]),ct);if(B(row,"Onaylandi")&&!amnr.Admin&&!amnr.ChangeApproved)throw new ErpAccessDeniedException();if(new[]{"Kilitlendi","EmaneteAlindi","KurFarkiHareketineDonustu","Muhasebelesti","DisProgramaAktarim"}.Any(k=>B(row,k))||I(row,"MuhasebeFisId")>0||I(row,"Turu")!=22||N(row,"Alacak")!=0||N(row,"Borc")!=N(row,"Tutar")||N(row,"Tutar")<=0||I(row,"DovizTuru")!=1)throw new CardRuleException("POS hareketi korunmuş veya çözüm kapsamı dışında.",409);}
 	private async Task GuardPosExisting(Dictionary<string,object?>header,List<Dictionary<string,object?>>items,CancellationToken ct)
 	{if(I(header,"Turu")!=7)return;var origins=await PosOrigins(I(header,"ID"),ct);if(I(header,"Durumu")==1){if(items.Count!=0||origins.Count!=0)throw new CardRuleException("İptal POS çözümünün bağlantıları tutarsız.",409);return;}
-	 // A live settlement must have exactly one origin, and two movements of which only one is the
+	 // A live settlement must have at least one origin, and two movements of which only one is the
 	 // transfer line.
-	 if(origins.Count!=1||items.Count!=2||items.Count(h=>B(h,"VirmanSatirHareketi"))!=1)throw new CardRuleException("POS çözümünün kaynak/karşı hareketi tutarsız.",409);
-	 var source=origins[0];await GuardPosOrigin(source,ct);if(!B(source,"VisaPosCozuldu"))throw new CardRuleException("POS çözümü geri alınmış.",409);
+	 if(origins.Count<1||items.Count!=2||items.Count(h=>B(h,"VirmanSatirHareketi"))!=1)throw new CardRuleException("POS çözümünün kaynak/karşı hareketi tutarsız.",409);
+	 var source=origins[0];foreach(var origin in origins){await GuardPosOrigin(origin,ct);if(!B(origin,"VisaPosCozuldu"))throw new CardRuleException("POS çözümü geri alınmış.",409);}
+	 var sourceTotal=origins.Count==1?N(source,"Tutar"):Decimal.Round(origins.Sum(o=>N(o,"Tutar")),2);
 	 var main=items.Single(h=>!B(h,"VirmanSatirHareketi"));var counter=items.Single(h=>B(h,"VirmanSatirHareketi"));var pos=await PosDefinition(I(source,"VisaPosId"),ct);
 	 // The counter debit is the main credit less commission. Example: a 1,000.00 source with 20.00
 	 // commission needs a 1,000.00 main credit and a 980.00 counter debit, and neither movement
 	 // may carry a customer.
-	 if(I(main,"BankaId")!=I(pos,"BankaHesapId")||I(counter,"BankaId")!=I(pos,"BankaHesapCozumId")||N(main,"Alacak")!=N(source,"Tutar")||N(main,"Borc")!=0||N(counter,"Alacak")!=0||N(counter,"Borc")!=N(main,"Alacak")-N(main,"Komisyon")||items.Any(h=>I(h,"CariId")>0))throw new CardRuleException("POS çözüm tutarları veya hesapları uyuşmuyor.",409);
+	 if(I(main,"BankaId")!=I(pos,"BankaHesapId")||I(counter,"BankaId")!=I(pos,"BankaHesapCozumId")||N(main,"Alacak")!=sourceTotal||N(main,"Borc")!=0||N(counter,"Alacak")!=0||N(counter,"Borc")!=N(main,"Alacak")-N(main,"Komisyon")||items.Any(h=>I(h,"CariId")>0))throw new CardRuleException("POS çözüm tutarları veya hesapları uyuşmuyor.",409);
 	}
 	private async Task<BankVoucherLine> PreparePos(BankVoucherSave input,BankVoucherLine line,CancellationToken ct)
 	{ if(posSettlement is not null)return await PreparePosSettlement(line,ct);
