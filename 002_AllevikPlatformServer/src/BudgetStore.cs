@@ -164,7 +164,7 @@ internal async Task<object> GroupLookup(BudgetLookupQuery query,CancellationToke
    // code column.
    var orderCode=query.Sort is "code"or"id"?"":",[code]";
    q.CommandText=cte+$"SELECT * FROM choices WHERE {where} ORDER BY [{query.Sort}] {(query.Descending?"DESC":"ASC")}{orderCode} OFFSET @offset ROWS FETCH NEXT @size ROWS ONLY";using var reader=await q.ExecuteReaderAsync(ct);
-   var rows=new List<Dictionary<string,object?>>();while(await reader.ReadAsync(ct)){var row=new Dictionary<string,object?>();for(var i=0;i<reader.FieldCount;i++)row[reader.GetName(i)]=reader.IsDBNull(i)?null:reader.GetValue(i);rows.Add(row);}await tx.CommitAsync(ct);
+   var rows=new List<Dictionary<string,object?>>();while(await reader.ReadAsync(ct)){var row=new Dictionary<string,object?>();for(var i=0;i<reader.FieldCount;i++)row[reader.GetName(i)]=reader.IsDBNull(i)?null:reader.GetValue(i);rows.Add(row);}await reader.CloseAsync();await tx.CommitAsync(ct);
    return new{choices=rows,total,exceeded=false};}finally{if(tx!=null)await tx.DisposeAsync();}}
 // Denies access when any budget-linked document row is hidden from the caller.
 internal async Task DemandServiceScope(SqlTransaction tx,CancellationToken ct,int id=0)
@@ -232,7 +232,7 @@ internal async Task<List<Dictionary<string,object?>>>TargetRows(BudgetTargetFilt
    var key=filter.Customer?"customer-targets":"targets";var mode=BudgetRules.Mode(key);var totals=filter.GroupBy=="totals";if(totals&&filter.Output=="table")throw new ArgumentException("Tablo olarak hedef toplamları alınamaz. Rapor seçeneğini seçin.");
    using var tx=(SqlTransaction)await connection.BeginTransactionAsync(IsolationLevel.Serializable,ct);try{
     // Table output by product includes the whole last day.
-    var eventFrom=filter.From.Date;var eventTo=filter.Output=="table"&&filter.GroupBy=="product"?filter.To.Date.AddDays(1).AddSeconds(-1):filter.To.Date;var headers=await Read(tx,$"SELECT * FROM dbo.[{mode.Table}] WHERE SIRKETNO=@company AND TAKIPTE=1 AND ((TARIH_BAS<=@from AND TARIH_BIT>=@from) OR (TARIH_BAS<=@to AND TARIH_BIT>=@to)) AND ((@main=1 AND (@other=1 OR ANA_HEDEF=1)) OR (@main=0 AND ANA_HEDEF=0)) AND (@type=N'' OR HEDEF_TUR=@type) ORDER BY ID",ct,("@from",eventFrom),("@to",eventTo),("@main",filter.Main),("@other",filter.Other),("@type",filter.Type));
+    var eventFrom=filter.From.Date;var eventTo=filter.Output=="table"&&filter.GroupBy=="product"?filter.To.Date.AddDays(1).AddSeconds(-1):filter.To.Date;var headers=await Read(tx,$"SELECT * FROM dbo.[{mode.Table}] WHERE SIRKETNO=@company AND TAKIPTE=1 AND (TARIH_BAS<=@to AND TARIH_BIT>=@from) AND ((@main=1 AND (@other=1 OR ANA_HEDEF=1)) OR (@main=0 AND ANA_HEDEF=0)) AND (@type=N'' OR HEDEF_TUR=@type) ORDER BY ID",ct,("@from",eventFrom),("@to",eventTo),("@main",filter.Main),("@other",filter.Other),("@type",filter.Type));
     // Customers come from the visible catalog. The active flag and the code range apply only when
     // persons without a target are included and the grouping is not totals. Sellers are the
     // company's active ones.
