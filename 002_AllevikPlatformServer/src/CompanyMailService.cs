@@ -49,6 +49,7 @@ internal sealed class CompanyMailService(FormMenu menu,ErpDatabaseSettings setti
     internal async Task<object>Save(CompanyMailSave input,CancellationToken ct)
     {
         var selected=await Demand(input.CompanyId,ct);
+        if(ErpSession.UyelikEtkin&&Http?.HttpContext?.User.HasClaim(x=>x.Type=="membershipAccount")!=true)throw new ErpAccessDeniedException();
         // Deliberately closed: stale keys, a new key retained by an old browser, and claiming an unbuilt E-SMM sender are rejected.
         if(input.Options is null||input.Options.Keys.Any(k=>!Options.ContainsKey(k)))throw new ArgumentException("Mail ayarları geçersiz.");
         using var c=ErpSession.SistemBaglantisiOlustur();await c.OpenAsync(ct);
