@@ -213,7 +213,7 @@ internal sealed class ConsignmentDifferenceStore
                 var difference = ConsignmentDifferenceRules.Difference(N(detail, "Miktar"), N(detail, "Net"), current, ratio);
                 lines.Add(new Dictionary<string, object?>
                 {
-                    { "UrunKodu", product?.GetValueOrDefault("Kodu") ?? "" }, { "UrunAdi", product?.GetValueOrDefault("Adi") ?? detail.GetValueOrDefault("Aciklama") }, { "BelgeNo", header.GetValueOrDefault("BelgeNo") }, { "BelgeTarih", header["Tarih"] }, { "BorcTuru", debtTypeName },
+                    { "UrunKodu", product?.GetValueOrDefault("Kodu") ?? "" }, { "UrunAdi", product?.GetValueOrDefault("Adi") ?? detail.GetValueOrDefault("Aciklama") }, { "BelgeNo", header.GetValueOrDefault("No") }, { "BelgeTarih", header["Tarih"] }, { "BorcTuru", debtTypeName },
                     { "Miktar", N(detail, "Miktar") }, { "FaturaNetFiyat", difference.InvoicePrice }, { "GuncelSatisFiyat", current }, { "BirimFark", difference.UnitDifference },
                     { "SatirFarkTutari", difference.LineDifference }, { "KapanmaOrani", Math.Round(ratio * 100, 2) }, { "KapananFarkTutari", difference.SettledDifference },
                     { "Aciklama", difference.InvoicePrice > current ? "Belgedeki satış fiyatı yüksek" : "" }, { "BelgeDetayId", detail["ID"] }
