@@ -203,7 +203,7 @@ sealed class CostProductTreeStore
                 // Without price permission new lines get a zero price, while existing lines keep
                 // their stored price through the merge.
                 if(!CanPrices&&prev==null)r["MalzemeBirimFiyat"]=0m;
-                if(!r.ContainsKey("NetMiktar")||r["NetMiktar"]==null)throw new ArgumentException("Miktar girişi yapılmalıdır.");r.TryAdd("BrmKgMiktar",1m);
+                if(!r.ContainsKey("NetMiktar")||r["NetMiktar"]==null)throw new ArgumentException("Miktar girişi yapılmalıdır.");if(r.GetValueOrDefault("BrmKgMiktar")==null)r["BrmKgMiktar"]=1m;
                 // Material rules apply only to new or changed materials. An empty unit is filled
                 // from the material card.
                 if(I(r,"MalzemeId")>0){var m=await Material(I(r,"MalzemeId"),t,ct);if(prev==null||I(prev,"MalzemeId")!=I(r,"MalzemeId"))if((I(m,"Turu")is 4or 5)||!(m.GetValueOrDefault("Aktif")is bool lb&&lb))throw new ArgumentException("Malzeme seçimini kontrol edin.");if(string.IsNullOrWhiteSpace(S(r,"Brm")))r["Brm"]=InvoiceUnits.Resolve(m,new(0,I(r,"MalzemeId"),"",0,0,0,[],"",1,1m)).Name;}
@@ -255,8 +255,10 @@ sealed class CostProductTreeStore
             {
                 // The copy gets the original code plus " Kopya" and a fresh insert stamp.
                 var h=new Dictionary<string,object?>(old.Header);h.Remove("Id");h["No"]=S(h,"No")+" Kopya";
+                if((await Rows(t,"SELECT Id FROM dbo.UruniMaliyetAgaclari WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@c AND No=@n",ct,("@c",_context.Company),("@n",h["No"]))).Count>0)throw new CardRuleException("Bu kod başka bir maliyet ürün ağacında kullanılmış.",409);
                 await Stamp(t,h,true,ct);var id=await Write(t,Head,0,h,ct);
-                foreach(var l in old.Lines){var p=new Dictionary<string,object?>(l);p.Remove("Id");p.Remove("ToplamOperasyonSure");p["AgacId"]=id;await Write(t,Detail,0,p,ct);}
+                foreach(var l in old.Lines){var p=new Dictionary<string,object?>(l);p.Remove("Id");p.Remove("ToplamOperasyonSure");p["AgacId"]=id;var did=await Write(t,Detail,0,p,ct);
+                    foreach(var o in old.Operations.Where(o=>I(o,"DetayId")==I(l,"Id"))){var q=new Dictionary<string,object?>(o);q.Remove("Id");q["AgacId"]=id;q["DetayId"]=did;await Write(t,Ops,0,q,ct);}}
                 await Audit(t,id,h,"Kopyala",ct);await t.CommitAsync(ct);return new{id};
             }
             // Logged before the delete while the header is still loaded, inside the same
