@@ -976,7 +976,7 @@ internal sealed class BankService
     }
     internal async Task<object> VoucherClosing(int voucher,int customer,SpecialAccountClosingCommand? input,CancellationToken ct)
     {
-        var context=await VoucherContext("Oku",ct);
+        var context=await VoucherContext(input is null?"Oku":"Ekle",ct);
         // The voucher context is demanded before the argument check, so an unauthorised caller is
         // denied even with invalid ids.
         if(voucher<1||customer<1)throw new ArgumentException("Fiş ve cari hesabı seçin.");

@@ -103,6 +103,8 @@ internal sealed class CustomerCardService(FormMenu formMenu, ErpIdentityService 
         var access = await menu.CariYetkileriniYukleAsync(ct);
         await AuthorizeRow(customer, ct);
         var user = menu.AktifKullanici;
+        var canExecute = await ids.CanWriteCustomerAsync(user, false, ct);
+        if (input is not null && !canExecute) throw new ErpAccessDeniedException();
         using var system = menu.SistemBaglantisiOlustur(); await system.OpenAsync(ct);
         var flags = (await SqlRowReader.Read(system, null, "SELECT GizliBelgeKullanimi,DigerYetkiFiyatTutarsalAlanlarKapali FROM dbo.Kullanicilar WHERE ID=@id", dbSettings.CommandTimeoutSeconds, ct, ("@id", user.Id))).SingleOrDefault() ?? throw new ErpAccessDeniedException();
         if (!user.Admin && flags.GetValueOrDefault("DigerYetkiFiyatTutarsalAlanlarKapali") is true) throw new ErpAccessDeniedException();
@@ -110,7 +112,7 @@ internal sealed class CustomerCardService(FormMenu formMenu, ErpIdentityService 
         var store = new SpecialAccountClosingStore(connection, new BankContext(menu.SirketNo, menu.AktifSirket.Id, user.Id, user.DisplayName, access), user.Admin || flags.GetValueOrDefault("GizliBelgeKullanimi") is true, dbSettings.CommandTimeoutSeconds, () => { }, null);
         // Without a command this only opens closing data for the customer. With one it executes
         // the closing.
-        if (input is null) return new { data = await store.Open(customer, ct), canExecute = true };
+        if (input is null) return new { data = await store.Open(customer, ct), canExecute };
         return new { id = await store.Execute(input, ct) };
     }
     internal async Task<object> ContextCommand(CustomerContextCommand input, bool execute, CancellationToken ct)
