@@ -221,7 +221,7 @@ return new{snapshot=new ReportDataSnapshot("CariRapor","TahsilatPerformans","Xtr
  }else if(f.Mode=="valor"){
  // A 0.01 tolerance applies. For example, "debit" needs a net above 0.01, and "nonzero" needs an
  // absolute net of at least 0.01.
- if(f.AccountState=="debit"&&net<=.01m||f.AccountState=="credit"&&net>=.01m||f.AccountState=="nonzero"&&Math.Abs(net)<.01m)continue;
+ if(f.AccountState=="debit"&&net<=.01m||f.AccountState=="credit"&&net>=-.01m||f.AccountState=="nonzero"&&Math.Abs(net)<.01m)continue;
  var(avg,term,value)=CustomerPortfolioReportRules.Valor(source,net,today,f.Sort=="due",interest);
  rows.Add(new(){["CariId"]=V("CariId"),["CariKodu"]=V("Kodu"),["CariAdi"]=V("Adi"),["Bakiye"]=net,["ToplamBorc"]=debit,["ToplamAlacak"]=credit,
   ["DovizliBakiye"]=CustomerGuideReportRules.Number(card,"DovizTuru")>1?source.Sum(m=>(m.Debit>0?m.Foreign:0)-(m.Credit>0?m.Foreign:0)):net,["DovizTuru"]=V("DovizAdi"),
@@ -281,6 +281,7 @@ var projection=table.RootElement.GetProperty(f.Mode=="analysis"?"analysis":f.Mod
 // 0". The salesperson condition is inserted in front of that text.
 if(f.Mode=="salesperson-day"&&movementPerson!="")projection=projection.Replace("AND CariHareketleri.GirisCikisKodu <> 0",movementPerson.Replace("h.PlasiyerId","CariHareketleri.PlasiyerId")+" AND CariHareketleri.GirisCikisKodu <> 0");
 await using var dq2=new SqlCommand();var visibility=MaterialService.Scope(dq2,access,"m");
+foreach(SqlParameter x in dq2.Parameters)q.Parameters.Add(x.ParameterName,x.SqlDbType).Value=x.Value;
  // The CTEs reuse the table names, so the projection's unqualified names read only company rows.
  // Cariler is limited to the scoped cards, and movements to those cards, departments and
  // visibility.

@@ -157,7 +157,7 @@ private Task<List<Dictionary<string, object?>>> Rows(SqlTransaction? tx, string 
         // copied into the tuple list for Rows.
         using var parameters = new SqlCommand();
         var scope = MaterialService.Scope(parameters, _context.Access, "m");
-        var args = parameters.Parameters.Cast<SqlParameter>().Select(p => (p.ParameterName, p.Value)).ToArray();
+        var args = parameters.Parameters.Cast<SqlParameter>().Select(p => (p.ParameterName, p.SqlDbType == SqlDbType.Xml ? new SqlXmlList.Parameter((string)p.Value) : p.Value)).ToArray();
         var materials = await Rows(null, $"SELECT l.Id,m.Kodu,m.Adi,m.Brm1,m.Kategorikodu FROM dbo.HizmetSozlesmeMalzemeler l JOIN dbo.Malzemeler m ON m.MalzemeId=l.MalzemeId AND m.SirketKodu=@company WHERE l.SirketKodu=@company AND l.SozlesmeId=@id AND {scope}", ct, [("@id", id), .. args]);
         foreach (var line in graph.Lines)
         {
