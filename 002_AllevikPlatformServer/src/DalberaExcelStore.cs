@@ -257,7 +257,7 @@ internal sealed class DalberaExcelStore
         // A missing e-document series is planned for creation at execute time, while a missing
         // module-3 template is an error.
         bool create=selected==null&&module==16;
-        if(selected==null&&!create)throw new Application.CardRuleException("Fatura numarası için yetkili ERP şablonu bulunamadı.",409);var template=create?S(DefaultSeries(type,OrderImportService.Today.Year),"Onek")+"0000000001":selected!.Preview;if(string.IsNullOrWhiteSpace(template))throw new Application.CardRuleException("ERP numara şablonu geçerli numara üretemiyor.",409);
+        if(selected==null&&!create)throw new Application.CardRuleException("Fatura numarası için yetkili ERP şablonu bulunamadı.",409);var template=create?Application.DalberaExcelRules.SeriesNumber(S(DefaultSeries(type,OrderImportService.Today.Year),"Onek"),0,16):selected!.Preview;if(string.IsNullOrWhiteSpace(template))throw new Application.CardRuleException("ERP numara şablonu geçerli numara üretemiyor.",409);
         if(string.IsNullOrWhiteSpace(reference))reference=taxpayer?Application.DalberaRules.First(bn,template):template;return new(template,reference,module,type,selected,create);
     }
     /// <summary>
