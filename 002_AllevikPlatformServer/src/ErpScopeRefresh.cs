@@ -8,7 +8,8 @@ internal static class ErpScopeRefresh
 		// either permission denies, and read is demanded besides the operation.
 		var current = await identities.FindAsync(user, ct) ?? throw new ErpAccessDeniedException();
 			if (!await identities.CanUseCompanyAsync(current, company, ct) || !await identities.CustomerPermission(current, "Oku", ct, program) || !await identities.CustomerPermission(current, operation, ct, program)) throw new ErpAccessDeniedException();
-			await identities.CustomerScopeAsync(current, company, ct);
+			var scope = await identities.CustomerScopeAsync(current, company, ct);
+			if (scope.Unrestricted != original.Unrestricted || !scope.Codes.SequenceEqual(original.Codes) || !scope.Departments.SequenceEqual(original.Departments) || !scope.HiddenTypes.SequenceEqual(original.HiddenTypes)) throw new ErpAccessDeniedException();
 	}
 }
 }
