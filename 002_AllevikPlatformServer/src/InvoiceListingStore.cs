@@ -168,7 +168,7 @@ internal sealed class InvoiceListingStore(SqlConnection connection, string compa
         q.CommandText = listSetup + $"""
             SELECT TOP(50001) {columns}
             FROM dbo.Belgeler b JOIN dbo.Cariler CAR ON CAR.CariId=b.CariId AND CAR.SirketKodu=b.SirketKodu
-            WHERE b.SirketKodu=@company AND {scope} AND b.Durumu=0 AND b.Tarih{(report ? ">" : ">=")}@from AND b.Tarih<=@end
+            WHERE b.SirketKodu=@company AND {scope} AND b.Durumu=0 AND b.Tarih>=@from AND b.Tarih<=@end
             AND (@codeFrom=N'' OR CAR.Kodu>=@codeFrom) AND (@codeTo=N'' OR CAR.Kodu<=@codeTo)
             AND b.BolumKodu IN(SELECT value FROM {codesXml}){visibilityFilter}{typeFilter}
             ORDER BY {(report ? "" : "CAR.Kodu,CAR.CariId,")}b.Turu,b.Tarih,b.BelgeId
