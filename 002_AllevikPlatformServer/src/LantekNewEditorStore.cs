@@ -168,8 +168,8 @@ internal sealed partial class LantekNewEditorStore(SqlConnection db, Integration
    }
    else
    {
-    // Clears the main flag of the lowest-ID main image unless it is the target itself.
-    if(image){var main=graph.Images.Where(r=>r.GetValueOrDefault("AnaResim") is true).OrderBy(r=>I(r,"ID")).FirstOrDefault(); if(main!=null&&I(main,"ID")!=fileId)await SqlRecordWriter.Write(db,tx,table,key,I(main,"ID"),new Dictionary<string,object?>{{"AnaResim",false}},timeout,ct);}
+    // When setting a main image, clears the main flag of the lowest-ID main image unless it is the target itself.
+    if(image&&!delete){var main=graph.Images.Where(r=>r.GetValueOrDefault("AnaResim") is true).OrderBy(r=>I(r,"ID")).FirstOrDefault(); if(main!=null&&I(main,"ID")!=fileId)await SqlRecordWriter.Write(db,tx,table,key,I(main,"ID"),new Dictionary<string,object?>{{"AnaResim",false}},timeout,ct);}
     if(delete)
     {
      // Table and key only ever hold the two literal names chosen above.
