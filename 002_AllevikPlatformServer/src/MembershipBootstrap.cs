@@ -108,7 +108,8 @@ internal static class MembershipBootstrap
         {
             // While membership is active, the older login routes always get 409 and never reach
             // their handlers.
-            if (context.Request.Path.Value is "/api/auth/erp-login" or "/api/auth/verify-code" or "/api/auth/send-sms-code" or "/api/auth/login")
+            var legacyPath = context.Request.Path.Value?.TrimEnd('/').ToLowerInvariant();
+            if (legacyPath is "/api/auth/erp-login" or "/api/auth/verify-code" or "/api/auth/send-sms-code" or "/api/auth/login")
             {
                 context.Response.StatusCode = 409;
                 await context.Response.WriteAsJsonAsync(new { error = "membership_login_required", message = "Üyelik hesabıyla giriş yapın." });
