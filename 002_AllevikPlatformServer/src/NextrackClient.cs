@@ -83,11 +83,11 @@ internal sealed class NextrackClient(HttpClient http)
                         if (item.ValueKind is JsonValueKind.Null) continue;
                         var mapped = NextrackImport.Parse(item, collection, start, end);
                         if (mapped is null) continue;
-                        // Invoices without an invoice number all share the null id, so only the
-                        // first is kept.
+                        // Invoices without an invoice number are told apart by their whole record,
+                        // so each one is kept once.
                         var id = !collection && (!NextrackImport.TryProperty(item, "invoiceNumber", out var number) ||
                                                  number.ValueKind is JsonValueKind.Null)
-                            ? null
+                            ? item.GetRawText()
                             : mapped.Id;
                         if (ids.Add(id))
                             rows.Add(mapped with { ClientKey = "nex-" + Guid.NewGuid().ToString("N") });

@@ -100,6 +100,14 @@ public class A7IntegrationTests
     }
 
     [Fact]
+    public async Task NextrackKeepsEachInvoiceWithoutANumberOnceOverTheDays()
+    {
+        var service = new MayaService("""{"success":true,"data":[{"invoiceDate":"2026-03-02T10:00:00","customerName":"A","totalAmount":10},{"invoiceDate":"2026-03-02T11:00:00","customerName":"B","totalAmount":20}]}""");
+        var documents = await new NextrackClient(new HttpClient(service)).List("http://127.0.0.1:5199", "k1", false, new DateTime(2026, 3, 2), new DateTime(2026, 3, 3), CancellationToken.None);
+        Assert.Equal([10m, 20m], documents.Select(d => d.Total));
+    }
+
+    [Fact]
     public void SdrInvoiceDetailsNeedTheirCardsAndVisionPlusPicksTheElectronicSeries()
     {
         Dictionary<string, object?> detail = new() { ["Brm"] = "adet", ["Miktar"] = 2m, ["BrmFiyati"] = 5m, ["KdvOran"] = 20m, ["Net"] = 10m, ["AmbarKodu"] = "A" }, header = new() { ["No"] = "F1" }, card = new() { ["Kodu"] = "K" };
