@@ -36,7 +36,7 @@ internal sealed class NextrackStore(SqlConnection db, IntegrationImportContext c
     {
         // A null code matches only rows whose field is null. Customer rows are checked with the
         // customer access rule.
-        var row=await One($"SELECT TOP(1) * FROM dbo.[{table}] WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND ([{field}]=@code OR (@code IS NULL AND [{field}] IS NULL))",tx,ct,("@company",context.Company),("@code",(object?)code));
+        var row=await One($"SELECT TOP(2) * FROM dbo.[{table}] WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND ([{field}]=@code OR (@code IS NULL AND [{field}] IS NULL))",tx,ct,("@company",context.Company),("@code",(object?)code));
         Demand(row,table=="Cariler");return row;
     }
     internal async Task<Dictionary<string,object>?> Parameters(SqlTransaction? tx,CancellationToken ct)
@@ -183,7 +183,7 @@ internal sealed class NextrackStore(SqlConnection db, IntegrationImportContext c
         }
         else
         {
-            existing=customer==null?null:await One("SELECT TOP(1) * FROM dbo.Belgeler WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND No=@number AND CariId=@customer ORDER BY BelgeId",tx,ct,("@company",context.Company),("@number",d.Number),("@reference",d.Reference),("@customer",customer["CariId"]));Demand(existing);
+            existing=customer==null?null:await One("SELECT TOP(1) * FROM dbo.Belgeler WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND No=@number AND Turu=@type AND CariId=@customer ORDER BY BelgeId",tx,ct,("@company",context.Company),("@number",d.Number),("@type",d.Type),("@reference",d.Reference),("@customer",customer["CariId"]));Demand(existing);
         }
         var erpStatus=existing!=null?"ERP’de kayıtlı":"Hiç kayıtlı değil";
         if(!d.Collection&&existing==null&&customer!=null)
