@@ -130,9 +130,9 @@ internal sealed partial class OrderEditorService
                         }
                     }
                 }
-                // Every refreshed line is forced to local pricing with no foreign price, so Price
-                // above is always the local amount.
-                lines.Add(next with { PriceMode = "local", ForeignPrice = null });
+                // Lines with refreshed prices are forced to local pricing with no foreign price, so
+                // Price above is always the local amount.
+                lines.Add(input.Action == "prices" ? next with { PriceMode = "local", ForeignPrice = null } : next);
             }
             draft = input.Draft with { Lines = lines.ToArray() };
         }
