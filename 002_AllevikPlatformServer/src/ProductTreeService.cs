@@ -132,8 +132,8 @@ namespace Allevik.Platform.Server
             return new
             {
                 Environment = Scope, Demo = false, Permissions = permissions, Admin = _menu.AktifKullanici.Admin, CanPrices = store.CanPrices,
-                CanProduce = await _identities.CustomerPermission(_menu.AktifKullanici, "Oku", ct, "5-2-12") && await _identities.CustomerPermission(_menu.AktifKullanici, "Ekle", ct, "5-2-12"),
-                CanOpenWorkOrders = await _identities.CustomerPermission(_menu.AktifKullanici, "Oku", ct, "5-2-11") && await _identities.CustomerPermission(_menu.AktifKullanici, "Ekle", ct, "5-2-11"),
+                CanProduce = await _identities.CustomerPermission(_menu.AktifKullanici, "Oku", ct, "5-2-11") && await _identities.CustomerPermission(_menu.AktifKullanici, "Ekle", ct, "5-2-11"),
+                CanOpenWorkOrders = await _identities.CustomerPermission(_menu.AktifKullanici, "Oku", ct, "5-2-12") && await _identities.CustomerPermission(_menu.AktifKullanici, "Ekle", ct, "5-2-12"),
                 ShowClassTree = store.ShowClassTree, CategoryMode = store.CategoryMode, Products = await store.List(ct), Options = await store.Options(ct),
                 Fields = new { Header = ProductTrees.Header, Lines = ProductTrees.Lines.Where(f => store.CanPrices || f.Field != "HizmetFiyat"), Operations = ProductTrees.Operations }
             };
