@@ -61,7 +61,7 @@ internal static class ReportLayoutAdvancedStore
             id=Convert.ToInt32(await q.ExecuteScalarAsync(ct));q.Parameters["@id"].Value=id;
         }
         // Clearing before setting leaves at most one company e-mail default per module and type.
-        if(action=="mail-default"){q.CommandText="UPDATE dbo.ReportsLayout SET EmailStandartDesing=0 WHERE Modul=@module AND Tur=@type AND SirketNo=@company AND EmailStandartDesing=1;UPDATE dbo.ReportsLayout SET EmailStandartDesing=1 WHERE ID=@id";await q.ExecuteNonQueryAsync(ct);}
+        if(action=="mail-default"){q.CommandText="UPDATE dbo.ReportsLayout SET EmailStandartDesing=0 WHERE Modul=@module AND Tur=@type AND (SirketNo=@company OR SirketNo IS NULL) AND EmailStandartDesing=1;UPDATE dbo.ReportsLayout SET EmailStandartDesing=1 WHERE ID=@id";await q.ExecuteNonQueryAsync(ct);}
         // Distinct stops the same user being written twice. @target is removed after each pass so
         // the next AddWithValue does not add a second parameter with that name. An empty array
         // changes nothing but is still audited.
