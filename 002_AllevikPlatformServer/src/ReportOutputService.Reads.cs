@@ -123,6 +123,7 @@ internal sealed partial class ReportOutputService {
     /// </summary>
     private async Task<byte[]> Layout(ReportPrintFilter input, CancellationToken ct) {
         if ((input.Module==11&&input.Type==2)||input.Module is 9 or 39||input.Module==27&&input.Type==1||input.Module==34||
+            input.Module==18||input.Module==24&&input.Type==7||
             input.Module==10&&(input.Type==1||input.Type==2)||input.Module==14||
             input.Module==99&&input.Type==102||input.Module==3&&(input.Type==3||input.Type==4)||
             input.Module==11&&(input.Type is 7 or 10 or 12)||(input.Module==33&&input.Type==429)||
@@ -215,8 +216,6 @@ internal sealed partial class ReportOutputService {
             await orders!.SetPrintState(request.Filter.Type == 2 ? "sales" : "purchases", request.Filter.DocumentId,
                 new("printed", orderState.Version, true), ct);
         await output.Audit(request.Filter, request.Action=="print"?"PrintDocumentPrepared":"PreviewPrepared", null, ct);
-        if (request.Action=="print" && request.Filter.Module==7 && request.Filter.Type==3)
-            await snapshots.RecordBankVoucherPrint(request.Filter,data,ct);
         return bytes;
     }
     /// <summary>
