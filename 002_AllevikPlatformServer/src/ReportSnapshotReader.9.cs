@@ -176,7 +176,7 @@ internal sealed partial class ReportSnapshotReader : IReportSnapshotSource
     /// </summary>
     internal static decimal? RowNullableDecimal(Dictionary<string, object?> r, string key) =>
         r.GetValueOrDefault(key) is not null
-            ? decimal.Parse(RowText(r, key), CultureInfo.InvariantCulture)
+            ? decimal.Parse(Convert.ToString(r.GetValueOrDefault(key), CultureInfo.InvariantCulture) ?? "", CultureInfo.InvariantCulture)
             : null;
 
     /// <summary>
