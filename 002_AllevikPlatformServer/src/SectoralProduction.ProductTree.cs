@@ -95,7 +95,7 @@ internal sealed partial class ProductTreeStore{
             :(await Rows(t,"SELECT TOP(1) * FROM dbo.UrunAgaclari WITH(HOLDLOCK) WHERE SirketKodu=@c AND AnaMalzemeId=@m AND Aktif=1 ORDER BY Oncelik,Id",ct,("@c",axcn.Company),("@m",I(line,"MalzemeId")))).SingleOrDefault();
             // A tree the user may not see fails the call rather than being skipped.
             if(route!=null&&!Allowed(route))throw new ErpAccessDeniedException();
-            result.Add(new(){["id"]=I(line,"Id"),["treeId"]=route==null?0:I(route,"Id"),["treeName"]=route!=null?route.GetValueOrDefault("Adi"):null,["materialId"]=I(line,"MalzemeId"),["code"]=S(m,"Kodu"),["name"]=S(m,"Adi"),["quantity"]=N(line,"BrutMiktar")*quantity,["unit"]=S(line,"Brm"),["sequence"]=I(line,"BrmSira"),["factor"]=N(line,"BrmCarpan"),["selected"]=false});
+            result.Add(new(){["id"]=I(line,"Id"),["treeId"]=route==null?0:I(route,"Id"),["treeName"]=route!=null?route.GetValueOrDefault("Adi"):null,["materialId"]=I(line,"MalzemeId"),["code"]=S(m,"Kodu"),["name"]=S(m,"Adi"),["quantity"]=I(line,"Id")==0?N(line,"BrutMiktar"):N(line,"BrutMiktar")*quantity,["unit"]=S(line,"Brm"),["sequence"]=I(line,"BrmSira"),["factor"]=N(line,"BrmCarpan"),["selected"]=false});
         }return result;}
     internal async Task<object> WorkOptions(int id,CancellationToken ct){
         var s=await Raw(id,null,ct);var items=await WorkRows(id,s,null,ct);
