@@ -201,6 +201,18 @@ private Task<List<Dictionary<string, object?>>> Rows(SqlTransaction? tx, string 
         // must carry the version read inside this transaction, or the save fails with 409.
         if ((input.Id > 0 ? old.Version : MerchStore.Version()) != input.Version) throw new CardRuleException("Sözleşme veya bağlı kayıtlar değişti. Yeniden açın.", 409);
         await Customer(input.CustomerId, tx, ct);
+        // A changed state follows the same rules as the state command.
+        if (input.Id > 0 && I(old.Header, "DurumKodu") != input.State)
+        {
+            if (input.State is 0 or 2 && old.Periods.Any(p => p["Faturalandi"] is true)) throw new ArgumentException("Faturalanmış hareketler var. Önce faturalamayı iptal edin.");
+            if (input.State == 2)
+            {
+                var links = await Rows(tx, "SELECT * FROM dbo.CariHareketleri WITH(UPDLOCK,HOLDLOCK) WHERE SozlesmeId=@id", ct, ("@id", input.Id));
+                if (links.Any(r => S(r, "SirketKodu") != _context.Company)) throw new ErpAccessDeniedException();
+                foreach (var link in links) await Customer(I(link, "CariId"), tx, ct);
+                await Rows(tx, "DELETE dbo.CariHareketleri WHERE SozlesmeId=@id AND SirketKodu=@company", ct, ("@id", input.Id));
+            }
+        }
         // Editing starts from the stored header, so columns the form does not set keep their
         // values.
         var values = input.Id > 0 ? new Dictionary<string, object?>(old.Header) : [];
