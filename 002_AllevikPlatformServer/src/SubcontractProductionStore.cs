@@ -190,7 +190,7 @@ internal sealed class SubcontractProductionStore(SqlConnection connection, Produ
     // The entered quantity is converted to primary units. For example, 4 at factor 12 gives 48.
     bool returning=input.Action=="return";decimal primary=input.Quantity*belowFactor;
     if(returning)AllevikRules.ValidateReturn(s.Sent,s.Returned,primary);
-    else if(input.Quantity>AllevikRules.DispatchRemaining(N(h,"AnaMiktar"),s.Sent,s.Returned)&&!input.ExcessConfirmed)throw new CardRuleException("Sevk miktarı kalan miktardan fazladır; fazla sevk onayı gereklidir.",409);
+    else if(primary>AllevikRules.DispatchRemaining(N(h,"AnaMiktar"),s.Sent,s.Returned)&&!input.ExcessConfirmed)throw new CardRuleException("Sevk miktarı kalan miktardan fazladır; fazla sevk onayı gereklidir.",409);
     var movement=new Dictionary<string,object>{{"SirketKodu",_context.Company},{"BolumKodu",S(h,"BolumKodu")},{"FasonTakipId",input.Id},{"HareketTuru",returning?2:1},{"HareketTuruYazi",returning?"Fasondan Gelen":"Fason İşleme Sevk"},{"Tarih",input.Date.Value.Date},{"EvrakNo",input.DocumentNo.Trim()},{"GirisCikisKodu",returning?1:-1},{"Miktar",input.Quantity},{"BirimSira",I(h,"BirimSira")==0?1:I(h,"BirimSira")},{"Birim",S(h,"Birim")},{"BirimCarpan",belowFactor},{"AnaMiktar",primary},{"Faturalandi",false}};
     if(returning){movement["Aciklama"]=input.Description.Trim();movement["FireMiktari"]=input.Waste;movement["FireNedeni"]=input.WasteReason.Trim();}
     // The snapshot was read before this insert, so the new return and waste are added by hand.
