@@ -81,7 +81,7 @@ sealed class VisionPlusStore(Microsoft.Data.SqlClient.SqlConnection db, Integrat
             errors = plan.Errors,
             warnings = plan.Warnings,
             warning = warnings,
-            hold = exists || plan.Errors.Length == 0,
+            hold = exists || plan.Errors.Length != 0,
             details = Application.ErpImportPresentation.Value(d.Lines),
             ticket2 = protector.Protect(System.Text.Json.JsonSerializer.Serialize(snapshot))
         };
