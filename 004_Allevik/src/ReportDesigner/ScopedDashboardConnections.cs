@@ -26,7 +26,7 @@ namespace Allevik.ReportDesigner {
     // Both spellings of the trust setting are accepted. The spaced form is read only when the
     // compact one is absent.
     object server,database,user,password,integrated,encrypt,trust; builder.TryGetValue("Data Source",out server); builder.TryGetValue("Initial Catalog",out database); builder.TryGetValue("User ID",out user); builder.TryGetValue("Password",out password); builder.TryGetValue("Integrated Security",out integrated); builder.TryGetValue("Encrypt",out encrypt); if(!builder.TryGetValue("TrustServerCertificate",out trust)) builder.TryGetValue("Trust Server Certificate",out trust);
-    var parameters=new MsSqlConnectionParameters(Convert.ToString(server),Convert.ToString(database),Convert.ToString(user),Convert.ToString(password),integrated!=null&&Convert.ToBoolean(integrated)?MsSqlAuthorizationType.Windows:MsSqlAuthorizationType.SqlServer);
+    var parameters=new MsSqlConnectionParameters(Convert.ToString(server),Convert.ToString(database),Convert.ToString(user),Convert.ToString(password),integrated!=null&&(Convert.ToString(integrated).Equals("SSPI",StringComparison.OrdinalIgnoreCase)||Convert.ToBoolean(integrated))?MsSqlAuthorizationType.Windows:MsSqlAuthorizationType.SqlServer);
     // False and Optional turn encryption off, and any other value turns it on, except Strict,
     // which is rejected.
     if(encrypt!=null){ var mode=Convert.ToString(encrypt); if(mode.Equals("Strict",StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException("Strict SQL encryption is not supported by this dashboard runtime."); parameters.Encrypt=mode.Equals("False",StringComparison.OrdinalIgnoreCase)||mode.Equals("Optional",StringComparison.OrdinalIgnoreCase)?DefaultBoolean.False:DefaultBoolean.True;}
