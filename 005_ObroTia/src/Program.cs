@@ -224,7 +224,10 @@ public static class ElectronicBridge {
     if (soap12) {
       TransportBindingElement transport = uri.Scheme == Uri.UriSchemeHttps ? (TransportBindingElement)new HttpsTransportBindingElement() : new HttpTransportBindingElement();
       transport.MaxReceivedMessageSize = 30000000;
-      var custom = new CustomBinding(new TextMessageEncodingBindingElement(MessageVersion.Soap12, Encoding.UTF8), transport);
+      var encoder = new TextMessageEncodingBindingElement(MessageVersion.Soap12, Encoding.UTF8);
+      encoder.ReaderQuotas.MaxArrayLength = 30000000;
+      encoder.ReaderQuotas.MaxStringContentLength = 30000000;
+      var custom = new CustomBinding(encoder, transport);
       custom.OpenTimeout = timeout;
       custom.SendTimeout = timeout;
       custom.ReceiveTimeout = timeout;
@@ -842,8 +845,8 @@ public static class ElectronicBridge {
         OperationContext.Current.OutgoingMessageProperties[HttpRequestMessageProperty.Name] = Headers(input);
         if (input.Operation == "producerCancel") {
           var response = voucher.cancelMM(input.Uuid, input.Explanation, input.Date);
-          // Any code containing "0" is treated as success.
-          if (response == null || response.code == null || !response.code.Contains("0")) throw new InvalidOperationException();
+          // Either "000" or "0" counts as a successful cancellation.
+          if (response == null || response.code == null || (response.code != "000" && response.code != "0")) throw new InvalidOperationException();
           return new { success = true };
         }
         if (input.Operation == "receiptSend" || input.Operation == "receiptUpdate") {

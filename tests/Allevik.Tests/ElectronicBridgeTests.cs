@@ -74,6 +74,7 @@ public sealed class ElectronicBridgeTests : IDisposable
         Assert.Contains(uuid, Encoding.UTF8.GetString(Convert.FromBase64String(Text(Bridge(voucher, "receiptDownload"), "value.content"))));
         Value(Bridge(voucher, "producerCancel"));
         Assert.Equal("1", Text(Bridge(voucher, "receiptQuery"), "value.cancelled"));
+        Assert.False((bool)Bridge(voucher, "producerCancel")["success"]!);
         var receipt = new { Provider = "smart", DeliveryType = "adisyon", Endpoint = Url("EReceiptWS"), Uuid = uuid, Number = "ADS1", Date = "2026-12-13", Content = Ubl("Invoice", uuid, "ADS1") };
         Assert.Equal("true", Text(Bridge(receipt, "receiptSend"), "value.success"));
         Assert.Equal("ADS1", Text(Bridge(receipt, "receiptQuery"), "value.document_id"));
