@@ -54,8 +54,8 @@ public sealed record AllevikAiReportPeriod(DateOnly From, DateOnly To)
         // given.
         if (dates.Count == 2)
             period = new AllevikAiReportPeriod(D(dates[0].Value), D(dates[1].Value));
-        else if (Regex.Match(t, @"\b(?<year>\d{4})\s*['’]?\s*(?:den|dan|ten|tan)\s+(?:bu\s*gun(?:e)?|bugun(?:e)?)") is { Success: true } since)
-            period = new AllevikAiReportPeriod(new DateOnly(int.Parse(since.Groups["year"].Value), 1, 1), today);
+        else if (Regex.Match(t, @"\b(?:(?<date>\d{2}\.\d{2}\.\d{4})|(?<year>\d{4}))\s*['’]?\s*(?:den|dan|ten|tan)\s+(?:bu\s*gun(?:e)?|bugun(?:e)?)") is { Success: true } since)
+            period = new AllevikAiReportPeriod(since.Groups["date"].Success ? D(since.Groups["date"].Value) : new DateOnly(int.Parse(since.Groups["year"].Value), 1, 1), today);
         else if (Regex.Match(t, @"\b(?<first>\d{4})\s*[-/]\s*(?<last>\d{4})\b") is { Success: true } range)
             period = new AllevikAiReportPeriod(new DateOnly(int.Parse(range.Groups["first"].Value), 1, 1), new DateOnly(int.Parse(range.Groups["last"].Value), 12, 31));
         else if (t.Contains("bu ay"))

@@ -29,6 +29,8 @@ public class A8FieldTests
         Assert.True(AllevikAiNavigation.HighestDebtorRequested("En yüksek borçlu cari kim?"));
         Assert.True(AllevikAiNavigation.MovementRequested("Carinin hareketlerini aç"));
         Assert.False(AllevikAiNavigation.MovementRequested("Cari hareketleri nasıl açılır?"));
+        // A day.month.year start before "'ten bugüne" starts the period on that day, not on 1 January.
+        Assert.Equal(new AllevikAiReportPeriod(new DateOnly(2024, 3, 15), new DateOnly(2024, 6, 1)), AllevikAiReportPeriod.Parse("Cari hareket raporla 15.03.2024'ten bugüne kadar", new DateOnly(2024, 6, 1), 2024));
     }
 
     [Fact]
