@@ -115,7 +115,7 @@ public static class BankRules
         // no quote is found or both rates are zero or negative.
         if (currency <= 1 || fixedRate) return 1;
         day = day.Date;
-        var nearby = quotes.Where(q => q.Currency == currency && q.Date >= day.AddDays(-5)).OrderByDescending(q => q.Date).ToList();
+        var nearby = quotes.Where(q => q.Currency == currency && q.Date >= day.AddDays(-5) && q.Date < day.AddDays(1)).OrderByDescending(q => q.Date).ToList();
         var selected = nearby.FirstOrDefault(q => q.Date == day);
         if (selected == null)
         {

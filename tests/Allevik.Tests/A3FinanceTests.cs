@@ -27,6 +27,8 @@ public class A3FinanceTests
         Assert.Equal(144m, row["OlasiKurFarki"]);
         Assert.True(BankBalanceReports.IsZero(BankBalanceReports.DatedRow(2, "", "", "", 1, "", BankBalanceReports.Total([]), 1)));
         Assert.Throws<ArgumentException>(() => BankBalanceReports.Validate(new(new DateOnly(2024, 1, 31), "mid")));
+        // A Wednesday without its own quote takes Tuesday's rate, not the later Friday's.
+        Assert.Equal(30m, BankBalanceReports.Rate(new DateOnly(2024, 1, 3), 2, false, false, [new(2, new DateTime(2024, 1, 2), 30, 31), new(2, new DateTime(2024, 1, 5), 35, 36)]));
     }
 
     [Fact]
