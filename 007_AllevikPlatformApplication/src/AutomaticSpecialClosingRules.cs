@@ -140,15 +140,13 @@ public static class AutomaticSpecialClosingRules
             }
             else if (o.SeparateHidden)
             {
-                // Hidden and visible rows are netted independently. For hidden rows, the opposite
+                // Hidden and visible rows are netted independently. In each group, the opposite
                 // side's total is consumed from the oldest rows.
                 foreach (var group in rows.GroupBy(r => r.Hidden))
                 {
                     var net = group.Sum(r => r.Debit - r.Credit);
                     var debitSide = net > 0;
-                    decimal remaining = group.Key
-                        ? group.Sum(r => debitSide ? r.Credit : r.Debit)
-                        : net;
+                    decimal remaining = group.Sum(r => debitSide ? r.Credit : r.Debit);
                     foreach (var r in group
                         .OrderBy(r => r.Date).ThenBy(r => r.Id))
                     {
@@ -167,7 +165,7 @@ public static class AutomaticSpecialClosingRules
                         }
                         else
                         {
-                            open[r.Id] = group.Key ? 0 : source;
+                            open[r.Id] = 0;
                             remaining -= source;
                         }
                     }

@@ -160,5 +160,9 @@ public class ApplicationRulesTests
         Assert.Equal(new[] { (1, 3, 100m), (2, 3, 20m) }, plan.Links.Select(l => (l.DebitId, l.CreditId, l.Amount)));
         Assert.Throws<ArgumentException>(() => AutomaticSpecialClosingRules.Build([Move(1, 100, 0, 1, true), Move(3, 0, 120, 3)], 1, filter));
         Assert.Throws<ArgumentException>(() => AutomaticSpecialClosingRules.Build([Move(1, 100, 0, 1)], 1, filter with { Action = "open" }));
+        // Separating hidden rows, the visible debits 100 and 80 against a credit of 120 leave the
+        // balance of 60 open on the newer debit.
+        var separate = AutomaticSpecialClosingRules.Build([Move(1, 100, 0, 1), Move(2, 80, 0, 2), Move(3, 0, 120, 3)], 1, new(1, null, new(SeparateHidden: true)));
+        Assert.Equal([0m, 60m, 0m], separate.Changes.Select(c => c.Open));
     }
 }
