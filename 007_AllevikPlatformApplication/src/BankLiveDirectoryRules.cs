@@ -30,7 +30,7 @@ public static class BankLiveDirectoryRules
         // A weekend tries only Friday. A weekday takes the latest quote dated no earlier than ten
         // days back. The result is 0 when none is found.
         var q = offset > 0 ? table.FirstOrDefault(q => q.Date == day.AddDays(-offset))
-            : table.Where(q => q.Date >= day.AddDays(-10)).OrderByDescending(q => q.Date).FirstOrDefault();
+            : table.Where(q => q.Date >= day.AddDays(-10) && q.Date < day).OrderByDescending(q => q.Date).FirstOrDefault();
         return q?.Buying ?? 0;
     }
     /// <summary>

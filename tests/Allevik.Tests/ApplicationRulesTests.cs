@@ -116,6 +116,8 @@ public class ApplicationRulesTests
         Assert.False(BankLiveMatchingRules.SameAmount(100, 0, 100, 0, false, 0));
         Assert.False(BankLiveMatchingRules.SameAmount(100, 100, 0, 0, false, 1));
         Assert.Equal("TRY", BankLiveMatchingRules.NormalizeCurrency(" ytl "));
+        // A Wednesday without its own quote takes Tuesday's buying rate, not the later Friday's.
+        Assert.Equal(30m, BankLiveDirectoryRules.BuyingRate(new DateTime(2024, 1, 3), 2, false, [new(2, new DateTime(2024, 1, 2), 30, 31), new(2, new DateTime(2024, 1, 5), 35, 36)]));
     }
 
     [Fact]
