@@ -557,9 +557,10 @@ public static class BankLiveReceiptRules
     private static string SerbestTutar(string ham, string paraBirimi)
     {
         if (string.IsNullOrWhiteSpace(ham)) return "";
-        // tr-TR is tried first, so comma decimals are expected. Invariant culture is used only
-        // when that fails, and text that parses in neither is shown as given.
-        if (decimal.TryParse(ham.Trim(), NumberStyles.Any, Tr, out decimal v)) return v.ToString("N2", Tr) + " " + paraBirimi;
+        // tr-TR is tried first only when the text contains a comma, so comma decimals are read
+        // correctly. Invariant culture is used otherwise or when that fails, and text that parses
+        // in neither is shown as given.
+        if (ham.Contains(',') && decimal.TryParse(ham.Trim(), NumberStyles.Any, Tr, out decimal v)) return v.ToString("N2", Tr) + " " + paraBirimi;
         if (decimal.TryParse(ham.Trim(), NumberStyles.Any, CultureInfo.InvariantCulture, out v)) return v.ToString("N2", Tr) + " " + paraBirimi;
         return ham.Trim();
     }

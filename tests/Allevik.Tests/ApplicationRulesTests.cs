@@ -118,6 +118,9 @@ public class ApplicationRulesTests
         Assert.Equal("TRY", BankLiveMatchingRules.NormalizeCurrency(" ytl "));
         // A Wednesday without its own quote takes Tuesday's buying rate, not the later Friday's.
         Assert.Equal(30m, BankLiveDirectoryRules.BuyingRate(new DateTime(2024, 1, 3), 2, false, [new(2, new DateTime(2024, 1, 2), 30, 31), new(2, new DateTime(2024, 1, 5), 35, 36)]));
+        // Bank fees come with a dot as the decimal separator.
+        var receipt = BankLiveReceiptRules.Build(new() { TutarEksiArti = -100m, ParaBirimi = "TRY", Bsmv = "12.50" }, null!, null!, null!, null!, _ => "");
+        Assert.Equal("12,50 TL", receipt.Bsmv);
     }
 
     [Fact]
