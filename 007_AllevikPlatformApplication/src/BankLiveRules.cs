@@ -73,7 +73,7 @@ public static class BankLiveBulkRules
         if (ud is "GBP" or "GB") return 5;
         if (erp != null)
         {
-            var erpCur = erp.Dovizturleri.FirstOrDefault(f => f.MerkezBankasıKodu == paraBirimi);
+            var erpCur = erp.Dovizturleri.FirstOrDefault(f => string.Equals(f.MerkezBankasıKodu, ud, StringComparison.OrdinalIgnoreCase));
             if (erpCur != null) return erpCur.DovizTuru;
         }
         // Unknown codes also fall back to TL (1).

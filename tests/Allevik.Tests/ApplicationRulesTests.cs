@@ -121,6 +121,8 @@ public class ApplicationRulesTests
         // Bank fees come with a dot as the decimal separator.
         var receipt = BankLiveReceiptRules.Build(new() { TutarEksiArti = -100m, ParaBirimi = "TRY", Bsmv = "12.50" }, null!, null!, null!, null!, _ => "");
         Assert.Equal("12,50 TL", receipt.Bsmv);
+        // A catalog code sent in lower case with spaces still finds its currency.
+        Assert.Equal((short)6, BankLiveBulkRules.CanliParaBirimindenDovizTuru(new([new(6, 6, "CHF")]), " chf "));
     }
 
     [Fact]
