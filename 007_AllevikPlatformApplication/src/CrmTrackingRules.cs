@@ -34,7 +34,7 @@ namespace Allevik.Platform.Application
             // across all record types in the order they are collected below.
             int sira = 1;
 
-            using (var erp = _data)
+            var erp = _data;
             {
                 var plasiyerler = erp.Plasiyer.Where(p => p.SirketKodu == _company).ToList();
                 var cariler = erp.Cariler.Where(c => c.SirketKodu == _company).ToList();
