@@ -13,10 +13,10 @@ public static class CustomerCollectionPerformanceRules
         void add(decimal amount,DateTime date){decimal used=Math.Min(remaining,amount);weighted+=used*(decimal)(date-due).TotalDays;matched+=used;remaining-=used;}
         // Earlier credits settle earlier debits first; only each debit's unsettled rest is matched
         // to this payment.
-        foreach(var debit in before.Where(m=>m.Debit>0)){if(remaining<=0)break;var original=(double)debit.Debit;var use=Math.Min(credit,original);credit-=use;var rest=original-use;if(rest>0)add(Convert.ToDecimal(rest),debit.Due??DateTime.MinValue);}
+        foreach(var debit in before.Where(m=>m.Debit>0)){if(remaining<=0)break;var original=(double)debit.Debit;var use=Math.Min(credit,original);credit-=use;var rest=original-use;if(rest>0)add(Convert.ToDecimal(rest),debit.Due is DateTime d&&d!=DateTime.MinValue?d:debit.Date);}
         // Leftover earlier credit plus later credits offset later debits before any rest is
         // matched.
-        if(remaining>0){decimal later=Convert.ToDecimal(credit);foreach(var m in ordered.Where(m=>m.Id!=payment.Id&&(m.Date>payment.Date.Date||(m.Date.Date==payment.Date.Date&&m.Id>payment.Id)))){if(remaining<=0)break;if(m.Credit>0)later+=m.Credit;else if(m.Debit>0){var use=Math.Min(later,m.Debit);later-=use;var rest=m.Debit-use;if(rest>0)add(rest,m.Due is DateTime d&&d!=DateTime.MinValue?d:m.Date);}}}
+        if(remaining>0){decimal later=Convert.ToDecimal(credit);foreach(var m in ordered.Where(m=>m.Id!=payment.Id&&(m.Date.Date>payment.Date.Date||(m.Date.Date==payment.Date.Date&&m.Id>payment.Id)))){if(remaining<=0)break;if(m.Credit>0)later+=m.Credit;else if(m.Debit>0){var use=Math.Min(later,m.Debit);later-=use;var rest=m.Debit-use;if(rest>0)add(rest,m.Due is DateTime d&&d!=DateTime.MinValue?d:m.Date);}}}
         // An average too large for AddDays falls back to the payment's own due date.
         var average=matched==0?0:weighted/matched;DateTime matchedDue;try{matchedDue=due.AddDays((double)average);}catch(ArgumentOutOfRangeException){matchedDue=due;}return(matched,average,matchedDue,average*monthlyInterest/30M*(payment.Total/100M));
     }

@@ -47,6 +47,19 @@ public class A2CustomerTests
     }
 
     [Fact]
+    public void CollectionPerformanceWeighsEachOpenDebitOnceFromItsDueOrDate()
+    {
+        CustomerPortfolioMovement M(int id, DateTime date, DateTime? due, decimal debit, decimal credit) => new(id, 1, date, due, debit, credit, 1, 0, "", "", credit > 0 ? 1 : 16, "", "", debit + credit);
+        var day = new DateTime(2026, 1, 10);
+        // A debit without a due date counts from its own date: 9 days before the payment.
+        var payment = M(10, day, null, 0, 100);
+        Assert.Equal(-9m, CustomerCollectionPerformanceRules.Calculate(payment, [M(1, day.AddDays(-9), null, 100, 0), payment], 3).AverageDays);
+        // A debit later on the payment's day with a lower Id is earlier, and is matched once.
+        payment = M(10, day, null, 0, 200);
+        Assert.Equal(100m, CustomerCollectionPerformanceRules.Calculate(payment, [payment, M(5, day.AddHours(10), day.AddDays(10), 100, 0)], 3).Matched);
+    }
+
+    [Fact]
     public void PaymentLinkAmountTakesInvariantTextWithTwoDecimals()
     {
         Assert.Equal(1250.5m, CrmPaymentRules.Amount(" 1250.50 "));
