@@ -44,8 +44,8 @@ namespace Allevik.Platform.Application
             {
                 foreach (DataColumn col in excelDataTable.Columns)
                 {
-                    var normSearch = cn.Replace(" ", "").Replace("...", "").ToLower(CultureInfo.GetCultureInfo("tr-TR"));
-                    var normCol = col.ColumnName.Replace(" ", "").Replace("...", "").ToLower(CultureInfo.GetCultureInfo("tr-TR"));
+                    var normSearch = cn.Replace(" ", "").Replace("...", "").ToLower(CultureInfo.GetCultureInfo("tr-TR")).Replace('ı', 'i');
+                    var normCol = col.ColumnName.Replace(" ", "").Replace("...", "").ToLower(CultureInfo.GetCultureInfo("tr-TR")).Replace('ı', 'i');
                     var searchIsPrice = normSearch.Contains("fiyat");
                     var colIsPrice = normCol.Contains("fiyat");
 
@@ -67,7 +67,7 @@ namespace Allevik.Platform.Application
             {
                 foreach (DataColumn col in excelDataTable.Columns)
                 {
-                    var cn = col.ColumnName.ToLower(CultureInfo.GetCultureInfo("tr-TR"));
+                    var cn = col.ColumnName.ToLower(CultureInfo.GetCultureInfo("tr-TR")).Replace('ı', 'i');
                     if ((cn.Contains("cari") || cn.Contains("hesap") || cn.Contains("musteri") || cn.Contains("müşteri")) && (cn.Contains("kod") || cn.Contains("kodu")))
                     {
                         var v = row[col.ColumnName]?.ToString() ?? "";

@@ -41,6 +41,15 @@ public class A7IntegrationTests
     }
 
     [Fact]
+    public void DalberaSheetHeadersInAsciiCapitalsStillFindTheirCells()
+    {
+        using var table = new DalberaExcelTable(["CARI KOD", "BIRIM FIYAT (KDV DAHIL)"], [["C1", "12,5"]]).ToTable();
+        var cells = new DalberaExcelCells(table);
+        Assert.Equal("12,5", cells.GetCellValue(table.Rows[0], DalberaExcelAliases.Transfer["fiyat"]));
+        Assert.Equal("C1", cells.GetCellValue(table.Rows[0], DalberaExcelAliases.Transfer["cariKodu"]));
+    }
+
+    [Fact]
     public void ImportedInvoiceRulesGiveDirectionMovementAndDue()
     {
         Assert.True(ErpSimpleInvoiceRules.Outgoing(8));
