@@ -20,7 +20,7 @@ public static class ETransformationRules
     /// <summary>
     /// Takes the month after the date three months back: 2024-05-10 gives the 2024-03 period.
     /// </summary>
-    public static LedgerPeriod DefaultPeriod(DateOnly today) { var value = today.AddMonths(-3); return Period(value.Year, value.Month == 12 ? 1 : value.Month + 1); }
+    public static LedgerPeriod DefaultPeriod(DateOnly today) { var value = today.AddMonths(-3); return Period(value.Month == 12 ? value.Year + 1 : value.Year, value.Month == 12 ? 1 : value.Month + 1); }
     /// <summary>
     /// Three result codes, or BAŞARISIZ in the description with or without Turkish letters, mark a
     /// failed reply.
@@ -88,6 +88,6 @@ public static class ETransformationRules
             last = line.JournalNumber!.Value; lineNo = checked(lineNo + 1);
         }
         var bytes = new UTF8Encoding(true); var data = bytes.GetPreamble().Concat(bytes.GetBytes(csv.ToString())).ToArray();
-        return new LedgerCsv(data, rows[0].JournalNumber.GetValueOrDefault(), last, first, lineNo - 1);
+        return new LedgerCsv(data, rows.First(l => l.Status == 0).JournalNumber.GetValueOrDefault(), last, first, lineNo - 1);
     }
 }

@@ -30,6 +30,18 @@ public class A3ServerFinanceTests
     }
 
     [Fact]
+    public void LedgerExportStartsAtTheRightPeriodAndTheFirstExportedJournal()
+    {
+        // Three months before March is December; the month after it is January of the same year.
+        var period = Allevik.Platform.Application.ETransformationRules.DefaultPeriod(new DateOnly(2024, 3, 10));
+        Assert.Equal((2024, 1), (period.Year, period.Month));
+        Allevik.Platform.Contracts.LedgerLine Line(int id, int? journal, int status) => new(id, id, "F" + id, journal, status, new DateTime(2024, 1, 5), 4, null, "D1", "120.01", "Alıcılar", "120", "Alıcılar", 100, 0, 100, "not", null, "u", null);
+        // A cancelled line without a journal number is not exported, so it cannot be the first.
+        var csv = Allevik.Platform.Application.ETransformationRules.Csv(period, "1234567890", [Line(1, null, 1), Line(2, 5, 0)], 0, false);
+        Assert.Equal((5, 5), (csv.FirstJournal, csv.LastJournal));
+    }
+
+    [Fact]
     public void JournalNumberingRefusesBadRangesAndNumbersBeyondInt()
     {
         Assert.Throws<ArgumentException>(() => JournalNumberingStore.Validate(new(new DateTime(2024, 2, 1), new DateTime(2024, 1, 1), 0)));
