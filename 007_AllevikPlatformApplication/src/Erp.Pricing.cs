@@ -43,7 +43,7 @@ public static class ErpPricingRules
     public static decimal ConvertToLocal(decimal amount, decimal rate, decimal factor, int scale)
     {
         if (amount < 0 || rate <= 0 || factor <= 0 || scale is < 0 or > 28) throw new ArgumentException("Fiyat, kur, birim çarpanı veya fiyat hassasiyeti geçersiz.");
-        try { return amount * rate * factor; } catch (OverflowException) { throw new ArgumentException("Dönüştürülen fiyat desteklenen tutar sınırını aşıyor."); }
+        try { return Math.Round(amount * rate * factor, scale, MidpointRounding.AwayFromZero); } catch (OverflowException) { throw new ArgumentException("Dönüştürülen fiyat desteklenen tutar sınırını aşıyor."); }
     }
     public static decimal Fixed(IReadOnlyDictionary<string, object> material, IReadOnlyDictionary<string, object>? customer, IReadOnlyDictionary<string, object> company, string kind)
     {

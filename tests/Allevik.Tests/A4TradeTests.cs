@@ -61,6 +61,13 @@ public class A4TradeTests
     }
 
     [Fact]
+    public void ConvertedPricesRoundToThePriceScale()
+    {
+        Assert.Equal(321.23m, ErpPricingRules.ConvertToLocal(10m, 32.123456m, 1m, 2));
+        Assert.Equal(32.1235m, ErpPricingRules.ConvertToLocal(1m, 32.123456m, 1m, 4));
+    }
+
+    [Fact]
     public void IncomingInvoiceUblIsReadFromZipAndRejectsDtds()
     {
         const string xml = """
