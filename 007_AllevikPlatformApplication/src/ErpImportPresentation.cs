@@ -18,7 +18,7 @@ namespace Allevik.Platform.Application
             // culture.
             if (value is decimal n) { return n.ToString(CultureInfo.InvariantCulture); }
             if (value is DateTime d) { return ErpJsonDates.WallClock(d).ToString("yyyy-MM-ddTHH:mm:ss.fffffff", CultureInfo.InvariantCulture); }
-            if (value is string || value is bool || value is int) { return value; }
+            if (value is string || value.GetType().IsPrimitive) { return value; }
             if (value is Enum e) { return e.ToString(); }
             if (value is IDictionary dictionary) { return dictionary.Keys.Cast<object>().ToDictionary(k => Convert.ToString(k, CultureInfo.InvariantCulture)!, k => Value(dictionary[k])); }
             if (value is IEnumerable enumerable) { return enumerable.Cast<object?>().Select(Value).ToArray(); }

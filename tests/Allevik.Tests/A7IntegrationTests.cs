@@ -254,6 +254,14 @@ public class A7IntegrationTests
     }
 
     [Fact]
+    public void ImportPreviewKeepsLongAndDoubleNumbers()
+    {
+        var row = Assert.IsType<Dictionary<string, object?>>(ErpImportPresentation.Value(new { Count = 5L, Rate = 1.5 }));
+        Assert.Equal(5L, row["count"]);
+        Assert.Equal(1.5, row["rate"]);
+    }
+
+    [Fact]
     public void LiperLinesNeedACodeAPastDayAndOneLinePerPersonAndDay()
     {
         var today = new DateTime(2026, 3, 2);
