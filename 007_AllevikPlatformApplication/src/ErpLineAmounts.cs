@@ -19,7 +19,7 @@ namespace Allevik.Platform.Application
             if (line.PriceMode == "currency")
             {
                 priceTL = (double)line.ForeignPrice! * (double)currency.Rate;
-                if (vatIncluded) { priceTL += priceTL / 100 * vatRate; }
+                if (vatIncluded) { priceTL = priceTL / (100 + vatRate) * 100; }
             }
             else if (vatIncluded)
             {

@@ -134,6 +134,15 @@ public class A4TradeTests
     }
 
     [Fact]
+    public void VatIncludedCurrencyPriceCountsItsVatOnce()
+    {
+        // 60 at rate 2 is 120 with 20% VAT in it: 100 net, 20 VAT, the same as the local price 120.
+        var line = new OrderLineInput { MaterialId = 1, Quantity = 1, Vat = 20, PriceMode = "currency", ForeignPrice = 60 };
+        var amounts = Allevik.Platform.Server.OrderCalculations.Calculate(new("sales", 0, [line], new InvoiceCurrency(2, 2m), VatIncluded: true));
+        Assert.Equal((100m, 20m, 120m), (amounts.Net, amounts.Tax, amounts.Total));
+    }
+
+    [Fact]
     public void ImportedOrderAmountsAndBatchDraftsReadTheEditorsShapes()
     {
         OrderLineInput line = new() { MaterialId = 1, Unit = "ADET", Quantity = 2, Price = 100, Vat = 20, Discounts = [10, 0, 0, 0, 0, 0], PriceMode = "currency" };
