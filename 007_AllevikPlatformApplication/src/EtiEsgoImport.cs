@@ -44,7 +44,7 @@ public static class EtiEsgoImport
         // rejected before any parsing.
         if (mode < 0 || mode > 5 || bytes == null || bytes.Length == 0 || bytes.Length > 16 * 1024 * 1024)
             throw new ArgumentException("XML dosyasını ve aktarım türünü kontrol edin (en fazla16MB).");
-        var fileName = Path.GetFileName(name ?? "").ToUpper(System.Globalization.CultureInfo.GetCultureInfo("tr-TR"));
+        var fileName = Path.GetFileName(name ?? "").ToUpperInvariant();
         // Card and cash collections each accept only one fixed file name; any directory part of
         // the name is ignored.
         if (mode is 2 or 3 && fileName != (mode == 2 ? "KKART.XML" : "NAKIT.XML"))
@@ -79,10 +79,10 @@ public static class EtiEsgoImport
 
     public static EtiEsgoLine[] Lines(EtiEsgoDocument document, Func<int, EtiEsgoTransaction, bool> accept)
     {
-        var lines = new List<EtiEsgoLine>(); decimal globalDiscount = Number(document.Transactions.FirstOrDefault(t => t.Type== "2" && t.DetailLevel == "1")?.Discount);
+        var lines = new List<EtiEsgoLine>(); decimal globalDiscount = Number(document.Transactions.FirstOrDefault(t => t.Type== "2" && t.DetailLevel == "1")?.Discount); bool rejected = false;
         // Type 0 rows become lines. A later non-global type 2 discount stacks onto the line before
-        // it, and one that comes before any line is dropped.
-        for (int i = 0; i < document.Transactions.Length; i++) { var t = document.Transactions[i]; if (t.Type == "0") { if (!accept(i, t)) continue; var row = new[] { 0m, globalDiscount > 0 ? globalDiscount : 0m, 0m, 0m, 0m, 0m }; AddDiscount(row, Number(t.Discount)); lines.Add(new EtiEsgoLine(t.Code, string.IsNullOrWhiteSpace(t.Unit) ? string.Empty : t.Unit, Number(t.Quantity), Number(t.Price), Number(t.Vat), row, i)); } else if (t.Type == "2" && t.DetailLevel != "1" && lines.Count > 0) AddDiscount(lines[^1].Discounts, Number(t.Discount)); }
+        // it, and one that comes before any line or follows a rejected row is dropped.
+        for (int i = 0; i < document.Transactions.Length; i++) { var t = document.Transactions[i]; if (t.Type == "0") { rejected = !accept(i, t); if (rejected) continue; var row = new[] { 0m, globalDiscount > 0 ? globalDiscount : 0m, 0m, 0m, 0m, 0m }; AddDiscount(row, Number(t.Discount)); lines.Add(new EtiEsgoLine(t.Code, string.IsNullOrWhiteSpace(t.Unit) ? string.Empty : t.Unit, Number(t.Quantity), Number(t.Price), Number(t.Vat), row, i)); } else if (t.Type == "2" && t.DetailLevel != "1" && lines.Count > 0 && !rejected) AddDiscount(lines[^1].Discounts, Number(t.Discount)); }
         return lines.ToArray();
     }
 

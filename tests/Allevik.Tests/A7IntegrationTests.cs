@@ -271,6 +271,19 @@ public class A7IntegrationTests
         Assert.Throws<ArgumentException>(() => LiperImportStore.Parse("P1;01.03.2026;8 am", today));
         Assert.Throws<ArgumentException>(() => LiperImportStore.Parse("P1;01.03.2026;08:00\nP1;01.03.2026;09:00", today));
     }
+
+    [Fact]
+    public void EtiEsgoReadsALowercaseCashFileAndDropsTheDiscountOfARejectedRow()
+    {
+        var cash = Assert.Single(EtiEsgoImport.Parse(System.Text.Encoding.UTF8.GetBytes("<SD_TRANSACTIONS><SD_TRANSACTION><DATE>02.03.2026</DATE><AMOUNT>50</AMOUNT></SD_TRANSACTION></SD_TRANSACTIONS>"), "nakit.xml", 3, new DateTime(2026, 3, 3)));
+        Assert.Equal((new DateTime(2026, 3, 2), 50m), (cash.Date, cash.SourceTotal));
+        EtiEsgoTransaction Row(string type, string code, string discount = "") => new(type, code, "", "1", "10", "10", discount, "20", "", "", "", "");
+        var document = cash with { Transactions = [Row("0", "M1"), Row("0", "M2"), Row("2", "", "5")] };
+        // M2 is not taken, so the discount row after it is dropped instead of landing on M1.
+        var line = Assert.Single(EtiEsgoImport.Lines(document, (i, _) => i != 1));
+        Assert.Equal("M1", line.Code);
+        Assert.Equal(new decimal[6], line.Discounts);
+    }
 }
 
 // The integration group as Main joins it, through the running server signed in with the access key,
