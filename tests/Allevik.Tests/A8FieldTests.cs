@@ -77,6 +77,14 @@ public class A8FieldTests
         Assert.Equal(10.13m, MaterialVoucherRules.HeaderTotal([10m, 0.125m], 2));
     }
 
+    [Fact]
+    public void FarmFeedCostSkipsOnlyTheStockAboveTenAcrossSmallNewPurchases()
+    {
+        MaterialCostMovement Purchase(int day, decimal quantity, decimal net) => new(day, new DateTime(2026, 3, day), 1, 1, quantity, net, null, null, null, null, null, null, null, null, "A");
+        // Stock 40: the newest 5 + 5 and 20 of the 30 cover the 30 above ten; the last 10 cost 3 each.
+        Assert.Equal(3m, FarmRules.FeedCost([Purchase(3, 5, 5), Purchase(2, 5, 10), Purchase(1, 30, 90)]));
+    }
+
     // The groups as Main joins them, through the running server signed in with the access key,
     // without a Database section.
     [Fact]
