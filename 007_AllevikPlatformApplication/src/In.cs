@@ -21,7 +21,7 @@ public static class CustomerAgingDetailRules
         // Id breaks ties so the reduction always falls on the same rows.
         foreach (var row in movements.OrderBy(r => sort == "date" ? r.Date : r.Due).ThenBy(r => r.Id))
         {
-            var open = row.OpenAmount; var reduction = Math.Min(open, remaining); open -= reduction; remaining -= reduction;
+            var open = row.OpenAmount; var reduction = Math.Min(Math.Max(0, open), remaining); open -= reduction; remaining -= reduction;
             // Lines that are fully reduced, or that have zero or negative open amounts, are
             // dropped and never reach the running total.
             if (open <= 0) continue;

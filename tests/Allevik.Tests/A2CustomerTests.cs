@@ -14,6 +14,14 @@ public class A2CustomerTests
     }
 
     [Fact]
+    public void AgingDetailCreditLineRemovesNothingFromLaterDebits()
+    {
+        AgingDetailMovement Row(int id, decimal open) => new(id, new DateTime(2026, 1, id), new DateTime(2026, 2, id), "", "", "", "TL", open, open, 0, 0, 0);
+        var lines = CustomerAgingDetailRules.Calculate([Row(1, -50), Row(2, 100), Row(3, 200)], 300, 250, new DateTime(2026, 3, 1), false, "date");
+        Assert.Equal([(2, 100m), (3, 200m)], lines.Select(l => (l.Id, l.OpenAmount)));
+    }
+
+    [Fact]
     public void AgingBandsAndFilterFollowTheMode()
     {
         var today = new DateTime(2026, 12, 13);
