@@ -39,7 +39,7 @@ public static class NextrackImport
     public static decimal Number(JsonElement e, string key)
     {
         // A missing key counts as 0, so absent amounts don't fail the import.
-        if (!TryProperty(e, key, out var value)) return 0;
+        if (!TryProperty(e, key, out var value) || value.ValueKind == JsonValueKind.Null) return 0;
         try { return JsonConvert.DeserializeObject<decimal>(value.GetRawText()); } catch (JsonException) { throw new ArgumentException("Nextrack sayısal alanı geçersiz: " + key); }
     }
     private static DateTime Date(JsonElement e, string key, DateTime fallback)

@@ -262,6 +262,14 @@ public class A7IntegrationTests
     }
 
     [Fact]
+    public void NextrackNullAmountsCountAsZero()
+    {
+        using var json = System.Text.Json.JsonDocument.Parse("""{"invoiceNumber":"F1","invoiceDate":"2026-03-02T00:00:00","totalAmount":null,"lines":[{"productName":"Un","quantity":2,"unitPrice":10,"discountAmount":null}]}""");
+        var invoice = NextrackImport.Parse(json.RootElement, false, new DateTime(2026, 3, 1), new DateTime(2026, 3, 2))!;
+        Assert.Equal((0m, 2m, 10m, 0m), (invoice.Total, invoice.Lines[0].Quantity, invoice.Lines[0].Price, invoice.Lines[0].Discount));
+    }
+
+    [Fact]
     public void LiperLinesNeedACodeAPastDayAndOneLinePerPersonAndDay()
     {
         var today = new DateTime(2026, 3, 2);
