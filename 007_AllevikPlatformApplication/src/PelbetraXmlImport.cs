@@ -370,7 +370,7 @@ namespace Allevik.Platform.Application
 			{
 				var sayiStr = new string(odemeKodu.Where(char.IsDigit).ToArray());
 				int gun;
-				if (int.TryParse(sayiStr, out gun) && gun > 0) vade = tarih.AddDays(gun);
+				if (int.TryParse(sayiStr, out gun) && gun > 0 && gun <= (DateTime.MaxValue - tarih).TotalDays) vade = tarih.AddDays(gun);
 			}
 			if (vade == DateTime.MinValue) vade = tarih;
 			return vade;

@@ -270,6 +270,14 @@ public class A7IntegrationTests
     }
 
     [Fact]
+    public void PelbetraPaymentCodeTooLongForADueDateLeavesTheInvoiceDate()
+    {
+        var xml = "<SALES_INVOICES><INVOICE><NUMBER>F1</NUMBER><DATE>02.03.2026</DATE><PAYMENT_CODE>30-60-90-120</PAYMENT_CODE></INVOICE></SALES_INVOICES>";
+        var invoice = Assert.Single(PelbetraXmlImport.Documents(System.Text.Encoding.ASCII.GetBytes(xml), 0)).Invoice!;
+        Assert.Equal(new DateTime(2026, 3, 2), invoice.VadeTarihi);
+    }
+
+    [Fact]
     public void LiperLinesNeedACodeAPastDayAndOneLinePerPersonAndDay()
     {
         var today = new DateTime(2026, 3, 2);
