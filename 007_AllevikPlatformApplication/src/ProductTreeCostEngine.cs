@@ -417,15 +417,16 @@ namespace Allevik.Platform.Application
                             // and BrutMiktar 4 price 2 units. The recipe row's own BrmCarpani
                             // replaces the caller's BrmCarpan. A null AnaMiktari or BrmCarpani
                             // throws to the caller.
-                            ToplamMaliyet = MaliyetGetirAlt(MaliyetTuru, malrecete.MalzemeId, satirrecete.AnaMiktari.Value * BrutMiktar, satirrecete.BrmCarpani.Value, DolarkuruSimdi);
+                            decimal satirmaliyet = MaliyetGetirAlt(MaliyetTuru, malrecete.MalzemeId, satirrecete.AnaMiktari.Value * BrutMiktar, satirrecete.BrmCarpani.Value, DolarkuruSimdi);
+                            ToplamMaliyet = ToplamMaliyet + satirmaliyet;
                             // This row is not counted in the totals; its cost reaches the report
                             // through the caller's row.
                             salkalem.MaliyetEtken = false;
-                            salkalem.ToplamMaliyetMalzeme = ToplamMaliyet;
+                            salkalem.ToplamMaliyetMalzeme = satirmaliyet;
                             salkalem.ToplamMaliyetOperasyon = 0;
 
                             salkalem.Miktar = satirrecete.AnaMiktari.Value * BrutMiktar;
-                            salkalem.ToplamMaliyet = ToplamMaliyet;
+                            salkalem.ToplamMaliyet = satirmaliyet;
                             try { salkalem.BrmMaliyet = salkalem.ToplamMaliyet / salkalem.Miktar; } catch { }
 
                             try
@@ -441,7 +442,7 @@ namespace Allevik.Platform.Application
                 }
                 else
                 {
-                    ToplamMaliyet = MaliyetGetirAlt(MaliyetTuru, MalzemeId, BrutMiktar, BrmCarpan, DolarkuruSimdi);
+                    ToplamMaliyet = ToplamMaliyet + MaliyetGetirAlt(MaliyetTuru, MalzemeId, BrutMiktar, BrmCarpan, DolarkuruSimdi);
                 }
                 return ToplamMaliyet;
             }
@@ -540,7 +541,7 @@ namespace Allevik.Platform.Application
                                     {
                                         // The nested tree is costed for BrutMiktar × AnaMiktar
                                         // units, and a null BrmCarpan counts as 1 here.
-                                        decimal altagac = AltAgacMaliyetiGetir(
+                                        satirtoplamtoplammaliyeti = AltAgacMaliyetiGetir(
                                             varyant_maliyet_satirdaki_agac.Id, DolarKuruSimdi, MaliyetTuru, tabloekle,
                                             seviye + 1, det.BrutMiktar.Value * AnaMiktar,
                                             eurkurusimdi)
@@ -552,7 +553,7 @@ namespace Allevik.Platform.Application
                                     {
                                         decimal hi = MaliyetHesaplaOperasyonu(
                                             varyant_maliyet_satirdaki_agac.Id, MaliyetTuru, DolarKuruSimdi,
-                                            det.BrutMiktar.Value, eurkurusimdi)
+                                            det.BrutMiktar.Value * AnaMiktar, eurkurusimdi)
                                             * det.BrmCarpan.Value;
                                     }
                                     catch { }

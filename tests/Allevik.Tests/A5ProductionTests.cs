@@ -127,4 +127,28 @@ public class A5ProductionTests
         var totals = ProductionRecipeMath.Calculate(false, 1, 1, [new(2, 1, 0, 0, 1.5m, 1.2m, 0.5m), new(4, 1, 0, 0, 1, 1, 0)], new(0, 0, 0, 0, 0, 0), 0, 0, 0, 1, 0, 0, 0);
         Assert.Equal((7m, 6.4m, 1m), (totals.GrossWeight, totals.NetWeight, totals.Volume));
     }
+
+    [Fact]
+    public void TreeCostAddsEveryRecipeRowTheBaseOperationsAndNestedRoutingForTheirQuantity()
+    {
+        var graph = new ProductTreeCostEngine.Erp_EntitiyEntities();
+        var prices = new ProductTreeCostEngine.Prices();
+        foreach (var (id, type) in new[] { (10, 0), (20, 0), (21, 0), (30, 0), (31, 0), (40, 2), (50, 2), (60, 0) })
+            graph.Malzemeler.Add(new() { MalzemeId = id, Turu = (short)type, Kodu = "M" + id, Adi = "M" + id });
+        foreach (var (id, material) in new[] { (1, 10), (2, 40), (3, 50) })
+            graph.UrunAgaclari.Add(new() { Id = id, AnaMalzemeId = material, Aktif = true, Miktar = 1, BirimCarpan = 1, Tarih = new DateTime(2026, 3, 1) });
+        foreach (var (tree, material, quantity) in new[] { (1, 20, 1m), (1, 21, 1m), (1, 40, 3m), (2, 50, 2m), (3, 60, 1m) })
+            graph.UrunAgaciDetaylari.Add(new() { AgacId = tree, MalzemeId = material, BrutMiktar = quantity, BrmCarpan = 1 });
+        graph.MalzemeBasitRecete.Add(new() { MalzemeId = 20, ReceteMalzemeId = 30, AnaMiktari = 2, BrmCarpani = 1 });
+        graph.MalzemeBasitRecete.Add(new() { MalzemeId = 20, ReceteMalzemeId = 31, AnaMiktari = 1, BrmCarpani = 1 });
+        graph.UretimOperasyonlari.Add(new() { Id = 5, No = "K", Adi = "Kesim", DkBasiMaliyet = 3, DkBasiMaliyetHazirlik = 0 });
+        graph.MalzemeBasitOperasyon.Add(new() { MalzemeId = 21, OperasyonId = 5, IslemSuresiDk = 1, HazirlikSuresiDk = 0 });
+        graph.UrunAgacOperasyonlari.Add(new() { Agacıd = 3, OperasyonId = 5, BirimIslemSuresiDk = 1, HazirlikSuresiDk = 0 });
+        foreach (var (id, price) in new[] { (30, 5m), (31, 7m), (21, 4m), (60, 1m) }) prices.Last[(id, 1)] = new(price, prices.Now);
+        var result = new ProductTreeCostEngine(graph, prices).MaliyetGoster(1, 2, false, false);
+        // Recipe 2 × 5 + 7 = 17; base operation 3 + price 4 = 7; tree 3 is needed 2 × 3 = 6 times:
+        // material 6 and routing 6 minutes at 3 = 18.
+        Assert.Equal(48m, result.ToplamMaliyet);
+        Assert.Equal(6m, result.RaporDetay.Single(k => k.KalemTuru == "Alt Ağaç").ToplamMaliyet);
+    }
 }
