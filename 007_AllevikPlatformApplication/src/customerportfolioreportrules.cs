@@ -103,7 +103,7 @@ public static class CustomerPortfolioReportRules
             if (balance < 0)
             {
                 if (remaining >= 0 || m.Credit <= 0) continue;
-                reduction = -balance > m.Credit ? m.Credit : remaining;
+                reduction = Math.Min(-remaining, m.Credit);
             }
             else
             {
@@ -112,7 +112,7 @@ public static class CustomerPortfolioReportRules
                 if (remaining <= 0 || m.Debit <= 0) break;
                 reduction = Math.Min(remaining, m.Debit);
             }
-            remaining -= reduction; used += reduction; weighted += reduction * (decimal)(date - today).TotalDays;
+            remaining -= balance < 0 ? -reduction : reduction; used += reduction; weighted += reduction * (decimal)(date - today).TotalDays;
         }
         var maturity = today;
         if (used != 0)

@@ -22,6 +22,16 @@ public class A2CustomerTests
     }
 
     [Fact]
+    public void ValorOfACreditBalanceUsesOnlyTheNewestCreditsThatCoverIt()
+    {
+        var today = new DateTime(2026, 3, 1);
+        CustomerPortfolioMovement Credit(int id, int days, decimal credit) => new(id, 1, today.AddDays(days), null, 0, credit, 0, 0, "", "", 0, "", "");
+        // 100 owed to the customer: 60 from 10 days ago, 40 of the 80 from 20 days ago → 14 days back.
+        var (maturity, days, _) = CustomerPortfolioReportRules.Valor([Credit(1, -30, 500), Credit(2, -20, 80), Credit(3, -10, 60)], -100, today, false, 0);
+        Assert.Equal((today.AddDays(-14), -14), (maturity, days));
+    }
+
+    [Fact]
     public void AgingBandsAndFilterFollowTheMode()
     {
         var today = new DateTime(2026, 12, 13);
