@@ -1,5 +1,0 @@
-namespace Allevik.Platform.Server;
-
-internal sealed partial class BankLiveStore
-{
-}
