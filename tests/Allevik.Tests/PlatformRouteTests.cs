@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Allevik.Tests;
 
-public class A1PlatformRouteTests
+public class PlatformRouteTests
 {
     [Fact]
     public async Task PlatformRoutesAnswerFromTheirOwnCode()

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Allevik.Tests;
 
-public class A7IntegrationTests
+public class IntegrationTests
 {
     [Fact]
     public async Task ImportedGraphForAnotherCompanyIsRefusedBeforeAnythingIsWritten()
@@ -304,7 +304,7 @@ public class A7IntegrationTests
 
 // The integration group as Main joins it, through the running server signed in with the access key,
 // without a Database section.
-public class A7IntegrationRouteTests
+public class IntegrationRouteTests
 {
     [Fact]
     public async Task EachPartnerAnswersThroughItsOwnCodeAndNeedsTheErpConnection()

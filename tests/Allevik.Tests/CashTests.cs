@@ -3,7 +3,7 @@ using Xunit;
 
 namespace Allevik.Tests;
 
-public class A3CashTests
+public class CashTests
 {
     [Fact]
     public void CashScopePassesEmptyCodesButNotEmptyDepartments()

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Allevik.Tests;
 
-public class A5ProductionTests
+public class ProductionTests
 {
     [Fact]
     public void SubcontractStatesFollowMovementsAndCommands()

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace Allevik.Tests;
 
-public class A2CustomerTests
+public class CustomerTests
 {
     [Fact]
     public void AgingFifoLeavesOnlyThePositiveBalanceOpenInTheNewestBands()

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Allevik.Tests;
 
-public class A4TradeTests
+public class TradeTests
 {
     static MaterialCostMovement Move(long id, int day, int direction, int type, decimal quantity, decimal net, string warehouse = "01") =>
         new(id, new DateTime(2026, 1, day), direction, type, quantity, net, null, null, null, null, null, null, null, null, warehouse);
@@ -160,7 +160,7 @@ public class A4TradeTests
     }
 }
 
-public class A4TradeServiceTests
+public class TradeServiceTests
 {
     // Without a Database section every A4 service runs in sample (demo) mode.
     static readonly Microsoft.Extensions.Configuration.IConfiguration Config = new Microsoft.Extensions.Configuration.ConfigurationBuilder().Build();
@@ -195,7 +195,7 @@ public class A4TradeServiceTests
     }
 }
 
-public class A4TradeRouteTests
+public class TradeRouteTests
 {
     // The groups as Main joins them, through the running server signed in with the access key,
     // without a Database section.
@@ -232,7 +232,7 @@ public class A4TradeRouteTests
     }
 }
 
-public class A4ConsignmentTests
+public class ConsignmentTests
 {
     [Fact]
     public async Task ConsignmentRoutesAnswerThroughTheirServiceWithoutADatabase()

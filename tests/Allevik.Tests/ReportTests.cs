@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Allevik.Tests;
 
-public class A6ReportTests
+public class ReportTests
 {
     private static string GroupSentence(string type, string first, string second = "") =>
         (string)BudgetRules.Parse(BudgetRules.Mode("groups"), new BudgetCommand("s", "v", Values: new() { ["grupadi"] = "G", ["kriter"] = "Ürün", ["gruptur"] = "Dinamik Grup", ["tanimlamatur"] = type, ["deger1"] = first, ["deger2"] = second }))["cumle"]!;

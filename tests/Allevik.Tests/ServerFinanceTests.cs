@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Allevik.Tests;
 
-public class A3ServerFinanceTests
+public class ServerFinanceTests
 {
     [Fact]
     public void LedgerArchiveNamesFollowTheGibPattern()

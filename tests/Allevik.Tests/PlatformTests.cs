@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Allevik.Tests;
 
-public class A1PlatformTests
+public class PlatformTests
 {
     [Fact]
     public void LoginCodeDestinationsAreMaskedByChannel()

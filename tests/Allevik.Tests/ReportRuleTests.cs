@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Allevik.Tests;
 
-public class A6StoreTests
+public class ReportRuleTests
 {
     [Fact]
     public void BudgetIncomeMonthsTakeSalesLessCostPlusChosenProjectsLines()

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace Allevik.Tests;
 
-public class A3FinanceTests
+public class FinanceTests
 {
     [Fact]
     public void IncomeStatementSumsAccountsIntoGroupsAndFormulas()

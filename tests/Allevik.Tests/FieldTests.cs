@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Allevik.Tests;
 
-public class A8FieldTests
+public class FieldTests
 {
     [Fact]
     public void AssistantTransportCallsResolveToTheirLogicalTools()

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Allevik.Tests;
 
-public class A6ReportServiceTests
+public class ReportServiceTests
 {
     static readonly DateOnly Day = new(2026, 1, 31);
 

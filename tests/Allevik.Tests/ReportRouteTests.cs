@@ -7,7 +7,7 @@ namespace Allevik.Tests;
 
 // The report output, layout and mail routes (ReportOutputEndpoints, ReportLayoutEndpoints) on the
 // running server.
-public class A6ReportRouteTests
+public class ReportRouteTests
 {
     [Fact]
     public async Task ReportOutputAndLayoutRoutesAnswerThroughTheirOwnCode()

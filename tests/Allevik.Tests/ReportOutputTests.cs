@@ -6,7 +6,7 @@ namespace Allevik.Tests;
 
 // Report output, layouts and mail (ReportOutputEndpoints, ReportLayoutEndpoints) and the print
 // filter rules they rest on.
-public class A6ReportOutputTests
+public class ReportOutputTests
 {
     private static ReportPrintFilter Filter(int module, int type) => new(module, type, From: new DateOnly(2024, 1, 1), To: new DateOnly(2024, 1, 31));
 
