@@ -162,7 +162,7 @@ public class TradeTests
 
 public class TradeServiceTests
 {
-    // Without a Database section every A4 service runs in sample (demo) mode.
+    // Without a Database section every trade service runs in sample (demo) mode.
     static readonly Microsoft.Extensions.Configuration.IConfiguration Config = new Microsoft.Extensions.Configuration.ConfigurationBuilder().Build();
     static readonly Allevik.Platform.Server.ErpDatabaseSettings Settings = new();
     static readonly Allevik.Platform.Server.ErpIdentityService Identities = new(Settings, new(Config));
