@@ -4,8 +4,8 @@ using Xunit;
 
 namespace Allevik.Tests;
 
-// Groups joined from the first commit's unreached stores and rules, through the real Main.
-public class UnreachedJoinRouteTests
+// The customer map, lot card, sectoral definition and customer tab groups, through the real Main.
+public class CardRouteTests
 {
     // The map's edition gate stays in force: the unlicensed server refuses every map route before the database.
     [Fact]

@@ -5,8 +5,8 @@ using Xunit;
 
 namespace Allevik.Tests;
 
-// The area groups as Main joins them, through the running server.
-public class MainJoinTests
+// The endpoint groups as Main maps them, through the running server.
+public class EndpointGroupTests
 {
     [Fact]
     public async Task JoinedGroupsAnswerFromTheirOwnCode()

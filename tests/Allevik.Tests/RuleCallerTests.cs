@@ -4,8 +4,8 @@ using Xunit;
 
 namespace Allevik.Tests;
 
-/// <summary>Added callers go through the first commit's rules (unreached-3 section A).</summary>
-public class FirstCommitRuleJoinTests
+/// <summary>Server callers go through the application's rules.</summary>
+public class RuleCallerTests
 {
     static readonly DateTime Day = new(2026, 1, 1);
 
@@ -22,7 +22,7 @@ public class FirstCommitRuleJoinTests
     }
 
     [Fact]
-    public void SdrInvoiceGivesTheFirstCommitsLineMapping()
+    public void SdrInvoiceWithoutCustomerSaysTheCardIsMissing()
         => Assert.Equal(new SdrLineMapping(null!, "cari kartı bulunamadı"), SdrRecordRules.Invoice(new Dictionary<string, object?>(), new Dictionary<string, object?>(), new Dictionary<string, object?>(), null, null));
 
     [Fact]
