@@ -16,7 +16,7 @@ internal sealed class ElectronicBridgeTransport(IConfiguration configuration) : 
 {
     /// <summary>
     /// The bridge's provider name for the company's integrator (Sirketler.EntegratorTuru). The
-    /// numbering is a guess: no first-commit file names the values; new companies get 0.
+    /// numbering is a guess: no file names the values; new companies get 0.
     /// </summary>
     internal static string Provider(IReadOnlyDictionary<string, object?> company) => Convert.ToInt32(company.GetValueOrDefault("EntegratorTuru") ?? 0) switch
     {

@@ -154,7 +154,7 @@ internal sealed class OutgoingDispatchService(FormMenu menu, ErpIdentityService 
             Operation = "sendDispatch", Provider = ElectronicBridgeTransport.Provider(snapshot.Company), Endpoint = address, InvoiceEndpoint = address,
             Username = S(snapshot.Company, "EntegratorKullaniciAdi"), Password = S(snapshot.Company, "EntegratorSifre"), Uuid = Uuid(snapshot), Number = S(snapshot.Header, "No"),
             Date = (snapshot.Header.GetValueOrDefault("Tarih") as DateTime?)?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), Content = Convert.ToBase64String(xml),
-            // Guess: no first-commit file names the company's e-dispatch sender label; the customers' column name is used.
+            // Guess: no file names the company's e-dispatch sender label; the customers' column name is used.
             Sender = S(snapshot.Company, "EIrsaliyeGbEtiketi"), Receiver = S(snapshot.Customer, "EIrsaliyePkEtiketi"), SenderTaxId = S(snapshot.Company, "VNo"),
             ReceiverTaxId = S(snapshot.Customer, "VergiNo") is { Length: > 0 } tax ? tax : S(snapshot.Customer, "TckNo")
         }, ct);
