@@ -1,14 +1,14 @@
 namespace Allevik.Platform.Server;
 internal sealed partial class BankLiveStore
 {
- public BankLiveStore(Microsoft.Data.SqlClient.SqlConnection connection,BankContext context,int timeout){amgc=connection;amgd=context;amge=timeout;this.connection=connection;this.context=context;probeSeconds=timeout;}
+ public BankLiveStore(Microsoft.Data.SqlClient.SqlConnection connection,BankContext context,int timeout){this.connection=connection;this.context=context;this.timeout=timeout;}
  internal async Task CashMatch(BankLiveCashMatchCommand input,CashWriteContext cashAccess,CancellationToken ct)
  {
   // The scope must equal the SessionToken format returned by CounterPreview. A user or company
   // switch in another tab is then caught.
-  if(input.Scope!=$"{amgd.UserId}:{amgd.Company}:{amgd.CompanyId}")throw new Allevik.Platform.Application.CardRuleException("Kullanıcı/şirket değişti. Ekranı yenileyin.",409);
+  if(input.Scope!=$"{context.UserId}:{context.Company}:{context.CompanyId}")throw new Allevik.Platform.Application.CardRuleException("Kullanıcı/şirket değişti. Ekranı yenileyin.",409);
   // Serializable isolation with UPDLOCK/HOLDLOCK reads keeps every checked row fixed until commit.
-  using var t=amgc.BeginTransaction(System.Data.IsolationLevel.Serializable);
+  using var t=connection.BeginTransaction(System.Data.IsolationLevel.Serializable);
   var(live,account)=await LiveRow(input.Id,t,ct);var links=await CashLinkRows(live,t,cashAccess,input.Undo,"",ct);
   // A voucher outside the accessible list gets the same denial as a missing one.
   var cash=links.SingleOrDefault(r=>I(r,"ID")==input.CashDocumentId)??throw new ErpAccessDeniedException();
@@ -19,8 +19,8 @@ internal sealed partial class BankLiveStore
   else if(live.GetValueOrDefault("Eslendi") is bool cb&&cb||I(live,"EslenenBankaHareketId")>0||I(live,"EslenenBankaFisId")>0)throw new Allevik.Platform.Application.CardRuleException("Hareket zaten eşlenmiş.",409);
   // The type is 71 for a positive TutarEksiArti and 70 otherwise, zero included. Undo clears the
   // flag, the voucher id and the type together.
-  await SqlRecordWriter.Write(amgc,t,"BankaHareketCanliTempOb","Id",input.Id,new Dictionary<string,object?>{["Eslendi"]=!input.Undo,["EslenenBankaFisId"]=input.Undo?0:input.CashDocumentId,["EslemeTuru"]=input.Undo?0:N(live,"TutarEksiArti")>0?71:70,["EsleyenKullanici"]=amgd.UserName+" · Web App",["EslemeTarihi"]=DateTime.Now},amge,ct);
-  await ErpBusinessLog.Write(amgc,t,amge,amgd.Company,amgd.UserId,amgd.UserName,module:7,program:0,recordId:input.Id,input.Undo?"Canlı banka mevcut kasa fişi eşleştirmesi kaldırıldı":"Canlı banka mevcut kasa fişi eşleştirildi",false,ct);
+  await SqlRecordWriter.Write(connection,t,"BankaHareketCanliTempOb","Id",input.Id,new Dictionary<string,object?>{["Eslendi"]=!input.Undo,["EslenenBankaFisId"]=input.Undo?0:input.CashDocumentId,["EslemeTuru"]=input.Undo?0:N(live,"TutarEksiArti")>0?71:70,["EsleyenKullanici"]=context.UserName+" · Web App",["EslemeTarihi"]=DateTime.Now},timeout,ct);
+  await ErpBusinessLog.Write(connection,t,timeout,context.Company,context.UserId,context.UserName,module:7,program:0,recordId:input.Id,input.Undo?"Canlı banka mevcut kasa fişi eşleştirmesi kaldırıldı":"Canlı banka mevcut kasa fişi eşleştirildi",false,ct);
   await t.CommitAsync(ct);
  }
 
@@ -30,14 +30,14 @@ internal sealed partial class BankLiveStore
   var(original,account)=await LiveRow(id,t,ct);
   if(original.GetValueOrDefault("Eslendi") is not true||I(original,"EslemeTuru")!=6||I(original,"EslenenBankaFisId")<=0)throw new Allevik.Platform.Application.CardRuleException("Karşı hesap eşlemesi için önce bu hareketin hesaplar arası EFT olarak eşlenmiş olması gerekir.",409);
   int voucher=I(original,"EslenenBankaFisId");
-  var header=(await Rows(t,"SELECT * FROM dbo.BankaFisleri WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND ID=@id",ct,("@company",amgd.Company),("@id",voucher))).SingleOrDefault()??throw new ErpAccessDeniedException();
+  var header=(await Rows(t,"SELECT * FROM dbo.BankaFisleri WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND ID=@id",ct,("@company",context.Company),("@id",voucher))).SingleOrDefault()??throw new ErpAccessDeniedException();
   // The header must be type 6 with status 0, not hidden, and in an allowed department unless
   // access is unrestricted.
-  if(!(I(header,"Turu")==6&&I(header,"Durumu")==0&&(header.GetValueOrDefault("GizliBelge") is not true&&(amgd.Access.Unrestricted||amgd.Access.Departments.Contains(Convert.ToString(header.GetValueOrDefault("BolumKodu")))))))throw new ErpAccessDeniedException();
+  if(!(I(header,"Turu")==6&&I(header,"Durumu")==0&&(header.GetValueOrDefault("GizliBelge") is not true&&(context.Access.Unrestricted||context.Access.Departments.Contains(Convert.ToString(header.GetValueOrDefault("BolumKodu")))))))throw new ErpAccessDeniedException();
   var movements=await Rows(t,"SELECT h.*,c.YetkiKodu WebCustomerCode,c.CariId WebCustomerId,c.BolumKodu WebCustomerDepartment,c.Turu WebCustomerType\r\nFROM dbo.BankaHareketleri h WITH(UPDLOCK,HOLDLOCK) LEFT JOIN dbo.Cariler c ON c.CariId=h.CariId AND c.SirketKodu=h.SirketKodu\r\nWHERE h.BankaFisId=@id ORDER BY h.ID",ct,("@id",voucher));
   // If even one movement of the voucher fails the company, module, back-reference, type, hidden or
   // department check, the whole voucher is denied. A partial view is never returned.
-  if(movements.Any(r=>!(Convert.ToString(r.GetValueOrDefault("SirketKodu"))==amgd.Company&&I(r,"HareketModul")==7&&I(r,"HareketBelgeId")==voucher&&I(r,"Turu")==6&&r.GetValueOrDefault("GizliBelge") is not true&&TargetAllowed(r))))throw new ErpAccessDeniedException();
+  if(movements.Any(r=>!(Convert.ToString(r.GetValueOrDefault("SirketKodu"))==context.Company&&I(r,"HareketModul")==7&&I(r,"HareketBelgeId")==voucher&&I(r,"Turu")==6&&r.GetValueOrDefault("GizliBelge") is not true&&TargetAllowed(r))))throw new ErpAccessDeniedException();
   var are=movements.Where(r=>I(r,"BankaId")==account.Id).ToArray();var others=movements.Where(r=>I(r,"BankaId")!=account.Id).ToArray();
   // Exactly one movement must sit on this account and one on the counter account. The link must
   // also point both ways: the original names this movement, and this movement names the original
@@ -54,7 +54,7 @@ internal sealed partial class BankLiveStore
   // ("A" when the original is negative, else "B"), then rows are rechecked in memory for the
   // opposite direction.
   var candidates=(await Rows(t,"SELECT * FROM dbo.BankaHareketCanliTempOb WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND BankaHesapErpId=@account AND Id<>@original AND ISNULL(Eslendi,0)=0 AND ISNULL(IptalEdildi,0)=0 AND IslemZamaniDT>=@start AND IslemZamaniDT<@end AND (AlacakBorc=@direction OR AlacakBorc=LOWER(@direction)) ORDER BY IslemZamaniDT,Id",ct,
-   ("@company",amgd.Company),("@account",counter.Id),("@original",id),("@start",originalDate.Date.AddDays(-1)),("@end",originalDate.Date.AddDays(2)),("@direction",originalDirection<0?"A":"B")))
+   ("@company",context.Company),("@account",counter.Id),("@original",id),("@start",originalDate.Date.AddDays(-1)),("@end",originalDate.Date.AddDays(2)),("@direction",originalDirection<0?"A":"B")))
    .Where(r=>Allevik.Platform.Application.BankLiveCounterRules.Direction(Convert.ToString(r.GetValueOrDefault("AlacakBorc")),N(r,"TutarEksiArti"))==-originalDirection).ToList();
   return new(original,header,movements,account,counter,others[0],candidates);
  }
@@ -70,17 +70,17 @@ internal sealed partial class BankLiveStore
  static string CounterVersion(CounterGraph graph,Dictionary<string,object?> candidate)=>CashCardStore.Version(new(){["original"]=CashCardStore.Version(graph.Original),["header"]=CashCardStore.Version(graph.Header),["movements"]=string.Join('|',graph.Movements.Select(CashCardStore.Version)),["account"]=graph.Account.Version,["counterAccount"]=graph.Counter.Version,["candidate"]=CashCardStore.Version(candidate)});
  internal async Task<object> CounterPreview(int id,CancellationToken ct)
  {
-  using var t=amgc.BeginTransaction(System.Data.IsolationLevel.Serializable);
+  using var t=connection.BeginTransaction(System.Data.IsolationLevel.Serializable);
   var graph=await CounterGraphRead(id,t,ct);
   var items=graph.Candidates.Select(row=>new{Id=I(row,"Id"),Date=row.GetValueOrDefault("IslemZamaniDT"),No=CounterText(row,"IslemNo","MakbuzNo"),Description=CounterText(row,"Aciklama","IslemAciklama"),Amount=CounterAmount(row),Debit=Allevik.Platform.Application.BankLiveCounterRules.Direction(Convert.ToString(row.GetValueOrDefault("AlacakBorc")),N(row,"TutarEksiArti"))<0?CounterAmount(row):0m,Credit=Allevik.Platform.Application.BankLiveCounterRules.Direction(Convert.ToString(row.GetValueOrDefault("AlacakBorc")),N(row,"TutarEksiArti"))>0?CounterAmount(row):0m,Currency=row.GetValueOrDefault("ParaBirimi"),Iban=row.GetValueOrDefault("KarsiHesapIBAN"),PartialEft=false,AmountSame=CounterSame(graph,row),Version=CounterVersion(graph,row)}).ToArray();
   // The preview only reads, and commit just ends the transaction and releases its range locks.
   await t.CommitAsync(ct);
-  return new{OriginalId=id,SessionToken=$"{amgd.UserId}:{amgd.Company}:{amgd.CompanyId}",ErpAccount=graph.Account.Code+" "+graph.Account.Name,CounterAccount=graph.Counter.Code+" "+graph.Counter.Name,OriginalAmount=CounterAmount(graph.Original),Currency=graph.Original.GetValueOrDefault("ParaBirimi"),OriginalDate=graph.Original.GetValueOrDefault("IslemZamaniDT"),OriginalNo=CounterText(graph.Original,"IslemNo","MakbuzNo"),OriginalDescription=CounterDescription(graph.Original),Debit=N(graph.Original,"TutarEksiArti")<0?Math.Abs(N(graph.Original,"TutarEksiArti")):0,Credit=N(graph.Original,"TutarEksiArti")>0?N(graph.Original,"TutarEksiArti"):0,Candidates=items};
+  return new{OriginalId=id,SessionToken=$"{context.UserId}:{context.Company}:{context.CompanyId}",ErpAccount=graph.Account.Code+" "+graph.Account.Name,CounterAccount=graph.Counter.Code+" "+graph.Counter.Name,OriginalAmount=CounterAmount(graph.Original),Currency=graph.Original.GetValueOrDefault("ParaBirimi"),OriginalDate=graph.Original.GetValueOrDefault("IslemZamaniDT"),OriginalNo=CounterText(graph.Original,"IslemNo","MakbuzNo"),OriginalDescription=CounterDescription(graph.Original),Debit=N(graph.Original,"TutarEksiArti")<0?Math.Abs(N(graph.Original,"TutarEksiArti")):0,Credit=N(graph.Original,"TutarEksiArti")>0?N(graph.Original,"TutarEksiArti"):0,Candidates=items};
  }
  internal async Task CounterMatch(BankLiveCounterCommand input,CancellationToken ct)
  {
-  if(input.Scope!=$"{amgd.UserId}:{amgd.Company}:{amgd.CompanyId}")throw new Allevik.Platform.Application.CardRuleException("Şirket veya kullanıcı oturumu değişti.",409);
-  using var t=amgc.BeginTransaction(System.Data.IsolationLevel.Serializable);
+  if(input.Scope!=$"{context.UserId}:{context.Company}:{context.CompanyId}")throw new Allevik.Platform.Application.CardRuleException("Şirket veya kullanıcı oturumu değişti.",409);
+  using var t=connection.BeginTransaction(System.Data.IsolationLevel.Serializable);
   var graph=await CounterGraphRead(input.Id,t,ct);
   var candidate=graph.Candidates.SingleOrDefault(r=>I(r,"Id")==input.CounterId)??throw new Allevik.Platform.Application.CardRuleException("Karşı hareket artık uygun değil. Listeyi yenileyin.",409);
   if(CounterVersion(graph,candidate)!=input.Version)throw new Allevik.Platform.Application.CardRuleException("Asıl/karşı hareket, hesap veya fiş değişti. Önizlemeyi yenileyin.",409);
@@ -93,15 +93,15 @@ internal sealed partial class BankLiveStore
   bool graphAlreadyLinked=I(candidate,"EslenenBankaHareketId")>0||I(candidate,"EslenenBankaFisId")>0||I(graph.Target,"CanliHareketId")>0;
   // A live row can also claim the target without the target pointing back, so that reverse
   // reference is checked under lock too.
-  if(!graphAlreadyLinked){var other=await Rows(t,"SELECT Id FROM dbo.BankaHareketCanliTempOb WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND Eslendi=1 AND EslenenBankaHareketId=@id",ct,("@company",amgd.Company),("@id",I(graph.Target,"ID")));if(other.Count>0)graphAlreadyLinked=true;}
+  if(!graphAlreadyLinked){var other=await Rows(t,"SELECT Id FROM dbo.BankaHareketCanliTempOb WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND Eslendi=1 AND EslenenBankaHareketId=@id",ct,("@company",context.Company),("@id",I(graph.Target,"ID")));if(other.Count>0)graphAlreadyLinked=true;}
   if(graphAlreadyLinked)throw new Allevik.Platform.Application.CardRuleException("Karşı hareket veya ERP hareketi başka bir kayıtla eşlenmiş.",409);
   // Only values that are DateTime are checked, so a null date is skipped. Lock ranges include both
   // ends, and module -1 or 7 blocks the write.
   foreach(DateTime date in new object?[]{graph.Original.GetValueOrDefault("IslemZamaniDT"),graph.Header.GetValueOrDefault("Tarih"),graph.Target.GetValueOrDefault("Tarih")}.OfType<DateTime>())
-   if((await Rows(t,$"SELECT TOP(1) KitlenenModul FROM dbo.ModulKitleme WITH(HOLDLOCK) WHERE SirketKodu=@company AND KitlenenModul IN(-1,7) AND Baslangic<=@date AND Bitis>=@date",ct,("@company",amgd.Company),("@date",date))).Count>0)
+   if((await Rows(t,$"SELECT TOP(1) KitlenenModul FROM dbo.ModulKitleme WITH(HOLDLOCK) WHERE SirketKodu=@company AND KitlenenModul IN(-1,7) AND Baslangic<=@date AND Bitis>=@date",ct,("@company",context.Company),("@date",date))).Count>0)
     throw new Allevik.Platform.Application.CardRuleException("Banka tarihi kilitli dönemdedir.",409);
   await WriteLink(t,candidate,graph.Target,false,ct);
-  await ErpBusinessLog.Write(amgc,t,amge,amgd.Company,amgd.UserId,amgd.UserName,module:7,program:6,recordId:input.CounterId,CounterSame(graph,candidate)?"Hesaplar arası karşı canlı hareket eşleştirildi":"Hesaplar arası karşı canlı hareket tutar farkı kullanıcı onayıyla eşleştirildi",false,ct);
+  await ErpBusinessLog.Write(connection,t,timeout,context.Company,context.UserId,context.UserName,module:7,program:6,recordId:input.CounterId,CounterSame(graph,candidate)?"Hesaplar arası karşı canlı hareket eşleştirildi":"Hesaplar arası karşı canlı hareket tutar farkı kullanıcı onayıyla eşleştirildi",false,ct);
   await t.CommitAsync(ct);
  }
  static string CounterCurrency(Dictionary<string,object?> row)=>Allevik.Platform.Application.BankLiveMatchingRules.NormalizeCurrency(Convert.ToString(row.GetValueOrDefault("ParaBirimi")));
@@ -121,10 +121,10 @@ internal sealed partial class BankLiveStore
  private static string Text(Dictionary<string,object?> r,string key)=>Convert.ToString(r.GetValueOrDefault(key))??"";
  internal async Task<List<BankLiveBalanceRow>> Accounts(Microsoft.Data.SqlClient.SqlTransaction? transaction=null,CancellationToken ct=default)
  {
-  var store=new BankCardStore(amgc,amgd,amge);
+  var store=new BankCardStore(connection,context,timeout);
   // Lock hints are added only inside a transaction, because they need one to hold.
-  var rows=await store.Rows($"SELECT {BankCardStore.Projection(false)},CanliBakiye,CanliBakiyeTarihi FROM dbo.BankaHesaplari {(transaction is null?"":"WITH(UPDLOCK,HOLDLOCK)")} WHERE SirketKodu=@company",transaction,ct,("@company",amgd.Company));
-  var banks=await store.Rows("SELECT ID,EntegrasyonId FROM dbo.Bankalar WHERE SirketKodu=@company",transaction,ct,("@company",amgd.Company));
+  var rows=await store.Rows($"SELECT {BankCardStore.Projection(false)},CanliBakiye,CanliBakiyeTarihi FROM dbo.BankaHesaplari {(transaction is null?"":"WITH(UPDLOCK,HOLDLOCK)")} WHERE SirketKodu=@company",transaction,ct,("@company",context.Company));
+  var banks=await store.Rows("SELECT ID,EntegrasyonId FROM dbo.Bankalar WHERE SirketKodu=@company",transaction,ct,("@company",context.Company));
   var currencies=await store.Rows("SELECT DovizTuru,[MerkezBankasıKodu] Code FROM dbo.Dovizturleri",transaction,ct);
   // Restricted users see only accounts whose authority code and department they hold.
   string BankIntegration(Dictionary<string,object?> r)=>Text(banks.SingleOrDefault(b=>I(b,"ID")==I(r,"BankaId"))??new(),"EntegrasyonId");

@@ -11,7 +11,7 @@ sealed partial class BankLiveStore
             (!manual && !CanMatch(live,target,account)))
             throw new CardRuleException("Hareket eşlenmiş veya tutar/yön uyuşmuyor.",409);
         // Range-locked until commit, so two concurrent links cannot both find the ERP entry free.
-        var using2 = await Rows(t,"SELECT Id FROM dbo.BankaHareketCanliTempOb WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND Eslendi=1 AND EslenenBankaHareketId=@target",ct,("@company",amgd.Company),("@target",I(target,"ID")));
+        var using2 = await Rows(t,"SELECT Id FROM dbo.BankaHareketCanliTempOb WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND Eslendi=1 AND EslenenBankaHareketId=@target",ct,("@company",context.Company),("@target",I(target,"ID")));
         if (using2.Count > 0) throw new CardRuleException("ERP hareketi başka bir kayıtla eşlenmiş.",409);
         await WriteLink(t,live,target,false,ct);
     }
@@ -24,17 +24,17 @@ sealed partial class BankLiveStore
         var movementDate=(DateTime)live["IslemZamaniDT"]!;var dates=new[]{movementDate,target.GetValueOrDefault("Tarih") as DateTime? ?? movementDate}.Distinct();
         // A lock for module -1 or 7 covering either date aborts the link. HOLDLOCK keeps new locks
         // from appearing in the scanned range before commit.
-        foreach(var date in dates){var locks=await Rows(t,"SELECT TOP(1) KitlenenModul FROM dbo.ModulKitleme WITH(HOLDLOCK) WHERE SirketKodu=@company AND KitlenenModul IN(-1,7) AND Baslangic<=@date AND Bitis>=@date",ct,("@company",amgd.Company),("@date",date));if(locks.Count>0)throw new CardRuleException("Banka tarihi kilitli dönemdedir.",409);}
+        foreach(var date in dates){var locks=await Rows(t,"SELECT TOP(1) KitlenenModul FROM dbo.ModulKitleme WITH(HOLDLOCK) WHERE SirketKodu=@company AND KitlenenModul IN(-1,7) AND Baslangic<=@date AND Bitis>=@date",ct,("@company",context.Company),("@date",date));if(locks.Count>0)throw new CardRuleException("Banka tarihi kilitli dönemdedir.",409);}
         // The voucher id falls back to HareketBelgeId when BankaFisId is not positive.
         var values=new Dictionary<string,object?>{["Eslendi"]=!undo,["EslenenBankaHareketId"]=undo?0:I(target,"ID"),
             ["EslenenBankaFisId"]=undo?0:(I(target,"BankaFisId")>0?I(target,"BankaFisId"):I(target,"HareketBelgeId")),
-            ["EslemeTuru"]=undo?0:I(target,"Turu"),["EsleyenKullanici"]=amgd.UserName+" · Web App",["EslemeTarihi"]=DateTime.Now};
-        SqlRecordSchema.Validate(await SqlRecordSchema.Read(amgc,t,"BankaHareketCanliTempOb",amge,ct),values,false);
-        await SqlRecordWriter.Write(amgc,t,"BankaHareketCanliTempOb","Id",I(live,"Id"),values,amge,ct);
+            ["EslemeTuru"]=undo?0:I(target,"Turu"),["EsleyenKullanici"]=context.UserName+" · Web App",["EslemeTarihi"]=DateTime.Now};
+        SqlRecordSchema.Validate(await SqlRecordSchema.Read(connection,t,"BankaHareketCanliTempOb",timeout,ct),values,false);
+        await SqlRecordWriter.Write(connection,t,"BankaHareketCanliTempOb","Id",I(live,"Id"),values,timeout,ct);
         // Undo writes null here but 0 on the live row. Link tests both sides with > 0, so either
         // reads as unlinked.
-        await SqlRecordWriter.Write(amgc,t,"BankaHareketleri","ID",I(target,"ID"),new Dictionary<string,object?>{["CanliHareketId"]=undo?null:I(live,"Id")},amge,ct);
-        await ErpBusinessLog.Write(amgc,t,amge,amgd.Company,amgd.UserId,amgd.UserName,7,0,I(live,"Id"),
+        await SqlRecordWriter.Write(connection,t,"BankaHareketleri","ID",I(target,"ID"),new Dictionary<string,object?>{["CanliHareketId"]=undo?null:I(live,"Id")},timeout,ct);
+        await ErpBusinessLog.Write(connection,t,timeout,context.Company,context.UserId,context.UserName,7,0,I(live,"Id"),
             undo?"Canlı banka eşleştirmesi geri alındı":"Canlı banka hareketi eşleştirildi",false,ct);
     }
 
@@ -42,8 +42,8 @@ sealed partial class BankLiveStore
     {
         // An account not in the caller's list is reported as access denied.
         var account=(await Accounts(null,ct)).SingleOrDefault(a=>a.Id==accountId)??throw new ErpAccessDeniedException();
-        var rows=await SqlRowReader.Read(amgc,(SqlTransaction?)null,"SELECT * FROM dbo.BankaHareketCanliTempOb WHERE SirketKodu=@company AND BankaHesapErpId=@account ORDER BY IslemZamaniDT,Id",amge,ct,
-            ("@company",amgd.Company),("@account",accountId));
+        var rows=await SqlRowReader.Read(connection,(SqlTransaction?)null,"SELECT * FROM dbo.BankaHareketCanliTempOb WHERE SirketKodu=@company AND BankaHesapErpId=@account ORDER BY IslemZamaniDT,Id",timeout,ct,
+            ("@company",context.Company),("@account",accountId));
         // Sign splits into sides: -150.25 gives Borc 150.25 and Alacak 0, while +80 gives Alacak
         // 80. Zero leaves both at 0.
         foreach(var row in rows){row["WebVersion"]=CashCardStore.Version(row);var signed=Convert.ToDecimal(row.GetValueOrDefault("TutarEksiArti") ?? 0);
@@ -56,7 +56,7 @@ sealed partial class BankLiveStore
         CancellationToken ct, Action? verifySource = null)
     {
         // An import prepared under another user or company session is refused.
-        if (input.Scope != $"{amgd.UserId}:{amgd.Company}:{amgd.CompanyId}")
+        if (input.Scope != $"{context.UserId}:{context.Company}:{context.CompanyId}")
             throw new CardRuleException("Şirket veya kullanıcı oturumu değişti.", 409);
         // Duplicate HareketId values within the batch are rejected before any row is read or
         // written.
@@ -64,13 +64,13 @@ sealed partial class BankLiveStore
             throw new CardRuleException("Banka hareket yanıtı fazla veya mükerrer kayıt içeriyor.", 409);
         // Any throw below disposes the transaction uncommitted, which rolls back rows already
         // added earlier in the loop.
-        using var t = amgc.BeginTransaction(IsolationLevel.Serializable);
+        using var t = connection.BeginTransaction(IsolationLevel.Serializable);
         var account=(await Accounts(t,ct)).SingleOrDefault(a=>a.Id==input.AccountId)??throw new ErpAccessDeniedException();
         if(account.Version!=input.Version)throw new CardRuleException("Banka hesabı değişti. Listeyi yenileyin.",409);
         // Exactly one bank mapping is required.
         if(account.BankMappingCopies!=1||string.IsNullOrWhiteSpace(account.IntegrationId)||string.IsNullOrWhiteSpace(account.BankId))
             throw new CardRuleException("Hesap eşleştirmesi eksik veya mükerrer.",409);
-        var schema=await SqlRecordSchema.Read(amgc,t,"BankaHareketCanliTempOb",amge,ct);
+        var schema=await SqlRecordSchema.Read(connection,t,"BankaHareketCanliTempOb",timeout,ct);
         int added=0,existing=0;
         foreach(var movement in movements){
             // The type patterns need exactly a boxed int, DateTime and decimal. An id arriving as
@@ -86,18 +86,18 @@ sealed partial class BankLiveStore
             if(Normalize(Convert.ToString(movement.GetValueOrDefault("ParaBirimi")))!=Normalize(account.Currency))throw new CardRuleException("Hareket döviz türü banka hesabıyla uyuşmuyor.",409);
             // UPDLOCK with HOLDLOCK keeps the key range locked until commit, so a concurrent
             // import of the same movement waits and then finds it instead of inserting it again.
-            var found=await SqlRowReader.Read(amgc,t,"SELECT * FROM dbo.BankaHareketCanliTempOb WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND BankaHesapErpId=@account AND HareketId=@movement",amge,ct,
-                ("@company",amgd.Company),("@account",account.Id),("@movement",movementId));
+            var found=await SqlRowReader.Read(connection,t,"SELECT * FROM dbo.BankaHareketCanliTempOb WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND BankaHesapErpId=@account AND HareketId=@movement",timeout,ct,
+                ("@company",context.Company),("@account",account.Id),("@movement",movementId));
             if(found.Count>1)throw new CardRuleException("ERP geçici hareketlerinde mükerrer kayıt var. İşlem durduruldu.",409);
             // Every incoming field is compared with the stored row. A key with no stored column
             // reads as null and so always counts as changed. Stored rows are never overwritten;
             // they are only counted.
             if(found.Count==1){if(movement.Any(p=>!Equal(p.Value,found[0].GetValueOrDefault(p.Key))))
                     throw new CardRuleException("Daha önce alınan banka hareketi serviste değişmiş. Ayrı inceleme gerekir; kayıtların üzerine yazılmadı.",409);existing++;continue;}
-            var values=new Dictionary<string,object?>(movement){["SirketKodu"]=amgd.Company,["BankaHesapErpId"]=account.Id,["Eslendi"]=false};
+            var values=new Dictionary<string,object?>(movement){["SirketKodu"]=context.Company,["BankaHesapErpId"]=account.Id,["Eslendi"]=false};
             SqlRecordSchema.Validate(schema,values,true);
-            var id=await SqlRecordWriter.Write(amgc,t,"BankaHareketCanliTempOb","Id",0,values,amge,ct);
-            await ErpBusinessLog.Write(amgc,t,amge,amgd.Company,amgd.UserId,amgd.UserName,7,0,id,"Canlı banka hareketi alındı",true,ct);added++;}
+            var id=await SqlRecordWriter.Write(connection,t,"BankaHareketCanliTempOb","Id",0,values,timeout,ct);
+            await ErpBusinessLog.Write(connection,t,timeout,context.Company,context.UserId,context.UserName,7,0,id,"Canlı banka hareketi alındı",true,ct);added++;}
         // Runs after all writes but before commit, so a throw here leaves nothing stored.
         verifySource?.Invoke();
         await t.CommitAsync(ct);return(added,existing);
@@ -156,8 +156,8 @@ sealed partial class BankLiveStore
     {
         // The LEFT JOIN returns one row per customer IBAN. A customer without an IBAN appears once
         // with a null BankaIban.
-        var rows = await Rows(null, "SELECT c.CariId,c.Kodu,c.Adi,c.PlasiyerId,c.YetkiKodu,c.BolumKodu,c.Turu,c.VergiNo,c.TckNo,b.BankaIban FROM dbo.Cariler c LEFT JOIN dbo.CariBankaHesaplari b ON b.CariId=c.CariId WHERE c.SirketKodu=@company AND c.Aktif=1", ct, ("@company", amgd.Company));
-        var ownIbans = (await Rows(null, "SELECT Iban FROM dbo.BankaHesaplari WHERE SirketKodu=@company", ct, ("@company", amgd.Company)))
+        var rows = await Rows(null, "SELECT c.CariId,c.Kodu,c.Adi,c.PlasiyerId,c.YetkiKodu,c.BolumKodu,c.Turu,c.VergiNo,c.TckNo,b.BankaIban FROM dbo.Cariler c LEFT JOIN dbo.CariBankaHesaplari b ON b.CariId=c.CariId WHERE c.SirketKodu=@company AND c.Aktif=1", ct, ("@company", context.Company));
+        var ownIbans = (await Rows(null, "SELECT Iban FROM dbo.BankaHesaplari WHERE SirketKodu=@company", ct, ("@company", context.Company)))
             .Select(r => BankLiveMatchingRules.NormalizeIban(Convert.ToString(r["Iban"]))).ToHashSet();
         return new PreparationCustomers(rows, ownIbans);
     }

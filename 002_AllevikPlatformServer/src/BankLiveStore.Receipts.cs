@@ -12,20 +12,20 @@ namespace Allevik.Platform.Server
             // distinct count.
             if (ids == null || ids.Length is < 1 or > 100 || ids.Any(id => id <= 0) || ids.Distinct().Count() != ids.Length)
                 throw new ArgumentException("Dekont için 1–100 farklı hareket seçin.");
-            using var t = amgc.BeginTransaction(System.Data.IsolationLevel.RepeatableRead);
+            using var t = connection.BeginTransaction(System.Data.IsolationLevel.RepeatableRead);
             var accounts = await Accounts(t, ct);
             var items = new List<Dictionary<string, object>>();
-            var cache = await Rows(t, "SELECT * FROM dbo.BankaHesaplariCanli WHERE SirketKodu=@company", ct, ("@company", amgd.Company));
+            var cache = await Rows(t, "SELECT * FROM dbo.BankaHesaplariCanli WHERE SirketKodu=@company", ct, ("@company", context.Company));
             foreach (var id in ids)
             {
                 // A missing movement or one from another company is reported as access denied, not
                 // as not found.
-                var m = (await Rows(t, "SELECT * FROM dbo.BankaHareketCanliTempOb WHERE SirketKodu=@company AND Id=@id", ct, ("@company", amgd.Company), ("@id", id))).SingleOrDefault() ?? throw new ErpAccessDeniedException();
+                var m = (await Rows(t, "SELECT * FROM dbo.BankaHareketCanliTempOb WHERE SirketKodu=@company AND Id=@id", ct, ("@company", context.Company), ("@id", id))).SingleOrDefault() ?? throw new ErpAccessDeniedException();
                 int accountId = I(m, "BankaHesapErpId");
                 // The account must be among those returned by Accounts for this transaction.
                 if (!accounts.Any(a => a.Id == accountId)) throw new ErpAccessDeniedException();
-                var account = (await Rows(t, "SELECT * FROM dbo.BankaHesaplari WHERE SirketKodu=@company AND ID=@id", ct, ("@company", amgd.Company), ("@id", accountId))).Single();
-                var bank = (await Rows(t, "SELECT * FROM dbo.Bankalar WHERE SirketKodu=@company AND ID=@id", ct, ("@company", amgd.Company), ("@id", I(account, "BankaId")))).SingleOrDefault();
+                var account = (await Rows(t, "SELECT * FROM dbo.BankaHesaplari WHERE SirketKodu=@company AND ID=@id", ct, ("@company", context.Company), ("@id", accountId))).Single();
+                var bank = (await Rows(t, "SELECT * FROM dbo.Bankalar WHERE SirketKodu=@company AND ID=@id", ct, ("@company", context.Company), ("@id", I(account, "BankaId")))).SingleOrDefault();
                 var row = ReceiptCache(cache, m, account);
                 var e = BankLiveReceiptRules.Build(To<BankLiveReceiptRules.Movement>(m), To<BankLiveReceiptRules.Account>(account), bank == null ? null : To<BankLiveReceiptRules.Bank>(bank), row == null ? null : To<BankLiveReceiptRules.Cache>(row), company, words);
                 var item = typeof(BankLiveReceiptRules.Receipt).GetProperties().Where(p => p.Name != nameof(BankLiveReceiptRules.Receipt.LogoDosya)).ToDictionary(p => p.Name, p => p.GetValue(e));
@@ -63,15 +63,15 @@ namespace Allevik.Platform.Server
         // "Karşı Belge" satırının kaynak belge bağlantısını bu ekranla aynı işlem içinde tekrar doğrular.
         internal async Task<object> Related(int id, CancellationToken ct)
         {
-            using var t = amgc.BeginTransaction(System.Data.IsolationLevel.Serializable);
+            using var t = connection.BeginTransaction(System.Data.IsolationLevel.Serializable);
             var (live, _) = await LiveRow(id, t, ct);
             // Match types 70 and 71 resolve to a cash voucher that must sit on the same bank
             // account as the movement.
             if (live.GetValueOrDefault("Eslendi") is true && I(live, "EslenenBankaHareketId") == 0 && I(live, "EslenenBankaFisId") > 0 && I(live, "EslemeTuru") is 70 or 71)
             {
-                var cashRows = await Rows(t, "SELECT ID,KasaId,Turu,BolumKodu FROM dbo.KasaFisleri WHERE SirketKodu=@company AND ID=@id AND BankaHesapId=@account", ct, ("@company", amgd.Company), ("@id", I(live, "EslenenBankaFisId")), ("@account", I(live, "BankaHesapErpId")));
+                var cashRows = await Rows(t, "SELECT ID,KasaId,Turu,BolumKodu FROM dbo.KasaFisleri WHERE SirketKodu=@company AND ID=@id AND BankaHesapId=@account", ct, ("@company", context.Company), ("@id", I(live, "EslenenBankaFisId")), ("@account", I(live, "BankaHesapErpId")));
                 var cash = cashRows.SingleOrDefault() ?? throw new ErpAccessDeniedException();
-                if (!amgd.Access.Unrestricted && !amgd.Access.Departments.Contains(Convert.ToString(cash["BolumKodu"])!)) throw new ErpAccessDeniedException();
+                if (!context.Access.Unrestricted && !context.Access.Departments.Contains(Convert.ToString(cash["BolumKodu"])!)) throw new ErpAccessDeniedException();
                 await t.CommitAsync(ct);
                 return new { Module = 4, Id = I(cash, "ID"), Type = I(cash, "Turu"), CashId = I(cash, "KasaId") };
             }
@@ -88,8 +88,8 @@ namespace Allevik.Platform.Server
                 string query = cheque ? "SELECT ID,Turu,BolumKodu FROM dbo.CekSenetBordrolari WHERE SirketKodu=@company AND ID=@id AND BankaId=@account AND Turu=@type"
                     : "SELECT f.ID,f.Turu,f.BolumKodu FROM dbo.BankaFisleri f WHERE f.SirketKodu=@company AND f.ID=@id AND (f.Turu=@type OR @type=0 AND f.Turu=7 AND EXISTS(SELECT 1 FROM dbo.BankaHareketleri o WHERE o.SirketKodu=@company AND o.VisaPosVirmanFisId=f.ID AND o.CanliHareketId=@live)) " +
                     "AND EXISTS(SELECT 1 FROM dbo.BankaHareketleri h WHERE h.SirketKodu=@company AND h.BankaId=@account AND (h.HareketModul=7 AND h.HareketBelgeId=f.ID AND h.BankaFisId=f.ID OR f.FaturaModulu=1 AND h.HareketModul=3 AND h.HareketBelgeId=f.BagliBelgeFaturaId))";
-                var legacy = (await Rows(t, query, ct, ("@company", amgd.Company), ("@id", I(live, "EslenenBankaFisId")), ("@account", I(live, "BankaHesapErpId")), ("@type", cheque ? linkedType switch { 61 => 3, 62 => 4, 65 => 13, _ => 14 } : linkedType), ("@live", id))).SingleOrDefault() ?? throw new CardRuleException("Eski ERP bağlantısının kaynak belgesi hesap/şirket kapsamında doğrulanamadı. İlgili modülden inceleyin.", 409);
-                if (!amgd.Access.Unrestricted && !amgd.Access.Departments.Contains(Convert.ToString(legacy["BolumKodu"])!)) throw new ErpAccessDeniedException();
+                var legacy = (await Rows(t, query, ct, ("@company", context.Company), ("@id", I(live, "EslenenBankaFisId")), ("@account", I(live, "BankaHesapErpId")), ("@type", cheque ? linkedType switch { 61 => 3, 62 => 4, 65 => 13, _ => 14 } : linkedType), ("@live", id))).SingleOrDefault() ?? throw new CardRuleException("Eski ERP bağlantısının kaynak belgesi hesap/şirket kapsamında doğrulanamadı. İlgili modülden inceleyin.", 409);
+                if (!context.Access.Unrestricted && !context.Access.Departments.Contains(Convert.ToString(legacy["BolumKodu"])!)) throw new ErpAccessDeniedException();
                 await t.CommitAsync(ct);
                 return new { Module = cheque ? 6 : 7, Id = I(legacy, "ID"), Type = I(legacy, "Turu"), CashId = 0 };
             }
@@ -106,7 +106,7 @@ namespace Allevik.Platform.Server
             }
             else if (module == 3)
             {
-                var pos = await Rows(t, "SELECT ID,Turu FROM dbo.BankaFisleri WHERE SirketKodu=@company AND BagliBelgeFaturaId=@id AND FaturaModulu=1", ct, ("@company", amgd.Company), ("@id", document));
+                var pos = await Rows(t, "SELECT ID,Turu FROM dbo.BankaFisleri WHERE SirketKodu=@company AND BagliBelgeFaturaId=@id AND FaturaModulu=1", ct, ("@company", context.Company), ("@id", document));
                 if (pos.Count != 1) throw new CardRuleException("Banka hizmet faturasının fiş bağlantısı tekil değil.", 409);
                 // A service invoice is resolved to its single linked bank voucher and reported as
                 // module 7.
@@ -114,7 +114,7 @@ namespace Allevik.Platform.Server
             }
             else if (module == 6)
             {
-                var bordro = (await Rows(t, "SELECT Turu FROM dbo.CekSenetBordrolari WHERE SirketKodu=@company AND ID=@id", ct, ("@company", amgd.Company), ("@id", document))).SingleOrDefault() ?? throw new ErpAccessDeniedException();
+                var bordro = (await Rows(t, "SELECT Turu FROM dbo.CekSenetBordrolari WHERE SirketKodu=@company AND ID=@id", ct, ("@company", context.Company), ("@id", document))).SingleOrDefault() ?? throw new ErpAccessDeniedException();
                 type = I(bordro, "Turu");
             }
             else if (module != 4) throw new CardRuleException("Bu kaydın kaynak belge ekranı henüz aktarılmadı.", 409);
@@ -138,7 +138,7 @@ namespace Allevik.Platform.Server
         private async Task<Dictionary<string, object>> SplitCustomer(int id, BankVoucherContext ctx, SqlTransaction t, bool active, CancellationToken ct)
         {
             // HOLDLOCK: seçim/doğrulama/kaydet arası cari update'i SQL karara karışamaz.
-            var row = (await Rows(t, "SELECT * FROM dbo.Cariler WITH(HOLDLOCK) WHERE CariId=@id AND SirketKodu=@company " + (active ? "AND Aktif=1" : ""), ct, ("@id", id), ("@company", amgd.Company))).SingleOrDefault() ?? throw new ErpAccessDeniedException();
+            var row = (await Rows(t, "SELECT * FROM dbo.Cariler WITH(HOLDLOCK) WHERE CariId=@id AND SirketKodu=@company " + (active ? "AND Aktif=1" : ""), ct, ("@id", id), ("@company", context.Company))).SingleOrDefault() ?? throw new ErpAccessDeniedException();
             // Users with unrestricted bank access skip the hidden-type check. The department check
             // applies only when the customer has one. Type 90 is rejected only for active lookups.
             if (!ctx.Code(row.GetValueOrDefault("YetkiKodu")) || (!string.IsNullOrEmpty(Text(row, "BolumKodu")) && !ctx.Department(row["BolumKodu"])) || (!ctx.Bank.Access.Unrestricted && ctx.Bank.Access.HiddenTypes.Contains((short)I(row, "Turu"))) || active && I(row, "Turu") == 90)
@@ -151,7 +151,7 @@ namespace Allevik.Platform.Server
             var row = await SplitCustomer(id, ctx, null, true, ct);
             // A customer currency with no matching row defaults to TRY.
             var currency = (await Rows(null, "SELECT [MerkezBankasıKodu] Code FROM dbo.Dovizturleri WHERE DovizTuru=@id", ct, ("@id", I(row, "DovizTuru")))).SingleOrDefault();
-            var project = I(row, "ProjeId") > 0 ? (await Rows(null, "SELECT Id id,Kodu code,Adi name,Durumu FROM dbo.ProjeKodlari WHERE Id=@id AND SirketKodu=@company", ct, ("@id", I(row, "ProjeId")), ("@company", amgd.Company))).SingleOrDefault() : null;
+            var project = I(row, "ProjeId") > 0 ? (await Rows(null, "SELECT Id id,Kodu code,Adi name,Durumu FROM dbo.ProjeKodlari WHERE Id=@id AND SirketKodu=@company", ct, ("@id", I(row, "ProjeId")), ("@company", context.Company))).SingleOrDefault() : null;
             // The project is valid when none is set, or when it exists with Durumu 0. A missing
             // project or a null Durumu makes it invalid.
             return new { Currency = currency == null ? "TRY" : Text(currency, "Code"), ProjectId = I(row, "ProjeId"), Project = project, ProjectValid = I(row, "ProjeId") == 0 || project?.GetValueOrDefault("Durumu") != null && I(project, "Durumu") == 0 };

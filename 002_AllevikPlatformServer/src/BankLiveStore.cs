@@ -8,9 +8,6 @@ namespace Allevik.Platform.Server;
 internal sealed partial class BankLiveStore
 {
     string? bulkDepartment;
-    SqlConnection connection = null!;
-    BankContext context = null!;
-    int probeSeconds;
     const string DirectoryFields = "Id,SirketKodu,BankaAdi,SubeNo,HesapNo,IBAN,ParaBirimi,Bakiye,KullanilabilirBakiye,GuncellemeTarihi,HesapErpId";
 
     /// <summary>
@@ -62,7 +59,7 @@ internal sealed partial class BankLiveStore
                 // Rates are fetched once per calendar day per preview, so many movements on one
                 // day cost a single lookup.
                 if (!rateCache.TryGetValue(d.Date, out rate))
-                    rate = (await ErpCurrencyRateReader.Read(connection, null, context.Company, account.CurrencyId, d, true, 10, probeSeconds, ct)).Value;
+                    rate = (await ErpCurrencyRateReader.Read(connection, null, context.Company, account.CurrencyId, d, true, 10, timeout, ct)).Value;
                 rateCache[d.Date] = rate;
             }
             var customer = customers is null ? null : SuggestPreparationCustomer(live, customers, customerAccess, ownTaxes);
