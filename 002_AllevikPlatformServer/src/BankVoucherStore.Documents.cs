@@ -13,7 +13,7 @@ internal sealed partial class BankVoucherStore
         if (id <= 0) throw new ArgumentException("Kaynak banka fişini seçin.");
         // Serializable keeps header, lines and looked-up accounts consistent with each other. The
         // same isolation is used for printing.
-        var tx = (SqlTransaction)await amnq.BeginTransactionAsync(IsolationLevel.Serializable, ct);
+        var tx = (SqlTransaction)await connection.BeginTransactionAsync(IsolationLevel.Serializable, ct);
         try
         {
             // The field is cleared in finally, so a later call never runs on a disposed
@@ -64,10 +64,10 @@ internal sealed partial class BankVoucherStore
             var result = new
             {
                 id = copy ? 0 : id, type, header = Clone(header), items = items.Select(Clone).ToArray(),
-                version = copy ? Version(new { }) : Version(new { source, items }), scope = amnr.Scope,
-                editable = !copy, copy, sourceId = id, canHidden = amnr.CanHidden, hiddenDefault = amnr.HiddenDefault,
-                triState = amnr.TriState, specialDate = amnr.SpecialDate, projectRequired = amnr.ProjectRequired,
-                accountingPrompt = amnr.AccountingPrompt, closingPrompt = amnr.ClosingPrompt
+                version = copy ? Version(new { }) : Version(new { source, items }), scope = context.Scope,
+                editable = !copy, copy, sourceId = id, canHidden = context.CanHidden, hiddenDefault = context.HiddenDefault,
+                triState = context.TriState, specialDate = context.SpecialDate, projectRequired = context.ProjectRequired,
+                accountingPrompt = context.AccountingPrompt, closingPrompt = context.ClosingPrompt
             };
             // The transaction is committed even though it only reads, which ends it before
             // disposal.
@@ -88,7 +88,7 @@ internal sealed partial class BankVoucherStore
     /// </summary>
     private async Task<ReportDataTable> PrintTable(int id, CancellationToken ct)
     {
-        var data = await SqlReportTable.Read(amnq, transaction, "BankaFisi",
+        var data = await SqlReportTable.Read(connection, transaction, "BankaFisi",
             """
             SELECT h.ID,h.Tarih,h.Tutar,h.Borc,h.Alacak,h.Aciklama,h.DovizKuru,h.DovizTuru,h.DovizTutar,h.Komisyon,
             f.EkAciklama,f.EklemeZamani,f.EkleyenKullaniciAdiSoyadi,f.DuzeltenKullaniciAdiSoyadi,f.DuzeltmeZamani,f.Muhasebelesti,f.MuhasebeFisId,
@@ -100,7 +100,7 @@ internal sealed partial class BankVoucherStore
             FROM dbo.BankaFisleri f WITH(HOLDLOCK) JOIN dbo.BankaHareketleri h WITH(HOLDLOCK) ON h.BankaFisId=f.ID
             LEFT JOIN dbo.BankaHesaplari b WITH(HOLDLOCK) ON b.ID=h.BankaId LEFT JOIN dbo.Dovizturleri d ON d.DovizTuru=h.DovizTuru
             WHERE f.ID=@id AND f.SirketKodu=@company ORDER BY h.ID
-            """, amns, ct, ("@id", id), ("@company", Bank.Company));
+            """, timeout, ct, ("@id", id), ("@company", Bank.Company));
         return data;
     }
 
@@ -116,13 +116,13 @@ internal sealed partial class BankVoucherStore
             var account = await Account(I(row, "BankaId"), false, ct);
             // Every line's bank account must be in a permitted department, otherwise the whole
             // print is refused.
-            if (!amnr.Department(account["BolumKodu"])) throw new ErpAccessDeniedException();
+            if (!context.Department(account["BolumKodu"])) throw new ErpAccessDeniedException();
         }
     }
 
     internal async Task<ReportDataTable> PrintRows(int id, CancellationToken ct)
     {
-        var tx = (SqlTransaction)await amnq.BeginTransactionAsync(IsolationLevel.Serializable, ct);
+        var tx = (SqlTransaction)await connection.BeginTransactionAsync(IsolationLevel.Serializable, ct);
         try
         {
             transaction = tx;
@@ -136,7 +136,7 @@ internal sealed partial class BankVoucherStore
 
     internal async Task RecordPrint(int id, ReportDataTable expected, CancellationToken ct)
     {
-        var tx = (SqlTransaction)await amnq.BeginTransactionAsync(IsolationLevel.Serializable, ct);
+        var tx = (SqlTransaction)await connection.BeginTransactionAsync(IsolationLevel.Serializable, ct);
         try
         {
             transaction = tx;
@@ -148,7 +148,7 @@ internal sealed partial class BankVoucherStore
             if (Version(current) != Version(expected)) throw new CardRuleException("Fiş baskı hazırlanırken değişti; çıktıyı yeniden hazırlayın.");
             // ISNULL turns a missing count into 1 on the first print.
             await Execute("UPDATE dbo.BankaFisleri SET YazdirilmaSayisi=ISNULL(YazdirilmaSayisi,0)+1 WHERE ID=@id AND SirketKodu=@company", ct, ("@id", id), ("@company", Bank.Company));
-            await ErpBusinessLog.Write(amnq, tx, amns, Bank.Company, Bank.UserId, Bank.UserName, 7, 3, id, "Banka fişi yazdırma", false, ct);
+            await ErpBusinessLog.Write(connection, tx, timeout, Bank.Company, Bank.UserId, Bank.UserName, 7, 3, id, "Banka fişi yazdırma", false, ct);
             await tx.CommitAsync(ct);
         }
         finally { transaction = null; await tx.DisposeAsync(); }
@@ -160,10 +160,10 @@ internal sealed partial class BankVoucherStore
     private object EditorResult(int id, int type, Dictionary<string, object> header, List<Dictionary<string, object>> items, string version) =>
         new
         {
-            id, type, header = header == null ? null : Snap(header), items = items.Select(Snap), version, scope = amnr.Scope,
-            blankNumberAllowed = BankVoucherRules.BlankNumberAllowed(type), numberLength = amnr.LimitNumber ? 16 : (int?)null, canHidden = amnr.CanHidden,
-            hiddenDefault = amnr.HiddenDefault, triState = amnr.TriState, specialDate = amnr.SpecialDate, projectRequired = amnr.ProjectRequired,
-            accountingPrompt = amnr.AccountingPrompt, closingPrompt = amnr.ClosingPrompt
+            id, type, header = header == null ? null : Snap(header), items = items.Select(Snap), version, scope = context.Scope,
+            blankNumberAllowed = BankVoucherRules.BlankNumberAllowed(type), numberLength = context.LimitNumber ? 16 : (int?)null, canHidden = context.CanHidden,
+            hiddenDefault = context.HiddenDefault, triState = context.TriState, specialDate = context.SpecialDate, projectRequired = context.ProjectRequired,
+            accountingPrompt = context.AccountingPrompt, closingPrompt = context.ClosingPrompt
         };
 
     internal object Fresh(int type)
@@ -199,9 +199,9 @@ internal sealed partial class BankVoucherStore
     {
         // This store must not be inside its own transaction, and its connection must be the one
         // the parent transaction runs on.
-        if (transaction != null || parent.Connection != amnq)
+        if (transaction != null || parent.Connection != connection)
             throw new InvalidOperationException("Bağlı fiş aynı transaction içinde okunmalıdır.");
-        var link = await new StationBankReceiptLinks(amnq, Bank.Company, amns).Demand(collectionId, parent, ct);
+        var link = await new StationBankReceiptLinks(connection, Bank.Company, timeout).Demand(collectionId, parent, ct);
         // Both fields are set only after the link check passes, and both are cleared in finally.
         // The parent transaction belongs to the caller and is never committed or disposed here.
         transaction = parent;
@@ -211,7 +211,7 @@ internal sealed partial class BankVoucherStore
             var header = await Header(link.BankReceiptId, ct);
             var items = await Movements(link.BankReceiptId, ct);
             await GuardExisting(header, items, ct);
-            return new(link.BankReceiptId, 0, amnr.Scope, Version(await Graph(link.BankReceiptId, ct)));
+            return new(link.BankReceiptId, 0, context.Scope, Version(await Graph(link.BankReceiptId, ct)));
         }
         finally { transaction = null; deletingStationReceiptId = 0; }
     }
@@ -219,9 +219,9 @@ internal sealed partial class BankVoucherStore
     internal async Task DeleteStationReceipt(int collectionId, BankVoucherCommand input,
         SqlTransaction parent, CancellationToken ct)
     {
-        if (transaction != null || parent.Connection != amnq)
+        if (transaction != null || parent.Connection != connection)
             throw new InvalidOperationException("Bağlı fiş aynı transaction içinde silinmelidir.");
-        var link = await new StationBankReceiptLinks(amnq, Bank.Company, amns).Demand(collectionId, parent, ct);
+        var link = await new StationBankReceiptLinks(connection, Bank.Company, timeout).Demand(collectionId, parent, ct);
         // The collection's link decides which voucher may be deleted, so a mismatched id is
         // refused.
         if (link.BankReceiptId != input.Id) throw new ErpAccessDeniedException();
@@ -234,8 +234,8 @@ internal sealed partial class BankVoucherStore
         SqlTransaction parent, CancellationToken ct)
     {
         if (transaction != null) throw new InvalidOperationException("Bağlı banka işlemi zaten sürüyor.");
-        SourceReceiptReferences.Demand(amnq, parent, Bank.Access, input.Department,
-            input.Hidden == true, amnr.CanHidden);
+        SourceReceiptReferences.Demand(connection, parent, Bank.Access, input.Department,
+            input.Hidden == true, context.CanHidden);
         transaction = parent;
         try
         {
@@ -248,10 +248,10 @@ internal sealed partial class BankVoucherStore
                 throw new CardRuleException("İlgili tarih banka modülü için kilitli.");
             // The returned row is unused; only the call itself matters here.
             await Account(input.BankId, false, ct);
-            await SourceReceiptReferences.Customer(amnq, parent, Bank.Company, Bank.Access,
-                input.CustomerId, false, false, amns, ct);
-            var number = await SourceReceiptReferences.Number(amnq, parent, new(Bank.Company, Bank.UserId,
-                input.Department, 7, 2), input.Number, "BankaFisleri", "ID", amns, ct, true);
+            await SourceReceiptReferences.Customer(connection, parent, Bank.Company, Bank.Access,
+                input.CustomerId, false, false, timeout, ct);
+            var number = await SourceReceiptReferences.Number(connection, parent, new(Bank.Company, Bank.UserId,
+                input.Department, 7, 2), input.Number, "BankaFisleri", "ID", timeout, ct, true);
             // One timestamp is shared by all three rows.
             var now = DateTime.Now;
             var actor = Bank.UserName + " · Web App";
@@ -276,7 +276,7 @@ internal sealed partial class BankVoucherStore
                 ["ProjeId"] = input.ProjectId, ["IslemFisiMuhasebeHesapId"] = 0,
                 ["DovizTutar"] = input.ForeignAmount, ["GirisBankaDovizTutar"] = input.ForeignAmount,
                 ["Borc"] = input.Amount, ["Alacak"] = 0m }, ct, true);
-            await SqlRecordWriter.WriteSourceReceipt(amnq, parent, "CariHareketleri", "ID", 0,
+            await SqlRecordWriter.WriteSourceReceipt(connection, parent, "CariHareketleri", "ID", 0,
                 new Row { ["Aciklama"] = Allevik.Platform.Application.BankRules.TypeName(2) + " " + input.Description,
                     ["BolumKodu"] = input.Department, ["CariId"] = input.CustomerId, ["HareketBelgeId"] = bankMovement,
                     ["HareketModul"] = 7, ["SirketKodu"] = Bank.Company, ["Turu"] = (short)72, ["Tutar"] = input.Amount,
@@ -284,8 +284,8 @@ internal sealed partial class BankVoucherStore
                     ["ProjeId"] = input.ProjectId, ["PlasiyerId"] = 0, ["BelgeOzelKodu"] = null, ["BelgeNo"] = number,
                     ["AmbarId"] = -1, ["GizliBelge"] = input.Hidden, ["Tarih"] = input.Date, ["Vade"] = input.Date,
                     ["KayitTarihi"] = now, ["No"] = number, ["KaydedenKullanici"] = actor, ["GirisCikisKodu"] = (short)1,
-                    ["Alacak"] = input.Amount, ["Borc"] = 0m, ["AcikTutar"] = input.Amount }, amns, ct);
-            await ErpBusinessLog.Write(amnq, parent, amns, Bank.Company, Bank.UserId, Bank.UserName, 7, 1, id, "Bağlı Gelen Eft fişi eklendi", true, ct);
+                    ["Alacak"] = input.Amount, ["Borc"] = 0m, ["AcikTutar"] = input.Amount }, timeout, ct);
+            await ErpBusinessLog.Write(connection, parent, timeout, Bank.Company, Bank.UserId, Bank.UserName, 7, 1, id, "Bağlı Gelen Eft fişi eklendi", true, ct);
             return new(id, number, bankMovement);
         }
         finally { transaction = null; }
@@ -301,13 +301,13 @@ internal sealed partial class BankVoucherStore
         var sql = type == 10 ? "SELECT Id accountId,No code,Aciklama name,BolumKodu,BankaHesapId bankId,DovizTuru currencyId FROM dbo.Kredi WHERE SirketKodu=@company AND ISNULL(Kapandi,0)=0 AND (@search=N'' OR CHARINDEX(@search,ISNULL(No,N'')+N' '+ISNULL(Aciklama,N''))>0) ORDER BY No,Id" : "SELECT Id accountId,KartSon4No code,KartAdi name,YetkiKodu,BankaHesapId bankId FROM dbo.KrediKartlari WHERE SirketKodu=@company AND (@search=N'' OR CHARINDEX(@search,ISNULL(KartSon4No,N'')+N' '+ISNULL(KartAdi,N''))>0) ORDER BY KartSon4No,Id";
         var rows = await Rows(sql, ct, ("@company", Bank.Company), ("@search", search ?? ""));
         var banks = await Rows("SELECT ID,YetkiKodu FROM dbo.BankaHesaplari WHERE SirketKodu=@company", ct, ("@company", Bank.Company));
-        // Access is filtered in memory. Loans are checked by department, cards by authority code,
+        // context is filtered in memory. Loans are checked by department, cards by authority code,
         // and each needs its linked bank account to exist and be permitted. At most 101 rows are
         // returned. A code of "1234" with id 5 shows as "1234 #5". Cards have no currency column,
         // so currencyId is null for them.
-        return new { value = rows.Where(r => (type == 10 ? amnr.Department(r["BolumKodu"]) : amnr.Code(r["YetkiKodu"])) && banks.Any(b => Equals(b["ID"], r["bankId"]) && amnr.Code(b["YetkiKodu"]))).Take(101).Select(r => new { accountId = r["accountId"], code = r["code"], text = Convert.ToString(r["code"]) + " #" + r["accountId"], name = r["name"], bankId = r["bankId"], currencyId = r.GetValueOrDefault("currencyId") }) };
+        return new { value = rows.Where(r => (type == 10 ? context.Department(r["BolumKodu"]) : context.Code(r["YetkiKodu"])) && banks.Any(b => Equals(b["ID"], r["bankId"]) && context.Code(b["YetkiKodu"]))).Take(101).Select(r => new { accountId = r["accountId"], code = r["code"], text = Convert.ToString(r["code"]) + " #" + r["accountId"], name = r["name"], bankId = r["bankId"], currencyId = r.GetValueOrDefault("currencyId") }) };
     }
 
     private BankInvoiceStore InvoiceStore() =>
-        new(amnq, amnr, amnu ?? new(false, false, false, false, false, false), amns, amnv ?? amnt);
+        new(connection, context, invoicePolicy ?? new(false, false, false, false, false, false), timeout, verifyInvoiceSource ?? verifySource);
 }

@@ -5,18 +5,6 @@ namespace Allevik.Platform.Server;
 internal sealed partial class BankVoucherStore
 {
     /// <summary>
-    /// The other parts read the constructor's values under these names.
-    /// </summary>
-    private SqlConnection amnq => connection;
-    private SqlConnection Connection => connection;
-    private BankVoucherContext amnr => context;
-    private BankVoucherContext Access => context;
-    private int amns => timeout;
-    private int Settings => timeout;
-    private Action amnt => verifySource;
-    private BankInvoicePolicy? amnu => invoicePolicy;
-    private Action? amnv => verifyInvoiceSource;
-    /// <summary>
     /// Runs after a loan payment with fee invoices is written; when unset the connection is checked instead.
     /// </summary>
     private Action? afterPaymentFinanceCommit;

@@ -87,14 +87,14 @@ AND (@search=N'' OR CHARINDEX(@search,h.No)>0 OR CHARINDEX(@search,h.Aciklama)>0
 	/// missing one.
 	/// </summary>
 	private async Task<Dictionary<string,object?>> PosDefinition(int id,CancellationToken ct)
-	{var b=(await Rows("SELECT * FROM dbo.VisaPoslar WITH(HOLDLOCK) WHERE PosId=@id AND SirketKodu=@company",ct,("@id",id),("@company",Bank.Company))).SingleOrDefault()??throw new ErpAccessDeniedException();if(!amnr.Code(b.GetValueOrDefault("YetkiKodu"))||!amnr.Department(b.GetValueOrDefault("BolumKodu")))throw new ErpAccessDeniedException();return b;}
+	{var b=(await Rows("SELECT * FROM dbo.VisaPoslar WITH(HOLDLOCK) WHERE PosId=@id AND SirketKodu=@company",ct,("@id",id),("@company",Bank.Company))).SingleOrDefault()??throw new ErpAccessDeniedException();if(!context.Code(b.GetValueOrDefault("YetkiKodu"))||!context.Department(b.GetValueOrDefault("BolumKodu")))throw new ErpAccessDeniedException();return b;}
 	private async Task<object?[]> PosGraph(Dictionary<string,object?>header,CancellationToken ct){if(I(header,"Turu")!=7)return[];var o=await PosOrigins(I(header,"ID"),ct);var result=new List<object?>{o};foreach(var row in o)result.Add(await PosDefinition(I(row,"VisaPosId"),ct));return result.ToArray();}
 	/// <summary>
 	/// Only positive, pure-debit type 22 rows in currency 1 that are not locked, accounted or
 	/// exported qualify. Approved rows also need admin or change-approved rights.
 	/// </summary>
 	private async Task GuardPosOrigin(Dictionary<string,object?>row,CancellationToken ct)
-	{if(!amnr.PosPermission)throw new ErpAccessDeniedException();if(S(row,"SirketKodu")!=Bank.Company||!amnr.Department(row.GetValueOrDefault("BolumKodu")))throw new ErpAccessDeniedException();_=await Account(I(row,"BankaId"),false,ct);await GuardDate(Convert.ToDateTime(row["Tarih"]),ct);if(B(row,"Onaylandi")&&!amnr.Admin&&!amnr.ChangeApproved)throw new ErpAccessDeniedException();if(new[]{"Kilitlendi","EmaneteAlindi","KurFarkiHareketineDonustu","Muhasebelesti","DisProgramaAktarim"}.Any(k=>B(row,k))||I(row,"MuhasebeFisId")>0||I(row,"Turu")!=22||N(row,"Alacak")!=0||N(row,"Borc")!=N(row,"Tutar")||N(row,"Tutar")<=0||I(row,"DovizTuru")!=1)throw new CardRuleException("POS hareketi korunmuş veya çözüm kapsamı dışında.",409);}
+	{if(!context.PosPermission)throw new ErpAccessDeniedException();if(S(row,"SirketKodu")!=Bank.Company||!context.Department(row.GetValueOrDefault("BolumKodu")))throw new ErpAccessDeniedException();_=await Account(I(row,"BankaId"),false,ct);await GuardDate(Convert.ToDateTime(row["Tarih"]),ct);if(B(row,"Onaylandi")&&!context.Admin&&!context.ChangeApproved)throw new ErpAccessDeniedException();if(new[]{"Kilitlendi","EmaneteAlindi","KurFarkiHareketineDonustu","Muhasebelesti","DisProgramaAktarim"}.Any(k=>B(row,k))||I(row,"MuhasebeFisId")>0||I(row,"Turu")!=22||N(row,"Alacak")!=0||N(row,"Borc")!=N(row,"Tutar")||N(row,"Tutar")<=0||I(row,"DovizTuru")!=1)throw new CardRuleException("POS hareketi korunmuş veya çözüm kapsamı dışında.",409);}
 	private async Task GuardPosExisting(Dictionary<string,object?>header,List<Dictionary<string,object?>>items,CancellationToken ct)
 	{if(I(header,"Turu")!=7)return;var origins=await PosOrigins(I(header,"ID"),ct);if(I(header,"Durumu")==1){if(items.Count!=0||origins.Count!=0)throw new CardRuleException("İptal POS çözümünün bağlantıları tutarsız.",409);return;}
 	 // A live settlement must have at least one origin, and two movements of which only one is the
@@ -139,7 +139,7 @@ AND (@search=N'' OR CHARINDEX(@search,h.No)>0 OR CHARINDEX(@search,h.Aciklama)>0
 	internal async Task DemandClosingCustomer(int voucher,int customer,SqlTransaction parent,CancellationToken ct)
 	{transaction=parent;try{await Header(voucher,ct);var rows=await Movements(voucher,ct);if(!rows.Any(row=>I(row,"CariId")==customer))throw new ErpAccessDeniedException();_=await Customer(customer,false,ct);}finally{transaction=null;}}
 	internal async Task DeleteInTransaction(int id,SqlTransaction tx,CancellationToken ct)
-	{if(tx.Connection!=amnq)throw new ArgumentException("İşlem bağlantısı uyuşmuyor.");transaction=tx;try{var v=Version(await Graph(id,ct));await Delete(new(id,amnr.Scope,v),ct,tx);}finally{transaction=null;}}
+	{if(tx.Connection!=connection)throw new ArgumentException("İşlem bağlantısı uyuşmuyor.");transaction=tx;try{var v=Version(await Graph(id,ct));await Delete(new(id,context.Scope,v),ct,tx);}finally{transaction=null;}}
 	/// <summary>
 	/// Decimals become invariant-culture strings, so the output does not depend on the server's
 	/// culture.

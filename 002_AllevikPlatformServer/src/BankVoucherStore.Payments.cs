@@ -17,8 +17,8 @@ internal sealed partial class BankVoucherStore {
 			$"SELECT * FROM dbo.[{table}] WITH(UPDLOCK,HOLDLOCK) WHERE Id=@id AND SirketKodu=@company",
 			ct, ("@id", id), ("@company", Bank.Company));
 		var row = rows.SingleOrDefault() ?? throw new ErpAccessDeniedException();
-		if (type == 10 && !amnr.Department(row.GetValueOrDefault("BolumKodu"))
-			|| type == 13 && !amnr.Code(row.GetValueOrDefault("YetkiKodu"))) {
+		if (type == 10 && !context.Department(row.GetValueOrDefault("BolumKodu"))
+			|| type == 13 && !context.Code(row.GetValueOrDefault("YetkiKodu"))) {
 			throw new ErpAccessDeniedException();
 		}
 		await Account(I(row, "BankaHesapId"), false, ct);
@@ -155,7 +155,7 @@ internal sealed partial class BankVoucherStore {
 			// A loan row's invoice flag must agree with whether this voucher links a fee invoice.
 			// A card row must not be approved or paid from a cash box.
 			if ((type == 10 && (S(row, "SirketKodu") != Bank.Company
-				|| !amnr.Department(row.GetValueOrDefault("BolumKodu"))
+				|| !context.Department(row.GetValueOrDefault("BolumKodu"))
 				|| B(row, "HizmetFaturasiOlustu") != (expenseIds.Length != 0)))
 				|| (type == 13 && (B(row, "Onaylandi")
 				|| I(row, "OdemeKasaId") > 0))) {
@@ -184,7 +184,7 @@ internal sealed partial class BankVoucherStore {
 		BankVoucherSave input, BankVoucherLine line, CancellationToken ct) {
 		// Fee invoices apply only to loans and need add permission.
 		if (line.CreateExpenseInvoice && (input.Type != 10
-			|| amnu?.Add != true)) {
+			|| invoicePolicy?.Add != true)) {
 			throw new ErpAccessDeniedException();
 		}
 		if (line.CustomerId != 0 || line.Commission != 0m || line.DbsRecordId != 0
@@ -283,7 +283,7 @@ internal sealed partial class BankVoucherStore {
 		foreach (var allocation in plan) {
 				var row = rows.Single(r => I(r, type == 10
 					? "Id" : "ID") == allocation.Id);
-				if ((type == 10 && !amnr.Department(row["BolumKodu"])
+				if ((type == 10 && !context.Department(row["BolumKodu"])
 					|| type == 13
 					&& (B(row, "Onaylandi") || I(row, "OdemeBankaFisId") > 0
 					|| I(row, "OdemeKasaId") > 0))) {
@@ -322,7 +322,7 @@ internal sealed partial class BankVoucherStore {
 		if (tax > 0m) {
 			expenseLines.Add(new(I(loan, "HizmetKartiIdVergi"), tax, 0m, "Hizmet Kredi Vergisi"));
 		}
-		var numbers = await ErpNumbering.Read(amnq, transaction, new(Bank.Company,
+		var numbers = await ErpNumbering.Read(connection, transaction, new(Bank.Company,
 			Bank.UserId, input.Department, 3, 4), ct, true);
 		// The first numbering template with a preview is used. Without one the payment fails.
 		var number = numbers.FirstOrDefault(n => !string.IsNullOrEmpty(n.Preview))
@@ -335,7 +335,7 @@ internal sealed partial class BankVoucherStore {
 			warehouse = I(defaults.FirstOrDefault() ?? new(), "ID");
 		}
 		var invoice = new BankServiceInvoiceInput(0, 54,
-			amnr.Scope, "", I(loan, "BankaHesapId"), input.Department, warehouse,
+			context.Scope, "", I(loan, "BankaHesapId"), input.Department, warehouse,
 			input.Date, number.Preview, number.Mode, number.Id, line.CurrencyId, line.Rate,
 			input.Hidden, input.SalespersonId, line.ProjectId, line.ExpenseCostCenterId > 0
 			? line.ExpenseCostCenterId : I(loan, "MasrafMerkeziId"),

@@ -15,20 +15,20 @@ sealed partial class BankVoucherStore
     internal async Task<int> Save(BankVoucherSave input, CancellationToken ct, Func<SqlTransaction, int, CancellationToken, Task>? beforeCommit = null, SqlTransaction? parent = null, bool liveIntegration = false, bool financeQuickEntry = false)
     {
         // A scope change since the voucher was opened is reported as a 409 conflict.
-        if (input.Scope != Access.Scope) throw new CardRuleException("Kullanıcı/şirket/dönem değişti; fişi yeniden açın.", 409);
+        if (input.Scope != context.Scope) throw new CardRuleException("Kullanıcı/şirket/dönem değişti; fişi yeniden açın.", 409);
         BankVoucherRules.Demand(input.Type);
         if (input.Id < 0 || input.Status is < 0 or > 1 || input.Description is null || input.PrivateDescription is null || input.DocumentNumber is null || input.Lines is null || input.Lines.Count is < 1 or > 1000 || input.Lines.Any(l => l is null) || input.NumberMode is not ("manual" or "standard" or "dynamic")) throw new ArgumentException("Fiş başlığı, numarası veya kalemleri geçersiz.");
         // These types carry exactly one main movement. Their header BankaId is taken from that
         // line.
         if (input.Type is 7 or 10 or 13 or 51 or 52 && input.Lines.Count != 1) throw new ArgumentException("Bu fiş türü tek ana hareket içerir.");
         if (input.Type is 11 && (input.Lines.Count != 1 || input.Lines[0].Commission != 0)) throw new ArgumentException("İşlem fişi tek banka hareketi içerir; komisyon ayrı işlemle kaydedilmelidir.");
-        if (!Access.Department(input.Department) || input.Hidden is true && !Access.CanHidden) throw new ErpAccessDeniedException();
+        if (!context.Department(input.Department) || input.Hidden is true && !context.CanHidden) throw new ErpAccessDeniedException();
         if (input.Type is 51 or 52 && string.IsNullOrWhiteSpace(input.DocumentNumber)) throw new ArgumentException("Belge no boş olamaz.");
         var number = BankVoucherRules.Number(input.Type, input.Number);
         AssertOpen();
         // Begins a Serializable transaction only when no parent is given. With a parent, the
         // caller owns commit and rollback, and this method never commits it.
-        var owned = parent is null ? (SqlTransaction)await Connection.BeginTransactionAsync(IsolationLevel.Serializable, ct) : null;
+        var owned = parent is null ? (SqlTransaction)await connection.BeginTransactionAsync(IsolationLevel.Serializable, ct) : null;
         try
         {
             var t = parent ?? owned!;
@@ -39,10 +39,10 @@ sealed partial class BankVoucherStore
             // Live integration and quick entry only create new vouchers, of the listed types.
             if (liveIntegration && (input.Id != 0 || input.Type is not (2 or 4 or 6 or 11))) throw new ArgumentException("Canlı entegrasyon türü geçersiz.");
             var old = input.Id > 0 ? await Header(input.Id, ct) : null;
-            DocumentVisibilityRules.Demand(input.Hidden, old?.GetValueOrDefault("GizliBelge") as bool?, old is not null, Access.CanHidden, Access.TriState);
+            DocumentVisibilityRules.Demand(input.Hidden, old?.GetValueOrDefault("GizliBelge") as bool?, old is not null, context.CanHidden, context.TriState);
             // The 16-character limit applies only to new or changed numbers. An existing longer
             // number can still be saved unchanged.
-            if (Access.LimitNumber && number.Length > 16 && (old is null || S(old, "No") != number)) throw new ArgumentException("Fiş numarası en fazla 16 karakter olabilir.");
+            if (context.LimitNumber && number.Length > 16 && (old is null || S(old, "No") != number)) throw new ArgumentException("Fiş numarası en fazla 16 karakter olabilir.");
             var oldItems = input.Id > 0 ? await Movements(input.Id, ct) : new();
             // The version check covers the whole graph of the voucher and its linked records, not
             // just the header. A new voucher must send the version of an empty object.
@@ -55,7 +55,7 @@ sealed partial class BankVoucherStore
             // A concurrent save therefore cannot take the same number between this check and the
             // insert. The voucher's own ID is excluded so an edit can keep its number.
             if ((await Rows("SELECT ID FROM dbo.BankaFisleri WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND Turu=@type AND No=@no AND ID<>@id", ct, ("@company", Bank.Company), ("@type", input.Type), ("@no", number), ("@id", input.Id))).Count > 0) throw new CardRuleException("Bu tür ve numarada kayıtlı banka fişi var.", 409);
-            if ((input.Type is 1 or 3 && Access.SalespersonRequired || input.Type is 3 or 4 && Access.PurchaseSalespersonRequired) && input.SalespersonId <= 0) throw new ArgumentException("Satış Tems(Plasiyer) seçimi zorunludur.");
+            if ((input.Type is 1 or 3 && context.SalespersonRequired || input.Type is 3 or 4 && context.PurchaseSalespersonRequired) && input.SalespersonId <= 0) throw new ArgumentException("Satış Tems(Plasiyer) seçimi zorunludur.");
             await Reference("Plasiyer", "PlasiyerId", input.SalespersonId, ct);
             var values = new List<(BankVoucherLine Line, Dictionary<string, object?> Bank, Dictionary<string, object?>? Customer, DateTime Date, decimal Debit, decimal Credit, decimal Amount)>();
             foreach (var source in input.Lines)
@@ -75,8 +75,8 @@ sealed partial class BankVoucherStore
                 // The second argument is true only when the customer does not already appear on
                 // this voucher's stored movements.
                 var customer = input.Type is >= 1 and <= 4 or 51 or 52 ? await Customer(l.CustomerId, !oldItems.Any(h => I(h, "CariId") == l.CustomerId), ct) : null;
-                if (CustomerBlacklistRules.BankVoucherBlocked(input.Type)) await CustomerBlacklistGuard.Demand(Connection, transaction, Bank.Company, l.CustomerId, Settings, ct);
-                if (Access.ProjectRequired && l.ProjectId <= 0) throw new ArgumentException("Her kalemde proje seçilmelidir.");
+                if (CustomerBlacklistRules.BankVoucherBlocked(input.Type)) await CustomerBlacklistGuard.Demand(connection, transaction, Bank.Company, l.CustomerId, timeout, ct);
+                if (context.ProjectRequired && l.ProjectId <= 0) throw new ArgumentException("Her kalemde proje seçilmelidir.");
                 await Reference("ProjeKodlari", "Id", l.ProjectId, ct);
                 await Reference("Plasiyer", "PlasiyerId", l.SalespersonId, ct);
                 // The currency must exist, and local currency (ID 1 or below) must use rate 1.
@@ -96,7 +96,7 @@ sealed partial class BankVoucherStore
                     if (liveIntegration)
                     {
                         SqlTransaction current = transaction!;
-                        var row = (await SqlRecordSchema.Read(Connection, current, "BankaHareketleri", Settings, ct))!;
+                        var row = (await SqlRecordSchema.Read(connection, current, "BankaHareketleri", timeout, ct))!;
                         amounts = (SqlRecordSchema.ComputedDecimal(row, "Borc", Debit), SqlRecordSchema.ComputedDecimal(row, "Alacak", Credit), SqlRecordSchema.ComputedDecimal(row, "Tutar", Amount));
                     }
                     l = l with { ForeignAmount = ForeignAmount };
@@ -123,7 +123,7 @@ sealed partial class BankVoucherStore
                 // A per-line date is used only with SpecialDate, and only when it is strictly
                 // after 1900-01-01 and before now plus two days. Otherwise the line takes the
                 // header date, and either way the period guard is applied again.
-                var date = Access.SpecialDate && l.Date is { } v && v > new DateTime(1900, 1, 1) && v < DateTime.Now.AddDays(2) ? v : input.Date;
+                var date = context.SpecialDate && l.Date is { } v && v > new DateTime(1900, 1, 1) && v < DateTime.Now.AddDays(2) ? v : input.Date;
                 await GuardDate(date, ct);
                 values.Add((l, bank, customer, date, amounts.Debit, amounts.Credit, amounts.Amount));
             }
@@ -131,10 +131,10 @@ sealed partial class BankVoucherStore
             // before any write.
             if (input.Lines.Where(l => l.Id > 0).Select(l => l.Id).Distinct().Count() != input.Lines.Count(l => l.Id > 0)) throw new ArgumentException("Kalem kimliği tekrarlanıyor.");
             var description = input.Description;
-            if (input.Id == 0 && Access.AutomaticDescription) description += " " + string.Join("", values.Select(v => "Banka Hesabı : " + S(v.Bank, "HesapAdi") + (v.Customer is null ? "" : " Cari Hesap : " + S(v.Customer, "Adi"))));
+            if (input.Id == 0 && context.AutomaticDescription) description += " " + string.Join("", values.Select(v => "Banka Hesabı : " + S(v.Bank, "HesapAdi") + (v.Customer is null ? "" : " Cari Hesap : " + S(v.Customer, "Adi"))));
             // Truncation to 499 characters happens only with automatic descriptions. A long manual
             // description is passed through unchanged.
-            if (description.Length > 499 && Access.AutomaticDescription) description = description[..499];
+            if (description.Length > 499 && context.AutomaticDescription) description = description[..499];
             var header = new Dictionary<string, object?> { ["SirketKodu"] = Bank.Company, ["BolumKodu"] = input.Department, ["Turu"] = (short)input.Type, ["No"] = number, ["Tarih"] = input.Date, ["BelgeNo"] = input.DocumentNumber, ["Aciklama"] = description, ["GizliAciklama"] = input.PrivateDescription, ["Durumu"] = (short)input.Status, ["GizliBelge"] = input.Hidden, ["PlasiyerId"] = input.SalespersonId, ["Tutar"] = values.Sum(v => v.Amount) };
             (header[input.Id == 0 ? "EklemeZamani" : "DuzeltmeZamani"], header[input.Id == 0 ? "EkleyenKullaniciId" : "DuzeltenKullaniciId"], header[input.Id == 0 ? "EkleyenKullaniciAdiSoyadi" : "DuzeltenKullaniciAdiSoyadi"]) = (DateTime.Now, Bank.UserId, Bank.UserName + " · Web App");
             // Single-line types also store their only bank on the header.
@@ -234,9 +234,9 @@ sealed partial class BankVoucherStore
             if (liveIntegration) await Write("BankaFisleri", id, new Dictionary<string, object?> { ["EntegrasyonKaydi"] = true, ["ProjeId"] = input.Lines[0].ProjectId }, ct, false);
             // The number is consumed only after all writes have succeeded inside the transaction.
             // The last flag is set only for type 2 in standard mode.
-            await ErpNumbering.Consume(Connection, t, new(Bank.Company, Bank.UserId, input.Department, 7, input.Type), input.NumberMode, input.NumberTemplateId, number, ct, null, 0, input.Type is 2 && input.NumberMode == "standard");
+            await ErpNumbering.Consume(connection, t, new(Bank.Company, Bank.UserId, input.Department, 7, input.Type), input.NumberMode, input.NumberTemplateId, number, ct, null, 0, input.Type is 2 && input.NumberMode == "standard");
             if (input.Type is 10 && (input.Lines.Any(l => l.CreateExpenseInvoice) || oldItems.Any(h => I(h, "KrediMasrafOdemeFaturasi") > 0))) (afterPaymentFinanceCommit ?? AssertOpen)();
-            await ErpBusinessLog.Write(Connection, t, Settings, Bank.Company, Bank.UserId, Bank.UserName, 7, input.Type, id, "Banka fişi · " + BankRules.TypeName(input.Type), input.Id == 0, ct, false);
+            await ErpBusinessLog.Write(connection, t, timeout, Bank.Company, Bank.UserId, Bank.UserName, 7, input.Type, id, "Banka fişi · " + BankRules.TypeName(input.Type), input.Id == 0, ct, false);
             // The callback runs inside the same transaction with the saved ID. If it throws, an
             // owned transaction is disposed without a commit.
             if (beforeCommit is not null) await beforeCommit(t, id, ct);
