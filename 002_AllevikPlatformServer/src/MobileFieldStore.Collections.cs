@@ -26,7 +26,7 @@ internal sealed partial class MobileFieldStore
             // UPDLOCK with HOLDLOCK keeps the note row locked until the transaction ends, so two
             // partial collections on the same note run one after the other. Only notes with Tur=1
             // and Durumu=0 match.
-            var n = await Rows("SELECT * FROM dbo.Senetler WITH(UPDLOCK,HOLDLOCK) WHERE No=@number AND SirketKodu=@company AND Tur=1 AND Durumu=0", t, ct, ("@number", Text(l,"SENETNO")), ("@company", auiu));
+            var n = await Rows("SELECT * FROM dbo.Senetler WITH(UPDLOCK,HOLDLOCK) WHERE No=@number AND SirketKodu=@company AND Tur=1 AND Durumu=0", t, ct, ("@number", Text(l,"SENETNO")), ("@company", company));
             asset = n.SingleOrDefault() ?? throw new CardRuleException("Senede istinaden tahsilat için portföydeki müşteri senedi bulunamadı.");
         }
         // Cash collections use document type 4, with subtype 34 against a note and 1 otherwise.
@@ -44,7 +44,7 @@ internal sealed partial class MobileFieldStore
             // Only a plain cash collection falls back to the default cash box. A note collection
             // needs the salesperson's own cash box, or it fails below.
             if (string.IsNullOrEmpty(cashbox) && !note) cashbox = input.DefaultCash;
-            var cashRows = await Rows("SELECT * FROM dbo.KasaKartlari WITH(HOLDLOCK) WHERE KasaKodu=@code AND SirketKodu=@company", t, ct, ("@code", cashbox), ("@company", auiu));
+            var cashRows = await Rows("SELECT * FROM dbo.KasaKartlari WITH(HOLDLOCK) WHERE KasaKodu=@code AND SirketKodu=@company", t, ct, ("@code", cashbox), ("@company", company));
             var kasa = cashRows.SingleOrDefault() ?? throw new CardRuleException("Satış Tems(Plasiyer) nakit kasası veya öndeğer kasa bulunamadı.");
             // CekSenId stays 0 when the collection is not against a note.
             header["KasaId"] = kasa["ID"]; header["CariId"] = customer["CariId"]; header["BankaHesapId"] = 0; header["CekSenId"] = asset?.GetValueOrDefault("Id") ?? 0;
@@ -64,7 +64,7 @@ internal sealed partial class MobileFieldStore
             // The POS code is chosen in this order: the line's own code, then the single bank
             // mapping, then the default POS.
             var posCode = Text(l, "VISAPOSKODU"); if (string.IsNullOrEmpty(posCode) && banks.Count == 1) posCode = Text(banks[0], "VISABANKAHESAPKODU"); if (string.IsNullOrEmpty(posCode)) posCode = input.DefaultPos;
-            var rows = await Rows("SELECT * FROM dbo.VisaPoslar WITH(HOLDLOCK) WHERE Kodu=@code AND SirketKodu=@company", t, ct, ("@code", posCode), ("@company", auiu));
+            var rows = await Rows("SELECT * FROM dbo.VisaPoslar WITH(HOLDLOCK) WHERE Kodu=@code AND SirketKodu=@company", t, ct, ("@code", posCode), ("@company", company));
             var pos = rows.SingleOrDefault() ?? throw new CardRuleException("Tahsilat satırının POS kodu veya öndeğer POS bulunamadı.");
             var description = "Mobil Visa Tahs " + Short(customerName, 10) + " MakNo:" + receipt + (note ? " (" + Text(l, "SENETNO") + ") Senede İstinaden Pos Tahsilatı" : "");
             header["Aciklama"] = description; header["BelgeNo"] = "Mobil"; header["Ozelkod"] = "Mobil_" + Text(f, "STKOD"); header["Tutar"] = amount; header["MakbuzNo"] = receipt; header["MobilBanka"] = l.GetValueOrDefault("BANKA");
@@ -72,20 +72,20 @@ internal sealed partial class MobileFieldStore
             // The release date is the collection date plus the POS day count. Without a day count
             // it stays null, and the customer movement then falls due on the collection date.
             var release = pos.GetValueOrDefault("VadeHesabaGecmeGunu") == null ? (DateTime?)null : date.AddDays(Integer(pos, "VadeHesabaGecmeGunu"));
-            var fx = await PosCurrencyDefaults.Mobile(auit, t, auiu, pos, date, amount, auiw, ct);
+            var fx = await PosCurrencyDefaults.Mobile(connection, t, company, pos, date, amount, timeout, ct);
             if (!note) await FinancialWrite(t, "CariHareketleri", "ID", 0, new Dictionary<string, object?>
             {
-                ["SirketKodu"] = auiu, ["BolumKodu"] = auiv, ["CariId"] = customer["CariId"], ["HareketBelgeId"] = document, ["HareketModul"] = 2, ["Turu"] = 2, ["GirisCikisKodu"] = 1,
+                ["SirketKodu"] = company, ["BolumKodu"] = branch, ["CariId"] = customer["CariId"], ["HareketBelgeId"] = document, ["HareketModul"] = 2, ["Turu"] = 2, ["GirisCikisKodu"] = 1,
                 ["Borc"] = 0m, ["Alacak"] = amount, ["Tutar"] = amount, ["AcikTutar"] = amount, ["DovizTuru"] = fx.Type, ["DovizTutar"] = fx.Amount, ["DovizKuru"] = fx.Rate, ["No"] = number, ["BelgeNo"] = number, ["BelgeOzelKodu"] = header["Ozelkod"], ["Tarih"] = date, ["Vade"] = release ?? date, ["KayitTarihi"] = DateTime.Now, ["Aciklama"] = description, ["PlasiyerId"] = rep, ["ProjeId"] = project, ["GizliBelge"] = hidden, ["AmbarId"] = -1, ["PosId"] = pos["PosId"], ["PosOnayKodu"] = l.GetValueOrDefault("VISAONAYKODU"),
             }, ct);
             await FinancialWrite(t, "BankaHareketleri", "ID", 0, new Dictionary<string, object?>
             {
-                ["SirketKodu"] = auiu, ["BolumKodu"] = auiv, ["CariId"] = customer["CariId"], ["HareketBelgeId"] = document, ["HareketModul"] = 2, ["Turu"] = 22, ["GirisCikisKodu"] = 1, ["Borc"] = amount, ["Alacak"] = 0m, ["Tutar"] = amount, ["DovizTuru"] = fx.Type, ["DovizTutar"] = fx.Amount, ["DovizKuru"] = fx.Rate, ["No"] = number, ["Tarih"] = date, ["KayitTarihi"] = DateTime.Now, ["Aciklama"] = Text(pos, "Kodu") + (note ? " (" + Text(l, "SENETNO") + ") Senede İstinaden Pos Tahsilatı " : " Pos Tahsilatı ") + customerName, ["PlasiyerId"] = rep, ["ProjeId"] = project, ["GizliBelge"] = hidden, ["BankaId"] = pos.GetValueOrDefault("BankaHesapId"), ["KasaId"] = 0, ["CariHesapNo"] = "", ["CariIban"] = "", ["Komisyon"] = pos.GetValueOrDefault("KomisyonOrani") == null ? null : amount / 100m * Number(pos, "KomisyonOrani"), ["VisaPosId"] = pos["PosId"], ["VisaPosCozuldu"] = false, ["BlokeCozulmeZamani"] = release,
+                ["SirketKodu"] = company, ["BolumKodu"] = branch, ["CariId"] = customer["CariId"], ["HareketBelgeId"] = document, ["HareketModul"] = 2, ["Turu"] = 22, ["GirisCikisKodu"] = 1, ["Borc"] = amount, ["Alacak"] = 0m, ["Tutar"] = amount, ["DovizTuru"] = fx.Type, ["DovizTutar"] = fx.Amount, ["DovizKuru"] = fx.Rate, ["No"] = number, ["Tarih"] = date, ["KayitTarihi"] = DateTime.Now, ["Aciklama"] = Text(pos, "Kodu") + (note ? " (" + Text(l, "SENETNO") + ") Senede İstinaden Pos Tahsilatı " : " Pos Tahsilatı ") + customerName, ["PlasiyerId"] = rep, ["ProjeId"] = project, ["GizliBelge"] = hidden, ["BankaId"] = pos.GetValueOrDefault("BankaHesapId"), ["KasaId"] = 0, ["CariHesapNo"] = "", ["CariIban"] = "", ["Komisyon"] = pos.GetValueOrDefault("KomisyonOrani") == null ? null : amount / 100m * Number(pos, "KomisyonOrani"), ["VisaPosId"] = pos["PosId"], ["VisaPosCozuldu"] = false, ["BlokeCozulmeZamani"] = release,
             }, ct);
         }
         // asset is set only for note collections, so only those update the note.
         if (asset != null) await TransferPartialNote(t, user, asset, header, document, cash, amount, ct);
-        await ErpBusinessLog.Write(auit, t, auiw, auiu, user.User, user.Name, cash ? 4 : 2, cash ? (note ? 34 : 1) : 2, document, "Mobil tahsilat " + (cash ? "kasa" : "POS") + " fişi eklendi", true, ct);
+        await ErpBusinessLog.Write(connection, t, timeout, company, user.User, user.Name, cash ? 4 : 2, cash ? (note ? 34 : 1) : 2, document, "Mobil tahsilat " + (cash ? "kasa" : "POS") + " fişi eklendi", true, ct);
         return number;
     }
 
@@ -97,11 +97,11 @@ internal sealed partial class MobileFieldStore
         // 1000, 600 already collected, 400 paid, so it is closed. Any larger amount also closes
         // it, and the excess still goes into the collected total.
         var closed = amount >= Number(asset, "Tutar") - previous;
-        await FinancialWrite(t, "CekSenetHareketleri", "Id", 0, new Dictionary<string, object?> { [cash ? "KasaFisId" : "CariHesapFisId"] = document, ["Aciklama"] = cash ? "Kasadan Senet Tahsili" : "Kredi Kartı İle Parçalı Senet Tahsili", ["Banka"] = "", ["BankaHesapNo"] = "", ["BankaIBAN"] = "", ["BankaId"] = 0, ["BolumKodu"] = auiv, ["BorcluAdi"] = asset.GetValueOrDefault("BorcluAdi"), ["BorcluVergiNoTckNo"] = asset.GetValueOrDefault("BorcluVergiNoTckNo"), ["BordroId"] = 0, ["CariId"] = 0, ["ProjeId"] = header["ProjeId"], ["Cek"] = false, ["Senet"] = false, ["CekSenetId"] = asset["Id"], ["CekSenetTuru"] = asset["Tur"], ["OncekiDurum"] = asset["Durumu"], ["PlasiyerId"] = header["PlasiyerId"], ["SirketKodu"] = auiu, ["SonrakiDurumu"] = closed ? 8 : asset["Durumu"], ["SonDurum"] = false, ["Tarih"] = header["Tarih"], ["Tur"] = 16 }, ct);
+        await FinancialWrite(t, "CekSenetHareketleri", "Id", 0, new Dictionary<string, object?> { [cash ? "KasaFisId" : "CariHesapFisId"] = document, ["Aciklama"] = cash ? "Kasadan Senet Tahsili" : "Kredi Kartı İle Parçalı Senet Tahsili", ["Banka"] = "", ["BankaHesapNo"] = "", ["BankaIBAN"] = "", ["BankaId"] = 0, ["BolumKodu"] = branch, ["BorcluAdi"] = asset.GetValueOrDefault("BorcluAdi"), ["BorcluVergiNoTckNo"] = asset.GetValueOrDefault("BorcluVergiNoTckNo"), ["BordroId"] = 0, ["CariId"] = 0, ["ProjeId"] = header["ProjeId"], ["Cek"] = false, ["Senet"] = false, ["CekSenetId"] = asset["Id"], ["CekSenetTuru"] = asset["Tur"], ["OncekiDurum"] = asset["Durumu"], ["PlasiyerId"] = header["PlasiyerId"], ["SirketKodu"] = company, ["SonrakiDurumu"] = closed ? 8 : asset["Durumu"], ["SonDurum"] = false, ["Tarih"] = header["Tarih"], ["Tur"] = 16 }, ct);
         await FinancialWrite(t, "Senetler", "Id", Integer(asset, "Id"), new Dictionary<string, object?> { ["ParcaliTahsilati"] = paid, ["Durumu"] = closed ? 8 : asset["Durumu"] }, ct);
         // The before and after balances of the note are both stored. Example: total 1000, 600
         // collected earlier, 400 now gives 400 before and 0 after.
-        await FinancialWrite(t, "ParcaliSenetTahsilati", "Id", 0, new Dictionary<string, object?> { [cash ? "KasaFisId" : "CariFisId"] = document, ["Ekleyen"] = user.Name + " · Web App", ["EklemeTarihi"] = DateTime.Now, ["OncekiSenetTutari"] = Number(asset, "Tutar") - previous, ["KalanTutar"] = Number(asset, "Tutar") - paid, ["SenetId"] = asset["Id"], ["SirketKodu"] = auiu, ["TahsilatTutari"] = amount, ["Tarih"] = header["Tarih"] }, ct);
+        await FinancialWrite(t, "ParcaliSenetTahsilati", "Id", 0, new Dictionary<string, object?> { [cash ? "KasaFisId" : "CariFisId"] = document, ["Ekleyen"] = user.Name + " · Web App", ["EklemeTarihi"] = DateTime.Now, ["OncekiSenetTutari"] = Number(asset, "Tutar") - previous, ["KalanTutar"] = Number(asset, "Tutar") - paid, ["SenetId"] = asset["Id"], ["SirketKodu"] = company, ["TahsilatTutari"] = amount, ["Tarih"] = header["Tarih"] }, ct);
     }
 
     static decimal? OptionalNumber(string field, Dictionary<string, object> values) => values[field] != null ? Convert.ToDecimal(values[field]) : null;

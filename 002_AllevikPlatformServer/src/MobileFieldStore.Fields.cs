@@ -5,12 +5,12 @@ namespace Allevik.Platform.Server;
 
 internal sealed partial class MobileFieldStore
 {
-    private readonly SqlConnection auit;
-    private readonly string auiu;
-    private readonly string auiv;
-    private readonly int auiw;
-    private readonly CustomerAccess auix;
-    private readonly Func<string, CancellationToken, Task<MobileReportDatabase>>? auiy;
+    private readonly SqlConnection connection;
+    private readonly string company;
+    private readonly string branch;
+    private readonly int timeout;
+    private readonly CustomerAccess customerAccess;
+    private readonly Func<string, CancellationToken, Task<MobileReportDatabase>>? reportDatabase;
 
     /// <summary>
     /// The warehouses a detail line may come from, as inlined codes (quotes doubled); none is every

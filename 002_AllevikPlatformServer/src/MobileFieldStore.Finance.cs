@@ -222,13 +222,13 @@ internal sealed partial class MobileFieldStore
             // the loop.
             if (!grouped || user.Detailed)
                 await TransferCustomer(tx, header, receipt, 6, note ? 65 : 61, Integer(customer, "CariId"), amount, maturity, (note ? "Senet Giriş" : "Çek Giriş") + "  " + Text(header, "Aciklama"), ct);
-            await ErpBusinessLog.Write(connection, tx, language, company, user.User, user.Name, 6, note ? 1 : 0, id, "Mobil " + (note ? "senet" : "çek") + " kaydı eklendi", true, ct);
+            await ErpBusinessLog.Write(connection, tx, timeout, company, user.User, user.Name, 6, note ? 1 : 0, id, "Mobil " + (note ? "senet" : "çek") + " kaydı eklendi", true, ct);
         }
         // This is the single combined entry for the batch total at the averaged due date. It is
         // the counterpart of the per-paper branch, so each amount is booked once.
         if (grouped && !user.Detailed)
             await TransferCustomer(tx, header, receipt, 6, note ? 65 : 61, Integer(customer, "CariId"), total, due, (note ? "Senet Giriş" : "Çek Giriş") + "  " + Text(header, "Aciklama"), ct);
-        await ErpBusinessLog.Write(connection, tx, language, company, user.User, user.Name, 6, 2, receipt, "Mobil " + (note ? "senet" : "çek") + " bordrosu eklendi", true, ct);
+        await ErpBusinessLog.Write(connection, tx, timeout, company, user.User, user.Name, 6, 2, receipt, "Mobil " + (note ? "senet" : "çek") + " bordrosu eklendi", true, ct);
         return number;
     }
 }

@@ -114,7 +114,7 @@ internal sealed partial class MobileFieldStore
 			$"SELECT DISTINCT TOP(101) s.[{codeCol}] code,s.[{labelCol}] name FROM dbo.[{table}] s WHERE {filter} AND s.[{codeCol}] IS NOT NULL ORDER BY code,name",
 			null,
 			ct,
-			("@company", auiu),
+			("@company", company),
 			("@search", search ?? ""));
 	}
 
@@ -126,7 +126,7 @@ internal sealed partial class MobileFieldStore
 			"AND b.GerceklesmeDurumu=0 AND " + OrderScope() + " ORDER BY b.SiparisId",
 			null,
 			ct,
-			("@company", auiu)))
+			("@company", company)))
 		.Select(r => MobileOrderValues.Integer(r, "SiparisId")).ToArray();
 
 	internal Task<int> ControlOrder(
@@ -137,10 +137,10 @@ internal sealed partial class MobileFieldStore
 		CancellationToken ct,
 		Func<Task>? reauthorize = null) =>
 		new OrderControlStore(
-			auit,
-			auiu,
-			auiw,
-			auix,
+			connection,
+			company,
+			timeout,
+			customerAccess,
 			order: 2,
 			subeFilter: _ => CustomerScope("c"))
 		.ControlOrder(id, options, user, name, ct, async t =>
@@ -151,7 +151,7 @@ internal sealed partial class MobileFieldStore
 				"AND ISNULL(b.Durumu,0)=0 AND " + OrderScope(),
 				t,
 				ct,
-				("@company", auiu),
+				("@company", company),
 				("@id", id)))
 			.SingleOrDefault() ?? throw new ErpAccessDeniedException(),
 			reauthorize);
@@ -167,7 +167,7 @@ internal sealed partial class MobileFieldStore
 			t,
 			ct,
 			("@id", id),
-			("@company", auiu)))
+			("@company", company)))
 		.SingleOrDefault() ?? throw new ErpAccessDeniedException();
 
 	internal async Task<Dictionary<string, object?>> QueryAggregate(int id, SqlTransaction? t, CancellationToken ct)
@@ -193,7 +193,7 @@ internal sealed partial class MobileFieldStore
 	{
 		// A serializable transaction makes the header, the children and both versions come from
 		// one consistent read.
-		await using var t = (SqlTransaction)await auit.BeginTransactionAsync(IsolationLevel.Serializable, ct);
+		await using var t = (SqlTransaction)await connection.BeginTransactionAsync(IsolationLevel.Serializable, ct);
 		var row = await QueryRow(id, t, ct);
 		var graph = await QueryAggregate(id, t, ct);
 		var result = new
@@ -236,7 +236,7 @@ FROM dbo.MobilRaporSorguOzelFonksiyon WHERE SorguId=@id ORDER BY Id",
 		if (input.Parameters.Length > 500 || input.Functions.Length > 500 ||
 			new[] { input.Query, input.Query2, input.Query3 }.Any(s => s?.Length > 2_000_000))
 			throw new ArgumentException("Rapor sorgusu boyutu geçersiz.");
-		await using var t = (SqlTransaction)await auit.BeginTransactionAsync(IsolationLevel.Serializable, ct);
+		await using var t = (SqlTransaction)await connection.BeginTransactionAsync(IsolationLevel.Serializable, ct);
 		Dictionary<string, object?>? before = null;
 		if (input.Id > 0)
 		{
@@ -252,7 +252,7 @@ FROM dbo.MobilRaporSorguOzelFonksiyon WHERE SorguId=@id ORDER BY Id",
 			throw new ArgumentException("Rapor türü geçersiz.");
 		var values = new Dictionary<string, object?>
 		{
-			["SirketKodu"] = auiu,
+			["SirketKodu"] = company,
 			["SorguAdi"] = input.Name,
 			["Sorgu"] = input.Query,
 			["Sorgu2"] = input.Query2,
@@ -270,8 +270,8 @@ FROM dbo.MobilRaporSorguOzelFonksiyon WHERE SorguId=@id ORDER BY Id",
 			values["Duzenleyen"] = name + " · Web App";
 			values["DuzenlemeTarihi"] = DateTime.Now;
 		}
-		SqlRecordSchema.Validate(await SqlRecordSchema.Read(auit, t, "MobilRaporSorgu", auiw, ct), values, input.Id == 0);
-		var id = await SqlRecordWriter.Write(auit, t, "MobilRaporSorgu", "Id", input.Id, values, auiw, ct);
+		SqlRecordSchema.Validate(await SqlRecordSchema.Read(connection, t, "MobilRaporSorgu", timeout, ct), values, input.Id == 0);
+		var id = await SqlRecordWriter.Write(connection, t, "MobilRaporSorgu", "Id", input.Id, values, timeout, ct);
 		// Children are replaced rather than merged, so every save gives parameters and functions
 		// new Ids.
 		await Rows(
@@ -290,8 +290,8 @@ FROM dbo.MobilRaporSorguOzelFonksiyon WHERE SorguId=@id ORDER BY Id",
 				["Type"] = p.Type,
 				["Deger"] = p.Value
 			};
-			SqlRecordSchema.Validate(await SqlRecordSchema.Read(auit, t, "MobilRaporSorguParametre", auiw, ct), values, true);
-			await SqlRecordWriter.Write(auit, t, "MobilRaporSorguParametre", "Id", 0, values, auiw, ct);
+			SqlRecordSchema.Validate(await SqlRecordSchema.Read(connection, t, "MobilRaporSorguParametre", timeout, ct), values, true);
+			await SqlRecordWriter.Write(connection, t, "MobilRaporSorguParametre", "Id", 0, values, timeout, ct);
 		}
 		foreach (var f in input.Functions.Where(f => !string.IsNullOrEmpty(f.Name)))
 		{
@@ -307,8 +307,8 @@ FROM dbo.MobilRaporSorguOzelFonksiyon WHERE SorguId=@id ORDER BY Id",
 				["Param5"] = f.Param5,
 				["SirketKodu"] = f.Company
 			};
-			SqlRecordSchema.Validate(await SqlRecordSchema.Read(auit, t, "MobilRaporSorguOzelFonksiyon", auiw, ct), values, true);
-			await SqlRecordWriter.Write(auit, t, "MobilRaporSorguOzelFonksiyon", "Id", 0, values, auiw, ct);
+			SqlRecordSchema.Validate(await SqlRecordSchema.Read(connection, t, "MobilRaporSorguOzelFonksiyon", timeout, ct), values, true);
+			await SqlRecordWriter.Write(connection, t, "MobilRaporSorguOzelFonksiyon", "Id", 0, values, timeout, ct);
 		}
 		await Log(t, user, name, id, "Mobil rapor sorgusu kaydedildi", input.Id == 0, ct);
 		await t.CommitAsync(ct);
@@ -348,7 +348,7 @@ FROM dbo.MobilRaporSorguOzelFonksiyon WHERE SorguId=@id ORDER BY Id",
 		copy["EklemeTarihi"] = DateTime.Now;
 		copy["Duzenleyen"] = null;
 		copy["DuzenlemeTarihi"] = null;
-		var columns = await SqlRecordSchema.Read(auit, t, "MobilRaporSorgu", auiw, ct);
+		var columns = await SqlRecordSchema.Read(connection, t, "MobilRaporSorgu", timeout, ct);
 		// Identity and generated columns cannot be written, so they are removed from the copied
 		// row.
 		foreach (var c in columns.Where(c => c["identityColumn"] is true || c["generated"] is true))
@@ -362,7 +362,7 @@ FROM dbo.MobilRaporSorguOzelFonksiyon WHERE SorguId=@id ORDER BY Id",
 				Text(copy, "SorguAdi"),
 				Convert.ToString(title["type"])!.StartsWith('n') ? maximum / 2 : maximum);
 		SqlRecordSchema.Validate(columns, copy, true);
-		var id = await SqlRecordWriter.Write(auit, t, "MobilRaporSorgu", "Id", 0, copy, auiw, ct);
+		var id = await SqlRecordWriter.Write(connection, t, "MobilRaporSorgu", "Id", 0, copy, timeout, ct);
 		foreach (var (table, fk) in new[]
 {
 ("MobilRaporSorguParametre", "SorguRaporId"),
@@ -381,7 +381,7 @@ FROM dbo.MobilRaporSorguOzelFonksiyon WHERE SorguId=@id ORDER BY Id",
 				// A printed-layout copy starts with every custom function turned off.
 				if (matbu != null && table == "MobilRaporSorguOzelFonksiyon")
 					r["Kullanilacak"] = false;
-				await SqlRecordWriter.Write(auit, t, table, "Id", 0, r, auiw, ct);
+				await SqlRecordWriter.Write(connection, t, table, "Id", 0, r, timeout, ct);
 			}
 		}
 		return id;
@@ -389,7 +389,7 @@ FROM dbo.MobilRaporSorguOzelFonksiyon WHERE SorguId=@id ORDER BY Id",
 
 	internal async Task<object> CopyQuery(int id, MobileQueryCopy input, int user, string actor, CancellationToken ct)
 	{
-		await using var t = (SqlTransaction)await auit.BeginTransactionAsync(IsolationLevel.Serializable, ct);
+		await using var t = (SqlTransaction)await connection.BeginTransactionAsync(IsolationLevel.Serializable, ct);
 		CheckVersion(await QueryAggregate(id, t, ct), input.Version);
 		var copy = await CopyQueryGraph(t, id, user, actor, ct);
 		await Log(t, user, actor, copy, "Mobil rapor sorgusu ve tasarımı kopyalandı", true, ct);

@@ -18,19 +18,19 @@ internal sealed partial class MobileFieldStore
         // This stretches the inclusive upper bound to 23:59:59 so sales later on the last day are
         // still included.
         var until = to.Date.AddHours(23).AddMinutes(59).AddSeconds(59);
-        var departmentParameters = auix.Unrestricted ? Array.Empty<(string, object)>() : auix.Departments.Select((s, x) => ("@__department" + x, (object)s)).ToArray();
+        var departmentParameters = customerAccess.Unrestricted ? Array.Empty<(string, object)>() : customerAccess.Departments.Select((s, x) => ("@__department" + x, (object)s)).ToArray();
         // A restricted user with no departments gets IN(NULL), which matches no rows.
-        var scope = auix.Unrestricted ? "1=1" : "b.BolumKodu IN(" + (auix.Departments.Count == 0 ? "NULL" : string.Join(',', departmentParameters.Select(p => p.Item1))) + ")";
-        var salesParameters = new (string, object)[] { ("@company", auiu), ("@from", from.Date), ("@to", until) }.Concat(departmentParameters).ToArray();
+        var scope = customerAccess.Unrestricted ? "1=1" : "b.BolumKodu IN(" + (customerAccess.Departments.Count == 0 ? "NULL" : string.Join(',', departmentParameters.Select(p => p.Item1))) + ")";
+        var salesParameters = new (string, object)[] { ("@company", company), ("@from", from.Date), ("@to", until) }.Concat(departmentParameters).ToArray();
         // TOP(50001) reads one row past the limit so the next line can reject the report instead
         // of silently cutting it. Multiplying by GirisCikisKodu*-1 makes outgoing sales positive
         // and returns negative.
         var sales = await Rows("SELECT TOP(50001) d.ID,d.MalzemeId,m.Kodu,m.Adi,c.Kodu CariKodu,c.Adi CariAdi,p.Adi PlasiyerAdi,CAST(b.Tarih AS date) Tarih,b.No,\r\n d.AnaMiktari*d.GirisCikisKodu*-1 Miktar,d.Brut*d.GirisCikisKodu*-1 Brut,d.Net*d.GirisCikisKodu*-1 Net,d.IskTutari*d.GirisCikisKodu*-1 Isk,d.Kdv*d.GirisCikisKodu*-1 Kdv,d.GenelTutar*d.GirisCikisKodu*-1 Genel,\r\n (SELECT TOP(1) Adi FROM dbo.MalzemeKategorileri k WHERE k.SirketKodu=@company AND k.Kategorikodu=m.Kategorikodu) Kategori,\r\n (SELECT TOP(1) Adi FROM dbo.MalzemeAltKategoriler k WHERE k.SirketKodu=@company AND k.AltKategorikodu=m.AltKategorikodu) AltKategori\r\nFROM dbo.BelgeDetaylari d JOIN dbo.Belgeler b ON b.BelgeId=d.BelgeId AND b.SirketKodu=d.SirketKodu JOIN dbo.Malzemeler m ON m.MalzemeId=d.MalzemeId AND m.SirketKodu=d.SirketKodu LEFT JOIN dbo.Cariler c ON c.CariId=b.CariId AND c.SirketKodu=b.SirketKodu LEFT JOIN dbo.Plasiyer p ON p.PlasiyerId=b.PlasiyerId AND p.SirketKodu=b.SirketKodu\r\nWHERE d.SirketKodu=@company AND d.Turu IN(8,7) AND b.Durumu=0 AND d.GirisCikisKodu<>0 AND m.Turu IN(0,1,2,3) AND b.Tarih>=@from AND b.Tarih<=@to AND " + DetailWarehouseScope(warehouses,"d") + " AND " + scope + " AND " + CustomerScope("c") + " ORDER BY b.Tarih DESC,b.BelgeId DESC,d.ID DESC",t,ct,salesParameters);
         if (sales.Count > 50000) throw new CardRuleException("Mobil karlılık analizi 50.000 satırı aşıyor.");
-        var entries = await Rows("SELECT d.*,m.Kodu StokKodu FROM dbo.BelgeDetaylari d JOIN dbo.Malzemeler m ON m.MalzemeId=d.MalzemeId AND m.SirketKodu=d.SirketKodu WHERE d.SirketKodu=@company AND d.GirisCikisKodu=1 AND d.Tarih<=@to AND " + DetailWarehouseScope(warehouses,"d"),t,ct,("@company",auiu),("@to",until));
+        var entries = await Rows("SELECT d.*,m.Kodu StokKodu FROM dbo.BelgeDetaylari d JOIN dbo.Malzemeler m ON m.MalzemeId=d.MalzemeId AND m.SirketKodu=d.SirketKodu WHERE d.SirketKodu=@company AND d.GirisCikisKodu=1 AND d.Tarih<=@to AND " + DetailWarehouseScope(warehouses,"d"),t,ct,("@company",company),("@to",until));
         // Rows with no warehouse are grouped under an empty code.
-        var balances=await Rows("SELECT m.Kodu StokKodu,ISNULL(d.AmbarKodu,N'') AmbarKodu,SUM(d.AnaMiktari*d.GirisCikisKodu) Bakiye FROM dbo.BelgeDetaylari d JOIN dbo.Malzemeler m ON m.MalzemeId=d.MalzemeId AND m.SirketKodu=d.SirketKodu WHERE d.SirketKodu=@company AND d.Tarih<=@to AND " + DetailWarehouseScope(warehouses,"d") + " GROUP BY m.Kodu,ISNULL(d.AmbarKodu,N'')",t,ct,("@company",auiu),("@to",until));
-        var rules = new ProfitabilityRules(0, true, exclude, auiv, auix.Unrestricted ? null : auix.Departments.ToHashSet(StringComparer.OrdinalIgnoreCase), 0, (_,_) => 0, true);
+        var balances=await Rows("SELECT m.Kodu StokKodu,ISNULL(d.AmbarKodu,N'') AmbarKodu,SUM(d.AnaMiktari*d.GirisCikisKodu) Bakiye FROM dbo.BelgeDetaylari d JOIN dbo.Malzemeler m ON m.MalzemeId=d.MalzemeId AND m.SirketKodu=d.SirketKodu WHERE d.SirketKodu=@company AND d.Tarih<=@to AND " + DetailWarehouseScope(warehouses,"d") + " GROUP BY m.Kodu,ISNULL(d.AmbarKodu,N'')",t,ct,("@company",company),("@to",until));
+        var rules = new ProfitabilityRules(0, true, exclude, branch, customerAccess.Unrestricted ? null : customerAccess.Departments.ToHashSet(StringComparer.OrdinalIgnoreCase), 0, (_,_) => 0, true);
         rules.Load(ProfitabilityRows(entries), ProfitabilityRows(balances));
         string[] names={"Cari Kodu","Cari Ünvanı","Satış Temsilcisi","Belge Tarihi","Belge No","Malzeme Kodu","Malzeme Açıklaması","MiktarAnaBrm","Brüt Tutar","Net Tutar","İsk Tutar","Kdv Tutar","Genel Tutar","Maliyet","Kar","Karlılık","Adet Maliyet","Faturadaki Net Fiyat","RaporAciklamasi","Malzeme ÖzelKod1","Kategori","AltKategori"};
         var cols=names.Select((n,i)=>new ReportDataColumn(n,i==3?"dateTime":i is >=7 and <=17?"double":"string")).ToArray();
@@ -61,7 +61,7 @@ internal sealed partial class MobileFieldStore
         // only by a leading @ or by case count as duplicates.
         if(input.Parameters?.Length>500 || input.Parameters?.Any(p=>p is null || string.IsNullOrWhiteSpace(p.Name)||p.Name.Length>128)==true || input.Parameters?.GroupBy(p=>p.Name.TrimStart('@'),StringComparer.OrdinalIgnoreCase).Any(g=>g.Count()>1)==true)
             throw new ArgumentException("Rapor parametreleri yinelenmiş veya sınırı aşıyor.");
-        await using var tx=(SqlTransaction)await auit.BeginTransactionAsync(IsolationLevel.Serializable,ct);
+        await using var tx=(SqlTransaction)await connection.BeginTransactionAsync(IsolationLevel.Serializable,ct);
         var report=input.Id>0?await ReportRow(input.Id,tx,ct):null;
         var queryId=report==null?input.QueryId:Integer(report,"SorguId");
         var query=await QueryRow(queryId,tx,ct);
@@ -90,7 +90,7 @@ internal sealed partial class MobileFieldStore
         var tables=new List<ReportDataTable>();
         // Each query gets clones of the parameters because one SqlParameter cannot sit in two
         // commands' collections. Only Sorgu is required; Sorgu2 and Sorgu3 are skipped when blank.
-        foreach(var(field,name)in new[]{("Sorgu","Table1"),("Sorgu2","data2"),("Sorgu3","data3")}){var sql=Text(query,field);if(string.IsNullOrWhiteSpace(sql)){if(field=="Sorgu")throw new ArgumentException("Birinci rapor sorgusu boş.");continue;}var scope=new MobileReportQueryScope(auit,tx,auiu,auix,auiw,auiy);sql=await scope.Rewrite(sql,ct);await using var cmd=new SqlCommand(sql,auit,tx){CommandTimeout=auiw};foreach(SqlParameter p in parameters)cmd.Parameters.Add(((ICloneable)p).Clone());cmd.Parameters.AddWithValue("@__mobileCompany",auiu);await using var reader=await cmd.ExecuteReaderAsync(ct);
+        foreach(var(field,name)in new[]{("Sorgu","Table1"),("Sorgu2","data2"),("Sorgu3","data3")}){var sql=Text(query,field);if(string.IsNullOrWhiteSpace(sql)){if(field=="Sorgu")throw new ArgumentException("Birinci rapor sorgusu boş.");continue;}var scope=new MobileReportQueryScope(connection,tx,company,customerAccess,timeout,reportDatabase);sql=await scope.Rewrite(sql,ct);await using var cmd=new SqlCommand(sql,connection,tx){CommandTimeout=timeout};foreach(SqlParameter p in parameters)cmd.Parameters.Add(((ICloneable)p).Clone());cmd.Parameters.AddWithValue("@__mobileCompany",company);await using var reader=await cmd.ExecuteReaderAsync(ct);
                 // Rows are keyed by column name, so names must be non-blank and unique regardless
                 // of case.
                 var columns=new List<ReportDataColumn>();var names=new HashSet<string>(StringComparer.OrdinalIgnoreCase);for(int x=0;x<reader.FieldCount;x++){var cn=reader.GetName(x);if(string.IsNullOrWhiteSpace(cn)||!names.Add(cn))throw new ArgumentException("Rapor alanlarının benzersiz adları olmalıdır.");columns.Add(new(cn,ReportColumnType(reader.GetFieldType(x))));}
@@ -112,9 +112,9 @@ internal sealed partial class MobileFieldStore
 
     internal async Task<string> SaveMobileLayout(int id,string version,byte[]bytes,int user,string name,CancellationToken ct)
     {
-        await using var tx=(SqlTransaction)await auit.BeginTransactionAsync(IsolationLevel.Serializable,ct);
+        await using var tx=(SqlTransaction)await connection.BeginTransactionAsync(IsolationLevel.Serializable,ct);
         CheckVersion(await QueryAggregate(id,tx,ct),version);
-        await SqlRecordWriter.Write(auit,tx,"MobilRaporSorgu","Id",id,new(){["ReporDesingLayout"]=bytes,["Duzenleyen"]=name+" · Web App",["DuzenlemeTarihi"]=DateTime.Now},auiw,ct);
+        await SqlRecordWriter.Write(connection,tx,"MobilRaporSorgu","Id",id,new(){["ReporDesingLayout"]=bytes,["Duzenleyen"]=name+" · Web App",["DuzenlemeTarihi"]=DateTime.Now},timeout,ct);
         // The new version is read after the write and log entry, inside the same transaction.
         await Log(tx,user,name,id,"Mobil Matbu tasarımı kaydedildi",false,ct);var next=CardRecordValues.Version(await QueryAggregate(id,tx,ct));
         await tx.CommitAsync(ct);return next;

@@ -9,7 +9,7 @@ internal sealed partial class MobileFieldStore
     // Snap raporları özgün tasarımı korunarak ayrı Matbu kayıtlarına çoğaltılır.
     internal async Task<object> ConvertSnap(MobileReportExecution source, byte[] layout, int user, string name, CancellationToken ct)
     {
-        await using var t = (SqlTransaction)await auit.BeginTransactionAsync(IsolationLevel.Serializable, ct);
+        await using var t = (SqlTransaction)await connection.BeginTransactionAsync(IsolationLevel.Serializable, ct);
         try
         {
             CheckVersion(await QueryAggregate(source.QueryId, t, ct), source.QueryVersion);
@@ -31,13 +31,13 @@ internal sealed partial class MobileFieldStore
                 values["RaporAdi"] = Short(Text(values, "RaporAdi") + " · Matbu Web", 150);
                 // The copy points at the new query and starts with no run time or run log.
                 values["SorguId"] = id; values["Tanimlayan"] = name + " · Web App"; values["TanimlamaZamani"] = DateTime.Now; values["SonCalismaZaman"] = null; values["SonLog"] = null;
-                reportId = await SqlRecordWriter.Write(auit, t, "MobilRaporlar", "Id", 0, values, auiw, ct);
+                reportId = await SqlRecordWriter.Write(connection, t, "MobilRaporlar", "Id", 0, values, timeout, ct);
                 foreach (var (table, fk) in new[] { ("MobilRaporParametre", "MobilRaporId"), ("MobilRaporYetkileri", "MobilRaporId") })
                 {
                     var rows = await Rows($"SELECT * FROM dbo.[{table}] WHERE [{fk}]=@id ORDER BY Id", t, ct, ("@id", source.ReportId));
                     // Child rows are re-parented to the new report. Where a row carries
                     // MobilRaporSorguId, it is moved to the copied query as well.
-                    foreach (var child in rows) { child.Remove("Id"); child[fk] = reportId; if (child.ContainsKey("MobilRaporSorguId")) child["MobilRaporSorguId"] = id; await SqlRecordWriter.Write(auit, t, table, "Id", 0, child, auiw, ct); }
+                    foreach (var child in rows) { child.Remove("Id"); child[fk] = reportId; if (child.ContainsKey("MobilRaporSorguId")) child["MobilRaporSorguId"] = id; await SqlRecordWriter.Write(connection, t, table, "Id", 0, child, timeout, ct); }
                 }
             }
             await Log(t, user, name, id, "Snap kaynağı korunarak ayrı Matbu web kopyası oluşturuldu", true, ct);
@@ -51,13 +51,13 @@ internal sealed partial class MobileFieldStore
     {
         // Report Id 0 has no saved report to stamp, so no transaction is opened.
         if (execution.ReportId is 0) return;
-        await using var t = (SqlTransaction)await auit.BeginTransactionAsync(IsolationLevel.Serializable, ct);
+        await using var t = (SqlTransaction)await connection.BeginTransactionAsync(IsolationLevel.Serializable, ct);
         try
         {
             CheckVersion(await QueryAggregate(execution.QueryId, t, ct), execution.QueryVersion);
             CheckVersion(await ReportAggregate(execution.ReportId, t, ct), execution.ReportVersion);
             await Rows("UPDATE dbo.MobilRaporlar SET SonCalismaZaman=@now,SonLog=@log WHERE Id=@id AND SirketKodu=@company", t, ct,
-                ("@now", DateTime.Now), ("@log", name + " · Web App · Rapor çalıştırıldı"), ("@id", execution.ReportId), ("@company", auiu));
+                ("@now", DateTime.Now), ("@log", name + " · Web App · Rapor çalıştırıldı"), ("@id", execution.ReportId), ("@company", company));
             await Log(t, user, name, execution.ReportId, "Mobil rapor çalıştırıldı", false, ct);
             await t.CommitAsync(ct);
         }
@@ -76,14 +76,14 @@ internal sealed partial class MobileFieldStore
     }
 
     internal Task<List<Dictionary<string,object?>>> Reports(CancellationToken ct) => Rows(
-        "SELECT Id,RaporAdi,RaporAciklamasi,Tanimlayan,TanimlamaZamani,SonCalismaZaman,SonLog,CariRapor,SorguId,HazırlanmaGerekli FROM dbo.MobilRaporlar WHERE SirketKodu=@company ORDER BY Id", null, ct, ("@company", auiu));
+        "SELECT Id,RaporAdi,RaporAciklamasi,Tanimlayan,TanimlamaZamani,SonCalismaZaman,SonLog,CariRapor,SorguId,HazırlanmaGerekli FROM dbo.MobilRaporlar WHERE SirketKodu=@company ORDER BY Id", null, ct, ("@company", company));
     internal Task<List<Dictionary<string,object?>>> Queries(CancellationToken ct) => Rows(
-        "SELECT Id,SorguAdi,Aciklama,ReportTuru,DataMember FROM dbo.MobilRaporSorgu WHERE SirketKodu=@company ORDER BY SorguAdi,Id", null, ct, ("@company", auiu));
+        "SELECT Id,SorguAdi,Aciklama,ReportTuru,DataMember FROM dbo.MobilRaporSorgu WHERE SirketKodu=@company ORDER BY SorguAdi,Id", null, ct, ("@company", company));
     internal async Task<Dictionary<string,object?>> ReportRow(int id, SqlTransaction? t, CancellationToken ct)
     {
         // Lock hints are added only inside a transaction, keeping the row locked until commit. A
         // missing row and another company's row both raise access denied.
-        var rows = await Rows("SELECT * FROM dbo.MobilRaporlar " + (t is null ? "" : "WITH(UPDLOCK,HOLDLOCK)") + " WHERE Id=@id AND SirketKodu=@company", t, ct, ("@id", id), ("@company", auiu));
+        var rows = await Rows("SELECT * FROM dbo.MobilRaporlar " + (t is null ? "" : "WITH(UPDLOCK,HOLDLOCK)") + " WHERE Id=@id AND SirketKodu=@company", t, ct, ("@id", id), ("@company", company));
         return rows.SingleOrDefault() ?? throw new ErpAccessDeniedException();
     }
     internal async Task<Dictionary<string,object?>> ReportAggregate(int id, SqlTransaction? t, CancellationToken ct)
@@ -100,7 +100,7 @@ internal sealed partial class MobileFieldStore
     }
     internal async Task<object> Report(int id, CancellationToken ct)
     {
-        await using var t = (SqlTransaction)await auit.BeginTransactionAsync(IsolationLevel.Serializable, ct);
+        await using var t = (SqlTransaction)await connection.BeginTransactionAsync(IsolationLevel.Serializable, ct);
         try
         {
             var row = await ReportRow(id, t, ct);
@@ -123,7 +123,7 @@ internal sealed partial class MobileFieldStore
         // Limits are 500 parameters, 10,000 grants and 2,000,000 HTML characters. Null HTML passes
         // and is stored as an empty body.
         if (input.Parameters.Length > 500 || input.Grants.Length > 10000 || input.Html?.Length > 2_000_000) throw new ArgumentException("Mobil rapor veri boyutu geçersiz.");
-        await using var t = (SqlTransaction)await auit.BeginTransactionAsync(IsolationLevel.Serializable, ct);
+        await using var t = (SqlTransaction)await connection.BeginTransactionAsync(IsolationLevel.Serializable, ct);
         try
         {
             var id = input.Id;
@@ -135,14 +135,14 @@ internal sealed partial class MobileFieldStore
             {
                 // HOLDLOCK keeps the referenced query row in place until commit. The query must
                 // belong to the current company.
-                if (input.QueryId <= 0 || (await Rows("SELECT Id FROM dbo.MobilRaporSorgu WITH(HOLDLOCK) WHERE Id=@id AND SirketKodu=@company", t, ct, ("@id", input.QueryId), ("@company", auiu))).Count != 1) throw new ArgumentException("Rapor verisi seçilmemiş veya bu şirkete ait değil.");
-                var values = new Dictionary<string,object?>{["RaporAdi"]=input.Name,["RaporAciklamasi"]=input.Description,["SorguId"]=input.QueryId,["YazisiHtml"]=System.Text.Encoding.UTF8.GetBytes(input.Html ?? ""),["HazırlanmaGerekli"]=input.Prepare,["CariRapor"]=input.CustomerReport,["SirketKodu"]=auiu};
+                if (input.QueryId <= 0 || (await Rows("SELECT Id FROM dbo.MobilRaporSorgu WITH(HOLDLOCK) WHERE Id=@id AND SirketKodu=@company", t, ct, ("@id", input.QueryId), ("@company", company))).Count != 1) throw new ArgumentException("Rapor verisi seçilmemiş veya bu şirkete ait değil.");
+                var values = new Dictionary<string,object?>{["RaporAdi"]=input.Name,["RaporAciklamasi"]=input.Description,["SorguId"]=input.QueryId,["YazisiHtml"]=System.Text.Encoding.UTF8.GetBytes(input.Html ?? ""),["HazırlanmaGerekli"]=input.Prepare,["CariRapor"]=input.CustomerReport,["SirketKodu"]=company};
                 // When the stored HTML decodes to the same text, the original bytes are kept, so
                 // an unchanged UTF-16 or BOM-prefixed body is not rewritten as UTF-8.
                 if (original?.GetValueOrDefault("YazisiHtml") is byte[] originalHtml && HtmlText(originalHtml) == (input.Html ?? "")) values["YazisiHtml"] = originalHtml;
                 if (id == 0) { values["Tanimlayan"] = name + " · Web App"; values["TanimlamaZamani"] = DateTime.Now; }
-                SqlRecordSchema.Validate(await SqlRecordSchema.Read(auit, t, "MobilRaporlar", auiw, ct), values, id == 0);
-                id = await SqlRecordWriter.Write(auit, t, "MobilRaporlar", "Id", id, values, auiw, ct);
+                SqlRecordSchema.Validate(await SqlRecordSchema.Read(connection, t, "MobilRaporlar", timeout, ct), values, id == 0);
+                id = await SqlRecordWriter.Write(connection, t, "MobilRaporlar", "Id", id, values, timeout, ct);
             }
             // Existing grant codes must be read before the delete on the next line; they let a
             // re-saved grant pass even if its code is no longer found in ST_TABLO_KULLANICI.
@@ -150,21 +150,21 @@ internal sealed partial class MobileFieldStore
             // Child rows are removed on both save and delete, and always before the parent row. A
             // save then re-inserts them from the input.
             await Rows("DELETE dbo.MobilRaporParametre WHERE MobilRaporId=@id; DELETE dbo.MobilRaporYetkileri WHERE MobilRaporId=@id;", t, ct, ("@id", id));
-            if (delete) await Rows("DELETE dbo.MobilRaporlar WHERE Id=@id AND SirketKodu=@company", t, ct, ("@id", id), ("@company", auiu));
+            if (delete) await Rows("DELETE dbo.MobilRaporlar WHERE Id=@id AND SirketKodu=@company", t, ct, ("@id", id), ("@company", company));
             else
             {
                 // Parameters with an empty name are dropped without error.
                 foreach (var p in input.Parameters.Where(p => !string.IsNullOrEmpty(p.Name)))
                 {
                     var values = new Dictionary<string,object?>{["MobilRaporId"]=id,["MobilRaporSorguId"]=input.QueryId,["Name"]=p.Name,["Caption"]=p.Caption,["Type"]=p.Type,["Deger"]=p.Value};
-                    SqlRecordSchema.Validate(await SqlRecordSchema.Read(auit, t, "MobilRaporParametre", auiw, ct), values, true);
-                    await SqlRecordWriter.Write(auit, t, "MobilRaporParametre", "Id", 0, values, auiw, ct);
+                    SqlRecordSchema.Validate(await SqlRecordSchema.Read(connection, t, "MobilRaporParametre", timeout, ct), values, true);
+                    await SqlRecordWriter.Write(connection, t, "MobilRaporParametre", "Id", 0, values, timeout, ct);
                 }
                 foreach (var grant in input.Grants)
                 {
                     if (!previousGrants.Any(g => Equals(g["PlasiyerKodu"], grant.Code)) && (await Rows("SELECT TOP(1) ID FROM dbo.ST_TABLO_KULLANICI WHERE KODU=@code", t, ct, ("@code", grant.Code))).Count == 0)
                         throw new ArgumentException("Mobil kullanıcı yetki kaydı bulunamadı.");
-                    await SqlRecordWriter.Write(auit, t, "MobilRaporYetkileri", "Id", 0, new Dictionary<string,object?>{["MobilRaporId"]=id,["PlasiyerKodu"]=grant.Code,["YetkisiVar"]=grant.Allowed}, auiw, ct);
+                    await SqlRecordWriter.Write(connection, t, "MobilRaporYetkileri", "Id", 0, new Dictionary<string,object?>{["MobilRaporId"]=id,["PlasiyerKodu"]=grant.Code,["YetkisiVar"]=grant.Allowed}, timeout, ct);
                 }
             }
             // The flag marks a creation only when the input had no Id.
@@ -185,7 +185,7 @@ internal sealed partial class MobileFieldStore
         LEFT JOIN dbo.Plasiyer p ON p.PlasiyerId=c.PlasiyerId AND p.SirketKodu=c.SirketKodu
         OUTER APPLY(SELECT TOP(1) sb.Adi,sb.Adres,sb.Ilce FROM dbo.CariSube sb WHERE sb.CariId=c.CariId AND sb.SirketKodu=c.SirketKodu AND ISNULL(r.CariSubeKodu,N'')<>N'' AND (sb.Kodu=r.CariSubeKodu OR CAST(sb.CariSubeId AS varchar(50))=r.CariSubeKodu)) s
         WHERE r.FIRMNR=@company AND r.STKOD=@salesperson AND {CustomerScope("c")} ORDER BY r.GUNNO,r.ID
-        """, t, ct, ("@company", auiu), ("@salesperson", salesperson));
+        """, t, ct, ("@company", company), ("@salesperson", salesperson));
 
     internal async Task<List<Dictionary<string,object?>>> RouteCustomers(string? search, CancellationToken ct)
     {
@@ -198,10 +198,10 @@ internal sealed partial class MobileFieldStore
             WHERE c.SirketKodu=@company AND c.Aktif=1 AND c.Turu<>3 AND {CustomerScope("c")}
             AND (@search=N'' OR CHARINDEX(@search,CONCAT(c.Kodu,N' ',c.Adi,N' ',c.Adres,N' ',c.Ilce,N' ',c.Il,N' ',c.GrupKodu,N' ',c.MahalleAdi,N' ',c.Ozelkod1))>0
              OR EXISTS(SELECT 1 FROM dbo.CariSube s WHERE s.CariId=c.CariId AND s.SirketKodu=c.SirketKodu AND ISNULL(s.Aktif,1)=1 AND CHARINDEX(@search,CONCAT(s.Kodu,N' ',s.Adi,N' ',s.Adres,N' ',s.Ilce,N' ',s.Il))>0)) ORDER BY c.Kodu,c.CariId
-            """, null, ct, ("@company", auiu), ("@search", search ?? ""));
+            """, null, ct, ("@company", company), ("@search", search ?? ""));
         // All eligible branches of the company are loaded in one query and split per customer in
         // memory.
-        var branches = await Rows($"SELECT s.CariId,s.CariSubeId,s.Kodu,s.Adi,s.Adres,s.Ilce,s.Il FROM dbo.CariSube s JOIN dbo.Cariler c ON c.CariId=s.CariId AND c.SirketKodu=s.SirketKodu WHERE s.SirketKodu=@company AND ISNULL(s.Aktif,1)=1 AND c.Aktif=1 AND c.Turu<>3 AND {CustomerScope("c")} ORDER BY s.Adi,s.CariSubeId", null, ct, ("@company", auiu));
+        var branches = await Rows($"SELECT s.CariId,s.CariSubeId,s.Kodu,s.Adi,s.Adres,s.Ilce,s.Il FROM dbo.CariSube s JOIN dbo.Cariler c ON c.CariId=s.CariId AND c.SirketKodu=s.SirketKodu WHERE s.SirketKodu=@company AND ISNULL(s.Aktif,1)=1 AND c.Aktif=1 AND c.Turu<>3 AND {CustomerScope("c")} ORDER BY s.Adi,s.CariSubeId", null, ct, ("@company", company));
         // A row matches when the search text occurs in its fields joined with spaces, as in the SQL.
         bool Matches(Dictionary<string,object?> r, params string[] fields) => string.IsNullOrEmpty(search) || string.Join(" ", fields.Select(f => Convert.ToString(r.GetValueOrDefault(f)))).Contains(search, StringComparison.CurrentCultureIgnoreCase);
         var expanded = new List<Dictionary<string,object?>>();

@@ -5,12 +5,6 @@ using Microsoft.Data.SqlClient;
 using Allevik.Platform.Application;
 
 internal sealed partial class MobileFieldStore {
-	private SqlConnection connection;
-	private string company;
-	private string branch;
-	private int language;
-	private CustomerAccess customerAccess;
-
 	internal async Task<object> ChangeRoute(MobileRouteChange input, int user, string name, CancellationToken ct, bool remove) {
 		MobileFieldSales.ValidateRoute(input, remove);
 		// Serializable isolation, together with the HOLDLOCK reads below, keeps the salesperson,
@@ -65,8 +59,8 @@ internal sealed partial class MobileFieldStore {
 				// Weeks is read at indexes 0 to 3 for HAFTA1 to HAFTA4. TUMHAFTA is true only when
 				// every entry is true.
 				for (var i = 0; i < 4; i++) values["HAFTA" + (i + 1)] = input.Weeks[i];
-				SqlRecordSchema.Validate(await SqlRecordSchema.Read(connection, transaction, "ST_TABLO_RUT", language, ct), values, true);
-				int row = await SqlRecordWriter.Write(connection, transaction, "ST_TABLO_RUT", "ID", 0, values, language, ct);
+				SqlRecordSchema.Validate(await SqlRecordSchema.Read(connection, transaction, "ST_TABLO_RUT", timeout, ct), values, true);
+				int row = await SqlRecordWriter.Write(connection, transaction, "ST_TABLO_RUT", "ID", 0, values, timeout, ct);
 				await Log(transaction, user, name, row, "Mobil rut kaydı eklendi", true, ct, false);
 				added++;
 			}
@@ -77,9 +71,9 @@ internal sealed partial class MobileFieldStore {
 		} finally { transaction.Dispose(); }
 	}
 	internal Task<List<Dictionary<string, object?>>> AnalysisWarehouses(CancellationToken ct) =>
-		new OrderAnalysisStore(connection, company, language, customerAccess).AnalysisWarehouses(ct);
+		new OrderAnalysisStore(connection, company, timeout, customerAccess).AnalysisWarehouses(ct);
 	internal Task<List<Dictionary<string, object?>>> StockAnalysis(MobileStockAnalysis input, bool hidePrices, CancellationToken ct) =>
-		new OrderAnalysisStore(connection, company, language, customerAccess).StockAnalysis(new OrderStockAnalysisInput(input.From, input.To, input.Warehouses, input.MaterialType), hidePrices, ct);
+		new OrderAnalysisStore(connection, company, timeout, customerAccess).StockAnalysis(new OrderStockAnalysisInput(input.From, input.To, input.Warehouses, input.MaterialType), hidePrices, ct);
 
 	private static string Text(IReadOnlyDictionary<string, object?> row, string key) => Convert.ToString(row.GetValueOrDefault(key)) ?? "";
 	private static decimal Number(IReadOnlyDictionary<string, object?> row, string key) => Convert.ToDecimal(row.GetValueOrDefault(key) ?? 0);
@@ -111,7 +105,7 @@ internal sealed partial class MobileFieldStore {
 		// The dictionary is copied so that the caller's values are not changed.
 		values = new(values);
 		if (table == "CariHareketFisleri") values.Remove("ProjeId");
-		List<Dictionary<string, object?>> schema = await SqlRecordSchema.Read(connection, transaction, table, language, ct);
+		List<Dictionary<string, object?>> schema = await SqlRecordSchema.Read(connection, transaction, table, timeout, ct);
 		// Required columns with no identity, computed value or default get false for bit and 0 for
 		// numeric types. Other types are left for Validate.
 		foreach (var column in schema.Where(c => c["nullable"] is false && c["identityColumn"] is false &&
@@ -127,7 +121,7 @@ internal sealed partial class MobileFieldStore {
 				values[pair.Key] = decimal.Round(decimalValue, Math.Min(28, Convert.ToInt32(column["scale"])), MidpointRounding.AwayFromZero);
 		}
 		SqlRecordSchema.Validate(schema, values, id == 0);
-		return await SqlRecordWriter.Write(connection, transaction, table, key, id, values, language, ct);
+		return await SqlRecordWriter.Write(connection, transaction, table, key, id, values, timeout, ct);
 	}
 
 	private async Task<string> TransferNumber(SqlTransaction transaction, int module, int operation, string table, string key,
