@@ -22,11 +22,11 @@ internal sealed partial class OrderEditorService
         OrderListCommandRules.Title(action);
         string permission = OrderListCommandRules.Admin(action) ? "Oku" : "Duzenle";
         var access = await Authorize(kind, ct, permission);
-        if (OrderListCommandRules.Admin(action) && !apwd.AktifKullanici.Admin) throw new ErpAccessDeniedException();
-        await using var connection = apwd.SirketBaglantisiOlustur();
+        if (OrderListCommandRules.Admin(action) && !forms.AktifKullanici.Admin) throw new ErpAccessDeniedException();
+        await using var connection = forms.SirketBaglantisiOlustur();
         await connection.OpenAsync(ct);
         var context = await WriteContext(access, ct);
-        var source = new OrderSaveStore(connection, context, apwf.CommandTimeoutSeconds,
+        var source = new OrderSaveStore(connection, context, erpOptions.CommandTimeoutSeconds,
             new Action(VerifyListCommands));
         // A null input only previews the command and writes nothing.
         if (input == null) return await source.ListCommandPreview(kind, id, action, ct);
@@ -52,12 +52,12 @@ internal sealed partial class OrderEditorService
         var purchases = await Authorize("purchases", ct, "Oku");
         var context = await WriteContext(access, ct);
         var purchaseContext = await WriteContext(purchases, ct);
-        await using var connection = apwd.SirketBaglantisiOlustur();
+        await using var connection = forms.SirketBaglantisiOlustur();
         await connection.OpenAsync(ct);
-        return await new OrderSaveStore(connection, context, apwf.CommandTimeoutSeconds,
+        return await new OrderSaveStore(connection, context, erpOptions.CommandTimeoutSeconds,
             new Action(() =>
             {
-                apwh.Verify();
+                rules.Verify();
                 OrderMaintenanceSource.Verify();
             })).Maintenance(input, ct, async () =>
         {
@@ -81,21 +81,21 @@ internal sealed partial class OrderEditorService
             throw new ErpAccessDeniedException();
         var access = await Authorize(kind, ct, order > 0 ? "Duzenle" : "Ekle");
         if (Demo) return ApiResponses.Ok(Array.Empty<object>());
-        await using var c = apwd.SirketBaglantisiOlustur();
+        await using var c = forms.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
         // Reading the header under the write context makes sure the order exists and is visible to
         // this user before any material is returned. The transaction is committed at once.
         if (order > 0)
         {
             await using SqlTransaction t = (SqlTransaction)await c.BeginTransactionAsync(ct);
-            await new OrderSaveStore(c, await WriteContext(access, ct), apwf.CommandTimeoutSeconds, () => { })
+            await new OrderSaveStore(c, await WriteContext(access, ct), erpOptions.CommandTimeoutSeconds, () => { })
                 .ReadHeader(t, kind, order, ct);
             await t.CommitAsync(ct);
         }
         if (target == "packages")
         {
-            var packages = await ErpPackageSelectionReader.Read(c, apwd.SirketNo, access.Access,
-                search ?? "", apwf.CommandTimeoutSeconds, ct);
+            var packages = await ErpPackageSelectionReader.Read(c, forms.SirketNo, access.Access,
+                search ?? "", erpOptions.CommandTimeoutSeconds, ct);
             return ApiResponses.Ok(packages.Select(r => new
             {
                 id = (int)N(r, "Id"), code = S(r, "code"), name = S(r, "name"),
@@ -112,15 +112,15 @@ internal sealed partial class OrderEditorService
         if (string.IsNullOrWhiteSpace(search)) throw new ArgumentException("Barkod veya malzeme kodu girin.");
         // RepeatableRead keeps the barcode candidates and the code fallback reading the same rows.
         await using SqlTransaction tx = (SqlTransaction)await c.BeginTransactionAsync(IsolationLevel.RepeatableRead, ct);
-        var matches = await SqlMaterialBarcodeStore.Candidates(c, tx, apwd.SirketNo, access.Access, search,
-            apwf.CommandTimeoutSeconds, ct);
+        var matches = await SqlMaterialBarcodeStore.Candidates(c, tx, forms.SirketNo, access.Access, search,
+            erpOptions.CommandTimeoutSeconds, ct);
         // With no barcode match, the lookup falls back to an exact material code, excluding Turu
         // 5. SingleOrDefault throws if the code matches more than one row.
         if (matches.Count == 0)
         {
             var materialRows = await SqlRowReader.Read(c, tx,
                 "SELECT * FROM dbo.Malzemeler WHERE SirketKodu=@company AND Kodu=@code AND ISNULL(Turu,0)<>5",
-                apwf.CommandTimeoutSeconds, ct, ("@company", apwd.SirketNo), ("@code", search.Trim()));
+                erpOptions.CommandTimeoutSeconds, ct, ("@company", forms.SirketNo), ("@code", search.Trim()));
             var material = materialRows.SingleOrDefault()
                 ?? throw new CardRuleException("Barkod veya malzeme kodu bulunamadı.", 400);
             CheckCard(material, access.Access, false);
@@ -145,9 +145,9 @@ internal sealed partial class OrderEditorService
         // The caller's scope must equal the current context scope, so a request made under another
         // user or company is refused.
         if (input.Scope != context.Scope) throw new ErpAccessDeniedException();
-        await using var connection = apwd.SirketBaglantisiOlustur();
+        await using var connection = forms.SirketBaglantisiOlustur();
         await connection.OpenAsync(ct);
-        var source = new OrderSaveStore(connection, context, apwf.CommandTimeoutSeconds, VerifyListCommands);
+        var source = new OrderSaveStore(connection, context, erpOptions.CommandTimeoutSeconds, VerifyListCommands);
         async Task<Dictionary<string, object?>> ControlHeader(SqlTransaction t) =>
             await source.ReadHeader(t, kind, id, ct);
         async Task RecheckAccess()
@@ -164,12 +164,12 @@ internal sealed partial class OrderEditorService
             await tx.CommitAsync(ct);
             return new OrderPreShipmentControlResult(id, false, 0, "");
         }
-        var control = new OrderControlStore(connection, context.Company, apwf.CommandTimeoutSeconds, context.Access,
+        var control = new OrderControlStore(connection, context.Company, erpOptions.CommandTimeoutSeconds, context.Access,
             3, 2);
         // The company settings are copied with SirketKodu set to the context company, and the
         // shared dictionary is left unchanged.
         var settingsCompany = new Dictionary<string, object?>(access.Company) { ["SirketKodu"] = context.Company };
-        await control.ControlOrder(id, settingsCompany, context.UserId, apwd.AktifKullanici.DisplayName, ct,
+        await control.ControlOrder(id, settingsCompany, context.UserId, forms.AktifKullanici.DisplayName, ct,
             ControlHeader, RecheckAccess, true);
         VerifyListCommands();
         // Only warnings that block shipment are counted and summarised.
@@ -188,9 +188,9 @@ internal sealed partial class OrderEditorService
         if (id <= 0) throw new ArgumentException("Sipariş seçin.");
         var access = await Authorize(kind, ct, "Oku");
         // Non-admins whose price and amount fields are hidden are refused print data.
-        if (!apwd.AktifKullanici.Admin && access.User.GetValueOrDefault("DigerYetkiFiyatTutarsalAlanlarKapali") is true)
+        if (!forms.AktifKullanici.Admin && access.User.GetValueOrDefault("DigerYetkiFiyatTutarsalAlanlarKapali") is true)
             throw new ErpAccessDeniedException();
-        var graph = await new OrderSaveStore(c, await WriteContext(access, ct), apwf.CommandTimeoutSeconds, apwh.Verify)
+        var graph = await new OrderSaveStore(c, await WriteContext(access, ct), erpOptions.CommandTimeoutSeconds, rules.Verify)
             .LoadGraph(t, kind, id, ct);
         // When the company setting is on, an unapproved sales order that needs approval or came
         // from mobile cannot be printed.
@@ -209,8 +209,8 @@ internal sealed partial class OrderEditorService
 
     internal async Task<OrderPrintState> PrintState(string kind, int id, CancellationToken ct, bool approval = false)
     {
-        await apwd.YukleAsync(ct);
-        await using var c = apwd.SirketBaglantisiOlustur();
+        await forms.YukleAsync(ct);
+        await using var c = forms.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
         await using var t = (SqlTransaction)await c.BeginTransactionAsync(IsolationLevel.Serializable, ct);
         var graph = await PrintRecord(c, t, kind, id, ct, approval);
@@ -220,8 +220,8 @@ internal sealed partial class OrderEditorService
     internal async Task<object> SetPrintState(string kind, int id, OrderPrintStateInput input, CancellationToken ct)
     {
         if (input.Action is not ("printed" or "unprinted")) throw new ArgumentException("Yazdırma işlemi geçersiz.");
-        await apwd.YukleAsync(ct);
-        await using var c = apwd.SirketBaglantisiOlustur();
+        await forms.YukleAsync(ct);
+        await using var c = forms.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
         await using var t = (SqlTransaction)await c.BeginTransactionAsync(IsolationLevel.Serializable, ct);
         var graph = await PrintRecord(c, t, kind, id, ct, input.DocumentPrint);
@@ -237,19 +237,19 @@ internal sealed partial class OrderEditorService
             UPDATE dbo.Siparisler SET YazdirlimaSayisi=@count,YazdirmaZamani=@now,
             Goruntulenmedi=CASE WHEN @document=1 THEN 0 ELSE Goruntulenmedi END
             WHERE SiparisId=@id AND SirketKodu=@company; SELECT @count Count
-            """, apwf.CommandTimeoutSeconds, ct,
+            """, erpOptions.CommandTimeoutSeconds, ct,
             ("@document", input.DocumentPrint), ("@count", count), ("@now", DateTime.Now),
-            ("@id", id), ("@company", apwd.SirketNo));
+            ("@id", id), ("@company", forms.SirketNo));
         await SqlRowReader.Read(c, t,
             "INSERT dbo.Log(Tarih,Header,Details,KullaniciId,KullaniciAdiSoyadi,ModuleNo,ProgramNo,KayitId,SirketKodu,Ekleme,Degistirme,Silme) VALUES(@now,@header,@details,@user,@name,3,2,@id,@company,0,1,0); SELECT @id Id",
-            apwf.CommandTimeoutSeconds, ct,
+            erpOptions.CommandTimeoutSeconds, ct,
             ("@now", DateTime.Now), ("@header", "Web App · Sipariş yazdırma durumu"),
             ("@details", "Web App · Sipariş No: " + S(graph.Header, "No") + " · " + input.Action),
-            ("@user", apwd.AktifKullanici.Id), ("@name", apwd.AktifKullanici.UserName + " · Web App"),
-            ("@id", id), ("@company", apwd.SirketNo));
+            ("@user", forms.AktifKullanici.Id), ("@name", forms.AktifKullanici.UserName + " · Web App"),
+            ("@id", id), ("@company", forms.SirketNo));
         // Verification runs before commit, so a failure rolls back both the update and the log
         // row.
-        apwh.Verify();
+        rules.Verify();
         await t.CommitAsync(ct);
         return new { printCount = count };
     }
@@ -278,7 +278,7 @@ internal sealed partial class OrderEditorService
         {
             var material = (await SqlRowReader.Read(c, t,
                 "SELECT * FROM dbo.Malzemeler WHERE MalzemeId=@id AND SirketKodu=@company",
-                apwf.CommandTimeoutSeconds, ct, ("@id", (int)N(selected, "MalzemeId")), ("@company", apwd.SirketNo)))
+                erpOptions.CommandTimeoutSeconds, ct, ("@id", (int)N(selected, "MalzemeId")), ("@company", forms.SirketNo)))
                 .SingleOrDefault() ?? throw new ErpAccessDeniedException();
             rows.Add(new(selected, StringComparer.OrdinalIgnoreCase)
             {
@@ -296,7 +296,7 @@ internal sealed partial class OrderEditorService
         // A CariId of 0 skips the lookup and leaves customerName empty.
         var customers = (int)N(source, "CariId") == 0 ? null : (await SqlRowReader.Read(c, t,
             "SELECT Kodu,Adi FROM dbo.Cariler WHERE CariId=@id AND SirketKodu=@company",
-            apwf.CommandTimeoutSeconds, ct, ("@id", (int)N(source, "CariId")), ("@company", apwd.SirketNo))).SingleOrDefault();
+            erpOptions.CommandTimeoutSeconds, ct, ("@id", (int)N(source, "CariId")), ("@company", forms.SirketNo))).SingleOrDefault();
         data["customerName"] = customers is null ? "" : S(customers, "Kodu") + " · " + S(customers, "Adi");
         data["id"] = 0;
         data["version"] = "";
@@ -313,7 +313,7 @@ internal sealed partial class OrderEditorService
         DemandLive();
         var access = await Authorize("sales", ct, "Oku");
         return await new OrderSaveStore(connection, await WriteContext(access, ct),
-            apwf.CommandTimeoutSeconds, apwh.Verify).ReadHeader(tx, "sales", id, ct);
+            erpOptions.CommandTimeoutSeconds, rules.Verify).ReadHeader(tx, "sales", id, ct);
     }
 
     private async Task MobileContext(string kind, bool enabled, CancellationToken ct)
@@ -321,12 +321,12 @@ internal sealed partial class OrderEditorService
         // This does nothing when the mobile context is off.
         if (!enabled) return;
         OrderDocumentTypes.Get(kind);
-        await apwd.YukleAsync(ct);
-        var user = await apwe.FindAsync(apwd.AktifKullanici.Id, ct) ?? throw new ErpAccessDeniedException();
+        await forms.YukleAsync(ct);
+        var user = await identities.FindAsync(forms.AktifKullanici.Id, ct) ?? throw new ErpAccessDeniedException();
         // Program 15-2-3 is tried first. Program 2-2-5 is allowed only for sales, and anything
         // else is denied.
-        string permissionProgram = await apwe.CustomerPermission(user, "Oku", ct, "15-2-3") ? "15-2-3"
-            : kind == "sales" && await apwe.CustomerPermission(user, "Oku", ct, "2-2-5") ? "2-2-5" : throw new ErpAccessDeniedException();
-        await apwe.CustomersAsync(user, apwd.SirketNo, ct, permissionProgram);
+        string permissionProgram = await identities.CustomerPermission(user, "Oku", ct, "15-2-3") ? "15-2-3"
+            : kind == "sales" && await identities.CustomerPermission(user, "Oku", ct, "2-2-5") ? "2-2-5" : throw new ErpAccessDeniedException();
+        await identities.CustomersAsync(user, forms.SirketNo, ct, permissionProgram);
     }
 }

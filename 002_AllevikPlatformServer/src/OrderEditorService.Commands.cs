@@ -15,11 +15,11 @@ internal sealed partial class OrderEditorService
         IConfiguration configuration,
         OrderSourceRules? sourceRules = null)
     {
-        apwd = menu;
-        apwe = identities;
-        apwf = settings;
-        apwg = configuration;
-        apwh = sourceRules;
+        forms = menu;
+        this.identities = identities;
+        erpOptions = settings;
+        this.configuration = configuration;
+        rules = sourceRules;
     }
 
     internal async Task<object> Command(OrderCommandInput input, CancellationToken ct)
@@ -27,7 +27,7 @@ internal sealed partial class OrderEditorService
         if (input.Draft is null) throw new ArgumentException("Sipariş taslağı gereklidir.");
         if (Demo) throw new CardRuleException("Örnek ortamda ERP komut verisi bulunmuyor.");
         DemandLive();
-        apwh.VerifyCommands();
+        rules.VerifyCommands();
         // Existing orders need edit rights, new ones need add rights.
         var access = await Authorize(input.Draft.Kind, ct, input.Draft.OrderId > 0 ? "Duzenle" : "Ekle");
         OrderCalculations.Calculate(input.Draft);
@@ -37,9 +37,9 @@ internal sealed partial class OrderEditorService
             // CustomerId 0 means no customer. The year must lie in [1900, 9999).
             if (!input.Confirmed || input.CustomerId < 0 || input.Date.Year is < 1900 or >= 9999)
                 throw new ArgumentException("Komut tarihi, cari veya onayı geçersiz.");
-            using SqlConnection connection = apwd.SirketBaglantisiOlustur();
+            using SqlConnection connection = forms.SirketBaglantisiOlustur();
             await connection.OpenAsync(ct);
-            var reader = new OrderCommandReadStore(connection, apwd.SirketNo, access.Access, apwf.CommandTimeoutSeconds);
+            var reader = new OrderCommandReadStore(connection, forms.SirketNo, access.Access, erpOptions.CommandTimeoutSeconds);
             Dictionary<string, object?>? customer = null;
             // Without a customer, conditions and prices are read with a null customer.
             if (input.CustomerId > 0)
@@ -70,7 +70,7 @@ internal sealed partial class OrderEditorService
                     // every line.
                     if (!conditions.TryGetValue(line.MaterialId, out var rules))
                     {
-                        rules = await new ErpOrderConditions(connection, apwd.SirketNo, apwf.CommandTimeoutSeconds, null)
+                        rules = await new ErpOrderConditions(connection, forms.SirketNo, erpOptions.CommandTimeoutSeconds, null)
                             .ReadResult(input.Draft.Kind, input.Date, card, customer, ct, false);
                         conditions.Add(line.MaterialId, rules);
                     }
@@ -93,7 +93,7 @@ internal sealed partial class OrderEditorService
                             ?? throw new ArgumentException("Kalem birimi malzeme kartında yok.");
                         if (unit.Name != line.Unit || unit.Factor != line.UnitFactor)
                             throw new ArgumentException("Kalem birimi değişmiş; malzemeyi yeniden seçin.");
-                        var pricing = new ErpPricingService(connection, apwd.SirketNo, apwf.CommandTimeoutSeconds, null);
+                        var pricing = new ErpPricingService(connection, forms.SirketNo, erpOptions.CommandTimeoutSeconds, null);
                         var precision = await ErpPricePrecision.Read(connection, "SiparisDetaylari", ct, null);
                         var quote = await pricing.Quote(card, customer, access.Company, input.Draft.Kind, input.Date, line.UnitFactor, precision, ct, ErpPricePurpose.Order, 0);
                         var vat = N(card, input.Draft.Kind == "sales" ? "Kdv" : "AlisKdv");
@@ -150,12 +150,12 @@ internal sealed partial class OrderEditorService
     {
         if (materialId <= 0 || orderId < 0 || action is not ("stock" or "sales-prices" or "purchase-prices" or "order-movements" or "costs" or "card-version")) throw new ArgumentException("Sipariş komut bağlamı geçersiz.");
         DemandLive();
-        apwh.VerifyCommands();
+        rules.VerifyCommands();
         // Movements need only read rights. Other lookups follow the order's edit or add rights.
         var access = await Authorize(kind, ct, action == "order-movements" ? "Oku" : orderId > 0 ? "Duzenle" : "Ekle");
-        using SqlConnection connection = apwd.SirketBaglantisiOlustur();
+        using SqlConnection connection = forms.SirketBaglantisiOlustur();
         await connection.OpenAsync(ct);
-        var readStore = new OrderCommandReadStore(connection, apwd.SirketNo, access.Access, apwf.CommandTimeoutSeconds);
+        var readStore = new OrderCommandReadStore(connection, forms.SirketNo, access.Access, erpOptions.CommandTimeoutSeconds);
         var card = await readStore.Material(materialId, ct);
         CheckCard(card, access.Access, false);
         if (action == "card-version") return new { materialCardVersion = OrderSaveStore.MaterialVersion(card), units = InvoiceUnits.Read(card) };
@@ -185,7 +185,7 @@ internal sealed partial class OrderEditorService
                 using var transaction = (SqlTransaction)await connection.BeginTransactionAsync(System.Data.IsolationLevel.Serializable, ct);
                 try
                 {
-                    var store = new OrderSaveStore(connection, writeContexts[mode], apwf.CommandTimeoutSeconds, VerifyListCommands);
+                    var store = new OrderSaveStore(connection, writeContexts[mode], erpOptions.CommandTimeoutSeconds, VerifyListCommands);
                     var graph = await store.MaterialMovements(transaction, mode, (int)N(candidate, "SiparisId"), materialId, ct);
                     // Lines are hidden only when Fiili is the boolean false. A null or missing
                     // value keeps them visible.
@@ -214,7 +214,7 @@ internal sealed partial class OrderEditorService
                 var after = await Authorize(entry.Key, ct, "Oku");
                 OperationAuthorityScope.Demand(entry.Value!, after);
             }
-            apwh.Verify(); apwh.VerifyCommands();
+            rules.Verify(); rules.VerifyCommands();
             return new { items };
         }
         return await readStore.Read(action, materialId, ct);
@@ -223,18 +223,18 @@ internal sealed partial class OrderEditorService
     {
         VerifyListCommands();
         var access = await Authorize(kind, ct, "Duzenle");
-        using SqlConnection connection = apwd.SirketBaglantisiOlustur();
+        using SqlConnection connection = forms.SirketBaglantisiOlustur();
         await connection.OpenAsync(ct);
         using SqlTransaction transaction = (SqlTransaction)await connection.BeginTransactionAsync(System.Data.IsolationLevel.Serializable, ct);
         if (loadingOrderId > 0) await DemandLoadingConversion(connection, transaction, access.Access, loadingOrderId, id, target, ct);
         var context = await WriteContext(access, ct);
-        var store = new OrderSaveStore(connection, context, apwf.CommandTimeoutSeconds, VerifyListCommands);
+        var store = new OrderSaveStore(connection, context, erpOptions.CommandTimeoutSeconds, VerifyListCommands);
         var graph = await store.ConversionGraph(transaction, kind, id, target, ct, batch, loadingOrderId, skipInactive);
         var type = OrderConversionRules.Type(kind, target);
         // Salesperson authority is demanded only for the document types the dispatch or invoice
         // rule selects.
         if (OrderConversionRules.Dispatch(target) ? CustomerSalespersonAuthority.Dispatch(type) : CustomerSalespersonAuthority.Invoice(type))
-            await CustomerSalespersonAuthority.Demand(connection, transaction, apwd.SirketNo, CustomerSalespersonAuthority.Enabled(context.CompanyOptions), (int)N(graph.Header, "CariId"), (int)N(graph.Header, "PlasiyerId"), apwf.CommandTimeoutSeconds, ct);
+            await CustomerSalespersonAuthority.Demand(connection, transaction, forms.SirketNo, CustomerSalespersonAuthority.Enabled(context.CompanyOptions), (int)N(graph.Header, "CariId"), (int)N(graph.Header, "PlasiyerId"), erpOptions.CommandTimeoutSeconds, ct);
         // With skipInactive, conversion needs at least one line that has positive available
         // quantities and is not cancelled for dispatch. Otherwise the skipped lines are reported
         // instead.
@@ -251,9 +251,9 @@ internal sealed partial class OrderEditorService
     {
         // Loading-order conversion is allowed only for prepared invoices and needs the extra
         // customer permission.
-        if (target != "prepared-invoice" || !await apwe.CustomerPermission(apwd.AktifKullanici, "Duzenle", ct, "19-2-6")) throw new ErpAccessDeniedException();
-        var context = new BankContext(apwd.SirketNo, apwd.AktifSirket.Id, apwd.AktifKullanici.Id, apwd.AktifKullanici.DisplayName, access);
-        var store = new LoadingOrderStore(connection, context, apwf.CommandTimeoutSeconds).UseTransaction(transaction);
+        if (target != "prepared-invoice" || !await identities.CustomerPermission(forms.AktifKullanici, "Duzenle", ct, "19-2-6")) throw new ErpAccessDeniedException();
+        var context = new BankContext(forms.SirketNo, forms.AktifSirket.Id, forms.AktifKullanici.Id, forms.AktifKullanici.DisplayName, access);
+        var store = new LoadingOrderStore(connection, context, erpOptions.CommandTimeoutSeconds).UseTransaction(transaction);
         var loading = await store.Graph(loadingId, ct);
         // The order must appear in the loading order as a document of type 2 or 3.
         if (!loading.Documents.Any(document => LoadingOrderStore.I(document, "BelgeId") == orderId && LoadingOrderStore.I(document, "BelgeTuru") is 2 or 3))
@@ -315,5 +315,5 @@ internal sealed partial class OrderEditorService
     /// <summary>
     /// The demo environment returns an empty key.
     /// </summary>
-    internal Task<string> BrowserMapKey(CancellationToken ct) => Demo ? Task.FromResult(string.Empty) : ErpMapCompanySettings.Read(apwd, apwf, ct);
+    internal Task<string> BrowserMapKey(CancellationToken ct) => Demo ? Task.FromResult(string.Empty) : ErpMapCompanySettings.Read(forms, erpOptions, ct);
 }

@@ -19,7 +19,7 @@ internal sealed partial class OrderEditorService
         }
         var access = await Authorize(kind, ct, "Duzenle");
         var write = await WriteContext(access, ct);
-        using var connection = application.SirketBaglantisiOlustur();
+        using var connection = forms.SirketBaglantisiOlustur();
         await connection.OpenAsync(ct);
         // Everything below runs in one serializable transaction that is committed only at the end,
         // so any exception rolls back the document, the order completion and the loading-order
@@ -29,7 +29,7 @@ internal sealed partial class OrderEditorService
         if (request.Source.LoadingOrderId > 0) await DemandLoadingConversion(
             connection, transaction, access.Access, request.Source.LoadingOrderId,
             request.Source.Id, request.Source.Target, ct);
-        var store = new OrderSaveStore(connection, write, policy.CommandTimeoutSeconds, VerifyListCommands);
+        var store = new OrderSaveStore(connection, write, erpOptions.CommandTimeoutSeconds, VerifyListCommands);
         var graph = await store.ConversionGraph(transaction, kind, request.Source.Id,
             request.Source.Target, ct, batch, request.Source.LoadingOrderId,
             request.Source.SkipInactive);
@@ -60,10 +60,10 @@ internal sealed partial class OrderEditorService
             : CustomerSalespersonAuthority.Invoice(draft.Type))
         {
             await CustomerSalespersonAuthority.Demand(
-                connection, transaction, application.SirketNo,
+                connection, transaction, forms.SirketNo,
                 CustomerSalespersonAuthority.Enabled(write.CompanyOptions),
                 (int)N(header, "CariId"), (int)N(header, "PlasiyerId"),
-                policy.CommandTimeoutSeconds, ct);
+                erpOptions.CommandTimeoutSeconds, ct);
         }
         if (numberOverride != null)
         {
@@ -102,8 +102,8 @@ internal sealed partial class OrderEditorService
         if (request.Source.LoadingOrderId > 0)
         {
             var transport = await LoadingOrderTransport.Read(
-                connection, transaction, application.SirketNo,
-                request.Source.LoadingOrderId, policy.CommandTimeoutSeconds, ct);
+                connection, transaction, forms.SirketNo,
+                request.Source.LoadingOrderId, erpOptions.CommandTimeoutSeconds, ct);
             draft = draft with
             {
                 Transport = transport with { DispatchDate = draft.Transport?.DispatchDate ?? draft.Date }
@@ -129,14 +129,14 @@ internal sealed partial class OrderEditorService
             using var links = new SqlCommand(
                 "UPDATE dbo.Belgeler SET YuklemeemirId=@loading WHERE BelgeId=@document AND SirketKodu=@company; UPDATE dbo.YuklemeEmirleri SET FaturalanmisSiparisSayisi=ISNULL(FaturalanmisSiparisSayisi,0)+1 WHERE Id=@loading AND SirketKodu=@company",
                 connection, transaction)
-            { CommandTimeout = policy.CommandTimeoutSeconds };
+            { CommandTimeout = erpOptions.CommandTimeoutSeconds };
             links.Parameters.AddWithValue("@loading", request.Source.LoadingOrderId);
             links.Parameters.AddWithValue("@document", created);
-            links.Parameters.AddWithValue("@company", application.SirketNo);
+            links.Parameters.AddWithValue("@company", forms.SirketNo);
             await links.ExecuteNonQueryAsync(ct);
-            await ErpBusinessLog.Write(connection, transaction, policy.CommandTimeoutSeconds,
-                application.SirketNo, application.AktifKullanici.Id,
-                application.AktifKullanici.DisplayName, 19, 6, request.Source.LoadingOrderId,
+            await ErpBusinessLog.Write(connection, transaction, erpOptions.CommandTimeoutSeconds,
+                forms.SirketNo, forms.AktifKullanici.Id,
+                forms.AktifKullanici.DisplayName, 19, 6, request.Source.LoadingOrderId,
                 "Yükleme Emri Sipariş Faturalama", false, ct);
         }
         // Permissions are checked again before commit, and the scope must still match the one

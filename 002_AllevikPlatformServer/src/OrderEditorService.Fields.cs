@@ -6,18 +6,6 @@ namespace Allevik.Platform.Server;
 internal sealed partial class OrderEditorService
 {
     /// <summary>
-    /// The constructor sets, and the other parts read, under these names the fields the first part
-    /// declares.
-    /// </summary>
-    FormMenu apwd { get => forms; set => forms = value; }
-    ErpIdentityService apwe { get => identity; set => identity = value; }
-    ErpDatabaseSettings apwf { get => erpOptions; set => erpOptions = value; }
-    Microsoft.Extensions.Configuration.IConfiguration apwg { get => configuration; set => configuration = value; }
-    OrderSourceRules? apwh { get => rules; set => rules = value!; }
-    FormMenu application => forms;
-    ErpDatabaseSettings policy => erpOptions;
-
-    /// <summary>
     /// The batch conversion and import parts call the JSON readers and the context snapshot under
     /// these short names.
     /// </summary>

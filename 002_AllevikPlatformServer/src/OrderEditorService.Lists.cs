@@ -16,9 +16,9 @@ internal sealed partial class OrderEditorService
         OrderListStore.Validate(request);
         if (Demo) return new { items = Array.Empty<object>(), total = 0, demo = true };
         var (_, scope) = await ReadScope(kind, ct);
-        await using var connection = apwd.SirketBaglantisiOlustur();
+        await using var connection = forms.SirketBaglantisiOlustur();
         await connection.OpenAsync(ct);
-        return await new OrderListStore(connection, apwd.SirketNo, apwf.CommandTimeoutSeconds).Read(mode, request, scope, ct);
+        return await new OrderListStore(connection, forms.SirketNo, erpOptions.CommandTimeoutSeconds).Read(mode, request, scope, ct);
     }
 
     /// <summary>
@@ -30,7 +30,7 @@ internal sealed partial class OrderEditorService
     {
         var context = await Authorize(kind, ct, "Oku", restrictedRead);
         // OrderScope only writes SQL text, so the store needs no connection.
-        var scope = new OrderAnalysisStore(null!, apwd.SirketNo, apwf.CommandTimeoutSeconds, context.Access, apwd.AktifKullanici.Id,
+        var scope = new OrderAnalysisStore(null!, forms.SirketNo, erpOptions.CommandTimeoutSeconds, context.Access, forms.AktifKullanici.Id,
             context.Company.GetValueOrDefault("SiparisHerKullaniciKendiKaydiniGorsun") is true,
             context.Company.GetValueOrDefault("MobilBekleyenSiparislerOnaylamadanGorunmesin") is true).OrderScope();
         if (context.User.GetValueOrDefault("AdminYetki") is not true && context.User.GetValueOrDefault("GizliBelgeKullanimi") is not true)
@@ -88,9 +88,9 @@ internal sealed partial class OrderEditorService
         if (Demo) return new { items = Array.Empty<SiparisDarbogazSatir>(), demo = true };
         var context = await Authorize("sales", ct, "Oku");
         _ = await Authorize("purchases", ct, "Oku");
-        await using var connection = apwd.SirketBaglantisiOlustur();
+        await using var connection = forms.SirketBaglantisiOlustur();
         await connection.OpenAsync(ct);
-        var snapshot = await new OrderBottleneckStore(connection, apwd.SirketNo, apwf.CommandTimeoutSeconds, context.Access, apwd.AktifKullanici.Id,
+        var snapshot = await new OrderBottleneckStore(connection, forms.SirketNo, erpOptions.CommandTimeoutSeconds, context.Access, forms.AktifKullanici.Id,
             context.Company.GetValueOrDefault("SiparisHerKullaniciKendiKaydiniGorsun") is true,
             context.Company.GetValueOrDefault("MobilBekleyenSiparislerOnaylamadanGorunmesin") is true).Read(ct);
         return new { items = OrderBottleneckRules.Calculate(snapshot) };

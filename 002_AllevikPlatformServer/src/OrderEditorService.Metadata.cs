@@ -10,11 +10,11 @@ internal sealed partial class OrderEditorService
         DemandLive();
         await MobileContext(kind, input.MobileApproval, ct);
         var access = await Authorize(kind, ct, "Duzenle", false, null);
-        await using var c = apwd.SirketBaglantisiOlustur();
+        await using var c = forms.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
         // The callback re-runs the edit check during the save, so the rights fetched here are
         // compared again with fresh ones before anything is written.
-        var saved = await new OrderSaveStore(c, await WriteContext(access, ct), apwf.CommandTimeoutSeconds, apwh.Verify, null, false).SaveMetadata(kind, id, input, ct, async () =>
+        var saved = await new OrderSaveStore(c, await WriteContext(access, ct), erpOptions.CommandTimeoutSeconds, rules.Verify, null, false).SaveMetadata(kind, id, input, ct, async () =>
         {
             await ReauthorizeEdit(kind, input.MobileApproval, access, ct);
         });
@@ -35,9 +35,9 @@ internal sealed partial class OrderEditorService
         // An existing order needs edit rights. A new one (order 0 or less) needs add rights.
         var context = await Authorize(kind, ct, order > 0 ? "Duzenle" : "Ekle", false, null);
         if (Demo) return new Ok<object[]>([]);
-        await using var c = apwd.SirketBaglantisiOlustur();
+        await using var c = forms.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
-        var cards = await SqlRowReader.Read(c, null, "SELECT * FROM dbo.Malzemeler WHERE MalzemeId=@id AND SirketKodu=@company", apwf.CommandTimeoutSeconds, ct, ("@id", material), ("@company", apwd.SirketNo));
+        var cards = await SqlRowReader.Read(c, null, "SELECT * FROM dbo.Malzemeler WHERE MalzemeId=@id AND SirketKodu=@company", erpOptions.CommandTimeoutSeconds, ct, ("@id", material), ("@company", forms.SirketNo));
         // A missing card raises the same access error as an out-of-scope one.
         var card = cards.SingleOrDefault() ?? throw new ErpAccessDeniedException();
         if (!MaterialCardRules.InScope(context.Access.Unrestricted, context.Access.Codes, context.Access.Departments, S(card, "YetkiKodu"), S(card, "BolumKodu"))) throw new ErpAccessDeniedException();
@@ -46,15 +46,15 @@ internal sealed partial class OrderEditorService
         if (order > 0)
         {
             await using var t = (Microsoft.Data.SqlClient.SqlTransaction)await c.BeginTransactionAsync(ct);
-            await new OrderSaveStore(c, await WriteContext(context, ct), apwf.CommandTimeoutSeconds, () => { }, null, false).ReadHeader(t, kind, order, ct);
+            await new OrderSaveStore(c, await WriteContext(context, ct), erpOptions.CommandTimeoutSeconds, () => { }, null, false).ReadHeader(t, kind, order, ct);
             await t.CommitAsync(ct);
         }
         if (target is "serials" or "production-serials")
         {
-            var rows = await OrderSerialReferences.Read(c, apwd.SirketNo, context.Access, target, material, search ?? "", order, context.Mode.Type, apwf.CommandTimeoutSeconds, ct);
+            var rows = await OrderSerialReferences.Read(c, forms.SirketNo, context.Access, target, material, search ?? "", order, context.Mode.Type, erpOptions.CommandTimeoutSeconds, ct);
             return new Ok<List<Dictionary<string, object>>>(rows);
         }
-        var references = await MaterialSpecialReferenceReader.Read(c, null, apwf.CommandTimeoutSeconds, apwd.SirketNo, target, material, search ?? "", ct);
+        var references = await MaterialSpecialReferenceReader.Read(c, null, erpOptions.CommandTimeoutSeconds, forms.SirketNo, target, material, search ?? "", ct);
         return new Ok<List<Dictionary<string, object>>>(references);
     }
 
@@ -67,9 +67,9 @@ internal sealed partial class OrderEditorService
         // Either flag is enough. A missing or null flag counts as no right because of "is not
         // true". Kinds other than "purchases" use the received-order flags.
         if (access.User.GetValueOrDefault(flag) is not true && access.User.GetValueOrDefault(alternate) is not true) throw new ErpAccessDeniedException();
-        await using var c = apwd.SirketBaglantisiOlustur();
+        await using var c = forms.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
-        var source = new OrderSaveStore(c, await WriteContext(access, ct), apwf.CommandTimeoutSeconds, apwh.Verify, null, false);
+        var source = new OrderSaveStore(c, await WriteContext(access, ct), erpOptions.CommandTimeoutSeconds, rules.Verify, null, false);
         // A null input only previews the cancellation and changes nothing.
         if (input is null) return await source.Preview(kind, id, "cancel", ct, true);
         return await source.Apply(kind, id, "cancel", input, ct, async () =>

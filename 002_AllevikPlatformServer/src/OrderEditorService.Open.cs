@@ -9,7 +9,7 @@ internal sealed partial class OrderEditorService
     /// <summary>
     /// Sample data is served when no database is configured or Platform:ForceDemo is true.
     /// </summary>
-    bool Demo=>!apwf.Configured||apwg.GetValue<bool>("Platform:ForceDemo");
+    bool Demo=>!erpOptions.Configured||configuration.GetValue<bool>("Platform:ForceDemo");
     /// <summary>
     /// A missing or null value becomes "", formatted with the invariant culture.
     /// </summary>
@@ -18,14 +18,14 @@ internal sealed partial class OrderEditorService
     /// A missing, null or DBNull value reads as 0.
     /// </summary>
     static decimal N(Dictionary<string,object>row,string key)=>row.GetValueOrDefault(key) is not null and not DBNull?Convert.ToDecimal(row[key],System.Globalization.CultureInfo.InvariantCulture):0;
-    Task<List<Dictionary<string,object>>>Rows(SqlConnection c,string sql,CancellationToken ct,params(string,object)[]args)=>SqlRowReader.Read(c,null,sql,apwf.CommandTimeoutSeconds,ct,args);
+    Task<List<Dictionary<string,object>>>Rows(SqlConnection c,string sql,CancellationToken ct,params(string,object)[]args)=>SqlRowReader.Read(c,null,sql,erpOptions.CommandTimeoutSeconds,ct,args);
     async Task<OrderEditorContext>Authorize(string kind,CancellationToken ct,string permission="Ekle",bool allowRestrictedRead=false,string program=null)
     {
-        var mode=OrderDocumentTypes.Get(kind);await apwd.YukleAsync(ct);
-        var user=await apwe.FindAsync(apwd.AktifKullanici.Id,ct)??throw new ErpAccessDeniedException();
-        var access=await apwe.CustomersAsync(user,apwd.SirketNo,ct,program??mode.Program);
-        if(!await apwe.CustomerPermission(user,permission,ct,program??mode.Program))throw new ErpAccessDeniedException();
-        using var system=apwd.SistemBaglantisiOlustur();await system.OpenAsync(ct);
+        var mode=OrderDocumentTypes.Get(kind);await forms.YukleAsync(ct);
+        var user=await identities.FindAsync(forms.AktifKullanici.Id,ct)??throw new ErpAccessDeniedException();
+        var access=await identities.CustomersAsync(user,forms.SirketNo,ct,program??mode.Program);
+        if(!await identities.CustomerPermission(user,permission,ct,program??mode.Program))throw new ErpAccessDeniedException();
+        using var system=forms.SistemBaglantisiOlustur();await system.OpenAsync(ct);
         // Single throws when the user row is missing or duplicated.
         var options=(await Rows(system,"SELECT * FROM dbo.Kullanicilar WHERE ID=@id",ct,("@id",user.Id))).Single();
         // Removal ("Cikar") rights, restricted reads when allowAllowed is set, and admins skip
@@ -36,7 +36,7 @@ internal sealed partial class OrderEditorService
         }
         else if(options.GetValueOrDefault("DigerYetkiFiyatTutarsalAlanlarKapali") is bool closed&&closed)
             throw new ErpAccessDeniedException();
-        var company=(await Rows(system,"SELECT * FROM dbo.Sirketler WHERE ID=@id",ct,("@id",apwd.AktifSirket.Id))).Single();
+        var company=(await Rows(system,"SELECT * FROM dbo.Sirketler WHERE ID=@id",ct,("@id",forms.AktifSirket.Id))).Single();
         return new(mode,access,company,options);
     }
     static void CheckCard(Dictionary<string,object>row,CustomerAccess access,bool customer=false)
@@ -56,7 +56,7 @@ internal sealed partial class OrderEditorService
             mode,
             demo=true,
             warning="demo",
-            defaults=new Dictionary<string,object?>{["Turu"]=mode.Type,["Tarih"]=apwd.CalismaTarihi,["IstenilenTeslimTarihi"]=DateTime.Now,["BolumKodu"]="01",["AmbarId"]=1,["PlasiyerId"]=0,["GizliBelge"]=false},
+            defaults=new Dictionary<string,object?>{["Turu"]=mode.Type,["Tarih"]=forms.CalismaTarihi,["IstenilenTeslimTarihi"]=DateTime.Now,["BolumKodu"]="01",["AmbarId"]=1,["PlasiyerId"]=0,["GizliBelge"]=false},
             departments=new[]{new{id="01",name="Merkez"}},
             warehouses=new[]{new{id=1,code="01",name="Merkez"}},
             salespersons=Array.Empty<object>(),
@@ -65,18 +65,18 @@ internal sealed partial class OrderEditorService
             notices=new[]{"Örnek ortamda mali kayıt yapılmaz."}
         };
         var context=await Authorize(kind,ct,permission,false,program);
-        using var c=apwd.SirketBaglantisiOlustur();await c.OpenAsync(ct);
-        var departments=await Rows(c,"SELECT BolumKodu id,Adi name FROM dbo.Bolumler WHERE SirketKodu=@company ORDER BY BolumKodu",ct,("@company",apwd.SirketNo));
+        using var c=forms.SirketBaglantisiOlustur();await c.OpenAsync(ct);
+        var departments=await Rows(c,"SELECT BolumKodu id,Adi name FROM dbo.Bolumler WHERE SirketKodu=@company ORDER BY BolumKodu",ct,("@company",forms.SirketNo));
         // The list is narrowed before the default is picked, so the default department is always
         // one the user may see.
         if(!context.Access.Unrestricted)departments=departments.Where(d=>context.Access.Departments.Contains(S(d,"id"))).ToList();
-        var warehouses=await Rows(c,"SELECT ID id,AmbarKodu code,Adi name FROM dbo.MalzemeAmbarlari WHERE SirketKodu=@company ORDER BY AmbarKodu",ct,("@company",apwd.SirketNo));
-        var salespersons=await Rows(c,"SELECT PlasiyerId id,Kodu code,Adi name FROM dbo.Plasiyer WHERE SirketKodu=@company AND ISNULL(Aktif,1)=1 ORDER BY Kodu",ct,("@company",apwd.SirketNo));
+        var warehouses=await Rows(c,"SELECT ID id,AmbarKodu code,Adi name FROM dbo.MalzemeAmbarlari WHERE SirketKodu=@company ORDER BY AmbarKodu",ct,("@company",forms.SirketNo));
+        var salespersons=await Rows(c,"SELECT PlasiyerId id,Kodu code,Adi name FROM dbo.Plasiyer WHERE SirketKodu=@company AND ISNULL(Aktif,1)=1 ORDER BY Kodu",ct,("@company",forms.SirketNo));
         // Falls back to the first listed department. An empty list leaves the BolumKodu default
         // null.
         var department=departments.FirstOrDefault(d=>S(d,"id")==S(context.User,"AktifBolum"))??departments.FirstOrDefault();
         var warehouse=warehouses.FirstOrDefault(w=>S(w,"code")==S(context.User,"AktifAmbarKodu"))??warehouses.FirstOrDefault();
-        var hidden=apwd.AktifKullanici.Admin||(context.User.GetValueOrDefault("GizliBelgeKullanimi") is bool gizli&&gizli);
+        var hidden=forms.AktifKullanici.Admin||(context.User.GetValueOrDefault("GizliBelgeKullanimi") is bool gizli&&gizli);
         var triState=context.Company.GetValueOrDefault("GizliBelgeYapisiFiiliGercekSeklindeOlsun") is bool tri&&tri;
         // && binds tighter than ?:, so the result is true when hidden documents are allowed and
         // the user default is set, null when they are allowed and the company uses the tri-state
@@ -87,10 +87,10 @@ internal sealed partial class OrderEditorService
         return new
         {
             mode,demo=false,editable=true,
-            key=$"{apwd.AktifKullanici.Id}:{apwd.AktifSirket.Id}",
+            key=$"{forms.AktifKullanici.Id}:{forms.AktifSirket.Id}",
             defaults=new Dictionary<string,object?>
             {
-                ["Turu"]=mode.Type,["Tarih"]=apwd.CalismaTarihi,["IstenilenTeslimTarihi"]=DateTime.Now,
+                ["Turu"]=mode.Type,["Tarih"]=forms.CalismaTarihi,["IstenilenTeslimTarihi"]=DateTime.Now,
                 ["BolumKodu"]=department?.GetValueOrDefault("id"),["AmbarId"]=warehouse?.GetValueOrDefault("id"),["PlasiyerId"]=0,
                 ["DovizTuru"]=currency.Type,["DovizKuru"]=currency.Rate,
                 ["GizliBelge"]=defaultHidden
@@ -113,10 +113,10 @@ internal sealed partial class OrderEditorService
         };
         // An existing order (orderId>0) needs edit rights; a new one needs add rights.
         var context=await Authorize(kind,ct,orderId>0?"Duzenle":"Ekle");
-        using var c=apwd.SirketBaglantisiOlustur();await c.OpenAsync(ct);
+        using var c=forms.SirketBaglantisiOlustur();await c.OpenAsync(ct);
         var projects=await Rows(c,
             "SELECT * FROM dbo.ProjeKodlari WHERE SirketKodu=@company AND ISNULL(Durumu,0)=0 ORDER BY Kodu",
-            ct,("@company",apwd.SirketNo));
+            ct,("@company",forms.SirketNo));
         // Projects without a department are shown to every user.
         projects=projects.Where(r=>context.Access.Unrestricted||string.IsNullOrEmpty(S(r,"BolumKodu"))||
                    context.Access.Departments.Contains(S(r,"BolumKodu"))).ToList();
@@ -124,16 +124,16 @@ internal sealed partial class OrderEditorService
         var branches=await Rows(c,
             "SELECT Id id,Kodu+N' · '+ISNULL(Adi,N'') name " +
             "FROM dbo.MasrafMerkezleri WHERE SirketKodu=@company ORDER BY Kodu",
-            ct,("@company",apwd.SirketNo));
+            ct,("@company",forms.SirketNo));
         var vat=await Rows(c,
             "SELECT ID id,OdemeKodu+N' · '+ISNULL(Aciklama,N'') name " +
             "FROM dbo.OdemeTipleri WHERE (SirketKodu=@company OR SirketKodu IS NULL OR SirketKodu='') ORDER BY ID",
-            ct,("@company",apwd.SirketNo));
+            ct,("@company",forms.SirketNo));
         var withholding=await Rows(c,
             "SELECT Kodu id,Kodu+N' · '+ISNULL(Adi,N'') name,Pay pay,Payda denominator " +
             "FROM dbo.TevkifatKodlari WHERE SirketKodu=@company OR SirketKodu IS NULL OR SirketKodu='' " +
             "ORDER BY CASE WHEN SirketKodu=@company THEN 0 ELSE 1 END,Id",
-            ct,("@company",apwd.SirketNo));
+            ct,("@company",forms.SirketNo));
         return new{regions,branches,vatStatuses=vat,withholding};
     }
     internal async Task<object?>CustomerHeader(string kind,int customerId,bool automatic,CancellationToken ct)
@@ -149,17 +149,17 @@ internal sealed partial class OrderEditorService
             mailTargets=Array.Empty<object>(),aging=Array.Empty<CustomerAgingLine>()
         };
         var context=await Authorize(kind,ct,"Oku");
-        using var c=apwd.SirketBaglantisiOlustur();await c.OpenAsync(ct);
+        using var c=forms.SirketBaglantisiOlustur();await c.OpenAsync(ct);
         // A missing customer is reported as access denied, the same as a forbidden one.
         var row=(await Rows(c,"SELECT * FROM dbo.Cariler WHERE CariId=@id AND SirketKodu=@company",ct,
-                ("@id",customerId),("@company",apwd.SirketNo))).SingleOrDefault()??throw new ErpAccessDeniedException();
+                ("@id",customerId),("@company",forms.SirketNo))).SingleOrDefault()??throw new ErpAccessDeniedException();
         var access=context.Access;
         if(!access.Unrestricted&&((!string.IsNullOrEmpty(S(row,"BolumKodu"))&&!access.Departments.Contains(S(row,"BolumKodu")))||
            (!string.IsNullOrEmpty(S(row,"YetkiKodu"))&&!access.Codes.Contains(S(row,"YetkiKodu")))||
            access.HiddenTypes.Contains((short)N(row,"Turu"))))throw new ErpAccessDeniedException();
-        return await CustomerFinancialReader.DocumentHeader(c,apwd.SirketNo,row,
+        return await CustomerFinancialReader.DocumentHeader(c,forms.SirketNo,row,
             context.Company.GetValueOrDefault("BelgelerdeOrtalamaVadeGorunsun") is bool average&&average,automatic,
-            apwf.CommandTimeoutSeconds,ct,true);
+            erpOptions.CommandTimeoutSeconds,ct,true);
     }
     internal async Task<object?>Lookup(string kind,string target,string? search,CancellationToken ct,int orderId=0)
     {
@@ -171,17 +171,17 @@ internal sealed partial class OrderEditorService
         if(Demo)return new{rows=(target=="customers"?new[]{new{id=1,code="DEMO-C001",name="Örnek cari"}}:
                             new[]{new{id=1,code="DEMO-M001",name="Örnek malzeme"}}).Cast<object>().ToArray(),demo=true};
         var context=await Authorize(kind,ct,orderId>0?"Duzenle":"Ekle");
-        using var c=apwd.SirketBaglantisiOlustur();await c.OpenAsync(ct);
+        using var c=forms.SirketBaglantisiOlustur();await c.OpenAsync(ct);
         if(target=="customers")
         {
             var customerRows=await CustomerLookupReader.Read(
-                c,apwd.SirketNo,context.Access,search??"",apwf.CommandTimeoutSeconds,
+                c,forms.SirketNo,context.Access,search??"",erpOptions.CommandTimeoutSeconds,
                 ct,true,true,false);
             return new{rows=customerRows,demo=false};
         }
         var table=target=="customers"?"Cariler":"Malzemeler";
         var key=target=="customers"?"CariId":"MalzemeId";
-        await using var q=new SqlCommand{Connection=c,CommandTimeout=apwf.CommandTimeoutSeconds};
+        await using var q=new SqlCommand{Connection=c,CommandTimeout=erpOptions.CommandTimeoutSeconds};
         string InList(IEnumerable<string>values,string prefix)
         {
             var names=new List<string>();var index=0;
@@ -191,7 +191,7 @@ internal sealed partial class OrderEditorService
             foreach(var value in values){var name="@"+prefix+index++;q.Parameters.AddWithValue(name,value);names.Add(name);}
             return string.Join(',',names);
         }
-        q.Parameters.AddWithValue("@company",apwd.SirketNo);q.Parameters.AddWithValue("@search",search??"");
+        q.Parameters.AddWithValue("@company",forms.SirketNo);q.Parameters.AddWithValue("@search",search??"");
         // The search matches the code or the name through one concatenated string. A null or
         // whitespace-only search adds no filter, but @search is still bound.
         var where="SirketKodu=@company AND ISNULL(Aktif,1)=1";if(!string.IsNullOrWhiteSpace(search))where+=" AND CHARINDEX(@search,ISNULL(Kodu,N'')+N' '+ISNULL(Adi,N''))>0";

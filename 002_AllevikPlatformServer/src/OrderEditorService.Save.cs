@@ -41,14 +41,14 @@ internal sealed partial class OrderEditorService
         var context = orderId > 0
             ? await Authorize(kind, ct, "Duzenle")
             : await Authorize(kind, ct, "Ekle");
-        using var connection = apwd.SirketBaglantisiOlustur();
+        using var connection = forms.SirketBaglantisiOlustur();
         await connection.OpenAsync(ct);
         var rows = await Rows(
             connection,
             "SELECT * FROM dbo.Malzemeler WHERE MalzemeId=@id AND SirketKodu=@company AND ISNULL(Turu,0)<>5",
             ct,
             ("@id", id),
-            ("@company", apwd.SirketNo));
+            ("@company", forms.SirketNo));
         // A material that is missing, belongs to another company or has Turu 5 is reported as
         // access denied, not as not found.
         var material = rows.SingleOrDefault() ?? throw new ErpAccessDeniedException();
@@ -61,7 +61,7 @@ internal sealed partial class OrderEditorService
                 "SELECT * FROM dbo.Cariler WHERE CariId=@id AND SirketKodu=@company",
                 ct,
                 ("@id", customerId),
-                ("@company", apwd.SirketNo));
+                ("@company", forms.SirketNo));
             customer = customers.SingleOrDefault() ?? throw new ErpAccessDeniedException();
             CheckCard(customer, context.Access, true);
         }
@@ -75,8 +75,8 @@ internal sealed partial class OrderEditorService
         // 12.
         var price = await new ErpPricingService(
                 connection,
-                apwd.SirketNo,
-                apwf.CommandTimeoutSeconds)
+                forms.SirketNo,
+                erpOptions.CommandTimeoutSeconds)
             .Quote(
                 material,
                 customer,
@@ -93,9 +93,9 @@ internal sealed partial class OrderEditorService
         var components = await DocumentMixedPackageStore.Components(
             connection,
             null,
-            apwd.SirketNo,
+            forms.SirketNo,
             material,
-            apwf.CommandTimeoutSeconds,
+            erpOptions.CommandTimeoutSeconds,
             async childId =>
             {
                 var childRows = await Rows(
@@ -103,7 +103,7 @@ internal sealed partial class OrderEditorService
                     "SELECT * FROM dbo.Malzemeler WHERE MalzemeId=@id AND SirketKodu=@company",
                     ct,
                     ("@id", childId),
-                    ("@company", apwd.SirketNo));
+                    ("@company", forms.SirketNo));
                 // Each component material must also exist for this company and pass the card
                 // check, or the whole lookup is denied.
                 var child = childRows.SingleOrDefault() ?? throw new ErpAccessDeniedException();
@@ -140,15 +140,15 @@ internal sealed partial class OrderEditorService
             if (input.Lines.Any(Measured))
             {
                 // The database is opened only when at least one line carries measurement values.
-                using var connection = apwd.SirketBaglantisiOlustur();
+                using var connection = forms.SirketBaglantisiOlustur();
                 await connection.OpenAsync(ct);
                 var cards = await DocumentMeasurementReader.Read(
                     connection,
                     null,
-                    apwd.SirketNo,
+                    forms.SirketNo,
                     context.Access,
                     input.Lines.Where(Measured).Select(row => row.MaterialId),
-                    apwf.CommandTimeoutSeconds,
+                    erpOptions.CommandTimeoutSeconds,
                     ct);
                 // Only measured lines are replaced from the material cards. Other lines keep their
                 // values and position.
@@ -191,7 +191,7 @@ internal sealed partial class OrderEditorService
         {
             throw new CardRuleException("Örnek ortamda mali kayıt yapılmaz.");
         }
-        if (apwh == null)
+        if (rules == null)
         {
             throw new CardRuleException("Sipariş kaynak doğrulayıcısı yapılandırılmamış.");
         }
@@ -204,13 +204,13 @@ internal sealed partial class OrderEditorService
             input.Kind,
             ct,
             permission);
-        var identity = await apwe.FindAsync(
-            apwd.AktifKullanici.Id,
+        var identity = await identities.FindAsync(
+            forms.AktifKullanici.Id,
             ct
         ) ?? throw new ErpAccessDeniedException();
         var context = new OrderWriteContext (
-            apwd.SirketNo,
-            apwd.AktifSirket.Id,
+            forms.SirketNo,
+            forms.AktifSirket.Id,
             identity.Id,
             identity.UserName,
             identity.Admin,
@@ -220,7 +220,7 @@ internal sealed partial class OrderEditorService
         // A connection is created only when the caller supplies none, and only that one is opened
         // and disposed. A shared connection must already be open and stays with the caller.
         var owned = sharedConnection == null
-            ? apwd.SirketBaglantisiOlustur()
+            ? forms.SirketBaglantisiOlustur()
             : null;
         try
         {
@@ -232,8 +232,8 @@ internal sealed partial class OrderEditorService
             var audit = new OrderSaveStore(
                 connection,
                 context,
-                apwf.CommandTimeoutSeconds,
-                apwh.Verify,
+                erpOptions.CommandTimeoutSeconds,
+                rules.Verify,
                 null);
             // The callback repeats the mobile check and the authorization with the same
             // permission, then compares the result with the context taken before the write.
@@ -281,13 +281,13 @@ internal sealed partial class OrderEditorService
         {
             throw new ErpAccessDeniedException();
         }
-        using var connection = apwd.SirketBaglantisiOlustur();
+        using var connection = forms.SirketBaglantisiOlustur();
         await connection.OpenAsync(ct);
         var departments = await Rows(
             connection,
             "SELECT BolumKodu FROM dbo.Bolumler WHERE SirketKodu=@company AND BolumKodu=@department",
             ct,
-            ("@company", apwd.SirketNo),
+            ("@company", forms.SirketNo),
             ("@department", department));
         // The department must exist exactly once for the current company.
         if (departments.Count != 1)
@@ -298,8 +298,8 @@ internal sealed partial class OrderEditorService
             connection,
             null,
             new ErpNumberScope(
-                apwd.SirketNo,
-                apwd.AktifKullanici.Id,
+                forms.SirketNo,
+                forms.AktifKullanici.Id,
                 department,
                 5,
                 (int)context.Mode.Type),
@@ -318,7 +318,7 @@ internal sealed partial class OrderEditorService
         {
             throw new ArgumentException("Döviz türü veya tarih geçersiz.");
         }
-        using var connection = apwd.SirketBaglantisiOlustur();
+        using var connection = forms.SirketBaglantisiOlustur();
         await connection.OpenAsync(ct);
         // The company setting picks the rate type, where 0 means the buying rate. Without the
         // setting, purchases use the buying rate and sales use the selling rate.
@@ -329,12 +329,12 @@ internal sealed partial class OrderEditorService
         var rate = await ErpCurrencyRateReader.Read(
             connection,
             null,
-            apwd.SirketNo,
+            forms.SirketNo,
             currency,
             date.Date,
             buying,
             1,
-            apwf.CommandTimeoutSeconds,
+            erpOptions.CommandTimeoutSeconds,
             ct);
         // A zero or negative rate counts as not found, so the user has to enter the rate.
         if (rate.Value <= 0)
@@ -357,11 +357,11 @@ internal sealed partial class OrderEditorService
         => await DocumentCurrencyDefaults.Read(
             connection,
             null,
-            apwd.SirketNo,
+            forms.SirketNo,
             access.Company,
             kind,
-            apwd.CalismaTarihi,
-            apwf.CommandTimeoutSeconds,
+            forms.CalismaTarihi,
+            erpOptions.CommandTimeoutSeconds,
             ct);
 
     private async Task<object[]> OrderCurrencies(SqlConnection connection, CancellationToken ct)
@@ -369,7 +369,7 @@ internal sealed partial class OrderEditorService
         var rows = await ErpCurrencyCatalog.Options(
             connection,
             null,
-            apwf.CommandTimeoutSeconds,
+            erpOptions.CommandTimeoutSeconds,
             ct,
             true);
         return rows
@@ -417,7 +417,7 @@ internal sealed partial class OrderEditorService
             var access = pair.Value;
             writeContexts[kindValue] = await WriteContext(access, ct);
         }
-        using var connection = apwd.SirketBaglantisiOlustur();
+        using var connection = forms.SirketBaglantisiOlustur();
         await connection.OpenAsync(ct);
         // TOP(10001) fetches one row past the 10,000-document limit, so a count of 10001 proves
         // the list would be cut short and the request fails rather than returning a partial list.
@@ -425,7 +425,7 @@ internal sealed partial class OrderEditorService
             connection,
             "SELECT TOP(10001) SiparisId,Turu FROM dbo.Siparisler WHERE SirketKodu=@company AND CariId=@customer AND Turu IN(1,2) ORDER BY Tarih,SiparisId",
             ct,
-            ("@company", apwd.SirketNo),
+            ("@company", forms.SirketNo),
             ("@customer", customer));
         if (candidates.Count > 10000)
         {
@@ -458,7 +458,7 @@ internal sealed partial class OrderEditorService
                     var store = new OrderSaveStore(
                         connection,
                         context,
-                        apwf.CommandTimeoutSeconds,
+                        erpOptions.CommandTimeoutSeconds,
                         () => { },
                         null);
                     movements = await store.CustomerMovements(
@@ -508,9 +508,9 @@ internal sealed partial class OrderEditorService
                 connection,
                 transaction,
                 "SELECT AmbarKodu code,Adi name FROM dbo.MalzemeAmbarlari WHERE SirketKodu=@company ORDER BY AmbarKodu",
-                apwf.CommandTimeoutSeconds,
+                erpOptions.CommandTimeoutSeconds,
                 ct,
-                ("@company", apwd.SirketNo));
+                ("@company", forms.SirketNo));
             await transaction.CommitAsync(ct);
             return new
             {
@@ -519,7 +519,7 @@ internal sealed partial class OrderEditorService
                     .ThenBy(row => N(row, "ID")),
                 warehouses,
                 priceTotalsVisible = contexts.Values.All(v =>
-                    apwd.AktifKullanici.Admin ||
+                    forms.AktifKullanici.Admin ||
                     !(v.User.GetValueOrDefault(
                         "DigerYetkiFiyatTutarsalAlanlarKapali") is true))
             };
@@ -545,7 +545,7 @@ internal sealed partial class OrderEditorService
         {
             return new { Rows = Array.Empty<object>() };
         }
-        using var connection = apwd.SirketBaglantisiOlustur();
+        using var connection = forms.SirketBaglantisiOlustur();
         await connection.OpenAsync(ct);
         // Repeatable read keeps the order header checked below stable while the references are
         // read.
@@ -559,7 +559,7 @@ internal sealed partial class OrderEditorService
                 var header = await new OrderSaveStore(
                         connection,
                         await WriteContext(context, ct),
-                        apwf.CommandTimeoutSeconds,
+                        erpOptions.CommandTimeoutSeconds,
                         () => { },
                         null)
                     .ReadHeader(transaction, kind, order, ct);
@@ -582,8 +582,8 @@ internal sealed partial class OrderEditorService
             var rows = await ForeignTradeReferenceReader.Read(
                 connection,
                 transaction,
-                apwf.CommandTimeoutSeconds,
-                apwd.SirketNo,
+                erpOptions.CommandTimeoutSeconds,
+                forms.SirketNo,
                 context.Access,
                 target,
                 search ?? "",
@@ -620,17 +620,17 @@ internal sealed partial class OrderEditorService
             }
         }
         var current = await Authorize("sales", ct, permission, false, program);
-        var identity = await apwe.FindAsync(apwd.AktifKullanici.Id, ct)
+        var identity = await identities.FindAsync(forms.AktifKullanici.Id, ct)
             ?? throw new ErpAccessDeniedException();
         // The user must still be allowed to use the current company, beyond holding the sales
         // permission.
-        if (!await apwe.CanUseCompanyAsync(identity, apwd.SirketNo, ct))
+        if (!await identities.CanUseCompanyAsync(identity, forms.SirketNo, ct))
         {
             throw new ErpAccessDeniedException();
         }
         return new OrderWriteContext(
-            apwd.SirketNo,
-            apwd.AktifSirket.Id,
+            forms.SirketNo,
+            forms.AktifSirket.Id,
             identity.Id,
             identity.UserName,
             identity.Admin,
@@ -656,15 +656,15 @@ internal sealed partial class OrderEditorService
         {
             throw new CardRuleException("Aktarım sırasında kullanıcı/şirket kuralları değişti. Yeniden önizleyin.");
         }
-        if (apwh == null)
+        if (rules == null)
         {
             throw new CardRuleException("Sipariş kuralları yüklenemedi.");
         }
         var audit = new OrderSaveStore(
             connection,
             actual,
-            apwf.CommandTimeoutSeconds,
-            apwh.Verify,
+            erpOptions.CommandTimeoutSeconds,
+            rules.Verify,
             decimalCalculation
                 ? draft => ImportDecimalAmounts(
                     draft,

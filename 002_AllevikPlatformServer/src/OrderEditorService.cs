@@ -12,7 +12,7 @@ namespace Allevik.Platform.Server;
 
 internal sealed partial class OrderEditorService {
     FormMenu forms;
-    ErpIdentityService identity;
+    ErpIdentityService identities;
     ErpDatabaseSettings erpOptions;
     Microsoft.Extensions.Configuration.IConfiguration configuration;
     OrderSourceRules rules;
