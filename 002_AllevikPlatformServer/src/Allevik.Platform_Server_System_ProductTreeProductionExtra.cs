@@ -16,10 +16,10 @@ internal sealed partial class ProductTreeStore
     /// </summary>
     internal async Task<object> Produce(int id, TreeProductionWrite input, bool apply, CancellationToken ct)
     {
-        if (input.Scope != Context.Scope || input.Header is null || input.Lines is null || input.Lines.Length > 10000
+        if (input.Scope != context.Scope || input.Header is null || input.Lines is null || input.Lines.Length > 10000
             || input.Lines.Any(r => r is null) || input.NumberMode is not ("manual" or "standard" or "dynamic"))
             throw new ArgumentException("Üretim bilgilerini kontrol edin.");
-        using DbTransaction transaction = await Connection.BeginTransactionAsync(IsolationLevel.Serializable, ct);
+        using DbTransaction transaction = await connection.BeginTransactionAsync(IsolationLevel.Serializable, ct);
         // The store helpers take a SqlTransaction. Serializable isolation keeps the rows read here
         // fixed until commit.
         SqlTransaction sqlTx = (SqlTransaction)transaction;
@@ -47,7 +47,7 @@ internal sealed partial class ProductTreeStore
             if (input.WorkOrderId > 0 && state != 2) throw new ArgumentException("İş emri tamamlama için üretim durumu Tamamlandı olmalıdır.");
             if (state is < 0 or > 2) throw new ArgumentException("Üretim işlem durumunu seçin.");
             string department = S(h, "BolumKodu");
-            if (string.IsNullOrWhiteSpace(department) || (!Context.Access.Unrestricted && !Context.Access.Departments.Contains(department)))
+            if (string.IsNullOrWhiteSpace(department) || (!context.Access.Unrestricted && !context.Access.Departments.Contains(department)))
                 throw new ErpAccessDeniedException();
             await Ref(sqlTx, "Bolumler", "BolumKodu", department, ct);
             Dictionary<string, object> main = await Material(I(tree.Header, "AnaMalzemeId"), sqlTx, ct);
@@ -59,7 +59,7 @@ internal sealed partial class ProductTreeStore
             DateTime date = h.GetValueOrDefault("Tarih") is DateTime dt ? dt : throw new ArgumentException("Üretim tarihini seçin.");
             // The company filter makes another company's warehouse look missing. HOLDLOCK keeps
             // the row stable until commit.
-            List<Dictionary<string, object?>> warehouses = await Rows(sqlTx, "SELECT * FROM dbo.MalzemeAmbarlari WITH(HOLDLOCK) WHERE ID=@id AND SirketKodu=@c", ct, ("@id", I(tree.Header, "AmbarId")), ("@c", Context.Company));
+            List<Dictionary<string, object?>> warehouses = await Rows(sqlTx, "SELECT * FROM dbo.MalzemeAmbarlari WITH(HOLDLOCK) WHERE ID=@id AND SirketKodu=@c", ct, ("@id", I(tree.Header, "AmbarId")), ("@c", context.Company));
             Dictionary<string, object?> warehouse = warehouses.SingleOrDefault() ?? throw new ErpAccessDeniedException();
             var planned = new List<(TreeProductionLine Line, Dictionary<string, object?> Material, InvoiceUnit Unit, Dictionary<string, object?> Warehouse, decimal Price)>();
             var publicLines = new List<Dictionary<string, object?>>();
@@ -92,7 +92,7 @@ internal sealed partial class ProductTreeStore
                 else if (!line.Expense && I(material, "Turu") is 4 or 5 or 6)
                     throw new ArgumentException("Bu tür üretim malzemesi olarak seçilemez.");
                 InvoiceUnit unit = InvoiceUnits.Resolve(material, new InvoiceLineInput(0, line.MaterialId, line.Unit, line.Quantity, 0, 0, [], "", line.Sequence, line.Factor));
-                List<Dictionary<string, object?>> warehouse_rows = await Rows(sqlTx, "SELECT * FROM dbo.MalzemeAmbarlari WITH(HOLDLOCK) WHERE ID=@id AND SirketKodu=@c", ct, ("@id", line.WarehouseId > 0 ? line.WarehouseId : I(tree.Header, "AmbarId")), ("@c", Context.Company));
+                List<Dictionary<string, object?>> warehouse_rows = await Rows(sqlTx, "SELECT * FROM dbo.MalzemeAmbarlari WITH(HOLDLOCK) WHERE ID=@id AND SirketKodu=@c", ct, ("@id", line.WarehouseId > 0 ? line.WarehouseId : I(tree.Header, "AmbarId")), ("@c", context.Company));
                 Dictionary<string, object?> row_warehouse = warehouse_rows.SingleOrDefault() ?? throw new ErpAccessDeniedException();
                 if (line.Expense && I(material, "Turu") != 4) throw new ArgumentException("Üretim gideri için hizmet seçin.");
                 decimal price;
@@ -101,8 +101,8 @@ internal sealed partial class ProductTreeStore
                     Dictionary<string, object?>? source_line = tree.Lines.SingleOrDefault(r => I(r, "Id") == line.SourceLineId && I(r, "MalzemeId") == line.MaterialId && r.GetValueOrDefault("HizmetKalemi") is bool and true);
                     // Only users who can see prices may send an expense price. Otherwise it comes
                     // from the tree's service price.
-                    if (!Context.CanPrices && line.Price is not null) throw new ErpAccessDeniedException();
-                    if (Context.CanPrices && line.Price is not null) price = line.Price.Value;
+                    if (!context.CanPrices && line.Price is not null) throw new ErpAccessDeniedException();
+                    if (context.CanPrices && line.Price is not null) price = line.Price.Value;
                     else if (source_line is null) throw new ErpAccessDeniedException();
                     else price = N(source_line, "HizmetFiyat");
                     // Expense cost is price × quantity, with no unit factor and no waste.
@@ -121,7 +121,7 @@ internal sealed partial class ProductTreeStore
                 pub["reserved"] = line.Expense ? 0 : await ProductionReserved(sqlTx, line.MaterialId, I(row_warehouse, "ID"), S(tree.Header, "BolumKodu"), ct);
                 // Available is stock minus reservations. Expense lines count no reservations.
                 pub["available"] = N(pub, "stock") - N(pub, "reserved");
-                if (Context.CanPrices)
+                if (context.CanPrices)
                 {
                     pub["references"] = line.Expense ? "" : await ProductionReferences(sqlTx, line.MaterialId, S(row_warehouse, "AmbarKodu"), S(tree.Header, "BolumKodu"), ct);
                     pub["price"] = price;
@@ -139,8 +139,8 @@ internal sealed partial class ProductTreeStore
             // are scaled by each line's factor.
             RecipeTotals measurement = ProductionRecipeMath.Calculate(false, decimal.One, decimal.One, planned.Where(r => !r.Line.Expense).Select(r =>
             {
-                int sequence = Context.MainUnitWeights ? 1 : r.Unit.Sequence;
-                decimal unitFactor = Context.MainUnitWeights ? r.Unit.Factor : decimal.One;
+                int sequence = context.MainUnitWeights ? 1 : r.Unit.Sequence;
+                decimal unitFactor = context.MainUnitWeights ? r.Unit.Factor : decimal.One;
                 return new RecipeMaterialAmount(r.Line.Quantity, r.Unit.Factor, 0, 0,
                     N(r.Material, $"Brm{sequence}BrutKg") * unitFactor,
                     N(r.Material, $"Brm{sequence}NetKg") * unitFactor,
@@ -165,7 +165,7 @@ internal sealed partial class ProductTreeStore
                         VolumeDecimeter = measurement.Volume
                     },
                     StockChecks = planned.Where(r => !r.Line.Expense).GroupBy(r => r.Unit.Name).Select(g => new { Name = g.Key, Quantity = g.Sum(r => r.Line.Quantity) }),
-                    Totals = Context.CanPrices ? new { Material = materialTotal, Expense = expenseTotal, Total = total, Unit = N(h, "Miktar") == 0 ? 0 : total / N(h, "Miktar") } : null
+                    Totals = context.CanPrices ? new { Material = materialTotal, Expense = expenseTotal, Total = total, Unit = N(h, "Miktar") == 0 ? 0 : total / N(h, "Miktar") } : null
                 };
             }
             if (state == 2)
@@ -193,11 +193,11 @@ internal sealed partial class ProductTreeStore
             }
             // The number is checked under lock, then consumed in the same transaction, so a later
             // failure releases it too.
-            List<Dictionary<string, object?>> duplicate = await Rows(sqlTx, "SELECT UretimId FROM dbo.Uretimler WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@c AND No=@no", ct, ("@c", Context.Company), ("@no", S(h, "No")));
+            List<Dictionary<string, object?>> duplicate = await Rows(sqlTx, "SELECT UretimId FROM dbo.Uretimler WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@c AND No=@no", ct, ("@c", context.Company), ("@no", S(h, "No")));
             if (duplicate.Count > 0) throw new CardRuleException("Bu numaralı üretim mevcut.", 409);
-            await ErpNumbering.Consume(Connection, sqlTx, new ErpNumberScope(Context.Company, Context.UserId, department, 9, 3), input.NumberMode, input.NumberTemplateId, S(h, "No"), ct);
+            await ErpNumbering.Consume(connection, sqlTx, new ErpNumberScope(context.Company, context.UserId, department, 9, 3), input.NumberMode, input.NumberTemplateId, S(h, "No"), ct);
             DateTime now = DateTime.Now;
-            h["SirketKodu"] = Context.Company;
+            h["SirketKodu"] = context.Company;
             h["UrunAgaci"] = true;
             h["UrunAgaciId"] = id;
             h["MalzemeId"] = I(main, "MalzemeId");
@@ -224,7 +224,7 @@ internal sealed partial class ProductTreeStore
                 TreeProductionLine line = item.Line;
                 var pub = new Dictionary<string, object?>
                 {
-                    ["UretimId"] = production, ["SirketKodu"] = Context.Company, ["BolumKodu"] = department, ["Turu"] = 1,
+                    ["UretimId"] = production, ["SirketKodu"] = context.Company, ["BolumKodu"] = department, ["Turu"] = 1,
                     ["MalzemeId"] = line.MaterialId, ["Miktar"] = line.Quantity, ["Brm"] = item.Unit.Name,
                     ["BrmSira"] = item.Unit.Sequence, ["BrmCarpani"] = item.Unit.Factor, ["AnaMiktari"] = line.Quantity * item.Unit.Factor,
                     ["AmbarId"] = I(item.Warehouse, "ID"), ["Aciklama"] = line.Description
@@ -254,8 +254,8 @@ internal sealed partial class ProductTreeStore
             // Stock vouchers are posted only for completed productions.
             if (state == 2) await ProductionVouchers(sqlTx, production, h, warehouse, planned, input.OutputAtVoucherDate, ct);
             // Stamps the tree as changed by this user.
-            await Write(sqlTx, "UrunAgaclari", id, new Dictionary<string, object?> { ["Degistiren"] = Context.Login, ["DegistirenAdiSoyadi"] = Context.Name + " · Web App", ["DegistirmeTarihi"] = now }, ct);
-            await ErpBusinessLog.Write(Connection, sqlTx, axco, Context.Company, Context.UserId, Context.Name, 9, 3, production, "Ürün Ağacı Üretimi Ekle", true, ct, false, null,
+            await Write(sqlTx, "UrunAgaclari", id, new Dictionary<string, object?> { ["Degistiren"] = context.Login, ["DegistirenAdiSoyadi"] = context.Name + " · Web App", ["DegistirmeTarihi"] = now }, ct);
+            await ErpBusinessLog.Write(connection, sqlTx, timeout, context.Company, context.UserId, context.Name, 9, 3, production, "Ürün Ağacı Üretimi Ekle", true, ct, false, null,
                 ErpBusinessLog.Document(date, S(h, "No"), "Ürün Ağacı Üretimi", total, null, null, null, S(h, "Aciklama"), "Tutar TRY"));
             await transaction.CommitAsync(ct);
             return new { Id = production };

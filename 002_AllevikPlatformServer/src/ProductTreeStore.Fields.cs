@@ -5,11 +5,9 @@ namespace Allevik.Platform.Server;
 
 internal sealed partial class ProductTreeStore
 {
-    private readonly SqlConnection axcm = connection;
-    private readonly ProductionRecipeContext axcn = context;
-    private readonly int axco = timeout;
-    private ProductionRecipeContext Context => axcn;
-    private SqlConnection Connection => axcm;
+    private readonly SqlConnection connection = connection;
+    private readonly ProductionRecipeContext context = context;
+    private readonly int timeout = timeout;
 
     /// <summary>
     /// A tree line's quantity for a production of quantity × factor base units from a tree made
@@ -22,11 +20,11 @@ internal sealed partial class ProductTreeStore
     /// A material graph load's operation step, run with that load's state.
     /// </summary>
     Task LoadOperation(int op, HashSet<int> opIds, HashSet<int> treeIds, Dictionary<int, Dictionary<string, object?>> materials, ProductTreeCostEngine.Erp_EntitiyEntities graph, SqlTransaction t, CancellationToken ct) =>
-        new qjc { epwm = this, opIds = opIds, treeIds = treeIds, materials = materials, graph = graph, t = t, ct = ct }.LoadOperation(op);
+        new GraphLoader { store = this, opIds = opIds, treeIds = treeIds, materials = materials, graph = graph, t = t, ct = ct }.LoadOperation(op);
 
-    private sealed partial class qjc
+    private sealed partial class GraphLoader
     {
-        public ProductTreeStore epwm = null!;
+        public ProductTreeStore store = null!;
         public HashSet<int> opIds = [];
         public HashSet<int> treeIds = [];
         public Dictionary<int, Dictionary<string, object?>> materials = [];
@@ -35,6 +33,6 @@ internal sealed partial class ProductTreeStore
         public SqlTransaction t = null!;
         public CancellationToken ct;
 
-        Task epwn(int material) => epwm.LoadGraph(material, opIds, treeIds, materials, graph, t, ct);
+        Task LoadMaterial(int material) => store.LoadGraph(material, opIds, treeIds, materials, graph, t, ct);
     }
 }

@@ -5,14 +5,14 @@ namespace Allevik.Platform.Server;
 
 internal sealed partial class ProductTreeStore
 {
-    private sealed partial class qjc
+    private sealed partial class GraphLoader
     {
         internal async Task LoadOperation(int op)
         {
             // Ids of zero or below and operations already loaded are skipped; a row missing for
             // this company throws access denied.
             if (op <= 0 || !opIds.Add(op)) return;
-            var row = (await epwm.Rows(t, "SELECT * FROM dbo.UretimOperasyonlari WITH(HOLDLOCK) WHERE Id=@id AND (SirketKodu=@c OR SirketKodu IS NULL)", ct, ("@id", op), ("@c", epwm.axcn.Company))).SingleOrDefault() ?? throw new ErpAccessDeniedException();
+            var row = (await store.Rows(t, "SELECT * FROM dbo.UretimOperasyonlari WITH(HOLDLOCK) WHERE Id=@id AND (SirketKodu=@c OR SirketKodu IS NULL)", ct, ("@id", op), ("@c", store.context.Company))).SingleOrDefault() ?? throw new ErpAccessDeniedException();
             graph.UretimOperasyonlari.Add(FromRow<ProductTreeCostEngine.UretimOperasyonlari>(row));
         }
 
@@ -26,7 +26,7 @@ internal sealed partial class ProductTreeStore
             // the graph only once.
             if (!treeIds.Add(id)) return;
             graph.UrunAgaclari.Add(FromRow<ProductTreeCostEngine.UrunAgaclari>(s.Header));
-            await epwn(I(s.Header, "AnaMalzemeId"));
+            await LoadMaterial(I(s.Header, "AnaMalzemeId"));
             foreach (var o in s.Operations)
             {
                 graph.UrunAgacOperasyonlari.Add(FromRow<ProductTreeCostEngine.UrunAgacOperasyonlari>(o));
@@ -35,17 +35,17 @@ internal sealed partial class ProductTreeStore
             foreach (var l in s.Lines)
             {
                 graph.UrunAgaciDetaylari.Add(FromRow<ProductTreeCostEngine.UrunAgaciDetaylari>(l));
-                await epwn(I(l, "MalzemeId"));
+                await LoadMaterial(I(l, "MalzemeId"));
                 // The material row must already be in materials, which the call above is expected
                 // to ensure.
                 int type = I(materials[I(l, "MalzemeId")], "Turu");
                 if (type is 2 or 3 or 10)
                 {
-                    var rows = await epwm.Rows(t, "SELECT TOP(1) Id FROM dbo.UrunAgaclari WITH(HOLDLOCK) WHERE SirketKodu=@c AND AnaMalzemeId=@m AND Aktif=1 ORDER BY Id", ct, ("@c", epwm.axcn.Company), ("@m", I(l, "MalzemeId")));
+                    var rows = await store.Rows(t, "SELECT TOP(1) Id FROM dbo.UrunAgaclari WITH(HOLDLOCK) WHERE SirketKodu=@c AND AnaMalzemeId=@m AND Aktif=1 ORDER BY Id", ct, ("@c", store.context.Company), ("@m", I(l, "MalzemeId")));
                     // Each child gets its own copy of the path, so two branches that share a
                     // sub-tree are not taken for a loop; only a tree that reaches itself again
                     // fails.
-                    if (rows.SingleOrDefault() is { } child) await LoadTree(await epwm.Raw(I(child, "Id"), t, ct), new(path));
+                    if (rows.SingleOrDefault() is { } child) await LoadTree(await store.Raw(I(child, "Id"), t, ct), new(path));
                 }
             }
         }
@@ -55,7 +55,7 @@ internal sealed partial class ProductTreeStore
     {
         public int[] types = [];
         public int slot;
-        public qjc loader = null!;
+        public GraphLoader loader = null!;
 
         /// <summary>
         /// Only incoming movements match, and with slot 1 only those dated up to the pricing date.
@@ -81,7 +81,7 @@ internal sealed partial class ProductTreeStore
             if (type != 26) totals[type] += value;
             var row = new Dictionary<string, object?>
             {
-                ["BelgeId"] = headers[type], ["Turu"] = type, ["SirketKodu"] = store.axcn.Company, ["BolumKodu"] = S(h, "BolumKodu"), ["MalzemeId"] = material,
+                ["BelgeId"] = headers[type], ["Turu"] = type, ["SirketKodu"] = store.context.Company, ["BolumKodu"] = S(h, "BolumKodu"), ["MalzemeId"] = material,
                 ["AmbarKodu"] = S(w, "AmbarKodu"), ["Tarih"] = type == 26 && !atVoucherDate ? h["BitisTarihi"] : h["Tarih"], ["No"] = "Uretim" + S(h, "No") + (type == 26 ? "" : " Parti : " + S(h, "PartiNo")),
                 ["Miktar"] = quantity, ["AnaMiktari"] = quantity * unit.Factor, ["Brm"] = unit.Name, ["BrmSira"] = unit.Sequence, ["BrmCarpani"] = unit.Factor,
                 ["BrmFiyati"] = price, ["GirisCikisKodu"] = type == 26 ? 1 : -1, ["Brut"] = value, ["Net"] = value, ["GenelTutar"] = value, ["KayitTarihi"] = DateTime.Now,
@@ -96,7 +96,7 @@ internal sealed partial class ProductTreeStore
         }
     }
 
-    private sealed partial class qji
+    private sealed partial class TreeView
     {
         public List<Dictionary<string, object?>> result = null!;
         public string kind = null!;

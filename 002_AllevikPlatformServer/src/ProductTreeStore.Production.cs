@@ -81,12 +81,12 @@ internal sealed partial class ProductTreeStore
         ProjectFileCommand input,
         CancellationToken ct)
     {
-        if (input.Scope != axcn.Scope)
+        if (input.Scope != context.Scope)
             throw new ErpAccessDeniedException();
 
         // Serializable keeps the version check, the file change and the returned version
         // consistent within one transaction.
-        using var t = (SqlTransaction)await axcm.BeginTransactionAsync(
+        using var t = (SqlTransaction)await connection.BeginTransactionAsync(
             IsolationLevel.Serializable,
             ct);
         try
@@ -119,8 +119,8 @@ internal sealed partial class ProductTreeStore
                     ? PropertyTypeCards.DocumentMime(input.Name)
                     : input.Mime,
                 input.Bytes,
-                axcn.Company,
-                axcn.UserId,
+                context.Company,
+                context.UserId,
                 ct);
             
             // A newly added file row only carries its owner operation; this also stamps the tree
@@ -141,12 +141,12 @@ internal sealed partial class ProductTreeStore
                     ("@owner", operation));
             }
             await ErpBusinessLog.Write(
-                axcm,
+                connection,
                 t,
-                axco,
-                axcn.Company,
-                axcn.UserId,
-                axcn.Name,
+                timeout,
+                context.Company,
+                context.UserId,
+                context.Name,
                 3,
                 1,
                 id,
@@ -187,10 +187,10 @@ internal sealed partial class ProductTreeStore
         CancellationToken ct)
     {
         if (input is not null &&
-            (input.Scope != axcn.Scope || !input.Confirm))
+            (input.Scope != context.Scope || !input.Confirm))
             throw new ErpAccessDeniedException();
 
-        using var t = (SqlTransaction)await axcm.BeginTransactionAsync(
+        using var t = (SqlTransaction)await connection.BeginTransactionAsync(
             IsolationLevel.Serializable,
             ct);
         try
@@ -201,7 +201,7 @@ internal sealed partial class ProductTreeStore
                 t,
                 "SELECT * FROM dbo.UrunAgaclari WITH(HOLDLOCK) WHERE SirketKodu=@c AND Aktif=1 ORDER BY Id",
                 ct,
-                ("@c", axcn.Company)))
+                ("@c", context.Company)))
                 .Where(Allowed)
                 .ToArray();
             // Above 10000 trees the whole run is refused, not truncated.
@@ -241,7 +241,7 @@ internal sealed partial class ProductTreeStore
                 await t.RollbackAsync(ct);
                 return new
                 {
-                    scope = axcn.Scope,
+                    scope = context.Scope,
                     version,
                     trees = heads.Length,
                     operations = missing.Count
@@ -272,7 +272,7 @@ internal sealed partial class ProductTreeStore
                         ["BirimIslemSuresiDk"] = 0m,
                         ["OzelMakine"] = false,
                         ["OzelMakineId"] = 0,
-                        ["EkleyenKullanici"] = axcn.Name + " · Web App",
+                        ["EkleyenKullanici"] = context.Name + " · Web App",
                         ["EklemeTarihi"] = DateTime.Now
                     },
                     ct);
@@ -286,8 +286,8 @@ internal sealed partial class ProductTreeStore
                     I(tree.Header, "Id"),
                     new()
                     {
-                        ["Degistiren"] = axcn.Login,
-                        ["DegistirenAdiSoyadi"] = axcn.Name + " · Web App",
+                        ["Degistiren"] = context.Login,
+                        ["DegistirenAdiSoyadi"] = context.Name + " · Web App",
                         ["DegistirmeTarihi"] = DateTime.Now
                     },
                     ct);
@@ -317,20 +317,20 @@ internal sealed partial class ProductTreeStore
     /// policy; an empty policy is used when none is set.
     /// </summary>
     TreeWorkOrderStore WorkOrderStore => new(
-        axcm,
+        connection,
         new ProductionDocumentContext(
-            axcn.Company,
+            context.Company,
             0,
-            axcn.UserId,
-            axcn.Login,
-            axcn.Name,
-            axcn.Scope,
-            axcn.Access,
-            axcn.Admin,
-            axcn.CanPrices,
+            context.UserId,
+            context.Login,
+            context.Name,
+            context.Scope,
+            context.Access,
+            context.Admin,
+            context.CanPrices,
             false,
-            axcn.Policy ?? []),
-        axco);
+            context.Policy ?? []),
+        timeout);
 
     async Task<int> ProductionWrite(
         SqlTransaction t,
@@ -342,18 +342,18 @@ internal sealed partial class ProductTreeStore
     {
         // The values are checked against the table's live schema first; id 0 means an insert.
         SqlRecordSchema.Validate(
-            await SqlRecordSchema.Read(axcm, t, table, axco, ct),
+            await SqlRecordSchema.Read(connection, t, table, timeout, ct),
             values,
             id == 0);
 
         return await SqlRecordWriter.Write(
-            axcm,
+            connection,
             t,
             table,
             key,
             id,
             values,
-            axco,
+            timeout,
             ct);
     }
 
@@ -381,12 +381,12 @@ internal sealed partial class ProductTreeStore
             null,
             "SELECT BolumKodu code,Adi name FROM dbo.Bolumler WHERE SirketKodu=@c ORDER BY BolumKodu",
             ct,
-            ("@c", axcn.Company));
+            ("@c", context.Company));
         // Only departments the caller may access are offered. The first of them becomes the
         // default, or "" when there are none.
         var departments = departmentsAll
-            .Where(r => axcn.Access.Unrestricted ||
-                axcn.Access.Departments.Contains(S(r, "code")))
+            .Where(r => context.Access.Unrestricted ||
+                context.Access.Departments.Contains(S(r, "code")))
             .ToArray();
         var department = departments.FirstOrDefault() is { } first
             ? S(first, "code")
@@ -419,17 +419,17 @@ internal sealed partial class ProductTreeStore
                 ["units"] = InvoiceUnits.Read(material)
             };
             // Prices are left out of the response entirely for users without price rights.
-            if (!axcn.CanPrices)
+            if (!context.CanPrices)
                 value.Remove("price");
             lines.Add(value);
         }
         return new
         {
-            scope = axcn.Scope,
+            scope = context.Scope,
             version = SectoralDefinitionStore.Version(s),
             order,
             workOrderVersion = work?.Version,
-            canPrices = axcn.CanPrices,
+            canPrices = context.CanPrices,
             output = N(s.Header, "AnaMiktar"),
             mainMaterial = new
             {
@@ -474,11 +474,11 @@ internal sealed partial class ProductTreeStore
                 null,
                 "SELECT ID id,AmbarKodu code,Adi name FROM dbo.MalzemeAmbarlari WHERE SirketKodu=@c ORDER BY AmbarKodu",
                 ct,
-                ("@c", axcn.Company)),
+                ("@c", context.Company)),
             numbers = await ErpNumbering.Read(
-                axcm,
+                connection,
                 null,
-                new ErpNumberScope(axcn.Company, axcn.UserId, department, 9, 3),
+                new ErpNumberScope(context.Company, context.UserId, department, 9, 3),
                 ct),
             fields = ProductTreeProduction.Header
         };
@@ -489,17 +489,17 @@ internal sealed partial class ProductTreeStore
         CancellationToken ct)
     {
         // Numbers are only given for departments the caller may access.
-        if (!axcn.Access.Unrestricted && !axcn.Access.Departments.Contains(department))
+        if (!context.Access.Unrestricted && !context.Access.Departments.Contains(department))
             throw new ErpAccessDeniedException();
         
         return new
         {
             numbers = await ErpNumbering.Read(
-                axcm,
+                connection,
                 null,
                 new ErpNumberScope(
-                    axcn.Company,
-                    axcn.UserId,
+                    context.Company,
+                    context.UserId,
                     department,
                     9,
                     3),
@@ -516,25 +516,25 @@ internal sealed partial class ProductTreeStore
         CancellationToken ct)
     {
         var method = Convert.ToInt32(
-            axcn.Policy?.GetValueOrDefault("UretimMaliyetYontemi") ?? 0);
+            context.Policy?.GetValueOrDefault("UretimMaliyetYontemi") ?? 0);
         // Policy method 2 prices from purchases. Any other value uses movement history below.
         if (method == 2)
             return await new ErpPricingService(
-                    axcm,
-                    axcn.Company,
-                    axco,
+                    connection,
+                    context.Company,
+                    timeout,
                     t)
                 .ProductTreePurchase(m, date, ct);
-        using var q = new SqlCommand("", axcm, t) { CommandTimeout = axco };
+        using var q = new SqlCommand("", connection, t) { CommandTimeout = timeout };
         var scope = MaterialService.MovementScope(
             q,
-            axcn.Access);
+            context.Access);
         // TOP(250001) fetches one row past the limit so that exceeding 250000 can be detected and
         // refused, not silently truncated.
         q.CommandText =
             "SELECT TOP(250001) h.* FROM dbo.BelgeDetaylari h WITH(UPDLOCK,HOLDLOCK) WHERE h.MalzemeId=@id AND h.SirketKodu=@c AND h.Tarih<=@now AND " + scope + " ORDER BY h.Tarih,h.ID";
         q.Parameters.AddWithValue("@id", I(m, "MalzemeId"));
-        q.Parameters.AddWithValue("@c", axcn.Company);
+        q.Parameters.AddWithValue("@c", context.Company);
         // Movements up to 23:59:59 today are included.
         q.Parameters.AddWithValue("@now", DateTime.Now.Date.AddDays(1).AddSeconds(-1));
         var rows = await MaterialService.Read(q, ct);
@@ -572,14 +572,14 @@ internal sealed partial class ProductTreeStore
         string department,
         CancellationToken ct)
     {
-        using var q = new SqlCommand("", axcm, t) { CommandTimeout = axco };
-        var scope = MaterialService.MovementScope(q, axcn.Access);
+        using var q = new SqlCommand("", connection, t) { CommandTimeout = timeout };
+        var scope = MaterialService.MovementScope(q, context.Access);
         // Each quantity is multiplied by its GirisCikisKodu before summing. @d '' means no
         // department filter, and ISNULL returns 0 when no rows match, so Single always sees one
         // row.
         q.CommandText =
             "SELECT ISNULL(SUM(h.AnaMiktari*h.GirisCikisKodu),0) n FROM dbo.BelgeDetaylari h WITH(UPDLOCK,HOLDLOCK) WHERE h.SirketKodu=@c AND h.MalzemeId=@m AND h.AmbarKodu=@w AND h.Tarih<=@now AND (@d='' OR h.BolumKodu=@d) AND " + scope;
-        q.Parameters.AddWithValue("@c", axcn.Company);
+        q.Parameters.AddWithValue("@c", context.Company);
         q.Parameters.AddWithValue("@m", material);
         q.Parameters.AddWithValue("@w", warehouse);
         q.Parameters.AddWithValue("@now", DateTime.Now.Date.AddDays(1).AddSeconds(-1));

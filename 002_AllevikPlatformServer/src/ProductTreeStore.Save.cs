@@ -24,13 +24,13 @@ internal sealed partial class ProductTreeStore
             inactive = kind != "materials" || line > 0 && parent.Lines.Any(r => I(r, "Id") == line);
         }
         if (search.Length > 100) throw new ArgumentException("Arama en fazla 100 karakter olabilir.");
-        await using var q = new SqlCommand("", axcm) { CommandTimeout = axco };
-        var scope = MaterialService.Scope(q, axcn.Access, "m");
+        await using var q = new SqlCommand("", connection) { CommandTimeout = timeout };
+        var scope = MaterialService.Scope(q, context.Access, "m");
         string filter = kind == "route-materials" ? "NOT IN(4,5,6)" : "IN(" + string.Join(',', ProductTrees.MaterialTypes(kind)) + ")";
         // TOP(101) reads one row past the page of 100 so the response can report whether more rows
         // match.
         q.CommandText = $"SELECT TOP(101) m.MalzemeId id,m.Kodu code,m.Adi name,m.Brm1 Brm,m.Kategorikodu Kategori,m.AltKategorikodu AltKategori,m.Marka,m.Brm1,m.Brm2,m.Brm3,m.Brm4,m.Brm2Carpan,m.Brm3Carpan,m.Brm4Carpan FROM dbo.Malzemeler m WHERE m.SirketKodu=@c AND {scope} AND (@inactive=1 OR m.Aktif=1) AND m.Turu {filter} AND (@s='' OR CHARINDEX(@s,CONCAT(m.Kodu,' ',m.Adi))>0) ORDER BY m.Kodu";
-        q.Parameters.AddWithValue("@c", axcn.Company); q.Parameters.AddWithValue("@s", search); q.Parameters.AddWithValue("@inactive", inactive);
+        q.Parameters.AddWithValue("@c", context.Company); q.Parameters.AddWithValue("@s", search); q.Parameters.AddWithValue("@inactive", inactive);
         var rows = await MaterialService.Read(q, ct);
         foreach (var row in rows) row["units"] = InvoiceUnits.Read(row);
         // Example: 101 rows read gives 100 returned and more = true.
@@ -40,37 +40,37 @@ internal sealed partial class ProductTreeStore
     /// <summary>
     /// A missing or non-bool policy value counts as enabled; only an explicit false turns it off.
     /// </summary>
-    internal bool ShowClassTree => (axcn.Policy?.GetValueOrDefault("TreeShowClasses") as bool?) != false;
-    internal bool CategoryMode => (axcn.Policy?.GetValueOrDefault("TreeCategoryMode") as bool?) != false;
+    internal bool ShowClassTree => (context.Policy?.GetValueOrDefault("TreeShowClasses") as bool?) != false;
+    internal bool CategoryMode => (context.Policy?.GetValueOrDefault("TreeCategoryMode") as bool?) != false;
 
     private async Task<object> Classes(CancellationToken ct)
     {
-        await using var q = new SqlCommand("", axcm) { CommandTimeout = axco };
-        string scope = MaterialService.Scope(q, axcn.Access, "m");
+        await using var q = new SqlCommand("", connection) { CommandTimeout = timeout };
+        string scope = MaterialService.Scope(q, context.Access, "m");
         q.CommandText = "SELECT m.MalzemeId id,m.MalzemeSinifId parent,m.Kodu code,m.Adi name FROM dbo.Malzemeler m WHERE m.SirketKodu=@c AND m.Turu=5 AND " + scope + " ORDER BY m.Kodu";
-        q.Parameters.AddWithValue("@c", axcn.Company);
+        q.Parameters.AddWithValue("@c", context.Company);
         return await MaterialService.Read(q, ct);
     }
 
     internal async Task<object> Options(CancellationToken ct)
     {
         var classes = await Classes(ct);
-        var areas = await Rows(null, "SELECT ID id,AmbarKodu code,Adi name FROM dbo.MalzemeAmbarlari WHERE SirketKodu=@c ORDER BY AmbarKodu", ct, ("@c", axcn.Company));
-        var stations = await Rows(null, "SELECT Id id,Kod code,Adi name,Aktif FROM dbo.IsIstasyonlari WHERE SirketKodu=@c ORDER BY Kod", ct, ("@c", axcn.Company));
-        var operations = await Rows(null, "SELECT Id id,No code,Adi name FROM dbo.UretimOperasyonlari WHERE SirketKodu=@c OR SirketKodu IS NULL ORDER BY No", ct, ("@c", axcn.Company));
-        var machines = await Rows(null, "SELECT Id id,Kodu code,Adi name FROM dbo.Makineler WHERE SirketKodu=@c OR SirketKodu IS NULL ORDER BY Kodu", ct, ("@c", axcn.Company));
-        var qualityControl = await Rows(null, "SELECT Id id,Aciklama name FROM dbo.UretimKaliteKontrolKriterleri WHERE SirketKodu=@c ORDER BY Id", ct, ("@c", axcn.Company));
+        var areas = await Rows(null, "SELECT ID id,AmbarKodu code,Adi name FROM dbo.MalzemeAmbarlari WHERE SirketKodu=@c ORDER BY AmbarKodu", ct, ("@c", context.Company));
+        var stations = await Rows(null, "SELECT Id id,Kod code,Adi name,Aktif FROM dbo.IsIstasyonlari WHERE SirketKodu=@c ORDER BY Kod", ct, ("@c", context.Company));
+        var operations = await Rows(null, "SELECT Id id,No code,Adi name FROM dbo.UretimOperasyonlari WHERE SirketKodu=@c OR SirketKodu IS NULL ORDER BY No", ct, ("@c", context.Company));
+        var machines = await Rows(null, "SELECT Id id,Kodu code,Adi name FROM dbo.Makineler WHERE SirketKodu=@c OR SirketKodu IS NULL ORDER BY Kodu", ct, ("@c", context.Company));
+        var qualityControl = await Rows(null, "SELECT Id id,Aciklama name FROM dbo.UretimKaliteKontrolKriterleri WHERE SirketKodu=@c ORDER BY Id", ct, ("@c", context.Company));
         return new { classes, areas, stations, operations, machines, qualityControl };
     }
     private async Task<int> Write(SqlTransaction t, string table, int id, Dictionary<string, object?> values, CancellationToken ct)
     {
-        var schema = await SqlRecordSchema.Read(axcm, t, table, axco, ct);
+        var schema = await SqlRecordSchema.Read(connection, t, table, timeout, ct);
         SqlRecordSchema.Validate(schema, values, id == 0);
-        return await SqlRecordWriter.Write(axcm, t, table, "Id", id, values, axco, ct);
+        return await SqlRecordWriter.Write(connection, t, table, "Id", id, values, timeout, ct);
     }
     private async Task Execute(SqlTransaction t, string sql, CancellationToken ct, params (string, object?)[] args)
     {
-        await using var q = new SqlCommand(sql, axcm, t) { CommandTimeout = axco };
+        await using var q = new SqlCommand(sql, connection, t) { CommandTimeout = timeout };
         foreach (var (n, v) in args) q.Parameters.AddWithValue(n, v ?? DBNull.Value);
         _ = await q.ExecuteNonQueryAsync(ct);
     }
@@ -81,10 +81,10 @@ internal sealed partial class ProductTreeStore
         // HOLDLOCK keeps the referenced row locked until commit, so it cannot be deleted before
         // the tree is saved. Rows owned by another company, or no row at all, are reported as
         // access denied. Shared rows with a null company are accepted.
-        var rows = await Rows(t, $"SELECT * FROM dbo.[{table}] WITH(HOLDLOCK) WHERE [{key}]=@id AND (SirketKodu=@c OR SirketKodu IS NULL)", ct, ("@id", id), ("@c", axcn.Company));
+        var rows = await Rows(t, $"SELECT * FROM dbo.[{table}] WITH(HOLDLOCK) WHERE [{key}]=@id AND (SirketKodu=@c OR SirketKodu IS NULL)", ct, ("@id", id), ("@c", context.Company));
         if (rows.Count != 1) throw new ErpAccessDeniedException();
     }
-    private async Task Audit(SqlTransaction t, int id, Dictionary<string, object?> h, string action, CancellationToken ct) => await ErpBusinessLog.Write(axcm, t, axco, axcn.Company, axcn.UserId, axcn.Name, 3, 1, id, "Ürün Ağacı · " + action, action == "Ekle", ct, action == "Sil", null, ErpBusinessLog.Card(h.GetValueOrDefault("No"), h.GetValueOrDefault("Adi"), h.GetValueOrDefault("Aciklama")));
+    private async Task Audit(SqlTransaction t, int id, Dictionary<string, object?> h, string action, CancellationToken ct) => await ErpBusinessLog.Write(connection, t, timeout, context.Company, context.UserId, context.Name, 3, 1, id, "Ürün Ağacı · " + action, action == "Ekle", ct, action == "Sil", null, ErpBusinessLog.Card(h.GetValueOrDefault("No"), h.GetValueOrDefault("Adi"), h.GetValueOrDefault("Aciklama")));
     private static Dictionary<string, object?> Merge(Dictionary<string, object?>? old, Dictionary<string, object?> changes)
     { var r = old is null ? [] : new Dictionary<string, object?>(old); foreach (var pair in changes) r[pair.Key] = pair.Value; return r; }
     private static Dictionary<string, object?> Fields(Dictionary<string, object?> row, ProductionField[] fields) =>
@@ -95,7 +95,7 @@ internal sealed partial class ProductTreeStore
         if (input.Mode is not ("standard" or "route" or "operations")) throw new ArgumentException("Ürün ağacı modu geçersiz.");
         if (input.Header is null || input.Id < 0) throw new ArgumentException("Ürün ağacı kaydı geçersiz.");
         // Serializable holds the version, duplicate and reference checks true until commit.
-        await using var t = (SqlTransaction)await axcm.BeginTransactionAsync(System.Data.IsolationLevel.Serializable, ct);
+        await using var t = (SqlTransaction)await connection.BeginTransactionAsync(System.Data.IsolationLevel.Serializable, ct);
         try
         {
             var source = input.CopyFrom is null ? null : await Raw(input.CopyFrom.Id, t, ct);
@@ -110,7 +110,7 @@ internal sealed partial class ProductTreeStore
                 // not allowed in this mode.
                 if (old is null || input.Lines is not null || input.CopyFrom is not null) throw new ArgumentException("Operasyonlar için kayıtlı ürün ağacı seçin.");
                 await SaveOperations(t, input.Id, input.Operations, old.Operations, ct, input.ConfirmLinkedDelete);
-                await Write(t, "UrunAgaclari", input.Id, new() { ["Degistiren"] = axcn.Login, ["DegistirenAdiSoyadi"] = axcn.Name + " · Web App", ["DegistirmeTarihi"] = DateTime.Now }, ct);
+                await Write(t, "UrunAgaclari", input.Id, new() { ["Degistiren"] = context.Login, ["DegistirenAdiSoyadi"] = context.Name + " · Web App", ["DegistirmeTarihi"] = DateTime.Now }, ct);
                 await Audit(t, input.Id, old.Header, "Operasyonları Düzenle", ct);
                 await t.CommitAsync(ct);
                 return new { id = input.Id };
@@ -139,28 +139,28 @@ internal sealed partial class ProductTreeStore
             await Ref(t, "UretimKaliteKontrolKriterleri", "Id", h.GetValueOrDefault("SonUrunKaliteKontrolSetiId"), ct);
             if (old is null)
             {
-                h["SirketKodu"] = axcn.Company;
-                h["BolumKodu"] = axcn.Policy?.GetValueOrDefault("TreeDepartment") ?? axcn.Access.Departments.FirstOrDefault() ?? "";
-                h["Ekleyen"] = axcn.Login;
-                h["EkleyenAdiSoyadi"] = axcn.Name + " · Web App";
+                h["SirketKodu"] = context.Company;
+                h["BolumKodu"] = context.Policy?.GetValueOrDefault("TreeDepartment") ?? context.Access.Departments.FirstOrDefault() ?? "";
+                h["Ekleyen"] = context.Login;
+                h["EkleyenAdiSoyadi"] = context.Name + " · Web App";
                 h["EklemeTarihi"] = DateTime.Now;
                 h.TryAdd("Aktif", true); h.TryAdd("Taslak", false); h.TryAdd("Onaylandi", false);
             }
             else
             {
-                h["Degistiren"] = axcn.Login;
-                h["DegistirenAdiSoyadi"] = axcn.Name + " · Web App";
+                h["Degistiren"] = context.Login;
+                h["DegistirenAdiSoyadi"] = context.Name + " · Web App";
                 h["DegistirmeTarihi"] = DateTime.Now;
             }
             // Example: if the highest Id is 41, the default No is "42". This can still match an
             // existing No, which the next check rejects.
             if (string.IsNullOrWhiteSpace(S(h, "No")))
-                h["No"] = (await Rows(t, "SELECT ISNULL(MAX(Id),0)+1 n FROM dbo.UrunAgaclari WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@c", ct, ("@c", axcn.Company)))[0]["n"]!.ToString();
+                h["No"] = (await Rows(t, "SELECT ISNULL(MAX(Id),0)+1 n FROM dbo.UrunAgaclari WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@c", ct, ("@c", context.Company)))[0]["n"]!.ToString();
             // The tree's own Id is excluded; a new tree uses 0.
-            if ((await Rows(t, "SELECT Id FROM dbo.UrunAgaclari WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@c AND No=@n AND Id<>@id", ct, ("@c", axcn.Company), ("@n", S(h, "No")), ("@id", input.Id))).Count > 0)
+            if ((await Rows(t, "SELECT Id FROM dbo.UrunAgaclari WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@c AND No=@n AND Id<>@id", ct, ("@c", context.Company), ("@n", S(h, "No")), ("@id", input.Id))).Count > 0)
                 throw new CardRuleException("Bu numaralı ürün ağacı mevcut.");
             // Names are checked for uniqueness only on new trees that are not copies.
-            if (old is null && source is null && (await Rows(t, "SELECT Id FROM dbo.UrunAgaclari WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@c AND Adi=@n", ct, ("@c", axcn.Company), ("@n", S(h, "Adi")))).Count > 0)
+            if (old is null && source is null && (await Rows(t, "SELECT Id FROM dbo.UrunAgaclari WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@c AND Adi=@n", ct, ("@c", context.Company), ("@n", S(h, "Adi")))).Count > 0)
                 throw new CardRuleException("Bu isimli ürün ağacı mevcut.");
             var header = Fields(h, ProductTrees.Header);
             // Fields keeps only header fields, so the stamp and derived values are added back

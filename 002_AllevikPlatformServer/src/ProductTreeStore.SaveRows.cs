@@ -53,10 +53,10 @@ internal sealed partial class ProductTreeStore
             int brmSira=I(v,"BrmSira");Allevik.Platform.Application.InvoiceUnit brm=Allevik.Platform.Application.InvoiceUnits.Resolve(m,new(0,mid,S(v,"Brm"),N(v,"BrutMiktar"),0,0,[],"",brmSira==0?1:brmSira,v.GetValueOrDefault("BrmCarpan")==null?null:N(v,"BrmCarpan")));
             v["Brm"]=brm.Name;v["BrmSira"]=brm.Sequence;v["BrmCarpan"]=brm.Factor;v["FireMiktar"]=ProductTrees.Waste(N(v,"BrutMiktar"),N(v,"NetMiktar"));
             v["HizmetTutar"]=N(v,"BrutMiktar")*N(v,"HizmetFiyat");
-            if(!axcn.CanPrices && r.next.ContainsKey("HizmetFiyat"))throw new ErpAccessDeniedException();
+            if(!context.CanPrices && r.next.ContainsKey("HizmetFiyat"))throw new ErpAccessDeniedException();
             // Without price rights, a stored row keeps its price and the amount is recomputed from
             // it. For example, quantity 4 at a stored 2.5 gives 10.
-            if(!axcn.CanPrices && r.old!=null){v["HizmetFiyat"]=r.old.GetValueOrDefault("HizmetFiyat");v["HizmetTutar"]=N(v,"BrutMiktar")*N(r.old,"HizmetFiyat");}
+            if(!context.CanPrices && r.old!=null){v["HizmetFiyat"]=r.old.GetValueOrDefault("HizmetFiyat");v["HizmetTutar"]=N(v,"BrutMiktar")*N(r.old,"HizmetFiyat");}
             // A code outside -1, 0 and 1 passes only if it equals the stored value.
             if(I(v,"GCKod")!=-1 && I(v,"GCKod")!=0 && I(v,"GCKod")!=1 && (r.old==null || I(v,"GCKod")!=I(r.old,"GCKod")))throw new ArgumentException("Girdi/çıktı türü geçersiz.");
             // An out-of-range supply value is kept only when unchanged, and its stored text is
@@ -75,7 +75,7 @@ internal sealed partial class ProductTreeStore
             // deleted.
             var v=r;var operationRows=await Rows(t,"SELECT Id FROM dbo.UrunAgacOperasyonlari WITH(UPDLOCK,HOLDLOCK) WHERE [Agacıd]=@a AND AgacDetayId=@id",ct,("@a",id),("@id",I(v,"Id")));
             await RemoveOperations(t,id,operationRows.Select(r=>I(r,"Id")).ToArray(),confirmLinkedDelete,ct);
-            var m=await Material(I(v,"MalzemeId"),t,ct);await ErpBusinessLog.Write(axcm,t,axco,axcn.Company,axcn.UserId,axcn.Name,3,1,id,"Ürün Ağacı Kalemi Sil",false,ct,details:ErpBusinessLog.Card(m.GetValueOrDefault("Kodu"),m.GetValueOrDefault("Adi"),v.GetValueOrDefault("Aciklama")));
+            var m=await Material(I(v,"MalzemeId"),t,ct);await ErpBusinessLog.Write(connection,t,timeout,context.Company,context.UserId,context.Name,3,1,id,"Ürün Ağacı Kalemi Sil",false,ct,details:ErpBusinessLog.Card(m.GetValueOrDefault("Kodu"),m.GetValueOrDefault("Adi"),v.GetValueOrDefault("Aciklama")));
             await Execute(t,"DELETE dbo.UrunAgaciDetaylari WHERE Id=@id AND AgacId=@a",ct,("@id",I(v,"Id")),("@a",id));
         }
     }
@@ -98,9 +98,9 @@ internal sealed partial class ProductTreeStore
             await Ref(t,"IsIstasyonlari","Id",v.GetValueOrDefault("IsIstasyonId"),ct);
             // A linked line must be exactly one line of this same tree.
             if(I(v,"AgacDetayId")>0 && (await Rows(t,"SELECT Id FROM dbo.UrunAgaciDetaylari WHERE Id=@d AND AgacId=@a",ct,("@d",I(v,"AgacDetayId")),("@a",id))).Count!=1)throw new ErpAccessDeniedException();
-            v["Agacıd"]=id;v[r.id>0?"DuzenleyenKullanici":"EkleyenKullanici"]=axcn.Name+" · Web App";v[r.id>0?"DuzenlemeTarihi":"EklemeTarihi"]=DateTime.Now;v["UstId"]=I(v,"UstId")==0?0:ids[I(v,"UstId")];ids[r.id]=await Write(t,"UrunAgacOperasyonlari",r.id>0?r.id:0,v,ct);
+            v["Agacıd"]=id;v[r.id>0?"DuzenleyenKullanici":"EkleyenKullanici"]=context.Name+" · Web App";v[r.id>0?"DuzenlemeTarihi":"EklemeTarihi"]=DateTime.Now;v["UstId"]=I(v,"UstId")==0?0:ids[I(v,"UstId")];ids[r.id]=await Write(t,"UrunAgacOperasyonlari",r.id>0?r.id:0,v,ct);
         }
         await RemoveOperations(t,id,old.Where(o=>!ids.ContainsKey(I(o,"Id"))).Select(r=>I(r,"Id")).ToArray(),confirmLinkedDelete,ct);
     }
-    ErpCardAttachments OperationFiles(SqlTransaction? t = null)=>new(axcm,t,axco,OperationFilesSchema);
+    ErpCardAttachments OperationFiles(SqlTransaction? t = null)=>new(connection,t,timeout,OperationFilesSchema);
 }

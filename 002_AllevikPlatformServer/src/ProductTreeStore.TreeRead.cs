@@ -8,7 +8,7 @@ using Allevik.Platform.Application;
 using Microsoft.Data.SqlClient;
 namespace Allevik.Platform.Server;
 internal sealed partial class ProductTreeStore {
-    private sealed partial class qji
+    private sealed partial class TreeView
     {
         /// <summary>
         /// Emits rows of the current tree and then recurses into active sub-trees of its component
@@ -54,7 +54,7 @@ internal sealed partial class ProductTreeStore {
                     // numbering has no gaps.
                     if (ProductTreeStore.I(row, "OperasyonId") <= 0)
                         continue;
-                    var operation = (await store.Rows(null, "SELECT No,Adi FROM dbo.UretimOperasyonlari WHERE Id=@id AND (SirketKodu=@c OR SirketKodu IS NULL)", ct, ("@id", ProductTreeStore.I(row, "OperasyonId")), ("@c", store.axcn.Company))).SingleOrDefault() ?? throw new ErpAccessDeniedException();
+                    var operation = (await store.Rows(null, "SELECT No,Adi FROM dbo.UretimOperasyonlari WHERE Id=@id AND (SirketKodu=@c OR SirketKodu IS NULL)", ct, ("@id", ProductTreeStore.I(row, "OperasyonId")), ("@c", store.context.Company))).SingleOrDefault() ?? throw new ErpAccessDeniedException();
                     item["Kodu"] = operation["No"];
                     item["Adi"] = operation["Adi"];
                 }
@@ -67,7 +67,7 @@ internal sealed partial class ProductTreeStore {
                     item["AltAgac"] = true;
                 }
 
-                if (!store.axcn.CanPrices)
+                if (!store.context.CanPrices)
                     ProductionRecipeStore.HidePrices(item);
                 item["id"] = result.Count + 1;
                 result.Add(item);
@@ -77,7 +77,7 @@ internal sealed partial class ProductTreeStore {
             {
                 // When several active trees exist for a material, the one with the lowest Id is
                 // used.
-                var subTree = (await store.Rows(null, "SELECT TOP(1) * FROM dbo.UrunAgaclari WHERE AnaMalzemeId=@m AND Aktif=1 AND SirketKodu=@c ORDER BY Id", ct, ("@m", ProductTreeStore.I(line, "MalzemeId")), ("@c", store.axcn.Company))).SingleOrDefault();
+                var subTree = (await store.Rows(null, "SELECT TOP(1) * FROM dbo.UrunAgaclari WHERE AnaMalzemeId=@m AND Aktif=1 AND SirketKodu=@c ORDER BY Id", ct, ("@m", ProductTreeStore.I(line, "MalzemeId")), ("@c", store.context.Company))).SingleOrDefault();
                 if (subTree == null)
                     continue;
                 if (!store.Allowed(subTree))
@@ -96,7 +96,7 @@ internal sealed partial class ProductTreeStore {
     internal async Task<ProductTreeSnapshot> Raw(int id, SqlTransaction t, CancellationToken ct)
     {
         // Update locks are taken only inside a transaction.
-        var header = (await Rows(t, "SELECT * FROM dbo.UrunAgaclari " + (t == null ? "" : "WITH(UPDLOCK,HOLDLOCK)") + " WHERE Id=@id AND SirketKodu=@c", ct, ("@id", id), ("@c", axcn.Company))).SingleOrDefault();
+        var header = (await Rows(t, "SELECT * FROM dbo.UrunAgaclari " + (t == null ? "" : "WITH(UPDLOCK,HOLDLOCK)") + " WHERE Id=@id AND SirketKodu=@c", ct, ("@id", id), ("@c", context.Company))).SingleOrDefault();
         if (header == null)
             throw new ErpAccessDeniedException();
         if (!Allowed(header))

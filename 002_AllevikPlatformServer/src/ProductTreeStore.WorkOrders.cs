@@ -9,12 +9,12 @@ internal sealed partial class ProductTreeStore
  {
   // Line ids must be unique, with 1 to 10000 of them. Timing 0–2 indexes the three descriptions
   // written below.
-  if(input.Scope!=axcn.Scope||input.Selected==null||input.Selected.Length==0||input.Selected.Length>10000
+  if(input.Scope!=context.Scope||input.Selected==null||input.Selected.Length==0||input.Selected.Length>10000
    ||input.Selected.Select(r=>r.LineId).Distinct().Count()!=input.Selected.Length
    ||input.Timing is<0 or>2)throw new ArgumentException("İş emri seçimlerini kontrol edin.");
   // Serializable isolation holds range locks until commit, so the version check below still holds
   // while the work orders are written.
-  var db=await axcm.BeginTransactionAsync(System.Data.IsolationLevel.Serializable,ct);
+  var db=await connection.BeginTransactionAsync(System.Data.IsolationLevel.Serializable,ct);
   using var t=(SqlTransaction)db;
   // Any failure rolls back every work order created so far.
   try{
@@ -38,10 +38,10 @@ internal sealed partial class ProductTreeStore
     var now=DateTime.Now;
     // AnaMiktari is quantity in base units. For example, 5 at factor 12 gives 60. Serial/lot
     // creation is forced when the material tracks lots, service or serial numbers.
-    var values=new Dictionary<string,object?>{{"SirketKodu",axcn.Company},{"MalzemeId",I(row,"materialId")},{"Aciklama",input.Description},{"AnaMiktari",quantity*unit.Factor},{"Miktar",quantity},{"Brm",unit.Name},{"BrmSira",unit.Sequence},{"BrmCarpani",unit.Factor},{"Tarih",now},{"UrunAgaciId",I(row,"treeId")},{"Durumu",0},{"AnaUrunAgacId",id},{"Acil",input.Urgent},{"ZamanAtamasiTuru",input.Timing},{"ZamanAtamasiAciklama",new[]{"Acil İşlemlerden Sonra","Normal Zaman","Hemen"}[input.Timing]},{"SeriliLotOlusacak",input.SerialLot||item.GetValueOrDefault("LotTakibi")is true||item.GetValueOrDefault("TeknikServisTakipli")is true||item.GetValueOrDefault("SeriNoZorunlu")is true},{"KaliteKontrolVar",input.Quality||qualityId>0},{"KaliteKontrolDinamikId",qualityId>0?qualityId:null},{"PlanlamaId",0},{"EklemeZamani",now},{"EkleyenKullaniciAdi",axcn.Name+" · Web App"},{"EkleyenKullaniciId",axcn.UserId}};
-    result.Add(await new ProductTreeWorkOrderWriter(axcm,new ProductTreeWorkContext(axcn.Company,axcn.UserId,axcn.Name,axcn.Login,S(root.Header,"BolumKodu")),axco).Create(t,values,source.Header,async mid=>{await Material(mid,t,ct);},true,ct));
+    var values=new Dictionary<string,object?>{{"SirketKodu",context.Company},{"MalzemeId",I(row,"materialId")},{"Aciklama",input.Description},{"AnaMiktari",quantity*unit.Factor},{"Miktar",quantity},{"Brm",unit.Name},{"BrmSira",unit.Sequence},{"BrmCarpani",unit.Factor},{"Tarih",now},{"UrunAgaciId",I(row,"treeId")},{"Durumu",0},{"AnaUrunAgacId",id},{"Acil",input.Urgent},{"ZamanAtamasiTuru",input.Timing},{"ZamanAtamasiAciklama",new[]{"Acil İşlemlerden Sonra","Normal Zaman","Hemen"}[input.Timing]},{"SeriliLotOlusacak",input.SerialLot||item.GetValueOrDefault("LotTakibi")is true||item.GetValueOrDefault("TeknikServisTakipli")is true||item.GetValueOrDefault("SeriNoZorunlu")is true},{"KaliteKontrolVar",input.Quality||qualityId>0},{"KaliteKontrolDinamikId",qualityId>0?qualityId:null},{"PlanlamaId",0},{"EklemeZamani",now},{"EkleyenKullaniciAdi",context.Name+" · Web App"},{"EkleyenKullaniciId",context.UserId}};
+    result.Add(await new ProductTreeWorkOrderWriter(connection,new ProductTreeWorkContext(context.Company,context.UserId,context.Name,context.Login,S(root.Header,"BolumKodu")),timeout).Create(t,values,source.Header,async mid=>{await Material(mid,t,ct);},true,ct));
    }
-   await Write(t,"UrunAgaclari",id,new Dictionary<string,object?>{{"Degistiren",axcn.Login},{"DegistirenAdiSoyadi",axcn.Name+" · Web App"},{"DegistirmeTarihi",DateTime.Now}},ct);
+   await Write(t,"UrunAgaclari",id,new Dictionary<string,object?>{{"Degistiren",context.Login},{"DegistirenAdiSoyadi",context.Name+" · Web App"},{"DegistirmeTarihi",DateTime.Now}},ct);
    await Audit(t,id,root.Header,"İş Emri Oluştur",ct);await t.CommitAsync(ct);return new{ids=result};
   }catch{await t.RollbackAsync(CancellationToken.None);throw;}
  }
@@ -57,7 +57,7 @@ internal sealed partial class ProductTreeStore
  {
   // Rates are cached per calendar day and currency, so each pair is read once.
   var key=(date.Date,currency);
-  if(!prices.Rates.ContainsKey(key))prices.Rates[key]=(await ErpCurrencyRateReader.Read(axcm,t,axcn.Company,currency,date,true,10,axco,ct)).Value;
+  if(!prices.Rates.ContainsKey(key))prices.Rates[key]=(await ErpCurrencyRateReader.Read(connection,t,context.Company,currency,date,true,10,timeout,ct)).Value;
  }
  async Task LoadGraph(int mid,HashSet<int> opIds,HashSet<int> treeIds,Dictionary<int,Dictionary<string,object?>> materials,ProductTreeCostEngine.Erp_EntitiyEntities graph,SqlTransaction t,CancellationToken ct)
  {

@@ -59,7 +59,7 @@ internal sealed partial class ProductTreeStore(SqlConnection connection, Product
         {
             var root = await Raw(id,t,ct);if(SectoralDefinitionStore.Version(root)!=input.Version)throw new CardRuleException("Ürün ağacı değişti. Yeniden açın.",409);if(N(root.Header,"Miktar")==0)throw new CardRuleException("Sıfır ana miktarın birim maliyeti hesaplanamaz.");
             var graph=new Allevik.Platform.Application.ProductTreeCostEngine.Erp_EntitiyEntities();var prices=new Allevik.Platform.Application.ProductTreeCostEngine.Prices();var materials=new Dictionary<int,Dictionary<string,object?>>();var treeIds=new HashSet<int>();var opIds=new HashSet<int>();
-            await new qjc{epwm=this,opIds=opIds,treeIds=treeIds,materials=materials,graph=graph,prices=prices,t=t,ct=ct}.LoadTree(root,new());
+            await new GraphLoader{store=this,opIds=opIds,treeIds=treeIds,materials=materials,graph=graph,prices=prices,t=t,ct=ct}.LoadTree(root,new());
             await AddRate(prices.Now,2,prices,t,ct);await AddRate(prices.Now,3,prices,t,ct);
             foreach(var(mid,m)in materials)
             {
