@@ -15,17 +15,17 @@ internal sealed partial class ReportSnapshotReader : IReportSnapshotSource
         // Hidden books are refused before any connection opens, unless the books flag allows them.
         if (input.Visibility == "hidden" && !flags.HiddenUsage) throw new ErpAccessDeniedException();
 
-        using var customer = erp.SirketBaglantisiOlustur();
+        using var customer = menu.SirketBaglantisiOlustur();
         await customer.OpenAsync(ct);
-        var customerRows = await new BankBalanceReportStore(customer, erp.SirketNo, access, options.CommandTimeoutSeconds)
+        var customerRows = await new BankBalanceReportStore(customer, menu.SirketNo, access, settings.CommandTimeoutSeconds)
             .Status(input, flags.Item1, flags.Item2, ct);
 
         // The company connection stays open until return, so two connections are held at once
         // here.
-        using var system = erp.SistemBaglantisiOlustur();
+        using var system = menu.SistemBaglantisiOlustur();
         await system.OpenAsync(ct);
-        var firm = await source.Page("Sirket", "SELECT ID,SirketKodu,Adi,TicariUnvani,Adres,Il,Ilce,Ulke,PostaKodu,Tel,Tel2,Fax,Vdairesi,VNo,TckNo,MersisNo,TicaretSicilNo,YetkiliAdi,YetkiliSoyadi,Email,InternetAdresi,FirmaLogo FROM dbo.Sirketler WHERE ID=@id", erp.AktifSirket.Id);
-        var user = await source.Page("Kullanici", "SELECT ID,KullaniciAdi,AdiSoyadi FROM dbo.Kullanicilar WHERE ID=@id", erp.AktifKullanici.Id);
+        var firm = await source.Page("Sirket", "SELECT ID,SirketKodu,Adi,TicariUnvani,Adres,Il,Ilce,Ulke,PostaKodu,Tel,Tel2,Fax,Vdairesi,VNo,TckNo,MersisNo,TicaretSicilNo,YetkiliAdi,YetkiliSoyadi,Email,InternetAdresi,FirmaLogo FROM dbo.Sirketler WHERE ID=@id", menu.AktifSirket.Id);
+        var user = await source.Page("Kullanici", "SELECT ID,KullaniciAdi,AdiSoyadi FROM dbo.Kullanicilar WHERE ID=@id", menu.AktifKullanici.Id);
 
         // With no balance rows, Single is never called, so a missing company or user row does not
         // throw. Otherwise exactly one header row each is required.
@@ -55,9 +55,9 @@ internal sealed partial class ReportSnapshotReader : IReportSnapshotSource
     {
         var flags = await BooksBankFlags(ct);
 
-        using var customer = erp.SirketBaglantisiOlustur();
+        using var customer = menu.SirketBaglantisiOlustur();
         await customer.OpenAsync(ct);
-        var store = new ChequeListReportStore(customer, erp.SirketNo, access, options.CommandTimeoutSeconds, flags.Item1, flags.Item2);
+        var store = new ChequeListReportStore(customer, menu.SirketNo, access, settings.CommandTimeoutSeconds, flags.Item1, flags.Item2);
         // Without a configuration, the amount words use an empty one.
         return await store.Read(input, catalog, new ErpAmountWords(configuration ?? new ConfigurationBuilder().Build()).Turkish, ct);
     }

@@ -12,23 +12,23 @@ sealed partial class ReportSnapshotReader : IReportSnapshotSource
     // out if the check still passes after all reads.
     VerifyInvoicePrint();
     ReportRuntimeMode mode = ReportDataCatalog.Mode(input.Module, input.Type);
-    using MsSqlConnection connection = sessions.SirketBaglantisiOlustur();
+    using MsSqlConnection connection = menu.SirketBaglantisiOlustur();
     await connection.OpenAsync(ct);
     // Under RepeatableRead, rows already read cannot be changed by others until this transaction
     // ends. Header, lines and balances then come from one consistent view.
     SqlTransaction transaction = (SqlTransaction)await connection.BeginTransactionAsync(IsolationLevel.RepeatableRead, ct);
     try
     {
-      (Dictionary<string, object?> record, List<Dictionary<string, object?>> lines) = await runner.InvoicePrintRecord(connection, transaction, InvoiceKind(input), input.DocumentId, ct);
+      (Dictionary<string, object?> record, List<Dictionary<string, object?>> lines) = await invoicePrint.InvoicePrintRecord(connection, transaction, InvoiceKind(input), input.DocumentId, ct);
       Dictionary<string, object?> account = await IncludeSingle("Cariler", "CariId", Int(record, "CariId"), true);
       // Type 2 always uses program "3-2-5", and types 5 and 10 take their receipt mode's program.
       // All other types use the catalog mode's program for the access check.
       string program = Int(record, "Turu") == 2 ? "3-2-5" : Int(record, "Turu") is 5 or 10 ? ProfessionalReceiptMode.Get(Int(record, "Turu")).Program : mode.Program;
-      CustomerAccess access = await identity.CustomersAsync(sessions.AktifKullanici, sessions.SirketNo, ct, program);
+      CustomerAccess access = await identities.CustomersAsync(menu.AktifKullanici, menu.SirketNo, ct, program);
       if (!access.Unrestricted)
         throw new CardRuleException("ERP fatura dizaynı cari ve stok genel bakiyesi içerir. Sınırlı bölüm/yetki kodu kapsamında bu mali çıktı açılamaz.", 409);
       Dictionary<string, object?> header = Blank("DataTableFaturaBaslik");
-      IReadOnlyList<ReportDataColumn> headerColumns = data.Table(mode.DataSet, "DataTableFaturaBaslik", Array.Empty<Dictionary<string, object?>>()).Columns;
+      IReadOnlyList<ReportDataColumn> headerColumns = catalog.Table(mode.DataSet, "DataTableFaturaBaslik", Array.Empty<Dictionary<string, object?>>()).Columns;
       // The Copy offset is the first column filled. Header columns 0-2 come from the record, 3-13
       // from the account, 14-24 from the record totals, and 25 onwards are set one by one.
       Copy(record, "Tarih,No,BelgeNo", 0, (i, value) => header[headerColumns[i].Name] = value);
@@ -53,7 +53,7 @@ sealed partial class ReportSnapshotReader : IReportSnapshotSource
         if (Int(branch, "CariId") != Int(record, "CariId")) throw new ErpAccessDeniedException();
         Copy(branch, "Adi,Adres,Ilce,Il", 30, (i, value) => header[headerColumns[i].Name] = value);
       }
-      List<Dictionary<string, object?>> balanceRows = await Query("SELECT SUM(Borc-Alacak) Balance FROM dbo.CariHareketleri WHERE SirketKodu=@company AND CariId=@id", ("@company", sessions.SirketNo), ("@id", Int(record, "CariId")));
+      List<Dictionary<string, object?>> balanceRows = await Query("SELECT SUM(Borc-Alacak) Balance FROM dbo.CariHareketleri WHERE SirketKodu=@company AND CariId=@id", ("@company", menu.SirketNo), ("@id", Int(record, "CariId")));
       Dictionary<string, object?> balance = balanceRows.Single();
       header[headerColumns[35].Name] = Dec(balance, "Balance");
       // For Turu above 5 the grand total is subtracted, otherwise it is added. For example, a
@@ -71,10 +71,10 @@ sealed partial class ReportSnapshotReader : IReportSnapshotSource
       Dictionary<string, object?> seller = await IncludeSingle("Plasiyer", "PlasiyerId", Int(record, "PlasiyerId"), true);
       Copy(seller, "Kodu,Adi", 45, (i, value) => header[headerColumns[i].Name] = value);
       header[headerColumns[53].Name] = Value(seller, "Tel");
-      using (MsSqlConnection system = sessions.SistemBaglantisiOlustur())
+      using (MsSqlConnection system = menu.SistemBaglantisiOlustur())
       {
         await system.OpenAsync(ct);
-        List<Dictionary<string, object?>> site = await SqlRowReader.Read(system, null, "SELECT EarsivKullanicisi FROM dbo.Sirketler WHERE ID=@id", options.CommandTimeoutSeconds, ct, ("@id", sessions.AktifSirket.Id));
+        List<Dictionary<string, object?>> site = await SqlRowReader.Read(system, null, "SELECT EarsivKullanicisi FROM dbo.Sirketler WHERE ID=@id", settings.CommandTimeoutSeconds, ct, ("@id", menu.AktifSirket.Id));
         // An e-invoice customer takes precedence over the company's e-archive flag. If neither
         // applies, the field stays null.
         header[headerColumns[47].Name] = Value(account, "Efatura") is true ? "E-Fatura" : site.Single().GetValueOrDefault("EarsivKullanicisi") is true ? "E-ArşivFatura" : null;
@@ -89,7 +89,7 @@ sealed partial class ReportSnapshotReader : IReportSnapshotSource
       header[headerColumns[54].Name] = $"Yalnız (Alone) : {before} {money}{after}{cent}";
 
       List<Dictionary<string, object?>> detail = [];
-      IReadOnlyList<ReportDataColumn> detailColumns = data.Table(mode.DataSet, mode.Member, Array.Empty<Dictionary<string, object?>>()).Columns;
+      IReadOnlyList<ReportDataColumn> detailColumns = catalog.Table(mode.DataSet, mode.Member, Array.Empty<Dictionary<string, object?>>()).Columns;
       Dictionary<int, (byte[]? Image1, byte[]? Image2, string[] Texts)> attachments = [];
       Dictionary<int, Dictionary<string, object?>> materials = [];
       // Lines are taken in ID order, so detail rows follow entry order.
@@ -138,16 +138,16 @@ sealed partial class ReportSnapshotReader : IReportSnapshotSource
         if (Dec(material, "Brm2Carpan") != 0) next[detailColumns[43].Name] = Dec(row, "AnaMiktari") / Dec(material, "Brm2Carpan");
         // The unit price including VAT: 100 at KdvOran 18 gives 118.
         next[detailColumns[44].Name] = Dec(row, "BrmFiyati") * (1 + Dec(row, "KdvOran") / 100);
-        List<Dictionary<string, object?>> barcodeRows = await Query("SELECT TOP(1) Barkod FROM dbo.MalzemeBarkodlari WHERE SirketKodu=@company AND MalzemeId=@id AND BirimSira=1 ORDER BY ID", ("@company", sessions.SirketNo), ("@id", materialId));
+        List<Dictionary<string, object?>> barcodeRows = await Query("SELECT TOP(1) Barkod FROM dbo.MalzemeBarkodlari WHERE SirketKodu=@company AND MalzemeId=@id AND BirimSira=1 ORDER BY ID", ("@company", menu.SirketNo), ("@id", materialId));
         next[detailColumns[45].Name] = barcodeRows.Count == 0 ? "" : Value(barcodeRows[0], "Barkod");
         // Pictures and translations are loaded once per material and reused for repeated lines of
         // the same material.
         if (!attachments.TryGetValue(materialId, out var attachment))
         {
-          SqlMaterialCreationStore pictureStore = new(options, sessions.SirketNo);
+          SqlMaterialCreationStore pictureStore = new(settings, menu.SirketNo);
           List<Dictionary<string, object?>> pictures = await pictureStore.Pictures(connection, transaction, materialId, ct);
           Dictionary<string, object?>? picture = pictures.FirstOrDefault();
-          List<Dictionary<string, object?>> def = await Query("SELECT UlkeKodu,CevirTxtDat,Ceviri FROM dbo.Languages WHERE SirketKodu=@company AND Module=1 AND Turu=1 AND SourceId=@id ORDER BY ID", ("@company", sessions.SirketNo), ("@id", materialId));
+          List<Dictionary<string, object?>> def = await Query("SELECT UlkeKodu,CevirTxtDat,Ceviri FROM dbo.Languages WHERE SirketKodu=@company AND Module=1 AND Turu=1 AND SourceId=@id ORDER BY ID", ("@company", menu.SirketNo), ("@id", materialId));
           string[] codes = ["EN", "CH", "RU", "AR", "DE", "FR", "INDIA", "SP", "AZ", "AL", "BD", "JP"];
           string[] texts = new string[codes.Length];
           for (int languageIndex = 0; languageIndex < codes.Length; languageIndex++)
@@ -165,12 +165,12 @@ sealed partial class ReportSnapshotReader : IReportSnapshotSource
         // The twelve language texts fill columns 48 to 59, in the order of the codes array.
         for (int language = 0; language < attachment.Texts.Length; language++) next[detailColumns[48 + language].Name] = attachment.Texts[language];
         Copy(row, "Aciklama2,Aciklama3,Aciklama4,Aciklama5", 60, (i, value) => next[detailColumns[i].Name] = value);
-        List<Dictionary<string, object?>> warehouseRows = await Query("SELECT TOP(1) Adi FROM dbo.MalzemeAmbarlari WHERE SirketKodu=@company AND AmbarKodu=@code ORDER BY ID", ("@company", sessions.SirketNo), ("@code", Text(row, "AmbarKodu")));
+        List<Dictionary<string, object?>> warehouseRows = await Query("SELECT TOP(1) Adi FROM dbo.MalzemeAmbarlari WHERE SirketKodu=@company AND AmbarKodu=@code ORDER BY ID", ("@company", menu.SirketNo), ("@code", Text(row, "AmbarKodu")));
         if (warehouseRows.Count > 0) next[detailColumns[64].Name] = Value(warehouseRows[0], "Adi");
         Copy(material, "Ozelkod1,Ozelkod2,Ozelkod3,Ozelkod4,Ozelkod5", 65, (i, value) => next[detailColumns[i].Name] = value);
         // The cutoff is today at 23:59:59, so stock includes every movement dated today. An empty
         // AmbarKodu sums over all warehouses.
-        List<Dictionary<string, object?>> stockRows = await Query("SELECT SUM(AnaMiktari*GirisCikisKodu) Stock FROM dbo.BelgeDetaylari WHERE SirketKodu=@company AND MalzemeId=@id AND Tarih<=@until AND (@warehouse=N'' OR AmbarKodu=@warehouse)", ("@company", sessions.SirketNo), ("@id", materialId), ("@until", DateTime.Today.AddHours(23).AddMinutes(59).AddSeconds(59)), ("@warehouse", Text(row, "AmbarKodu")));
+        List<Dictionary<string, object?>> stockRows = await Query("SELECT SUM(AnaMiktari*GirisCikisKodu) Stock FROM dbo.BelgeDetaylari WHERE SirketKodu=@company AND MalzemeId=@id AND Tarih<=@until AND (@warehouse=N'' OR AmbarKodu=@warehouse)", ("@company", menu.SirketNo), ("@id", materialId), ("@until", DateTime.Today.AddHours(23).AddMinutes(59).AddSeconds(59)), ("@warehouse", Text(row, "AmbarKodu")));
         Dictionary<string, object?> stock = stockRows.Single();
         next[detailColumns[70].Name] = Dec(stock, "Stock");
         next[detailColumns[71].Name] = Value(account, "Kodu");
@@ -191,7 +191,7 @@ sealed partial class ReportSnapshotReader : IReportSnapshotSource
       if (rateGroups.Length > 6 || taxGroups.Count(g => g.Key is not 1 and not 8 and not 18) > 3)
         throw new CardRuleException("ERP fatura dizaynının birim/KDV matrah alanları bu belgeyi tam karşılamıyor; eksik toplamlı baskı hazırlanmadı.", 409);
       Dictionary<string, object?> unit = Blank("DataTableBirimToplamlari");
-      IReadOnlyList<ReportDataColumn> unitColumns = data.Table(mode.DataSet, "DataTableBirimToplamlari", Array.Empty<Dictionary<string, object?>>()).Columns;
+      IReadOnlyList<ReportDataColumn> unitColumns = catalog.Table(mode.DataSet, "DataTableBirimToplamlari", Array.Empty<Dictionary<string, object?>>()).Columns;
       for (int index = 0; index < rateGroups.Length; index++)
       {
         // Each unit group uses a key and quantity pair. Group 2, for example, fills columns 4 and
@@ -200,7 +200,7 @@ sealed partial class ReportSnapshotReader : IReportSnapshotSource
         unit[unitColumns[index * 2 + 1].Name] = rateGroups[index].Sum(r => Dec(r, "Miktar"));
       }
       Dictionary<string, object?> totals = Blank("DataTableKdvMatrah");
-      IReadOnlyList<ReportDataColumn> totalColumns = data.Table(mode.DataSet, "DataTableKdvMatrah", Array.Empty<Dictionary<string, object?>>()).Columns;
+      IReadOnlyList<ReportDataColumn> totalColumns = catalog.Table(mode.DataSet, "DataTableKdvMatrah", Array.Empty<Dictionary<string, object?>>()).Columns;
       int target = 9;
       foreach (var group in taxGroups)
       {
@@ -216,10 +216,10 @@ sealed partial class ReportSnapshotReader : IReportSnapshotSource
 
       VerifyInvoicePrint();
       return new ReportDataSnapshot(mode.DataSet, mode.Member, mode.ReportClass, [
-        data.Table(mode.DataSet, "DataTableFaturaBaslik", [header]),
-        data.Table(mode.DataSet, mode.Member, detail),
-        data.Table(mode.DataSet, "DataTableBirimToplamlari", [unit]),
-        data.Table(mode.DataSet, "DataTableKdvMatrah", [totals])]);
+        catalog.Table(mode.DataSet, "DataTableFaturaBaslik", [header]),
+        catalog.Table(mode.DataSet, mode.Member, detail),
+        catalog.Table(mode.DataSet, "DataTableBirimToplamlari", [unit]),
+        catalog.Table(mode.DataSet, "DataTableKdvMatrah", [totals])]);
 
       string Words(string method, decimal value) => wordsType.GetMethod(method)!.Invoke(null, [value])!.ToString()!;
       string Currency(int currencyType) => wordsType.GetMethod("DolariCevir")!.Invoke(null, [currencies, currencyType])!.ToString()!;
@@ -227,13 +227,13 @@ sealed partial class ReportSnapshotReader : IReportSnapshotSource
     finally { transaction.Dispose(); }
 
     Task<List<Dictionary<string, object?>>> Query(string sql, params (string, object)[] parameters) =>
-      SqlRowReader.Read(connection, transaction, sql, options.CommandTimeoutSeconds, ct, parameters);
+      SqlRowReader.Read(connection, transaction, sql, settings.CommandTimeoutSeconds, ct, parameters);
 
     async Task<Dictionary<string, object?>> IncludeSingle(string table, string keyColumn, long key, bool company)
     {
       // Without the company filter, @company is still passed but not referenced.
       string company_filter = company ? " AND SirketKodu=@company" : "";
-      List<Dictionary<string, object?>> rows = await SqlRowReader.Read(connection, transaction, $"SELECT e.* FROM dbo.{table} e WHERE e.{keyColumn}=@id{company_filter}", options.CommandTimeoutSeconds, ct, ("@id", key), ("@company", sessions.SirketNo));
+      List<Dictionary<string, object?>> rows = await SqlRowReader.Read(connection, transaction, $"SELECT e.* FROM dbo.{table} e WHERE e.{keyColumn}=@id{company_filter}", settings.CommandTimeoutSeconds, ct, ("@id", key), ("@company", menu.SirketNo));
       // A missing row yields an empty dictionary, which callers test with Count. More than one
       // matching row throws.
       return rows.SingleOrDefault() ?? [];

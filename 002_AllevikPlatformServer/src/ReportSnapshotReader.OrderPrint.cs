@@ -16,15 +16,15 @@ internal sealed partial class ReportSnapshotReader : IReportSnapshotSource
         VerifyOrderPrint();
         ReportRuntimeMode mode = ReportDataCatalog.Mode(input.Module, input.Type);
 
-        await using SqlConnection connection = argo.SirketBaglantisiOlustur();
+        await using SqlConnection connection = menu.SirketBaglantisiOlustur();
         await connection.OpenAsync(ct);
         // RepeatableRead keeps rows read earlier in this transaction from being changed by others
         // while the remaining header, line and stock queries run on it.
         await using SqlTransaction transaction = (SqlTransaction)await connection.BeginTransactionAsync(System.Data.IsolationLevel.RepeatableRead, ct);
-        OrderGraph graph = await argy.PrintRecord(connection, transaction, OrderKind(input), input.DocumentId, ct, true);
+        OrderGraph graph = await orders.PrintRecord(connection, transaction, OrderKind(input), input.DocumentId, ct, true);
         Dictionary<string, object?> header = graph.Header;
         Dictionary<string, object?> customer = await One("Cariler", "CariId", Int(header, "CariId"), true);
-        CustomerAccess access = await argp.CustomersAsync(argo.AktifKullanici, argo.SirketNo, ct, mode.Program);
+        CustomerAccess access = await identities.CustomersAsync(menu.AktifKullanici, menu.SirketNo, ct, mode.Program);
         // Restricted users are refused before any field is filled, because the header carries
         // general customer and stock balances.
         if (!access.Unrestricted)
@@ -35,13 +35,13 @@ internal sealed partial class ReportSnapshotReader : IReportSnapshotSource
         Dictionary<string, object?> row = Row("DataTableSiparisBaslik");
         // The table is built empty only to get its columns. Every field below is written by column
         // position, so these offsets must match the data set layout.
-        IReadOnlyList<ReportDataColumn> columns = argr.Table(mode.DataSet, "DataTableSiparisBaslik", Array.Empty<Dictionary<string, object?>>()).Columns;
+        IReadOnlyList<ReportDataColumn> columns = catalog.Table(mode.DataSet, "DataTableSiparisBaslik", Array.Empty<Dictionary<string, object?>>()).Columns;
         CopyMany(header, "Tarih,No,BelgeNo", 0, (index, value) => row[columns[index].Name] = value);
         CopyMany(customer, "Kodu,Adi,Adres,Il,Ilce,VergiNo,VergiDaire,TckNo,Tel1,Tel2,CepTel", 3, (index, value) => row[columns[index].Name] = value);
         CopyMany(header, "Aciklama,Brut,Isk,Net,Kdv,GenelToplam,Masraf,EkKdv,MiktarNetKg,MiktarBrutKg,MiktarHacimDs", 14, (index, value) => row[columns[index].Name] = value);
         // A configured path takes precedence over the default under the application folder.
         // GetType with true throws if the type is missing, rather than returning null.
-        string erpLibraryPath = argu?["Erp:LegacyLibraryPath"]
+        string erpLibraryPath = configuration?["Erp:LegacyLibraryPath"]
             ?? Path.Combine(AppContext.BaseDirectory, "Configuration", "ElectronicBridge", "Kutuphanem.dll");
         Type wordsType = System.Reflection.Assembly.LoadFrom(erpLibraryPath)
             .GetType("Kutuphanem.stringislem", true)!;
@@ -61,7 +61,7 @@ internal sealed partial class ReportSnapshotReader : IReportSnapshotSource
             if (Int(branch, "CariId") != Int(header, "CariId")) throw new ErpAccessDeniedException();
             CopyMany(branch, "Adi,Adres,Ilce,Il", 30, (index, value) => row[columns[index].Name] = value);
         }
-        var risks = await CustomerFinancialReader.Exposure(connection, transaction, argo.SirketNo, Int(header, "CariId"), false, argq.CommandTimeoutSeconds, ct, false);
+        var risks = await CustomerFinancialReader.Exposure(connection, transaction, menu.SirketNo, Int(header, "CariId"), false, settings.CommandTimeoutSeconds, ct, false);
         // Single throws unless Exposure returns exactly one row.
         Dictionary<string, object?> risk = risks.Single();
         decimal open = Money(risk, "OpenAccount");
@@ -78,10 +78,10 @@ internal sealed partial class ReportSnapshotReader : IReportSnapshotSource
         List<Dictionary<string, object?>> company;
         // Company settings come from a separate system connection outside the transaction. It is
         // disposed before the row is used.
-        await using (SqlConnection administrative = argo.SistemBaglantisiOlustur())
+        await using (SqlConnection administrative = menu.SistemBaglantisiOlustur())
         {
             await administrative.OpenAsync(ct);
-            company = await SqlRowReader.Read(administrative, null, "SELECT EarsivKullanicisi FROM dbo.Sirketler WHERE ID=@id", argq.CommandTimeoutSeconds, ct, ("@id", argo.AktifSirket.Id));
+            company = await SqlRowReader.Read(administrative, null, "SELECT EarsivKullanicisi FROM dbo.Sirketler WHERE ID=@id", settings.CommandTimeoutSeconds, ct, ("@id", menu.AktifSirket.Id));
         }
         // The customer's e-invoice flag wins. Otherwise the company's e-archive flag decides, and
         // if neither is set the field stays null.
@@ -118,7 +118,7 @@ internal sealed partial class ReportSnapshotReader : IReportSnapshotSource
         // Index 24 already holds MiktarHacimDs from the header. It is replaced only when the
         // computed volume is positive.
         if (volume > 0) row[columns[24].Name] = volume;
-        IReadOnlyList<ReportDataColumn> detailColumns = argr.Table(mode.DataSet, mode.Member, Array.Empty<Dictionary<string, object?>>()).Columns;
+        IReadOnlyList<ReportDataColumn> detailColumns = catalog.Table(mode.DataSet, mode.Member, Array.Empty<Dictionary<string, object?>>()).Columns;
         List<Dictionary<string, object?>> details = [];
         long payload = 0;
         // A material that appears on several lines is loaded only once.
@@ -156,7 +156,7 @@ internal sealed partial class ReportSnapshotReader : IReportSnapshotSource
             CopyMany(material, "Brm2Carpan,Brm2,Brm1", 30, (index, value) => item[detailColumns[index].Name] = value);
             item[detailColumns[33].Name] = Value(detail, "AnaMiktari");
             if (Money(material, "Brm2Carpan") != 0) item[detailColumns[34].Name] = Money(detail, "AnaMiktari") / Money(material, "Brm2Carpan");
-            var pictures = await new SqlMaterialCreationStore(argq, argo.SirketNo).Pictures(connection, transaction, materialId, ct);
+            var pictures = await new SqlMaterialCreationStore(settings, menu.SirketNo).Pictures(connection, transaction, materialId, ct);
             var picture = pictures.FirstOrDefault();
             foreach ((int index, string column) in new[] { (35, "img1"), (36, "img2") })
             {
@@ -166,7 +166,7 @@ internal sealed partial class ReportSnapshotReader : IReportSnapshotSource
             }
             var languages = await Rows(connection, transaction,
                 "SELECT UlkeKodu,CevirTxtDat,Ceviri FROM dbo.Languages WHERE SirketKodu=@company AND Module=1 AND Turu=1 AND SourceId=@id ORDER BY ID",
-                ("@company", argo.SirketNo), ("@id", materialId));
+                ("@company", menu.SirketNo), ("@id", materialId));
             // Each code maps in order to columns 37 to 48. A missing translation becomes an empty
             // string.
             string[] codes = ["EN", "CH", "RU", "AR", "DE", "FR", "INDIA", "SP", "AZ", "AL", "BD", "JP"];
@@ -183,7 +183,7 @@ internal sealed partial class ReportSnapshotReader : IReportSnapshotSource
             if (payload > 20L * 1024 * 1024) throw new CardRuleException("Sipariş baskısının görsel/çeviri boyutu 20 MB sınırını aşıyor.");
             CopyMany(detail, "AnalizAlisfiyati,AnalizSatisfiyati,AnalizKzOran", 49, (index, value) => item[detailColumns[index].Name] = value);
             // For non-admins, the first and third analysis fields are cleared after being copied.
-            if (!argo.AktifKullanici.Admin)
+            if (!menu.AktifKullanici.Admin)
             {
                 item[detailColumns[49].Name] = null;
                 item[detailColumns[51].Name] = null;
@@ -201,7 +201,7 @@ internal sealed partial class ReportSnapshotReader : IReportSnapshotSource
             // Stock is summed as of now. An empty AmbarKodu counts all warehouses.
             var stockRows = await Rows(connection, transaction,
                 "SELECT SUM(AnaMiktari*GirisCikisKodu) Stock FROM dbo.BelgeDetaylari WHERE SirketKodu=@company AND MalzemeId=@id AND Tarih<=@until AND (@warehouse=N'' OR AmbarKodu=@warehouse)",
-                ("@company", argo.SirketNo), ("@id", materialId), ("@until", DateTime.Now), ("@warehouse", Text(detail, "AmbarKodu")));
+                ("@company", menu.SirketNo), ("@id", materialId), ("@until", DateTime.Now), ("@warehouse", Text(detail, "AmbarKodu")));
             Dictionary<string, object?> stock = stockRows.Single();
             item[detailColumns[62].Name] = Money(stock, "Stock");
             item[detailColumns[63].Name] = Value(customer, "Kodu");
@@ -214,7 +214,7 @@ internal sealed partial class ReportSnapshotReader : IReportSnapshotSource
             CopyMany(detail, "OlcuL,OlcuW,OlcuTh,OlcuOuthDim,OlcuIInnDim,OlcuRoll,OlcuPiech,OlcuCuttToler,OlcuScrapRate", 91, (index, value) => item[detailColumns[index].Name] = value);
             var images = await Rows(connection, transaction,
                 "SELECT TOP(5) img1 FROM dbo.MalzemeResimleriGaleri WHERE MalzemeId=@id AND SirketKodu=@company AND img1 IS NOT NULL ORDER BY CASE WHEN AnaResim=1 THEN 0 ELSE 1 END,ID",
-                ("@id", materialId), ("@company", argo.SirketNo));
+                ("@id", materialId), ("@company", menu.SirketNo));
             // Up to five gallery images, main image first, go to columns 100 to 104. Unused slots
             // are left as Row created them.
             for (int index = 0; index < images.Count; index++)
@@ -240,7 +240,7 @@ internal sealed partial class ReportSnapshotReader : IReportSnapshotSource
         if (units.Length > 6 || rates.Count(g => g.Key is not (1m or 8m or 18m)) > 3)
             throw new CardRuleException("ERP sipariş dizaynının birim/KDV matrah alanları bu belgeyi tam karşılamıyor; eksik toplamlı baskı hazırlanmadı.");
         Dictionary<string, object?> unitRow = Row("DataTableBirimToplamlari");
-        IReadOnlyList<ReportDataColumn> unitColumns = argr.Table(mode.DataSet, "DataTableBirimToplamlari", Array.Empty<Dictionary<string, object?>>()).Columns;
+        IReadOnlyList<ReportDataColumn> unitColumns = catalog.Table(mode.DataSet, "DataTableBirimToplamlari", Array.Empty<Dictionary<string, object?>>()).Columns;
         // Each unit takes a pair of columns: unit name at 2i and quantity total at 2i + 1.
         for (int i = 0; i < units.Length; i++)
         {
@@ -248,7 +248,7 @@ internal sealed partial class ReportSnapshotReader : IReportSnapshotSource
             unitRow[unitColumns[i * 2 + 1].Name] = units[i].Sum(r => Money(r, "Miktar"));
         }
         Dictionary<string, object?> matrix = Row("DataTableKdvMatrah");
-        IReadOnlyList<ReportDataColumn> taxColumns = argr.Table(mode.DataSet, "DataTableKdvMatrah", Array.Empty<Dictionary<string, object?>>()).Columns;
+        IReadOnlyList<ReportDataColumn> taxColumns = catalog.Table(mode.DataSet, "DataTableKdvMatrah", Array.Empty<Dictionary<string, object?>>()).Columns;
         int extra = 9;
         foreach (var group in rates)
         {
@@ -265,25 +265,25 @@ internal sealed partial class ReportSnapshotReader : IReportSnapshotSource
         VerifyOrderPrint();
         return new(mode.DataSet, mode.Member, mode.ReportClass,
             [
-                argr.Table(mode.DataSet, "DataTableSiparisBaslik", [row]),
-                argr.Table(mode.DataSet, mode.Member, details),
-                argr.Table(mode.DataSet, "DataTableBirimToplamlari", [unitRow]),
-                argr.Table(mode.DataSet, "DataTableKdvMatrah", [matrix])
+                catalog.Table(mode.DataSet, "DataTableSiparisBaslik", [row]),
+                catalog.Table(mode.DataSet, mode.Member, details),
+                catalog.Table(mode.DataSet, "DataTableBirimToplamlari", [unitRow]),
+                catalog.Table(mode.DataSet, "DataTableKdvMatrah", [matrix])
             ]);
 
         Task<List<Dictionary<string, object?>>> Rows(SqlConnection c, SqlTransaction t, string sql, params (string, object?)[] args) =>
-            SqlRowReader.Read(c, t, sql, argq.CommandTimeoutSeconds, ct, args);
+            SqlRowReader.Read(c, t, sql, settings.CommandTimeoutSeconds, ct, args);
         // A non-positive id means no linked record; zero or several matches stop the print with a 409.
         async Task<Dictionary<string, object?>> One(string table, string key, int id, bool company)
         {
             if (id <= 0) return new(StringComparer.OrdinalIgnoreCase);
-            var r = await Rows(connection, transaction, $"SELECT * FROM dbo.[{table}] WHERE [{key}]=@id" + (company ? " AND SirketKodu=@company" : ""), ("@id", id), ("@company", argo.SirketNo));
+            var r = await Rows(connection, transaction, $"SELECT * FROM dbo.[{table}] WHERE [{key}]=@id" + (company ? " AND SirketKodu=@company" : ""), ("@id", id), ("@company", menu.SirketNo));
             if (r.Count != 1) throw new CardRuleException($"Sipariş baskısının bağlı kaydı bulunamadı veya belirsiz: {table}", 409, null);
             return r[0];
         }
         string CurrencyCode(int id) => currencies.Where(r => Int(r, "DovizTuru") == id).Select(r => Text(r, "MerkezBankasıKodu")).SingleOrDefault() ?? "";
     }
 
-    private PreAccountingBalanceService BalanceService() => new(argo, argp, argq,
-        argu ?? throw new InvalidOperationException("Bilanço yapılandırması bulunamadı."), new WebPreferencesStore(argo, argq, argu));
+    private PreAccountingBalanceService BalanceService() => new(menu, identities, settings,
+        configuration ?? throw new InvalidOperationException("Bilanço yapılandırması bulunamadı."), new WebPreferencesStore(menu, settings, configuration));
 }

@@ -8,16 +8,16 @@ internal sealed partial class ReportSnapshotReader : IReportSnapshotSource
 {
     async Task<string> OrderPrintScope(ReportPrintFilter input, CancellationToken ct)
     {
-        using var c = argo.SirketBaglantisiOlustur();
+        using var c = menu.SirketBaglantisiOlustur();
         await c.OpenAsync(ct);
         // Repeatable read keeps the header and lines loaded here consistent with each other for
         // the fingerprint.
         using var t = (SqlTransaction)await c.BeginTransactionAsync(System.Data.IsolationLevel.RepeatableRead, ct);
-        var g = await (argy ?? throw new InvalidOperationException("Sipariş servisi bulunamadı."))
+        var g = await (orders ?? throw new InvalidOperationException("Sipariş servisi bulunamadı."))
             .PrintRecord(c, t, OrderKind(input), input.DocumentId, ct, true);
         // Changing the company, user, header, lines or PendingOnly changes this 64-character hex
         // fingerprint.
         return Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(
-            new { argo.SirketNo, UserId = argo.AktifKullanici.Id, g.Header, g.Lines, input.PendingOnly })));
+            new { menu.SirketNo, UserId = menu.AktifKullanici.Id, g.Header, g.Lines, input.PendingOnly })));
     }
 }

@@ -5,16 +5,16 @@ namespace Allevik.Platform.Server;
 
 internal sealed partial class ReportSnapshotReader : IReportSnapshotSource
 {
-    private sealed partial class jwk
+    private sealed partial class OrderPrintContext
     {
         public async Task<Dictionary<string,object?>> Find(string table,string key,int id,bool company=true)
         {
             // A non-positive id means there is no linked record. An empty case-insensitive row is
             // returned without querying.
             if(id<=0)return new(StringComparer.OrdinalIgnoreCase);
-            var r=await cyod(
+            var r=await query(
                 $"SELECT * FROM dbo.[{table}] WHERE [{key}]=@id"+(company?" AND SirketKodu=@company":""),
-                new (string,object?)[]{("@id",id),("@company",cyoc.argo.SirketNo)});
+                new (string,object?)[]{("@id",id),("@company",reader.menu.SirketNo)});
             // Zero or several matches stop the print with a 409. The company filter is added only
             // when company is true.
             if(r.Count!=1) throw new CardRuleException($"Sipariş baskısının bağlı kaydı bulunamadı veya belirsiz: {table}",409,null);
@@ -34,18 +34,18 @@ internal sealed partial class ReportSnapshotReader : IReportSnapshotSource
         /// SingleOrDefault throws when two currency rows share a DovizTuru. An unknown id gives an
         /// empty code.
         /// </summary>
-        public string CurrencyCode(int id)=>currencies.Where(r=>arik(r,"DovizTuru")==id).Select(r=>aril(r,"MerkezBankasıKodu")).SingleOrDefault()??"";
+        public string CurrencyCode(int id)=>currencies.Where(r=>Int(r,"DovizTuru")==id).Select(r=>Text(r,"MerkezBankasıKodu")).SingleOrDefault()??"";
         /// <summary>
         /// With PendingOnly off, every row passes. Otherwise the open quantity must be strictly
         /// positive: Miktar 10 with GerceklesenMiktar 7 passes, and 10 with 10 is dropped.
         /// </summary>
-        public bool IsPending(Dictionary<string,object?>r)=>!input.PendingOnly||arij(r,"Miktar")>arij(r,"GerceklesenMiktar");
+        public bool IsPending(Dictionary<string,object?>r)=>!input.PendingOnly||Dec(r,"Miktar")>Dec(r,"GerceklesenMiktar");
     }
     private sealed class OrderRowScope
     {
         public Dictionary<string,object?>row=null!;
         public string[]codes=null!;
-        public jwk scope=null!;
+        public OrderPrintContext scope=null!;
         public void Set(int index,object?value)=>row[scope.detailColumns[index].Name]=value;
     }
     private sealed class OrderCountryFilter
@@ -55,7 +55,7 @@ internal sealed partial class ReportSnapshotReader : IReportSnapshotSource
         /// <summary>
         /// j must be a valid index into parent.codes.
         /// </summary>
-        public bool Matches(Dictionary<string,object?>r)=>aril(r,"UlkeKodu")==parent.codes[j];
+        public bool Matches(Dictionary<string,object?>r)=>Text(r,"UlkeKodu")==parent.codes[j];
     }
     private sealed class DocumentDetailScope
     {
@@ -84,7 +84,7 @@ internal sealed partial class ReportSnapshotReader : IReportSnapshotSource
         public CancellationToken ct;
         public async Task<ReportDataTable> Query(string name,string sql,int id)
         {
-            using var q=new SqlCommand(sql,system){CommandTimeout=owner.argq.CommandTimeoutSeconds};
+            using var q=new SqlCommand(sql,system){CommandTimeout=owner.settings.CommandTimeoutSeconds};
             q.Parameters.AddWithValue("@id",id);
             using var reader=await q.ExecuteReaderAsync(ct);
             // Only int and byte[] columns get their own type name. Every other column is labelled
@@ -104,7 +104,7 @@ internal sealed partial class ReportSnapshotReader : IReportSnapshotSource
         {
             // The transaction has to be passed in: SqlClient rejects a command on a connection
             // with an open transaction unless the command is enlisted in it.
-            using var q=new SqlCommand(sql,db,transaction){CommandTimeout=owner.argq.CommandTimeoutSeconds};
+            using var q=new SqlCommand(sql,db,transaction){CommandTimeout=owner.settings.CommandTimeoutSeconds};
             // A null argument is sent as DBNull.Value, because AddWithValue with a plain null
             // leaves the parameter without a value and the command fails.
             foreach(var(n,value)in args)q.Parameters.AddWithValue(n,value??DBNull.Value);
@@ -129,18 +129,18 @@ internal sealed partial class ReportSnapshotReader : IReportSnapshotSource
         public Type wordsType=null!;
         public List<Dictionary<string,object?>>currencies=null!;
         public IReadOnlyList<ReportDataColumn>detailColumns=null!;
-        public async Task<List<Dictionary<string,object?>>>Read(string sql,params(string,object?)[]args)=>await SqlRowReader.Read(c,t,sql,owner.argq.CommandTimeoutSeconds,ct,args);
+        public async Task<List<Dictionary<string,object?>>>Read(string sql,params(string,object?)[]args)=>await SqlRowReader.Read(c,t,sql,owner.settings.CommandTimeoutSeconds,ct,args);
         public async Task<Dictionary<string,object?>>Find(string table,string key,int id,bool company=true)
         {
             // Same rules as the order lookup; only the error message differs.
             if(id<=0)return new(StringComparer.OrdinalIgnoreCase);
-            var r=await Read($"SELECT * FROM dbo.[{table}] WHERE [{key}]=@id"+(company?" AND SirketKodu=@company":""),("@id",id),("@company",owner.argo.SirketNo));
+            var r=await Read($"SELECT * FROM dbo.[{table}] WHERE [{key}]=@id"+(company?" AND SirketKodu=@company":""),("@id",id),("@company",owner.menu.SirketNo));
             if(r.Count!=1)throw new CardRuleException($"İrsaliye baskısının bağlı kaydı bulunamadı veya belirsiz: {table}",409,null);
             return r[0];
         }
         public void Set(int index,object?value)=>header[headerColumns[index].Name]=value;
         public string ToWords(string method,decimal value)=>(string)(wordsType.GetMethod(method,new[]{typeof(decimal)})??throw new InvalidOperationException("ERP tutar yazı dönüşümü bulunamadı.")).Invoke(null,new object[]{value})!;
-        public string CurrencyCode(int id)=>currencies.Where(r=>arhy(r,"DovizTuru")==id).Select(r=>arhz(r,"MerkezBankasıKodu")).SingleOrDefault()??"";
+        public string CurrencyCode(int id)=>currencies.Where(r=>Int(r,"DovizTuru")==id).Select(r=>Text(r,"MerkezBankasıKodu")).SingleOrDefault()??"";
     }
     private sealed class WaybillRowScope
     {
@@ -153,7 +153,7 @@ internal sealed partial class ReportSnapshotReader : IReportSnapshotSource
     {
         public int j;
         public WaybillRowScope parent=null!;
-        public bool Matches(Dictionary<string,object?>r)=>arhz(r,"UlkeKodu")==parent.codes[j];
+        public bool Matches(Dictionary<string,object?>r)=>Text(r,"UlkeKodu")==parent.codes[j];
     }
     private sealed class InvoiceScope
     {
@@ -166,18 +166,18 @@ internal sealed partial class ReportSnapshotReader : IReportSnapshotSource
         public Type wordsType=null!;
         public List<Dictionary<string,object?>>currencies=null!;
         public IReadOnlyList<ReportDataColumn>detailColumns=null!;
-        public async Task<List<Dictionary<string,object?>>>Read(string sql,params(string,object?)[]args)=>await SqlRowReader.Read(c,t,sql,owner.argq.CommandTimeoutSeconds,ct,args);
+        public async Task<List<Dictionary<string,object?>>>Read(string sql,params(string,object?)[]args)=>await SqlRowReader.Read(c,t,sql,owner.settings.CommandTimeoutSeconds,ct,args);
         public async Task<Dictionary<string,object?>>Find(string table,string key,int id,bool company=true)
         {
             // Same rules as the order lookup; only the error message differs.
             if(id<=0)return new(StringComparer.OrdinalIgnoreCase);
-            var r=await Read($"SELECT * FROM dbo.[{table}] WHERE [{key}]=@id"+(company?" AND SirketKodu=@company":""),("@id",id),("@company",owner.argo.SirketNo));
+            var r=await Read($"SELECT * FROM dbo.[{table}] WHERE [{key}]=@id"+(company?" AND SirketKodu=@company":""),("@id",id),("@company",owner.menu.SirketNo));
             if(r.Count!=1)throw new CardRuleException($"Fatura baskısının bağlı kaydı bulunamadı veya belirsiz: {table}",409,null);
             return r[0];
         }
         public void Set(int index,object?value)=>header[headerColumns[index].Name]=value;
         public string ToWords(string method,decimal value)=>(string)(wordsType.GetMethod(method,new[]{typeof(decimal)})??throw new InvalidOperationException("ERP tutar yazı dönüşümü bulunamadı.")).Invoke(null,new object[]{value})!;
-        public string CurrencyCode(int id)=>currencies.Where(r=>arie(r,"DovizTuru")==id).Select(r=>arif(r,"MerkezBankasıKodu")).SingleOrDefault()??"";
+        public string CurrencyCode(int id)=>currencies.Where(r=>Int(r,"DovizTuru")==id).Select(r=>Text(r,"MerkezBankasıKodu")).SingleOrDefault()??"";
     }
     private sealed class InvoiceRowScope
     {
@@ -190,6 +190,6 @@ internal sealed partial class ReportSnapshotReader : IReportSnapshotSource
         public string[]codes=null!;
         public int j;
         public Func<Dictionary<string,object?>,bool>filter=null!;
-        public bool Matches(Dictionary<string,object?>r)=>arif(r,"UlkeKodu")==codes[j];
+        public bool Matches(Dictionary<string,object?>r)=>Text(r,"UlkeKodu")==codes[j];
     }
 }

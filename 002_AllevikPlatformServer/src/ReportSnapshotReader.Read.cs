@@ -54,7 +54,7 @@ internal sealed partial class ReportSnapshotReader : IReportSnapshotSource
 
         if (input.Module == 29 && input.Type is 101 or 102)
         {
-            return await arhl.Print(input, ct);
+            return await maintenance.Print(input, ct);
         }
 
         if (input.Module == 9 && input.Type is 11 or 12)
@@ -69,22 +69,22 @@ internal sealed partial class ReportSnapshotReader : IReportSnapshotSource
 
         if (input.Module == 9 && input.Type == 5)
         {
-            return await arho.Print(input, ct);
+            return await costing.Print(input, ct);
         }
 
         if (input.Module == 9 && input.Type == 7)
         {
-            return await arhn.Print(input, ct);
+            return await productions.Print(input, ct);
         }
 
         if (input.Module == 9)
         {
-            return await arhm.Print(input, argr, ct);
+            return await production.Print(input, catalog, ct);
         }
 
         if (input.Module == 45)
         {
-            return await arhk.Snapshot(input, ct);
+            return await restaurant.Snapshot(input, ct);
         }
 
         if (input.Module == 26)
@@ -203,7 +203,7 @@ internal sealed partial class ReportSnapshotReader : IReportSnapshotSource
         }
 
         // This sits before the module 2 branches, so a customer menu request such as mode "batch"
-        // (2,1) goes to the menu service and not to argz.Report.
+        // (2,1) goes to the menu service and not to statements.Report.
         if (input.CustomerMenu is not null)
         {
             return await MenuReports().Print(input.CustomerMenu, ct);
@@ -218,7 +218,7 @@ internal sealed partial class ReportSnapshotReader : IReportSnapshotSource
 
         if (input.Module == 2 && input.Type == 1)
         {
-            return await argz.Report(input, argr, ct);
+            return await statements.Report(input, catalog, ct);
         }
 
         if (input.Module == 2 && input.Type == 7)
@@ -289,7 +289,7 @@ internal sealed partial class ReportSnapshotReader : IReportSnapshotSource
                 "DataSetMuhasebe",
                 "MuhasebeFisi",
                 "XtraReportMuhasebeFisi",
-                [argr.Table("DataSetMuhasebe", "MuhasebeFisi", voucherRows)]);
+                [catalog.Table("DataSetMuhasebe", "MuhasebeFisi", voucherRows)]);
         }
 
         if (input.Module == 4 && input.Type is 3 or 4)
@@ -318,10 +318,10 @@ internal sealed partial class ReportSnapshotReader : IReportSnapshotSource
             throw new ArgumentException("Yazdırılacak kasa fişini seçin.");
         }
 
-        using SqlConnection connection = argo.SirketBaglantisiOlustur();
+        using SqlConnection connection = menu.SirketBaglantisiOlustur();
         await connection.OpenAsync(ct);
-        using SqlCommand command = new() { Connection = connection, CommandTimeout = argq.CommandTimeoutSeconds };
-        command.Parameters.AddWithValue("@company", argo.SirketNo);
+        using SqlCommand command = new() { Connection = connection, CommandTimeout = settings.CommandTimeoutSeconds };
+        command.Parameters.AddWithValue("@company", menu.SirketNo);
         // Ids are de-duplicated so the count check after the first query compares distinct ids
         // with distinct rows.
         string[] ids = cashIds.Distinct().Select((id, i) =>
@@ -395,7 +395,7 @@ internal sealed partial class ReportSnapshotReader : IReportSnapshotSource
             scope += " AND (cu.CariId IS NULL OR cu.Turu IS NULL OR cu.Turu NOT IN(" + string.Join(',', hidden) + "))";
         }
 
-        bool hasRealDocuments = await argo.FiiliGercekBelgeYapisiAsync(ct);
+        bool hasRealDocuments = await menu.FiiliGercekBelgeYapisiAsync(ct);
         // With "hidden", rows whose GizliBelge is NULL are included only when
         // FiiliGercekBelgeYapisiAsync reports true. Any other visibility value adds no filter.
         scope += input.Visibility switch
@@ -503,7 +503,7 @@ internal sealed partial class ReportSnapshotReader : IReportSnapshotSource
             rows = ReportPrintRules.Cash(input, accounts, movements);
         }
 
-        return new ReportDataSnapshot(mode.DataSet, mode.Member, mode.ReportClass, [argr.Table(mode.DataSet, mode.Member, rows)]);
+        return new ReportDataSnapshot(mode.DataSet, mode.Member, mode.ReportClass, [catalog.Table(mode.DataSet, mode.Member, rows)]);
     }
 
     /// <summary>
@@ -521,10 +521,10 @@ internal sealed partial class ReportSnapshotReader : IReportSnapshotSource
     };
 
     /// <summary>
-    /// When argu is null, an empty configuration is supplied.
+    /// When configuration is null, an empty configuration is supplied.
     /// </summary>
-    private CustomerOpenAccountsService OpenAccounts() => new(argo, argp, argq,
-        argu ?? new ConfigurationBuilder().Build(), argr);
+    private CustomerOpenAccountsService OpenAccounts() => new(menu, identities, settings,
+        configuration ?? new ConfigurationBuilder().Build(), catalog);
 
     private Task<ReportDataSnapshot> Collection(ReportPrintFilter input, CancellationToken ct) =>
         OpenAccounts().Read(CustomerOpenAccountsRules.FromPrint(input), ct);
@@ -535,8 +535,8 @@ internal sealed partial class ReportSnapshotReader : IReportSnapshotSource
     /// </summary>
     private async Task<string> CollectionScopeKey(ReportPrintFilter input, CancellationToken ct)
     {
-        string company = argo.SirketNo;
-        int user = argo.AktifKullanici.Id;
+        string company = menu.SirketNo;
+        int user = menu.AktifKullanici.Id;
         ReportDataSnapshot result = await Collection(input, ct);
         return AccountingVoucherStore.Version(new { company, user, result });
     }
@@ -569,10 +569,10 @@ internal sealed partial class ReportSnapshotReader : IReportSnapshotSource
     /// <summary>
     /// Fails only when the service is requested and was not supplied.
     /// </summary>
-    private CustomerMenuReportService MenuReports() => arhi ??
+    private CustomerMenuReportService MenuReports() => customerMenuReports ??
         throw new InvalidOperationException("Cari menü rapor servisi bulunamadı.");
 
-    private CustomerGuideReportService GuideReports() => arha ??
+    private CustomerGuideReportService GuideReports() => guideReports ??
         throw new InvalidOperationException("Cari rapor servisi bulunamadı.");
 
     internal Task RecordCustomerGuidePrint(ReportPrintFilter filter, ReportDataSnapshot snapshot,

@@ -28,8 +28,8 @@ internal sealed partial class ReportSnapshotReader : IReportSnapshotSource
         if (report.Code is not "2-3-15")
             throw new ErpAccessDeniedException();
         ServiceReportRules.Validate(report);
-        var audit = new AccountingAuditService(argo, argp, argq,
-            argu ?? new Microsoft.Extensions.Configuration.ConfigurationBuilder().Build());
+        var audit = new AccountingAuditService(menu, identities, settings,
+            configuration ?? new Microsoft.Extensions.Configuration.ConfigurationBuilder().Build());
         var access = await audit.Access(report.Code, ct, true);
         // The scope sent with the request must equal the scope derived from the access result. A
         // mismatch is denied rather than silently narrowed.
@@ -42,10 +42,10 @@ internal sealed partial class ReportSnapshotReader : IReportSnapshotSource
         ReportPrintFilter input, CancellationToken ct)
     {
         var (context, hidden) = await ReceivedOrderAccess(input, ct);
-        using var connection = argo.SirketBaglantisiOlustur();
+        using var connection = menu.SirketBaglantisiOlustur();
         await connection.OpenAsync(ct);
         var table = await new ServiceReportStore(
-            connection, argq.CommandTimeoutSeconds, context, hidden)
+            connection, settings.CommandTimeoutSeconds, context, hidden)
             .Read(ServiceReportRules.Get("2-3-15"), input.ReceivedOrderReport!, ct);
         // The table is renamed to match the "Table1" table name given to the snapshot.
         return new ReportDataSnapshot("NewDataSet", "Table1", "XtraReportBosSerbestRapor",
@@ -63,25 +63,25 @@ internal sealed partial class ReportSnapshotReader : IReportSnapshotSource
             or { Visibility: not "all" } or { PendingOnly: true })
             throw new ArgumentException("Sözleşme çıktısı için tek bir sözleşme seçin; ek filtre kullanılamaz.");
         // This runs before the active user and company number are read below, so keep it first.
-        await argo.YukleAsync(ct);
-        var actor = argo.AktifKullanici;
+        await menu.YukleAsync(ct);
+        var actor = menu.AktifKullanici;
         // The company check comes before customer access is loaded, so a user without the company
         // gets no data at all.
-        var company = await argp.CanUseCompanyAsync(actor, argo.SirketNo, ct);
+        var company = await identities.CanUseCompanyAsync(actor, menu.SirketNo, ct);
         if (!company) throw new ErpAccessDeniedException();
-        var access = await argp.CustomersAsync(actor, argo.SirketNo, ct, "14-5-4");
-        using var business = argo.SirketBaglantisiOlustur();
+        var access = await identities.CustomersAsync(actor, menu.SirketNo, ct, "14-5-4");
+        using var business = menu.SirketBaglantisiOlustur();
         await business.OpenAsync(ct);
         var tables = await new SalesContractStore(
-                business, argo.SirketNo, argq.CommandTimeoutSeconds, access,
-                actor.Id, actor.DisplayName, argo.BolumNo ?? string.Empty)
+                business, menu.SirketNo, settings.CommandTimeoutSeconds, access,
+                actor.Id, actor.DisplayName, menu.BolumNo ?? string.Empty)
             .Print(input.DocumentId, ct);
-        using var system = argo.SistemBaglantisiOlustur();
+        using var system = menu.SistemBaglantisiOlustur();
         await system.OpenAsync(ct);
         var firm = await ReportSystemIdentityReader.Company(
-            system, argo.AktifSirket.Id, argq.CommandTimeoutSeconds, ct);
+            system, menu.AktifSirket.Id, settings.CommandTimeoutSeconds, ct);
         var user = await ReportSystemIdentityReader.User(
-            system, actor.Id, argq.CommandTimeoutSeconds, ct);
+            system, actor.Id, settings.CommandTimeoutSeconds, ct);
         // Company and user must each resolve to exactly one row. Zero or several rows are denied.
         // The report binds tables by position, so the order firm, tables 0–1, user, tables 2–4
         // must be kept.
@@ -106,8 +106,8 @@ internal sealed partial class ReportSnapshotReader : IReportSnapshotSource
         // different request than the one executed.
         ServiceReportRules.Validate(new ServiceReportRequest(
             "2-3-14", input.From.Value, input.To.Value, [], [], null, null, false));
-        var audit = new AccountingAuditService(argo, argp, argq,
-            argu ?? new Microsoft.Extensions.Configuration.ConfigurationBuilder().Build());
+        var audit = new AccountingAuditService(menu, identities, settings,
+            configuration ?? new Microsoft.Extensions.Configuration.ConfigurationBuilder().Build());
         return await audit.Access("2-3-14", ct, true);
     }
 
@@ -115,10 +115,10 @@ internal sealed partial class ReportSnapshotReader : IReportSnapshotSource
         ReportPrintFilter input, CancellationToken ct)
     {
         var (context, hidden) = await SalesRepresentativeAccess(input, ct);
-        using var connection = argo.SirketBaglantisiOlustur();
+        using var connection = menu.SirketBaglantisiOlustur();
         await connection.OpenAsync(ct);
         var table = await new ServiceReportStore(
-            connection, argq.CommandTimeoutSeconds, context, hidden)
+            connection, settings.CommandTimeoutSeconds, context, hidden)
             .Read(ServiceReportRules.Get("2-3-14"),
                 new ServiceReportRequest("2-3-14", input.From!.Value, input.To!.Value, [], [], null, null, false), ct);
         return new ReportDataSnapshot("NewDataSet", "Table1", "XtraReportBosSerbestRapor",
@@ -126,8 +126,8 @@ internal sealed partial class ReportSnapshotReader : IReportSnapshotSource
     }
 
     private SlaughterReportService SlaughterReports() =>
-        new(argo, argp, argq,
-            argu ?? new Microsoft.Extensions.Configuration.ConfigurationBuilder().Build());
+        new(menu, identities, settings,
+            configuration ?? new Microsoft.Extensions.Configuration.ConfigurationBuilder().Build());
 
     private Task<ReportDataSnapshot> SlaughterPrint(ReportPrintFilter filter, CancellationToken ct) =>
         SlaughterReports().Print(filter, ct);
@@ -137,7 +137,7 @@ internal sealed partial class ReportSnapshotReader : IReportSnapshotSource
     /// built.
     /// </summary>
     private Task<ReportDataSnapshot> TreeWorkOrderPrint(ReportPrintFilter input, CancellationToken ct) =>
-        new TreeWorkOrderService(arhn ?? throw new InvalidOperationException("Üretim servisi bulunamadı."))
+        new TreeWorkOrderService(productions ?? throw new InvalidOperationException("Üretim servisi bulunamadı."))
             .Print(input, ct);
 
     private static bool WarehousePrintMode(ReportPrintFilter f) =>
@@ -152,14 +152,14 @@ internal sealed partial class ReportSnapshotReader : IReportSnapshotSource
         && input.CashIds?.Length is not > 0 && input.MaterialIds?.Length is not > 0
         && input.ProjectIds?.Length is not > 0 && input.Departments?.Length is not > 0
         && input.Visibility is "all" && input.PendingOnly is not true
-        ? new WeighbridgeService(argo, argp, argq,
-            argu ?? new Microsoft.Extensions.Configuration.ConfigurationBuilder().Build())
+        ? new WeighbridgeService(menu, identities, settings,
+            configuration ?? new Microsoft.Extensions.Configuration.ConfigurationBuilder().Build())
             .Print(input.WeighbridgeMode ?? "tickets", input.DocumentId, ct)
         : throw new ArgumentException("Kantar fişi baskısında tek fiş seçin; ek filtre kullanılamaz.");
 
     private Task<ReportDataSnapshot> WorkOrderPrint(ReportPrintFilter input, CancellationToken ct)
     {
-        var service = new WorkOrderService(argo, argp, argq, argu
+        var service = new WorkOrderService(menu, identities, settings, configuration
             ?? new Microsoft.Extensions.Configuration.ConfigurationBuilder().Build());
         return service.Print(input, ct);
     }

@@ -10,9 +10,9 @@ internal sealed partial class ReportSnapshotReader : IReportSnapshotSource
     private async Task<ReportDataSnapshot> CreateWarehouseSnapshot(ReportPrintFilter input, CustomerAccess access, CancellationToken ct)
     {
         if (input.DocumentId <= 0) throw new CardRuleException("Yazdırılacak kaydı seçin.");
-        await using var conn = store.SirketBaglantisiOlustur();
+        await using var conn = menu.SirketBaglantisiOlustur();
         await conn.OpenAsync(ct);
-        var c = new BankContext(store.SirketNo, store.AktifSirket.Id, store.AktifKullanici.Id, store.AktifKullanici.DisplayName, access);
+        var c = new BankContext(menu.SirketNo, menu.AktifSirket.Id, menu.AktifKullanici.Id, menu.AktifKullanici.DisplayName, access);
         // Pallet vouchers return early, before the material access check.
         if (input.Module == 27)
         {
@@ -35,7 +35,7 @@ internal sealed partial class ReportSnapshotReader : IReportSnapshotSource
         {
             // The detail row is filtered by company code as well as Id. A missing row counts as
             // access denied, not as "not found".
-            selected = (await SqlRowReader.Read(conn, null, "SELECT * FROM dbo.PaketlemeDetaylari WHERE Id=@id AND SirketKodu=@company", settings.CommandTimeoutSeconds, ct, ("@id", input.DocumentId), ("@company", store.SirketNo))).SingleOrDefault() ?? throw new ErpAccessDeniedException();
+            selected = (await SqlRowReader.Read(conn, null, "SELECT * FROM dbo.PaketlemeDetaylari WHERE Id=@id AND SirketKodu=@company", settings.CommandTimeoutSeconds, ct, ("@id", input.DocumentId), ("@company", menu.SirketNo))).SingleOrDefault() ?? throw new ErpAccessDeniedException();
             packageId = Convert.ToInt32(selected["PaketId"] ?? 0);
         }
         // If the detail row has no PaketId (null or 0), there is no header: the summary is left
@@ -46,11 +46,11 @@ internal sealed partial class ReportSnapshotReader : IReportSnapshotSource
             : await readers.Read(conn, null, access, packageId, ct);
         var materials = (await readers.Materials(conn, null, access, ct)).ToDictionary(r => Convert.ToInt32(r["id"]));
         if (head.Item2.Any(r => !materials.ContainsKey(Convert.ToInt32(r["MalzemeId"])))) throw new ErpAccessDeniedException();
-        await using var sys = store.SistemBaglantisiOlustur();
+        await using var sys = menu.SistemBaglantisiOlustur();
         await sys.OpenAsync(ct);
         // The company name comes from the system database, not the company connection. Single
         // throws if the active company row is missing.
-        var company = (await SqlRowReader.Read(sys, null, "SELECT Adi,TicariUnvani FROM dbo.Sirketler WHERE ID=@id", settings.CommandTimeoutSeconds, ct, ("@id", store.AktifSirket.Id))).Single();
+        var company = (await SqlRowReader.Read(sys, null, "SELECT Adi,TicariUnvani FROM dbo.Sirketler WHERE ID=@id", settings.CommandTimeoutSeconds, ct, ("@id", menu.AktifSirket.Id))).Single();
         var cols = new[] { new ReportDataColumn("Id", "int"), new ReportDataColumn("SirketKodu", "string"), new ReportDataColumn("Tarih", "dateTime"), new ReportDataColumn("PaketKodu", "string"), new ReportDataColumn("Aciklama", "string"), new ReportDataColumn("Olusturan", "string"), new ReportDataColumn("OlusturmaTarihi", "dateTime"), new ReportDataColumn("SirketAdi", "string"), new ReportDataColumn("SirketUnvani", "string") };
         // The summary holds exactly the columns in cols. Header fields that are missing become
         // null, and every field is null when there is no header.
