@@ -42,7 +42,7 @@ sealed partial class BankLiveStore
     {
         // An account not in the caller's list is reported as access denied.
         var account=(await Accounts(null,ct)).SingleOrDefault(a=>a.Id==accountId)??throw new ErpAccessDeniedException();
-        var rows=await SqlRowReader.Read(connection,(SqlTransaction?)null,"SELECT * FROM dbo.BankaHareketCanliTempOb WHERE SirketKodu=@company AND BankaHesapErpId=@account ORDER BY IslemZamaniDT,Id",timeout,ct,
+        var rows=await SqlRowReader.Read(connection,null,"SELECT * FROM dbo.BankaHareketCanliTempOb WHERE SirketKodu=@company AND BankaHesapErpId=@account ORDER BY IslemZamaniDT,Id",timeout,ct,
             ("@company",context.Company),("@account",accountId));
         // Sign splits into sides: -150.25 gives Borc 150.25 and Alacak 0, while +80 gives Alacak
         // 80. Zero leaves both at 0.
