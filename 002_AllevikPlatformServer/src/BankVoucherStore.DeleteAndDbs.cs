@@ -17,8 +17,7 @@ internal sealed partial class BankVoucherStore
     }
     internal async Task<object> DeletePreview(int id, CancellationToken ct)
     {
-        var d = await Open(id,0,ct);
-        return d;
+        return await Open(id,0,ct);
     }
     internal async Task Delete(BankVoucherCommand input, CancellationToken ct,SqlTransaction? external=null)
     {
