@@ -106,15 +106,15 @@ public static class ActivityProfitRules
             var open=Stock(materials,movements,group??"",f.From.Date.AddDays(-1),f);
             var close=Stock(materials,movements,group??"",f.To,f);
             var purchase=Sum(rows,1,11);
-            var purchase_return=Sum(rows,6,16);
+            var purchaseReturn=Sum(rows,6,16);
             var sale=Sum(rows,8,7,18);
-            var sale_return=Sum(rows,3,13);
-            var istisha=Sum(rows,9);
-            var eatma=Sum(rows,4);
-            serviceSale+=istisha;
-            serviceBuy+=eatma;
+            var saleReturn=Sum(rows,3,13);
+            var income=Sum(rows,9);
+            var expense=Sum(rows,4);
+            serviceSale+=income;
+            serviceBuy+=expense;
             result.Add(Build(group??"",group!=null?names.GetValueOrDefault(group)??"":"",
-                open,purchase,purchase_return,sale,sale_return,istisha,eatma,close));
+                open,purchase,purchaseReturn,sale,saleReturn,income,expense,close));
         }
         // Service movements not counted in any listed group. Its profit is just this income minus
         // expense.
