@@ -83,11 +83,11 @@ public static class BudgetConsoleRules
             decimal realization = Measure(first.Measure, sales);
             // Sales 75 against a target of 200 give 37.5. A zero target gives 0 instead of
             // dividing by zero.
-            decimal rate2 = target == 0 ? 0 : Math.Round(realization / target * 100, 2, MidpointRounding.AwayFromZero);
+            decimal realizationRate = target == 0 ? 0 : Math.Round(realization / target * 100, 2, MidpointRounding.AwayFromZero);
             DateTime[] startDates = list.Where(p => p.CardFrom.HasValue).Select(p => p.CardFrom!.Value).ToArray();
             DateTime[] endDates = list.Where(p => p.CardTo.HasValue).Select(p => p.CardTo!.Value).ToArray();
             result.Add(new Row(first.Customer ? "Cari Hedef" : "Ürün Hedef", first.Name, first.Measure,
-                target, realization, rate2, target - realization, rate,
+                target, realization, realizationRate, target - realization, rate,
                 Math.Round(realization * rate / 100, 2, MidpointRounding.AwayFromZero),
                 sales.Net, sales.Gross, sales.Quantity, sales.Kg, sales.Boxes, sales.Total,
                 sales.Products, sales.Points,

@@ -49,11 +49,11 @@ public static class CustomerSimulationRules
         double? due = open == 0 ? null : openWeighted / open, billDue = amount == 0 ? null : weighted / amount;
         var dueDate = due is null ? null : (DateTime?)FrameworkAddDays(today, due.Value);
         var maturityDate = billDue is null ? null : (DateTime?)FrameworkAddDays(today, billDue.Value);
-        var days2 = dueDate is null || maturityDate is null ? null : (double?)(dueDate.Value - maturityDate.Value).TotalDays;
+        var differenceDays = dueDate is null || maturityDate is null ? null : (double?)(dueDate.Value - maturityDate.Value).TotalDays;
         // A positive gap means the payment falls before the invoices' average due date. A gap of
         // zero or up to 7 days late gives the plain late message; more than 7 days late gives the
         // strong warning.
-        var message = days2 is null ? "Vade farkı için seçili açık hesap ve tahsilat/ödeme gerekli." : days2 > 0 ? (input.Collection ? "Erken Alınmıştır." : "Erken Ödeme Vade Fatura Vadesinden Daha Erken Kontrol Ediniz.") : days2 < -7 ? (input.Collection ? "Gecikmiş Alınmıştır. Dikkat Kabul Edilemez! Yönetici İle Görüşünüz!" : "Gecikmiş Ödeme. Karşı Firma Ödeme Vadesinde Sorun Çıkarabilir!") : (input.Collection ? "Gecikmiş Alınmıştır." : "Gecikmiş Ödeme.");
-        return new(rows, open, amount, due, billDue, dueDate, maturityDate, days2, message);
+        var message = differenceDays is null ? "Vade farkı için seçili açık hesap ve tahsilat/ödeme gerekli." : differenceDays > 0 ? (input.Collection ? "Erken Alınmıştır." : "Erken Ödeme Vade Fatura Vadesinden Daha Erken Kontrol Ediniz.") : differenceDays < -7 ? (input.Collection ? "Gecikmiş Alınmıştır. Dikkat Kabul Edilemez! Yönetici İle Görüşünüz!" : "Gecikmiş Ödeme. Karşı Firma Ödeme Vadesinde Sorun Çıkarabilir!") : (input.Collection ? "Gecikmiş Alınmıştır." : "Gecikmiş Ödeme.");
+        return new(rows, open, amount, due, billDue, dueDate, maturityDate, differenceDays, message);
     }
 }

@@ -43,7 +43,7 @@ public static class IncomingDispatchUbl
             // Checked before adding, so the 5001st line throws.
             if (lines.Count >= 5000) throw new ArgumentException("İrsaliye kalem sayısı sınırı aşıldı.");
             // Line IDs must be non-empty and unique under an ordinal comparison.
-            string number2 = Text(line, cbc + "ID"); if (number2.Length == 0 || !seen.Add(number2)) throw new ArgumentException("UBL kalem numarası boş veya tekrarlı.");
+            string lineNumber = Text(line, cbc + "ID"); if (lineNumber.Length == 0 || !seen.Add(lineNumber)) throw new ArgumentException("UBL kalem numarası boş veya tekrarlı.");
             // A missing quantity element parses as empty text and throws.
             var quantityNode = line.Element(cbc + "DeliveredQuantity"); decimal quantity = Amount(quantityNode?.Value ?? "", "miktar"); if (quantity == 0) throw new ArgumentException("UBL kalem miktarı sıfır olamaz.");
             var item = line.Element(cac + "Item");
@@ -52,7 +52,7 @@ public static class IncomingDispatchUbl
             var price = prices.SingleOrDefault();
             // The unit falls back from the quantity to the line ID's unitCode. A missing price
             // stays null.
-            lines.Add(new(number2, Text(item?.Element(cac + "SellersItemIdentification"), cbc + "ID"), Text(item, cbc + "Name"), Text(item, cbc + "Description"), quantityNode?.Attribute("unitCode")?.Value ?? line.Element(cbc + "ID")?.Attribute("unitCode")?.Value ?? "", quantity, price is null ? null : Amount(price.Value, "fiyat"), price?.Attribute("currencyID")?.Value ?? ""));
+            lines.Add(new(lineNumber, Text(item?.Element(cac + "SellersItemIdentification"), cbc + "ID"), Text(item, cbc + "Name"), Text(item, cbc + "Description"), quantityNode?.Attribute("unitCode")?.Value ?? line.Element(cbc + "ID")?.Attribute("unitCode")?.Value ?? "", quantity, price is null ? null : Amount(price.Value, "fiyat"), price?.Attribute("currencyID")?.Value ?? ""));
         }
         if (lines.Count == 0) throw new ArgumentException("UBL irsaliyesinde kalem bulunamadı.");
         return new(number, uuid, date, Text(document, cbc + "ProfileID"), Text(document, cbc + "DespatchAdviceTypeCode"), TaxNumber("DespatchSupplierParty"), Party("DespatchSupplierParty"), TaxNumber("DeliveryCustomerParty"), Party("DeliveryCustomerParty"), lines.ToArray());

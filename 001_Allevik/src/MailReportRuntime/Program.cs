@@ -36,7 +36,7 @@ public static class Program
             MailInput input = JsonConvert.DeserializeObject<MailInput>(json);
             byte[] output;
             using (SnapControl snap = new SnapControl())
-            using (MemoryStream output1 = new MemoryStream())
+            using (MemoryStream stream = new MemoryStream())
             {
                 // Throwing here stops a design from loading its own data. ArgumentException keeps
                 // the message visible to the caller.
@@ -77,7 +77,7 @@ public static class Program
                             snap.Document.Fields.Update();
                         }
                     }
-                    snap.SaveDocument(output1, SnapDocumentFormat.Snap);
+                    snap.SaveDocument(stream, SnapDocumentFormat.Snap);
                 }
                 else
                 {
@@ -93,8 +93,8 @@ public static class Program
                         snap.Document.Fields.Update();
                         switch (input.Format)
                         {
-                            case "pdf": snap.ExportToPdf(output1); break;
-                            case "html": snap.ExportDocument(output1, DocumentFormat.Html); break;
+                            case "pdf": snap.ExportToPdf(stream); break;
+                            case "html": snap.ExportDocument(stream, DocumentFormat.Html); break;
                             case "xlsx":
                             case "xls":
                                 // Spreadsheet export goes through a printing link that wraps the
@@ -104,15 +104,15 @@ public static class Program
                                 {
                                     link.PrintingSystemBase = printing;
                                     link.Component = snap;
-                                    if (input.Format == "xlsx") link.ExportToXlsx(output1, new XlsxExportOptions(TextExportMode.Value, false, false) { ExportMode = XlsxExportMode.SingleFile });
-                                    else link.ExportToXls(output1, new XlsExportOptions(TextExportMode.Value, false, false) { ExportMode = XlsExportMode.SingleFile });
+                                    if (input.Format == "xlsx") link.ExportToXlsx(stream, new XlsxExportOptions(TextExportMode.Value, false, false) { ExportMode = XlsxExportMode.SingleFile });
+                                    else link.ExportToXls(stream, new XlsExportOptions(TextExportMode.Value, false, false) { ExportMode = XlsExportMode.SingleFile });
                                 }
                                 break;
                             default: throw new ArgumentException("Snap çıktı türü geçersiz.");
                         }
                     }
                 }
-                output = output1.ToArray();
+                output = stream.ToArray();
             }
             // Checked before Base64 encoding, which grows the size by a third: 60,000,000 bytes
             // become 80,000,000 characters.
