@@ -44,14 +44,13 @@ public static class QualityControl
 
     public static bool Evaluate(int type, decimal value, decimal? start, decimal? end, decimal? exact, decimal? tolerance)
     {
-        var pass = type switch
+        return type switch
         {
             0 => value == 0 || value == 1 ? value == 1 : throw new ArgumentException("Onay / red seçin."),
             1 => start is not null && end is not null && value >= start && value <= end,
             2 => exact is not null && tolerance is not null && value >= exact - tolerance && value <= exact + tolerance,
             _ => throw new CardRuleException("Kalite kontrol madde türü desteklenmiyor.", 409)
         };
-        return pass;
     }
 
     /// <summary>
