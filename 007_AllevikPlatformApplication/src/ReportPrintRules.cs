@@ -158,13 +158,13 @@ public static class ReportPrintRules
             var all = movements.Where(m => m.CashId == account.Id && m.Date <= until).OrderBy(m => m.Date).ThenBy(m => m.Id).ToArray();
             // The project filter applies only to in-range rows. The opening balance always
             // includes every project.
-            var played = all.Where(m => m.Date >= from &&
+            var inRange = all.Where(m => m.Date >= from &&
                 (filter.ProjectIds is not { Length: > 0 } || (m.ProjectId is int project && filter.ProjectIds.Contains(project)))).ToArray();
             var opening = all.Where(m => m.Date < from).Sum(m => m.Debit - m.Credit);
             // Summary closing is opening plus filtered in-range movements. For example, 100 + (50
             // − 20) = 130. Movement mode instead sums every movement up to `until`, ignoring
             // projects, so it can differ from the last running balance.
-            var closing = filter.Type == (int)CashBank.CashBookBalance ? opening + played.Sum(m => m.Debit - m.Credit) : all.Sum(m => m.Debit - m.Credit);
+            var closing = filter.Type == (int)CashBank.CashBookBalance ? opening + inRange.Sum(m => m.Debit - m.Credit) : all.Sum(m => m.Debit - m.Credit);
             var running = opening;
             if (filter.Type == (int)CashBank.CashBookBalance)
             {
@@ -172,7 +172,7 @@ public static class ReportPrintRules
                 {
                     // Borc and Alacak are in-range totals. Tutar and YuruyenBakiye both carry the
                     // closing balance.
-                    r["Borc"] = played.Sum(m => m.Debit); r["Alacak"] = played.Sum(m => m.Credit); r["YuruyenBakiye"] = r["Tutar"] = closing;
+                    r["Borc"] = inRange.Sum(m => m.Debit); r["Alacak"] = inRange.Sum(m => m.Credit); r["YuruyenBakiye"] = r["Tutar"] = closing;
                     r["Tarih"] = filter.To!.Value.ToDateTime(TimeOnly.MinValue);
                     rows.Add(r);
                 }
@@ -180,7 +180,7 @@ public static class ReportPrintRules
             }
             else
             {
-                foreach (var m in played)
+                foreach (var m in inRange)
                 {
                     running += m.Debit - m.Credit;
                     var values = Row(account, opening, closing);
@@ -196,7 +196,7 @@ public static class ReportPrintRules
                 }
                 // An account with no in-range movements still prints one carry-forward row. Its
                 // running balance stays equal to the opening balance.
-                if (played.Length == 0)
+                if (inRange.Length == 0)
                 {
                     var values = Row(account, opening, closing);
                     values["FisTuru"] = "Devir"; values["Aciklama"] = "Devir"; values["Tarih"] = filter.To!.Value.ToDateTime(TimeOnly.MinValue);
