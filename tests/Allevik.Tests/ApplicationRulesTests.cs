@@ -131,7 +131,7 @@ public class ApplicationRulesTests
         var options = new PurchaseDisputeOptions(1, 2, 0);
         // 12 invoiced against 10 accepted at 5 is a quantity difference of 10 on a basis of 50.
         var line = PurchaseDisputeRules.Order(1, 1, null, 1, true, 10, 12, 5, 5, 10, options);
-        Assert.Equal((1, true, 10m), ((int)line.Status, line.Exceeded, line.QuantityDifference));
+        Assert.Equal((1, true, 10m), (line.Status, line.Exceeded, line.QuantityDifference));
         var decision = PurchaseDisputeRules.Decide([line], null, false, 0, 0, false);
         Assert.True(decision.Blocked);
         // Released before with the same differences: the release holds.

@@ -23,7 +23,7 @@ public sealed class EDispatchBridgeTests : IDisposable
         var configuration = directory.Parent!.Name;
         while (!File.Exists(Path.Combine(directory.FullName, "Allevik.sln"))) directory = directory.Parent!;
         var bridge = Path.Combine(directory.FullName, "002_AllevikPlatformServer", "bin", configuration, "net10.0", "Configuration", "ElectronicBridge", "ObroTia.exe");
-        transport = new(new ConfigurationBuilder().AddInMemoryCollection([KeyValuePair.Create("Erp:ElectronicBridgePath", (string?)bridge)]).Build());
+        transport = new(new ConfigurationBuilder().AddInMemoryCollection([KeyValuePair.Create("Erp:ElectronicBridgePath", bridge)]).Build());
     }
 
     public void Dispose() => providers.StopAsync().GetAwaiter().GetResult();

@@ -109,7 +109,7 @@ public class FinanceTests
     public void GridValuesReadTextAndNumbersAlike()
     {
         var change = System.Text.Json.JsonSerializer.Deserialize<CurrencyTypeChange>("""{"Kodu":"USD","Oran1":"1.234,5","Oran2":2.5,"Oran3":"","Sira":"3","AnaParaBirimi":true,"DocumentDate":"31.01.2026"}""")!;
-        Assert.Equal((1234.5m, 2.5m, (decimal?)null, 3, "true"), (change.Oran1!.Value.Value, change.Oran2!.Value.Value, change.Oran3!.Value.Value, change.Sira!.Value.Value, change.AnaParaBirimi!.Value.Value));
+        Assert.Equal((1234.5m, 2.5m, null, 3, "true"), (change.Oran1!.Value.Value, change.Oran2!.Value.Value, change.Oran3!.Value.Value, change.Sira!.Value.Value, change.AnaParaBirimi!.Value.Value));
         Assert.Equal(new DateTime(2026, 1, 31), change.DocumentDate!.Value.Value);
         Assert.Null(change.Oran4);
         Assert.Throws<System.Text.Json.JsonException>(() => System.Text.Json.JsonSerializer.Deserialize<CurrencyTypeChange>("""{"Oran1":"bir"}"""));
