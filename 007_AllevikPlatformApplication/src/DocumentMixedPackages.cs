@@ -53,11 +53,11 @@ public static class DocumentReverseAmounts{
         // Rates below 100 keep every gross-up divisor nonzero.
         if(total<0||quantity<=0||vat<0||vat>100||discounts==null||discounts.Length!=6||discounts.Any(d=>d>=100)||generalDiscount<0||generalDiscount>=100)throw new CardRuleException("Genel tutardan hesaplama için pozitif miktar ve %100'den küçük iskontolar gerekir; tutar negatif olamaz.",400,null);
         try{
-            // Here amount is the VAT part and vatTotal is the pre-VAT net. A total of 118 at 18%
+            // Here tax is the VAT part and net is the pre-VAT net. A total of 118 at 18%
             // gives 18 and 100. One 20% discount grosses 100 up to 125, and quantity 5 gives 25
             // each.
-            var gross=(double)total;var amount=gross-gross/(100+(double)vat)*100;var vatTotal=gross-amount;var mutual=vatTotal;
-            mutual=mutual*100/(100-(double)generalDiscount);foreach(var d in discounts.Reverse())mutual=mutual*100/(100-(double)d);return ((decimal)mutual,(decimal)vatTotal,(decimal)amount,(decimal)(mutual/(double)quantity));
+            var gross=(double)total;var tax=gross-gross/(100+(double)vat)*100;var net=gross-tax;var undiscounted=net;
+            undiscounted=undiscounted*100/(100-(double)generalDiscount);foreach(var d in discounts.Reverse())undiscounted=undiscounted*100/(100-(double)d);return ((decimal)undiscounted,(decimal)net,(decimal)tax,(decimal)(undiscounted/(double)quantity));
         }catch(OverflowException){throw new CardRuleException("Genel tutardan hesaplama sayısal sınırı aşıyor.",400,null);}
     }
 }
