@@ -30,7 +30,7 @@ namespace Allevik.ReportDesigner {
   /// claimed on the spot. For example, a hyphenated, upper-case GUID passes when it lower-cases to
   /// the session's 32 hex digits. Any other ID must already be owned by this session and unexpired.
   /// </summary>
-  static bool Allowed(string type,string id){var session=Current();Guid item;var kind=type=="report"&&(id==session||Guid.TryParse(id,out item)&&item.ToString("N")==session);if(kind){Claim(type,id,session);return true;}return !String.IsNullOrEmpty(id)&&owners.TryGetValue(Key(type,id),out var owner)&&owner.Session==Current()&&owner.Expires>DateTime.UtcNow;}
+  static bool Allowed(string type,string id){var session=Current();Guid guid;var sessionReport=type=="report"&&(id==session||Guid.TryParse(id,out guid)&&guid.ToString("N")==session);if(sessionReport){Claim(type,id,session);return true;}return !String.IsNullOrEmpty(id)&&owners.TryGetValue(Key(type,id),out var owner)&&owner.Session==Current()&&owner.Expires>DateTime.UtcNow;}
   static string OwnerOf(string type,string id){if(!owners.TryGetValue(Key(type,id),out var owner)||owner.Expires<=DateTime.UtcNow)throw new UnauthorizedAccessException();return owner.Session;}
   void Opening(string reportId,string documentId){var session=Current();Claim("report",reportId,session);if(!String.IsNullOrEmpty(documentId))Claim("document",documentId,session);}
   public override void ReportOpening(string id,string documentId,DevExpress.XtraReports.UI.XtraReport report){Opening(id,documentId);ScopedReportStorage.BindPreview(report);}
