@@ -312,8 +312,8 @@ namespace Allevik.ReportRuntime
             // Dependencies of the executable are resolved from its own folder.
             AppDomain.CurrentDomain.AssemblyResolve += (s, e) =>
             {
-                var item = Path.Combine(directory, new AssemblyName(e.Name).Name + ".dll");
-                return File.Exists(item) ? Assembly.LoadFrom(item) : null;
+                var path = Path.Combine(directory, new AssemblyName(e.Name).Name + ".dll");
+                return File.Exists(path) ? Assembly.LoadFrom(path) : null;
             };
             var assembly = Assembly.LoadFrom(executable);
             // The namespace depends on the class: XtraReportLotYazdir sits under ModulDepo, four
