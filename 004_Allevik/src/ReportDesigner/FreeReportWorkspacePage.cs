@@ -72,7 +72,7 @@ namespace Allevik.ReportDesigner {
             form.Controls.Add(new LiteralControl("<header><strong>" + HttpUtility.HtmlEncode((string)info["name"]) + "</strong>"));
             // Print reuses the PDF export. The spreadsheet mode offers no HTML, and the dashboard
             // mode gets no export buttons.
-            if(!filterOnly && mode != 3) foreach(string f in mode == 4 ? new[] { "xlsx", "xls", "pdf", "print" } : new[] { "xlsx", "xls", "pdf", "html", "print" }) { string kind=f; Button export=Action(f=="print"?"Yazdır":f.ToUpperInvariant(),()=>Export(kind=="print"?"pdf":kind)); export.Attributes["data-free-export"]="true"; if(f=="print") export.Attributes["data-free-print"]="true"; form.Controls.Add(export); }
+            if(!filterOnly && mode != 3) foreach(string f in mode == 4 ? new[] { "xlsx", "xls", "pdf", "print" } : new[] { "xlsx", "xls", "pdf", "html", "print" }) { Button export=Action(f=="print"?"Yazdır":f.ToUpperInvariant(),()=>Export(f=="print"?"pdf":f)); export.Attributes["data-free-export"]="true"; if(f=="print") export.Attributes["data-free-print"]="true"; form.Controls.Add(export); }
             if (!filterOnly && mode == 4) { Button merge = Action("Rapor Oluştur (Mail Merge)", Merge); merge.Attributes["data-free-export"] = "true"; form.Controls.Add(merge); }
             form.Controls.Add(new LiteralControl("</header><div id='status' role='alert'>"));
             status = new Literal(); form.Controls.Add(status);
