@@ -128,8 +128,8 @@ public static class BudgetRules
             // The list is read from deger1 before deger1 is rewritten below. Lines are trimmed and
             // blank lines are dropped.
             var vals = ((string)values["deger1"]!).Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-            var v1 = (string)values["deger1"]!;
-            var v2 = (string)values["deger2"]!;
+            var rangeStart = (string)values["deger1"]!;
+            var rangeEnd = (string)values["deger2"]!;
             // GroupTypes comes in pairs: an even index is an "İçerir" list and the next odd index
             // is its "Aralığı" range. k / 2 picks the column. For example, k = 3 gives
             // Kategorikodu with BETWEEN. Reordering GroupTypes or this array changes the generated
@@ -143,7 +143,7 @@ public static class BudgetRules
                 values["deger2"] = "-";
                 values["cumle"] = $"SELECT MalzemeId FROM Malzemeler WHERE SirketKodu=+XXX+ AND {prefix} IN ({string.Join('!', vals.Select(v => "+" + GroupLiteral(v) + "+"))})";
             }
-            else values["cumle"] = $"SELECT MalzemeId FROM Malzemeler WHERE SirketKodu=+XXX+ AND {prefix} BETWEEN +{GroupLiteral(v1)}+ AND +{GroupLiteral(v2)}+";
+            else values["cumle"] = $"SELECT MalzemeId FROM Malzemeler WHERE SirketKodu=+XXX+ AND {prefix} BETWEEN +{GroupLiteral(rangeStart)}+ AND +{GroupLiteral(rangeEnd)}+";
             values["aciklama"] = "";
         }
         return values;
