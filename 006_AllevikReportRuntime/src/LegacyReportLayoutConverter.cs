@@ -109,7 +109,7 @@ namespace Allevik.ReportRuntime
             if (number.Success)
             {
                 decimal value = decimal.Parse(text.TrimEnd('F', 'f', 'D', 'd', 'M', 'm'), CultureInfo.InvariantCulture);
-                return type == null ? (object)value : Convert.ChangeType(value, Nullable.GetUnderlyingType(type) ?? type, CultureInfo.InvariantCulture);
+                return type == null ? value : Convert.ChangeType(value, Nullable.GetUnderlyingType(type) ?? type, CultureInfo.InvariantCulture);
             }
             Match create = Regex.Match(text, @"^new\s+([\w.]+)\s*\((.*)\)$", RegexOptions.Singleline);
             if (create.Success)

@@ -38,7 +38,7 @@ namespace DevExpress.XtraReports.Expressions
 
         private object Or() { object left = And(); while (Take("||") || Take("Or", true)) { object right = And(); left = Truth(left) || Truth(right); } return left; }
         private object And() { object left = Not(); while (Take("&&") || Take("And", true)) { object right = Not(); left = Truth(left) && Truth(right); } return left; }
-        private object Not() => Take("Not", true) || (Peek('!') && !PeekAt(1, '=') && Take("!")) ? (object)!Truth(Not()) : Compare();
+        private object Not() => Take("Not", true) || (Peek('!') && !PeekAt(1, '=') && Take("!")) ? !Truth(Not()) : Compare();
 
         private bool Peek(char c) { Space(); return at < text.Length && text[at] == c; }
         private bool PeekAt(int offset, char c) => at + offset < text.Length && text[at + offset] == c;
@@ -66,7 +66,7 @@ namespace DevExpress.XtraReports.Expressions
 
         private static int? Order(object left, object right)
         {
-            if (left == null || right == null) return left == null && right == null ? 0 : (int?)null;
+            if (left == null || right == null) return left == null && right == null ? 0 : null;
             if (IsNumber(left) && IsNumber(right)) return Convert.ToDecimal(left).CompareTo(Convert.ToDecimal(right));
             if (left is DateTime a && right is DateTime b) return a.CompareTo(b);
             if (left is bool c && right is bool d) return c.CompareTo(d);
@@ -102,7 +102,7 @@ namespace DevExpress.XtraReports.Expressions
         {
             if (left == null || right == null) return null;
             decimal a = Convert.ToDecimal(left, CultureInfo.InvariantCulture), b = Convert.ToDecimal(right, CultureInfo.InvariantCulture);
-            switch (op) { case '+': return a + b; case '-': return a - b; case '*': return a * b; case '/': return b == 0 ? (object)null : a / b; default: return b == 0 ? (object)null : a % b; }
+            switch (op) { case '+': return a + b; case '-': return a - b; case '*': return a * b; case '/': return b == 0 ? null : a / b; default: return b == 0 ? null : a % b; }
         }
 
         private object Primary()
@@ -166,12 +166,12 @@ namespace DevExpress.XtraReports.Expressions
                 case "iif":
                     for (int i = 0; i + 1 < a.Count; i += 2) if (Truth(a[i])) return a[i + 1];
                     return a.Count % 2 == 1 ? a[a.Count - 1] : null;
-                case "isnull": return a.Count == 1 ? (object)(a[0] == null) : a[0] ?? a[1];
+                case "isnull": return a.Count == 1 ? a[0] == null : a[0] ?? a[1];
                 case "isnullorempty": return a[0] == null || (a[0] as string) == "";
                 case "concat": return string.Concat(a.Select(v => Convert.ToString(v, CultureInfo.CurrentCulture)));
                 case "tostr": return Convert.ToString(a[0], CultureInfo.CurrentCulture) ?? "";
-                case "round": return a[0] == null ? null : (object)Math.Round(Convert.ToDecimal(a[0]), a.Count > 1 ? Convert.ToInt32(a[1]) : 0, MidpointRounding.AwayFromZero);
-                case "abs": return a[0] == null ? null : (object)Math.Abs(Convert.ToDecimal(a[0]));
+                case "round": return a[0] == null ? null : Math.Round(Convert.ToDecimal(a[0]), a.Count > 1 ? Convert.ToInt32(a[1]) : 0, MidpointRounding.AwayFromZero);
+                case "abs": return a[0] == null ? null : Math.Abs(Convert.ToDecimal(a[0]));
                 default: throw new NotSupportedException("Unknown function '" + name + "' in expression.");
             }
         }
