@@ -102,11 +102,11 @@ namespace Allevik.Platform.Application
 	/// </summary>
 	public static class PelbetraXmlRules
 	{
-		public static List<PelbetraCariSatir> CarileriOku(XDocument bel)
+		public static List<PelbetraCariSatir> CarileriOku(XDocument document)
 		{
 			var liste = new List<PelbetraCariSatir>();
-			if (bel == null || bel.Root == null) return liste;
-			foreach (var cariEl in bel.Root.Elements("AR_AP"))
+			if (document == null || document.Root == null) return liste;
+			foreach (var cariEl in document.Root.Elements("AR_AP"))
 			{
 				var cari = new PelbetraCariSatir();
 				cari.LogoKodu = Metin(cariEl, "CODE");
@@ -127,11 +127,11 @@ namespace Allevik.Platform.Application
 			return liste;
 		}
 
-		public static List<PelbetraFatura> FaturalariOku(XDocument bel)
+		public static List<PelbetraFatura> FaturalariOku(XDocument document)
 		{
 			var liste = new List<PelbetraFatura>();
-			if (bel == null || bel.Root == null) return liste;
-			foreach (var faturaEl in bel.Root.Elements("INVOICE"))
+			if (document == null || document.Root == null) return liste;
+			foreach (var faturaEl in document.Root.Elements("INVOICE"))
 			{
 				var fatura = new PelbetraFatura();
 				fatura.Tip = TamSayi(faturaEl, "TYPE");
@@ -177,11 +177,11 @@ namespace Allevik.Platform.Application
 			}
 			return liste;
 		}
-		public static List<PelbetraTahsilat> KrediKartiTahsilatlariniOku(XDocument bel)
+		public static List<PelbetraTahsilat> KrediKartiTahsilatlariniOku(XDocument document)
 		{
 			var liste = new List<PelbetraTahsilat>();
-			if (bel == null || bel.Root == null) return liste;
-			foreach (var tahsilatEl in bel.Root.Elements("ARP_VOUCHER"))
+			if (document == null || document.Root == null) return liste;
+			foreach (var tahsilatEl in document.Root.Elements("ARP_VOUCHER"))
 			{
 				var tahsilat = new PelbetraTahsilat();
 				tahsilat.Tur = PelbetraTahsilatTur.KrediKarti;
@@ -224,11 +224,11 @@ namespace Allevik.Platform.Application
 			return liste;
 		}
 
-		public static List<PelbetraTahsilat> NakitTahsilatlariOku(XDocument bel)
+		public static List<PelbetraTahsilat> NakitTahsilatlariOku(XDocument document)
 		{
 			var liste = new List<PelbetraTahsilat>();
-			if (bel == null || bel.Root == null) return liste;
-			foreach (var tahsilatEl in bel.Root.Elements("SD_TRANSACTION"))
+			if (document == null || document.Root == null) return liste;
+			foreach (var tahsilatEl in document.Root.Elements("SD_TRANSACTION"))
 			{
 				var tahsilat = new PelbetraTahsilat();
 				tahsilat.Tur = PelbetraTahsilatTur.Nakit;
@@ -260,14 +260,14 @@ namespace Allevik.Platform.Application
 			return liste;
 		}
 
-		public static List<PelbetraTahsilat> CekSenetTahsilatlariniOku(XDocument bel)
+		public static List<PelbetraTahsilat> CekSenetTahsilatlariniOku(XDocument document)
 		{
 			var liste = new List<PelbetraTahsilat>();
-			if (bel == null || bel.Root == null) return liste;
+			if (document == null || document.Root == null) return liste;
 			// Önce kök altındaki CQPN_ROLL öğeleri, yoksa belgedeki tüm CQPN_ROLL öğeleri taranır.
-			var kayitlar = bel.Root.Elements("CQPN_ROLL");
+			var kayitlar = document.Root.Elements("CQPN_ROLL");
 			// Falls back to searching at any depth when the root has no direct CQPN_ROLL children.
-			if (!kayitlar.Any()) kayitlar = bel.Root.Descendants("CQPN_ROLL");
+			if (!kayitlar.Any()) kayitlar = document.Root.Descendants("CQPN_ROLL");
 			foreach (var rollEl in kayitlar)
 			{
 				var tahsilat = new PelbetraTahsilat();
@@ -304,11 +304,11 @@ namespace Allevik.Platform.Application
 			return liste;
 		}
 
-		public static List<PelbetraUrun> UrunleriOku(XDocument bel)
+		public static List<PelbetraUrun> UrunleriOku(XDocument document)
 		{
 			var liste = new List<PelbetraUrun>();
-			if (bel == null || bel.Root == null) return liste;
-			foreach (var itemEl in bel.Root.Elements("ITEM"))
+			if (document == null || document.Root == null) return liste;
+			foreach (var itemEl in document.Root.Elements("ITEM"))
 			{
 				var urun = new PelbetraUrun();
 				urun.Kodu = Metin(itemEl, "CODE");

@@ -10,16 +10,16 @@ namespace Allevik.Platform.Application
     /// </summary>
     public sealed class ProductTreeCostEngine
     {
-        private Erp_EntitiyEntities keb;
-        private Prices kec;
+        private Erp_EntitiyEntities data;
+        private Prices prices;
 
         public MaliyetResult raporsonuc;
         public decimal AlKalemlerMaliyeti = 0m;
 
         public ProductTreeCostEngine(Erp_EntitiyEntities data, Prices prices)
         {
-            keb = data;
-            kec = prices;
+            this.data = data;
+            this.prices = prices;
         }
         /// <summary>
         /// Builds the cost report for tree id under cost type MaliyetTuru, one of codes 1 to 5 (see
@@ -36,7 +36,7 @@ namespace Allevik.Platform.Application
 
             // Dispose on this class does nothing. So every helper can wrap the same shared
             // instance in its own using block, and the caller's context stays usable afterwards.
-            using (Erp_EntitiyEntities ctx = keb)
+            using (Erp_EntitiyEntities ctx = data)
             {
                 UrunAgaclari ua = null;
                 Malzeme mu = null;
@@ -78,10 +78,10 @@ namespace Allevik.Platform.Application
                     // Rates are looked up for today's date, and a missing rate comes back as 0.
                     // Every later division by a 0 rate throws DivideByZeroException, which the
                     // surrounding try blocks swallow, so the USD and EUR fields stay 0.
-                    try { UsdKuru = kec.KurAlisGetir(kec.Now, 2, 10); } catch { }
+                    try { UsdKuru = prices.KurAlisGetir(prices.Now, 2, 10); } catch { }
 
                     decimal EuroKuru = 0;
-                    try { EuroKuru = kec.KurAlisGetir(kec.Now, 3, 10); } catch { }
+                    try { EuroKuru = prices.KurAlisGetir(prices.Now, 3, 10); } catch { }
 
                     try
                     {
@@ -311,18 +311,18 @@ namespace Allevik.Platform.Application
             // purchase, production entry, count-surplus entry, carry-over entry. Each source is
             // fetched twice, once for the price and once for its date. sontarih ends up holding
             // the date of the last source tried.
-            try { sonalis = kec.StokSonAlisFiyatiGetirNesne(MalzemeId, kec.Now).Fiyat; sontarih = kec.StokSonAlisFiyatiGetirNesne(MalzemeId, kec.Now).Tarih; } catch { }
+            try { sonalis = prices.StokSonAlisFiyatiGetirNesne(MalzemeId, prices.Now).Fiyat; sontarih = prices.StokSonAlisFiyatiGetirNesne(MalzemeId, prices.Now).Tarih; } catch { }
             if (sonalis == 0)
             {
-                try { sonalis = kec.StokSonUretimdenGirisFiyatiGetirNesne(MalzemeId, kec.Now).Fiyat; sontarih = kec.StokSonUretimdenGirisFiyatiGetirNesne(MalzemeId, kec.Now).Tarih; } catch { }
+                try { sonalis = prices.StokSonUretimdenGirisFiyatiGetirNesne(MalzemeId, prices.Now).Fiyat; sontarih = prices.StokSonUretimdenGirisFiyatiGetirNesne(MalzemeId, prices.Now).Tarih; } catch { }
             }
             if (sonalis == 0)
             {
-                try { sonalis = kec.StokSonDepoGirisFisiSayimFazlasiGirisFiyatiGetirNesne(MalzemeId, kec.Now).Fiyat; sontarih = kec.StokSonDepoGirisFisiSayimFazlasiGirisFiyatiGetirNesne(MalzemeId, kec.Now).Tarih; } catch { }
+                try { sonalis = prices.StokSonDepoGirisFisiSayimFazlasiGirisFiyatiGetirNesne(MalzemeId, prices.Now).Fiyat; sontarih = prices.StokSonDepoGirisFisiSayimFazlasiGirisFiyatiGetirNesne(MalzemeId, prices.Now).Tarih; } catch { }
             }
             if (sonalis == 0)
             {
-                try { sonalis = kec.StokSonDevirGirisFiyatiGetirNesne(MalzemeId, kec.Now).Fiyat; sontarih = kec.StokSonDevirGirisFiyatiGetirNesne(MalzemeId, kec.Now).Tarih; } catch { }
+                try { sonalis = prices.StokSonDevirGirisFiyatiGetirNesne(MalzemeId, prices.Now).Fiyat; sontarih = prices.StokSonDevirGirisFiyatiGetirNesne(MalzemeId, prices.Now).Tarih; } catch { }
             }
 
             // FIFO
@@ -330,7 +330,7 @@ namespace Allevik.Platform.Application
             {
                 // The FIFO unit price is fetched outside the try, so a failing lookup throws to
                 // the caller. A material with no FIFO entry costs 0.
-                decimal f = kec.StokFifoDegeriGetirBrmFiyat(MalzemeId, kec.Now, "", "", false);
+                decimal f = prices.StokFifoDegeriGetirBrmFiyat(MalzemeId, prices.Now, "", "", false);
                 try { ToplamMaliyet = Convert.ToDecimal(BrutMiktar) * Convert.ToDecimal(BrmCarpan) * f; } catch { }
             }
             // Son Alış
@@ -345,7 +345,7 @@ namespace Allevik.Platform.Application
                 // price's date, then back at today's rate. Example: a last price of 300 when the
                 // rate was 30 is 10 per unit; at today's 35 that is 350, so BrutMiktar 2 with
                 // BrmCarpan 1 costs 700. With no rate for that date, the plain last price is used.
-                decimal alısdovizkurltry = kec.KurAlisGetir(sontarih, 2, 10);
+                decimal alısdovizkurltry = prices.KurAlisGetir(sontarih, 2, 10);
                 if (alısdovizkurltry == 0)
                 {
                     try { ToplamMaliyet = Convert.ToDecimal(BrutMiktar) * Convert.ToDecimal(BrmCarpan) * sonalis; } catch { }
@@ -361,7 +361,7 @@ namespace Allevik.Platform.Application
             // Tanımlı Maliyet
             else if (MaliyetTuru == 4)
             {
-                decimal toplammaliyetfiyati = kec.MaliyetFiyatiGetir(MalzemeId, kec.Now, -1, "", "", "");
+                decimal toplammaliyetfiyati = prices.MaliyetFiyatiGetir(MalzemeId, prices.Now, -1, "", "", "");
                 try { ToplamMaliyet = Convert.ToDecimal(BrutMiktar) * Convert.ToDecimal(BrmCarpan) * toplammaliyetfiyati; } catch { }
             }
             // Otomatik Maliyet
@@ -370,7 +370,7 @@ namespace Allevik.Platform.Application
                 // The automatic cost takes the higher of the defined cost and the last price.
                 // Example: defined 120 and last 100 give 120 per unit. A defined cost of 0 leaves
                 // the last price.
-                decimal tanimlimaliyet = kec.MaliyetFiyatiGetir(MalzemeId, kec.Now, -1, "", "", "");
+                decimal tanimlimaliyet = prices.MaliyetFiyatiGetir(MalzemeId, prices.Now, -1, "", "", "");
                 decimal maxsonalis = sonalis;
 
                 if (tanimlimaliyet > sonalis) maxsonalis = tanimlimaliyet;
@@ -391,7 +391,7 @@ namespace Allevik.Platform.Application
         {
             decimal ToplamMaliyet = 0;
 
-            using (Erp_EntitiyEntities ctx = keb)
+            using (Erp_EntitiyEntities ctx = data)
             {
                 int malzemealtoperasyoncount = ctx.MalzemeBasitOperasyon.Where(r => r.MalzemeId == MalzemeId).Count();
                 if (malzemealtoperasyoncount > 0)
@@ -459,7 +459,7 @@ namespace Allevik.Platform.Application
         {
             decimal ToplamMaliyet = 0;
 
-            using (Erp_EntitiyEntities ctx = keb)
+            using (Erp_EntitiyEntities ctx = data)
             {
                 var agac = ctx.UrunAgaclari.FirstOrDefault(p => p.Id == AgacId);
 
@@ -642,7 +642,7 @@ namespace Allevik.Platform.Application
         public decimal MaliyetHesaplaOperasyonu(int Id, int MaliyetTuru, decimal DolarKuruSimdi, decimal AnaMiktar,
                                                 decimal EuroKuruSimdi)
         {
-            using (Erp_EntitiyEntities ctx = keb)
+            using (Erp_EntitiyEntities ctx = data)
             {
                 decimal rr = 0;
 
@@ -734,7 +734,7 @@ namespace Allevik.Platform.Application
         /// </summary>
         public decimal MalzemeBasitMaliyetHesaplaOperasyonu(int MalzemeId, int MaliyetTuru, decimal DolarKuruSimdi, decimal AnaMiktar, decimal EuroKuruSimdi)
         {
-            using (Erp_EntitiyEntities ctx = keb)
+            using (Erp_EntitiyEntities ctx = data)
             {
                 decimal rr = 0;
 
