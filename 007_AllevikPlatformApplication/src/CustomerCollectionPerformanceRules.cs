@@ -27,7 +27,7 @@ public static class CustomerCollectionPerformanceRules
             var amount=Eg("TutarTry");e["TutarTry"]=e["Tutar"]=amount;foreach(var k in new[]{"DovizliTutar","ValorTutar","Alacak","Borc"})e[k]=Eg(k);e["ValorGun"]=amount==0?0:g.Sum(r=>CustomerGuideReportRules.Number(r,"ValorGun")*CustomerGuideReportRules.Number(r,"TutarTry"))/amount;
             // Dates are TutarTry-weighted by ticks. Weights 100 on day 0 and 300 on day 4 give day
             // 3. A zero weight total leaves the key absent.
-            foreach(var key in new[]{"Vade","KapatanVade","Tarih"}){var valid=g.Where(r=>r.GetValueOrDefault(key)is DateTime).ToArray();var total=valid.Sum(r=>CustomerGuideReportRules.Number(r,"TutarTry"));if(total!=0)e[key]=new DateTime((long)(valid.Sum(r=>(decimal)((DateTime)r[key]!).Ticks*CustomerGuideReportRules.Number(r,"TutarTry"))/total));}
+            foreach(var key in new[]{"Vade","KapatanVade","Tarih"}){var valid=g.Where(r=>r.GetValueOrDefault(key)is DateTime).ToArray();var total=valid.Sum(r=>CustomerGuideReportRules.Number(r,"TutarTry"));if(total!=0)e[key]=new DateTime((long)(valid.Sum(r=>((DateTime)r[key]!).Ticks*CustomerGuideReportRules.Number(r,"TutarTry"))/total));}
             e["TurAdi"]="Cari Kümüle";e["No"]=g.Count().ToString();e["Aciklama"]=g.Count()+" belge";output.Add(e);
         }return output;
     }
