@@ -2,7 +2,7 @@ using System.Data;
 using Microsoft.Data.SqlClient;
 
 namespace Allevik.Platform.Server;
-internal sealed partial class MobileFieldStore(SqlConnection c,string? co,string approvalIds,int scale,CustomerAccess? access=null,string? company=null,Func<string,CancellationToken,Task<MobileReportDatabase>>? reports=null) {
+internal sealed partial class MobileFieldStore(SqlConnection c,string? co,string department,int commandTimeout,CustomerAccess? access=null,string? company=null,Func<string,CancellationToken,Task<MobileReportDatabase>>? reports=null) {
 internal int ApprovalType{get;set;}=80;
 internal static string WarningSummary(IEnumerable<string> details)=>OrderControlStore.WarningSummary(details);
 /// <summary>
@@ -76,8 +76,8 @@ if(action=="reset-transfer")await Rows("UPDATE dbo.ST_TABLO_TAHSILATFIS SET NETS
 else{var lines=await CollectionLines(row.Id,t,ct,false);if(action=="delete-line"&&!lines.Any(d=>Integer(d,"ID")==input.Line))throw new ErpAccessDeniedException();
 // Each line passes its own reference check before it is deleted. For delete, all lines go before
 // the header.
-foreach(var d in lines.Where(d=>action=="delete"||Integer(d,"ID")==input.Line)){int id=Integer(d,"ID");await SqlRecordReferenceGuard.DemandNone(c,t,scale,"ST_TABLO_TAHSILATDETAY","ID",id,["MobilTahsilatDetayId"],(_,_,_)=>false,ct);await Rows("DELETE dbo.ST_TABLO_TAHSILATDETAY WHERE ID=@line AND FISID=@id",t,ct,("@line",id),("@id",row.Id));}
-if(action=="delete"){await SqlRecordReferenceGuard.DemandNone(c,t,scale,"ST_TABLO_TAHSILATFIS","ID",row.Id,["MobilTahsilatId","MobilTahsilatFisId"],(schema,table,column)=>schema=="dbo"&&table=="ST_TABLO_TAHSILATDETAY"&&column=="FISID",ct);await Rows("DELETE dbo.ST_TABLO_TAHSILATFIS WHERE ID=@id",t,ct,("@id",row.Id));}}
+foreach(var d in lines.Where(d=>action=="delete"||Integer(d,"ID")==input.Line)){int id=Integer(d,"ID");await SqlRecordReferenceGuard.DemandNone(c,t,commandTimeout,"ST_TABLO_TAHSILATDETAY","ID",id,["MobilTahsilatDetayId"],(_,_,_)=>false,ct);await Rows("DELETE dbo.ST_TABLO_TAHSILATDETAY WHERE ID=@line AND FISID=@id",t,ct,("@line",id),("@id",row.Id));}
+if(action=="delete"){await SqlRecordReferenceGuard.DemandNone(c,t,commandTimeout,"ST_TABLO_TAHSILATFIS","ID",row.Id,["MobilTahsilatId","MobilTahsilatFisId"],(schema,table,column)=>schema=="dbo"&&table=="ST_TABLO_TAHSILATDETAY"&&column=="FISID",ct);await Rows("DELETE dbo.ST_TABLO_TAHSILATFIS WHERE ID=@id",t,ct,("@id",row.Id));}}
 await Log(t,user,name,row.Id,action=="reset-transfer"?"Mobil tahsilat aktarım işareti kaldırıldı; mali kayıtlar korundu":(action=="delete-line"?"Mobil tahsilat kalemi silindi; mali kayıtlar korundu":"Mobil tahsilat havuz kaydı silindi; mali kayıtlar korundu"),false,ct,action!="reset-transfer");}
 // reauthorize runs after all work and before commit.
 if(reauthorize!=null)await reauthorize();await t.CommitAsync(ct);return new{ok=true,rows=input.Rows.Length};}
