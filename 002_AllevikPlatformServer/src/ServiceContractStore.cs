@@ -44,18 +44,7 @@ internal sealed class ServiceContractStore(SqlConnection connection, BankContext
         else if (input.Action == "state")
         {
             if (input.State is < 0 or > 3) throw new ArgumentException("Sözleşme durumu geçersiz.");
-            // State 0 or 2 cannot be set while any period is invoiced.
-            if (input.State is 0 or 2 && graph.Periods.Any(p => p["Faturalandi"] is true)) throw new ArgumentException("Faturalanmış hareketler var. Önce faturalamayı iptal edin.");
-            if (input.State == 2)
-            {
-                // The linked customer transactions are locked first. Any row from another company
-                // rejects the whole change, and each linked customer must pass the access check
-                // before anything is deleted.
-                var links = await Rows(tx, "SELECT * FROM dbo.CariHareketleri WITH(UPDLOCK,HOLDLOCK) WHERE SozlesmeId=@id", ct, ("@id", input.Id));
-                if (links.Any(r => S(r, "SirketKodu") != _context.Company)) throw new ErpAccessDeniedException();
-                foreach (var link in links) await Customer(I(link, "CariId"), tx, ct);
-                await Rows(tx, "DELETE dbo.CariHareketleri WHERE SozlesmeId=@id AND SirketKodu=@company", ct, ("@id", input.Id));
-            }
+            await ChangeState(input.Id, input.State.Value, graph.Periods, tx, ct);
             // States 0 and 3 store fixed texts, and the others take their text from States.
             await Rows(tx, "UPDATE dbo.HizmetSozlesmeleri SET DurumKodu=@state,Durumu=@name WHERE Id=@id AND SirketKodu=@company", ct, ("@id", input.Id), ("@state", input.State), ("@name", input.State == 0 ? "Yeni Bekliyor" : input.State == 3 ? "Kapandı." : ServiceContractRules.States[input.State!.Value]));
         }
@@ -192,6 +181,22 @@ private Task<List<Dictionary<string, object?>>> Rows(SqlTransaction? tx, string 
     }
 
 
+    private async Task ChangeState(int id, int state, List<Dictionary<string, object?>> periods, SqlTransaction tx, CancellationToken ct)
+    {
+        // State 0 or 2 cannot be set while any period is invoiced.
+        if (state is 0 or 2 && periods.Any(p => p["Faturalandi"] is true)) throw new ArgumentException("Faturalanmış hareketler var. Önce faturalamayı iptal edin.");
+        if (state == 2)
+        {
+            // The linked customer transactions are locked first. Any row from another company
+            // rejects the whole change, and each linked customer must pass the access check
+            // before anything is deleted.
+            var links = await Rows(tx, "SELECT * FROM dbo.CariHareketleri WITH(UPDLOCK,HOLDLOCK) WHERE SozlesmeId=@id", ct, ("@id", id));
+            if (links.Any(r => S(r, "SirketKodu") != _context.Company)) throw new ErpAccessDeniedException();
+            foreach (var link in links) await Customer(I(link, "CariId"), tx, ct);
+            await Rows(tx, "DELETE dbo.CariHareketleri WHERE SozlesmeId=@id AND SirketKodu=@company", ct, ("@id", id));
+        }
+    }
+
     internal async Task<int> Save(ServiceContractSave input, CancellationToken ct)
     {
         ServiceContractRules.Validate(input);
@@ -202,17 +207,7 @@ private Task<List<Dictionary<string, object?>>> Rows(SqlTransaction? tx, string 
         if ((input.Id > 0 ? old.Version : MerchStore.Version()) != input.Version) throw new CardRuleException("Sözleşme veya bağlı kayıtlar değişti. Yeniden açın.", 409);
         await Customer(input.CustomerId, tx, ct);
         // A changed state follows the same rules as the state command.
-        if (input.Id > 0 && I(old.Header, "DurumKodu") != input.State)
-        {
-            if (input.State is 0 or 2 && old.Periods.Any(p => p["Faturalandi"] is true)) throw new ArgumentException("Faturalanmış hareketler var. Önce faturalamayı iptal edin.");
-            if (input.State == 2)
-            {
-                var links = await Rows(tx, "SELECT * FROM dbo.CariHareketleri WITH(UPDLOCK,HOLDLOCK) WHERE SozlesmeId=@id", ct, ("@id", input.Id));
-                if (links.Any(r => S(r, "SirketKodu") != _context.Company)) throw new ErpAccessDeniedException();
-                foreach (var link in links) await Customer(I(link, "CariId"), tx, ct);
-                await Rows(tx, "DELETE dbo.CariHareketleri WHERE SozlesmeId=@id AND SirketKodu=@company", ct, ("@id", input.Id));
-            }
-        }
+        if (input.Id > 0 && I(old.Header, "DurumKodu") != input.State) await ChangeState(input.Id, input.State, old.Periods, tx, ct);
         // Editing starts from the stored header, so columns the form does not set keep their
         // values.
         var values = input.Id > 0 ? new Dictionary<string, object?>(old.Header) : [];
