@@ -66,9 +66,10 @@ internal sealed class LogWorkspaceService(FormMenu menu,ErpIdentityService ident
     }
     /// <summary>
     /// The length cap keeps oversized input from being hashed. The digest is compared in constant
-    /// time. The token lasts two hours for this user and company only.
+    /// time; Platform:NavigationLogPasswordSha256 (hex) replaces the built-in one. The token lasts
+    /// two hours for this user and company only.
     /// </summary>
-    internal async Task<object> Unlock(LogWorkspaceUnlock input,CancellationToken ct){await Demand("navigation",ct);if(input.Password is null||input.Password.Length>256||!CryptographicOperations.FixedTimeEquals(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(input.Password)),Convert.FromHexString("915ca7bbdc8a04041742a9b5473c0c74d8e2e3e0641582be1212869c3805439f")))throw new CardRuleException("Parola hatalı.",403);return new{token=Protector.Protect(Scope+"|"+DateTimeOffset.UtcNow.AddHours(2).Ticks)};}
+    internal async Task<object> Unlock(LogWorkspaceUnlock input,CancellationToken ct){await Demand("navigation",ct);if(input.Password is null||input.Password.Length>256||!CryptographicOperations.FixedTimeEquals(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(input.Password)),Convert.FromHexString(configuration["Platform:NavigationLogPasswordSha256"]??"915ca7bbdc8a04041742a9b5473c0c74d8e2e3e0641582be1212869c3805439f")))throw new CardRuleException("Parola hatalı.",403);return new{token=Protector.Protect(Scope+"|"+DateTimeOffset.UtcNow.AddHours(2).Ticks)};}
     internal async Task<object> List(string mode,LogWorkspaceQuery input,CancellationToken ct){
         if(mode=="webapp"){await Demand(mode,ct);CheckScope(input.Scope);var webRows=await new WebAppLogReader(environment.ContentRootPath).Read(input.From,input.To,menu.AktifSirket!.Id.ToString(CultureInfo.InvariantCulture),input.Add,ct);return webRows;}
         // Filters are validated before the demo shortcut, so demo still rejects bad input.
