@@ -370,7 +370,6 @@ internal class Program
         builder.Services.AddScoped<ErpPartnerAccountsApi>();
         builder.Services.AddScoped<PosSalePosting>();
         builder.Services.AddScoped<SupportToolsService>();
-        builder.Services.AddScoped<WebValsaFenGatewayApproval>();
         builder.Services.AddScoped<VehicleServiceDocumentApi>();
         builder.Services.AddScoped<RetailAgentProductRuleQuery>();
         builder.Services.AddScoped<RetailAgentProductRuleWrite>();

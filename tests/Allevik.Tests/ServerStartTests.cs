@@ -3,6 +3,7 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace Allevik.Tests;
@@ -74,5 +75,16 @@ public class ServerStartTests
         page = await client.GetFromJsonAsync<JsonElement>("/api/cariler?search=ege");
         Assert.Equal(1, page.GetProperty("total").GetInt32());
         Assert.Equal(HttpStatusCode.BadRequest, (await client.GetAsync("/api/cariler?status=bogus")).StatusCode);
+    }
+
+    // The gateway approval gets its typed client (5 s), not the default one.
+    [Fact]
+    public void GatewayApprovalGetsItsConfiguredClient()
+    {
+        Start(true, null, out var services);
+        using var scope = services.CreateScope();
+        var approval = scope.ServiceProvider.GetRequiredService<Allevik.Platform.Server.WebValsaFenGatewayApproval>();
+        var http = (HttpClient)typeof(Allevik.Platform.Server.WebValsaFenGatewayApproval).GetField("http", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(approval)!;
+        Assert.Equal(TimeSpan.FromSeconds(5), http.Timeout);
     }
 }
