@@ -54,9 +54,9 @@ internal sealed class CustomerLifecycleStore(SqlConnection connection, string co
 			turnover.Add(new { period = p, amount = value, rank = found });
 		}
 		await tx.CommitAsync(ct);
-		// Balance is credit minus debit: credit 500 and debit 1200 give -700. The timeline is
-		// re-sorted oldest first by date, source, then id.
-		return new { customer = customer, readOnly = true, asOf = today, totals = totals, balance = Convert.ToDecimal(totals["credit"]) - Convert.ToDecimal(totals["debit"]), averageSettlementDays = average, expectedPayment = average > 0 ? today.AddDays((double)average) : (DateTime?)null, risk = risk, turnover = turnover, timeline = events.OrderBy(r => Convert.ToDateTime(r["date"])).ThenBy(r => Convert.ToString(r["source"])).ThenBy(r => Convert.ToInt32(r["id"])) };
+		// Balance is debit minus credit, as in the customer list: debit 1200 and credit 500 give
+		// 700. The timeline is re-sorted oldest first by date, source, then id.
+		return new { customer = customer, readOnly = true, asOf = today, totals = totals, balance = Convert.ToDecimal(totals["debit"]) - Convert.ToDecimal(totals["credit"]), averageSettlementDays = average, expectedPayment = average > 0 ? today.AddDays((double)average) : (DateTime?)null, risk = risk, turnover = turnover, timeline = events.OrderBy(r => Convert.ToDateTime(r["date"])).ThenBy(r => Convert.ToString(r["source"])).ThenBy(r => Convert.ToInt32(r["id"])) };
 
 		// Every query gets the same company, id and today parameters.
 		Task<List<Dictionary<string, object?>>> Query(string sql) => SqlRowReader.Read(connection, tx, sql, timeout, ct, ("@company", company), ("@id", id), ("@today", today));
