@@ -426,10 +426,10 @@ internal sealed partial class FarmStore(SqlConnection connection, FarmContext co
         foreach (var group in prepared.GroupBy(l => l.Line.MaterialId)) {
             var stockRows = await Rows(t, "SELECT ISNULL(SUM(AnaMiktari*GirisCikisKodu),0) Balance FROM dbo.BelgeDetaylari WITH(UPDLOCK,HOLDLOCK) WHERE SirketKodu=@company AND MalzemeId=@id AND AmbarKodu=@warehouse", ct,
                 ("@company", context.Company), ("@id", group.Key), ("@warehouse", S(warehouse, "AmbarKodu")));
-            // The warehouse balance already contains this document's old outgoing rows, so the old
-            // lines' main quantities are added back. Example: a balance of 40 after an old take of
-            // 10 gives 50 to compare against a new need of 45.
-            var balance = N(stockRows[0], "Balance") + (before?.Lines.Where(l => I(l, "MalzemeId") == group.Key).Sum(l => N(l, "AnaMiktari")) ?? 0);
+            // While the warehouse is unchanged its balance already contains this document's old
+            // outgoing rows, so the old lines' main quantities are added back. Example: a balance
+            // of 40 after an old take of 10 gives 50 to compare against a new need of 45.
+            var balance = N(stockRows[0], "Balance") + (before != null && I(before.Header, "AmbarId") == I(header, "AmbarId") ? before.Lines.Where(l => I(l, "MalzemeId") == group.Key).Sum(l => N(l, "AnaMiktari")) : 0);
             var outgoing = group.Sum(l => l.Main);
             var parametersRows = await Rows(t, "SELECT * FROM dbo.MalzemeAmbarParametreleri WITH(UPDLOCK,HOLDLOCK) WHERE MalzemeId=@id AND AmbarId=@warehouse", ct,
                 ("@id", group.Key), ("@warehouse", I(header, "AmbarId")));
