@@ -245,8 +245,8 @@ internal sealed partial class FarmStore(SqlConnection connection, FarmContext co
             var values = new Dictionary<string, object?> { ["Durumu"] = input.Status }; if (input.Status != 1) values["SonDurumTarihi"] = DateTime.Now;
             Stamp(values, false); await Write(t, Table(mode), "Id", input.Id, values, ct); await Audit(t, mode, input.Id, raw, "Durum", ct);
         } else if (input.Action == "delete") {
-            // An animal referenced by any stock detail row cannot be deleted.
-            if (mode == "animals" && (await Rows(t, "SELECT TOP(1) ID FROM dbo.BelgeDetaylari WITH(UPDLOCK,HOLDLOCK) WHERE HayvanId=@id", ct, ("@id", input.Id))).Count > 0)
+            // An animal referenced by any stock detail row or feed cost allocation cannot be deleted.
+            if (mode == "animals" && (await Rows(t, "SELECT TOP(1) ID FROM dbo.BelgeDetaylari WITH(UPDLOCK,HOLDLOCK) WHERE HayvanId=@id UNION ALL SELECT TOP(1) Id FROM dbo.CiftlikHayvanGiderYansitmalari WITH(UPDLOCK,HOLDLOCK) WHERE HayvanId=@id", ct, ("@id", input.Id))).Count > 0)
                 throw new CardRuleException("Hayvan Silinemez Hareket Görmüş!");
             // Linked feed rows are removed before the header.
             if (snapshot != null) await RemoveFeed(t, snapshot, true, ct);
