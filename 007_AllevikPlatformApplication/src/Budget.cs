@@ -84,12 +84,11 @@ public static class BudgetRules
         foreach (var field in mode.Fields)
         {
             var raw = input.Values.GetValueOrDefault(field.Key) ?? "";
-            // A select or group field left blank while editing skips the Required check only when
-            // its stored value is also empty; that stored value is then carried over unchanged.
-            // Convert.ToString turns a null stored value into an empty string, so null counts as
-            // empty.
+            // A select or group field left blank while editing keeps its stored value, and skips the
+            // Required check, only when that stored value is filled. Convert.ToString turns a null
+            // stored value into an empty string, so null counts as empty.
             var keepExisting = existing is not null && (field.Options is not null || field.Kind == "group")
-                && string.IsNullOrEmpty(raw) && string.IsNullOrEmpty(Convert.ToString(existing.GetValueOrDefault(field.Key)));
+                && string.IsNullOrEmpty(raw) && !string.IsNullOrEmpty(Convert.ToString(existing.GetValueOrDefault(field.Key)));
             if (field.Required && string.IsNullOrWhiteSpace(raw) && !keepExisting)
                 throw new ArgumentException(field.Label + " boş bırakılamaz.");
             if (keepExisting) values[field.Key] = existing!.GetValueOrDefault(field.Key);

@@ -16,6 +16,16 @@ public class ReportTests
         (string)BudgetRules.Parse(BudgetRules.Mode("groups"), new BudgetCommand("s", "v", Values: new() { ["grupadi"] = "G", ["kriter"] = "Ürün", ["gruptur"] = "Dinamik Grup", ["tanimlamatur"] = type, ["deger1"] = first, ["deger2"] = second }))["cumle"]!;
 
     [Fact]
+    public void BudgetEditLeavingASelectBlankKeepsItsStoredValue()
+    {
+        var forecast = new BudgetCommand("s", "v", 5, new() { ["Tarih"] = "2026-03-02", ["TuruYazi"] = "", ["Odeme"] = "10" });
+        var values = BudgetRules.Parse(BudgetRules.Mode("forecasts"), forecast, new Dictionary<string, object?> { ["TuruYazi"] = "Çek" });
+        Assert.Equal(("Çek", 2), (values["TuruYazi"], values["Turu"]));
+        // A blank required select whose stored value is also empty is still refused.
+        Assert.Throws<ArgumentException>(() => BudgetRules.Parse(BudgetRules.Mode("forecasts"), forecast, new Dictionary<string, object?> { ["TuruYazi"] = null }));
+    }
+
+    [Fact]
     public void BudgetGroupSentenceReadsBackWhatTheGroupEditorWrote()
     {
         // Quotes and '+' inside values survive the round trip; the column follows the definition type.
