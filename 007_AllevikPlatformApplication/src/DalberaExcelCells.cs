@@ -167,7 +167,8 @@ namespace Allevik.Platform.Application
 
             // When both separators occur, whichever comes last is the decimal: "77.243,35" becomes
             // "77243.35". With only dots, a single dot stays decimal, so "1.234" reads as 1.234,
-            // not 1234. With several dots, "1.234.56" becomes "1234.56".
+            // not 1234. With several dots, "1.234.56" becomes "1234.56", but a last group of three
+            // digits is a thousands group too, so "1.000.000" becomes "1000000".
             if (lastDotIndex >= 0 && lastCommaIndex >= 0)
             {
                 // Hem nokta hem virgül var - son olan ondalık ayırıcı
@@ -199,12 +200,12 @@ namespace Allevik.Platform.Application
                 var dotCount = str.Count(c => c == '.');
                 if (dotCount > 1)
                 {
-                    // Birden fazla nokta - son olan ondalık, diğerleri binlik ayırıcı
+                    // Birden fazla nokta - son olan ondalık (üç haneli değilse), diğerleri binlik ayırıcı
                     var allButLastDot = str.LastIndexOf('.');
                     // Binlik ayırıcı noktaları kaldır
                     var beforeLast = str.Substring(0, allButLastDot).Replace(".", "");
                     var afterLast = str.Substring(allButLastDot + 1);
-                    str = beforeLast + "." + afterLast;
+                    str = beforeLast + (afterLast.Length == 3 ? "" : ".") + afterLast;
                 }
             }
 

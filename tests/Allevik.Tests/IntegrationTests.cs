@@ -50,6 +50,15 @@ public class IntegrationTests
     }
 
     [Fact]
+    public void DalberaAmountWithSeveralThousandsDotsReadsWhole()
+    {
+        using var table = new DalberaExcelTable(["Fiyat"], [["1.000.000"], ["1.234.56"]]).ToTable();
+        var cells = new DalberaExcelCells(table);
+        Assert.Equal(1000000m, cells.GetDecimalValue(table.Rows[0], "Fiyat"));
+        Assert.Equal(1234.56m, cells.GetDecimalValue(table.Rows[1], "Fiyat"));
+    }
+
+    [Fact]
     public void ImportedInvoiceRulesGiveDirectionMovementAndDue()
     {
         Assert.True(ErpSimpleInvoiceRules.Outgoing(8));
