@@ -51,7 +51,7 @@ public static class DalberaExcelRules {
             var parsedDate = cells.GetDateValue(row, DalberaExcelAliases.Transfer["tarih"]);
             var date = (options.Today ? today : parsedDate ?? today).Date;
             var tax = V("vergiNo"); var taxDigits = DalberaExcelCells.NormalizeIdentityNumber(tax);
-            var tck = DalberaExcelCells.NormalizeIdentityNumber(V(""));
+            var tck = DalberaExcelCells.NormalizeIdentityNumber(V("tckNo"));
             bool tckCandidate = DalberaExcelCells.IsTckNoCandidate(tck), taxVkn = taxDigits.Length == 10, tckDone = tckCandidate && !taxVkn;
             if (!tckCandidate) tck = "";
             if (tckDone) { tax = ""; taxDigits = ""; }

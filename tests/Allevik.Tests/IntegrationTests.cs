@@ -59,6 +59,14 @@ public class IntegrationTests
     }
 
     [Fact]
+    public void DalberaExcelRowsKeepTheCustomersIdentityNumber()
+    {
+        var table = new DalberaExcelTable(["Belge No", "Cari Kodu", "TC Kimlik No", "Miktar"], [["B1", "C1", "12345678901", "1"]]);
+        var customer = Assert.Single(DalberaExcelRules.Groups(table, new(), new DateTime(2026, 3, 2))).Rows.Single().Customer;
+        Assert.Equal(("12345678901", true), (customer.IdentityNumber, customer.Individual));
+    }
+
+    [Fact]
     public void ImportedInvoiceRulesGiveDirectionMovementAndDue()
     {
         Assert.True(ErpSimpleInvoiceRules.Outgoing(8));
