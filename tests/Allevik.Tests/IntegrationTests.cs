@@ -295,6 +295,14 @@ public class IntegrationTests
     }
 
     [Fact]
+    public void PelbetraAmountWithADecimalCommaReadsAsDecimals()
+    {
+        var xml = "<SALES_INVOICES><INVOICE><NUMBER>F1</NUMBER><DATE>02.03.2026</DATE><TOTAL_NET>12,50</TOTAL_NET><TOTAL_GROSS>12.50</TOTAL_GROSS><TOTAL_VAT>1.234,56</TOTAL_VAT></INVOICE></SALES_INVOICES>";
+        var invoice = Assert.Single(PelbetraXmlImport.Documents(System.Text.Encoding.ASCII.GetBytes(xml), 0)).Invoice!;
+        Assert.Equal((12.50m, 12.50m, 1234.56m), (invoice.NetTutar, invoice.BrutTutar, invoice.KdvTutar));
+    }
+
+    [Fact]
     public void LiperLinesNeedACodeAPastDayAndOneLinePerPersonAndDay()
     {
         var today = new DateTime(2026, 3, 2);
