@@ -447,8 +447,8 @@ namespace Allevik.Platform.Application
 			decimal sonuc;
 			// Invariant culture is tried before tr-TR. "12.50" gives 12.50. "1.234,56" fails the
 			// invariant parse and tr-TR reads it as 1234.56. With no dot and a single comma the
-			// invariant parse takes no thousands comma, so "12,50" goes on to tr-TR and gives 12.50. Anything unparsable
-			// gives 0.
+			// invariant parse takes no thousands comma, so "12,50" goes on to tr-TR and gives 12.50.
+			// Anything unparsable gives 0.
 			if (decimal.TryParse(deger, deger.Contains('.') || deger.IndexOf(',') != deger.LastIndexOf(',') ? NumberStyles.Any : NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out sonuc)) return sonuc;
 			if (decimal.TryParse(deger, NumberStyles.Any, Tr, out sonuc)) return sonuc;
 			return 0;
